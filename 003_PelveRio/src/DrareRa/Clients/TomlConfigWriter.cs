@@ -57,6 +57,10 @@ internal static class TomlConfigWriter
         // Removes every section this connector owns, then appends the new entries.
         // The predicate decides on the key, so other servers' sections are never touched.
         int wasRemoved;
+        // Servers only, not their env sub-tables, so three pool servers count as three.
+        int removedServers = 0;
+        foreach (var s in doc.Sections)
+            if (s.PathStartsWith(ServersTable) && s.Path.Count == 2 && connector.OwnsServerKey(s.Path[1])) removedServers++;
         try
         {
             // Sections need at least two path parts, so nested ones such as the env table of an
@@ -110,7 +114,7 @@ internal static class TomlConfigWriter
             // first added.
             result.Outcome = wasRemoved > 0 ? WriteOutcome.ReplacedStale : WriteOutcome.Written;
             result.Added = entries.Count;
-            result.Removed = wasRemoved;
+            result.Removed = removedServers;
             result.Preserved = preserved;
         }
         catch (Exception ex)
