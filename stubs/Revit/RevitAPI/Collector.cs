@@ -1,0 +1,197 @@
+// Stand-in for Revit's API (RevitAPI): element collector and filters, written from this add-in's calls.
+using System.Collections;
+
+namespace Autodesk.Revit.DB
+{
+    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
+    {
+        private readonly Document _doc;
+        private IEnumerable<Element> _src;
+        public FilteredElementCollector(Document doc) { _doc = doc; _src = doc.All.ToList(); }
+        public FilteredElementCollector(Document doc, ElementId viewId) : this(doc)
+        {
+            var view = doc.GetElement(viewId) as View;
+            _src = _src.Where(e => !(e is ElementType) && (e.OwnerViewId == viewId || !e.ViewSpecific) && (view == null || !view.HiddenIds.Contains(e.Id)));
+        }
+        public FilteredElementCollector(Document doc, ICollection<ElementId> ids) : this(doc) { var set = new HashSet<ElementId>(ids); _src = _src.Where(e => set.Contains(e.Id)); }
+
+        private FilteredElementCollector Where(Func<Element, bool> f) { _src = _src.Where(f); return this; }
+        public FilteredElementCollector OfClass(Type type) => Where(e => type.IsInstanceOfType(e));
+        public FilteredElementCollector OfCategory(BuiltInCategory bic) => OfCategoryId(new ElementId(bic));
+        public FilteredElementCollector OfCategoryId(ElementId id) => Where(e => e.Category != null && e.Category.Id == id);
+        public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
+        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
+        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
+        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = new HashSet<ElementId>(ids); return Where(e => !set.Contains(e.Id)); }
+        public FilteredElementCollector UnionWith(FilteredElementCollector other) { var a = _src; _src = a.Union(other._src); return this; }
+        public FilteredElementCollector IntersectWith(FilteredElementCollector other) { var a = _src; _src = a.Intersect(other._src); return this; }
+        public IList<Element> ToElements() => _src.ToList();
+        public ICollection<ElementId> ToElementIds() => _src.Select(e => e.Id).ToList();
+        public Element FirstElement() => _src.FirstOrDefault();
+        public ElementId FirstElementId() => _src.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+        public int GetElementCount() => _src.Count();
+        public IEnumerator<Element> GetEnumerator() => _src.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
+    }
+
+    public abstract class ElementFilter : IDisposable
+    {
+        public bool Inverted { get; protected set; }
+        protected abstract bool Test(Element e);
+        public bool PassesFilter(Element e) => Test(e) != Inverted;
+        public bool PassesFilter(Document doc, ElementId id) => PassesFilter(doc.GetElement(id));
+        public void Dispose() { }
+    }
+
+    public abstract class ElementQuickFilter : ElementFilter { }
+    public abstract class ElementSlowFilter : ElementFilter { }
+
+    public class ElementClassFilter : ElementQuickFilter
+    {
+        private readonly Type _t;
+        public ElementClassFilter(Type t) { _t = t; }
+        public ElementClassFilter(Type t, bool inverted) { _t = t; Inverted = inverted; }
+        protected override bool Test(Element e) => _t.IsInstanceOfType(e);
+    }
+
+    public class ElementCategoryFilter : ElementQuickFilter
+    {
+        private readonly ElementId _id;
+        public ElementCategoryFilter(BuiltInCategory bic) : this(new ElementId(bic)) { }
+        public ElementCategoryFilter(BuiltInCategory bic, bool inverted) : this(new ElementId(bic)) { Inverted = inverted; }
+        public ElementCategoryFilter(ElementId id) { _id = id; }
+        public ElementCategoryFilter(ElementId id, bool inverted) { _id = id; Inverted = inverted; }
+        protected override bool Test(Element e) => e.Category != null && e.Category.Id == _id;
+    }
+
+    public class ElementMulticategoryFilter : ElementQuickFilter
+    {
+        private readonly HashSet<ElementId> _ids;
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> bics) : this(bics, false) { }
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> bics, bool inverted) { _ids = new HashSet<ElementId>(bics.Select(b => new ElementId(b))); Inverted = inverted; }
+        public ElementMulticategoryFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
+        protected override bool Test(Element e) => e.Category != null && _ids.Contains(e.Category.Id);
+    }
+
+    public class ElementMulticlassFilter : ElementQuickFilter
+    {
+        private readonly IList<Type> _types;
+        public ElementMulticlassFilter(IList<Type> types) { _types = types; }
+        protected override bool Test(Element e) => _types.Any(t => t.IsInstanceOfType(e));
+    }
+
+    public class ElementIsElementTypeFilter : ElementQuickFilter
+    {
+        public ElementIsElementTypeFilter() { }
+        public ElementIsElementTypeFilter(bool inverted) { Inverted = inverted; }
+        protected override bool Test(Element e) => e is ElementType;
+    }
+
+    public class ElementLevelFilter : ElementQuickFilter
+    {
+        private readonly ElementId _id;
+        public ElementLevelFilter(ElementId levelId) { _id = levelId; }
+        public ElementLevelFilter(ElementId levelId, bool inverted) { _id = levelId; Inverted = inverted; }
+        protected override bool Test(Element e) => e.LevelId == _id;
+    }
+
+    public class ElementOwnerViewFilter : ElementQuickFilter
+    {
+        private readonly ElementId _id;
+        public ElementOwnerViewFilter(ElementId viewId) { _id = viewId; }
+        protected override bool Test(Element e) => e.OwnerViewId == _id;
+    }
+
+    public class ExclusionFilter : ElementQuickFilter
+    {
+        private readonly HashSet<ElementId> _ids;
+        public ExclusionFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
+        protected override bool Test(Element e) => !_ids.Contains(e.Id);
+    }
+
+    public class FamilySymbolFilter : ElementQuickFilter
+    {
+        private readonly ElementId _family;
+        public FamilySymbolFilter(ElementId familyId) { _family = familyId; }
+        protected override bool Test(Element e) => e is FamilySymbol s && s.Family?.Id == _family;
+    }
+
+    public class FamilyInstanceFilter : ElementQuickFilter
+    {
+        private readonly ElementId _symbol;
+        public FamilyInstanceFilter(Document doc, ElementId symbolId) { _symbol = symbolId; }
+        protected override bool Test(Element e) => e is FamilyInstance && e.GetTypeId() == _symbol;
+    }
+
+    public class ElementWorksetFilter : ElementQuickFilter
+    {
+        private readonly WorksetId _id;
+        public ElementWorksetFilter(WorksetId id) { _id = id; }
+        public ElementWorksetFilter(WorksetId id, bool inverted) { _id = id; Inverted = inverted; }
+        protected override bool Test(Element e) => e.WorksetId == _id;
+    }
+
+    public class BoundingBoxIntersectsFilter : ElementQuickFilter
+    {
+        private readonly Outline _o; private readonly double _tol;
+        public BoundingBoxIntersectsFilter(Outline o) : this(o, 0) { }
+        public BoundingBoxIntersectsFilter(Outline o, double tol) { _o = o; _tol = tol; }
+        public BoundingBoxIntersectsFilter(Outline o, bool inverted) { _o = o; Inverted = inverted; }
+        protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && _o.Intersects(new Outline(b.Min, b.Max), _tol); }
+    }
+
+    public class BoundingBoxIsInsideFilter : ElementQuickFilter
+    {
+        private readonly Outline _o; private readonly double _tol;
+        public BoundingBoxIsInsideFilter(Outline o) : this(o, 0) { }
+        public BoundingBoxIsInsideFilter(Outline o, double tol) { _o = o; _tol = tol; }
+        protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && _o.Contains(b.Min, _tol) && _o.Contains(b.Max, _tol); }
+    }
+
+    public class BoundingBoxContainsPointFilter : ElementQuickFilter
+    {
+        private readonly XYZ _p; private readonly double _tol;
+        public BoundingBoxContainsPointFilter(XYZ p) : this(p, 0) { }
+        public BoundingBoxContainsPointFilter(XYZ p, double tol) { _p = p; _tol = tol; }
+        protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && new Outline(b.Min, b.Max).Contains(_p, _tol); }
+    }
+
+    public class ElementIntersectsElementFilter : ElementSlowFilter
+    {
+        private readonly Element _el;
+        public ElementIntersectsElementFilter(Element el) { _el = el; }
+        public ElementIntersectsElementFilter(Element el, bool inverted) { _el = el; Inverted = inverted; }
+        protected override bool Test(Element e) { var a = _el.BoundingBox; var b = e.BoundingBox; return a != null && b != null && e.Id != _el.Id && new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0); }
+    }
+
+    public class ElementIntersectsSolidFilter : ElementSlowFilter
+    {
+        private readonly Solid _s;
+        public ElementIntersectsSolidFilter(Solid s) { _s = s; }
+        public ElementIntersectsSolidFilter(Solid s, bool inverted) { _s = s; Inverted = inverted; }
+        protected override bool Test(Element e) { var a = _s.GetBoundingBox(); var b = e.BoundingBox; return b != null && new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0); }
+    }
+
+    public class LogicalOrFilter : ElementLogicalFilter
+    {
+        public LogicalOrFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }
+        public LogicalOrFilter(IList<ElementFilter> filters) : base(filters) { }
+        protected override bool Test(Element e) => Filters.Any(f => f.PassesFilter(e));
+    }
+
+    public class LogicalAndFilter : ElementLogicalFilter
+    {
+        public LogicalAndFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }
+        public LogicalAndFilter(IList<ElementFilter> filters) : base(filters) { }
+        protected override bool Test(Element e) => Filters.All(f => f.PassesFilter(e));
+    }
+
+    public abstract class ElementLogicalFilter : ElementFilter
+    {
+        protected readonly List<ElementFilter> Filters;
+        protected ElementLogicalFilter(IEnumerable<ElementFilter> filters) { Filters = filters.ToList(); }
+        public IList<ElementFilter> GetFilters() => Filters.ToList();
+    }
+}

@@ -1,0 +1,74 @@
+// Stand-in for Revit's API (RevitAPI): element creation factories, written from this add-in's calls.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.Creation
+{
+    public class Application
+    {
+        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
+        public CategorySet NewCategorySet() => new CategorySet();
+        public InstanceBinding NewInstanceBinding(CategorySet cats) => new InstanceBinding(cats);
+        public TypeBinding NewTypeBinding(CategorySet cats) => new TypeBinding(cats);
+        public ElementSet NewElementSet() => new ElementSet();
+    }
+
+    public partial class Document
+    {
+        protected readonly DB.Document _doc;
+        public Document(DB.Document doc) { _doc = doc; }
+        public FamilyInstance NewFamilyInstance(XYZ p, FamilySymbol symbol, DB.Structure.StructuralType st) => Place(new FamilyInstance { Location = new LocationPoint(p), StructuralType = st }, symbol, null);
+        public FamilyInstance NewFamilyInstance(XYZ p, FamilySymbol symbol, Level level, DB.Structure.StructuralType st) => Place(new FamilyInstance { Location = new LocationPoint(p), StructuralType = st }, symbol, level);
+        public FamilyInstance NewFamilyInstance(XYZ p, FamilySymbol symbol, Element host, DB.Structure.StructuralType st) => Place(new FamilyInstance { Location = new LocationPoint(p), StructuralType = st, Host = host }, symbol, null);
+        public FamilyInstance NewFamilyInstance(XYZ p, FamilySymbol symbol, Element host, Level level, DB.Structure.StructuralType st) => Place(new FamilyInstance { Location = new LocationPoint(p), StructuralType = st, Host = host }, symbol, level);
+        public FamilyInstance NewFamilyInstance(Curve c, FamilySymbol symbol, Level level, DB.Structure.StructuralType st) => Place(new FamilyInstance { Location = new LocationCurve(c), StructuralType = st }, symbol, level);
+        public FamilyInstance NewFamilyInstance(XYZ p, FamilySymbol symbol, View view) => Place(new FamilyInstance { Location = new LocationPoint(p), OwnerViewId = view.Id }, symbol, null);
+        public FamilyInstance NewFamilyInstance(Line line, FamilySymbol symbol, View view) => Place(new FamilyInstance { Location = new LocationCurve(line), OwnerViewId = view.Id }, symbol, null);
+        private FamilyInstance Place(FamilyInstance fi, FamilySymbol symbol, Level level)
+        {
+            fi.TypeId = symbol.Id; fi.Category = symbol.Category; fi.Name = symbol.Name;
+            if (level != null) fi.LevelId = level.Id;
+            _doc.AddElement(fi); return fi;
+        }
+        public DetailCurve NewDetailCurve(View view, Curve c) { var d = new DetailLine { GeometryCurve = c, OwnerViewId = view.Id, Category = Category.Of(BuiltInCategory.OST_Lines) }; _doc.AddElement(d); return d; }
+        public ModelCurve NewModelCurve(Curve c, SketchPlane plane) { var m = new ModelCurve { GeometryCurve = c, Category = Category.Of(BuiltInCategory.OST_Lines) }; _doc.AddElement(m); return m; }
+        public Dimension NewDimension(View view, Line line, ReferenceArray refs) { var d = new Dimension { OwnerViewId = view.Id, Curve = line }; d.References.AddRange(refs); _doc.AddElement(d); return d; }
+        public Dimension NewDimension(View view, Line line, ReferenceArray refs, DimensionType type) { var d = NewDimension(view, line, refs); d.TypeId = type.Id; return d; }
+        public ReferencePlane NewReferencePlane(XYZ bubble, XYZ free, XYZ cut, View view) { var r = new ReferencePlane { BubbleEnd = bubble, FreeEnd = free, Normal = (free - bubble).CrossProduct(cut).Normalize() }; _doc.AddElement(r); return r; }
+        public DB.Architecture.Room NewRoom(Level level, UV point) { var r = new DB.Architecture.Room { LevelId = level.Id, Category = Category.Of(BuiltInCategory.OST_Rooms) }; _doc.AddElement(r); return r; }
+        public DB.Architecture.RoomTag NewRoomTag(LinkElementId room, UV point, ElementId viewId) { var t = new DB.Architecture.RoomTag { OwnerViewId = viewId, Room = _doc.GetElement(room.HostElementId) as DB.Architecture.Room }; t.Tagged.Add(room.HostElementId); _doc.AddElement(t); return t; }
+    }
+
+    public partial class Document
+    {
+        public DB.Plumbing.PipingSystem NewPipingSystem(Connector baseConnector, ConnectorSet connectors, PipeSystemType t) { var s = new DB.Plumbing.PipingSystem { SystemType = t }; _doc.AddElement(s); return s; }
+        public DB.Mechanical.MechanicalSystem NewMechanicalSystem(Connector baseConnector, ConnectorSet connectors, DuctSystemType t) { var s = new DB.Mechanical.MechanicalSystem { SystemType = t }; _doc.AddElement(s); return s; }
+    }
+
+    public class FamilyItemFactory : Document
+    {
+        public FamilyItemFactory(DB.Document doc) : base(doc) { }
+        public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane plane, double end) { var e = new Extrusion { IsSolid = isSolid }; _doc.AddElement(e); return e; }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class LinkElementId
+    {
+        public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
+        public LinkElementId(ElementId linkInstanceId, ElementId linkedElementId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedElementId; }
+        public ElementId HostElementId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkInstanceId { get; } = ElementId.InvalidElementId;
+        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
+    }
+
+    public class SketchPlane : Element
+    {
+        public Plane Plane { get; set; }
+        public Plane GetPlane() => Plane;
+        public static SketchPlane Create(Document doc, Plane plane) { var s = new SketchPlane { Plane = plane }; doc.AddElement(s); return s; }
+    }
+
+    public class CurveArray : List<Curve> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(Curve c) => Add(c); public Curve get_Item(int i) => this[i]; }
+    public class CurveArrArray : List<CurveArray> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(CurveArray c) => Add(c); public CurveArray get_Item(int i) => this[i]; }
+}

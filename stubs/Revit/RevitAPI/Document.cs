@@ -1,0 +1,108 @@
+// Stand-in for Revit's API (RevitAPI): the in-memory document, written from this add-in's calls.
+namespace Autodesk.Revit.DB
+{
+    public class Document : IDisposable
+    {
+        private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
+        private long _nextId = 100000;
+        internal readonly Stack<List<Action>> _undo = new Stack<List<Action>>();
+
+        public Document() { ProjectInformation = new ProjectInfo { Category = Category.Of(BuiltInCategory.OST_ProjectInformation) }; AddElement(ProjectInformation); }
+        public string Title { get; set; } = "Project1";
+        public string PathName { get; set; } = "";
+        public bool IsFamilyDocument { get; set; }
+        public bool IsWorkshared { get; set; }
+        public bool IsReadOnly { get; set; }
+        public bool IsModified { get; set; }
+        public bool IsLinked { get; set; }
+        public bool IsDetached { get; set; }
+        public bool IsValidObject { get; set; } = true;
+        public bool IsModifiable => _undo.Count > 0;
+        public ApplicationServices.Application Application { get; set; }
+        public View ActiveView { get; set; }
+        public ProjectInfo ProjectInformation { get; }
+        public Settings Settings { get; } = new Settings();
+        public Family OwnerFamily { get; set; }
+        public FamilyManager FamilyManager { get; } = new FamilyManager();
+        public Creation.Document Create => new Creation.Document(this);
+        public Creation.FamilyItemFactory FamilyCreate => new Creation.FamilyItemFactory(this);
+        public DisplayUnit DisplayUnitSystem { get; set; } = DisplayUnit.METRIC;
+        public List<string> Calls { get; } = new List<string>();
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+        public SiteLocation SiteLocation => ActiveProjectLocation.GetSiteLocation();
+
+        internal readonly List<FailureMessage> _pendingFailures = new List<FailureMessage>();
+        public FailureMessageKey PostFailure(FailureMessage message) { _pendingFailures.Add(message); return new FailureMessageKey(); }
+        public IList<FailureMessage> GetWarnings() => Warnings.ToList();
+        public List<FailureMessage> Warnings { get; } = new List<FailureMessage>();
+        internal IEnumerable<Element> All => _elements.Values;
+        internal bool Contains(ElementId id) => id != null && _elements.ContainsKey(id.Value);
+
+        public T AddElement<T>(T e) where T : Element
+        {
+            if (e.Id == ElementId.InvalidElementId || _elements.ContainsKey(e.Id.Value)) e.Id = new ElementId(_nextId++);
+            else _nextId = Math.Max(_nextId, e.Id.Value + 1);
+            e.Document = this;
+            _elements[e.Id.Value] = e;
+            IsModified = true;
+            Log(() => _elements.Remove(e.Id.Value));
+            return e;
+        }
+
+        internal void Log(Action undo) { if (_undo.Count > 0) _undo.Peek().Add(undo); }
+
+        public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
+        public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            var gone = new List<ElementId>();
+            if (id == null || !_elements.TryGetValue(id.Value, out var e)) return gone;
+            foreach (var dep in _elements.Values.Where(x => x.OwnerId == id || x.TypeId == id && !(x is ElementType)).ToList()) gone.AddRange(Delete(dep.Id));
+            _elements.Remove(id.Value);
+            gone.Add(id);
+            IsModified = true;
+            Log(() => _elements[e.Id.Value] = e);
+            return gone;
+        }
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.ToList().SelectMany(Delete).ToList();
+
+        public void Regenerate() { }
+        public bool Close() => Close(true);
+        public bool Close(bool saveModified) { Calls.Add("Close"); IsValidObject = false; Application?.Documents.Remove(this); return true; }
+        public void Save() { Calls.Add("Save"); IsModified = false; }
+        public void Save(SaveOptions options) => Save();
+        public void SaveAs(string path) { Calls.Add("SaveAs " + path); PathName = path; Title = System.IO.Path.GetFileNameWithoutExtension(path); IsModified = false; }
+        public void SaveAs(string path, SaveAsOptions options) => SaveAs(path);
+        public void SaveAs(ModelPath path, SaveAsOptions options) => SaveAs(path.Path);
+        public Family LoadFamily(string path, out Family family) { family = null; Calls.Add("LoadFamily " + path); return null; }
+        public Document EditFamily(Family family) { Calls.Add("EditFamily " + family?.Name); return new Document { IsFamilyDocument = true, Title = family?.Name ?? "", OwnerFamily = family, Application = Application }; }
+        public Family LoadFamily(Document target) { Calls.Add("LoadFamily into " + target?.Title); return OwnerFamily; }
+        public WorksetTable GetWorksetTable() => _worksets;
+        private readonly WorksetTable _worksets = new WorksetTable();
+        public ModelPath GetWorksharingCentralModelPath() => new ModelPath(PathName);
+        public bool IsBackgroundCalculationInProgress() => false;
+        public void Dispose() { }
+        public override string ToString() => Title;
+    }
+
+    public class FailureMessageKey { }
+    public enum DisplayUnit { IMPERIAL, METRIC }
+
+    public class Settings
+    {
+        public Categories Categories { get; } = new Categories();
+    }
+
+    public class SaveOptions { public bool Compact { get; set; } }
+    public class SaveAsOptions
+    {
+        public bool OverwriteExistingFile { get; set; }
+        public bool Compact { get; set; }
+        public int MaximumBackups { get; set; }
+        public WorksharingSaveAsOptions WorksharingOptions { get; private set; }
+        public void SetWorksharingOptions(WorksharingSaveAsOptions options) { WorksharingOptions = options; }
+    }
+    public class WorksharingSaveAsOptions { public bool SaveAsCentral { get; set; } }
+}

@@ -1,0 +1,263 @@
+// Stand-in for Revit's API (RevitAPI): element ids, elements, categories, written from this add-in's calls.
+using System.Collections;
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    {
+        public static readonly ElementId InvalidElementId = new ElementId(-1L);
+        public ElementId(long value) { Value = value; }
+        public ElementId(int value) { Value = value; }
+        public ElementId(BuiltInCategory bic) { Value = (long)bic; }
+        public ElementId(BuiltInParameter bip) { Value = (long)bip; }
+        public long Value { get; }
+        public int IntegerValue => (int)Value;
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+        public override bool Equals(object obj) => obj is ElementId o && o.Value == Value;
+        public override int GetHashCode() => Value.GetHashCode();
+        public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
+        public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+        public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
+        public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
+    }
+
+    public class Element : IDisposable
+    {
+        internal readonly List<Parameter> _params = new List<Parameter>();
+        internal readonly Dictionary<Guid, ExtensibleStorage.Entity> _entities = new Dictionary<Guid, ExtensibleStorage.Entity>();
+        private string _name = "";
+        public Element() { }
+        public Element(Document doc) { doc?.AddElement(this); }
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public string UniqueId { get; internal set; } = Guid.NewGuid().ToString();
+        public virtual string Name { get => _name; set => _name = value ?? ""; }
+        public Category Category { get; set; }
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public Location Location { get; set; }
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+        public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
+        public ElementId DesignOption { get; set; }
+        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public bool Pinned { get; set; }
+        public bool IsValidObject => Document != null && Document.Contains(Id);
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public GeometryElement Geometry { get; set; }
+        public List<ElementId> MaterialIds { get; } = new List<ElementId>();
+        public ParameterSet Parameters => new ParameterSet(_params);
+        public IList<Parameter> GetOrderedParameters() => _params.ToList();
+        public virtual ElementId GetTypeId() => TypeId;
+        public virtual ElementId ChangeTypeId(ElementId typeId) { var old = TypeId; TypeId = typeId; Document?.Log(() => TypeId = old); return typeId; }
+        public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
+        public IList<Parameter> GetParameters(string name) => _params.Where(p => p.Definition.Name == name).ToList();
+        public Parameter get_Parameter(BuiltInParameter bip) => _params.FirstOrDefault(p => p.BuiltIn == bip && bip != BuiltInParameter.INVALID);
+        public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public Parameter get_Parameter(Definition def) => _params.FirstOrDefault(p => p.Definition == def || (def != null && p.Definition.Name == def.Name));
+        public Parameter get_Parameter(ForgeTypeId id) => _params.FirstOrDefault(p => p.Definition.GetDataType() == id || p.Definition.Name == id?.TypeId);
+        public Parameter GetParameter(ForgeTypeId id) => get_Parameter(id);
+        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        public GeometryElement get_Geometry(Options options) => Geometry;
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => MaterialIds.ToList();
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => 0;
+        public double GetMaterialVolume(ElementId materialId) => 0;
+        public IList<ElementId> GetDependentElements(ElementFilter filter) =>
+            Document == null ? new List<ElementId>() : Document.All.Where(e => e.OwnerId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+        internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
+        public void SetEntity(ExtensibleStorage.Entity entity) { _entities[entity.Schema.GUID] = entity; }
+        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
+        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
+        public bool CanBeHidden(View view) => true;
+        public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);
+        public void Dispose() { }
+
+        public Parameter AddParameter(string name, StorageType type, object value = null, BuiltInParameter bip = BuiltInParameter.INVALID, bool readOnly = false)
+        {
+            var p = new Parameter(this, new InternalDefinition(name, bip), type) { BuiltIn = bip, IsReadOnly = readOnly };
+            p.SetRaw(value);
+            _params.Add(p);
+            return p;
+        }
+    }
+
+    public class ElementType : Element
+    {
+        public string FamilyName { get; set; } = "";
+        public bool CanBeDeleted => true;
+        public virtual ElementType Duplicate(string name)
+        {
+            var t = (ElementType)MemberwiseClone();
+            t.Id = ElementId.InvalidElementId; t.UniqueId = Guid.NewGuid().ToString(); t.Name = name;
+            Document.AddElement(t);
+            foreach (var p in _params.ToList()) { var c = t.AddParameter(p.Definition.Name, p.StorageType, p.Raw, p.BuiltIn, p.IsReadOnly); }
+            return t;
+        }
+    }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+
+    public class Category
+    {
+        private static readonly Dictionary<BuiltInCategory, Category> _builtIn = new Dictionary<BuiltInCategory, Category>();
+        public Category() { }
+        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+        public string Name { get; set; } = "";
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public BuiltInCategory BuiltInCategory => Enum.IsDefined(typeof(BuiltInCategory), (int)Id.Value) ? (BuiltInCategory)(int)Id.Value : BuiltInCategory.INVALID;
+        public Category Parent { get; set; }
+        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+        public bool AllowsBoundParameters { get; set; } = true;
+        public bool HasMaterialQuantities { get; set; } = true;
+        public bool IsCuttable { get; set; } = true;
+        public bool IsTagCategory { get; set; }
+        public bool CanAddSubcategory => true;
+        public Material Material { get; set; }
+        public Color LineColor { get; set; } = new Color(0, 0, 0);
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
+        public int? GetLineWeight(GraphicsStyleType type) => 1;
+        public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
+        public bool get_AllowsVisibilityControl(View view) => true;
+
+        public static Category GetCategory(Document doc, BuiltInCategory bic) => Of(bic);
+        public static Category GetCategory(Document doc, ElementId id) => Of((BuiltInCategory)(int)id.Value);
+
+        public static Category Of(BuiltInCategory bic)
+        {
+            lock (_builtIn)
+            {
+                if (_builtIn.TryGetValue(bic, out var c)) return c;
+                string n = bic.ToString();
+                if (n.StartsWith("OST_")) n = n.Substring(4);
+                n = System.Text.RegularExpressions.Regex.Replace(n, "(?<=[a-z])(?=[A-Z])", " ");
+                c = new Category { Id = new ElementId(bic), Name = n, CategoryType = n.EndsWith(" Tags") || n.EndsWith("Lines") ? CategoryType.Annotation : CategoryType.Model, IsTagCategory = n.EndsWith(" Tags") };
+                _builtIn[bic] = c;
+                return c;
+            }
+        }
+    }
+
+    public class CategoryNameMap : IEnumerable<Category>
+    {
+        private readonly Dictionary<string, Category> _map = new Dictionary<string, Category>();
+        public int Size => _map.Count;
+        public bool IsEmpty => _map.Count == 0;
+        public bool Contains(string name) => _map.ContainsKey(name);
+        public Category get_Item(string name) => _map.TryGetValue(name, out var c) ? c : null;
+        public void Insert(string name, Category c) { _map[name] = c; }
+        public IEnumerator<Category> GetEnumerator() => _map.Values.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Categories : IEnumerable<Category>
+    {
+        public IEnumerable<Category> All => Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(b => b != BuiltInCategory.INVALID).Select(Category.Of);
+        public int Size => All.Count();
+        public Category get_Item(BuiltInCategory bic) => Category.Of(bic);
+        public Category get_Item(string name) => All.FirstOrDefault(c => c.Name == name);
+        public bool Contains(string name) => get_Item(name) != null;
+        public Category NewSubcategory(Category parent, string name) { var c = new Category { Name = name, Parent = parent, Id = new ElementId(-3000000L - parent.SubCategories.Size) }; parent.SubCategories.Insert(name, c); return c; }
+        public IEnumerator<Category> GetEnumerator() => All.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CategorySet : IEnumerable<Category>
+    {
+        private readonly List<Category> _items = new List<Category>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
+        public bool Contains(Category c) => _items.Contains(c);
+        public bool Erase(Category c) => _items.Remove(c);
+        public void Clear() => _items.Clear();
+        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ElementSet : IEnumerable
+    {
+        private readonly List<Element> _items = new List<Element>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
+        public bool Contains(Element e) => _items.Contains(e);
+        public bool Erase(Element e) => _items.Remove(e);
+        public void Clear() => _items.Clear();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public ElementSetIterator ForwardIterator() => new ElementSetIterator(_items);
+    }
+
+    public class ElementSetIterator : IEnumerator
+    {
+        private readonly List<Element> _items; private int _i = -1;
+        internal ElementSetIterator(List<Element> items) { _items = items; }
+        public object Current => _items[_i];
+        public bool MoveNext() => ++_i < _items.Count;
+        public void Reset() => _i = -1;
+    }
+
+    public class Level : Element
+    {
+        public double Elevation { get; set; }
+        public double ProjectElevation => Elevation;
+        public static Level Create(Document doc, double elevation) { var l = new Level { Elevation = elevation, Category = Category.Of(BuiltInCategory.OST_Levels), Name = "Level " + (doc.All.OfType<Level>().Count() + 1) }; doc.AddElement(l); return l; }
+    }
+
+    public class Material : Element
+    {
+        public Color Color { get; set; } = new Color(128, 128, 128);
+        public int Transparency { get; set; }
+        public int Shininess { get; set; }
+        public int Smoothness { get; set; }
+        public string MaterialClass { get; set; } = "";
+        public string MaterialCategory { get; set; } = "";
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
+        public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public static ElementId Create(Document doc, string name) { var m = new Material { Name = name, Category = Category.Of(BuiltInCategory.OST_Materials) }; doc.AddElement(m); return m.Id; }
+    }
+
+    public class GraphicsStyle : Element
+    {
+        public Category GraphicsStyleCategory { get; set; }
+        public GraphicsStyleType GraphicsStyleType { get; set; }
+    }
+
+    public enum GraphicsStyleType { Projection, Cut }
+
+    public class ProjectInfo : Element
+    {
+        private string P(BuiltInParameter b) => get_Parameter(b)?.AsString() ?? "";
+        private void S(BuiltInParameter b, string v) { (get_Parameter(b) ?? AddParameter(b.ToString(), StorageType.String, null, b)).Set(v); }
+        public string Name { get => P(BuiltInParameter.PROJECT_NAME); set => S(BuiltInParameter.PROJECT_NAME, value); }
+        public string Number { get => P(BuiltInParameter.PROJECT_NUMBER); set => S(BuiltInParameter.PROJECT_NUMBER, value); }
+        public string ClientName { get => P(BuiltInParameter.CLIENT_NAME); set => S(BuiltInParameter.CLIENT_NAME, value); }
+        public string Address { get => P(BuiltInParameter.PROJECT_ADDRESS); set => S(BuiltInParameter.PROJECT_ADDRESS, value); }
+        public string Author { get => P(BuiltInParameter.PROJECT_AUTHOR); set => S(BuiltInParameter.PROJECT_AUTHOR, value); }
+        public string BuildingName { get => P(BuiltInParameter.PROJECT_BUILDING_NAME); set => S(BuiltInParameter.PROJECT_BUILDING_NAME, value); }
+        public string IssueDate { get => P(BuiltInParameter.PROJECT_ISSUE_DATE); set => S(BuiltInParameter.PROJECT_ISSUE_DATE, value); }
+        public string Status { get => P(BuiltInParameter.PROJECT_STATUS); set => S(BuiltInParameter.PROJECT_STATUS, value); }
+        public string OrganizationName { get => P(BuiltInParameter.PROJECT_ORGANIZATION_NAME); set => S(BuiltInParameter.PROJECT_ORGANIZATION_NAME, value); }
+        public string OrganizationDescription { get => P(BuiltInParameter.PROJECT_ORGANIZATION_DESCRIPTION); set => S(BuiltInParameter.PROJECT_ORGANIZATION_DESCRIPTION, value); }
+    }
+
+    public class WorksetId : IEquatable<WorksetId>
+    {
+        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
+        public WorksetId(int id) { IntegerValue = id; }
+        public int IntegerValue { get; }
+        public bool Equals(WorksetId o) => o is not null && o.IntegerValue == IntegerValue;
+        public override bool Equals(object obj) => obj is WorksetId o && Equals(o);
+        public override int GetHashCode() => IntegerValue;
+        public override string ToString() => IntegerValue.ToString();
+        public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
+    }
+}

@@ -1,0 +1,121 @@
+// Stand-in for Revit's API (RevitAPI): export and print settings; exports only record the call, written from this add-in's calls.
+namespace Autodesk.Revit.DB
+{
+    public enum IFCVersion { Default, IFC2x2, IFC2x3, IFCBCA, IFCCOBIE, IFC2x3CV2, IFC4, IFC2x3FM, IFC4RV, IFC4DTV, IFC2x3BFM, IFC4x3 }
+    public enum NavisworksCoordinates { Internal, Shared }
+    public enum NavisworksExportScope { Model, View, SelectedElements }
+    public enum ACADVersion { Default, R2000, R2004, R2007, R2010, R2013, R2018 }
+
+    public class IFCExportOptions
+    {
+        internal readonly Dictionary<string, string> Options = new Dictionary<string, string>();
+        public IFCVersion FileVersion { get; set; }
+        public ElementId FilterViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ExportBaseQuantities { get; set; }
+        public int SpaceBoundaryLevel { get; set; }
+        public bool WallAndColumnSplitting { get; set; }
+        public void AddOption(string name, string value) { Options[name] = value; }
+    }
+
+    public class NavisworksExportOptions
+    {
+        public NavisworksCoordinates Coordinates { get; set; }
+        public NavisworksExportScope ExportScope { get; set; }
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+        public bool ExportLinks { get; set; }
+        public bool ExportParts { get; set; }
+        public bool ExportRoomAsAttribute { get; set; }
+        public bool ExportRoomGeometry { get; set; }
+        public bool ExportUrls { get; set; }
+        public bool ExportElementIds { get; set; }
+        public bool ConvertElementProperties { get; set; }
+        public bool DivideFileIntoLevels { get; set; }
+        public bool FindMissingMaterials { get; set; }
+        public bool ConvertLights { get; set; }
+        public bool ConvertLinkedCADFormats { get; set; }
+        public double FacetingFactor { get; set; } = 1;
+    }
+
+    public class BaseExportOptions
+    {
+        public ACADVersion FileVersion { get; set; }
+        public bool MergedViews { get; set; }
+        public string LayerMapping { get; set; } = "";
+        public bool SharedCoords { get; set; }
+        public bool HideScopeBox { get; set; }
+        public bool HideReferencePlane { get; set; }
+        public bool HideUnreferenceViewTags { get; set; }
+    }
+
+    public class DWGExportOptions : BaseExportOptions
+    {
+        public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.GetDWGExportOptions();
+        public static IList<string> GetPredefinedSetupNames(Document doc) => doc.All.OfType<ExportDWGSettings>().Select(s => s.Name).ToList();
+    }
+
+    public class ExportDWGSettings : Element
+    {
+        public DWGExportOptions Options { get; set; } = new DWGExportOptions();
+        public DWGExportOptions GetDWGExportOptions() => Options;
+    }
+
+    public class PDFExportOptions
+    {
+        public string FileName { get; set; } = "";
+        public bool Combine { get; set; }
+    }
+
+    public class ImageExportOptions
+    {
+        public string FilePath { get; set; } = "";
+        public int PixelSize { get; set; } = 512;
+        public ImageFileType HLRandWFViewsFileType { get; set; }
+        public ImageFileType ShadowViewsFileType { get; set; }
+        public ExportRange ExportRange { get; set; }
+        public ZoomFitType ZoomType { get; set; }
+        public ImageResolution ImageResolution { get; set; }
+        public FitDirectionType FitDirection { get; set; }
+        public void SetViewsAndSheets(IList<ElementId> ids) { ViewIds = ids.ToList(); }
+        public IList<ElementId> ViewIds { get; private set; } = new List<ElementId>();
+        public static string GetFileName(Document doc, ElementId viewId) => doc.Title + " - " + doc.GetElement(viewId)?.Name;
+    }
+    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
+    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
+    public enum ZoomFitType { FitToPage, Zoom }
+    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum FitDirectionType { Horizontal, Vertical }
+
+    public enum PrintRange { Current, Visible, Select }
+
+    public class PrintManager
+    {
+        private readonly Document _doc;
+        internal PrintManager(Document doc) { _doc = doc; }
+        public PrintRange PrintRange { get; set; }
+        public bool PrintToFile { get; set; }
+        public string PrintToFileName { get; set; } = "";
+        public bool CombinedFile { get; set; }
+        public string PrinterName { get; private set; } = "";
+        public ViewSheetSetting ViewSheetSetting { get; } = new ViewSheetSetting();
+        public PrintSetup PrintSetup { get; } = new PrintSetup();
+        public void SelectNewPrintDriver(string name) { PrinterName = name; _doc.Calls.Add("Print.Driver " + name); }
+        public void Apply() { _doc.Calls.Add("Print.Apply"); }
+        public bool SubmitPrint() { _doc.Calls.Add("Print.Submit " + PrintToFileName); return true; }
+        public bool SubmitPrint(View view) { _doc.Calls.Add("Print.Submit " + view?.Name); return true; }
+    }
+
+    public class ViewSheetSetting
+    {
+        public ViewSet CurrentViewSheetSet { get; set; } = new ViewSet();
+        public ViewSet AvailableViews { get; } = new ViewSet();
+        public bool SaveAs(string name) => true;
+        public bool Delete() => true;
+        public bool Save() => true;
+    }
+
+    public class PrintSetup
+    {
+        public bool SaveAs(string name) => true;
+        public bool Delete() => true;
+    }
+}

@@ -1,0 +1,123 @@
+// Stand-in for Revit's API (RevitAPI): families, types and instances, written from this add-in's calls.
+using System.Collections;
+
+namespace Autodesk.Revit.DB
+{
+    public class Family : Element
+    {
+        public Category FamilyCategory { get; set; }
+        public bool IsEditable { get; set; } = true;
+        public bool IsInPlace { get; set; }
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
+        public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(Document.All.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
+    }
+
+    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased, CurveBasedDetail, CurveDrivenStructural, Adaptive }
+
+    public class FamilySymbol : ElementType
+    {
+        public Family Family { get; set; }
+        public bool IsActive { get; private set; }
+        public void Activate() { IsActive = true; }
+    }
+
+    public enum FamilyInstanceReferenceType { CenterLeftRight, CenterFrontBack, CenterElevation, Left, Right, Front, Back, Bottom, Top, StrongReference, WeakReference, NotAReference }
+
+    public class FamilyInstance : Element
+    {
+        public FamilySymbol Symbol { get => Document?.GetElement(TypeId) as FamilySymbol; set => TypeId = value?.Id ?? ElementId.InvalidElementId; }
+        public Element Host { get; set; }
+        public Element SuperComponent { get; set; }
+        public FamilyInstance() { }
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
+        public bool Mirrored { get; set; }
+        public bool FacingFlipped { get; set; }
+        public bool HandFlipped { get; set; }
+        public Structure.StructuralType StructuralType { get; set; }
+        public Transform GetTransform() => new Transform { Origin = (Location as LocationPoint)?.Point ?? XYZ.Zero, BasisX = HandOrientation, BasisY = FacingOrientation, BasisZ = XYZ.BasisZ };
+        public ICollection<ElementId> GetSubComponentIds() => Document.All.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType t) => new List<Reference>();
+        public Reference GetReferenceByName(string name) => null;
+    }
+
+    public class FamilyParameter
+    {
+        public FamilyParameter(Definition def, StorageType st, bool isInstance) { Definition = def; StorageType = st; IsInstance = isInstance; }
+        public Definition Definition { get; }
+        public StorageType StorageType { get; }
+        public bool IsInstance { get; set; }
+        public bool IsShared => Definition is ExternalDefinition;
+        public bool IsReadOnly { get; set; }
+        public bool UserModifiable => !IsReadOnly;
+        public string Formula { get; set; }
+        public bool CanAssignFormula => true;
+        public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public ForgeTypeId GetUnitTypeId() => new ForgeTypeId();
+    }
+
+    public class FamilyType
+    {
+        internal readonly Dictionary<FamilyParameter, object> Values = new Dictionary<FamilyParameter, object>();
+        public FamilyType(string name) { Name = name; }
+        public string Name { get; internal set; }
+        public bool HasValue(FamilyParameter p) => Values.ContainsKey(p) && Values[p] != null;
+        public string AsString(FamilyParameter p) => Values.TryGetValue(p, out var v) ? v as string : null;
+        public int? AsInteger(FamilyParameter p) => Values.TryGetValue(p, out var v) && v is int i ? i : (int?)null;
+        public double? AsDouble(FamilyParameter p) => Values.TryGetValue(p, out var v) && v is double d ? d : (double?)null;
+        public ElementId AsElementId(FamilyParameter p) => Values.TryGetValue(p, out var v) ? v as ElementId : null;
+        public string AsValueString(FamilyParameter p) => Values.TryGetValue(p, out var v) ? Convert.ToString(v, System.Globalization.CultureInfo.CurrentCulture) : null;
+    }
+
+    public class FamilyTypeSet : IEnumerable
+    {
+        private readonly List<FamilyType> _items;
+        internal FamilyTypeSet(List<FamilyType> items) { _items = items; }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class FamilyParameterSet : IEnumerable
+    {
+        private readonly List<FamilyParameter> _items;
+        internal FamilyParameterSet(List<FamilyParameter> items) { _items = items; }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class FamilyManager
+    {
+        private readonly List<FamilyParameter> _params = new List<FamilyParameter>();
+        private readonly List<FamilyType> _types = new List<FamilyType>();
+        public FamilyType CurrentType { get; set; }
+        public FamilyTypeSet Types => new FamilyTypeSet(_types);
+        public FamilyParameterSet Parameters => new FamilyParameterSet(_params);
+        public IList<FamilyParameter> GetParameters() => _params.ToList();
+        public FamilyParameter get_Parameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
+        public FamilyParameter get_Parameter(Definition d) => _params.FirstOrDefault(p => p.Definition == d);
+        public FamilyParameter get_Parameter(BuiltInParameter b) => _params.FirstOrDefault(p => (p.Definition as InternalDefinition)?.BuiltInParameter == b);
+        public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool isInstance)
+        {
+            var p = new FamilyParameter(new InternalDefinition(name) { DataType = spec, ParameterGroup = group }, StorageType.String, isInstance);
+            _params.Add(p); return p;
+        }
+        public FamilyParameter AddParameter(ExternalDefinition d, ForgeTypeId group, bool isInstance) { var p = new FamilyParameter(d, StorageType.String, isInstance); _params.Add(p); return p; }
+        public void RemoveParameter(FamilyParameter p) => _params.Remove(p);
+        public void RenameParameter(FamilyParameter p, string name) { var d = new InternalDefinition(name); var n = new FamilyParameter(d, p.StorageType, p.IsInstance); _params[_params.IndexOf(p)] = n; }
+        public FamilyType NewType(string name) { var t = new FamilyType(name); _types.Add(t); CurrentType = t; return t; }
+        public void RenameCurrentType(string name) { if (CurrentType != null) CurrentType.Name = name; }
+        public void DeleteCurrentType() { _types.Remove(CurrentType); CurrentType = _types.FirstOrDefault(); }
+        private void Put(FamilyParameter p, object v) { if (CurrentType != null) CurrentType.Values[p] = v; }
+        public void Set(FamilyParameter p, string v) => Put(p, v);
+        public void Set(FamilyParameter p, int v) => Put(p, v);
+        public void Set(FamilyParameter p, double v) => Put(p, v);
+        public void Set(FamilyParameter p, ElementId v) => Put(p, v);
+        public void SetFormula(FamilyParameter p, string formula) { p.Formula = formula; }
+        public void SetValueString(FamilyParameter p, string v) => Put(p, v);
+        public void MakeInstance(FamilyParameter p) { p.IsInstance = true; }
+        public void MakeType(FamilyParameter p) { p.IsInstance = false; }
+    }
+}

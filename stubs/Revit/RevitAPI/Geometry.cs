@@ -1,0 +1,278 @@
+// Stand-in for Revit's API (RevitAPI): geometry values and locations, written from this add-in's calls.
+using System.Collections;
+
+namespace Autodesk.Revit.DB
+{
+    public class XYZ
+    {
+        public static readonly XYZ Zero = new XYZ(0, 0, 0), BasisX = new XYZ(1, 0, 0), BasisY = new XYZ(0, 1, 0), BasisZ = new XYZ(0, 0, 1);
+        public XYZ() { }
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
+        public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public double DistanceTo(XYZ p) => (this - p).GetLength();
+        public XYZ Normalize() { var l = GetLength(); return l == 0 ? this : this / l; }
+        public XYZ Add(XYZ p) => this + p;
+        public XYZ Subtract(XYZ p) => this - p;
+        public XYZ Multiply(double d) => this * d;
+        public XYZ Divide(double d) => this / d;
+        public XYZ Negate() => -this;
+        public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
+        public XYZ CrossProduct(XYZ p) => new XYZ(Y * p.Z - Z * p.Y, Z * p.X - X * p.Z, X * p.Y - Y * p.X);
+        public double AngleTo(XYZ p) { var d = GetLength() * p.GetLength(); return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(p) / d))); }
+        public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
+        public bool IsAlmostEqualTo(XYZ p, double tol) => DistanceTo(p) <= tol;
+        public bool IsZeroLength() => GetLength() < 1e-9;
+        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
+        public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
+        public static XYZ operator *(XYZ a, double d) => new XYZ(a.X * d, a.Y * d, a.Z * d);
+        public static XYZ operator *(double d, XYZ a) => a * d;
+        public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
+        public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", X, Y, Z);
+    }
+
+    public class UV
+    {
+        public UV() { }
+        public UV(double u, double v) { U = u; V = v; }
+        public double U { get; }
+        public double V { get; }
+    }
+
+    public class Transform
+    {
+        public static Transform Identity => new Transform();
+        public Transform() { }
+        public Transform(Transform t) { Origin = t.Origin; BasisX = t.BasisX; BasisY = t.BasisY; BasisZ = t.BasisZ; }
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ BasisX { get; set; } = XYZ.BasisX;
+        public XYZ BasisY { get; set; } = XYZ.BasisY;
+        public XYZ BasisZ { get; set; } = XYZ.BasisZ;
+        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
+        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
+        public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        public Transform Inverse
+        {
+            get
+            {
+                var t = new Transform { BasisX = new XYZ(BasisX.X, BasisY.X, BasisZ.X), BasisY = new XYZ(BasisX.Y, BasisY.Y, BasisZ.Y), BasisZ = new XYZ(BasisX.Z, BasisY.Z, BasisZ.Z) };
+                t.Origin = -t.OfVector(Origin);
+                return t;
+            }
+        }
+        public Transform Multiply(Transform r) => new Transform { Origin = OfPoint(r.Origin), BasisX = OfVector(r.BasisX), BasisY = OfVector(r.BasisY), BasisZ = OfVector(r.BasisZ) };
+        public static Transform operator *(Transform a, Transform b) => a.Multiply(b);
+        public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
+        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
+        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
+        {
+            var a = axis.Normalize(); double c = Math.Cos(angle), s = Math.Sin(angle);
+            XYZ R(XYZ v) => v * c + a.CrossProduct(v) * s + a * (a.DotProduct(v) * (1 - c));
+            var t = new Transform { BasisX = R(XYZ.BasisX), BasisY = R(XYZ.BasisY), BasisZ = R(XYZ.BasisZ) };
+            t.Origin = origin - t.OfVector(origin);
+            return t;
+        }
+    }
+
+    public class BoundingBoxXYZ
+    {
+        public XYZ Min { get; set; } = XYZ.Zero;
+        public XYZ Max { get; set; } = XYZ.Zero;
+        public Transform Transform { get; set; } = Transform.Identity;
+        public bool Enabled { get; set; } = true;
+        public bool get_MinEnabled(int dim) => true;
+        public bool get_MaxEnabled(int dim) => true;
+    }
+
+    public class Outline
+    {
+        public Outline(XYZ min, XYZ max) { MinimumPoint = min; MaximumPoint = max; }
+        public XYZ MinimumPoint { get; set; }
+        public XYZ MaximumPoint { get; set; }
+        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
+        public bool Intersects(Outline o, double tol) =>
+            MinimumPoint.X <= o.MaximumPoint.X + tol && o.MinimumPoint.X <= MaximumPoint.X + tol &&
+            MinimumPoint.Y <= o.MaximumPoint.Y + tol && o.MinimumPoint.Y <= MaximumPoint.Y + tol &&
+            MinimumPoint.Z <= o.MaximumPoint.Z + tol && o.MinimumPoint.Z <= MaximumPoint.Z + tol;
+        public bool Contains(XYZ p, double tol) =>
+            p.X >= MinimumPoint.X - tol && p.X <= MaximumPoint.X + tol && p.Y >= MinimumPoint.Y - tol && p.Y <= MaximumPoint.Y + tol && p.Z >= MinimumPoint.Z - tol && p.Z <= MaximumPoint.Z + tol;
+        public void AddPoint(XYZ p)
+        {
+            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
+            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, p.X), Math.Max(MaximumPoint.Y, p.Y), Math.Max(MaximumPoint.Z, p.Z));
+        }
+    }
+
+    public abstract class GeometryObject
+    {
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
+        public bool IsElementGeometry => true;
+    }
+
+
+    public abstract class Curve : GeometryObject
+    {
+        public abstract XYZ GetEndPoint(int index);
+        public virtual double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
+        public double ApproximateLength => Length;
+        public bool IsBound { get; protected set; } = true;
+        public bool IsCyclic => false;
+        public Reference Reference { get; set; }
+        public virtual XYZ Evaluate(double parameter, bool normalized) { var a = GetEndPoint(0); var b = GetEndPoint(1); return a + (b - a) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12)); }
+        public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+        public abstract Curve CreateTransformed(Transform t);
+        public virtual Curve CreateReversed() => this;
+        public Curve Clone() => (Curve)MemberwiseClone();
+        public virtual XYZ Project(XYZ p) => GetEndPoint(0);
+    }
+
+    public class Line : Curve
+    {
+        private readonly XYZ _a, _b;
+        protected Line(XYZ a, XYZ b) { _a = a; _b = b; }
+        public static Line CreateBound(XYZ a, XYZ b) => new Line(a, b);
+        public static Line CreateUnbound(XYZ origin, XYZ dir) => new Line(origin, origin + dir) { IsBound = false };
+        public XYZ Origin => _a;
+        public XYZ Direction => (_b - _a).Normalize();
+        public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;
+        public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(_a), t.OfPoint(_b));
+        public override Curve CreateReversed() => new Line(_b, _a);
+    }
+
+    public class Plane : GeometryObject
+    {
+        public XYZ Origin { get; private set; } = XYZ.Zero;
+        public XYZ Normal { get; private set; } = XYZ.BasisZ;
+        public XYZ XVec { get; private set; } = XYZ.BasisX;
+        public XYZ YVec { get; private set; } = XYZ.BasisY;
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
+        {
+            var n = normal.Normalize();
+            var x = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(n).Normalize() : n.CrossProduct(XYZ.BasisX).CrossProduct(n).Normalize();
+            return new Plane { Normal = n, Origin = origin, XVec = x, YVec = n.CrossProduct(x) };
+        }
+        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ x, XYZ y) => new Plane { Origin = origin, XVec = x, YVec = y, Normal = x.CrossProduct(y).Normalize() };
+        public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c) => CreateByNormalAndOrigin((b - a).CrossProduct(c - a), a);
+    }
+
+    public class CurveLoop : IEnumerable<Curve>
+    {
+        private readonly List<Curve> _curves = new List<Curve>();
+        public void Append(Curve c) => _curves.Add(c);
+        public int NumberOfCurves() => _curves.Count;
+        public bool IsOpen() => _curves.Count == 0 || !_curves[0].GetEndPoint(0).IsAlmostEqualTo(_curves[_curves.Count - 1].GetEndPoint(1), 1e-6);
+        public double GetExactLength() => _curves.Sum(c => c.Length);
+        public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); foreach (var c in curves) l.Append(c); return l; }
+        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform t) => Create(loop.Select(c => c.CreateTransformed(t)).ToList());
+        public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    {
+        private readonly List<GeometryObject> _items = new List<GeometryObject>();
+        public GeometryElement() { }
+        public GeometryElement(IEnumerable<GeometryObject> items) { _items.AddRange(items); }
+        public void Add(GeometryObject o) => _items.Add(o);
+        public GeometryElement GetTransformed(Transform t) => this;
+        public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class GeometryInstance : GeometryObject
+    {
+        public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
+        public Transform Transform { get; set; } = Transform.Identity;
+        public GeometryElement GetInstanceGeometry() => SymbolGeometry;
+        public GeometryElement GetInstanceGeometry(Transform t) => SymbolGeometry;
+        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
+    }
+
+    public class Solid : GeometryObject
+    {
+        public double Volume { get; set; }
+        public double SurfaceArea { get; set; }
+        public FaceArray Faces { get; } = new FaceArray();
+        public EdgeArray Edges { get; } = new EdgeArray();
+        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ();
+        public XYZ ComputeCentroid() => XYZ.Zero;
+    }
+
+    public class Face : GeometryObject
+    {
+        public double Area { get; set; }
+        public Reference Reference { get; set; }
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        public XYZ ComputeNormal(UV uv) => XYZ.BasisZ;
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => new List<CurveLoop>();
+        public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
+    }
+
+    public class PlanarFace : Face
+    {
+        public XYZ FaceNormal { get; set; } = XYZ.BasisZ;
+        public XYZ Origin { get; set; } = XYZ.Zero;
+    }
+
+    public class Edge : GeometryObject
+    {
+        public Curve AsCurve() => Curve;
+        public Curve Curve { get; set; }
+        public double ApproximateLength => Curve?.Length ?? 0;
+        public Reference Reference { get; set; }
+    }
+
+    public class FaceArray : List<Face> { public int Size => Count; public bool IsEmpty => Count == 0; public Face get_Item(int i) => this[i]; }
+    public class EdgeArray : List<Edge> { public int Size => Count; public bool IsEmpty => Count == 0; public Edge get_Item(int i) => this[i]; }
+    public class EdgeArrayArray : List<EdgeArray> { public int Size => Count; public bool IsEmpty => Count == 0; }
+
+    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+
+    public class Options
+    {
+        public bool ComputeReferences { get; set; }
+        public bool IncludeNonVisibleObjects { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public View View { get; set; }
+    }
+
+    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
+
+    public class Reference
+    {
+        public Reference(Element element) { ElementId = element.Id; }
+        internal Reference(ElementId id) { ElementId = id; }
+        public ElementId ElementId { get; }
+        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; set; }
+        public UV UVPoint { get; set; }
+        public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
+        public string ConvertToStableRepresentation(Document doc) => doc.GetElement(ElementId)?.UniqueId ?? ElementId.ToString();
+        public static Reference ParseFromStableRepresentation(Document doc, string s) => new Reference(doc.GetElement(s)?.Id ?? ElementId.InvalidElementId);
+        public Reference CreateLinkReference(RevitLinkInstance link) => new Reference(link.Id) { LinkedElementId = ElementId };
+    }
+
+    public abstract class Location { }
+
+    public class LocationPoint : Location
+    {
+        public LocationPoint(XYZ p) { Point = p; }
+        public XYZ Point { get; set; }
+        public double Rotation { get; set; }
+    }
+
+    public class LocationCurve : Location
+    {
+        public LocationCurve(Curve c) { Curve = c; }
+        public Curve Curve { get; set; }
+        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
+    }
+
+    public class ElementArray : List<Element> { public int Size => Count; public bool IsEmpty => Count == 0; public Element get_Item(int i) => this[i]; }
+}

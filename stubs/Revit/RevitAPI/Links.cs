@@ -1,0 +1,199 @@
+// Stand-in for Revit's API (RevitAPI): links, model paths, worksets and imports, written from this add-in's calls.
+using System.Collections;
+
+namespace Autodesk.Revit.DB
+{
+    public enum PathType { Relative, Absolute, Server }
+    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, LocallyUnloaded, InClosedWorkset, NotLoaded, Imported, Internal }
+    public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, KeynoteTable, AssemblyCodeTable, RevitLink, PointCloud, Image, ElementsTopology }
+    public enum AttachmentType { Attachment, Overlay }
+    public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
+    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, DetachAndDiscardWorksets, ClearTransmittedSaveAsNewCentral }
+    public enum ImportPlacement { Origin, Centered, Shared, Site }
+    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
+
+    public class ModelPath
+    {
+        public ModelPath(string path) { Path = path ?? ""; }
+        internal string Path { get; }
+        public bool Empty => Path.Length == 0;
+        public bool ServerPath => Path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
+        public bool CloudPath => Path.StartsWith("cloud://", StringComparison.OrdinalIgnoreCase);
+        public override string ToString() => Path;
+    }
+
+    public class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
+
+    public static class ModelPathUtils
+    {
+        public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
+        public static bool IsValidUserVisibleFullServerPath(string path) => path != null && path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public class ExternalFileReference
+    {
+        public ExternalFileReference(ModelPath path, ExternalFileReferenceType type) { Path = path; ExternalFileReferenceType = type; }
+        public ModelPath Path { get; set; }
+        public ExternalFileReferenceType ExternalFileReferenceType { get; }
+        public PathType PathType { get; set; } = PathType.Absolute;
+        public LinkedFileStatus LinkedFileStatus { get; set; } = LinkedFileStatus.Loaded;
+        public ModelPath GetPath() => Path;
+        public ModelPath GetAbsolutePath() => Path;
+        public PathType GetPathType() => PathType;
+        public LinkedFileStatus GetLinkedFileStatus() => LinkedFileStatus;
+    }
+
+    public class RevitLinkType : ElementType
+    {
+        public ExternalFileReference Reference { get; set; }
+        public AttachmentType AttachmentType { get; set; }
+        public PathType PathType { get; set; } = PathType.Absolute;
+        public bool IsNestedLink { get; set; }
+        public ExternalFileReference GetExternalFileReference() => Reference;
+        public LinkedFileStatus GetLinkedFileStatus() => Reference?.LinkedFileStatus ?? LinkedFileStatus.Invalid;
+        public static bool IsLoaded(Document doc, ElementId typeId) => (doc.GetElement(typeId) as RevitLinkType)?.GetLinkedFileStatus() == LinkedFileStatus.Loaded;
+        public LinkLoadResult Load() { if (Reference != null) Reference.LinkedFileStatus = LinkedFileStatus.Loaded; Document.Calls.Add("Link.Load " + Name); return new LinkLoadResult { LoadResult = LinkLoadResultType.LinkLoaded, ElementId = Id }; }
+        public void Unload(ISaveSharedCoordinatesCallback cb) { if (Reference != null) Reference.LinkedFileStatus = LinkedFileStatus.Unloaded; Document.Calls.Add("Link.Unload " + Name); }
+        public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config) { Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink); return Load(); }
+        public LinkLoadResult Reload() => Load();
+        public static LinkLoadResult Create(Document doc, ModelPath path, RevitLinkOptions options)
+        {
+            var t = new RevitLinkType { Name = System.IO.Path.GetFileName(path.Path), Category = Category.Of(BuiltInCategory.OST_RvtLinks), Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink) };
+            doc.AddElement(t);
+            doc.Calls.Add("Link.Create " + path.Path);
+            return new LinkLoadResult { ElementId = t.Id, LoadResult = LinkLoadResultType.LinkLoaded };
+        }
+    }
+
+    public interface ISaveSharedCoordinatesCallback { }
+
+    public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkOpenedCentralModel, SameModelAsHost, ModelNotFound, LinkNotLoaded }
+
+    public class LinkLoadResult
+    {
+        public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
+        public LinkLoadResultType LoadResult { get; set; }
+        public static bool IsCodeSuccess(LinkLoadResultType t) => t == LinkLoadResultType.LinkLoaded;
+    }
+
+    public class RevitLinkOptions
+    {
+        public RevitLinkOptions(bool relative) { IsRelative = relative; }
+        public RevitLinkOptions(bool relative, WorksetConfiguration config) { IsRelative = relative; WorksetConfiguration = config; }
+        public bool IsRelative { get; set; }
+        public WorksetConfiguration WorksetConfiguration { get; set; }
+    }
+
+    public class RevitLinkInstance : Element
+    {
+        public Document LinkDocument { get; set; }
+        public Document GetLinkDocument() => LinkDocument;
+        public Transform Transform { get; set; } = Transform.Identity;
+        public Transform GetTotalTransform() => Transform;
+        public Transform GetTransform() => Transform;
+        public static RevitLinkInstance Create(Document doc, ElementId typeId) => Create(doc, typeId, ImportPlacement.Origin);
+        public static RevitLinkInstance Create(Document doc, ElementId typeId, ImportPlacement placement)
+        { var i = new RevitLinkInstance { TypeId = typeId, Category = Category.Of(BuiltInCategory.OST_RvtLinks), Name = doc.GetElement(typeId)?.Name ?? "" }; doc.AddElement(i); return i; }
+    }
+
+    public class WorksetConfiguration
+    {
+        private readonly List<WorksetId> _open = new List<WorksetId>();
+        public WorksetConfiguration() { }
+        public WorksetConfiguration(WorksetConfigurationOption option) { Option = option; }
+        public WorksetConfigurationOption Option { get; }
+        public void Open(IList<WorksetId> ids) => _open.AddRange(ids);
+        public void Close(IList<WorksetId> ids) => _open.RemoveAll(ids.Contains);
+        public IList<WorksetId> GetOpenWorksets() => _open.ToList();
+    }
+
+    public class OpenOptions
+    {
+        public bool Audit { get; set; }
+        public DetachFromCentralOption DetachFromCentralOption { get; set; }
+        public bool AllowOpeningLocalByWrongUser { get; set; }
+        public WorksetConfiguration WorksetConfiguration { get; private set; }
+        public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { WorksetConfiguration = c; }
+        public WorksetConfiguration GetOpenWorksetsConfiguration() => WorksetConfiguration;
+    }
+
+    public class TransactWithCentralOptions { public void SetLockCallback(object cb) { } }
+    public class RelinquishOptions
+    {
+        public RelinquishOptions(bool relinquishEverything) { StandardWorksets = ViewWorksets = FamilyWorksets = UserWorksets = CheckedOutElements = relinquishEverything; }
+        public bool StandardWorksets { get; set; }
+        public bool ViewWorksets { get; set; }
+        public bool FamilyWorksets { get; set; }
+        public bool UserWorksets { get; set; }
+        public bool CheckedOutElements { get; set; }
+    }
+    public class SynchronizeWithCentralOptions
+    {
+        public string Comment { get; set; } = "";
+        public bool Compact { get; set; }
+        public bool SaveLocalBefore { get; set; }
+        public bool SaveLocalAfter { get; set; }
+        public RelinquishOptions RelinquishOptions { get; private set; }
+        public void SetRelinquishOptions(RelinquishOptions o) { RelinquishOptions = o; }
+    }
+
+    public class Workset
+    {
+        public Workset(WorksetId id, string name) { Id = id; Name = name; }
+        public WorksetId Id { get; }
+        public string Name { get; set; }
+        public WorksetKind Kind { get; set; } = WorksetKind.UserWorkset;
+        public bool IsOpen { get; set; } = true;
+        public bool IsEditable { get; set; } = true;
+        public bool IsVisibleByDefault { get; set; } = true;
+        public bool IsDefaultWorkset { get; set; }
+        public string Owner { get; set; } = "";
+        public Guid UniqueId { get; } = Guid.NewGuid();
+        public static Workset Create(Document doc, string name) { var t = doc.GetWorksetTable(); var w = new Workset(new WorksetId(t.All.Count + 1), name); t.All.Add(w); return w; }
+        public static bool IsWorksetNameUnique(Document doc, string name) => !doc.GetWorksetTable().All.Any(w => w.Name == name);
+    }
+
+    public class WorksetTable
+    {
+        internal readonly List<Workset> All = new List<Workset>();
+        private WorksetId _active = WorksetId.InvalidWorksetId;
+        public Workset GetWorkset(WorksetId id) => All.FirstOrDefault(w => w.Id == id);
+        public WorksetId GetActiveWorksetId() => _active;
+        public void SetActiveWorksetId(WorksetId id) { _active = id; }
+        public static bool IsWorksetNameUnique(Document doc, string name) => Workset.IsWorksetNameUnique(doc, name);
+    }
+
+    public class FilteredWorksetCollector : IEnumerable<Workset>
+    {
+        private IEnumerable<Workset> _src;
+        public FilteredWorksetCollector(Document doc) { _src = doc.GetWorksetTable().All.ToList(); }
+        public FilteredWorksetCollector OfKind(WorksetKind kind) { var s = _src; _src = s.Where(w => w.Kind == kind); return this; }
+        public IList<Workset> ToWorksets() => _src.ToList();
+        public ICollection<WorksetId> ToWorksetIds() => _src.Select(w => w.Id).ToList();
+        public IEnumerator<Workset> GetEnumerator() => _src.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CADLinkType : ElementType
+    {
+        public ExternalFileReference Reference { get; set; }
+        public ExternalFileReference GetExternalFileReference() => Reference;
+        public LinkLoadResult Reload() { Document.Calls.Add("CADLink.Reload " + Name); return new LinkLoadResult { ElementId = Id }; }
+        public void Unload() { Document.Calls.Add("CADLink.Unload " + Name); }
+    }
+
+    public class ImportInstance : Element
+    {
+        public bool IsLinked { get; set; }
+        public Transform Transform { get; set; } = Transform.Identity;
+        public Transform GetTotalTransform() => Transform;
+    }
+
+    public class PointCloudType : ElementType
+    {
+        public ExternalFileReference Reference { get; set; }
+        public ExternalFileReference GetExternalFileReference() => Reference;
+    }
+    public class PointCloudInstance : Element { }
+}

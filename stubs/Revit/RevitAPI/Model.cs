@@ -1,0 +1,213 @@
+// Stand-in for Revit's API (RevitAPI): building elements and model utilities, written from this add-in's calls.
+namespace Autodesk.Revit.DB
+{
+    public class HostObject : Element { }
+    public class WallType : HostObjAttributes { public WallKind Kind { get; set; } public double Width { get; set; } }
+    public class HostObjAttributes : ElementType { }
+    public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
+
+    public class Wall : HostObject
+    {
+        public WallType WallType { get => Document?.GetElement(TypeId) as WallType; set => TypeId = value.Id; }
+        public double Width => WallType?.Width ?? 0;
+        public bool Flipped { get; set; }
+        public XYZ Orientation { get; set; } = XYZ.BasisY;
+        public bool IsStackedWall => false;
+        public static Wall Create(Document doc, Curve curve, ElementId levelId, bool structural)
+        { var w = new Wall { Location = new LocationCurve(curve), LevelId = levelId, Category = Category.Of(BuiltInCategory.OST_Walls) }; doc.AddElement(w); return w; }
+        public static Wall Create(Document doc, Curve curve, ElementId typeId, ElementId levelId, double height, double offset, bool flip, bool structural)
+        { var w = Create(doc, curve, levelId, structural); w.TypeId = typeId; return w; }
+    }
+
+    public class FloorType : HostObjAttributes { public bool IsFoundationSlab { get; set; } }
+
+    public class Floor : HostObject
+    {
+        public FloorType FloorType => Document?.GetElement(TypeId) as FloorType;
+        public static Floor Create(Document doc, IList<CurveLoop> loops, ElementId typeId, ElementId levelId)
+        { var f = new Floor { TypeId = typeId, LevelId = levelId, Category = Category.Of(BuiltInCategory.OST_Floors) }; doc.AddElement(f); return f; }
+    }
+
+    public class RoofType : HostObjAttributes { }
+    public class RoofBase : HostObject { public RoofType RoofType => Document?.GetElement(TypeId) as RoofType; }
+    public class CeilingType : HostObjAttributes { }
+    public class Ceiling : HostObject { }
+
+    public class CurveElement : Element
+    {
+        public Curve GeometryCurve { get => (Location as LocationCurve)?.Curve; set => Location = new LocationCurve(value); }
+        public GraphicsStyle LineStyle { get; set; }
+    }
+    public class ModelCurve : CurveElement { }
+    public class DetailCurve : CurveElement { }
+    public class DetailLine : DetailCurve { }
+
+    public class ReferencePlane : Element
+    {
+        public XYZ BubbleEnd { get; set; } = XYZ.Zero;
+        public XYZ FreeEnd { get; set; } = XYZ.BasisX;
+        public XYZ Normal { get; set; } = XYZ.BasisY;
+        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
+        public Reference GetReference() => new Reference(this);
+    }
+
+    public class Grid : Element
+    {
+        public Curve Curve { get; set; }
+        public static Grid Create(Document doc, Line line) { var g = new Grid { Curve = line, Category = Category.Of(BuiltInCategory.OST_Grids) }; doc.AddElement(g); return g; }
+    }
+
+    public class Phase : Element { }
+    public class PhaseArray : List<Phase> { public int Size => Count; public bool IsEmpty => Count == 0; public Phase get_Item(int i) => this[i]; }
+    public class DesignOption : Element { public bool IsPrimary { get; set; } public static ElementId GetActiveDesignOptionId(Document doc) => ElementId.InvalidElementId; }
+
+    public class DirectShape : Element
+    {
+        public List<GeometryObject> Shape { get; } = new List<GeometryObject>();
+        public string ApplicationId { get; set; } = "";
+        public string ApplicationDataId { get; set; } = "";
+        public void SetShape(IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
+        public void SetName(string name) { Name = name; }
+        public static DirectShape CreateElement(Document doc, ElementId categoryId) { var d = new DirectShape { Category = Category.GetCategory(doc, categoryId) }; doc.AddElement(d); return d; }
+    }
+
+    public class MEPCurve : Element
+    {
+        public ConnectorManager ConnectorManager { get; } = new ConnectorManager();
+        public double Diameter { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public MEPSystem MEPSystem { get; set; }
+    }
+    public class MEPSystem : Element { }
+
+    public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); public ConnectorSet UnusedConnectors { get; } = new ConnectorSet(); }
+    public class ConnectorSet : List<Connector> { public int Size => Count; public bool IsEmpty => Count == 0; }
+    public class Connector
+    {
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public bool IsConnected => AllRefs.Count > 0;
+        public ConnectorSet AllRefs { get; } = new ConnectorSet();
+        public Element Owner { get; set; }
+    }
+
+    public class ProjectLocation : Element
+    {
+        private ProjectPosition _pos = new ProjectPosition(0, 0, 0, 0);
+        private readonly SiteLocation _site = new SiteLocation();
+        public ProjectPosition GetProjectPosition(XYZ point) => _pos;
+        public void SetProjectPosition(XYZ point, ProjectPosition p) { _pos = p; }
+        public SiteLocation GetSiteLocation() => _site;
+        public Transform GetTotalTransform() => Transform.CreateRotation(XYZ.BasisZ, _pos.Angle).Multiply(Transform.CreateTranslation(new XYZ(_pos.EastWest, _pos.NorthSouth, _pos.Elevation)));
+    }
+
+    public class ProjectPosition
+    {
+        public ProjectPosition(double ew, double ns, double elev, double angle) { EastWest = ew; NorthSouth = ns; Elevation = elev; Angle = angle; }
+        public double EastWest { get; set; }
+        public double NorthSouth { get; set; }
+        public double Elevation { get; set; }
+        public double Angle { get; set; }
+    }
+
+    public class SiteLocation : Element
+    {
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+        public double TimeZone { get; set; }
+        public string PlaceName { get; set; } = "";
+        public string GeoCoordinateSystemId { get; set; } = "";
+    }
+
+    public class BasePoint : Element
+    {
+        public bool IsShared { get; set; }
+        public XYZ Position { get; set; } = XYZ.Zero;
+        public XYZ SharedPosition { get; set; } = XYZ.Zero;
+        public static BasePoint GetProjectBasePoint(Document doc) => doc.All.OfType<BasePoint>().FirstOrDefault(b => !b.IsShared);
+        public static BasePoint GetSurveyPoint(Document doc) => doc.All.OfType<BasePoint>().FirstOrDefault(b => b.IsShared);
+    }
+
+    public class SpatialElement : Element
+    {
+        public double Area { get; set; }
+        public string Number { get; set; } = "";
+        public Level Level => Document?.GetElement(LevelId) as Level;
+        public IList<IList<BoundarySegment>> Boundary { get; } = new List<IList<BoundarySegment>>();
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions o) => Boundary.ToList();
+    }
+
+    public class BoundarySegment
+    {
+        public BoundarySegment(Curve c, ElementId elementId) { Curve = c; ElementId = elementId; }
+        private Curve Curve { get; }
+        public ElementId ElementId { get; }
+        public Curve GetCurve() => Curve;
+    }
+
+    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+    public class SpatialElementBoundaryOptions { public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } public bool StoreFreeBoundaryFaces { get; set; } }
+
+    public class GenericForm : Element { public bool IsSolid { get; set; } = true; }
+    public class Extrusion : GenericForm { }
+
+    public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
+
+    public static class JoinGeometryUtils
+    {
+        private static readonly List<(Document d, ElementId a, ElementId b, bool swapped)> _joins = new List<(Document, ElementId, ElementId, bool)>();
+        private static int Find(Document d, Element a, Element b) => _joins.FindIndex(j => j.d == d && (j.a == a.Id && j.b == b.Id || j.a == b.Id && j.b == a.Id));
+        public static bool AreElementsJoined(Document doc, Element a, Element b) => Find(doc, a, b) >= 0;
+        public static void JoinGeometry(Document doc, Element a, Element b)
+        {
+            if (a.Id == b.Id || Find(doc, a, b) >= 0) throw new Exceptions.ArgumentException("The elements are already joined.");
+            _joins.Add((doc, a.Id, b.Id, false));
+            doc.Log(() => _joins.RemoveAll(j => j.d == doc && j.a == a.Id && j.b == b.Id));
+        }
+        public static void UnjoinGeometry(Document doc, Element a, Element b)
+        {
+            int i = Find(doc, a, b);
+            if (i < 0) throw new Exceptions.ArgumentException("The elements are not joined.");
+            var j = _joins[i]; _joins.RemoveAt(i); doc.Log(() => _joins.Add(j));
+        }
+        public static ICollection<ElementId> GetJoinedElements(Document doc, Element e) =>
+            _joins.Where(j => j.d == doc && (j.a == e.Id || j.b == e.Id)).Select(j => j.a == e.Id ? j.b : j.a).ToList();
+        public static bool IsCuttingElementInJoin(Document doc, Element a, Element b) { int i = Find(doc, a, b); return i >= 0 && (_joins[i].a == a.Id) != _joins[i].swapped; }
+        public static void SwitchJoinOrder(Document doc, Element a, Element b)
+        {
+            int i = Find(doc, a, b);
+            if (i < 0) throw new Exceptions.ArgumentException("The elements are not joined.");
+            var j = _joins[i]; _joins[i] = (j.d, j.a, j.b, !j.swapped); doc.Log(() => _joins[_joins.IndexOf((j.d, j.a, j.b, !j.swapped))] = j);
+        }
+    }
+
+    public static class ElementTransformUtils
+    {
+        private static void Move(Element e, XYZ v)
+        {
+            if (e.Location is LocationPoint lp) lp.Point = lp.Point + v;
+            else if (e.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(Transform.CreateTranslation(v));
+            if (e.BoundingBox != null) e.BoundingBox = new BoundingBoxXYZ { Min = e.BoundingBox.Min + v, Max = e.BoundingBox.Max + v };
+        }
+        public static void MoveElement(Document doc, ElementId id, XYZ v) => Move(doc.GetElement(id), v);
+        public static void MoveElements(Document doc, ICollection<ElementId> ids, XYZ v) { foreach (var id in ids) MoveElement(doc, id, v); }
+        public static void RotateElement(Document doc, ElementId id, Line axis, double angle)
+        {
+            var e = doc.GetElement(id); var t = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
+            if (e.Location is LocationPoint lp) { lp.Point = t.OfPoint(lp.Point); lp.Rotation += angle; }
+            else if (e.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(t);
+        }
+        public static void RotateElements(Document doc, ICollection<ElementId> ids, Line axis, double angle) { foreach (var id in ids) RotateElement(doc, id, axis, angle); }
+        public static ICollection<ElementId> CopyElement(Document doc, ElementId id, XYZ v)
+        {
+            var src = doc.GetElement(id); var c = (Element)Activator.CreateInstance(src.GetType(), true);
+            c.Name = src.Name; c.Category = src.Category; c.LevelId = src.LevelId; c.TypeId = src.TypeId;
+            c.Location = src.Location is LocationPoint lp ? new LocationPoint(lp.Point) { Rotation = lp.Rotation } : src.Location is LocationCurve lc ? new LocationCurve(lc.Curve) : null;
+            c.BoundingBox = src.BoundingBox;
+            foreach (var p in src._params) c.AddParameter(p.Definition.Name, p.StorageType, p.Raw, p.BuiltIn, p.IsReadOnly);
+            doc.AddElement(c); Move(c, v);
+            return new List<ElementId> { c.Id };
+        }
+        public static ICollection<ElementId> CopyElements(Document doc, ICollection<ElementId> ids, XYZ v) => ids.SelectMany(i => CopyElement(doc, i, v)).ToList();
+    }
+}

@@ -1,0 +1,448 @@
+// Stand-in for Revit's API (RevitAPI): views, sheets, schedules and graphics, written from this add-in's calls.
+using System.Collections;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, AreaPlan, CeilingPlan, Elevation, Section, Detail, ThreeD, Schedule, DraftingView, DrawingSheet, Legend, Report, ProjectBrowser, SystemBrowser, CostReport, LoadsReport, PresureLossReport, PanelSchedule, ColumnSchedule, Walkthrough, Rendering, SystemsAnalysisReport, Internal }
+    public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, CostReport, Drafting, Legend, FloorPlan, CeilingPlan, AreaPlan, StructuralPlan, Section, Elevation, Detail, Schedule, Sheet, GraphicalColumnSchedule, PanelSchedule, ImportedFile }
+    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
+    public enum TemporaryViewMode { RevealHiddenElements, TemporaryHideIsolate, WorksharingDisplay, RevealConstraints, TemporaryViewProperties }
+
+    public class View : Element
+    {
+        internal readonly HashSet<ElementId> HiddenIds = new HashSet<ElementId>();
+        internal readonly HashSet<ElementId> HiddenCategories = new HashSet<ElementId>();
+        internal readonly Dictionary<ElementId, OverrideGraphicSettings> Overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        internal readonly Dictionary<ElementId, OverrideGraphicSettings> CategoryOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        internal readonly List<ElementId> Filters = new List<ElementId>();
+        public ViewType ViewType { get; set; } = ViewType.FloorPlan;
+        public bool IsTemplate { get; set; }
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public int Scale { get; set; } = 100;
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
+        public Level GenLevel { get; set; }
+        public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public bool CropBoxActive { get; set; }
+        public bool CropBoxVisible { get; set; }
+        public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
+        public bool CanBePrinted { get; set; } = true;
+        public bool IsAssemblyView => false;
+        public string Title => Name;
+        public bool IsTemporaryHideIsolateActive() => TemporaryHidden.Count > 0;
+        internal readonly HashSet<ElementId> TemporaryHidden = new HashSet<ElementId>();
+        public void HideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenIds.Add(i); }
+        public void UnhideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenIds.Remove(i); }
+        public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (var i in ids) { HiddenIds.Add(i); TemporaryHidden.Add(i); } }
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) { var keep = new HashSet<ElementId>(ids); HideElementsTemporary(Document.All.Where(e => !keep.Contains(e.Id) && !(e is ElementType)).Select(e => e.Id).ToList()); }
+        public void IsolateCategoriesTemporary(ICollection<ElementId> cats) { var keep = new HashSet<ElementId>(cats); HideElementsTemporary(Document.All.Where(e => e.Category != null && !keep.Contains(e.Category.Id)).Select(e => e.Id).ToList()); }
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { foreach (var i in TemporaryHidden) HiddenIds.Remove(i); TemporaryHidden.Clear(); }
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => TemporaryHidden.Count > 0;
+        public void SetCategoryHidden(ElementId cat, bool hide) { if (hide) HiddenCategories.Add(cat); else HiddenCategories.Remove(cat); }
+        public bool GetCategoryHidden(ElementId cat) => HiddenCategories.Contains(cat);
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
+        public OverrideGraphicSettings GetElementOverrides(ElementId id) => Overrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
+        public void SetCategoryOverrides(ElementId id, OverrideGraphicSettings o) { CategoryOverrides[id] = o; }
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId id) => CategoryOverrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
+        public ICollection<ElementId> GetFilters() => Filters.ToList();
+        public void AddFilter(ElementId id) { if (!Filters.Contains(id)) Filters.Add(id); }
+        public void RemoveFilter(ElementId id) => Filters.Remove(id);
+        public bool IsFilterApplied(ElementId id) => Filters.Contains(id);
+        public void SetFilterVisibility(ElementId id, bool v) { }
+        public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
+        public OverrideGraphicSettings GetFilterOverrides(ElementId id) => GetElementOverrides(id);
+        public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)MemberwiseClone(); v.Id = ElementId.InvalidElementId; v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
+        public IList<ElementId> GetDependentViewIds() => new List<ElementId>();
+        public void ConvertToIndependent() { }
+    }
+
+    public enum ViewDuplicateOption { Duplicate, WithDetailing, AsDependent }
+
+    public class View3D : View
+    {
+        public View3D() { ViewType = ViewType.ThreeD; }
+        public bool IsPerspective { get; set; }
+        public bool IsSectionBoxActive { get; set; }
+        private BoundingBoxXYZ _box = new BoundingBoxXYZ();
+        public BoundingBoxXYZ GetSectionBox() => _box;
+        public void SetSectionBox(BoundingBoxXYZ box) { _box = box; IsSectionBoxActive = true; }
+        public static View3D CreateIsometric(Document doc, ElementId typeId) { var v = new View3D { TypeId = typeId, Name = "{3D}" }; doc.AddElement(v); return v; }
+    }
+
+    public class ViewPlan : View
+    {
+        public static ViewPlan Create(Document doc, ElementId typeId, ElementId levelId) { var v = new ViewPlan { TypeId = typeId, GenLevel = doc.GetElement(levelId) as Level, LevelId = levelId }; v.Name = v.GenLevel?.Name ?? "Plan"; doc.AddElement(v); return v; }
+    }
+
+    public class ViewSection : View { }
+
+    public class ViewDrafting : View
+    {
+        public ViewDrafting() { ViewType = ViewType.DraftingView; }
+        public static ViewDrafting Create(Document doc, ElementId typeId) { var v = new ViewDrafting { TypeId = typeId, Name = "Drafting 1" }; doc.AddElement(v); return v; }
+    }
+
+    public class ViewFamilyType : ElementType
+    {
+        public ViewFamily ViewFamily { get; set; }
+        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
+    }
+
+    public class ViewSheet : View
+    {
+        internal readonly List<ElementId> Viewports = new List<ElementId>();
+        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
+        public string SheetNumber { get; set; } = "";
+        public bool IsPlaceholder { get; set; }
+        public ICollection<ElementId> GetAllViewports() => Viewports.ToList();
+        public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Viewports.Select(v => (Document.GetElement(v) as Viewport)?.ViewId).Where(v => v != null));
+        public IList<ElementId> GetAllRevisionIds() => new List<ElementId>();
+        public ElementId GetCurrentRevision() => ElementId.InvalidElementId;
+        public static ViewSheet Create(Document doc, ElementId titleBlockTypeId) { var s = new ViewSheet { Name = "Unnamed", Category = Category.Of(BuiltInCategory.OST_Sheets) }; doc.AddElement(s); return s; }
+    }
+
+    public class Viewport : Element
+    {
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
+        public XYZ Center { get; set; } = XYZ.Zero;
+        public XYZ GetBoxCenter() => Center;
+        public void SetBoxCenter(XYZ p) { Center = p; }
+        public Outline GetBoxOutline() => new Outline(Center, Center);
+        public static bool CanAddViewToSheet(Document doc, ElementId sheetId, ElementId viewId) => !doc.All.OfType<Viewport>().Any(v => v.ViewId == viewId);
+        public static Viewport Create(Document doc, ElementId sheetId, ElementId viewId, XYZ p)
+        {
+            var vp = new Viewport { ViewId = viewId, SheetId = sheetId, Center = p, OwnerViewId = sheetId, Category = Category.Of(BuiltInCategory.OST_Viewports) };
+            doc.AddElement(vp); (doc.GetElement(sheetId) as ViewSheet)?.Viewports.Add(vp.Id); return vp;
+        }
+    }
+
+    public class ViewSet : IEnumerable
+    {
+        private readonly List<View> _items = new List<View>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(View v) { if (_items.Contains(v)) return false; _items.Add(v); return true; }
+        public bool Contains(View v) => _items.Contains(v);
+        public void Clear() => _items.Clear();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class ViewSheetSet : Element
+    {
+        public ViewSet Views { get; set; } = new ViewSet();
+        public IList<ElementId> OrderedViewList => Views.Cast<View>().Select(v => v.Id).ToList();
+    }
+
+    public enum SectionType { Header, Body, Summary, Footer }
+    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material, MaterialQuantity, RevitLinkInstance, RevitLinkType, StructuralMaterial, Space, Analytical }
+    public enum HorizontalTextAlignment { Left, Center, Right }
+    public enum ScheduleHorizontalAlignment { Left, Center, Right }
+
+    public class ScheduleFieldId
+    {
+        public ScheduleFieldId(int v) { IntegerValue = v; }
+        public int IntegerValue { get; }
+        public override bool Equals(object obj) => obj is ScheduleFieldId o && o.IntegerValue == IntegerValue;
+        public override int GetHashCode() => IntegerValue;
+    }
+
+    public class SchedulableField
+    {
+        public SchedulableField() { }
+        public SchedulableField(ScheduleFieldType t, ElementId parameterId) { FieldType = t; ParameterId = parameterId; }
+        public ScheduleFieldType FieldType { get; set; }
+        public ElementId ParameterId { get; set; } = ElementId.InvalidElementId;
+        public string Name { get; set; } = "";
+        public string GetName(Document doc) => Name.Length > 0 ? Name : ParameterId.Value < 0 ? ((BuiltInParameter)(int)ParameterId.Value).ToString() : doc.GetElement(ParameterId)?.Name ?? "";
+    }
+
+    public class ScheduleField
+    {
+        internal ScheduleField(ScheduleFieldId id, SchedulableField f) { FieldId = id; FieldType = f.FieldType; ParameterId = f.ParameterId; ColumnHeading = f.Name; }
+        public ScheduleFieldId FieldId { get; }
+        public ScheduleFieldType FieldType { get; }
+        public ElementId ParameterId { get; }
+        public string ColumnHeading { get; set; }
+        public string GetName() => ColumnHeading;
+        public bool IsHidden { get; set; }
+        public bool IsCalculatedField => FieldType == ScheduleFieldType.Formula;
+        public ScheduleHorizontalAlignment HorizontalAlignment { get; set; }
+        public double GridColumnWidth { get; set; }
+        public SchedulableField GetSchedulableField() => new SchedulableField(FieldType, ParameterId) { Name = ColumnHeading };
+    }
+
+    public class ScheduleDefinition
+    {
+        private readonly List<ScheduleField> _fields = new List<ScheduleField>();
+        private int _next;
+        public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
+        public bool IsItemized { get; set; } = true;
+        public bool ShowHeaders { get; set; } = true;
+        public bool ShowTitle { get; set; } = true;
+        public bool ShowGrandTotal { get; set; }
+        public int GetFieldCount() => _fields.Count;
+        public ScheduleField GetField(int index) => _fields[index];
+        public ScheduleField GetField(ScheduleFieldId id) => _fields.First(f => f.FieldId.Equals(id));
+        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
+        public ScheduleField AddField(SchedulableField f) { var s = new ScheduleField(new ScheduleFieldId(_next++), f); _fields.Add(s); return s; }
+        public ScheduleField AddField(ScheduleFieldType t, ElementId parameterId) => AddField(new SchedulableField(t, parameterId));
+        public void RemoveField(ScheduleFieldId id) => _fields.RemoveAll(f => f.FieldId.Equals(id));
+        public IList<SchedulableField> SchedulableFields { get; } = new List<SchedulableField>();
+        public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.ToList();
+        public void ClearFilters() { }
+        public void ClearSortGroupFields() { }
+    }
+
+    public class ViewSchedule : View
+    {
+        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
+        public TableData Table { get; } = new TableData();
+        public bool IsTitleblockRevisionSchedule { get; set; }
+        public bool IsInternalKeynoteSchedule { get; set; }
+        public TableData GetTableData() => Table;
+        public string GetCellText(SectionType section, int row, int col) => Table.GetSectionData(section).GetCellText(row, col);
+        public IList<ScheduleSheetInstance> GetScheduleInstances(int segment) => Document.All.OfType<ScheduleSheetInstance>().Where(s => s.ScheduleId == Id).ToList();
+        public static ViewSchedule CreateSchedule(Document doc, ElementId categoryId)
+        {
+            var v = new ViewSchedule { Category = Category.Of(BuiltInCategory.OST_Schedules) };
+            v.Definition.CategoryId = categoryId;
+            v.Name = (categoryId.Value < 0 ? Category.GetCategory(doc, categoryId).Name : "Multi-Category") + " Schedule";
+            doc.AddElement(v); return v;
+        }
+    }
+
+    public class ScheduleSheetInstance : Element
+    {
+        public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
+        public XYZ Point { get; set; } = XYZ.Zero;
+        public bool IsTitleblockRevisionSchedule { get; set; }
+        public static ScheduleSheetInstance Create(Document doc, ElementId sheetId, ElementId scheduleId, XYZ p)
+        { var s = new ScheduleSheetInstance { ScheduleId = scheduleId, OwnerViewId = sheetId, Point = p }; doc.AddElement(s); return s; }
+    }
+
+    public class TableData
+    {
+        private readonly Dictionary<SectionType, TableSectionData> _sections = new Dictionary<SectionType, TableSectionData>();
+        public int NumberOfSections => 2;
+        public TableSectionData GetSectionData(SectionType t) => _sections.TryGetValue(t, out var s) ? s : _sections[t] = new TableSectionData();
+        public TableSectionData GetSectionData(int i) => GetSectionData((SectionType)i);
+    }
+
+    public class TableSectionData
+    {
+        public List<List<string>> Cells { get; } = new List<List<string>>();
+        public int NumberOfRows => Cells.Count;
+        public int NumberOfColumns => Cells.Count == 0 ? 0 : Cells.Max(r => r.Count);
+        public int FirstRowNumber => 0;
+        public int LastRowNumber => Cells.Count - 1;
+        public int FirstColumnNumber => 0;
+        public int LastColumnNumber => NumberOfColumns - 1;
+        public string GetCellText(int row, int col) => row < Cells.Count && col < Cells[row].Count ? Cells[row][col] : "";
+        public void SetCellText(int row, int col, string text) { while (Cells.Count <= row) Cells.Add(new List<string>()); while (Cells[row].Count <= col) Cells[row].Add(""); Cells[row][col] = text; }
+        public void InsertRow(int index) => Cells.Insert(Math.Min(index, Cells.Count), new List<string>());
+        public void RemoveRow(int index) => Cells.RemoveAt(index);
+        public double GetColumnWidth(int col) => 0.1;
+        public void SetColumnWidth(int col, double w) { }
+    }
+
+    public class Color
+    {
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
+        public byte Red { get; set; }
+        public byte Green { get; set; }
+        public byte Blue { get; set; }
+        public bool IsValid => true;
+        public static Color InvalidColorValue => new Color(0, 0, 0);
+    }
+
+    public class OverrideGraphicSettings
+    {
+        public OverrideGraphicSettings() { }
+        public OverrideGraphicSettings(OverrideGraphicSettings o) { _v = new Dictionary<string, object>(o._v); }
+        private readonly Dictionary<string, object> _v = new Dictionary<string, object>();
+        private OverrideGraphicSettings S(string k, object v) { _v[k] = v; return this; }
+        private T G<T>(string k, T d) => _v.TryGetValue(k, out var v) ? (T)v : d;
+        public OverrideGraphicSettings SetProjectionLineColor(Color c) => S("plc", c);
+        public OverrideGraphicSettings SetCutLineColor(Color c) => S("clc", c);
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) => S("sfc", c);
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) => S("sfp", id);
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color c) => S("sbc", c);
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) => S("sbp", id);
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) => S("cfc", c);
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) => S("cfp", id);
+        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color c) => S("cbc", c);
+        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) => S("cbp", id);
+        public OverrideGraphicSettings SetSurfaceTransparency(int t) => S("tr", t);
+        public OverrideGraphicSettings SetHalftone(bool h) => S("ht", h);
+        public OverrideGraphicSettings SetProjectionLineWeight(int w) => S("plw", w);
+        public OverrideGraphicSettings SetCutLineWeight(int w) => S("clw", w);
+        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) => S("plp", id);
+        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel l) => S("dl", l);
+        public Color ProjectionLineColor => G<Color>("plc", Color.InvalidColorValue);
+        public Color CutLineColor => G<Color>("clc", Color.InvalidColorValue);
+        public Color SurfaceForegroundPatternColor => G<Color>("sfc", Color.InvalidColorValue);
+        public ElementId SurfaceForegroundPatternId => G("sfp", ElementId.InvalidElementId);
+        public Color CutForegroundPatternColor => G<Color>("cfc", Color.InvalidColorValue);
+        public ElementId CutForegroundPatternId => G("cfp", ElementId.InvalidElementId);
+        public int Transparency => G("tr", 0);
+        public bool Halftone => G("ht", false);
+        public int ProjectionLineWeight => G("plw", -1);
+    }
+
+    public enum FillPatternTarget { Drafting, Model }
+
+    public class FillPattern
+    {
+        public FillPattern() { }
+        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation o) { Name = name; Target = target; }
+        public string Name { get; set; } = "";
+        public FillPatternTarget Target { get; set; }
+        public bool IsSolidFill { get; set; }
+    }
+    public enum FillPatternHostOrientation { ToView, ToHost }
+
+    public class FillPatternElement : Element
+    {
+        public FillPattern Pattern { get; set; } = new FillPattern();
+        public FillPattern GetFillPattern() => Pattern;
+        public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget t, string name) => doc.All.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name && f.Pattern.Target == t);
+        public static FillPatternElement Create(Document doc, FillPattern p) { var f = new FillPatternElement { Pattern = p, Name = p.Name }; doc.AddElement(f); return f; }
+    }
+
+    public class FilledRegionType : ElementType
+    {
+        public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
+        public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
+        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
+        public bool IsMasking { get; set; }
+    }
+
+    public class FilledRegion : Element
+    {
+        public IList<CurveLoop> Boundaries { get; } = new List<CurveLoop>();
+        public IList<CurveLoop> GetBoundaries() => Boundaries.ToList();
+        public static FilledRegion Create(Document doc, ElementId typeId, ElementId viewId, IList<CurveLoop> loops)
+        { var f = new FilledRegion { TypeId = typeId, OwnerViewId = viewId }; foreach (var l in loops) f.Boundaries.Add(l); doc.AddElement(f); return f; }
+    }
+
+    public class TextNoteType : ElementType { }
+    public class TextNoteOptions
+    {
+        public TextNoteOptions() { }
+        public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public HorizontalTextAlignment HorizontalAlignment { get; set; }
+        public double Rotation { get; set; }
+    }
+
+    public class TextNote : Element
+    {
+        public string Text { get; set; } = "";
+        public XYZ Coord { get; set; } = XYZ.Zero;
+        public TextNoteType TextNoteType => Document.GetElement(TypeId) as TextNoteType;
+        public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, ElementId typeId)
+        { var t = new TextNote { OwnerViewId = viewId, Coord = p, Text = text, TypeId = typeId, Location = new LocationPoint(p) }; doc.AddElement(t); return t; }
+        public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, TextNoteOptions o) => Create(doc, viewId, p, text, o.TypeId);
+    }
+
+    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
+    public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+
+    public class IndependentTag : Element
+    {
+        internal readonly List<ElementId> Tagged = new List<ElementId>();
+        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
+        public bool HasLeader { get; set; }
+        public TagOrientation TagOrientation { get; set; }
+        public bool IsOrphaned => Tagged.All(t => !Document.Contains(t));
+        public string TagText { get; set; } = "";
+        public ICollection<ElementId> GetTaggedLocalElementIds() => Tagged.ToList();
+        public ISet<ElementId> GetTaggedElementIds() => new HashSet<ElementId>(Tagged);
+        public ICollection<Element> GetTaggedLocalElements() => Tagged.Select(Document.GetElement).Where(e => e != null).ToList();
+        public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ p)
+        {
+            var t = new IndependentTag { TypeId = typeId, OwnerViewId = viewId, HasLeader = leader, TagOrientation = o, TagHeadPosition = p };
+            t.Tagged.Add(r.ElementId); doc.AddElement(t); return t;
+        }
+        public static IndependentTag Create(Document doc, ElementId viewId, Reference r, bool leader, TagMode m, TagOrientation o, XYZ p) => Create(doc, ElementId.InvalidElementId, viewId, r, leader, o, p);
+    }
+
+    public class Dimension : Element
+    {
+        public double? Value { get; set; }
+        public string ValueString => Value?.ToString() ?? "";
+        public ReferenceArray References { get; } = new ReferenceArray();
+        public DimensionType DimensionType => Document.GetElement(TypeId) as DimensionType;
+        public Curve Curve { get; set; }
+    }
+    public class DimensionType : ElementType { }
+
+    public class ReferenceArray : List<Reference> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(Reference r) => Add(r); public Reference get_Item(int i) => this[i]; }
+
+    public enum ImageTypeSource { Import, Link }
+    public enum BoxPlacement { Center, TopLeft, TopRight, BottomLeft, BottomRight }
+
+    public class ImageTypeOptions
+    {
+        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource source) { Path = path; SourceType = source; }
+        public string Path { get; set; }
+        public ImageTypeSource SourceType { get; set; }
+        public double Resolution { get; set; } = 72;
+    }
+
+    public class ImageType : ElementType
+    {
+        public string Path { get; set; } = "";
+        public int WidthInPixels { get; set; }
+        public int HeightInPixels { get; set; }
+        public static ImageType Create(Document doc, ImageTypeOptions o) { var t = new ImageType { Path = o.Path, Name = System.IO.Path.GetFileName(o.Path) }; doc.AddElement(t); return t; }
+        public void ReloadFrom(ImageTypeOptions o) { Path = o.Path; }
+    }
+
+    public class ImagePlacementOptions
+    {
+        public ImagePlacementOptions() { }
+        public ImagePlacementOptions(XYZ location, BoxPlacement placement) { Location = location; PlacementPoint = placement; }
+        public XYZ Location { get; set; } = XYZ.Zero;
+        public BoxPlacement PlacementPoint { get; set; }
+    }
+
+    public class ImageInstance : Element
+    {
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public static ImageInstance Create(Document doc, View view, ElementId typeId, ImagePlacementOptions o)
+        { var i = new ImageInstance { OwnerViewId = view.Id, TypeId = typeId, Location = new LocationPoint(o.Location) }; doc.AddElement(i); return i; }
+    }
+
+    public class ParameterFilterElement : Element
+    {
+        public ICollection<ElementId> Categories { get; set; } = new List<ElementId>();
+        public ElementFilter ElementFilter { get; set; }
+        public ICollection<ElementId> GetCategories() => Categories.ToList();
+        public void SetCategories(ICollection<ElementId> c) { Categories = c.ToList(); }
+        public ElementFilter GetElementFilter() => ElementFilter;
+        public bool SetElementFilter(ElementFilter f) { ElementFilter = f; return true; }
+        public static bool IsNameUnique(Document doc, string name) => !doc.All.OfType<ParameterFilterElement>().Any(p => p.Name == name);
+        public static ParameterFilterElement Create(Document doc, string name, ICollection<ElementId> cats) { var p = new ParameterFilterElement { Name = name, Categories = cats.ToList() }; doc.AddElement(p); return p; }
+        public static ParameterFilterElement Create(Document doc, string name, ICollection<ElementId> cats, ElementFilter f) { var p = Create(doc, name, cats); p.ElementFilter = f; return p; }
+    }
+
+    public class SelectionFilterElement : Element
+    {
+        private readonly HashSet<ElementId> _ids = new HashSet<ElementId>();
+        public ICollection<ElementId> GetElementIds() => _ids.ToList();
+        public void SetElementIds(ICollection<ElementId> ids) { _ids.Clear(); foreach (var i in ids) _ids.Add(i); }
+        public void AddSet(ICollection<ElementId> ids) { foreach (var i in ids) _ids.Add(i); }
+        public static bool IsNameUnique(Document doc, string name) => !doc.All.OfType<SelectionFilterElement>().Any(p => p.Name == name);
+        public static SelectionFilterElement Create(Document doc, string name) { var s = new SelectionFilterElement { Name = name }; doc.AddElement(s); return s; }
+    }
+}

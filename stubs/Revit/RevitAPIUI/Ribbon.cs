@@ -1,0 +1,190 @@
+// Stand-in for Revit's API (RevitAPIUI): ribbon, add-in start-up and dockable panes; records what the add-in creates, written from this add-in's calls.
+using System.Windows;
+using System.Windows.Media;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.UI
+{
+    public class UIControlledApplication
+    {
+        public UIControlledApplication(ApplicationServices.Application app) { ControlledApplication = new ApplicationServices.ControlledApplication(app); UIApplication = new UIApplication(app); }
+        public ApplicationServices.ControlledApplication ControlledApplication { get; }
+        internal UIApplication UIApplication { get; }
+        public List<string> Tabs { get; } = new List<string>();
+        public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
+        public Dictionary<Guid, DockablePane> DockablePanes => UIApplication.Panes;
+        public IntPtr MainWindowHandle => UIApplication.MainWindowHandle;
+        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
+
+        public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
+        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogBoxShowing += value; remove => UIApplication.DialogBoxShowing -= value; }
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
+
+        public void CreateRibbonTab(string name)
+        {
+            if (Tabs.Contains(name)) throw new Exceptions.ArgumentException("A tab with this name already exists.");
+            Tabs.Add(name);
+        }
+        public RibbonPanel CreateRibbonPanel(string name) => CreateRibbonPanel("", name);
+        public RibbonPanel CreateRibbonPanel(string tab, string name)
+        {
+            if (tab.Length > 0 && !Tabs.Contains(tab)) throw new Exceptions.ArgumentException("The tab does not exist.");
+            var p = new RibbonPanel(tab, name); Panels.Add(p); return p;
+        }
+        public List<RibbonPanel> GetRibbonPanels(string tab) => Panels.Where(p => p.Tab == tab).ToList();
+        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels("");
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Register(UIApplication.Panes, id, title, provider);
+        public DockablePane GetDockablePane(DockablePaneId id) => UIApplication.GetDockablePane(id);
+
+        internal static void Register(Dictionary<Guid, DockablePane> panes, DockablePaneId id, string title, IDockablePaneProvider provider)
+        {
+            if (panes.ContainsKey(id.Guid)) throw new Exceptions.InvalidOperationException("The dockable pane is already registered.");
+            var data = new DockablePaneProviderData();
+            provider.SetupDockablePane(data);
+            panes[id.Guid] = new DockablePane(id, title, data);
+        }
+    }
+
+    public class AddInId { public AddInId(Guid g) { Guid = g; } public Guid Guid { get; } public Guid GetGUID() => Guid; }
+
+    public class RibbonPanel
+    {
+        internal RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
+        public string Tab { get; }
+        public string Name { get; set; }
+        public string Title { get => Name; set => Name = value; }
+        public bool Enabled { get; set; } = true;
+        public bool Visible { get; set; } = true;
+        public List<RibbonItem> Items { get; } = new List<RibbonItem>();
+        public IList<RibbonItem> GetItems() => Items.ToList();
+        public RibbonItem AddItem(RibbonItemData data) { var i = data.Make(); Items.Add(i); return i; }
+        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) => new[] { a, b }.Select(AddItem).ToList();
+        public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) => new[] { a, b, c }.Select(AddItem).ToList();
+        public void AddSeparator() { }
+        public void AddSlideOut() { }
+    }
+
+    public enum ContextualHelpType { None, Url, ContextId, ChmFile }
+    public class ContextualHelp { public ContextualHelp(ContextualHelpType t, string path) { HelpType = t; HelpPath = path; } public ContextualHelpType HelpType { get; } public string HelpPath { get; } }
+
+    public abstract class RibbonItemData
+    {
+        protected RibbonItemData(string name) { Name = name; }
+        public string Name { get; }
+        public string Text { get; set; }
+        public string ToolTip { get; set; } = "";
+        public string LongDescription { get; set; } = "";
+        public ImageSource ToolTipImage { get; set; }
+        internal ContextualHelp Help;
+        public void SetContextualHelp(ContextualHelp h) { Help = h; }
+        internal abstract RibbonItem Make();
+    }
+
+    public abstract class ButtonData : RibbonItemData
+    {
+        protected ButtonData(string name, string text) : base(name) { Text = text; }
+        public ImageSource Image { get; set; }
+        public ImageSource LargeImage { get; set; }
+    }
+
+    public class PushButtonData : ButtonData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { AssemblyName = assemblyName; ClassName = className; }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+        public string AvailabilityClassName { get; set; } = "";
+        internal override RibbonItem Make() => new PushButton(this);
+    }
+
+    public class PulldownButtonData : ButtonData
+    {
+        public PulldownButtonData(string name, string text) : base(name, text) { }
+        internal override RibbonItem Make() => new PulldownButton(this);
+    }
+
+    public class SplitButtonData : PulldownButtonData
+    {
+        public SplitButtonData(string name, string text) : base(name, text) { }
+        internal override RibbonItem Make() => new SplitButton(this);
+    }
+
+    public abstract class RibbonItem
+    {
+        protected RibbonItem(RibbonItemData d) { Name = d.Name; ItemText = d.Text; ToolTip = d.ToolTip; LongDescription = d.LongDescription; Help = d.Help; }
+        public string Name { get; }
+        public string ItemText { get; set; }
+        public string ToolTip { get; set; }
+        public string LongDescription { get; set; }
+        public ImageSource ToolTipImage { get; set; }
+        public bool Enabled { get; set; } = true;
+        public bool Visible { get; set; } = true;
+        public ContextualHelp Help { get; private set; }
+        public void SetContextualHelp(ContextualHelp h) { Help = h; }
+        public ContextualHelp GetContextualHelp() => Help;
+    }
+
+    public class RibbonButton : RibbonItem
+    {
+        protected RibbonButton(ButtonData d) : base(d) { Image = d.Image; LargeImage = d.LargeImage; }
+        public ImageSource Image { get; set; }
+        public ImageSource LargeImage { get; set; }
+    }
+
+    public class PushButton : RibbonButton
+    {
+        internal PushButton(PushButtonData d) : base(d) { AssemblyName = d.AssemblyName; ClassName = d.ClassName; AvailabilityClassName = d.AvailabilityClassName; }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+        public string AvailabilityClassName { get; set; }
+    }
+
+    public class PulldownButton : RibbonButton
+    {
+        internal PulldownButton(PulldownButtonData d) : base(d) { }
+        public List<PushButton> Items { get; } = new List<PushButton>();
+        public IList<PushButton> GetItems() => Items.ToList();
+        public PushButton AddPushButton(PushButtonData d) { var b = new PushButton(d); Items.Add(b); return b; }
+        public void AddSeparator() { }
+    }
+
+    public class SplitButton : PulldownButton
+    {
+        internal SplitButton(SplitButtonData d) : base(d) { }
+        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
+        public PushButton CurrentButton { get; set; }
+    }
+
+    public class DockablePaneId { public DockablePaneId(Guid g) { Guid = g; } public Guid Guid { get; } }
+    public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
+    public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; public Rect FloatingRectangle { get; set; } }
+    public class DockablePanes { public class BuiltInDockablePanes { public static DockablePaneId ProjectBrowser { get; } = new DockablePaneId(new Guid("00000000-0000-0000-0000-000000000001")); public static DockablePaneId PropertiesPalette { get; } = new DockablePaneId(new Guid("00000000-0000-0000-0000-000000000002")); } }
+
+    public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
+
+    public class DockablePaneProviderData
+    {
+        public FrameworkElement FrameworkElement { get; set; }
+        public DockablePaneState InitialState { get; set; } = new DockablePaneState();
+        public bool VisibleByDefault { get; set; } = true;
+        public IFrameworkElementCreator FrameworkElementCreator { get; set; }
+        public ContextualHelp ContextualHelp { get; set; }
+    }
+    public interface IFrameworkElementCreator { FrameworkElement CreateFrameworkElement(); }
+
+    public class DockablePane
+    {
+        internal DockablePane(DockablePaneId id, string title, DockablePaneProviderData data) { Id = id; Title = title; Data = data; Shown = data.VisibleByDefault; }
+        public DockablePaneId Id { get; }
+        public string Title { get; }
+        public DockablePaneProviderData Data { get; }
+        public bool Shown { get; private set; }
+        public void Show() { Shown = true; }
+        public void Hide() { Shown = false; }
+        public bool IsShown() => Shown;
+        public string GetTitle() => Title;
+        public static bool PaneExists(DockablePaneId id) => true;
+        public static bool PaneIsRegistered(DockablePaneId id) => true;
+    }
+}

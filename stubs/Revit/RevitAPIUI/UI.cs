@@ -1,0 +1,146 @@
+// Stand-in for Revit's API (RevitAPIUI): application, document, commands and external events, written from this add-in's calls.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand { Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements); }
+    public interface IExternalApplication { Result OnStartup(UIControlledApplication application); Result OnShutdown(UIControlledApplication application); }
+    public interface IExternalCommandAvailability { bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories); }
+    public interface IExternalEventHandler { void Execute(UIApplication app); string GetName(); }
+
+    public class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication app) { Application = app; }
+        public UIApplication Application { get; }
+        public View View => Application.ActiveUIDocument?.Document.ActiveView;
+        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    public class ExternalEvent : IDisposable
+    {
+        private static readonly List<ExternalEvent> _queue = new List<ExternalEvent>();
+        private readonly IExternalEventHandler _handler;
+        private bool _disposed;
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        public bool IsPending { get { lock (_queue) return _queue.Contains(this); } }
+        public ExternalEventRequest Raise()
+        {
+            lock (_queue)
+            {
+                if (_disposed) return ExternalEventRequest.Denied;
+                if (_queue.Contains(this)) return ExternalEventRequest.Pending;
+                _queue.Add(this);
+                return ExternalEventRequest.Accepted;
+            }
+        }
+        public void Dispose() { lock (_queue) { _disposed = true; _queue.Remove(this); } }
+
+        // Runs the handlers raised so far, as Revit does when it is idle; returns how many ran.
+        public static int RunPending(UIApplication app)
+        {
+            int n = 0;
+            while (true)
+            {
+                ExternalEvent e;
+                lock (_queue) { if (_queue.Count == 0) return n; e = _queue[0]; _queue.RemoveAt(0); }
+                e._handler.Execute(app); n++;
+            }
+        }
+    }
+
+    public class UIApplication
+    {
+        internal readonly Dictionary<Guid, DockablePane> Panes = new Dictionary<Guid, DockablePane>();
+        public UIApplication(ApplicationServices.Application app) { Application = app; }
+        public ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; set; }
+        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
+        public List<RevitCommandId> PostedCommands { get; } = new List<RevitCommandId>();
+        public event EventHandler<IdlingEventArgs> Idling;
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
+        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        public void RaiseViewActivated(ViewActivatedEventArgs e) => ViewActivated?.Invoke(this, e);
+        public void RaiseDialogBoxShowing(DialogBoxShowingEventArgs e) => DialogBoxShowing?.Invoke(this, e);
+        public void PostCommand(RevitCommandId id) => PostedCommands.Add(id);
+        public bool CanPostCommand(RevitCommandId id) => true;
+        public UIDocument OpenAndActivateDocument(string path) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path));
+        public DockablePane GetDockablePane(DockablePaneId id) => Panes.TryGetValue(id.Guid, out var p) ? p : throw new Exceptions.InvalidOperationException("The dockable pane is not registered.");
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIControlledApplication.Register(Panes, id, title, provider);
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document doc) { Document = doc; Selection = new Selection.Selection(doc); }
+        public Document Document { get; }
+        public Selection.Selection Selection { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public View ActiveGraphicalView => Document.ActiveView;
+        public List<ElementId> Shown { get; } = new List<ElementId>();
+        public void ShowElements(ICollection<ElementId> ids) { Shown.Clear(); Shown.AddRange(ids); }
+        public void ShowElements(ElementId id) => ShowElements(new List<ElementId> { id });
+        public void ShowElements(Element e) => ShowElements(e.Id);
+        public void RefreshActiveView() { }
+        public void RequestViewChange(View view) { Document.ActiveView = view; }
+        public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView.Id) };
+        public bool SaveAndClose() { Document.Save(); return Document.Close(false); }
+    }
+
+    public class UIView
+    {
+        internal UIView(ElementId viewId) { ViewId = viewId; }
+        public ElementId ViewId { get; }
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
+        public void ZoomAndCenterRectangle(XYZ a, XYZ b) { }
+        public void ZoomToFit() { }
+        public void Close() { }
+    }
+
+    public enum PostableCommand { FamilyTypes, ProjectParameters, PurgeUnused }
+
+    public class RevitCommandId
+    {
+        private RevitCommandId(string name) { Name = name; }
+        public string Name { get; }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand c) => new RevitCommandId(c.ToString());
+        public static RevitCommandId LookupCommandId(string name) => new RevitCommandId(name);
+    }
+
+    public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
+    [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
+
+    public class TaskDialog
+    {
+        // What the stand-in answers when a dialog would wait for the user; tests may set it.
+        public static TaskDialogResult DefaultResult { get; set; } = TaskDialogResult.Cancel;
+        public static List<string> Shown { get; } = new List<string>();
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; set; }
+        public string MainInstruction { get; set; } = "";
+        public string MainContent { get; set; } = "";
+        public string FooterText { get; set; } = "";
+        public string ExpandedContent { get; set; } = "";
+        public string VerificationText { get; set; } = "";
+        public TaskDialogCommonButtons CommonButtons { get; set; }
+        public TaskDialogResult DefaultButton { get; set; }
+        public TaskDialogIcon MainIcon { get; set; }
+        public bool AllowCancellation { get; set; } = true;
+        public bool WasVerificationChecked() => false;
+        public void AddCommandLink(TaskDialogCommandLinkId id, string text) { }
+        public void AddCommandLink(TaskDialogCommandLinkId id, string text, string extra) { }
+        public TaskDialogResult Show() { Shown.Add(Title + ": " + MainInstruction + " " + MainContent); return DefaultResult; }
+        public static TaskDialogResult Show(string title, string text) { Shown.Add(title + ": " + text); return TaskDialogResult.Close; }
+        public static TaskDialogResult Show(string title, string text, TaskDialogCommonButtons buttons) { Shown.Add(title + ": " + text); return DefaultResult; }
+    }
+
+    public enum UITheme { Light, Dark }
+    public static class UIThemeManager { public static UITheme CurrentTheme { get; set; } = UITheme.Light; }
+}
