@@ -15,6 +15,7 @@ namespace DrareRa.Mcp
         private readonly BridgeLog _log;
         private volatile JsonValue _cached;
         private bool? _licensed;
+        private readonly object _gate = new object();
 
         public ToolCatalog(ConnectorProfile profile, BridgeLog log)
         {
@@ -30,7 +31,7 @@ namespace DrareRa.Mcp
         /// Null until a live list arrives. An unlicensed connector lists no tools, so an empty live
         /// list means false.
         /// </summary>
-        public bool? UpstreamLicensed { get { lock (this) return _licensed; } }
+        public bool? UpstreamLicensed { get { lock (_gate) return _licensed; } }
 
         /// <summary>Always an array, possibly empty.</summary>
         public JsonValue Cached { get { return _cached; } }
@@ -38,7 +39,7 @@ namespace DrareRa.Mcp
         public void NoteLiveList(JsonValue arr)
         {
             if (arr == null || !arr.IsArray) return;
-            lock (this) _licensed = arr.Count > 0;
+            lock (_gate) _licensed = arr.Count > 0;
             if (arr.Count > 0) _cached = arr;
         }
 
