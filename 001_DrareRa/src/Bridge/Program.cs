@@ -21,7 +21,11 @@ namespace DrareRa.Bridge
             TaskScheduler.UnobservedTaskException += (s, e) => e.SetObserved();
             try
             {
-                return RunAsync(args).GetAwaiter().GetResult();
+                int code = RunAsync(args).GetAwaiter().GetResult();
+                // Mono may wait at exit for a thread-pool worker that was starting as Main returned;
+                // Exit does not wait for it.
+                Environment.Exit(code);
+                return code;
             }
             catch (Exception ex)
             {

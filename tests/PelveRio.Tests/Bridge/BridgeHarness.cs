@@ -172,7 +172,7 @@ namespace PelveRio.Tests.Bridge
         public int Close(out List<string> rest)
         {
             Process.StandardInput.Close();
-            if (!Process.WaitForExit(20000)) throw new TimeoutException("bridge did not exit; stderr:\n" + Stderr);
+            if (!Process.WaitForExit(20000)) throw new TimeoutException("bridge did not exit (HasExited=" + Process.HasExited + "); stderr:\n" + Stderr);
             Process.WaitForExit();
             rest = new List<string>();
             string line;
