@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         public int Size => _map.Count;
         public bool IsEmpty => _map.Count == 0;
         public bool Contains(Definition d) => _map.Any(k => k.Key == d || k.Key.Name == d.Name);
-        public Binding get_Item(Definition d) => _map.FirstOrDefault(k => k.Key == d || k.Key.Name == d.Name).Value;
+        public Binding this[Definition d] => _map.FirstOrDefault(k => k.Key == d || k.Key.Name == d.Name).Value;
         public bool Insert(Definition d, Binding b) { if (Contains(d)) return false; _map.Add(new KeyValuePair<Definition, Binding>(d, b)); return true; }
         public bool Insert(Definition d, Binding b, ForgeTypeId group) => Insert(d, b);
         public bool ReInsert(Definition d, Binding b) { Remove(d); _map.Add(new KeyValuePair<Definition, Binding>(d, b)); return true; }

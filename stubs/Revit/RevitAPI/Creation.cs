@@ -40,6 +40,11 @@ namespace Autodesk.Revit.Creation
 
     public partial class Document
     {
+        public FootPrintRoof NewFootPrintRoof(CurveArray footprint, Level level, RoofType type, out ModelCurveArray mapping)
+        { mapping = new ModelCurveArray(); var r = new FootPrintRoof { LevelId = level.Id, TypeId = type.Id, Category = Category.Of(BuiltInCategory.OST_Roofs) }; _doc.AddElement(r); return r; }
+        public Opening NewOpening(Wall wall, XYZ p0, XYZ p1) { var o = new Opening { Host = wall, BoundingBox = new BoundingBoxXYZ { Min = p0, Max = p1 } }; _doc.AddElement(o); return o; }
+        public ModelCurveArray NewRoomBoundaryLines(SketchPlane plane, CurveArray curves, View view)
+        { var a = new ModelCurveArray(); foreach (var c in curves) { var m = new ModelCurve { GeometryCurve = c, OwnerViewId = view.Id, Category = Category.Of(BuiltInCategory.OST_RoomSeparationLines) }; _doc.AddElement(m); a.Add(m); } return a; }
         public DB.Plumbing.PipingSystem NewPipingSystem(Connector baseConnector, ConnectorSet connectors, PipeSystemType t) { var s = new DB.Plumbing.PipingSystem { SystemType = t }; _doc.AddElement(s); return s; }
         public DB.Mechanical.MechanicalSystem NewMechanicalSystem(Connector baseConnector, ConnectorSet connectors, DuctSystemType t) { var s = new DB.Mechanical.MechanicalSystem { SystemType = t }; _doc.AddElement(s); return s; }
     }

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API (RevitAPI): the in-memory document, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         private long _nextId = 100000;
@@ -76,9 +76,35 @@ namespace Autodesk.Revit.DB
         public void SaveAs(string path) { Calls.Add("SaveAs " + path); PathName = path; Title = System.IO.Path.GetFileNameWithoutExtension(path); IsModified = false; }
         public void SaveAs(string path, SaveAsOptions options) => SaveAs(path);
         public void SaveAs(ModelPath path, SaveAsOptions options) => SaveAs(path.Path);
-        public Family LoadFamily(string path, out Family family) { family = null; Calls.Add("LoadFamily " + path); return null; }
+        public bool LoadFamily(string path, out Family family)
+        {
+            Calls.Add("LoadFamily " + path);
+            var name = System.IO.Path.GetFileNameWithoutExtension(path);
+            family = All.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (family != null || !System.IO.File.Exists(path)) return false;
+            family = AddElement(new Family { Name = name });
+            return true;
+        }
+        public bool LoadFamily(string path) => LoadFamily(path, out _);
         public Document EditFamily(Family family) { Calls.Add("EditFamily " + family?.Name); return new Document { IsFamilyDocument = true, Title = family?.Name ?? "", OwnerFamily = family, Application = Application }; }
         public Family LoadFamily(Document target) { Calls.Add("LoadFamily into " + target?.Title); return OwnerFamily; }
+        public BindingMap ParameterBindings { get; } = new BindingMap();
+        public PhaseArray Phases => new PhaseArray().With(All.OfType<Phase>());
+        public ProjectLocationSet ProjectLocations => new ProjectLocationSet().With(All.OfType<ProjectLocation>());
+        public PrintManager PrintManager => _print ??= new PrintManager(this);
+        private PrintManager _print;
+        private Units _units = new Units(UnitSystem.Metric);
+        public Units GetUnits() => _units;
+        public void SetUnits(Units u) { _units = u; }
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => _defaults.TryGetValue(g, out var id) ? id : ElementId.InvalidElementId;
+        public void SetDefaultElementTypeId(ElementTypeGroup g, ElementId id) { _defaults[g] = id; }
+        private readonly Dictionary<ElementTypeGroup, ElementId> _defaults = new Dictionary<ElementTypeGroup, ElementId>();
+        public void SynchronizeWithCentral(TransactWithCentralOptions t, SynchronizeWithCentralOptions s) { Calls.Add("SynchronizeWithCentral " + s?.Comment); IsModified = false; }
+        public bool Export(string folder, string name, IFCExportOptions o) { Calls.Add("Export IFC " + System.IO.Path.Combine(folder, name)); return true; }
+        public void Export(string folder, string name, NavisworksExportOptions o) { Calls.Add("Export NWC " + System.IO.Path.Combine(folder, name)); }
+        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions o) { Calls.Add("Export DWG " + System.IO.Path.Combine(folder, name) + " views " + views.Count); return true; }
+        public bool Export(string folder, IList<ElementId> views, PDFExportOptions o) { Calls.Add("Export PDF " + System.IO.Path.Combine(folder, o.FileName) + " views " + views.Count); return true; }
+        public void ExportImage(ImageExportOptions o) { Calls.Add("ExportImage " + o.FilePath); }
         public WorksetTable GetWorksetTable() => _worksets;
         private readonly WorksetTable _worksets = new WorksetTable();
         public ModelPath GetWorksharingCentralModelPath() => new ModelPath(PathName);

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInParameter bip) { Value = (long)bip; }
         public long Value { get; }
         public int IntegerValue => (int)Value;
+        public bool EqualsBuiltInCategory(BuiltInCategory bic) => Value == (long)bic;
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => obj is ElementId o && o.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
@@ -51,6 +52,10 @@ namespace Autodesk.Revit.DB
         public GeometryElement Geometry { get; set; }
         public List<ElementId> MaterialIds { get; } = new List<ElementId>();
         public ParameterSet Parameters => new ParameterSet(_params);
+        public ExternalFileReference ExternalReference { get; set; }
+        public ExternalFileReference GetExternalFileReference() => ExternalReference;
+        public Dictionary<Reference, GeometryObject> ReferencedGeometry { get; } = new Dictionary<Reference, GeometryObject>();
+        public GeometryObject GetGeometryObjectFromReference(Reference r) => ReferencedGeometry.TryGetValue(r, out var g) ? g : null;
         public IList<Parameter> GetOrderedParameters() => _params.ToList();
         public virtual ElementId GetTypeId() => TypeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { var old = TypeId; TypeId = typeId; Document?.Log(() => TypeId = old); return typeId; }
@@ -117,6 +122,7 @@ namespace Autodesk.Revit.DB
         public bool IsCuttable { get; set; } = true;
         public bool IsTagCategory { get; set; }
         public bool CanAddSubcategory => true;
+        public bool IsVisibleInUI { get; set; } = true;
         public Material Material { get; set; }
         public Color LineColor { get; set; } = new Color(0, 0, 0);
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;

@@ -49,6 +49,13 @@ namespace Autodesk.Revit.DB
 
     public class DWGExportOptions : BaseExportOptions
     {
+        public ExportColorMode Colors { get; set; }
+        public SolidGeometry ExportOfSolids { get; set; }
+        public bool ExportingAreas { get; set; }
+        public bool MarkNonplotLayers { get; set; }
+        public string NonplotSuffix { get; set; } = "NPLT";
+        public bool PreserveCoincidentLines { get; set; }
+        public ExportUnit TargetUnit { get; set; }
         public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.GetDWGExportOptions();
         public static IList<string> GetPredefinedSetupNames(Document doc) => doc.All.OfType<ExportDWGSettings>().Select(s => s.Name).ToList();
     }
@@ -106,11 +113,12 @@ namespace Autodesk.Revit.DB
 
     public class ViewSheetSetting
     {
-        public ViewSet CurrentViewSheetSet { get; set; } = new ViewSet();
+        public ViewSheetSet CurrentViewSheetSet { get; set; } = new ViewSheetSet();
         public ViewSet AvailableViews { get; } = new ViewSet();
         public bool SaveAs(string name) => true;
         public bool Delete() => true;
         public bool Save() => true;
+        public bool Rename(string name) { if (CurrentViewSheetSet != null) CurrentViewSheetSet.Name = name; return true; }
     }
 
     public class PrintSetup

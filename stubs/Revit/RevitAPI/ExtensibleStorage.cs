@@ -24,19 +24,19 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public class SchemaBuilder
     {
         private readonly Guid _guid; private readonly List<FieldBuilder> _fields = new List<FieldBuilder>();
-        private string _name = ""; private string _vendor = "";
+        private string _name = ""; private string _vendor = ""; private AccessLevel _read, _write;
         public SchemaBuilder(Guid guid) { _guid = guid; }
         public SchemaBuilder SetSchemaName(string n) { _name = n; return this; }
         public SchemaBuilder SetVendorId(string v) { _vendor = v; return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel a) => this;
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel a) => this;
+        public SchemaBuilder SetReadAccessLevel(AccessLevel a) { _read = a; return this; }
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel a) { _write = a; return this; }
         public SchemaBuilder SetDocumentation(string d) => this;
         public FieldBuilder AddSimpleField(string name, Type t) { var f = new FieldBuilder(name, t); _fields.Add(f); return f; }
         public FieldBuilder AddArrayField(string name, Type t) { var f = new FieldBuilder(name, typeof(IList<>).MakeGenericType(t)); _fields.Add(f); return f; }
         public FieldBuilder AddMapField(string name, Type k, Type v) { var f = new FieldBuilder(name, typeof(IDictionary<,>).MakeGenericType(k, v)); _fields.Add(f); return f; }
         public Schema Finish()
         {
-            var s = new Schema(_guid, _name, _vendor);
+            var s = new Schema(_guid, _name, _vendor) { ReadAccessLevel = _read, WriteAccessLevel = _write };
             foreach (var f in _fields) s.Fields.Add(new Field(s, f.Name, f.Type, null));
             lock (Schema.All) Schema.All[_guid] = s;
             return s;
@@ -51,6 +51,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Guid GUID { get; }
         public string SchemaName { get; }
         public string VendorId { get; }
+        public AccessLevel ReadAccessLevel { get; internal set; }
+        public AccessLevel WriteAccessLevel { get; internal set; }
         public bool IsValidObject => true;
         public Field GetField(string name) => Fields.FirstOrDefault(f => f.FieldName == name);
         public IList<Field> ListFields() => Fields.ToList();

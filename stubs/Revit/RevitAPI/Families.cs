@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public class Family : Element
     {
         public Category FamilyCategory { get; set; }
+        public ElementId FamilyCategoryId => FamilyCategory?.Id ?? ElementId.InvalidElementId;
         public bool IsEditable { get; set; } = true;
         public bool IsInPlace { get; set; }
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
@@ -23,11 +24,12 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyInstanceReferenceType { CenterLeftRight, CenterFrontBack, CenterElevation, Left, Right, Front, Back, Bottom, Top, StrongReference, WeakReference, NotAReference }
 
-    public class FamilyInstance : Element
+    public class FamilyInstance : Instance
     {
         public FamilySymbol Symbol { get => Document?.GetElement(TypeId) as FamilySymbol; set => TypeId = value?.Id ?? ElementId.InvalidElementId; }
         public Element Host { get; set; }
         public Element SuperComponent { get; set; }
+        public MEPModel MEPModel { get; set; }
         public FamilyInstance() { }
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public XYZ HandOrientation { get; set; } = XYZ.BasisX;
@@ -35,11 +37,12 @@ namespace Autodesk.Revit.DB
         public bool FacingFlipped { get; set; }
         public bool HandFlipped { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
-        public Transform GetTransform() => new Transform { Origin = (Location as LocationPoint)?.Point ?? XYZ.Zero, BasisX = HandOrientation, BasisY = FacingOrientation, BasisZ = XYZ.BasisZ };
         public ICollection<ElementId> GetSubComponentIds() => Document.All.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
         public IList<Reference> GetReferences(FamilyInstanceReferenceType t) => new List<Reference>();
         public Reference GetReferenceByName(string name) => null;
     }
+
+    public class MEPModel { public ConnectorManager ConnectorManager { get; set; } = new ConnectorManager(); }
 
     public class FamilyParameter
     {
@@ -51,6 +54,7 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool UserModifiable => !IsReadOnly;
         public string Formula { get; set; }
+        public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
         public bool CanAssignFormula => true;
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;

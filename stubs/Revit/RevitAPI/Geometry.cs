@@ -42,6 +42,10 @@ namespace Autodesk.Revit.DB
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
+        public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
+        public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
+        public static UV operator *(UV a, double d) => new UV(a.U * d, a.V * d);
+        public static UV operator /(UV a, double d) => new UV(a.U / d, a.V / d);
     }
 
     public class Transform
@@ -196,12 +200,15 @@ namespace Autodesk.Revit.DB
 
     public class Solid : GeometryObject
     {
+        private readonly Outline _box;
+        public Solid() { }
+        public Solid(Outline box) { _box = box; var d = box.MaximumPoint - box.MinimumPoint; Volume = d.X * d.Y * d.Z; SurfaceArea = 2 * (d.X * d.Y + d.Y * d.Z + d.X * d.Z); }
         public double Volume { get; set; }
         public double SurfaceArea { get; set; }
         public FaceArray Faces { get; } = new FaceArray();
         public EdgeArray Edges { get; } = new EdgeArray();
-        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ();
-        public XYZ ComputeCentroid() => XYZ.Zero;
+        public BoundingBoxXYZ GetBoundingBox() => _box == null ? new BoundingBoxXYZ() : new BoundingBoxXYZ { Min = _box.MinimumPoint, Max = _box.MaximumPoint };
+        public XYZ ComputeCentroid() { var b = GetBoundingBox(); return (b.Min + b.Max) / 2; }
     }
 
     public class Face : GeometryObject
@@ -209,7 +216,11 @@ namespace Autodesk.Revit.DB
         public double Area { get; set; }
         public Reference Reference { get; set; }
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        public XYZ ComputeNormal(UV uv) => XYZ.BasisZ;
+        public virtual XYZ ComputeNormal(UV uv) => XYZ.BasisZ;
+        public BoundingBoxUV BoundingBoxUV { get; set; } = new BoundingBoxUV();
+        public BoundingBoxUV GetBoundingBox() => BoundingBoxUV;
+        public XYZ Evaluate(UV uv) => new XYZ(uv.U, uv.V, 0);
+        public IntersectionResult Project(XYZ p) => new IntersectionResult { XYZPoint = new XYZ(p.X, p.Y, 0), UVPoint = new UV(p.X, p.Y), Distance = Math.Abs(p.Z) };
         public IList<CurveLoop> GetEdgesAsCurveLoops() => new List<CurveLoop>();
         public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
     }
@@ -226,6 +237,8 @@ namespace Autodesk.Revit.DB
         public Curve Curve { get; set; }
         public double ApproximateLength => Curve?.Length ?? 0;
         public Reference Reference { get; set; }
+        public Face[] Faces { get; set; } = new Face[2];
+        public Face GetFace(int index) => Faces[index];
     }
 
     public class FaceArray : List<Face> { public int Size => Count; public bool IsEmpty => Count == 0; public Face get_Item(int i) => this[i]; }

@@ -4,7 +4,7 @@ using System.Collections;
 namespace Autodesk.Revit.DB
 {
     public enum PathType { Relative, Absolute, Server }
-    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, LocallyUnloaded, InClosedWorkset, NotLoaded, Imported, Internal }
+    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, UnloadedLocally, NeedsUpgrade, InClosedWorkset, NotLoaded, Imported, Internal }
     public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, KeynoteTable, AssemblyCodeTable, RevitLink, PointCloud, Image, ElementsTopology }
     public enum AttachmentType { Attachment, Overlay }
     public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
@@ -28,6 +28,10 @@ namespace Autodesk.Revit.DB
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
+        public static Guid CloudRegionUS { get; } = new Guid("00000000-0000-0000-0000-0000000000a1");
+        public static Guid CloudRegionEMEA { get; } = new Guid("00000000-0000-0000-0000-0000000000a2");
+        public static ModelPath ConvertCloudGUIDsToCloudPath(Guid region, Guid project, Guid model) => new ModelPath("cloud://" + region + "/" + project + "/" + model);
+        public static ModelPath ConvertCloudGUIDsToCloudPath(string region, Guid project, Guid model) => new ModelPath("cloud://" + region + "/" + project + "/" + model);
         public static bool IsValidUserVisibleFullServerPath(string path) => path != null && path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
     }
 
@@ -57,6 +61,9 @@ namespace Autodesk.Revit.DB
         public void Unload(ISaveSharedCoordinatesCallback cb) { if (Reference != null) Reference.LinkedFileStatus = LinkedFileStatus.Unloaded; Document.Calls.Add("Link.Unload " + Name); }
         public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config) { Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink); return Load(); }
         public LinkLoadResult Reload() => Load();
+        public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
+            new Dictionary<ExternalResourceType, ExternalResourceReference> { { ExternalResourceType.BuiltInExternalResourceTypes.IFCLink, new ExternalResourceReference(Reference?.Path.ToString() ?? "") } };
+        public static LinkLoadResult CreateFromIFC(Document doc, string ifcPath, string revitCachePath, bool recreate, RevitLinkOptions options) => Create(doc, new ModelPath(ifcPath), options);
         public static LinkLoadResult Create(Document doc, ModelPath path, RevitLinkOptions options)
         {
             var t = new RevitLinkType { Name = System.IO.Path.GetFileName(path.Path), Category = Category.Of(BuiltInCategory.OST_RvtLinks), Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink) };
@@ -85,13 +92,10 @@ namespace Autodesk.Revit.DB
         public WorksetConfiguration WorksetConfiguration { get; set; }
     }
 
-    public class RevitLinkInstance : Element
+    public class RevitLinkInstance : Instance
     {
         public Document LinkDocument { get; set; }
         public Document GetLinkDocument() => LinkDocument;
-        public Transform Transform { get; set; } = Transform.Identity;
-        public Transform GetTotalTransform() => Transform;
-        public Transform GetTransform() => Transform;
         public static RevitLinkInstance Create(Document doc, ElementId typeId) => Create(doc, typeId, ImportPlacement.Origin);
         public static RevitLinkInstance Create(Document doc, ElementId typeId, ImportPlacement placement)
         { var i = new RevitLinkInstance { TypeId = typeId, Category = Category.Of(BuiltInCategory.OST_RvtLinks), Name = doc.GetElement(typeId)?.Name ?? "" }; doc.AddElement(i); return i; }
@@ -183,17 +187,16 @@ namespace Autodesk.Revit.DB
         public void Unload() { Document.Calls.Add("CADLink.Unload " + Name); }
     }
 
-    public class ImportInstance : Element
-    {
-        public bool IsLinked { get; set; }
-        public Transform Transform { get; set; } = Transform.Identity;
-        public Transform GetTotalTransform() => Transform;
-    }
+    public class ImportInstance : Instance { public bool IsLinked { get; set; } }
 
     public class PointCloudType : ElementType
     {
+        public static PointCloudType Create(Document doc, string engine, string path) { var t = new PointCloudType { Name = System.IO.Path.GetFileName(path), Reference = new ExternalFileReference(new ModelPath(path), ExternalFileReferenceType.PointCloud) }; doc.AddElement(t); return t; }
         public ExternalFileReference Reference { get; set; }
         public ExternalFileReference GetExternalFileReference() => Reference;
     }
-    public class PointCloudInstance : Element { }
+    public class PointCloudInstance : Instance
+    {
+        public static PointCloudInstance Create(Document doc, ElementId typeId, Transform t) { var i = new PointCloudInstance { TypeId = typeId, Transform = t, Category = Category.Of(BuiltInCategory.OST_PointClouds) }; doc.AddElement(i); return i; }
+    }
 }

@@ -58,7 +58,11 @@ namespace Autodesk.Revit.DB
     }
 
     public class Phase : Element { }
-    public class PhaseArray : List<Phase> { public int Size => Count; public bool IsEmpty => Count == 0; public Phase get_Item(int i) => this[i]; }
+    public class PhaseArray : List<Phase> { public int Size => Count; public bool IsEmpty => Count == 0; public Phase get_Item(int i) => this[i]; internal PhaseArray With(IEnumerable<Phase> items) { AddRange(items); return this; } }
+    public class ProjectLocationSet : List<ProjectLocation> { public int Size => Count; public bool IsEmpty => Count == 0; internal ProjectLocationSet With(IEnumerable<ProjectLocation> items) { AddRange(items); return this; } }
+    public class Opening : Element { public Element Host { get; set; } }
+    public class FootPrintRoof : RoofBase { }
+    public class ModelCurveArray : List<ModelCurve> { public int Size => Count; public bool IsEmpty => Count == 0; }
     public class DesignOption : Element { public bool IsPrimary { get; set; } public static ElementId GetActiveDesignOptionId(Document doc) => ElementId.InvalidElementId; }
 
     public class DirectShape : Element
@@ -82,16 +86,25 @@ namespace Autodesk.Revit.DB
     public class MEPSystem : Element { }
 
     public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); public ConnectorSet UnusedConnectors { get; } = new ConnectorSet(); }
-    public class ConnectorSet : List<Connector> { public int Size => Count; public bool IsEmpty => Count == 0; }
+    public class ConnectorSet : System.Collections.IEnumerable
+    {
+        private readonly List<Connector> _items = new List<Connector>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Connector c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
+        public bool Contains(Connector c) => _items.Contains(c);
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
     public class Connector
     {
         public XYZ Origin { get; set; } = XYZ.Zero;
-        public bool IsConnected => AllRefs.Count > 0;
+        public bool IsConnected => !AllRefs.IsEmpty;
         public ConnectorSet AllRefs { get; } = new ConnectorSet();
         public Element Owner { get; set; }
+        public Domain Domain { get; set; }
     }
 
-    public class ProjectLocation : Element
+    public class ProjectLocation : Instance
     {
         private ProjectPosition _pos = new ProjectPosition(0, 0, 0, 0);
         private readonly SiteLocation _site = new SiteLocation();

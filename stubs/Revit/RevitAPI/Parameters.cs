@@ -36,6 +36,8 @@ namespace Autodesk.Revit.DB
         public BuiltInParameter BuiltInParameter { get; }
         public bool VariesAcrossGroups { get; set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public ForgeTypeId GetParameterTypeId() => new ForgeTypeId(BuiltInParameter == BuiltInParameter.INVALID ? "" : "autodesk.revit.parameter:" + BuiltInParameter);
+        public void SetGroupTypeId(ForgeTypeId group) { ParameterGroup = group; }
     }
 
     public class ExternalDefinition : Definition
@@ -130,5 +132,7 @@ namespace Autodesk.Revit.DB
         public double Accuracy { get; set; } = 0.01;
         public bool UseDefault { get; set; } = true;
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        public ForgeTypeId SymbolTypeId { get; set; } = new ForgeTypeId();
+        public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;
     }
 }

@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB.Structure
         public double BarNominalDiameter { get; set; }
         public double BarModelDiameter { get; set; }
         public double StandardBendDiameter { get; set; }
+        public double StandardHookBendDiameter { get; set; }
+        public double StirrupTieBendDiameter { get; set; }
         public RebarDeformationType DeformationType { get; set; }
         public static RebarBarType Create(Document doc) { var t = new RebarBarType(); doc.AddElement(t); return t; }
     }

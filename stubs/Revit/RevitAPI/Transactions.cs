@@ -114,6 +114,7 @@ namespace Autodesk.Revit.DB
         public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _ids.Clear(); _ids.AddRange(ids); return this; }
         public FailureMessage SetFailingElement(ElementId id) { _ids.Clear(); _ids.Add(id); return this; }
         public ICollection<ElementId> GetFailingElementIds() => _ids.ToList();
+        public ICollection<ElementId> GetFailingElements() => _ids.ToList();
         public ICollection<ElementId> GetAdditionalElementIds() => new List<ElementId>();
         public bool HasResolutions() => false;
     }
@@ -139,6 +140,8 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.Select(m => new FailureMessageAccessor(m)).ToList();
         public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity s) => _messages.Where(m => m.Severity == s).Select(m => new FailureMessageAccessor(m)).ToList();
         public void DeleteWarning(FailureMessageAccessor m) { _messages.RemoveAll(x => x.Description == m.GetDescriptionText() && x.Severity == FailureSeverity.Warning); }
+        public List<ElementId> DeletedElements { get; } = new List<ElementId>();
+        public void DeleteElements(IList<ElementId> ids) { foreach (var i in ids) Document.Delete(i); DeletedElements.AddRange(ids); }
         public void DeleteAllWarnings() { _messages.RemoveAll(x => x.Severity == FailureSeverity.Warning); }
         public void ResolveFailure(FailureMessageAccessor m) { _messages.RemoveAll(x => x.Description == m.GetDescriptionText()); }
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);

@@ -53,12 +53,20 @@ namespace Autodesk.Revit.DB
         public void AddFilter(ElementId id) { if (!Filters.Contains(id)) Filters.Add(id); }
         public void RemoveFilter(ElementId id) => Filters.Remove(id);
         public bool IsFilterApplied(ElementId id) => Filters.Contains(id);
-        public void SetFilterVisibility(ElementId id, bool v) { }
+        public void SetFilterVisibility(ElementId id, bool v) { FilterVisible[id] = v; }
         public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
         public OverrideGraphicSettings GetFilterOverrides(ElementId id) => GetElementOverrides(id);
         public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)MemberwiseClone(); v.Id = ElementId.InvalidElementId; v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
         public IList<ElementId> GetDependentViewIds() => new List<ElementId>();
         public void ConvertToIndependent() { }
+        public bool AreGraphicsOverridesAllowed() => !IsTemplate || true;
+        public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType != ViewType.Schedule && ViewType != ViewType.DrawingSheet;
+        public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
+        internal readonly Dictionary<ElementId, bool> FilterVisible = new Dictionary<ElementId, bool>(), FilterEnabled = new Dictionary<ElementId, bool>();
+        public bool GetFilterVisibility(ElementId id) => !FilterVisible.TryGetValue(id, out var v) || v;
+        public bool GetIsFilterEnabled(ElementId id) => !FilterEnabled.TryGetValue(id, out var v) || v;
+        public void SetIsFilterEnabled(ElementId id, bool v) { FilterEnabled[id] = v; }
+        public SketchPlane SketchPlane { get; set; }
     }
 
     public enum ViewDuplicateOption { Duplicate, WithDetailing, AsDependent }
@@ -79,7 +87,11 @@ namespace Autodesk.Revit.DB
         public static ViewPlan Create(Document doc, ElementId typeId, ElementId levelId) { var v = new ViewPlan { TypeId = typeId, GenLevel = doc.GetElement(levelId) as Level, LevelId = levelId }; v.Name = v.GenLevel?.Name ?? "Plan"; doc.AddElement(v); return v; }
     }
 
-    public class ViewSection : View { }
+    public class ViewSection : View
+    {
+        public static ViewSection CreateSection(Document doc, ElementId typeId, BoundingBoxXYZ box) { var v = new ViewSection { ViewType = ViewType.Section, TypeId = typeId, CropBox = box, Name = "Section " + (doc.All.OfType<ViewSection>().Count() + 1) }; doc.AddElement(v); return v; }
+        public static View CreateCallout(Document doc, ElementId parentViewId, ElementId typeId, XYZ min, XYZ max) { var v = new ViewSection { ViewType = ViewType.Detail, TypeId = typeId, CropBox = new BoundingBoxXYZ { Min = min, Max = max }, Name = "Callout " + (doc.All.OfType<ViewSection>().Count() + 1) }; doc.AddElement(v); return v; }
+    }
 
     public class ViewDrafting : View
     {
@@ -102,7 +114,11 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetAllViewports() => Viewports.ToList();
         public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Viewports.Select(v => (Document.GetElement(v) as Viewport)?.ViewId).Where(v => v != null));
         public IList<ElementId> GetAllRevisionIds() => new List<ElementId>();
-        public ElementId GetCurrentRevision() => ElementId.InvalidElementId;
+        public ElementId GetCurrentRevision() => _revisions.LastOrDefault() ?? ElementId.InvalidElementId;
+        private List<ElementId> _revisions = new List<ElementId>();
+        public IList<ElementId> GetAdditionalRevisionIds() => _revisions.ToList();
+        public void SetAdditionalRevisionIds(ICollection<ElementId> ids) { _revisions = ids.ToList(); }
+        public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV(0, 0, 2.76, 1.95);
         public static ViewSheet Create(Document doc, ElementId titleBlockTypeId) { var s = new ViewSheet { Name = "Unnamed", Category = Category.Of(BuiltInCategory.OST_Sheets) }; doc.AddElement(s); return s; }
     }
 
@@ -183,6 +199,8 @@ namespace Autodesk.Revit.DB
         private int _next;
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
         public bool IsItemized { get; set; } = true;
+        public bool IsKeySchedule { get; set; }
+        public bool IsMaterialTakeoff { get; set; }
         public bool ShowHeaders { get; set; } = true;
         public bool ShowTitle { get; set; } = true;
         public bool ShowGrandTotal { get; set; }
@@ -235,6 +253,8 @@ namespace Autodesk.Revit.DB
         public TableSectionData GetSectionData(int i) => GetSectionData((SectionType)i);
     }
 
+    public enum CellType { Text, Parameter, Calculated, CombinedParameter, Graphic, Inherited }
+
     public class TableSectionData
     {
         public List<List<string>> Cells { get; } = new List<List<string>>();
@@ -244,6 +264,7 @@ namespace Autodesk.Revit.DB
         public int LastRowNumber => Cells.Count - 1;
         public int FirstColumnNumber => 0;
         public int LastColumnNumber => NumberOfColumns - 1;
+        public CellType GetCellType(int row, int col) => CellType.Text;
         public string GetCellText(int row, int col) => row < Cells.Count && col < Cells[row].Count ? Cells[row][col] : "";
         public void SetCellText(int row, int col, string text) { while (Cells.Count <= row) Cells.Add(new List<string>()); while (Cells[row].Count <= col) Cells[row].Add(""); Cells[row][col] = text; }
         public void InsertRow(int index) => Cells.Insert(Math.Min(index, Cells.Count), new List<string>());
@@ -279,6 +300,8 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) => S("cfp", id);
         public OverrideGraphicSettings SetCutBackgroundPatternColor(Color c) => S("cbc", c);
         public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) => S("cbp", id);
+        public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool v) => S("sfv", v);
+        public OverrideGraphicSettings SetCutForegroundPatternVisible(bool v) => S("cfv", v);
         public OverrideGraphicSettings SetSurfaceTransparency(int t) => S("tr", t);
         public OverrideGraphicSettings SetHalftone(bool h) => S("ht", h);
         public OverrideGraphicSettings SetProjectionLineWeight(int w) => S("plw", w);
@@ -329,11 +352,14 @@ namespace Autodesk.Revit.DB
     {
         public IList<CurveLoop> Boundaries { get; } = new List<CurveLoop>();
         public IList<CurveLoop> GetBoundaries() => Boundaries.ToList();
+        public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
+        public void SetLineStyleId(ElementId id) { LineStyleId = id; }
         public static FilledRegion Create(Document doc, ElementId typeId, ElementId viewId, IList<CurveLoop> loops)
         { var f = new FilledRegion { TypeId = typeId, OwnerViewId = viewId }; foreach (var l in loops) f.Boundaries.Add(l); doc.AddElement(f); return f; }
     }
 
     public class TextNoteType : ElementType { }
+    public class FormattedText { public FormattedText() : this("") { } public FormattedText(string text) { Text = text; } public string Text { get; set; } public string GetPlainText() => Text; public void SetPlainText(string t) { Text = t; } public bool Bold { get; private set; } public void SetBoldStatus(bool b) { Bold = b; } }
     public class TextNoteOptions
     {
         public TextNoteOptions() { }
@@ -345,7 +371,10 @@ namespace Autodesk.Revit.DB
 
     public class TextNote : Element
     {
-        public string Text { get; set; } = "";
+        public string Text { get => _text.Text; set => _text = new FormattedText(value); }
+        private FormattedText _text = new FormattedText("");
+        public FormattedText GetFormattedText() => _text;
+        public void SetFormattedText(FormattedText t) { _text = t; }
         public XYZ Coord { get; set; } = XYZ.Zero;
         public TextNoteType TextNoteType => Document.GetElement(TypeId) as TextNoteType;
         public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, ElementId typeId)
@@ -365,6 +394,9 @@ namespace Autodesk.Revit.DB
         public bool IsOrphaned => Tagged.All(t => !Document.Contains(t));
         public string TagText { get; set; } = "";
         public ICollection<ElementId> GetTaggedLocalElementIds() => Tagged.ToList();
+        public IList<Reference> GetTaggedReferences() => Tagged.Select(t => new Reference(t)).ToList();
+        public void AddReferences(IList<Reference> refs) { foreach (var r in refs) if (!Tagged.Contains(r.ElementId)) Tagged.Add(r.ElementId); }
+        public void RemoveReferences(IList<Reference> refs) { foreach (var r in refs) Tagged.Remove(r.ElementId); }
         public ISet<ElementId> GetTaggedElementIds() => new HashSet<ElementId>(Tagged);
         public ICollection<Element> GetTaggedLocalElements() => Tagged.Select(Document.GetElement).Where(e => e != null).ToList();
         public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ p)
@@ -378,6 +410,12 @@ namespace Autodesk.Revit.DB
     public class Dimension : Element
     {
         public double? Value { get; set; }
+        public string ValueOverride { get; set; } = "";
+        public string Prefix { get; set; } = "";
+        public string Suffix { get; set; } = "";
+        public string Above { get; set; } = "";
+        public string Below { get; set; } = "";
+        public View View => Document?.GetElement(OwnerViewId) as View;
         public string ValueString => Value?.ToString() ?? "";
         public ReferenceArray References { get; } = new ReferenceArray();
         public DimensionType DimensionType => Document.GetElement(TypeId) as DimensionType;
@@ -405,6 +443,8 @@ namespace Autodesk.Revit.DB
         public int HeightInPixels { get; set; }
         public static ImageType Create(Document doc, ImageTypeOptions o) { var t = new ImageType { Path = o.Path, Name = System.IO.Path.GetFileName(o.Path) }; doc.AddElement(t); return t; }
         public void ReloadFrom(ImageTypeOptions o) { Path = o.Path; }
+        public bool CanReload() => System.IO.File.Exists(Path);
+        public void Reload() { Document.Calls.Add("ImageType.Reload " + Path); }
     }
 
     public class ImagePlacementOptions

@@ -19,8 +19,7 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogBoxShowing += value; remove => UIApplication.DialogBoxShowing -= value; }
-        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
-        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing { add => UIApplication.ApplicationClosing += value; remove => UIApplication.ApplicationClosing -= value; }
 
         public void CreateRibbonTab(string name)
         {

@@ -65,12 +65,15 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
         public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
         public void RaiseViewActivated(ViewActivatedEventArgs e) => ViewActivated?.Invoke(this, e);
         public void RaiseDialogBoxShowing(DialogBoxShowingEventArgs e) => DialogBoxShowing?.Invoke(this, e);
         public void PostCommand(RevitCommandId id) => PostedCommands.Add(id);
         public bool CanPostCommand(RevitCommandId id) => true;
         public UIDocument OpenAndActivateDocument(string path) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path));
+        public UIDocument OpenAndActivateDocument(ModelPath path, OpenOptions options, bool detachAndPrompt) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path, options));
         public DockablePane GetDockablePane(DockablePaneId id) => Panes.TryGetValue(id.Guid, out var p) ? p : throw new Exceptions.InvalidOperationException("The dockable pane is not registered.");
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIControlledApplication.Register(Panes, id, title, provider);
     }
