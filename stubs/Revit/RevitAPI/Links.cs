@@ -28,9 +28,8 @@ namespace Autodesk.Revit.DB
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
-        public static Guid CloudRegionUS { get; } = new Guid("00000000-0000-0000-0000-0000000000a1");
-        public static Guid CloudRegionEMEA { get; } = new Guid("00000000-0000-0000-0000-0000000000a2");
-        public static ModelPath ConvertCloudGUIDsToCloudPath(Guid region, Guid project, Guid model) => new ModelPath("cloud://" + region + "/" + project + "/" + model);
+        public const string CloudRegionUS = "US";
+        public const string CloudRegionEMEA = "EMEA";
         public static ModelPath ConvertCloudGUIDsToCloudPath(string region, Guid project, Guid model) => new ModelPath("cloud://" + region + "/" + project + "/" + model);
         public static bool IsValidUserVisibleFullServerPath(string path) => path != null && path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
     }

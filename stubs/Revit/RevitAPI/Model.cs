@@ -221,6 +221,18 @@ namespace Autodesk.Revit.DB
             doc.AddElement(c); Move(c, v);
             return new List<ElementId> { c.Id };
         }
+        public static IList<ElementId> MirrorElements(Document doc, ICollection<ElementId> ids, Plane plane, bool mirrorCopies)
+        {
+            XYZ M(XYZ p) => p - plane.Normal * (2 * plane.Normal.DotProduct(p - plane.Origin));
+            var targets = mirrorCopies ? CopyElements(doc, ids, XYZ.Zero).ToList() : ids.ToList();
+            foreach (var e in targets.Select(doc.GetElement))
+            {
+                if (e.Location is LocationPoint lp) lp.Point = M(lp.Point);
+                else if (e.Location is LocationCurve lc) lc.Curve = Line.CreateBound(M(lc.Curve.GetEndPoint(0)), M(lc.Curve.GetEndPoint(1)));
+                if (e is FamilyInstance fi) fi.Mirrored = !fi.Mirrored;
+            }
+            return mirrorCopies ? targets : new List<ElementId>();
+        }
         public static ICollection<ElementId> CopyElements(Document doc, ICollection<ElementId> ids, XYZ v) => ids.SelectMany(i => CopyElement(doc, i, v)).ToList();
     }
 }

@@ -244,7 +244,8 @@ namespace Autodesk.Revit.DB
     public enum ExportColorMode { IndexColors, TrueColor, TrueColorPerView }
     public enum SolidGeometry { Polymesh, ACIS }
 
-    public class DefaultOpenFromCloudCallback { }
+    public interface IOpenFromCloudCallback { }
+    public class DefaultOpenFromCloudCallback : IOpenFromCloudCallback { }
 
     public abstract class FilterRule { public virtual ElementId GetRuleParameter() => ElementId.InvalidElementId; }
 

@@ -59,6 +59,7 @@ namespace Autodesk.Revit.DB
         public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)MemberwiseClone(); v.Id = ElementId.InvalidElementId; v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
         public IList<ElementId> GetDependentViewIds() => new List<ElementId>();
         public void ConvertToIndependent() { }
+        public bool IsValidViewTemplate(ElementId templateId) => Document.GetElement(templateId) is View t && t.IsTemplate && t.ViewType == ViewType;
         public bool AreGraphicsOverridesAllowed() => !IsTemplate || true;
         public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType != ViewType.Schedule && ViewType != ViewType.DrawingSheet;
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
@@ -267,6 +268,8 @@ namespace Autodesk.Revit.DB
         public CellType GetCellType(int row, int col) => CellType.Text;
         public string GetCellText(int row, int col) => row < Cells.Count && col < Cells[row].Count ? Cells[row][col] : "";
         public void SetCellText(int row, int col, string text) { while (Cells.Count <= row) Cells.Add(new List<string>()); while (Cells[row].Count <= col) Cells[row].Add(""); Cells[row][col] = text; }
+        public void InsertColumn(int index) { foreach (var r in Cells) r.Insert(Math.Min(index, r.Count), ""); }
+        public void RemoveColumn(int index) { foreach (var r in Cells) if (index < r.Count) r.RemoveAt(index); }
         public void InsertRow(int index) => Cells.Insert(Math.Min(index, Cells.Count), new List<string>());
         public void RemoveRow(int index) => Cells.RemoveAt(index);
         public double GetColumnWidth(int col) => 0.1;

@@ -9,7 +9,8 @@ namespace Autodesk.Revit.UI
     {
         public UIControlledApplication(ApplicationServices.Application app) { ControlledApplication = new ApplicationServices.ControlledApplication(app); UIApplication = new UIApplication(app); }
         public ApplicationServices.ControlledApplication ControlledApplication { get; }
-        internal UIApplication UIApplication { get; }
+        // The session behind the start-up object, through which a caller raises the UI events.
+        public UIApplication UIApplication { get; }
         public List<string> Tabs { get; } = new List<string>();
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
         public Dictionary<Guid, DockablePane> DockablePanes => UIApplication.Panes;

@@ -105,7 +105,7 @@ namespace Autodesk.Revit.UI
         public void Close() { }
     }
 
-    public enum PostableCommand { FamilyTypes, ProjectParameters, PurgeUnused }
+    public enum PostableCommand { FamilyTypes, Filters, ProjectParameters, PurgeUnused }
 
     public class RevitCommandId
     {
