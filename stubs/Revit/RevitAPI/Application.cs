@@ -5,8 +5,6 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public enum LanguageType { Unknown = -1, English_USA, German, Spanish, French, Italian, Dutch, Chinese_Simplified, Chinese_Traditional, Japanese, Korean, Russian, Czech, Polish, Hungarian, Brazilian_Portuguese, English_GB }
-    public enum ProductType { Unknown, Revit, MEP, Architecture, Structure, LT }
 
     public class Application
     {
@@ -15,8 +13,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionBuild { get; set; } = "";
         public string SubVersionNumber { get; set; } = "2025.0";
         public string Username { get; set; } = Environment.UserName;
-        public LanguageType Language { get; set; } = LanguageType.English_USA;
-        public ProductType Product { get; set; } = ProductType.Revit;
         public string SharedParametersFilename { get; set; } = "";
         public string CurrentUsersDataFolderPath { get; set; } = System.IO.Path.GetTempPath();
         public string AllUsersAddinsLocation { get; set; } = System.IO.Path.GetTempPath();
@@ -26,13 +22,10 @@ namespace Autodesk.Revit.ApplicationServices
         public Creation.Application Create => new Creation.Application();
 
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
         public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
-        public event EventHandler<DocumentSavingEventArgs> DocumentSaving;
-        public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
 
         public void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc));
@@ -41,9 +34,6 @@ namespace Autodesk.Revit.ApplicationServices
         public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
 
         public Document Add(Document doc) { doc.Application = this; Documents.Insert(doc); return doc; }
-        public Document NewProjectDocument(string template) { Calls.Add("NewProjectDocument " + template); return Add(new Document()); }
-        public Document NewProjectDocument(UnitSystem units) => NewProjectDocument(units.ToString());
-        public Document NewFamilyDocument(string template) { Calls.Add("NewFamilyDocument " + template); return Add(new Document { IsFamilyDocument = true }); }
         public Document OpenDocumentFile(string path)
         {
             Calls.Add("OpenDocumentFile " + path);
@@ -77,14 +67,11 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber => _app.VersionNumber;
         public string VersionName => _app.VersionName;
         public string VersionBuild => _app.VersionBuild;
-        public LanguageType Language => _app.Language;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => _app.DocumentOpened += value; remove => _app.DocumentOpened -= value; }
-        public event EventHandler<DocumentCreatedEventArgs> DocumentCreated { add => _app.DocumentCreated += value; remove => _app.DocumentCreated -= value; }
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add => _app.DocumentClosing += value; remove => _app.DocumentClosing -= value; }
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed { add => _app.DocumentClosed += value; remove => _app.DocumentClosed -= value; }
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add => _app.DocumentChanged += value; remove => _app.DocumentChanged -= value; }
         public event EventHandler<DocumentSavedEventArgs> DocumentSaved { add => _app.DocumentSaved += value; remove => _app.DocumentSaved -= value; }
-        public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing { add => _app.FailuresProcessing += value; remove => _app.FailuresProcessing -= value; }
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized { add => _app.ApplicationInitialized += value; remove => _app.ApplicationInitialized -= value; }
     }
 }
@@ -92,15 +79,9 @@ namespace Autodesk.Revit.ApplicationServices
 namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode { Automatic, Manual, ReadOnly }
-    public enum RegenerationOption { Automatic, Manual }
-    public enum JournalingMode { UsingCommandData, NoCommandData }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { Mode = mode; } public TransactionMode Mode { get; } }
-    [AttributeUsage(AttributeTargets.Class)]
-    public class RegenerationAttribute : Attribute { public RegenerationAttribute(RegenerationOption option) { Option = option; } public RegenerationOption Option { get; } }
-    [AttributeUsage(AttributeTargets.Class)]
-    public class JournalingAttribute : Attribute { public JournalingAttribute(JournalingMode mode) { Mode = mode; } public JournalingMode Mode { get; } }
 }
 
 namespace Autodesk.Revit.Exceptions
@@ -108,10 +89,7 @@ namespace Autodesk.Revit.Exceptions
     public class ApplicationException : System.Exception { public ApplicationException() { } public ApplicationException(string m) : base(m) { } public ApplicationException(string m, System.Exception inner) : base(m, inner) { } }
     public class ArgumentException : ApplicationException { public ArgumentException() { } public ArgumentException(string m) : base(m) { } }
     public class ArgumentNullException : ArgumentException { public ArgumentNullException() { } public ArgumentNullException(string m) : base(m) { } }
-    public class ArgumentOutOfRangeException : ArgumentException { public ArgumentOutOfRangeException() { } public ArgumentOutOfRangeException(string m) : base(m) { } }
     public class InvalidOperationException : ApplicationException { public InvalidOperationException() { } public InvalidOperationException(string m) : base(m) { } }
-    public class ModificationOutsideTransactionException : InvalidOperationException { public ModificationOutsideTransactionException() { } public ModificationOutsideTransactionException(string m) : base(m) { } }
-    public class InvalidObjectException : InvalidOperationException { public InvalidObjectException() { } public InvalidObjectException(string m) : base(m) { } }
     public class OperationCanceledException : ApplicationException { public OperationCanceledException() { } public OperationCanceledException(string m) : base(m) { } }
     public class InternalException : ApplicationException { public InternalException() { } public InternalException(string m) : base(m) { } }
 }

@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB.Architecture
         public double UnboundedHeight { get; set; }
         public double Volume { get; set; }
         public double Perimeter { get; set; }
-        public bool IsPointInRoom(XYZ p) { var b = BoundingBox; return b != null && new Outline(b.Min, b.Max).Contains(p, 0); }
     }
 
     public class RoomTag : IndependentTag

@@ -23,9 +23,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = new HashSet<ElementId>(ids); return Where(e => !set.Contains(e.Id)); }
-        public FilteredElementCollector UnionWith(FilteredElementCollector other) { var a = _src; _src = a.Union(other._src); return this; }
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other) { var a = _src; _src = a.Intersect(other._src); return this; }
         public IList<Element> ToElements() => _src.ToList();
         public ICollection<ElementId> ToElementIds() => _src.Select(e => e.Id).ToList();
         public Element FirstElement() => _src.FirstOrDefault();
@@ -48,14 +45,6 @@ namespace Autodesk.Revit.DB
     public abstract class ElementQuickFilter : ElementFilter { }
     public abstract class ElementSlowFilter : ElementFilter { }
 
-    public class ElementClassFilter : ElementQuickFilter
-    {
-        private readonly Type _t;
-        public ElementClassFilter(Type t) { _t = t; }
-        public ElementClassFilter(Type t, bool inverted) { _t = t; Inverted = inverted; }
-        protected override bool Test(Element e) => _t.IsInstanceOfType(e);
-    }
-
     public class ElementCategoryFilter : ElementQuickFilter
     {
         private readonly ElementId _id;
@@ -75,62 +64,11 @@ namespace Autodesk.Revit.DB
         protected override bool Test(Element e) => e.Category != null && _ids.Contains(e.Category.Id);
     }
 
-    public class ElementMulticlassFilter : ElementQuickFilter
-    {
-        private readonly IList<Type> _types;
-        public ElementMulticlassFilter(IList<Type> types) { _types = types; }
-        protected override bool Test(Element e) => _types.Any(t => t.IsInstanceOfType(e));
-    }
-
-    public class ElementIsElementTypeFilter : ElementQuickFilter
-    {
-        public ElementIsElementTypeFilter() { }
-        public ElementIsElementTypeFilter(bool inverted) { Inverted = inverted; }
-        protected override bool Test(Element e) => e is ElementType;
-    }
-
-    public class ElementLevelFilter : ElementQuickFilter
-    {
-        private readonly ElementId _id;
-        public ElementLevelFilter(ElementId levelId) { _id = levelId; }
-        public ElementLevelFilter(ElementId levelId, bool inverted) { _id = levelId; Inverted = inverted; }
-        protected override bool Test(Element e) => e.LevelId == _id;
-    }
-
-    public class ElementOwnerViewFilter : ElementQuickFilter
-    {
-        private readonly ElementId _id;
-        public ElementOwnerViewFilter(ElementId viewId) { _id = viewId; }
-        protected override bool Test(Element e) => e.OwnerViewId == _id;
-    }
-
-    public class ExclusionFilter : ElementQuickFilter
-    {
-        private readonly HashSet<ElementId> _ids;
-        public ExclusionFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
-        protected override bool Test(Element e) => !_ids.Contains(e.Id);
-    }
-
-    public class FamilySymbolFilter : ElementQuickFilter
-    {
-        private readonly ElementId _family;
-        public FamilySymbolFilter(ElementId familyId) { _family = familyId; }
-        protected override bool Test(Element e) => e is FamilySymbol s && s.Family?.Id == _family;
-    }
-
     public class FamilyInstanceFilter : ElementQuickFilter
     {
         private readonly ElementId _symbol;
         public FamilyInstanceFilter(Document doc, ElementId symbolId) { _symbol = symbolId; }
         protected override bool Test(Element e) => e is FamilyInstance && e.GetTypeId() == _symbol;
-    }
-
-    public class ElementWorksetFilter : ElementQuickFilter
-    {
-        private readonly WorksetId _id;
-        public ElementWorksetFilter(WorksetId id) { _id = id; }
-        public ElementWorksetFilter(WorksetId id, bool inverted) { _id = id; Inverted = inverted; }
-        protected override bool Test(Element e) => e.WorksetId == _id;
     }
 
     public class BoundingBoxIntersectsFilter : ElementQuickFilter
@@ -140,22 +78,6 @@ namespace Autodesk.Revit.DB
         public BoundingBoxIntersectsFilter(Outline o, double tol) { _o = o; _tol = tol; }
         public BoundingBoxIntersectsFilter(Outline o, bool inverted) { _o = o; Inverted = inverted; }
         protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && _o.Intersects(new Outline(b.Min, b.Max), _tol); }
-    }
-
-    public class BoundingBoxIsInsideFilter : ElementQuickFilter
-    {
-        private readonly Outline _o; private readonly double _tol;
-        public BoundingBoxIsInsideFilter(Outline o) : this(o, 0) { }
-        public BoundingBoxIsInsideFilter(Outline o, double tol) { _o = o; _tol = tol; }
-        protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && _o.Contains(b.Min, _tol) && _o.Contains(b.Max, _tol); }
-    }
-
-    public class BoundingBoxContainsPointFilter : ElementQuickFilter
-    {
-        private readonly XYZ _p; private readonly double _tol;
-        public BoundingBoxContainsPointFilter(XYZ p) : this(p, 0) { }
-        public BoundingBoxContainsPointFilter(XYZ p, double tol) { _p = p; _tol = tol; }
-        protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && new Outline(b.Min, b.Max).Contains(_p, _tol); }
     }
 
     public class ElementIntersectsElementFilter : ElementSlowFilter

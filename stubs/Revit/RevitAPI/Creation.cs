@@ -5,11 +5,9 @@ namespace Autodesk.Revit.Creation
 {
     public class Application
     {
-        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet cats) => new InstanceBinding(cats);
         public TypeBinding NewTypeBinding(CategorySet cats) => new TypeBinding(cats);
-        public ElementSet NewElementSet() => new ElementSet();
     }
 
     public partial class Document
@@ -30,10 +28,8 @@ namespace Autodesk.Revit.Creation
             _doc.AddElement(fi); return fi;
         }
         public DetailCurve NewDetailCurve(View view, Curve c) { var d = new DetailLine { GeometryCurve = c, OwnerViewId = view.Id, Category = Category.Of(BuiltInCategory.OST_Lines) }; _doc.AddElement(d); return d; }
-        public ModelCurve NewModelCurve(Curve c, SketchPlane plane) { var m = new ModelCurve { GeometryCurve = c, Category = Category.Of(BuiltInCategory.OST_Lines) }; _doc.AddElement(m); return m; }
         public Dimension NewDimension(View view, Line line, ReferenceArray refs) { var d = new Dimension { OwnerViewId = view.Id, Curve = line }; d.References.AddRange(refs); _doc.AddElement(d); return d; }
         public Dimension NewDimension(View view, Line line, ReferenceArray refs, DimensionType type) { var d = NewDimension(view, line, refs); d.TypeId = type.Id; return d; }
-        public ReferencePlane NewReferencePlane(XYZ bubble, XYZ free, XYZ cut, View view) { var r = new ReferencePlane { BubbleEnd = bubble, FreeEnd = free, Normal = (free - bubble).CrossProduct(cut).Normalize() }; _doc.AddElement(r); return r; }
         public DB.Architecture.Room NewRoom(Level level, UV point) { var r = new DB.Architecture.Room { LevelId = level.Id, Category = Category.Of(BuiltInCategory.OST_Rooms) }; _doc.AddElement(r); return r; }
         public DB.Architecture.RoomTag NewRoomTag(LinkElementId room, UV point, ElementId viewId) { var t = new DB.Architecture.RoomTag { OwnerViewId = viewId, Room = _doc.GetElement(room.HostElementId) as DB.Architecture.Room }; t.Tagged.Add(room.HostElementId); _doc.AddElement(t); return t; }
     }
@@ -49,11 +45,6 @@ namespace Autodesk.Revit.Creation
         public DB.Mechanical.MechanicalSystem NewMechanicalSystem(Connector baseConnector, ConnectorSet connectors, DuctSystemType t) { var s = new DB.Mechanical.MechanicalSystem { SystemType = t }; _doc.AddElement(s); return s; }
     }
 
-    public class FamilyItemFactory : Document
-    {
-        public FamilyItemFactory(DB.Document doc) : base(doc) { }
-        public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane plane, double end) { var e = new Extrusion { IsSolid = isSolid }; _doc.AddElement(e); return e; }
-    }
 }
 
 namespace Autodesk.Revit.DB
@@ -70,10 +61,8 @@ namespace Autodesk.Revit.DB
     public class SketchPlane : Element
     {
         public Plane Plane { get; set; }
-        public Plane GetPlane() => Plane;
         public static SketchPlane Create(Document doc, Plane plane) { var s = new SketchPlane { Plane = plane }; doc.AddElement(s); return s; }
     }
 
     public class CurveArray : List<Curve> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(Curve c) => Add(c); public Curve get_Item(int i) => this[i]; }
-    public class CurveArrArray : List<CurveArray> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(CurveArray c) => Add(c); public CurveArray get_Item(int i) => this[i]; }
 }

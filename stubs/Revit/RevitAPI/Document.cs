@@ -25,14 +25,11 @@ namespace Autodesk.Revit.DB
         public Family OwnerFamily { get; set; }
         public FamilyManager FamilyManager { get; } = new FamilyManager();
         public Creation.Document Create => new Creation.Document(this);
-        public Creation.FamilyItemFactory FamilyCreate => new Creation.FamilyItemFactory(this);
         public DisplayUnit DisplayUnitSystem { get; set; } = DisplayUnit.METRIC;
         public List<string> Calls { get; } = new List<string>();
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
-        public SiteLocation SiteLocation => ActiveProjectLocation.GetSiteLocation();
 
         internal readonly List<FailureMessage> _pendingFailures = new List<FailureMessage>();
-        public FailureMessageKey PostFailure(FailureMessage message) { _pendingFailures.Add(message); return new FailureMessageKey(); }
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         public List<FailureMessage> Warnings { get; } = new List<FailureMessage>();
         internal IEnumerable<Element> All => _elements.Values;
@@ -86,7 +83,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
         public bool LoadFamily(string path) => LoadFamily(path, out _);
-        public Document EditFamily(Family family) { Calls.Add("EditFamily " + family?.Name); return new Document { IsFamilyDocument = true, Title = family?.Name ?? "", OwnerFamily = family, Application = Application }; }
         public Family LoadFamily(Document target) { Calls.Add("LoadFamily into " + target?.Title); return OwnerFamily; }
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public PhaseArray Phases => new PhaseArray().With(All.OfType<Phase>());
@@ -95,9 +91,7 @@ namespace Autodesk.Revit.DB
         private PrintManager _print;
         private Units _units = new Units(UnitSystem.Metric);
         public Units GetUnits() => _units;
-        public void SetUnits(Units u) { _units = u; }
         public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => _defaults.TryGetValue(g, out var id) ? id : ElementId.InvalidElementId;
-        public void SetDefaultElementTypeId(ElementTypeGroup g, ElementId id) { _defaults[g] = id; }
         private readonly Dictionary<ElementTypeGroup, ElementId> _defaults = new Dictionary<ElementTypeGroup, ElementId>();
         public void SynchronizeWithCentral(TransactWithCentralOptions t, SynchronizeWithCentralOptions s) { Calls.Add("SynchronizeWithCentral " + s?.Comment); IsModified = false; }
         // Exports can't render here: each records the call and writes a small text file where the real one would land.
@@ -119,12 +113,10 @@ namespace Autodesk.Revit.DB
         public WorksetTable GetWorksetTable() => _worksets;
         private readonly WorksetTable _worksets = new WorksetTable();
         public ModelPath GetWorksharingCentralModelPath() => new ModelPath(PathName);
-        public bool IsBackgroundCalculationInProgress() => false;
         public void Dispose() { }
         public override string ToString() => Title;
     }
 
-    public class FailureMessageKey { }
     public enum DisplayUnit { IMPERIAL, METRIC }
 
     public class Settings
@@ -138,8 +130,5 @@ namespace Autodesk.Revit.DB
         public bool OverwriteExistingFile { get; set; }
         public bool Compact { get; set; }
         public int MaximumBackups { get; set; }
-        public WorksharingSaveAsOptions WorksharingOptions { get; private set; }
-        public void SetWorksharingOptions(WorksharingSaveAsOptions options) { WorksharingOptions = options; }
     }
-    public class WorksharingSaveAsOptions { public bool SaveAsCentral { get; set; } }
 }

@@ -56,7 +56,6 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference GetExternalFileReference() => ExternalReference;
         public Dictionary<Reference, GeometryObject> ReferencedGeometry { get; } = new Dictionary<Reference, GeometryObject>();
         public GeometryObject GetGeometryObjectFromReference(Reference r) => ReferencedGeometry.TryGetValue(r, out var g) ? g : null;
-        public IList<Parameter> GetOrderedParameters() => _params.ToList();
         public virtual ElementId GetTypeId() => TypeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { var old = TypeId; TypeId = typeId; Document?.Log(() => TypeId = old); return typeId; }
         public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
@@ -65,7 +64,6 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition def) => _params.FirstOrDefault(p => p.Definition == def || (def != null && p.Definition.Name == def.Name));
         public Parameter get_Parameter(ForgeTypeId id) => _params.FirstOrDefault(p => p.Definition.GetDataType() == id || p.Definition.Name == id?.TypeId);
-        public Parameter GetParameter(ForgeTypeId id) => get_Parameter(id);
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement get_Geometry(Options options) => Geometry;
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => MaterialIds.ToList();
@@ -76,9 +74,6 @@ namespace Autodesk.Revit.DB
         internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) { _entities[entity.Schema.GUID] = entity; }
-        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
-        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
-        public bool CanBeHidden(View view) => true;
         public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);
         public void Dispose() { }
 
@@ -126,7 +121,6 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         public Color LineColor { get; set; } = new Color(0, 0, 0);
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
-        public int? GetLineWeight(GraphicsStyleType type) => 1;
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public bool get_AllowsVisibilityControl(View view) => true;
 
@@ -167,7 +161,6 @@ namespace Autodesk.Revit.DB
         public Category get_Item(BuiltInCategory bic) => Category.Of(bic);
         public Category get_Item(string name) => All.FirstOrDefault(c => c.Name == name);
         public bool Contains(string name) => get_Item(name) != null;
-        public Category NewSubcategory(Category parent, string name) { var c = new Category { Name = name, Parent = parent, Id = new ElementId(-3000000L - parent.SubCategories.Size) }; parent.SubCategories.Insert(name, c); return c; }
         public IEnumerator<Category> GetEnumerator() => All.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -179,7 +172,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
         public bool Contains(Category c) => _items.Contains(c);
-        public bool Erase(Category c) => _items.Remove(c);
         public void Clear() => _items.Clear();
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -192,19 +184,8 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
         public bool Contains(Element e) => _items.Contains(e);
-        public bool Erase(Element e) => _items.Remove(e);
         public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public ElementSetIterator ForwardIterator() => new ElementSetIterator(_items);
-    }
-
-    public class ElementSetIterator : IEnumerator
-    {
-        private readonly List<Element> _items; private int _i = -1;
-        internal ElementSetIterator(List<Element> items) { _items = items; }
-        public object Current => _items[_i];
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() => _i = -1;
     }
 
     public class Level : Element

@@ -56,14 +56,12 @@ namespace Autodesk.Revit.DB
         public string NonplotSuffix { get; set; } = "NPLT";
         public bool PreserveCoincidentLines { get; set; }
         public ExportUnit TargetUnit { get; set; }
-        public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.GetDWGExportOptions();
-        public static IList<string> GetPredefinedSetupNames(Document doc) => doc.All.OfType<ExportDWGSettings>().Select(s => s.Name).ToList();
+        public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.Options;
     }
 
     public class ExportDWGSettings : Element
     {
         public DWGExportOptions Options { get; set; } = new DWGExportOptions();
-        public DWGExportOptions GetDWGExportOptions() => Options;
     }
 
     public enum PaperPlacementType { Center, LowerLeft }
@@ -121,11 +119,8 @@ namespace Autodesk.Revit.DB
         public bool CombinedFile { get; set; }
         public string PrinterName { get; private set; } = "";
         public ViewSheetSetting ViewSheetSetting { get; } = new ViewSheetSetting();
-        public PrintSetup PrintSetup { get; } = new PrintSetup();
         public void SelectNewPrintDriver(string name) { PrinterName = name; _doc.Calls.Add("Print.Driver " + name); }
         public void Apply() { _doc.Calls.Add("Print.Apply"); }
-        public bool SubmitPrint() { _doc.Calls.Add("Print.Submit " + PrintToFileName); return true; }
-        public bool SubmitPrint(View view) { _doc.Calls.Add("Print.Submit " + view?.Name); return true; }
     }
 
     public class ViewSheetSetting
@@ -138,9 +133,4 @@ namespace Autodesk.Revit.DB
         public bool Rename(string name) { if (CurrentViewSheetSet != null) CurrentViewSheetSet.Name = name; return true; }
     }
 
-    public class PrintSetup
-    {
-        public bool SaveAs(string name) => true;
-        public bool Delete() => true;
-    }
 }

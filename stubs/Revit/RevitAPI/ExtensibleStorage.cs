@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string FieldName { get; }
         public Type ValueType { get; }
         public Type KeyType { get; }
-        public ForgeTypeId GetSpecTypeId() => new ForgeTypeId();
     }
 
     public class FieldBuilder
@@ -18,7 +17,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal readonly string Name; internal readonly Type Type;
         internal FieldBuilder(string name, Type t) { Name = name; Type = t; }
         public FieldBuilder SetDocumentation(string doc) => this;
-        public FieldBuilder SetSpec(ForgeTypeId spec) => this;
     }
 
     public class SchemaBuilder
@@ -32,8 +30,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetWriteAccessLevel(AccessLevel a) { _write = a; return this; }
         public SchemaBuilder SetDocumentation(string d) => this;
         public FieldBuilder AddSimpleField(string name, Type t) { var f = new FieldBuilder(name, t); _fields.Add(f); return f; }
-        public FieldBuilder AddArrayField(string name, Type t) { var f = new FieldBuilder(name, typeof(IList<>).MakeGenericType(t)); _fields.Add(f); return f; }
-        public FieldBuilder AddMapField(string name, Type k, Type v) { var f = new FieldBuilder(name, typeof(IDictionary<,>).MakeGenericType(k, v)); _fields.Add(f); return f; }
         public Schema Finish()
         {
             var s = new Schema(_guid, _name, _vendor) { ReadAccessLevel = _read, WriteAccessLevel = _write };
@@ -56,11 +52,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValidObject => true;
         public Field GetField(string name) => Fields.FirstOrDefault(f => f.FieldName == name);
         public IList<Field> ListFields() => Fields.ToList();
-        public bool ReadAccessGranted() => true;
-        public bool WriteAccessGranted() => true;
         public static Schema Lookup(Guid g) { lock (All) return All.TryGetValue(g, out var s) ? s : null; }
         public static IList<Schema> ListSchemas() { lock (All) return All.Values.ToList(); }
-        public static void EraseSchemaAndAllEntities(Schema s, bool overrideWriteAccess) { lock (All) All.Remove(s.GUID); }
     }
 
     public class Entity

@@ -39,7 +39,6 @@ namespace Autodesk.Revit.DB
         public Structure.StructuralType StructuralType { get; set; }
         public ICollection<ElementId> GetSubComponentIds() => Document.All.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
         public IList<Reference> GetReferences(FamilyInstanceReferenceType t) => new List<Reference>();
-        public Reference GetReferenceByName(string name) => null;
     }
 
     public class MEPModel { public ConnectorManager ConnectorManager { get; set; } = new ConnectorManager(); }

@@ -16,17 +16,13 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ p) => (this - p).GetLength();
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? this : this / l; }
         public XYZ Add(XYZ p) => this + p;
-        public XYZ Subtract(XYZ p) => this - p;
         public XYZ Multiply(double d) => this * d;
         public XYZ Divide(double d) => this / d;
-        public XYZ Negate() => -this;
         public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
         public XYZ CrossProduct(XYZ p) => new XYZ(Y * p.Z - Z * p.Y, Z * p.X - X * p.Z, X * p.Y - Y * p.X);
-        public double AngleTo(XYZ p) { var d = GetLength() * p.GetLength(); return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(p) / d))); }
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tol) => DistanceTo(p) <= tol;
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
@@ -131,7 +127,6 @@ namespace Autodesk.Revit.DB
         public virtual XYZ Evaluate(double parameter, bool normalized) { var a = GetEndPoint(0); var b = GetEndPoint(1); return a + (b - a) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12)); }
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
         public abstract Curve CreateTransformed(Transform t);
-        public virtual Curve CreateReversed() => this;
         public Curve Clone() => (Curve)MemberwiseClone();
         public virtual XYZ Project(XYZ p) => GetEndPoint(0);
     }
@@ -141,12 +136,10 @@ namespace Autodesk.Revit.DB
         private readonly XYZ _a, _b;
         protected Line(XYZ a, XYZ b) { _a = a; _b = b; }
         public static Line CreateBound(XYZ a, XYZ b) => new Line(a, b);
-        public static Line CreateUnbound(XYZ origin, XYZ dir) => new Line(origin, origin + dir) { IsBound = false };
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;
         public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(_a), t.OfPoint(_b));
-        public override Curve CreateReversed() => new Line(_b, _a);
     }
 
     public class Plane : GeometryObject
@@ -161,8 +154,6 @@ namespace Autodesk.Revit.DB
             var x = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(n).Normalize() : n.CrossProduct(XYZ.BasisX).CrossProduct(n).Normalize();
             return new Plane { Normal = n, Origin = origin, XVec = x, YVec = n.CrossProduct(x) };
         }
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ x, XYZ y) => new Plane { Origin = origin, XVec = x, YVec = y, Normal = x.CrossProduct(y).Normalize() };
-        public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c) => CreateByNormalAndOrigin((b - a).CrossProduct(c - a), a);
     }
 
     public class CurveLoop : IEnumerable<Curve>
@@ -171,9 +162,7 @@ namespace Autodesk.Revit.DB
         public void Append(Curve c) => _curves.Add(c);
         public int NumberOfCurves() => _curves.Count;
         public bool IsOpen() => _curves.Count == 0 || !_curves[0].GetEndPoint(0).IsAlmostEqualTo(_curves[_curves.Count - 1].GetEndPoint(1), 1e-6);
-        public double GetExactLength() => _curves.Sum(c => c.Length);
         public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); foreach (var c in curves) l.Append(c); return l; }
-        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform t) => Create(loop.Select(c => c.CreateTransformed(t)).ToList());
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -184,7 +173,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement() { }
         public GeometryElement(IEnumerable<GeometryObject> items) { _items.AddRange(items); }
         public void Add(GeometryObject o) => _items.Add(o);
-        public GeometryElement GetTransformed(Transform t) => this;
         public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -195,7 +183,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public GeometryElement GetInstanceGeometry() => SymbolGeometry;
         public GeometryElement GetInstanceGeometry(Transform t) => SymbolGeometry;
-        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
     }
 
     public class Solid : GeometryObject
@@ -208,7 +195,6 @@ namespace Autodesk.Revit.DB
         public FaceArray Faces { get; } = new FaceArray();
         public EdgeArray Edges { get; } = new EdgeArray();
         public BoundingBoxXYZ GetBoundingBox() => _box == null ? new BoundingBoxXYZ() : new BoundingBoxXYZ { Min = _box.MinimumPoint, Max = _box.MaximumPoint };
-        public XYZ ComputeCentroid() { var b = GetBoundingBox(); return (b.Min + b.Max) / 2; }
     }
 
     public class Face : GeometryObject
@@ -222,7 +208,6 @@ namespace Autodesk.Revit.DB
         public XYZ Evaluate(UV uv) => new XYZ(uv.U, uv.V, 0);
         public IntersectionResult Project(XYZ p) => new IntersectionResult { XYZPoint = new XYZ(p.X, p.Y, 0), UVPoint = new UV(p.X, p.Y), Distance = Math.Abs(p.Z) };
         public IList<CurveLoop> GetEdgesAsCurveLoops() => new List<CurveLoop>();
-        public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
     }
 
     public class PlanarFace : Face
@@ -243,7 +228,6 @@ namespace Autodesk.Revit.DB
 
     public class FaceArray : List<Face> { public int Size => Count; public bool IsEmpty => Count == 0; public Face get_Item(int i) => this[i]; }
     public class EdgeArray : List<Edge> { public int Size => Count; public bool IsEmpty => Count == 0; public Edge get_Item(int i) => this[i]; }
-    public class EdgeArrayArray : List<EdgeArray> { public int Size => Count; public bool IsEmpty => Count == 0; }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
@@ -255,8 +239,6 @@ namespace Autodesk.Revit.DB
         public View View { get; set; }
     }
 
-    public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN, REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT }
-
     public class Reference
     {
         public Reference(Element element) { ElementId = element.Id; }
@@ -265,10 +247,8 @@ namespace Autodesk.Revit.DB
         public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
         public UV UVPoint { get; set; }
-        public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         public string ConvertToStableRepresentation(Document doc) => doc.GetElement(ElementId)?.UniqueId ?? ElementId.ToString();
         public static Reference ParseFromStableRepresentation(Document doc, string s) => new Reference(doc.GetElement(s)?.Id ?? ElementId.InvalidElementId);
-        public Reference CreateLinkReference(RevitLinkInstance link) => new Reference(link.Id) { LinkedElementId = ElementId };
     }
 
     public abstract class Location { }
@@ -284,8 +264,6 @@ namespace Autodesk.Revit.DB
     {
         public LocationCurve(Curve c) { Curve = c; }
         public Curve Curve { get; set; }
-        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
     }
 
-    public class ElementArray : List<Element> { public int Size => Count; public bool IsEmpty => Count == 0; public Element get_Item(int i) => this[i]; }
 }

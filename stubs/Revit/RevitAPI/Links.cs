@@ -43,7 +43,6 @@ namespace Autodesk.Revit.DB
         public LinkedFileStatus LinkedFileStatus { get; set; } = LinkedFileStatus.Loaded;
         public ModelPath GetPath() => Path;
         public ModelPath GetAbsolutePath() => Path;
-        public PathType GetPathType() => PathType;
         public LinkedFileStatus GetLinkedFileStatus() => LinkedFileStatus;
     }
 
@@ -61,7 +60,7 @@ namespace Autodesk.Revit.DB
         public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config) { Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink); return Load(); }
         public LinkLoadResult Reload() => Load();
         public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
-            new Dictionary<ExternalResourceType, ExternalResourceReference> { { ExternalResourceType.BuiltInExternalResourceTypes.IFCLink, new ExternalResourceReference(Reference?.Path.ToString() ?? "") } };
+            new Dictionary<ExternalResourceType, ExternalResourceReference> { { new ExternalResourceType(Guid.Empty), new ExternalResourceReference(Reference?.Path.ToString() ?? "") } };
         public static LinkLoadResult CreateFromIFC(Document doc, string ifcPath, string revitCachePath, bool recreate, RevitLinkOptions options) => Create(doc, new ModelPath(ifcPath), options);
         public static LinkLoadResult Create(Document doc, ModelPath path, RevitLinkOptions options)
         {
@@ -80,7 +79,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
         public LinkLoadResultType LoadResult { get; set; }
-        public static bool IsCodeSuccess(LinkLoadResultType t) => t == LinkLoadResultType.LinkLoaded;
     }
 
     public class RevitLinkOptions
@@ -108,7 +106,6 @@ namespace Autodesk.Revit.DB
         public WorksetConfigurationOption Option { get; }
         public void Open(IList<WorksetId> ids) => _open.AddRange(ids);
         public void Close(IList<WorksetId> ids) => _open.RemoveAll(ids.Contains);
-        public IList<WorksetId> GetOpenWorksets() => _open.ToList();
     }
 
     public class OpenOptions
@@ -118,7 +115,6 @@ namespace Autodesk.Revit.DB
         public bool AllowOpeningLocalByWrongUser { get; set; }
         public WorksetConfiguration WorksetConfiguration { get; private set; }
         public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { WorksetConfiguration = c; }
-        public WorksetConfiguration GetOpenWorksetsConfiguration() => WorksetConfiguration;
     }
 
     public class TransactWithCentralOptions { public void SetLockCallback(object cb) { } }
@@ -154,7 +150,6 @@ namespace Autodesk.Revit.DB
         public string Owner { get; set; } = "";
         public Guid UniqueId { get; } = Guid.NewGuid();
         public static Workset Create(Document doc, string name) { var t = doc.GetWorksetTable(); var w = new Workset(new WorksetId(t.All.Count + 1), name); t.All.Add(w); return w; }
-        public static bool IsWorksetNameUnique(Document doc, string name) => !doc.GetWorksetTable().All.Any(w => w.Name == name);
     }
 
     public class WorksetTable
@@ -164,7 +159,6 @@ namespace Autodesk.Revit.DB
         public Workset GetWorkset(WorksetId id) => All.FirstOrDefault(w => w.Id == id);
         public WorksetId GetActiveWorksetId() => _active;
         public void SetActiveWorksetId(WorksetId id) { _active = id; }
-        public static bool IsWorksetNameUnique(Document doc, string name) => Workset.IsWorksetNameUnique(doc, name);
     }
 
     public class FilteredWorksetCollector : IEnumerable<Workset>
@@ -173,7 +167,6 @@ namespace Autodesk.Revit.DB
         public FilteredWorksetCollector(Document doc) { _src = doc.GetWorksetTable().All.ToList(); }
         public FilteredWorksetCollector OfKind(WorksetKind kind) { var s = _src; _src = s.Where(w => w.Kind == kind); return this; }
         public IList<Workset> ToWorksets() => _src.ToList();
-        public ICollection<WorksetId> ToWorksetIds() => _src.Select(w => w.Id).ToList();
         public IEnumerator<Workset> GetEnumerator() => _src.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB
 
     public class RoofType : HostObjAttributes { }
     public class RoofBase : HostObject { public RoofType RoofType => Document?.GetElement(TypeId) as RoofType; }
-    public class CeilingType : HostObjAttributes { }
     public class Ceiling : HostObject { }
 
     public class CurveElement : Element
@@ -47,7 +46,6 @@ namespace Autodesk.Revit.DB
         public XYZ BubbleEnd { get; set; } = XYZ.Zero;
         public XYZ FreeEnd { get; set; } = XYZ.BasisX;
         public XYZ Normal { get; set; } = XYZ.BasisY;
-        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
         public Reference GetReference() => new Reference(this);
     }
 
@@ -107,10 +105,7 @@ namespace Autodesk.Revit.DB
     public class ProjectLocation : Instance
     {
         private ProjectPosition _pos = new ProjectPosition(0, 0, 0, 0);
-        private readonly SiteLocation _site = new SiteLocation();
         public ProjectPosition GetProjectPosition(XYZ point) => _pos;
-        public void SetProjectPosition(XYZ point, ProjectPosition p) { _pos = p; }
-        public SiteLocation GetSiteLocation() => _site;
         public Transform GetTotalTransform() => Transform.CreateRotation(XYZ.BasisZ, _pos.Angle).Multiply(Transform.CreateTranslation(new XYZ(_pos.EastWest, _pos.NorthSouth, _pos.Elevation)));
     }
 
@@ -121,15 +116,6 @@ namespace Autodesk.Revit.DB
         public double NorthSouth { get; set; }
         public double Elevation { get; set; }
         public double Angle { get; set; }
-    }
-
-    public class SiteLocation : Element
-    {
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-        public double TimeZone { get; set; }
-        public string PlaceName { get; set; } = "";
-        public string GeoCoordinateSystemId { get; set; } = "";
     }
 
     public class BasePoint : Element
@@ -152,17 +138,15 @@ namespace Autodesk.Revit.DB
 
     public class BoundarySegment
     {
-        public BoundarySegment(Curve c, ElementId elementId) { Curve = c; ElementId = elementId; }
-        private Curve Curve { get; }
+        public BoundarySegment(Curve c, ElementId elementId) { _curve = c; ElementId = elementId; }
+        private readonly Curve _curve;
         public ElementId ElementId { get; }
-        public Curve GetCurve() => Curve;
+        public Curve GetCurve() => _curve;
     }
 
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
-    public class SpatialElementBoundaryOptions { public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } public bool StoreFreeBoundaryFaces { get; set; } }
+    public class SpatialElementBoundaryOptions { }
 
     public class GenericForm : Element { public bool IsSolid { get; set; } = true; }
-    public class Extrusion : GenericForm { }
 
     public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
 

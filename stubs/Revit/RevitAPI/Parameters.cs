@@ -112,16 +112,6 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_items);
-    }
-
-    public class ParameterSetIterator : IEnumerator
-    {
-        private readonly List<Parameter> _items; private int _i = -1;
-        internal ParameterSetIterator(List<Parameter> items) { _items = items; }
-        public object Current => _items[_i];
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() => _i = -1;
     }
 
     public class FormatOptions

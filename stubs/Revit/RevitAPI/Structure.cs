@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB.Structure
     }
 
     public class RebarShape : ElementType { }
-    public class RebarHookType : ElementType { }
 
     public class Rebar : Element
     {
@@ -28,13 +27,10 @@ namespace Autodesk.Revit.DB.Structure
         public double TotalLength { get; set; }
         public double ArrayLength { get; set; }
         public ElementId GetHostId() => HostId;
-        public void SetHostId(Document doc, ElementId id) { HostId = id; }
         public ElementId GetShapeId() => ShapeId;
         public IList<ElementId> GetAllRebarShapeIds() => new List<ElementId> { ShapeId };
         public ElementId GetHookTypeId(int end) => ElementId.InvalidElementId;
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) => Centerline.ToList();
-        public bool IsRebarShapeDriven() => ShapeId != ElementId.InvalidElementId;
-        public bool IsRebarFreeForm() => !IsRebarShapeDriven();
     }
 
     public class RebarInSystem : Element

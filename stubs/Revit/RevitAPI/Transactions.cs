@@ -89,7 +89,6 @@ namespace Autodesk.Revit.DB
         public bool ForcedModalHandling { get; private set; } = true;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { FailuresPreprocessor = p; return this; }
         public FailureHandlingOptions SetClearAfterRollback(bool v) { ClearAfterRollback = v; return this; }
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool v) { DelayedMiniWarnings = v; return this; }
         public FailureHandlingOptions SetForcedModalHandling(bool v) { ForcedModalHandling = v; return this; }
     }
 
@@ -111,12 +110,8 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => Severity;
         public string Description { get; set; } = "";
         public string GetDescriptionText() => Description;
-        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _ids.Clear(); _ids.AddRange(ids); return this; }
-        public FailureMessage SetFailingElement(ElementId id) { _ids.Clear(); _ids.Add(id); return this; }
         public ICollection<ElementId> GetFailingElementIds() => _ids.ToList();
         public ICollection<ElementId> GetFailingElements() => _ids.ToList();
-        public ICollection<ElementId> GetAdditionalElementIds() => new List<ElementId>();
-        public bool HasResolutions() => false;
     }
 
     public class FailureMessageAccessor
@@ -127,8 +122,6 @@ namespace Autodesk.Revit.DB
         public string GetDescriptionText() => _m.Description;
         public FailureDefinitionId GetFailureDefinitionId() => _m.FailureDefinitionId;
         public ICollection<ElementId> GetFailingElementIds() => _m.GetFailingElementIds();
-        public ICollection<ElementId> GetAdditionalElementIds() => new List<ElementId>();
-        public bool HasResolutions() => false;
     }
 
     public class FailuresAccessor
@@ -143,7 +136,6 @@ namespace Autodesk.Revit.DB
         public List<ElementId> DeletedElements { get; } = new List<ElementId>();
         public void DeleteElements(IList<ElementId> ids) { foreach (var i in ids) Document.Delete(i); DeletedElements.AddRange(ids); }
         public void DeleteAllWarnings() { _messages.RemoveAll(x => x.Severity == FailureSeverity.Warning); }
-        public void ResolveFailure(FailureMessageAccessor m) { _messages.RemoveAll(x => x.Description == m.GetDescriptionText()); }
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
     }
 }

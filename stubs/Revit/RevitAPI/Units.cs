@@ -88,7 +88,6 @@ namespace Autodesk.Revit.DB
         public static string GetLabelForUnit(ForgeTypeId id) => Words(id.TypeId.Split(':').Last().Split('-')[0]);
         public static string GetLabelForSymbol(ForgeTypeId id) => Words(id.TypeId.Split(':').Last().Split('-')[0]);
         public static string GetLabelForGroup(ForgeTypeId id) => Words(id.TypeId.Split(':').Last().Split('-')[0]);
-        public static string GetLabelForBuiltInParameter(ForgeTypeId id) => id.TypeId;
     }
 
     public class Units
@@ -96,7 +95,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ForgeTypeId, FormatOptions> _f = new Dictionary<ForgeTypeId, FormatOptions>();
         public Units(UnitSystem s) { }
         public FormatOptions GetFormatOptions(ForgeTypeId spec) => _f.TryGetValue(spec, out var f) ? f : new FormatOptions(UnitTypeId.Millimeters);
-        public void SetFormatOptions(ForgeTypeId spec, FormatOptions f) { _f[spec] = f; }
     }
     public enum UnitSystem { Imperial, Metric }
 

@@ -33,7 +33,6 @@ namespace Autodesk.Revit.DB
         public override double Length => _a.DistanceTo(_mid) + _mid.DistanceTo(_b);
         public override IList<XYZ> Tessellate() => new List<XYZ> { _a, _mid, _b };
         public override Curve CreateTransformed(Transform t) => new Arc(t.OfPoint(_a), t.OfPoint(_b), t.OfPoint(_mid));
-        public override Curve CreateReversed() => new Arc(_b, _a, _mid);
     }
 
     public class Frame
@@ -44,7 +43,7 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; }
         public XYZ BasisY { get; }
         public XYZ BasisZ { get; }
-        public static bool CanDefineRevitGeometry(Frame f) => Math.Abs(f.BasisX.DotProduct(f.BasisY)) < 1e-9 && f.BasisX.IsUnitLength() && f.BasisY.IsUnitLength() && f.BasisZ.IsUnitLength();
+        public static bool CanDefineRevitGeometry(Frame f) => Math.Abs(f.BasisX.DotProduct(f.BasisY)) < 1e-9 && new[] { f.BasisX, f.BasisY, f.BasisZ }.All(v => Math.Abs(v.GetLength() - 1) < 1e-9);
     }
 
     public static class GeometryCreationUtilities
@@ -129,14 +128,12 @@ namespace Autodesk.Revit.DB
             foreach (var c in gone) { _cuts.Remove(c); doc.Log(() => _cuts.Add(c)); }
         }
         public static ICollection<ElementId> GetCuttingSolids(Element e) => _cuts.Where(c => c.d == e.Document && c.cut == e.Id).Select(c => c.cutting).ToList();
-        public static ICollection<ElementId> GetSolidsBeingCut(Element e) => _cuts.Where(c => c.d == e.Document && c.cutting == e.Id).Select(c => c.cut).ToList();
     }
 
     public static class InstanceVoidCutUtils
     {
         private static readonly List<(Document d, ElementId cutting, ElementId cut)> _cuts = new List<(Document, ElementId, ElementId)>();
         public static bool CanBeCutWithVoid(Element e) => e != null && !(e is ElementType);
-        public static bool IsVoidInstanceCuttingElement(Element e) => _cuts.Any(c => c.d == e.Document && c.cutting == e.Id);
         public static void AddInstanceVoidCut(Document doc, Element target, Element cutter)
         {
             if (_cuts.Any(c => c.d == doc && c.cut == target.Id && c.cutting == cutter.Id)) throw new Exceptions.ArgumentException("The element is already cut by this instance.");
@@ -148,7 +145,6 @@ namespace Autodesk.Revit.DB
             foreach (var c in gone) { _cuts.Remove(c); doc.Log(() => _cuts.Add(c)); }
         }
         public static ICollection<ElementId> GetCuttingVoidInstances(Element e) => _cuts.Where(c => c.d == e.Document && c.cut == e.Id).Select(c => c.cutting).ToList();
-        public static ICollection<ElementId> GetElementsBeingCut(Element e) => _cuts.Where(c => c.d == e.Document && c.cutting == e.Id).Select(c => c.cut).ToList();
     }
 
     public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
@@ -192,22 +188,18 @@ namespace Autodesk.Revit.DB
     {
         public static bool IsExternalFileReference(Document doc, ElementId id) => GetExternalFileReference(doc, id) != null;
         public static ExternalFileReference GetExternalFileReference(Document doc, ElementId id) => doc.GetElement(id)?.ExternalReference;
-        public static ICollection<ElementId> GetAllExternalFileReferences(Document doc) => doc.All.Where(e => e.ExternalReference != null).Select(e => e.Id).ToList();
     }
 
     public class ExternalResourceType
     {
         public ExternalResourceType(Guid g) { Guid = g; }
         public Guid Guid { get; }
-        public static class BuiltInExternalResourceTypes { public static ExternalResourceType IFCLink { get; } = new ExternalResourceType(Guid.Empty); }
     }
 
     public class ExternalResourceReference
     {
         public ExternalResourceReference(string path) { InSessionPath = path; }
         public string InSessionPath { get; }
-        public string GetResourceShortDisplayName() => System.IO.Path.GetFileName(InSessionPath);
-        public IDictionary<string, string> GetReferenceInformation() => new Dictionary<string, string> { { "Path", InSessionPath } };
     }
 
     public class BasicFileInfo
@@ -232,9 +224,7 @@ namespace Autodesk.Revit.DB
         public bool IsTransmitted { get; set; }
         public ICollection<ElementId> GetAllExternalFileReferenceIds() => _last.Keys.ToList();
         public ExternalFileReference GetLastSavedReferenceData(ElementId id) => _last.TryGetValue(id, out var r) ? r : null;
-        public ExternalFileReference GetDesiredReferenceData(ElementId id) => _desired.TryGetValue(id, out var d) ? new ExternalFileReference(d.path, ExternalFileReferenceType.RevitLink) { PathType = d.type } : GetLastSavedReferenceData(id);
         public void SetDesiredReferenceData(ElementId id, ModelPath path, PathType type, bool shouldLoad) { _desired[id] = (path, type, shouldLoad); }
-        public void AddReference(ElementId id, ExternalFileReference r) { _last[id] = r; }
         public static TransmissionData ReadTransmissionData(ModelPath path) { lock (_files) return _files.TryGetValue(path.ToString(), out var t) ? t : null; }
         public static void WriteTransmissionData(ModelPath path, TransmissionData data) { lock (_files) _files[path.ToString()] = data; }
     }

@@ -5,8 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType { Undefined, FloorPlan, EngineeringPlan, AreaPlan, CeilingPlan, Elevation, Section, Detail, ThreeD, Schedule, DraftingView, DrawingSheet, Legend, Report, ProjectBrowser, SystemBrowser, CostReport, LoadsReport, PresureLossReport, PanelSchedule, ColumnSchedule, Walkthrough, Rendering, SystemsAnalysisReport, Internal }
     public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, CostReport, Drafting, Legend, FloorPlan, CeilingPlan, AreaPlan, StructuralPlan, Section, Elevation, Detail, Schedule, Sheet, GraphicalColumnSchedule, PanelSchedule, ImportedFile }
-    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
     public enum TemporaryViewMode { RevealHiddenElements, TemporaryHideIsolate, WorksharingDisplay, RevealConstraints, TemporaryViewProperties }
 
     public class View : Element
@@ -21,8 +19,6 @@ namespace Autodesk.Revit.DB
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public int Scale { get; set; } = 100;
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
-        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
         public Level GenLevel { get; set; }
         public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
@@ -34,31 +30,18 @@ namespace Autodesk.Revit.DB
         public bool CanBePrinted { get; set; } = true;
         public bool IsAssemblyView => false;
         public string Title => Name;
-        public bool IsTemporaryHideIsolateActive() => TemporaryHidden.Count > 0;
         internal readonly HashSet<ElementId> TemporaryHidden = new HashSet<ElementId>();
-        public void HideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenIds.Add(i); }
-        public void UnhideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenIds.Remove(i); }
-        public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (var i in ids) { HiddenIds.Add(i); TemporaryHidden.Add(i); } }
-        public void IsolateElementsTemporary(ICollection<ElementId> ids) { var keep = new HashSet<ElementId>(ids); HideElementsTemporary(Document.All.Where(e => !keep.Contains(e.Id) && !(e is ElementType)).Select(e => e.Id).ToList()); }
-        public void IsolateCategoriesTemporary(ICollection<ElementId> cats) { var keep = new HashSet<ElementId>(cats); HideElementsTemporary(Document.All.Where(e => e.Category != null && !keep.Contains(e.Category.Id)).Select(e => e.Id).ToList()); }
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) { var keep = new HashSet<ElementId>(ids); foreach (var e in Document.All.Where(e => !keep.Contains(e.Id) && !(e is ElementType))) { HiddenIds.Add(e.Id); TemporaryHidden.Add(e.Id); } }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { foreach (var i in TemporaryHidden) HiddenIds.Remove(i); TemporaryHidden.Clear(); }
-        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => TemporaryHidden.Count > 0;
-        public void SetCategoryHidden(ElementId cat, bool hide) { if (hide) HiddenCategories.Add(cat); else HiddenCategories.Remove(cat); }
-        public bool GetCategoryHidden(ElementId cat) => HiddenCategories.Contains(cat);
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
-        public OverrideGraphicSettings GetElementOverrides(ElementId id) => Overrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
         public void SetCategoryOverrides(ElementId id, OverrideGraphicSettings o) { CategoryOverrides[id] = o; }
-        public OverrideGraphicSettings GetCategoryOverrides(ElementId id) => CategoryOverrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
         public ICollection<ElementId> GetFilters() => Filters.ToList();
         public void AddFilter(ElementId id) { if (!Filters.Contains(id)) Filters.Add(id); }
         public void RemoveFilter(ElementId id) => Filters.Remove(id);
         public bool IsFilterApplied(ElementId id) => Filters.Contains(id);
         public void SetFilterVisibility(ElementId id, bool v) { FilterVisible[id] = v; }
         public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
-        public OverrideGraphicSettings GetFilterOverrides(ElementId id) => GetElementOverrides(id);
         public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)MemberwiseClone(); v.Id = ElementId.InvalidElementId; v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
-        public IList<ElementId> GetDependentViewIds() => new List<ElementId>();
-        public void ConvertToIndependent() { }
         public bool IsValidViewTemplate(ElementId templateId) => Document.GetElement(templateId) is View t && t.IsTemplate && t.ViewType == ViewType;
         public bool AreGraphicsOverridesAllowed() => !IsTemplate || true;
         public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType != ViewType.Schedule && ViewType != ViewType.DrawingSheet;
@@ -79,7 +62,6 @@ namespace Autodesk.Revit.DB
         public bool IsSectionBoxActive { get; set; }
         private BoundingBoxXYZ _box = new BoundingBoxXYZ();
         public BoundingBoxXYZ GetSectionBox() => _box;
-        public void SetSectionBox(BoundingBoxXYZ box) { _box = box; IsSectionBoxActive = true; }
         public static View3D CreateIsometric(Document doc, ElementId typeId) { var v = new View3D { TypeId = typeId, Name = "{3D}" }; doc.AddElement(v); return v; }
     }
 
@@ -112,10 +94,7 @@ namespace Autodesk.Revit.DB
         public ViewSheet() { ViewType = ViewType.DrawingSheet; }
         public string SheetNumber { get; set; } = "";
         public bool IsPlaceholder { get; set; }
-        public ICollection<ElementId> GetAllViewports() => Viewports.ToList();
         public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Viewports.Select(v => (Document.GetElement(v) as Viewport)?.ViewId).Where(v => v != null));
-        public IList<ElementId> GetAllRevisionIds() => new List<ElementId>();
-        public ElementId GetCurrentRevision() => _revisions.LastOrDefault() ?? ElementId.InvalidElementId;
         private List<ElementId> _revisions = new List<ElementId>();
         public IList<ElementId> GetAdditionalRevisionIds() => _revisions.ToList();
         public void SetAdditionalRevisionIds(ICollection<ElementId> ids) { _revisions = ids.ToList(); }
@@ -130,7 +109,6 @@ namespace Autodesk.Revit.DB
         public XYZ Center { get; set; } = XYZ.Zero;
         public XYZ GetBoxCenter() => Center;
         public void SetBoxCenter(XYZ p) { Center = p; }
-        public Outline GetBoxOutline() => new Outline(Center, Center);
         public static bool CanAddViewToSheet(Document doc, ElementId sheetId, ElementId viewId) => !doc.All.OfType<Viewport>().Any(v => v.ViewId == viewId);
         public static Viewport Create(Document doc, ElementId sheetId, ElementId viewId, XYZ p)
         {
@@ -159,7 +137,6 @@ namespace Autodesk.Revit.DB
     public enum SectionType { Header, Body, Summary, Footer }
     public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material, MaterialQuantity, RevitLinkInstance, RevitLinkType, StructuralMaterial, Space, Analytical }
     public enum HorizontalTextAlignment { Left, Center, Right }
-    public enum ScheduleHorizontalAlignment { Left, Center, Right }
 
     public class ScheduleFieldId
     {
@@ -189,9 +166,7 @@ namespace Autodesk.Revit.DB
         public string GetName() => ColumnHeading;
         public bool IsHidden { get; set; }
         public bool IsCalculatedField => FieldType == ScheduleFieldType.Formula;
-        public ScheduleHorizontalAlignment HorizontalAlignment { get; set; }
         public double GridColumnWidth { get; set; }
-        public SchedulableField GetSchedulableField() => new SchedulableField(FieldType, ParameterId) { Name = ColumnHeading };
     }
 
     public class ScheduleDefinition
@@ -214,8 +189,6 @@ namespace Autodesk.Revit.DB
         public void RemoveField(ScheduleFieldId id) => _fields.RemoveAll(f => f.FieldId.Equals(id));
         public IList<SchedulableField> SchedulableFields { get; } = new List<SchedulableField>();
         public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.ToList();
-        public void ClearFilters() { }
-        public void ClearSortGroupFields() { }
     }
 
     public class ViewSchedule : View
@@ -227,7 +200,6 @@ namespace Autodesk.Revit.DB
         public bool IsInternalKeynoteSchedule { get; set; }
         public TableData GetTableData() => Table;
         public string GetCellText(SectionType section, int row, int col) => Table.GetSectionData(section).GetCellText(row, col);
-        public IList<ScheduleSheetInstance> GetScheduleInstances(int segment) => Document.All.OfType<ScheduleSheetInstance>().Where(s => s.ScheduleId == Id).ToList();
         public static ViewSchedule CreateSchedule(Document doc, ElementId categoryId)
         {
             var v = new ViewSchedule { Category = Category.Of(BuiltInCategory.OST_Schedules) };
@@ -272,7 +244,6 @@ namespace Autodesk.Revit.DB
         public void RemoveColumn(int index) { foreach (var r in Cells) if (index < r.Count) r.RemoveAt(index); }
         public void InsertRow(int index) => Cells.Insert(Math.Min(index, Cells.Count), new List<string>());
         public void RemoveRow(int index) => Cells.RemoveAt(index);
-        public double GetColumnWidth(int col) => 0.1;
         public void SetColumnWidth(int col, double w) { }
     }
 
@@ -297,20 +268,12 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutLineColor(Color c) => S("clc", c);
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) => S("sfc", c);
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) => S("sfp", id);
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color c) => S("sbc", c);
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) => S("sbp", id);
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) => S("cfc", c);
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) => S("cfp", id);
-        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color c) => S("cbc", c);
-        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) => S("cbp", id);
         public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool v) => S("sfv", v);
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool v) => S("cfv", v);
         public OverrideGraphicSettings SetSurfaceTransparency(int t) => S("tr", t);
-        public OverrideGraphicSettings SetHalftone(bool h) => S("ht", h);
         public OverrideGraphicSettings SetProjectionLineWeight(int w) => S("plw", w);
-        public OverrideGraphicSettings SetCutLineWeight(int w) => S("clw", w);
-        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) => S("plp", id);
-        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel l) => S("dl", l);
         public Color ProjectionLineColor => G<Color>("plc", Color.InvalidColorValue);
         public Color CutLineColor => G<Color>("clc", Color.InvalidColorValue);
         public Color SurfaceForegroundPatternColor => G<Color>("sfc", Color.InvalidColorValue);
@@ -327,18 +290,15 @@ namespace Autodesk.Revit.DB
     public class FillPattern
     {
         public FillPattern() { }
-        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation o) { Name = name; Target = target; }
         public string Name { get; set; } = "";
         public FillPatternTarget Target { get; set; }
         public bool IsSolidFill { get; set; }
     }
-    public enum FillPatternHostOrientation { ToView, ToHost }
 
     public class FillPatternElement : Element
     {
         public FillPattern Pattern { get; set; } = new FillPattern();
         public FillPattern GetFillPattern() => Pattern;
-        public static FillPatternElement GetFillPatternElementByName(Document doc, FillPatternTarget t, string name) => doc.All.OfType<FillPatternElement>().FirstOrDefault(f => f.Name == name && f.Pattern.Target == t);
         public static FillPatternElement Create(Document doc, FillPattern p) { var f = new FillPatternElement { Pattern = p, Name = p.Name }; doc.AddElement(f); return f; }
     }
 
@@ -354,7 +314,6 @@ namespace Autodesk.Revit.DB
     public class FilledRegion : Element
     {
         public IList<CurveLoop> Boundaries { get; } = new List<CurveLoop>();
-        public IList<CurveLoop> GetBoundaries() => Boundaries.ToList();
         public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
         public void SetLineStyleId(ElementId id) { LineStyleId = id; }
         public static FilledRegion Create(Document doc, ElementId typeId, ElementId viewId, IList<CurveLoop> loops)
@@ -400,8 +359,6 @@ namespace Autodesk.Revit.DB
         public IList<Reference> GetTaggedReferences() => Tagged.Select(t => new Reference(t)).ToList();
         public void AddReferences(IList<Reference> refs) { foreach (var r in refs) if (!Tagged.Contains(r.ElementId)) Tagged.Add(r.ElementId); }
         public void RemoveReferences(IList<Reference> refs) { foreach (var r in refs) Tagged.Remove(r.ElementId); }
-        public ISet<ElementId> GetTaggedElementIds() => new HashSet<ElementId>(Tagged);
-        public ICollection<Element> GetTaggedLocalElements() => Tagged.Select(Document.GetElement).Where(e => e != null).ToList();
         public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ p)
         {
             var t = new IndependentTag { TypeId = typeId, OwnerViewId = viewId, HasLeader = leader, TagOrientation = o, TagHeadPosition = p };
@@ -471,10 +428,7 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Categories { get; set; } = new List<ElementId>();
         public ElementFilter ElementFilter { get; set; }
         public ICollection<ElementId> GetCategories() => Categories.ToList();
-        public void SetCategories(ICollection<ElementId> c) { Categories = c.ToList(); }
         public ElementFilter GetElementFilter() => ElementFilter;
-        public bool SetElementFilter(ElementFilter f) { ElementFilter = f; return true; }
-        public static bool IsNameUnique(Document doc, string name) => !doc.All.OfType<ParameterFilterElement>().Any(p => p.Name == name);
         public static ParameterFilterElement Create(Document doc, string name, ICollection<ElementId> cats) { var p = new ParameterFilterElement { Name = name, Categories = cats.ToList() }; doc.AddElement(p); return p; }
         public static ParameterFilterElement Create(Document doc, string name, ICollection<ElementId> cats, ElementFilter f) { var p = Create(doc, name, cats); p.ElementFilter = f; return p; }
     }
@@ -484,8 +438,6 @@ namespace Autodesk.Revit.DB
         private readonly HashSet<ElementId> _ids = new HashSet<ElementId>();
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
         public void SetElementIds(ICollection<ElementId> ids) { _ids.Clear(); foreach (var i in ids) _ids.Add(i); }
-        public void AddSet(ICollection<ElementId> ids) { foreach (var i in ids) _ids.Add(i); }
-        public static bool IsNameUnique(Document doc, string name) => !doc.All.OfType<SelectionFilterElement>().Any(p => p.Name == name);
         public static SelectionFilterElement Create(Document doc, string name) { var s = new SelectionFilterElement { Name = name }; doc.AddElement(s); return s; }
     }
 }

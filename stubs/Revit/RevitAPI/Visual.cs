@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB.Visual
         public string Name { get; }
         public List<Asset> Connected { get; } = new List<Asset>();
         public Asset GetSingleConnectedAsset() => Connected.FirstOrDefault();
-        public IList<Asset> GetAllConnectedProperties() => Connected.ToList();
     }
 
     public class AssetPropertyString : AssetProperty { public AssetPropertyString(string name, string value) : base(name) { Value = value; } public string Value { get; set; } }
@@ -28,6 +27,5 @@ namespace Autodesk.Revit.DB
     {
         public Visual.Asset RenderingAsset { get; set; }
         public Visual.Asset GetRenderingAsset() => RenderingAsset;
-        public void SetRenderingAsset(Visual.Asset a) { RenderingAsset = a; }
     }
 }

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
         public Dictionary<Guid, DockablePane> DockablePanes => UIApplication.Panes;
         public IntPtr MainWindowHandle => UIApplication.MainWindowHandle;
-        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
 
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
@@ -47,8 +46,6 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class AddInId { public AddInId(Guid g) { Guid = g; } public Guid Guid { get; } public Guid GetGUID() => Guid; }
-
     public class RibbonPanel
     {
         internal RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
@@ -63,7 +60,6 @@ namespace Autodesk.Revit.UI
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) => new[] { a, b }.Select(AddItem).ToList();
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) => new[] { a, b, c }.Select(AddItem).ToList();
         public void AddSeparator() { }
-        public void AddSlideOut() { }
     }
 
     public enum ContextualHelpType { None, Url, ContextId, ChmFile }
@@ -122,7 +118,6 @@ namespace Autodesk.Revit.UI
         public bool Visible { get; set; } = true;
         public ContextualHelp Help { get; private set; }
         public void SetContextualHelp(ContextualHelp h) { Help = h; }
-        public ContextualHelp GetContextualHelp() => Help;
     }
 
     public class RibbonButton : RibbonItem
@@ -159,7 +154,6 @@ namespace Autodesk.Revit.UI
     public class DockablePaneId { public DockablePaneId(Guid g) { Guid = g; } public Guid Guid { get; } }
     public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
     public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; public Rect FloatingRectangle { get; set; } }
-    public class DockablePanes { public class BuiltInDockablePanes { public static DockablePaneId ProjectBrowser { get; } = new DockablePaneId(new Guid("00000000-0000-0000-0000-000000000001")); public static DockablePaneId PropertiesPalette { get; } = new DockablePaneId(new Guid("00000000-0000-0000-0000-000000000002")); } }
 
     public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
 
@@ -168,10 +162,8 @@ namespace Autodesk.Revit.UI
         public FrameworkElement FrameworkElement { get; set; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
-        public IFrameworkElementCreator FrameworkElementCreator { get; set; }
         public ContextualHelp ContextualHelp { get; set; }
     }
-    public interface IFrameworkElementCreator { FrameworkElement CreateFrameworkElement(); }
 
     public class DockablePane
     {
@@ -182,9 +174,5 @@ namespace Autodesk.Revit.UI
         public bool Shown { get; private set; }
         public void Show() { Shown = true; }
         public void Hide() { Shown = false; }
-        public bool IsShown() => Shown;
-        public string GetTitle() => Title;
-        public static bool PaneExists(DockablePaneId id) => true;
-        public static bool PaneIsRegistered(DockablePaneId id) => true;
     }
 }

@@ -17,7 +17,6 @@ namespace Autodesk.Revit.UI.Selection
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
         public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); }
         public IList<Reference> GetReferences() => _ids.Select(i => new Reference(_doc.GetElement(i))).ToList();
-        public void SetReferences(IList<Reference> refs) { _ids = refs.Select(r => r.ElementId).ToList(); }
 
         private IList<Reference> Next(ISelectionFilter filter)
         {
@@ -32,9 +31,5 @@ namespace Autodesk.Revit.UI.Selection
         public IList<Reference> PickObjects(ObjectType t, string prompt) => Next(null);
         public IList<Reference> PickObjects(ObjectType t, ISelectionFilter filter) => Next(filter);
         public IList<Reference> PickObjects(ObjectType t, ISelectionFilter filter, string prompt) => Next(filter);
-        public IList<Element> PickElementsByRectangle(string prompt) => Next(null).Select(r => _doc.GetElement(r.ElementId)).ToList();
-        public IList<Element> PickElementsByRectangle(ISelectionFilter filter, string prompt) => Next(filter).Select(r => _doc.GetElement(r.ElementId)).ToList();
-        public XYZ PickPoint(string prompt) => Next(null).FirstOrDefault()?.GlobalPoint ?? throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
-        public XYZ PickPoint() => PickPoint("");
     }
 }

@@ -90,18 +90,14 @@ namespace Autodesk.Revit.UI
         public void ShowElements(ElementId id) => ShowElements(new List<ElementId> { id });
         public void ShowElements(Element e) => ShowElements(e.Id);
         public void RefreshActiveView() { }
-        public void RequestViewChange(View view) { Document.ActiveView = view; }
         public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView.Id) };
-        public bool SaveAndClose() { Document.Save(); return Document.Close(false); }
     }
 
     public class UIView
     {
         internal UIView(ElementId viewId) { ViewId = viewId; }
         public ElementId ViewId { get; }
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
         public void ZoomAndCenterRectangle(XYZ a, XYZ b) { }
-        public void ZoomToFit() { }
         public void Close() { }
     }
 
@@ -117,8 +113,6 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
     [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
 
     public class TaskDialog
     {
@@ -134,11 +128,7 @@ namespace Autodesk.Revit.UI
         public string VerificationText { get; set; } = "";
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
-        public TaskDialogIcon MainIcon { get; set; }
         public bool AllowCancellation { get; set; } = true;
-        public bool WasVerificationChecked() => false;
-        public void AddCommandLink(TaskDialogCommandLinkId id, string text) { }
-        public void AddCommandLink(TaskDialogCommandLinkId id, string text, string extra) { }
         public TaskDialogResult Show() { Shown.Add(Title + ": " + MainInstruction + " " + MainContent); return DefaultResult; }
         public static TaskDialogResult Show(string title, string text) { Shown.Add(title + ": " + text); return TaskDialogResult.Close; }
         public static TaskDialogResult Show(string title, string text, TaskDialogCommonButtons buttons) { Shown.Add(title + ": " + text); return DefaultResult; }
