@@ -11,12 +11,8 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public string VersionName { get; set; } = "Revit 2025";
         public string VersionBuild { get; set; } = "";
-        public string SubVersionNumber { get; set; } = "2025.0";
         public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = "";
-        public string CurrentUsersDataFolderPath { get; set; } = System.IO.Path.GetTempPath();
-        public string AllUsersAddinsLocation { get; set; } = System.IO.Path.GetTempPath();
-        public string CurrentUserAddinsLocation { get; set; } = System.IO.Path.GetTempPath();
         public DocumentSet Documents { get; } = new DocumentSet();
         public List<string> Calls { get; } = new List<string>();
         public Creation.Application Create => new Creation.Application();

@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB.Architecture
 {
     public class Room : SpatialElement
     {
-        public double UnboundedHeight { get; set; }
         public double Volume { get; set; }
         public double Perimeter { get; set; }
     }
@@ -11,6 +10,5 @@ namespace Autodesk.Revit.DB.Architecture
     public class RoomTag : IndependentTag
     {
         public Room Room { get; set; }
-        public bool IsInRoom => Room != null;
     }
 }

@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
 
     public class DefinitionGroup
     {
-        public DefinitionGroup(string name) { Name = name; Definitions = new Definitions(this); }
+        public DefinitionGroup(string name) { Name = name; Definitions = new Definitions(); }
         public string Name { get; }
         public Definitions Definitions { get; }
     }
@@ -78,14 +78,12 @@ namespace Autodesk.Revit.DB
     public class Definitions : IEnumerable<Definition>
     {
         private readonly List<ExternalDefinition> _items = new List<ExternalDefinition>();
-        private readonly DefinitionGroup _group;
-        internal Definitions(DefinitionGroup g) { _group = g; }
         public int Size => _items.Count;
         public bool Contains(Definition d) => _items.Contains(d);
         public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
         public Definition Create(ExternalDefinitionCreationOptions o)
         {
-            var d = new ExternalDefinition(o.Name, o.GUID ?? Guid.NewGuid()) { DataType = o.Type, Description = o.Description, Visible = o.Visible, UserModifiable = o.UserModifiable, OwnerGroup = _group };
+            var d = new ExternalDefinition(o.Name, o.GUID ?? Guid.NewGuid()) { DataType = o.Type, Description = o.Description, Visible = o.Visible, UserModifiable = o.UserModifiable };
             _items.Add(d); return d;
         }
         public IEnumerator<Definition> GetEnumerator() => _items.Cast<Definition>().GetEnumerator();

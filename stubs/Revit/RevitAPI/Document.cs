@@ -129,6 +129,5 @@ namespace Autodesk.Revit.DB
     {
         public bool OverwriteExistingFile { get; set; }
         public bool Compact { get; set; }
-        public int MaximumBackups { get; set; }
     }
 }

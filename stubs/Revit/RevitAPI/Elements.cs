@@ -40,11 +40,8 @@ namespace Autodesk.Revit.DB
         public Location Location { get; set; }
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
         public ElementId DesignOption { get; set; }
-        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
         public bool Pinned { get; set; }
         public bool IsValidObject => Document != null && Document.Contains(Id);
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -89,7 +86,6 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = "";
-        public bool CanBeDeleted => true;
         public virtual ElementType Duplicate(string name)
         {
             var t = (ElementType)MemberwiseClone();
@@ -113,13 +109,10 @@ namespace Autodesk.Revit.DB
         public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public bool AllowsBoundParameters { get; set; } = true;
-        public bool HasMaterialQuantities { get; set; } = true;
         public bool IsCuttable { get; set; } = true;
         public bool IsTagCategory { get; set; }
-        public bool CanAddSubcategory => true;
         public bool IsVisibleInUI { get; set; } = true;
         public Material Material { get; set; }
-        public Color LineColor { get; set; } = new Color(0, 0, 0);
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public bool get_AllowsVisibilityControl(View view) => true;
@@ -191,7 +184,6 @@ namespace Autodesk.Revit.DB
     public class Level : Element
     {
         public double Elevation { get; set; }
-        public double ProjectElevation => Elevation;
         public static Level Create(Document doc, double elevation) { var l = new Level { Elevation = elevation, Category = Category.Of(BuiltInCategory.OST_Levels), Name = "Level " + (doc.All.OfType<Level>().Count() + 1) }; doc.AddElement(l); return l; }
     }
 
@@ -199,21 +191,13 @@ namespace Autodesk.Revit.DB
     {
         public Color Color { get; set; } = new Color(128, 128, 128);
         public int Transparency { get; set; }
-        public int Shininess { get; set; }
-        public int Smoothness { get; set; }
         public string MaterialClass { get; set; } = "";
-        public string MaterialCategory { get; set; } = "";
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public static ElementId Create(Document doc, string name) { var m = new Material { Name = name, Category = Category.Of(BuiltInCategory.OST_Materials) }; doc.AddElement(m); return m.Id; }
     }
 
     public class GraphicsStyle : Element
     {
-        public Category GraphicsStyleCategory { get; set; }
         public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 

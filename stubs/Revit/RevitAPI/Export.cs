@@ -40,7 +40,6 @@ namespace Autodesk.Revit.DB
     {
         public ACADVersion FileVersion { get; set; }
         public bool MergedViews { get; set; }
-        public string LayerMapping { get; set; } = "";
         public bool SharedCoords { get; set; }
         public bool HideScopeBox { get; set; }
         public bool HideReferencePlane { get; set; }
@@ -126,7 +125,6 @@ namespace Autodesk.Revit.DB
     public class ViewSheetSetting
     {
         public ViewSheetSet CurrentViewSheetSet { get; set; } = new ViewSheetSet();
-        public ViewSet AvailableViews { get; } = new ViewSet();
         public bool SaveAs(string name) => true;
         public bool Delete() => true;
         public bool Save() => true;

@@ -31,11 +31,7 @@ namespace Autodesk.Revit.DB
         public Element SuperComponent { get; set; }
         public MEPModel MEPModel { get; set; }
         public FamilyInstance() { }
-        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
-        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
         public bool Mirrored { get; set; }
-        public bool FacingFlipped { get; set; }
-        public bool HandFlipped { get; set; }
         public Structure.StructuralType StructuralType { get; set; }
         public ICollection<ElementId> GetSubComponentIds() => Document.All.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
         public IList<Reference> GetReferences(FamilyInstanceReferenceType t) => new List<Reference>();
@@ -54,7 +50,6 @@ namespace Autodesk.Revit.DB
         public bool UserModifiable => !IsReadOnly;
         public string Formula { get; set; }
         public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
-        public bool CanAssignFormula => true;
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public ForgeTypeId GetUnitTypeId() => new ForgeTypeId();

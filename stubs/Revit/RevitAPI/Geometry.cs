@@ -54,7 +54,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
         public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public Transform Inverse
@@ -111,8 +110,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry => true;
     }
 
 
@@ -122,7 +119,6 @@ namespace Autodesk.Revit.DB
         public virtual double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
         public double ApproximateLength => Length;
         public bool IsBound { get; protected set; } = true;
-        public bool IsCyclic => false;
         public Reference Reference { get; set; }
         public virtual XYZ Evaluate(double parameter, bool normalized) { var a = GetEndPoint(0); var b = GetEndPoint(1); return a + (b - a) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12)); }
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
@@ -189,9 +185,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly Outline _box;
         public Solid() { }
-        public Solid(Outline box) { _box = box; var d = box.MaximumPoint - box.MinimumPoint; Volume = d.X * d.Y * d.Z; SurfaceArea = 2 * (d.X * d.Y + d.Y * d.Z + d.X * d.Z); }
+        public Solid(Outline box) { _box = box; var d = box.MaximumPoint - box.MinimumPoint; Volume = d.X * d.Y * d.Z; }
         public double Volume { get; set; }
-        public double SurfaceArea { get; set; }
         public FaceArray Faces { get; } = new FaceArray();
         public EdgeArray Edges { get; } = new EdgeArray();
         public BoundingBoxXYZ GetBoundingBox() => _box == null ? new BoundingBoxXYZ() : new BoundingBoxXYZ { Min = _box.MinimumPoint, Max = _box.MaximumPoint };
@@ -201,7 +196,6 @@ namespace Autodesk.Revit.DB
     {
         public double Area { get; set; }
         public Reference Reference { get; set; }
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
         public virtual XYZ ComputeNormal(UV uv) => XYZ.BasisZ;
         public BoundingBoxUV BoundingBoxUV { get; set; } = new BoundingBoxUV();
         public BoundingBoxUV GetBoundingBox() => BoundingBoxUV;

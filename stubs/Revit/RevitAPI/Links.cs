@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         public ModelPath(string path) { Path = path ?? ""; }
         internal string Path { get; }
         public bool Empty => Path.Length == 0;
-        public bool ServerPath => Path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
         public bool CloudPath => Path.StartsWith("cloud://", StringComparison.OrdinalIgnoreCase);
         public override string ToString() => Path;
     }
@@ -51,7 +50,6 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference Reference { get; set; }
         public AttachmentType AttachmentType { get; set; }
         public PathType PathType { get; set; } = PathType.Absolute;
-        public bool IsNestedLink { get; set; }
         public ExternalFileReference GetExternalFileReference() => Reference;
         public LinkedFileStatus GetLinkedFileStatus() => Reference?.LinkedFileStatus ?? LinkedFileStatus.Invalid;
         public static bool IsLoaded(Document doc, ElementId typeId) => (doc.GetElement(typeId) as RevitLinkType)?.GetLinkedFileStatus() == LinkedFileStatus.Loaded;
@@ -112,7 +110,6 @@ namespace Autodesk.Revit.DB
     {
         public bool Audit { get; set; }
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
-        public bool AllowOpeningLocalByWrongUser { get; set; }
         public WorksetConfiguration WorksetConfiguration { get; private set; }
         public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { WorksetConfiguration = c; }
     }
@@ -146,7 +143,6 @@ namespace Autodesk.Revit.DB
         public bool IsOpen { get; set; } = true;
         public bool IsEditable { get; set; } = true;
         public bool IsVisibleByDefault { get; set; } = true;
-        public bool IsDefaultWorkset { get; set; }
         public string Owner { get; set; } = "";
         public Guid UniqueId { get; } = Guid.NewGuid();
         public static Workset Create(Document doc, string name) { var t = doc.GetWorksetTable(); var w = new Workset(new WorksetId(t.All.Count + 1), name); t.All.Add(w); return w; }

@@ -10,16 +10,14 @@ namespace Autodesk.Revit.DB
     {
         public WallType WallType { get => Document?.GetElement(TypeId) as WallType; set => TypeId = value.Id; }
         public double Width => WallType?.Width ?? 0;
-        public bool Flipped { get; set; }
         public XYZ Orientation { get; set; } = XYZ.BasisY;
-        public bool IsStackedWall => false;
         public static Wall Create(Document doc, Curve curve, ElementId levelId, bool structural)
         { var w = new Wall { Location = new LocationCurve(curve), LevelId = levelId, Category = Category.Of(BuiltInCategory.OST_Walls) }; doc.AddElement(w); return w; }
         public static Wall Create(Document doc, Curve curve, ElementId typeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         { var w = Create(doc, curve, levelId, structural); w.TypeId = typeId; return w; }
     }
 
-    public class FloorType : HostObjAttributes { public bool IsFoundationSlab { get; set; } }
+    public class FloorType : HostObjAttributes { }
 
     public class Floor : HostObject
     {
@@ -83,7 +81,7 @@ namespace Autodesk.Revit.DB
     }
     public class MEPSystem : Element { }
 
-    public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); public ConnectorSet UnusedConnectors { get; } = new ConnectorSet(); }
+    public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); }
     public class ConnectorSet : System.Collections.IEnumerable
     {
         private readonly List<Connector> _items = new List<Connector>();

@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
     {
         public InternalDefinition(string name, BuiltInParameter bip = BuiltInParameter.INVALID) : base(name) { BuiltInParameter = bip; }
         public BuiltInParameter BuiltInParameter { get; }
-        public bool VariesAcrossGroups { get; set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public ForgeTypeId GetParameterTypeId() => new ForgeTypeId(BuiltInParameter == BuiltInParameter.INVALID ? "" : "autodesk.revit.parameter:" + BuiltInParameter);
         public void SetGroupTypeId(ForgeTypeId group) { ParameterGroup = group; }
@@ -47,7 +46,6 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; } = "";
         public bool Visible { get; set; } = true;
         public bool UserModifiable { get; set; } = true;
-        public DefinitionGroup OwnerGroup { get; set; }
     }
 
     public class Parameter
@@ -119,8 +117,6 @@ namespace Autodesk.Revit.DB
         public FormatOptions() { }
         public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
         public ForgeTypeId UnitTypeId { get; set; }
-        public double Accuracy { get; set; } = 0.01;
-        public bool UseDefault { get; set; } = true;
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
         public ForgeTypeId SymbolTypeId { get; set; } = new ForgeTypeId();
         public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;

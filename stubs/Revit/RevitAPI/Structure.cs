@@ -24,8 +24,6 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId ShapeId { get; set; } = ElementId.InvalidElementId;
         public int NumberOfBarPositions { get; set; } = 1;
         public int Quantity => NumberOfBarPositions;
-        public double TotalLength { get; set; }
-        public double ArrayLength { get; set; }
         public ElementId GetHostId() => HostId;
         public ElementId GetShapeId() => ShapeId;
         public IList<ElementId> GetAllRebarShapeIds() => new List<ElementId> { ShapeId };

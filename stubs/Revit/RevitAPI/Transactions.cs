@@ -71,7 +71,6 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document doc) : base(doc) { }
         public TransactionGroup(Document doc, string name) : base(doc) { Name = name; }
         public string Name { get; set; }
-        public bool IsFailureHandlingForcedModal { get; set; }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
         public TransactionStatus Assimilate() => Commit();
     }

@@ -207,10 +207,7 @@ namespace Autodesk.Revit.DB
         public string Format { get; set; } = "";
         public bool IsWorkshared { get; set; }
         public bool IsCentral { get; set; }
-        public bool IsLocal { get; set; }
-        public string CentralPath { get; set; } = "";
         public string Username { get; set; } = "";
-        public bool AllLocalChangesSavedToCentral { get; set; } = true;
         public bool IsSavedInCurrentVersion { get; set; } = true;
         public bool IsSavedInLaterVersion { get; set; }
         public static BasicFileInfo Extract(string path) { if (!System.IO.File.Exists(path)) throw new Exceptions.ArgumentException("The file does not exist."); return new BasicFileInfo(); }

@@ -21,19 +21,17 @@ namespace Autodesk.Revit.DB
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public Level GenLevel { get; set; }
         public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
-        public XYZ UpDirection { get; set; } = XYZ.BasisY;
-        public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ Origin { get; set; } = XYZ.Zero;
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }
         public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
         public bool CanBePrinted { get; set; } = true;
-        public bool IsAssemblyView => false;
         public string Title => Name;
         internal readonly HashSet<ElementId> TemporaryHidden = new HashSet<ElementId>();
         public void IsolateElementsTemporary(ICollection<ElementId> ids) { var keep = new HashSet<ElementId>(ids); foreach (var e in Document.All.Where(e => !keep.Contains(e.Id) && !(e is ElementType))) { HiddenIds.Add(e.Id); TemporaryHidden.Add(e.Id); } }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { foreach (var i in TemporaryHidden) HiddenIds.Remove(i); TemporaryHidden.Clear(); }
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
+        public OverrideGraphicSettings GetElementOverrides(ElementId id) => Overrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
         public void SetCategoryOverrides(ElementId id, OverrideGraphicSettings o) { CategoryOverrides[id] = o; }
         public ICollection<ElementId> GetFilters() => Filters.ToList();
         public void AddFilter(ElementId id) { if (!Filters.Contains(id)) Filters.Add(id); }
@@ -131,7 +129,6 @@ namespace Autodesk.Revit.DB
     public class ViewSheetSet : Element
     {
         public ViewSet Views { get; set; } = new ViewSet();
-        public IList<ElementId> OrderedViewList => Views.Cast<View>().Select(v => v.Id).ToList();
     }
 
     public enum SectionType { Header, Body, Summary, Footer }
@@ -166,7 +163,6 @@ namespace Autodesk.Revit.DB
         public string GetName() => ColumnHeading;
         public bool IsHidden { get; set; }
         public bool IsCalculatedField => FieldType == ScheduleFieldType.Formula;
-        public double GridColumnWidth { get; set; }
     }
 
     public class ScheduleDefinition
@@ -174,12 +170,8 @@ namespace Autodesk.Revit.DB
         private readonly List<ScheduleField> _fields = new List<ScheduleField>();
         private int _next;
         public ElementId CategoryId { get; set; } = ElementId.InvalidElementId;
-        public bool IsItemized { get; set; } = true;
         public bool IsKeySchedule { get; set; }
         public bool IsMaterialTakeoff { get; set; }
-        public bool ShowHeaders { get; set; } = true;
-        public bool ShowTitle { get; set; } = true;
-        public bool ShowGrandTotal { get; set; }
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
         public ScheduleField GetField(ScheduleFieldId id) => _fields.First(f => f.FieldId.Equals(id));
@@ -221,7 +213,6 @@ namespace Autodesk.Revit.DB
     public class TableData
     {
         private readonly Dictionary<SectionType, TableSectionData> _sections = new Dictionary<SectionType, TableSectionData>();
-        public int NumberOfSections => 2;
         public TableSectionData GetSectionData(SectionType t) => _sections.TryGetValue(t, out var s) ? s : _sections[t] = new TableSectionData();
         public TableSectionData GetSectionData(int i) => GetSectionData((SectionType)i);
     }
@@ -233,10 +224,6 @@ namespace Autodesk.Revit.DB
         public List<List<string>> Cells { get; } = new List<List<string>>();
         public int NumberOfRows => Cells.Count;
         public int NumberOfColumns => Cells.Count == 0 ? 0 : Cells.Max(r => r.Count);
-        public int FirstRowNumber => 0;
-        public int LastRowNumber => Cells.Count - 1;
-        public int FirstColumnNumber => 0;
-        public int LastColumnNumber => NumberOfColumns - 1;
         public CellType GetCellType(int row, int col) => CellType.Text;
         public string GetCellText(int row, int col) => row < Cells.Count && col < Cells[row].Count ? Cells[row][col] : "";
         public void SetCellText(int row, int col, string text) { while (Cells.Count <= row) Cells.Add(new List<string>()); while (Cells[row].Count <= col) Cells[row].Add(""); Cells[row][col] = text; }
@@ -306,9 +293,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
-        public bool IsMasking { get; set; }
     }
 
     public class FilledRegion : Element
@@ -353,8 +337,6 @@ namespace Autodesk.Revit.DB
         public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
         public bool HasLeader { get; set; }
         public TagOrientation TagOrientation { get; set; }
-        public bool IsOrphaned => Tagged.All(t => !Document.Contains(t));
-        public string TagText { get; set; } = "";
         public ICollection<ElementId> GetTaggedLocalElementIds() => Tagged.ToList();
         public IList<Reference> GetTaggedReferences() => Tagged.Select(t => new Reference(t)).ToList();
         public void AddReferences(IList<Reference> refs) { foreach (var r in refs) if (!Tagged.Contains(r.ElementId)) Tagged.Add(r.ElementId); }
@@ -399,8 +381,6 @@ namespace Autodesk.Revit.DB
     public class ImageType : ElementType
     {
         public string Path { get; set; } = "";
-        public int WidthInPixels { get; set; }
-        public int HeightInPixels { get; set; }
         public static ImageType Create(Document doc, ImageTypeOptions o) { var t = new ImageType { Path = o.Path, Name = System.IO.Path.GetFileName(o.Path) }; doc.AddElement(t); return t; }
         public void ReloadFrom(ImageTypeOptions o) { Path = o.Path; }
         public bool CanReload() => System.IO.File.Exists(Path);

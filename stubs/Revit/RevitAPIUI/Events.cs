@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : RevitAPISingleEventArgs { public void SetRaiseWithoutDelay() { RaiseWithoutDelay = true; } public bool RaiseWithoutDelay { get; private set; } }
+    public class IdlingEventArgs : RevitAPISingleEventArgs { }
     public class RevitAPISingleEventArgs : RevitAPIEventArgs { }
 
     public class ViewActivatedEventArgs : RevitAPIPostEventArgs

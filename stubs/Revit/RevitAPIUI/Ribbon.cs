@@ -72,7 +72,6 @@ namespace Autodesk.Revit.UI
         public string Text { get; set; }
         public string ToolTip { get; set; } = "";
         public string LongDescription { get; set; } = "";
-        public ImageSource ToolTipImage { get; set; }
         internal ContextualHelp Help;
         public void SetContextualHelp(ContextualHelp h) { Help = h; }
         internal abstract RibbonItem Make();
@@ -113,7 +112,6 @@ namespace Autodesk.Revit.UI
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get; set; }
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
         public ContextualHelp Help { get; private set; }
@@ -148,12 +146,11 @@ namespace Autodesk.Revit.UI
     {
         internal SplitButton(SplitButtonData d) : base(d) { }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton CurrentButton { get; set; }
     }
 
     public class DockablePaneId { public DockablePaneId(Guid g) { Guid = g; } public Guid Guid { get; } }
     public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
-    public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; public Rect FloatingRectangle { get; set; } }
+    public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; }
 
     public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
 

@@ -123,12 +123,9 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; } = "";
         public string MainContent { get; set; } = "";
-        public string FooterText { get; set; } = "";
         public string ExpandedContent { get; set; } = "";
-        public string VerificationText { get; set; } = "";
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
-        public bool AllowCancellation { get; set; } = true;
         public TaskDialogResult Show() { Shown.Add(Title + ": " + MainInstruction + " " + MainContent); return DefaultResult; }
         public static TaskDialogResult Show(string title, string text) { Shown.Add(title + ": " + text); return TaskDialogResult.Close; }
         public static TaskDialogResult Show(string title, string text, TaskDialogCommonButtons buttons) { Shown.Add(title + ": " + text); return DefaultResult; }
