@@ -74,6 +74,20 @@ namespace Autodesk.Revit.DB
         public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);
         public void Dispose() { }
 
+        // A new element with this one's state: own collections, parameters bound to the copy, no id until added.
+        internal Element Copy()
+        {
+            var c = (Element)MemberwiseClone();
+            c.Id = ElementId.InvalidElementId; c.UniqueId = Guid.NewGuid().ToString();
+            for (var t = GetType(); t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (f.FieldType.IsGenericType && f.GetValue(this) is ICollection col) f.SetValue(c, Activator.CreateInstance(f.FieldType, col));
+            c._params.Clear();
+            foreach (var p in _params) { var n = new Parameter(c, p.Definition, p.StorageType) { BuiltIn = p.BuiltIn, IsReadOnly = p.IsReadOnly, UserModifiable = p.UserModifiable }; n.SetRaw(p.Raw); c._params.Add(n); }
+            c.Location = Location is LocationPoint lp ? new LocationPoint(lp.Point) { Rotation = lp.Rotation } : Location is LocationCurve lc ? new LocationCurve(lc.Curve) : Location;
+            return c;
+        }
+
         public Parameter AddParameter(string name, StorageType type, object value = null, BuiltInParameter bip = BuiltInParameter.INVALID, bool readOnly = false)
         {
             var p = new Parameter(this, new InternalDefinition(name, bip), type) { BuiltIn = bip, IsReadOnly = readOnly };
@@ -88,11 +102,9 @@ namespace Autodesk.Revit.DB
         public string FamilyName { get; set; } = "";
         public virtual ElementType Duplicate(string name)
         {
-            var t = (ElementType)MemberwiseClone();
-            t.Id = ElementId.InvalidElementId; t.UniqueId = Guid.NewGuid().ToString(); t.Name = name;
-            Document.AddElement(t);
-            foreach (var p in _params.ToList()) { var c = t.AddParameter(p.Definition.Name, p.StorageType, p.Raw, p.BuiltIn, p.IsReadOnly); }
-            return t;
+            var t = (ElementType)Copy();
+            t.Name = name;
+            return Document.AddElement(t);
         }
     }
 

@@ -195,12 +195,8 @@ namespace Autodesk.Revit.DB
         public static void RotateElements(Document doc, ICollection<ElementId> ids, Line axis, double angle) { foreach (var id in ids) RotateElement(doc, id, axis, angle); }
         public static ICollection<ElementId> CopyElement(Document doc, ElementId id, XYZ v)
         {
-            var src = doc.GetElement(id); var c = (Element)Activator.CreateInstance(src.GetType(), true);
-            c.Name = src.Name; c.Category = src.Category; c.LevelId = src.LevelId; c.TypeId = src.TypeId;
-            c.Location = src.Location is LocationPoint lp ? new LocationPoint(lp.Point) { Rotation = lp.Rotation } : src.Location is LocationCurve lc ? new LocationCurve(lc.Curve) : null;
-            c.BoundingBox = src.BoundingBox;
-            foreach (var p in src._params) c.AddParameter(p.Definition.Name, p.StorageType, p.Raw, p.BuiltIn, p.IsReadOnly);
-            doc.AddElement(c); Move(c, v);
+            var c = doc.AddElement(doc.GetElement(id).Copy());
+            Move(c, v);
             return new List<ElementId> { c.Id };
         }
         public static IList<ElementId> MirrorElements(Document doc, ICollection<ElementId> ids, Plane plane, bool mirrorCopies)

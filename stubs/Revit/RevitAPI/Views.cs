@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
         public bool IsFilterApplied(ElementId id) => Filters.Contains(id);
         public void SetFilterVisibility(ElementId id, bool v) { FilterVisible[id] = v; }
         public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
-        public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)MemberwiseClone(); v.Id = ElementId.InvalidElementId; v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
+        public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)Copy(); v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
         public bool IsValidViewTemplate(ElementId templateId) => Document.GetElement(templateId) is View t && t.IsTemplate && t.ViewType == ViewType;
         public bool AreGraphicsOverridesAllowed() => !IsTemplate || true;
         public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType != ViewType.Schedule && ViewType != ViewType.DrawingSheet;

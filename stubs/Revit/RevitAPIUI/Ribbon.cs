@@ -80,8 +80,10 @@ namespace Autodesk.Revit.UI
     public abstract class ButtonData : RibbonItemData
     {
         protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        // WPF values are held as object, so the ribbon types load where WPF is absent (Mono) until an image is set.
+        internal object _image, _large;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_large; set => _large = value; }
     }
 
     public class PushButtonData : ButtonData
@@ -120,9 +122,11 @@ namespace Autodesk.Revit.UI
 
     public class RibbonButton : RibbonItem
     {
-        protected RibbonButton(ButtonData d) : base(d) { Image = d.Image; LargeImage = d.LargeImage; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        protected RibbonButton(ButtonData d) : base(d) { _image = d._image; _large = d._large; }
+        // WPF values are held as object, so the ribbon types load where WPF is absent (Mono) until an image is set.
+        internal object _image, _large;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_large; set => _large = value; }
     }
 
     public class PushButton : RibbonButton
@@ -156,7 +160,8 @@ namespace Autodesk.Revit.UI
 
     public class DockablePaneProviderData
     {
-        public FrameworkElement FrameworkElement { get; set; }
+        private object _element;
+        public FrameworkElement FrameworkElement { get => (FrameworkElement)_element; set => _element = value; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
         public ContextualHelp ContextualHelp { get; set; }
