@@ -326,6 +326,8 @@ namespace Autodesk.Revit.DB
         public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, ElementId typeId)
         { var t = new TextNote { OwnerViewId = viewId, Coord = p, Text = text, TypeId = typeId, Location = new LocationPoint(p) }; doc.AddElement(t); return t; }
         public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, TextNoteOptions o) => Create(doc, viewId, p, text, o.TypeId);
+        public static TextNote Create(Document doc, ElementId viewId, XYZ p, double width, string text, TextNoteOptions o) { var t = Create(doc, viewId, p, text, o.TypeId); t.Width = width; return t; }
+        public double Width { get; set; }
     }
 
     public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
