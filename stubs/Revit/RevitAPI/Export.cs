@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI): export and print settings; exports only record the call, written from this add-in's calls.
+// Stand-in for Revit's API (RevitAPI): export and print settings; exports record the call and write a placeholder file, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
     public enum IFCVersion { Default, IFC2x2, IFC2x3, IFCBCA, IFCCOBIE, IFC2x3CV2, IFC4, IFC2x3FM, IFC4RV, IFC4DTV, IFC2x3BFM, IFC4x3 }

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI): geometry and model utilities; booleans and cuts only record the relation, written from this add-in's calls.
+// Stand-in for Revit's API (RevitAPI): geometry and model utilities; booleans work on bounding boxes, cuts only record the relation, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
     public class Instance : Element
