@@ -16,14 +16,14 @@ namespace PelveRio.Commands.Formwork
             if (value is string s && !string.IsNullOrWhiteSpace(s))
                 try
                 {
-                    return Geometry.Parse(s);
+                    return System.Windows.Media.Geometry.Parse(s);
                 }
                 catch
                 {
-                    return Geometry.Empty;
+                    return System.Windows.Media.Geometry.Empty;
                 }
 
-            return Geometry.Empty;
+            return System.Windows.Media.Geometry.Empty;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter,

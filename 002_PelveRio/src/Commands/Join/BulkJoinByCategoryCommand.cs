@@ -44,7 +44,7 @@ namespace PelveRio.Commands.Join
             // The handler holds its own event so it can raise itself again for follow-up work.
             handler.SelfEvent = exEvent;
 
-            var selectHandler = new SelectElementsEventHandler();
+            var selectHandler = new PelveRio.Commands.Cut.CutSelectElementsEventHandler();
             var selectEvent = ExternalEvent.Create(selectHandler);
             handler.SelectHandler = selectHandler;
             handler.SelectEvent = selectEvent;

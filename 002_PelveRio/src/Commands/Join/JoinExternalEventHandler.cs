@@ -54,7 +54,7 @@ namespace PelveRio.Commands.Join
         /// Passed to the result dialog so it can select the processed or
         /// failed elements in Revit.
         /// </summary>
-        public SelectElementsEventHandler? SelectHandler { get; set; }
+        public PelveRio.Commands.Cut.CutSelectElementsEventHandler? SelectHandler { get; set; }
         public ExternalEvent? SelectEvent { get; set; }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace PelveRio.Commands.Join
                                         skippedCount++;
                                     }
                                 }
-                                else if (p.Action == CategoryPickerWindow.BulkJoinAction.CreateOnly)
+                                else if (p.Action == CategoryPickerWindow.BulkJoinAction.Join)
                                 {
                                     if (!isAlreadyJoined)
                                     {

@@ -105,7 +105,7 @@ namespace PelveRio.RebarNumbering.Core
                     // too) inside this same tx BEFORE writing, so the preview's
                     // reallocation is what Apply actually commits and no stale
                     // marks stay on bars the next scan classifies as ungrouped.
-                    if (opt.Mode == PelveRio.RebarNumbering.Models.WriteMode.Preview)
+                    if (opt.Mode == PelveRio.RebarNumbering.Models.NumberingMode.RenumberAll)
                     {
                         // Seeded from every id in the rows, including rows with an empty Mark.
                         // Those bars get blanked here but are skipped by the write loop, so they

@@ -197,7 +197,7 @@ namespace PelveRio.Commands.Formwork.FaceArea
                     if (p.StorageType != StorageType.Double) { skipped++; _state.MarkSkipped(kv.Key, "Wrong type"); continue; }
 
                     // Write internal value (ft²)
-                    p.Set(kv.Value.Total);
+                    p.Set(kv.Value.Area);
                     ok++;
                     _state.MarkWritten(kv.Key);
                 }
@@ -261,7 +261,7 @@ namespace PelveRio.Commands.Formwork.FaceArea
             int elementCount = 0;
             foreach (var kv in _state.HostTotals)
             {
-                total += kv.Value.Total;
+                total += kv.Value.Area;
                 elementCount++;
             }
 

@@ -450,11 +450,11 @@ namespace PelveRio.Commands.Formwork.FaceArea
                 // HostTotals and no per-row edits persist.
                 _rows.Clear();
 
-                var totalFaces = state.HostTotals.Sum(kv => kv.Value.count);
+                var totalFaces = state.HostTotals.Sum(kv => kv.Value.Count);
                 TxtFaceCount.Text = totalFaces.ToString();
                 TxtHostCount.Text = state.HostTotals.Count.ToString();
 
-                var grandInternal = state.HostTotals.Sum(kv => kv.Value.area);
+                var grandInternal = state.HostTotals.Sum(kv => kv.Value.Area);
                 // Format grand total in project units (m² etc.)
                 TxtGrandTotal.Text = FormatArea3(doc, grandInternal);
 
@@ -486,8 +486,8 @@ namespace PelveRio.Commands.Formwork.FaceArea
                         Category = hostElt?.Category != null ? hostElt.Category.Name : "-",
                         FamilyName = familyName,
                         ElementId = kv.Key.ToString(),
-                        FaceCount = kv.Value.count,
-                        TotalAreaFormatted = FormatArea3(doc, kv.Value.area),
+                        FaceCount = kv.Value.Count,
+                        TotalAreaFormatted = FormatArea3(doc, kv.Value.Area),
                         Status = StatusText(state.GetStatus(kv.Key), state.GetStatusNote(kv.Key)),
                     };
                     _rows.Add(row);

@@ -1,0 +1,4 @@
+namespace PelveRio.Commands.Coordination.ColumnSwap
+{
+    public enum ColumnSwapScope { Selection, ActiveView }
+}

@@ -1,0 +1,3 @@
+namespace PelveRio.Commands.Families;
+
+public enum CoordinateReferenceMode { SurveyPoint, ProjectBasePoint }

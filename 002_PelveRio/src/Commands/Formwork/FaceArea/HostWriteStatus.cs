@@ -1,0 +1,4 @@
+namespace PelveRio.Commands.Formwork.FaceArea
+{
+    internal enum HostWriteStatus { Pending, Written, Skipped }
+}

@@ -1,0 +1,4 @@
+namespace PelveRio.Commands.Parameters
+{
+    public enum WriteIdsScope { Selected, ActiveView, EntireModel }
+}

@@ -1,0 +1,4 @@
+namespace PelveRio.Commands.Reinforcement.IsolateRebar
+{
+    public enum MarkParameterMode { Mark, RnRebarMark, Sofistik }
+}

@@ -1,0 +1,4 @@
+namespace PelveRio.Commands.Reinforcement
+{
+    public enum RebarPickMode { None, Reference, Moving }
+}
