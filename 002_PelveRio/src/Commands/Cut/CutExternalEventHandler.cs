@@ -228,7 +228,7 @@ namespace PelveRio.Commands.Cut
                         "VELMETIX Tools — Large Operation",
                         $"{overlapCount:N0} overlapping element pairs will be processed.",
                         "This may take a while. You'll get a progress window with a Cancel button, and a single Undo reverses the whole run. Tip: run Preview mode first to see exactly how many cuts will be made.",
-                        primaryText: "Proceed", secondaryText: "Cancel",
+                        confirmText: "Proceed", cancelText: "Cancel",
                         ownerHandle: MainWindowHandle);
                     if (!proceed) return;
                 }

@@ -197,7 +197,7 @@ namespace PelveRio.Commands.Join
                         "This may take a while. You'll get a progress window with a Cancel " +
                         "button, and a single Undo reverses the whole run. Tip: run Preview " +
                         "mode first to see exactly how many pairs are affected.",
-                        "Proceed", "Cancel", owner: MainWindowHandle))
+                        "Proceed", "Cancel", ownerHandle: MainWindowHandle))
                     return;
 
                 string txName = BuildTxName(p);
