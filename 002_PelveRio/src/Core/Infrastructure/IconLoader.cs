@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace PelveRio.Core.Infrastructure
+{
+    /// <summary>
+    /// Loads the ribbon and window icons embedded in this assembly as "PelveRio.Icons.&lt;file&gt;".
+    /// A missing resource gives null, and callers keep their button without an image.
+    /// </summary>
+    internal static class IconLoader
+    {
+        public static ImageSource LoadPngFromResource(string resourceName)
+        {
+            var asm = Assembly.GetExecutingAssembly();
+            using (var stream = asm.GetManifestResourceStream(resourceName))
+            {
+                if (stream == null) return null;
+                var img = new BitmapImage();
+                img.BeginInit();
+                img.StreamSource = stream;
+                img.CacheOption = BitmapCacheOption.OnLoad;
+                img.EndInit();
+                img.Freeze();
+                return img;
+            }
+        }
+
+        /// <summary>Finds the embedded icon whose resource name ends with the file name.</summary>
+        public static ImageSource LoadPngByFileName(string fileName)
+        {
+            var name = Assembly.GetExecutingAssembly().GetManifestResourceNames()
+                .FirstOrDefault(n => n.EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase));
+            return name == null ? null : LoadPngFromResource(name);
+        }
+    }
+}
