@@ -130,7 +130,7 @@ namespace PelveRio.AIConnector.Core
                     var version = PilotAppHost.CachedRevitVersion ?? "";
                     // An empty or null slot means no pool slot was claimed, and the log message
                     // below reports the plain default name instead.
-                    var claimedSlot = InstanceRegistry.PublishAndClaim(boundPort, version, projectName: "", projectPath: "");
+                    var claimedSlot = InstanceRegistry.PublishAndClaim(boundPort, version, "", "");
                     DocumentGuard.TryBindFromActive(uiApp);
                     PilotLog.Info(string.IsNullOrEmpty(claimedSlot)
                         ? $"Connector started on port {boundPort} (default 'velmetix-pilot'; multi-instance pool full or unused)."

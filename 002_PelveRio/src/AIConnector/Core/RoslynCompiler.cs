@@ -242,7 +242,7 @@ namespace PelveRio.AIConnector.Core
             var bytes = Encoding.UTF8.GetBytes(sourceCode);
             // SHA-256 over the UTF-8 bytes gives a 64-character hex key, so keys stay small
             // regardless of script length.
-            return Convert.ToHexString(SHA256.HashData(bytes));
+            return BitConverter.ToString(SHA256.Create().ComputeHash(bytes)).Replace("-", "");
         }
 
         private static ScriptOptions BuildScriptOptions()

@@ -321,7 +321,7 @@ namespace PelveRio.AIConnector.Protocol
                     // Any failure of the activity record is swallowed, so the tool result is still
                     // returned.
                     learnedNoteBody = PilotChat.Config.LearnedRecipeStore.Instance.NoteMcpCall(
-                        name, arguments, SafeToString(result), error: null);
+                        name, arguments, SafeToString(result), null);
                 }
                 catch { }
 
@@ -341,7 +341,7 @@ namespace PelveRio.AIConnector.Protocol
                     // The failure is recorded with error set, and the original exception is then
                     // rethrown for the router to classify.
                     PilotChat.Config.LearnedRecipeStore.Instance.NoteMcpCall(
-                        name, arguments, output: null, error: ex);
+                        name, arguments, null, ex);
                 }
                 catch { }
                 throw;

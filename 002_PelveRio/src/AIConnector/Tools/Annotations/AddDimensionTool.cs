@@ -111,7 +111,7 @@ internal static class AddDimensionTool
                 midpoint = new { x = mid.X, y = mid.Y, z = mid.Z },
                 message = "Dimension placed in '" + view.Name + "'."
             };
-        }, toolName: "add_dimension");
+        }, "add_dimension");
 
 
     // ─── Reference resolution ───────────────────────────────────────────────

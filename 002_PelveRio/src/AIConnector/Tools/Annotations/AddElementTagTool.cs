@@ -112,7 +112,7 @@ internal static class AddElementTagTool
                 hasLeader = leader,
                 head = new { x = head.X, y = head.Y, z = head.Z }
             };
-        }, toolName: "add_element_tag");
+        }, "add_element_tag");
 
 
     // ─── Tag-symbol lookup ──────────────────────────────────────────────────

@@ -273,7 +273,7 @@ internal static class AutoDimensionGridsTool
                     ? $"Created dimensions: {hDims} horizontal grid(s), {vDims} vertical grid(s)."
                     : "No dimensions created. See horizontalError / verticalError.",
             };
-        }, toolName: "auto_dimension_grids");
+        }, "auto_dimension_grids");
     }
 
     /// <summary>Computes the XY bounding box of a list of <see cref="Line"/>s (zero when empty).</summary>

@@ -124,6 +124,6 @@ internal static class FindUntaggedElementsTool
                     ? $"All {inspected} '{category}' element(s) in '{view.Name}' are tagged."
                     : $"{untagged.Count} of {inspected} '{category}' element(s) in '{view.Name}' are untagged.",
             };
-        }, toolName: "find_untagged_elements");
+        }, "find_untagged_elements");
     }
 }

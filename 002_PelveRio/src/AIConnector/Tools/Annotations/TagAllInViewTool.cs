@@ -170,7 +170,7 @@ internal static class TagAllInViewTool
                 message = $"Placed {tagged} tag(s) on {category} in view '{view.Name}'"
                     + (skipped > 0 ? $" ({skipped} skipped)." : "."),
             };
-        }, toolName: "tag_all_in_view", timeout: TimeSpan.FromSeconds(120));
+        }, "tag_all_in_view", timeout: TimeSpan.FromSeconds(120));
     }
 
     /// <summary>

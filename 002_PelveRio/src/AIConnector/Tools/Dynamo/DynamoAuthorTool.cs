@@ -392,7 +392,7 @@ namespace PelveRio.AIConnector.Tools.Dynamo
                             // the outcome carried in the event name.
                             PilotAuditLog.RecordExecution(code,
                                 wrote ? "DYNAMO_PYTHON_WRITE" : "DYNAMO_PYTHON_WRITE_FAILED",
-                                TimeSpan.Zero, errorMessage: null);
+                                TimeSpan.Zero, null);
                             if (wrote)
                             {
                                 ok = true;

@@ -520,9 +520,9 @@ namespace PelveRio.AIConnector.Tools.Dynamo
             // One node, outputs included.
             Dictionary<string, object> graph = DynamoBridge.ReadGraph(
                 status.Model,
-                nodeLimit: 1,
-                includeOutputs: true,
-                focusNodeId: nodeGuid.ToString());
+                1,
+                true,
+                nodeGuid.ToString());
 
             // A missing graph or a missing "node" entry leaves nodeInfo null. The reply then
             // reports success with only the node id and run id.

@@ -285,7 +285,7 @@ internal static class FindReplaceParameterTool
             if (idx < 0)
             {
                 // Copies the tail after the last match, or the whole input when nothing matched.
-                sb.Append(input.AsSpan(start));
+                sb.Append(input, start, input.Length - start);
                 break;
             }
             sb.Append(input, start, idx - start);

@@ -135,7 +135,7 @@ namespace PelveRio.AIConnector.Tools.Elements
                     subsetId = outcome.SubsetIdOrNull("move_success"),
                     failureGroups = outcome.FailureGroups()
                 };
-            }, toolName: "move_element");
+            }, "move_element");
         }
     }
 }

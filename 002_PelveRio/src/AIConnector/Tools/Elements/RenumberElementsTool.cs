@@ -171,7 +171,7 @@ namespace PelveRio.AIConnector.Tools.Elements
                     errors = errors,
                     note = results.Count > 0 ? $"Renumbered {results.Count} element(s) on '{parameterName}' ({prefix}{startNumber}…). Undo with Ctrl+Z." : "No elements were renumbered."
                 };
-            }, toolName: "renumber_elements");
+            }, "renumber_elements");
         }
 
         /// <summary>

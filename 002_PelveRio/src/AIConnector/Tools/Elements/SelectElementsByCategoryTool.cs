@@ -144,6 +144,6 @@ static class SelectElementsByCategoryTool
                 selectedCount = ids.Count,
                 missingCount = missingFromIdMode
             };
-        }, toolName: "select_elements_by_category");
+        }, "select_elements_by_category");
     }
 }

@@ -129,6 +129,6 @@ static class SelectionSetTool
             catch (Exception ex) { return new { success = false, error = $"Save failed: {ex.Message}" }; }
 
             return (object)new { success = true, name, elements = ids.Count, message = $"Saved {ids.Count} element(s) as selection set '{name}'. Undo with Ctrl+Z." };
-        }, toolName: "selection_set");
+        }, "selection_set");
     }
 }

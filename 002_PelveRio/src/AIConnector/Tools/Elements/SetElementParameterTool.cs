@@ -80,7 +80,7 @@ static class SetElementParameterTool
                 wasTypeLevel = onType,
                 newValue = display
             };
-        }, toolName: "set_element_parameter");
+        }, "set_element_parameter");
     }
 
     /// Returns (success, errorMessage). Wraps each storage-type-specific assignment.

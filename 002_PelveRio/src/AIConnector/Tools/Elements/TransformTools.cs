@@ -96,7 +96,7 @@ static class TransformTools
                 newElement = copyMade ? (object)ElementResolver.Describe(doc, doc.GetElement(newId!)) : null,
                 message = copy ? "Mirrored a copy of the element." : "Mirrored the element in place."
             };
-        }, toolName: "mirror_element");
+        }, "mirror_element");
     }
 
     [PilotTool("array_element",
@@ -167,6 +167,6 @@ static class TransformTools
                 newElementIds = created,
                 message = $"Arrayed element into {count} instances ({created.Count} copies created)."
             };
-        }, toolName: "array_element");
+        }, "array_element");
     }
 }

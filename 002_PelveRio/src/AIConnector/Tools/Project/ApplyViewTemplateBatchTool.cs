@@ -253,7 +253,7 @@ namespace PelveRio.AIConnector.Tools.Project
                         ? $"Applied '{template.Name}' to {succeeded.Count} view(s). Undo with Ctrl+Z."
                         : $"Applied to {succeeded.Count} view(s); {failed.Count} incompatible/failed (see 'failed').",
                 };
-            }, name: "apply_view_template_batch");
+            }, "apply_view_template_batch");
         }
     }
 }

@@ -219,7 +219,7 @@ namespace PelveRio.AIConnector.Tools.Project
                     truncated = groups.Count >= MaxGroupsReturned || suffixGroups.Count >= MaxGroupsReturned,
                     message,
                 };
-            }, name: "audit_duplicate_types");
+            }, "audit_duplicate_types");
         }
 
         // ---------- Helpers ----------

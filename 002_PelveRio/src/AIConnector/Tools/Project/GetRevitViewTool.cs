@@ -43,9 +43,9 @@ internal static class GetRevitViewTool
         Category = "Project",
         Summary = "Renders a view as a picture so model changes can be checked visually.")]
     public static async System.Threading.Tasks.Task<object> Execute(
-        [PilotParam(Description = "Name of the view to export. Omit to export the currently active view.", Required = false)]
+        [PilotParam("Name of the view to export. Omit to export the currently active view.", Required = false)]
         string? viewName = null,
-        [PilotParam(Description = "Image size in pixels along the longer side. Default 1100, max 2000. Smaller = fewer tokens.", Required = false)]
+        [PilotParam("Image size in pixels along the longer side. Default 1100, max 2000. Smaller = fewer tokens.", Required = false)]
         int pixelSize = DefaultPixelSize)
     {
         // Zero or negative sizes fall back to the default and large ones clamp to the max, e.g.
@@ -182,9 +182,9 @@ internal static class GetRevitViewTool
             }
             // The image goes back as an image part rather than as text.
             return new PilotImageResult(
-                base64Png: base64,
-                mediaType: "image/png",
-                viewName: $"View '{target.Name}' ({target.ViewType}), {pixelSize}px.");
+                base64,
+                "image/png",
+                $"View '{target.Name}' ({target.ViewType}), {pixelSize}px.");
         }), "get_revit_view", System.TimeSpan.FromSeconds(60));
     }
 

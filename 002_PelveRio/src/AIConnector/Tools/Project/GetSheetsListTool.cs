@@ -41,7 +41,7 @@ internal static class GetSheetsListTool
         Category = "Project",
         Summary = "All project sheets with number, name, and count of placed views.")]
     public static async System.Threading.Tasks.Task<object> Execute(
-        [PilotParam(Description = "Maximum number of sheets to return. Default: 200. Maximum: 1000.", Required = false)]
+        [PilotParam("Maximum number of sheets to return. Default: 200. Maximum: 1000.", Required = false)]
         int maxResults = DefaultMax)
     {
         // Zero or negative values mean "use the default"; values above the cap are cut to 1000.

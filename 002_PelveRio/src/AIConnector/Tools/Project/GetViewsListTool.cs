@@ -43,9 +43,9 @@ internal static class GetViewsListTool
         Category = "Project",
         Summary = "Project views with optional type filter (plan, section, 3D, schedule, etc.).")]
     public static async System.Threading.Tasks.Task<object> Execute(
-        [PilotParam(Description = "Optional view type to filter by. Examples: 'FloorPlan', 'Section', 'ThreeD', 'Schedule'. Leave empty for all types.", Required = false)]
+        [PilotParam("Optional view type to filter by. Examples: 'FloorPlan', 'Section', 'ThreeD', 'Schedule'. Leave empty for all types.", Required = false)]
         string? viewTypeFilter = null,
-        [PilotParam(Description = "Maximum number of views to return. Default: 200. Maximum: 1000.", Required = false)]
+        [PilotParam("Maximum number of views to return. Default: 200. Maximum: 1000.", Required = false)]
         int maxResults = DefaultMax)
     {
         if (maxResults <= 0) maxResults = DefaultMax;

@@ -153,7 +153,7 @@ namespace PelveRio.AIConnector.Tools.Project
                     storageType = param.StorageType.ToString(),
                     applied = appliedDisplay
                 };
-            }, toolName: "set_project_info");
+            }, "set_project_info");
         }
 
         /// <summary>Alias map — lets callers say "Client Name" instead of "CLIENT_NAME".</summary>

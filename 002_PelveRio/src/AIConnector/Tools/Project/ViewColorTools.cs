@@ -143,7 +143,7 @@ namespace PelveRio.AIConnector.Tools.Project
                     legend,
                     message = $"Colored {colored} element(s) by '{parameterName}' across {assigned.Count} value(s) in '{view.Name}'."
                 };
-            }, toolName: "color_splash", timeout: TimeSpan.FromSeconds(90));
+            }, "color_splash", timeout: TimeSpan.FromSeconds(90));
         }
 
         [PilotTool("clear_colors",
@@ -223,7 +223,7 @@ namespace PelveRio.AIConnector.Tools.Project
                     scope = bics == null ? "allInView" : category,
                     message = $"Cleared overrides on {cleared} element(s) in '{view.Name}'."
                 };
-            }, toolName: "clear_colors", timeout: TimeSpan.FromSeconds(90));
+            }, "clear_colors", timeout: TimeSpan.FromSeconds(90));
         }
 
         // ------ set_active_view ---------------------------------------------
@@ -270,7 +270,7 @@ namespace PelveRio.AIConnector.Tools.Project
                     },
                     message = "Active view is now '" + view.Name + "'."
                 };
-            }, toolName: "set_active_view");
+            }, "set_active_view");
         }
 
 

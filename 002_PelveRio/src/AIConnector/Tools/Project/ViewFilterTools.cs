@@ -141,7 +141,7 @@ namespace PelveRio.AIConnector.Tools.Project
                         ? $"Created filter '{name}' and added it to view '{view.Name}'."
                         : $"Created filter '{name}' (view '{view.Name}' doesn't accept graphic filters)."
                 };
-            }, toolName: "create_view_filter");
+            }, "create_view_filter");
         }
 
         // ------ ApplyViewTemplate -------------------------------------------
@@ -196,7 +196,7 @@ namespace PelveRio.AIConnector.Tools.Project
                     template = template.Name,
                     message = $"Applied template '{template.Name}' to view '{view.Name}'."
                 };
-            }, toolName: "apply_view_template");
+            }, "apply_view_template");
         }
 
 
