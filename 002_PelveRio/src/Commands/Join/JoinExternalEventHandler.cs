@@ -361,7 +361,7 @@ namespace PelveRio.Commands.Join
             catch (System.Exception ex)
             {
                 VelmetixConfirmDialog.ShowInfo("Batch Join — Error", "The operation could not be completed.",
-                    ex.Message, VelmetixConfirmIntent.Danger, owner: MainWindowHandle);
+                    ex.Message, VelmetixConfirmIntent.Danger, ownerHandle: MainWindowHandle);
             }
             finally
             {

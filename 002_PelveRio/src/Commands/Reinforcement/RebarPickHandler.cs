@@ -82,7 +82,7 @@ namespace PelveRio.Commands.Reinforcement
                         .ToList();
                 }
             }
-            catch (OperationCanceledException)
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 // ESC / Cancel
                 WasCancelled = true;

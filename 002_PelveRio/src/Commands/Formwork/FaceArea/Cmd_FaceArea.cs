@@ -73,7 +73,7 @@ namespace PelveRio.Commands.Formwork.FaceArea
 
                 // If the styled dialog itself throws, the plain Revit task dialog still shows the
                 // error.
-                try { VelmetixConfirmDialog.ShowInfo("VELMETIX Tools — Surface Area", "Surface Area could not be started.", ex.ToString(), VelmetixConfirmIntent.Danger); }
+                try { VelmetixConfirmDialog.ShowInfo("VELMETIX Tools — Surface Area", "Surface Area could not be started.", ex.ToString(), VelmetixConfirmIntent.Danger, RevitWindowOwner.Handle); }
                 catch { Autodesk.Revit.UI.TaskDialog.Show("Surface Area - ERROR", ex.ToString()); }
                 message = ex.Message;
 
