@@ -132,7 +132,7 @@ namespace PelveRio.Core.Utils
         private static readonly System.Reflection.ConstructorInfo CtorInt =
             typeof(ElementId).GetConstructor(new[] { typeof(int) });
 
-        public static long ToLong(ElementId id)
+        public static long ToLong(this ElementId id)
         {
             if (id == null)
                 return 0L;

@@ -45,7 +45,7 @@ namespace PelveRio.AIConnector.Tools.Dynamo
             [PilotParam("Full path to save the graph to as a .dyn file after the batch, e.g. C:\\\\Graphs\\\\MyGraph.dyn. Optional.",
                 Required = false)] string savePath = null)
         {
-            return RevitApiBridge.InvokeAsync(_ =>
+            return RevitApiBridge.InvokeAsync<object>(_ =>
             {
                 var result = new Dictionary<string, object>();
 
@@ -547,7 +547,7 @@ namespace PelveRio.AIConnector.Tools.Dynamo
                     {
                         // The result of restoring is discarded, so a failed restore leaves the
                         // graph in Manual with nothing in the result saying so.
-                        DynamoBridge.TrySetRunType(ws, originalRunType, out _);
+                        DynamoBridge.TrySetRunType(ws, originalRunType, out string _);
                     }
                 }
 

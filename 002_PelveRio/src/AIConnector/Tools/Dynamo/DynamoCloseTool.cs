@@ -27,7 +27,7 @@ namespace PelveRio.AIConnector.Tools.Dynamo
         public static Task<object> Execute(
             [PilotParam("Shut down even when the open graph has unsaved changes. Default: false.", Required = false)] bool discardUnsavedChanges = false)
         {
-            return RevitApiBridge.InvokeAsync(_ =>
+            return RevitApiBridge.InvokeAsync<object>(_ =>
             {
                 var result = new Dictionary<string, object>();
 
