@@ -269,16 +269,18 @@ namespace PelveRio.Commands.Formwork
         }
 
         /// <summary>
-        /// True when the structural material (instance, then type) is of the concrete class or is
-        /// named so.
+        /// True when one of the element's materials is of the concrete class or is named so.
         /// </summary>
         private static bool IsConcrete(Document doc, Element host)
         {
-            Parameter mp = host.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
-            if (mp == null) mp = doc.GetElement(host.GetTypeId())?.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
-            if (!(doc.GetElement(mp?.AsElementId() ?? ElementId.InvalidElementId) is Material m)) return false;
-            return (m.MaterialClass ?? "").IndexOf("concrete", StringComparison.OrdinalIgnoreCase) >= 0
-                || (m.Name ?? "").IndexOf("concrete", StringComparison.OrdinalIgnoreCase) >= 0;
+            foreach (ElementId id in host.GetMaterialIds(false))
+            {
+                if (!(doc.GetElement(id) is Material m)) continue;
+                if ((m.MaterialClass ?? "").IndexOf("concrete", StringComparison.OrdinalIgnoreCase) >= 0
+                    || (m.Name ?? "").IndexOf("concrete", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return true;
+            }
+            return false;
         }
 
         private static bool CreateDirectShape(Document doc, Element host, List<GeometryObject> shapes, ElementId materialId)
@@ -289,7 +291,7 @@ namespace PelveRio.Commands.Formwork
                 ds.SetShape(shapes);
                 ds.Name = "VELMETIX Formwork " + IdUtil.ToLong(host.Id);
                 if (materialId != null && materialId != ElementId.InvalidElementId)
-                    ds.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(materialId);
+                    ds.LookupParameter("Material")?.Set(materialId);
                 return true;
             }
             catch { return false; }
