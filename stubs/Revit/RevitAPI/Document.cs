@@ -100,11 +100,22 @@ namespace Autodesk.Revit.DB
         public void SetDefaultElementTypeId(ElementTypeGroup g, ElementId id) { _defaults[g] = id; }
         private readonly Dictionary<ElementTypeGroup, ElementId> _defaults = new Dictionary<ElementTypeGroup, ElementId>();
         public void SynchronizeWithCentral(TransactWithCentralOptions t, SynchronizeWithCentralOptions s) { Calls.Add("SynchronizeWithCentral " + s?.Comment); IsModified = false; }
-        public bool Export(string folder, string name, IFCExportOptions o) { Calls.Add("Export IFC " + System.IO.Path.Combine(folder, name)); return true; }
-        public void Export(string folder, string name, NavisworksExportOptions o) { Calls.Add("Export NWC " + System.IO.Path.Combine(folder, name)); }
-        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions o) { Calls.Add("Export DWG " + System.IO.Path.Combine(folder, name) + " views " + views.Count); return true; }
-        public bool Export(string folder, IList<ElementId> views, PDFExportOptions o) { Calls.Add("Export PDF " + System.IO.Path.Combine(folder, o.FileName) + " views " + views.Count); return true; }
-        public void ExportImage(ImageExportOptions o) { Calls.Add("ExportImage " + o.FilePath); }
+        // Exports can't render here: each records the call and writes a small text file where the real one would land.
+        private bool WriteExport(string kind, string folder, string name, string ext, IEnumerable<ElementId> views)
+        {
+            var path = System.IO.Path.Combine(folder, System.IO.Path.HasExtension(name) ? name : name + ext);
+            Calls.Add("Export " + kind + " " + path);
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllText(path, kind + " export of " + Title + (views == null ? "" : ", views " + string.Join(",", views)));
+            return true;
+        }
+        public bool Export(string folder, string name, IFCExportOptions o) => WriteExport("IFC", folder, name, ".ifc", null);
+        public void Export(string folder, string name, NavisworksExportOptions o) => WriteExport("NWC", folder, name, ".nwc", null);
+        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions o) => WriteExport("DWG", folder, name, ".dwg", views);
+        public bool Export(string folder, IList<ElementId> views, PDFExportOptions o) =>
+            o.Combine || views.Count == 1 ? WriteExport("PDF", folder, o.FileName.Length > 0 ? o.FileName : Title, ".pdf", views)
+            : views.All(v => WriteExport("PDF", folder, Title + " - " + GetElement(v)?.Name, ".pdf", new[] { v }));
+        public void ExportImage(ImageExportOptions o) => WriteExport("Image", System.IO.Path.GetDirectoryName(o.FilePath), System.IO.Path.GetFileName(o.FilePath), "." + (o.HLRandWFViewsFileType == ImageFileType.PNG ? "png" : "jpg"), o.ViewIds);
         public WorksetTable GetWorksetTable() => _worksets;
         private readonly WorksetTable _worksets = new WorksetTable();
         public ModelPath GetWorksharingCentralModelPath() => new ModelPath(PathName);
