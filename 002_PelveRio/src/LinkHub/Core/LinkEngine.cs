@@ -115,7 +115,7 @@ namespace PelveRio.LinkHub.Core
                             }
                             // Point clouds always go at the internal origin here
                             // (Transform.Identity), whatever positioning was chosen.
-                            if (opts.Positioning != LinkPositioning.Origin)
+                            if (opts.Positioning != LinkPositioning.OriginToOrigin)
                                 ires.Warnings.Add("Point clouds are placed at the internal origin — positioning option ignored.");
 
                             using (var t = new Transaction(doc, "LinkHub: link point cloud " + name))
@@ -329,7 +329,7 @@ namespace PelveRio.LinkHub.Core
                         ires.Linked = true;
                         // Warnings don't block a link: the item is Linked either way, and the
                         // Warning phase only tells the UI to flag it.
-                        ires.FinalPhase = ires.Warnings.Count > 0 ? LinkPhase.Warning : LinkPhase.Linked;
+                        ires.FinalPhase = ires.Warnings.Count > 0 ? LinkPhase.Warning : LinkPhase.Done;
                         Beat(ires.FinalPhase, ires.FinalPhase == LinkPhase.Warning ? "Linked (warnings)" : "Linked");
                     }
                     catch (Exception ex)

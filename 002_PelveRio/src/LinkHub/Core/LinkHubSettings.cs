@@ -15,8 +15,8 @@ namespace PelveRio.LinkHub.Core
         public string Positioning   { get; set; } = LinkPositioning.OriginToOrigin.ToString();
         public string Attachment    { get; set; } = LinkAttachment.Overlay.ToString();
         public string PathType      { get; set; } = LinkPathType.Absolute.ToString();
-        public string LinkWorksets  { get; set; } = LinkHub.Core.LinkWorksets.AllWorksets.ToString();
-        public string SharedSite    { get; set; } = SharedSitePolicy.LinkedModelCurrentSite.ToString();
+        public string LinkWorksets  { get; set; } = LinkHub.Core.LinkWorksets.AllOpen.ToString();
+        public string SharedSite    { get; set; } = SharedSitePolicy.CurrentSite.ToString();
         public bool Pin             { get; set; } = true;
 
         // Placement workset routing. Same enum-NAME-as-string convention.

@@ -47,7 +47,7 @@ namespace PelveRio.LinkHub.Core
                 RevitLinkType lt = el as RevitLinkType;
                 if (lt == null) continue;
                 ManagedLink row = NewRow(doc, el, instances);
-                row.Kind = IsIfc(doc, el, row.Path) ? ManagedLinkKind.Ifc : ManagedLinkKind.Revit;
+                row.Kind = IsIfc(doc, el, row.Path) ? ManagedLinkKind.IfcLink : ManagedLinkKind.RevitLink;
                 // Attachment is only read for Revit/IFC types; if the read throws, the row keeps
                 // its default attachment value rather than losing the whole row.
                 try { row.Attachment = lt.AttachmentType; } catch { }

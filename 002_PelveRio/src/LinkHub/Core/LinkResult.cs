@@ -8,8 +8,12 @@ namespace PelveRio.LinkHub.Core
     {
         /// <summary>Waiting for something.</summary>
         Queued,
+        /// <summary>Finding the source file or cloud model.</summary>
+        Resolving,
         /// <summary>Working on the link.</summary>
         Creating,
+        /// <summary>Placing the new instance.</summary>
+        Placing,
         /// <summary>Applying positioning, pinning, attachment and path type.</summary>
         Configuring,
         /// <summary>Settling the shared project location.</summary>
@@ -19,7 +23,9 @@ namespace PelveRio.LinkHub.Core
         /// <summary>The action failed for this item.</summary>
         Failed,
         /// <summary>Skipped or ambiguous — something wants looking at.</summary>
-        Warning
+        Warning,
+        /// <summary>Not linked on purpose (e.g. already linked).</summary>
+        Skipped
     }
 
     /// <summary>Progress callback payload.</summary>

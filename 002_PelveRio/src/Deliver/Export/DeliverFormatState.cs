@@ -1,0 +1,4 @@
+namespace PelveRio.Deliver.Export
+{
+    public enum DeliverFormatState { Active, Completed, Warning, Failed }
+}

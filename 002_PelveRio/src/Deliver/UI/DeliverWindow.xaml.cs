@@ -1,0 +1,43 @@
+using System;
+using System.Windows;
+using PelveRio.Common.UI;
+
+namespace PelveRio.Deliver.UI
+{
+    /// <summary>
+    /// Modeless Deliver window. It does no Revit work itself: each button raises an event that
+    /// DeliverCommand has wired to an external event.
+    /// </summary>
+    public partial class DeliverWindow : Window
+    {
+        private readonly DeliverViewModel _vm;
+
+        public event Action OnExportRequested;
+        public event Action<string> OnSaveSheetSetRequested;
+        public event Action OnSaveSheetSetOverwriteRequested;
+        public event Action OnManageSetsRequested;
+
+        public DeliverWindow(DeliverViewModel vm)
+        {
+            InitializeComponent();
+            _vm = vm;
+            DataContext = vm;
+        }
+
+        /// <summary>Asks for a new set name; a cancelled or blank name raises nothing.</summary>
+        public void RequestSaveSheetSet()
+        {
+            string name = VelmetixInputDialog.Show("VELMETIX Deliver — Save as Set", "Name of the new view/sheet set:",
+                _vm.LoadedSetName, owner: this);
+            if (!string.IsNullOrWhiteSpace(name))
+                OnSaveSheetSetRequested?.Invoke(name.Trim());
+        }
+
+        public void RequestSaveSetOverwrite() => OnSaveSheetSetOverwriteRequested?.Invoke();
+
+        private void Export_Click(object sender, RoutedEventArgs e) => OnExportRequested?.Invoke();
+        private void SaveSet_Click(object sender, RoutedEventArgs e) => _vm.SaveSetAsNew();
+        private void SaveSetOverwrite_Click(object sender, RoutedEventArgs e) => _vm.SaveSetOverwrite();
+        private void ManageSets_Click(object sender, RoutedEventArgs e) => OnManageSetsRequested?.Invoke();
+    }
+}
