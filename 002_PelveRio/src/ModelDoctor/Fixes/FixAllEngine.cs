@@ -29,7 +29,7 @@ namespace PelveRio.ModelDoctor.Fixes
 
             /* The same checks as the Model Doctor scan, with the Dropzone checks excluded,
              * followed by the warning matching step on the same progress window. */
-            ScanEngine engine = ScanEngine.CreateDefault(includeDropzone: false);
+            ScanEngine engine = ScanEngine.CreateDefault(quick: false);
             var steps = UI.MdScanProgress.PlanFor(engine);
             // The warning-matching step is appended to the scan plan so both phases share one
             // progress window.

@@ -261,7 +261,7 @@ namespace PelveRio.ModelDoctor.UI
                 // Zero ids and ids that resolve to nothing are skipped, so ShowElements only gets
                 // elements present in this document.
                 if (l == 0L) continue;
-                Autodesk.Revit.DB.ElementId e = Core.Utils.IdUtil.FromLong(l);
+                Autodesk.Revit.DB.ElementId e = global::PelveRio.Core.Utils.IdUtil.FromLong(l);
                 if (e == null || e == Autodesk.Revit.DB.ElementId.InvalidElementId) continue;
                 try { if (doc.GetElement(e) != null) elems.Add(e); } catch { }
             }

@@ -199,7 +199,7 @@ namespace PelveRio.ModelDoctor.UI
                     case MdRequestKind.Rescan:
                         // Rescan does not check keyOk, so it scans whatever document is active.
                         // With no document, null is posted so the window doesn't wait forever.
-                        Post(uiDispatcher, onRescan, doc != null ? MdScanProgress.Run(BuildCtx(uidoc, doc), owner, quickScan ? "Quick scan" : "Scanning model", cancellable: true, quick: quickScan) : null);
+                        Post(uiDispatcher, onRescan, doc != null ? MdScanProgress.Run(BuildCtx(uidoc, doc), owner, quickScan ? "Quick scan" : "Scanning model", quick: quickScan) : null);
                         break;
                     case MdRequestKind.Select:
                         if (doc != null && keyOk) SelectIds(uidoc, doc, ids);

@@ -1,0 +1,8 @@
+namespace PelveRio.ModelDoctor.Details
+{
+    public interface IDetailProvider
+    {
+        string CheckId { get; }
+        DetailTable Build(DetailContext ctx);
+    }
+}
