@@ -145,8 +145,8 @@ namespace PelveRio.FilterStudio.ViewModels
 
         public bool IsWholeModel
         {
-            get => SelectedScope == SearchScope.WholeModel;
-            set { if (value) SelectedScope = SearchScope.WholeModel; }
+            get => SelectedScope == SearchScope.Document;
+            set { if (value) SelectedScope = SearchScope.Document; }
         }
 
         public bool IsCurrentSelection

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PelveRio.FilterStudio.Core;
-using PelveRio.FilterStudio.Services;
 
 
 namespace PelveRio.FilterStudio.ViewModels

@@ -179,7 +179,7 @@ namespace PelveRio.FilterStudio.ViewModels
 		/// unchecking false is ignored.
 		/// </summary>
 		public bool IsActiveView { get => SelectedScope == SearchScope.ActiveView; set { if (value) SelectedScope = SearchScope.ActiveView; } }
-		public bool IsWholeModel { get => SelectedScope == SearchScope.WholeModel; set { if (value) SelectedScope = SearchScope.WholeModel; } }
+		public bool IsWholeModel { get => SelectedScope == SearchScope.Document; set { if (value) SelectedScope = SearchScope.Document; } }
 		public bool IsCurrentSelection { get => SelectedScope == SearchScope.CurrentSelection; set { if (value) SelectedScope = SearchScope.CurrentSelection; } }
 
 		private string _searchCat;

@@ -1,0 +1,4 @@
+namespace PelveRio.InstantClash.Models
+{
+    public enum ClashCheckOutcome { NotRun, Clear, Clash, WithinTolerance }
+}
