@@ -167,7 +167,7 @@ namespace PelveRio.Deliver.UI
                 VelmetixConfirmDialog.ShowInfo("VELMETIX Deliver — Rename",
                     "Name already in use",
                     $"A set named \"{newName}\" already exists. Pick a different name.",
-                    owner: GetOwnerHandle());
+                    ownerHandle: GetOwnerHandle());
                 return;
             }
 
@@ -207,7 +207,7 @@ namespace PelveRio.Deliver.UI
                 VelmetixConfirmDialog.ShowInfo("VELMETIX Deliver — New set",
                     "Nothing ticked",
                     "Tick at least one sheet or view in the wizard's Selection step before creating a set from it.",
-                    owner: GetOwnerHandle());
+                    ownerHandle: GetOwnerHandle());
                 return;
             }
             const string title = "VELMETIX Deliver — New set from selection";
@@ -226,7 +226,7 @@ namespace PelveRio.Deliver.UI
                 VelmetixConfirmDialog.ShowInfo("VELMETIX Deliver — New set",
                     "Name already in use",
                     $"A set named \"{name}\" already exists. Pick a different name.",
-                    owner: GetOwnerHandle());
+                    ownerHandle: GetOwnerHandle());
                 return;
             }
 
@@ -247,7 +247,7 @@ namespace PelveRio.Deliver.UI
             {
                 VelmetixConfirmDialog.ShowInfo("VELMETIX Deliver", "Internal wiring missing",
                     "Set mutate handler not wired by host. Restart the Deliver command.",
-                    owner: GetOwnerHandle());
+                    ownerHandle: GetOwnerHandle());
                 return;
             }
             // Disables the edit controls while the hook runs so a second rename or delete can't be
@@ -264,7 +264,7 @@ namespace PelveRio.Deliver.UI
             {
                 StatusText.Text = "Last operation failed.";
                 VelmetixConfirmDialog.ShowInfo("VELMETIX Deliver", "Operation failed", error,
-                    owner: GetOwnerHandle());
+                    ownerHandle: GetOwnerHandle());
                 return;
             }
             StatusText.Text = "Done.";
@@ -292,7 +292,7 @@ namespace PelveRio.Deliver.UI
         {
             // The handle is passed as the owner so the message dialogs stay above this window.
             try { return new System.Windows.Interop.WindowInteropHelper(this).Handle; }
-            catch { return nint.Zero; }
+            catch { return IntPtr.Zero; }
         }
 
         /// <summary>
@@ -401,7 +401,7 @@ namespace PelveRio.Deliver.UI
                         var helper = new System.Windows.Interop.WindowInteropHelper(dlg);
                         // Falls back to the Revit main window when the caller supplies no owner
                         // handle.
-                        helper.Owner = OwnerHandle != nint.Zero ? OwnerHandle : app.MainWindowHandle;
+                        helper.Owner = OwnerHandle != IntPtr.Zero ? OwnerHandle : app.MainWindowHandle;
                     }
                     catch { /* fall through with default owner */ }
                     // ShowDialog blocks the external event until the dialog closes, which keeps
@@ -417,7 +417,7 @@ namespace PelveRio.Deliver.UI
                 {
                     VelmetixConfirmDialog.ShowInfo("VELMETIX Deliver — Manage sets", "Could not open",
                         ex.Message,
-                        owner: OwnerHandle);
+                        ownerHandle: OwnerHandle);
                 }
                 catch { /* dialog itself failed; nothing more we can do */ }
             }

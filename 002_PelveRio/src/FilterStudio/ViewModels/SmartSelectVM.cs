@@ -676,7 +676,7 @@ namespace PelveRio.FilterStudio.ViewModels
                 "VELMETIX Filter Studio",
                 "Name for the selection set:",
                 prefill,
-                ownerHwnd: ownerHwnd);
+                ownerHandle: ownerHwnd);
             // Cancel and blank input both abort, leaving PendingSetName unchanged from any earlier
             // save.
             if (string.IsNullOrWhiteSpace(answer)) return;

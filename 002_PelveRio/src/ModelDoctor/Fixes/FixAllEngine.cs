@@ -44,7 +44,7 @@ namespace PelveRio.ModelDoctor.Fixes
                     ScanContext ctx = new ScanContext { Doc = doc, UiDoc = uidoc, ActiveView = doc.ActiveView,
                         Scope = ScanScope.WholeModel };
                     ScanResult scan = null;
-                    try { scan = UI.MdScanProgress.RunOn(engine, ctx, win, token, showStats: false); }
+                    try { scan = UI.MdScanProgress.RunOn(engine, ctx, win, token, recordHistory: false); }
                     catch { }
                     // On cancel the options gathered so far are discarded; only the Cancelled flag
                     // is meaningful.

@@ -67,7 +67,7 @@ namespace PelveRio.ModelDoctor.UI
             WarningsTab.SetOwnerHwnd(hwnd);
             WarningsTab.FixesApplied += Rescan;
             SettingsTab.SettingsSaved += Rescan;
-            ReportsTab.SetMeta(new ReportMeta { RevitVersion = app.Application.VersionNumber, UserName = app.Application.Username });
+            ReportsTab.SetMeta(new ReportMeta { RevitVersion = app.Application.VersionNumber, UserName = Environment.UserName });
             string key = ModelDoctorHistory.ProjectKeyFor(app.ActiveUIDocument.Document);
             _handler.ExpectedProjectKey = key;
             HistoryTab.Load(key);

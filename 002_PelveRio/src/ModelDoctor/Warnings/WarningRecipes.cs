@@ -48,14 +48,14 @@ namespace PelveRio.ModelDoctor.Warnings
         /// Within each warning the first element keeps its value; the others get "value-2",
         /// "value-3"…, skipping values that any element of the model already holds.
         /// </summary>
-        public static int Renumber(Document doc, List<FailureMessage> warnings, BuiltInParameter bip, bool types)
+        public static int Renumber(Document doc, List<FailureMessage> warnings, string param, bool types)
         {
             var used = new HashSet<string>(StringComparer.Ordinal);
             var all = types ? new FilteredElementCollector(doc).WhereElementIsElementType()
                             : new FilteredElementCollector(doc).WhereElementIsNotElementType();
             foreach (Element e in all)
             {
-                string v = e.get_Parameter(bip)?.AsString();
+                string v = e.LookupParameter(param)?.AsString();
                 if (!string.IsNullOrEmpty(v)) used.Add(v);
             }
             var done = new HashSet<long>();
@@ -66,7 +66,7 @@ namespace PelveRio.ModelDoctor.Warnings
                 foreach (var e in els.Skip(1))
                 {
                     if (!done.Add(e.Id.Value)) continue;
-                    Parameter p = e.get_Parameter(bip);
+                    Parameter p = e.LookupParameter(param);
                     if (p == null || p.IsReadOnly) continue;
                     string baseVal = p.AsString() ?? "";
                     int k = 2;
@@ -101,7 +101,7 @@ namespace PelveRio.ModelDoctor.Warnings
         public bool DefaultChecked => true;
         public bool Matches(FailureMessage fm, Document doc) => RecipeUtil.Has(fm, "duplicate", "Type Mark");
         public int Apply(Document doc, List<FailureMessage> warnings)
-            => RecipeUtil.Renumber(doc, warnings, BuiltInParameter.ALL_MODEL_TYPE_MARK, true);
+            => RecipeUtil.Renumber(doc, warnings, "Type Mark", true);
     }
 
     internal sealed class DeleteUnplacedRoomsRecipe : IWarningRecipe
@@ -126,7 +126,7 @@ namespace PelveRio.ModelDoctor.Warnings
         public bool DefaultChecked => true;
         public bool Matches(FailureMessage fm, Document doc) => RecipeUtil.Has(fm, "Rooms", "same Number");
         public int Apply(Document doc, List<FailureMessage> warnings)
-            => RecipeUtil.Renumber(doc, warnings, BuiltInParameter.ROOM_NUMBER, false);
+            => RecipeUtil.Renumber(doc, warnings, "Number", false);
     }
 
     internal sealed class RenumberDuplicateMarksRecipe : IWarningRecipe
@@ -138,7 +138,7 @@ namespace PelveRio.ModelDoctor.Warnings
         public bool DefaultChecked => true;
         public bool Matches(FailureMessage fm, Document doc) => RecipeUtil.Has(fm, "duplicate", "Mark") && !RecipeUtil.Has(fm, "Type Mark");
         public int Apply(Document doc, List<FailureMessage> warnings)
-            => RecipeUtil.Renumber(doc, warnings, BuiltInParameter.ALL_MODEL_MARK, false);
+            => RecipeUtil.Renumber(doc, warnings, "Mark", false);
     }
 
     internal sealed class UnjoinElementsRecipe : IWarningRecipe

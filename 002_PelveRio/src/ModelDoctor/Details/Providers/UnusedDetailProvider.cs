@@ -66,12 +66,12 @@ namespace PelveRio.ModelDoctor.Details.Providers
                 // "(unknown)" placeholders.
                 try { el = doc.GetElement(id); } catch { }
 
-                DetailRow r = t.AddRow(Core.Utils.IdUtil.ToLong(id));
+                DetailRow r = t.AddRow(global::PelveRio.Core.Utils.IdUtil.ToLong(id));
                 r.Set("Name", DetailUtil.NameOf(el));
                 r.Set("Category", DetailUtil.CategoryOf(el));
                 r.Set("Family", DetailUtil.FamilyOf(el));
                 r.Set("Kind", el != null ? el.GetType().Name : "(unknown)");
-                r.Set("Id", Core.Utils.IdUtil.ToLong(id).ToString());
+                r.Set("Id", global::PelveRio.Core.Utils.IdUtil.ToLong(id).ToString());
             }
 
             ctx.Beat(total, total);
