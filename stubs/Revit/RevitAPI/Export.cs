@@ -49,6 +49,13 @@ namespace Autodesk.Revit.DB
 
     public class DWGExportOptions : BaseExportOptions
     {
+        public ExportColorMode Colors { get; set; }
+        public SolidGeometry ExportOfSolids { get; set; }
+        public bool ExportingAreas { get; set; }
+        public bool MarkNonplotLayers { get; set; }
+        public string NonplotSuffix { get; set; } = "NPLT";
+        public bool PreserveCoincidentLines { get; set; }
+        public ExportUnit TargetUnit { get; set; }
         public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.GetDWGExportOptions();
         public static IList<string> GetPredefinedSetupNames(Document doc) => doc.All.OfType<ExportDWGSettings>().Select(s => s.Name).ToList();
     }
@@ -59,10 +66,27 @@ namespace Autodesk.Revit.DB
         public DWGExportOptions GetDWGExportOptions() => Options;
     }
 
+    public enum PaperPlacementType { Center, LowerLeft }
+    public enum HiddenLineViewsType { VectorProcessing, RasterProcessing }
+    public enum RasterQualityType { Low, Medium, High, Presentation }
+    public enum ColorDepthType { Color, GrayScale, BlackLine }
+
     public class PDFExportOptions
     {
         public string FileName { get; set; } = "";
         public bool Combine { get; set; }
+        public bool StopOnError { get; set; } = true;
+        public PaperPlacementType PaperPlacement { get; set; }
+        public HiddenLineViewsType HiddenLineViews { get; set; }
+        public RasterQualityType RasterQuality { get; set; } = RasterQualityType.High;
+        public ColorDepthType ColorDepth { get; set; }
+        public bool ViewLinksInBlue { get; set; }
+        public bool HideReferencePlane { get; set; }
+        public bool HideUnreferencedViewTags { get; set; }
+        public bool HideScopeBox { get; set; }
+        public bool HideCropBoundaries { get; set; }
+        public bool ReplaceHalftoneWithThinLines { get; set; }
+        public bool MaskCoincidentLines { get; set; }
     }
 
     public class ImageExportOptions
@@ -106,11 +130,12 @@ namespace Autodesk.Revit.DB
 
     public class ViewSheetSetting
     {
-        public ViewSet CurrentViewSheetSet { get; set; } = new ViewSet();
+        public ViewSheetSet CurrentViewSheetSet { get; set; } = new ViewSheetSet();
         public ViewSet AvailableViews { get; } = new ViewSet();
         public bool SaveAs(string name) => true;
         public bool Delete() => true;
         public bool Save() => true;
+        public bool Rename(string name) { if (CurrentViewSheetSet != null) CurrentViewSheetSet.Name = name; return true; }
     }
 
     public class PrintSetup

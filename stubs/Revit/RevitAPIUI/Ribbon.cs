@@ -9,7 +9,8 @@ namespace Autodesk.Revit.UI
     {
         public UIControlledApplication(ApplicationServices.Application app) { ControlledApplication = new ApplicationServices.ControlledApplication(app); UIApplication = new UIApplication(app); }
         public ApplicationServices.ControlledApplication ControlledApplication { get; }
-        internal UIApplication UIApplication { get; }
+        // The session behind the start-up object, through which a caller raises the UI events.
+        public UIApplication UIApplication { get; }
         public List<string> Tabs { get; } = new List<string>();
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
         public Dictionary<Guid, DockablePane> DockablePanes => UIApplication.Panes;
@@ -19,8 +20,7 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogBoxShowing += value; remove => UIApplication.DialogBoxShowing -= value; }
-        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
-        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing { add => UIApplication.ApplicationClosing += value; remove => UIApplication.ApplicationClosing -= value; }
 
         public void CreateRibbonTab(string name)
         {
