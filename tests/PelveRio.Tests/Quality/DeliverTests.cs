@@ -1,0 +1,133 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using PelveRio.Deliver.Batch;
+using PelveRio.Deliver.Core.Naming;
+using PelveRio.Deliver.Export;
+using PelveRio.Deliver.Export.Nwc;
+using Xunit;
+
+namespace PelveRio.Tests.Quality
+{
+    public class DeliverTests
+    {
+        internal static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "pr-quality-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        private static (Document doc, ViewSheet sheet, View3D view) Model()
+        {
+            var doc = new Document { Title = "Tower" };
+            doc.ProjectInformation.Number = "P-042";
+            var sheet = doc.AddElement(new ViewSheet { SheetNumber = "A101", Name = "Ground Floor" });
+            var view = doc.AddElement(new View3D { Name = "Coordination", ViewType = ViewType.ThreeD });
+            return (doc, sheet, view);
+        }
+
+        [Fact]
+        public void Exporter_writes_each_format_under_names_from_the_rules()
+        {
+            var (doc, sheet, view) = Model();
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(doc) };
+            string output = TempDir();
+            var req = new DeliverRequest
+            {
+                SheetIds = new List<ElementId> { sheet.Id, view.Id },
+                OutputFolder = output,
+                PdfEngine = "Native",
+                ExportIfc = true,
+                ExportNwc = true,
+                NwcProfileSnapshot = new NwcProfile { Name = "Coordination" },
+                SheetNamingRule = new NamingRule { Parameters = new List<string> { "{ProjectNumber}", "Sheet Name" }, Separator = " - " },
+                ViewNamingRule = new NamingRule { Parameters = new List<string> { "{ModelName}", "View Name" } },
+            };
+
+            DeliverRunResult res = new DeliverExporter().Run(ui, req);
+
+            Assert.Empty(res.Errors);
+            var exports = doc.Calls.Where(c => c.StartsWith("Export ")).ToList();
+            Assert.Contains("Export PDF " + Path.Combine(output, "PDF", "P-042 - Ground Floor.pdf"), exports);
+            Assert.Contains("Export DWG " + Path.Combine(output, "DWG", "P-042 - Ground Floor.dwg"), exports);
+            Assert.Contains("Export DWG " + Path.Combine(output, "DWG", "Tower_Coordination.dwg"), exports);
+            // Sheets never go to IFC or NWC; only the 3D view does.
+            Assert.Equal(new[] { "Export IFC " + Path.Combine(output, "IFC", "Tower_Coordination.ifc") }, exports.Where(c => c.StartsWith("Export IFC")));
+            Assert.Equal(new[] { "Export NWC " + Path.Combine(output, "NWC", "Tower_Coordination.nwc") }, exports.Where(c => c.StartsWith("Export NWC")));
+            Assert.All(res.Files, f => Assert.True(File.Exists(f), f));
+        }
+
+        [Fact]
+        public void Exporter_refuses_an_empty_selection_and_an_all_off_request()
+        {
+            var (doc, _, _) = Model();
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(doc) };
+            var exporter = new DeliverExporter();
+
+            var empty = exporter.Run(ui, new DeliverRequest { OutputFolder = TempDir() });
+            var allOff = exporter.Run(ui, new DeliverRequest { OutputFolder = TempDir(), ExportPdf = false, ExportDwg = false });
+
+            Assert.Equal(new[] { "No valid items selected." }, empty.Errors);
+            Assert.Equal(new[] { "Nothing to deliver — every format is off." }, allOff.Errors);
+            Assert.DoesNotContain(doc.Calls, c => c.StartsWith("Export "));
+        }
+
+        [Fact]
+        public void Naming_joins_tokens_and_falls_back_when_empty()
+        {
+            var (doc, sheet, view) = Model();
+            sheet.SheetNumber = "A/101";
+            var engine = new NamingEngine();
+
+            string named = engine.BuildNameForSheet(doc, sheet, new NamingRule { Parameters = { "{Unknown}" }, Prefix = "X_" }, out var warnings);
+            string blank = engine.BuildNameForSheet(doc, sheet, new NamingRule { Parameters = new List<string> { "Comments" } }, out var blankWarnings);
+
+            // The default rule starts with the sheet number; unknown tokens stay literal; '/' can't be in a file name.
+            Assert.Equal("X_A_101_{Unknown}", named);
+            Assert.Contains("Unknown token: {Unknown}", warnings);
+            Assert.Equal("A_101_Ground Floor", blank);
+            Assert.Contains(blankWarnings, w => w.StartsWith("Generated filename was empty"));
+            Assert.Equal("Coordination", engine.BuildNameForView(view, new NamingRule { Parameters = new List<string>() }));
+        }
+
+        [Fact]
+        public void Separators_and_file_names_are_made_safe()
+        {
+            Assert.Equal("_", NamingEngine.MakeSafeSeparator(""));
+            Assert.Equal(" _ ", NamingEngine.MakeSafeSeparator(" / "));
+            Assert.Equal("a_b c", NamingEngine.MakeSafeFileName("  a/b   c. "));
+        }
+
+        [Fact]
+        public void Nwc_profile_survives_an_xml_round_trip()
+        {
+            var p = new NwcProfile { Name = "Clash", Coordinates = "Internal", ConvertLinkedFiles = true, ConvertUrls = false, ConvertElementParameters = "Elements", FacetingFactor = 2.5 };
+            string xml = NwcProfileXml.Export(p);
+            NwcProfile back = NwcProfileXml.Import(xml, "Clash", out string error);
+
+            Assert.Null(error);
+            Assert.Equal(xml, back.SourceXmlTemplate);
+            back.SourceXmlTemplate = null;
+            Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(p), Newtonsoft.Json.JsonConvert.SerializeObject(back));
+        }
+
+        [Fact]
+        public void Scanner_marks_a_missing_model_unreadable_and_leaves_it_out()
+        {
+            string existing = Path.Combine(TempDir(), "Tower.rvt");
+            File.WriteAllText(existing, "model");
+
+            BatchModelInfo ok = BatchModelScanner.Scan(existing);
+            BatchModelInfo missing = BatchModelScanner.Scan(existing + ".gone.rvt");
+            var req = new MultiModelExportRequest { Models = { ok, missing } };
+
+            Assert.Equal(BatchModelReadiness.Ready, ok.Readiness);
+            Assert.Equal(BatchModelReadiness.Unreadable, missing.Readiness);
+            Assert.False(missing.Include);
+            Assert.Equal(new[] { ok }, req.IncludedModels);
+        }
+    }
+}
