@@ -145,8 +145,8 @@ namespace PelveRio.FilterStudio.ViewModels
 
         public bool IsWholeModel
         {
-            get => SelectedScope == SearchScope.WholeModel;
-            set { if (value) SelectedScope = SearchScope.WholeModel; }
+            get => SelectedScope == SearchScope.Document;
+            set { if (value) SelectedScope = SearchScope.Document; }
         }
 
         public bool IsCurrentSelection
@@ -676,7 +676,7 @@ namespace PelveRio.FilterStudio.ViewModels
                 "VELMETIX Filter Studio",
                 "Name for the selection set:",
                 prefill,
-                ownerHwnd: ownerHwnd);
+                ownerHandle: ownerHwnd);
             // Cancel and blank input both abort, leaving PendingSetName unchanged from any earlier
             // save.
             if (string.IsNullOrWhiteSpace(answer)) return;
