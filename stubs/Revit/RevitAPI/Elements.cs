@@ -40,11 +40,8 @@ namespace Autodesk.Revit.DB
         public Location Location { get; set; }
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
         public ElementId DesignOption { get; set; }
-        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
         public bool Pinned { get; set; }
         public bool IsValidObject => Document != null && Document.Contains(Id);
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -56,7 +53,6 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference GetExternalFileReference() => ExternalReference;
         public Dictionary<Reference, GeometryObject> ReferencedGeometry { get; } = new Dictionary<Reference, GeometryObject>();
         public GeometryObject GetGeometryObjectFromReference(Reference r) => ReferencedGeometry.TryGetValue(r, out var g) ? g : null;
-        public IList<Parameter> GetOrderedParameters() => _params.ToList();
         public virtual ElementId GetTypeId() => TypeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { var old = TypeId; TypeId = typeId; Document?.Log(() => TypeId = old); return typeId; }
         public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
@@ -65,7 +61,6 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition def) => _params.FirstOrDefault(p => p.Definition == def || (def != null && p.Definition.Name == def.Name));
         public Parameter get_Parameter(ForgeTypeId id) => _params.FirstOrDefault(p => p.Definition.GetDataType() == id || p.Definition.Name == id?.TypeId);
-        public Parameter GetParameter(ForgeTypeId id) => get_Parameter(id);
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement get_Geometry(Options options) => Geometry;
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => MaterialIds.ToList();
@@ -76,11 +71,22 @@ namespace Autodesk.Revit.DB
         internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) { _entities[entity.Schema.GUID] = entity; }
-        public bool DeleteEntity(ExtensibleStorage.Schema schema) => _entities.Remove(schema.GUID);
-        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
-        public bool CanBeHidden(View view) => true;
         public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);
         public void Dispose() { }
+
+        // A new element with this one's state: own collections, parameters bound to the copy, no id until added.
+        internal Element Copy()
+        {
+            var c = (Element)MemberwiseClone();
+            c.Id = ElementId.InvalidElementId; c.UniqueId = Guid.NewGuid().ToString();
+            for (var t = GetType(); t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (f.FieldType.IsGenericType && f.GetValue(this) is ICollection col) f.SetValue(c, Activator.CreateInstance(f.FieldType, col));
+            c._params.Clear();
+            foreach (var p in _params) { var n = new Parameter(c, p.Definition, p.StorageType) { BuiltIn = p.BuiltIn, IsReadOnly = p.IsReadOnly, UserModifiable = p.UserModifiable }; n.SetRaw(p.Raw); c._params.Add(n); }
+            c.Location = Location is LocationPoint lp ? new LocationPoint(lp.Point) { Rotation = lp.Rotation } : Location is LocationCurve lc ? new LocationCurve(lc.Curve) : Location;
+            return c;
+        }
 
         public Parameter AddParameter(string name, StorageType type, object value = null, BuiltInParameter bip = BuiltInParameter.INVALID, bool readOnly = false)
         {
@@ -94,14 +100,11 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = "";
-        public bool CanBeDeleted => true;
         public virtual ElementType Duplicate(string name)
         {
-            var t = (ElementType)MemberwiseClone();
-            t.Id = ElementId.InvalidElementId; t.UniqueId = Guid.NewGuid().ToString(); t.Name = name;
-            Document.AddElement(t);
-            foreach (var p in _params.ToList()) { var c = t.AddParameter(p.Definition.Name, p.StorageType, p.Raw, p.BuiltIn, p.IsReadOnly); }
-            return t;
+            var t = (ElementType)Copy();
+            t.Name = name;
+            return Document.AddElement(t);
         }
     }
 
@@ -118,15 +121,11 @@ namespace Autodesk.Revit.DB
         public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public bool AllowsBoundParameters { get; set; } = true;
-        public bool HasMaterialQuantities { get; set; } = true;
         public bool IsCuttable { get; set; } = true;
         public bool IsTagCategory { get; set; }
-        public bool CanAddSubcategory => true;
         public bool IsVisibleInUI { get; set; } = true;
         public Material Material { get; set; }
-        public Color LineColor { get; set; } = new Color(0, 0, 0);
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
-        public int? GetLineWeight(GraphicsStyleType type) => 1;
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public bool get_AllowsVisibilityControl(View view) => true;
 
@@ -167,7 +166,6 @@ namespace Autodesk.Revit.DB
         public Category get_Item(BuiltInCategory bic) => Category.Of(bic);
         public Category get_Item(string name) => All.FirstOrDefault(c => c.Name == name);
         public bool Contains(string name) => get_Item(name) != null;
-        public Category NewSubcategory(Category parent, string name) { var c = new Category { Name = name, Parent = parent, Id = new ElementId(-3000000L - parent.SubCategories.Size) }; parent.SubCategories.Insert(name, c); return c; }
         public IEnumerator<Category> GetEnumerator() => All.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -179,7 +177,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
         public bool Contains(Category c) => _items.Contains(c);
-        public bool Erase(Category c) => _items.Remove(c);
         public void Clear() => _items.Clear();
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -192,25 +189,13 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
         public bool Contains(Element e) => _items.Contains(e);
-        public bool Erase(Element e) => _items.Remove(e);
         public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public ElementSetIterator ForwardIterator() => new ElementSetIterator(_items);
-    }
-
-    public class ElementSetIterator : IEnumerator
-    {
-        private readonly List<Element> _items; private int _i = -1;
-        internal ElementSetIterator(List<Element> items) { _items = items; }
-        public object Current => _items[_i];
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() => _i = -1;
     }
 
     public class Level : Element
     {
         public double Elevation { get; set; }
-        public double ProjectElevation => Elevation;
         public static Level Create(Document doc, double elevation) { var l = new Level { Elevation = elevation, Category = Category.Of(BuiltInCategory.OST_Levels), Name = "Level " + (doc.All.OfType<Level>().Count() + 1) }; doc.AddElement(l); return l; }
     }
 
@@ -218,21 +203,13 @@ namespace Autodesk.Revit.DB
     {
         public Color Color { get; set; } = new Color(128, 128, 128);
         public int Transparency { get; set; }
-        public int Shininess { get; set; }
-        public int Smoothness { get; set; }
         public string MaterialClass { get; set; } = "";
-        public string MaterialCategory { get; set; } = "";
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public static ElementId Create(Document doc, string name) { var m = new Material { Name = name, Category = Category.Of(BuiltInCategory.OST_Materials) }; doc.AddElement(m); return m.Id; }
     }
 
     public class GraphicsStyle : Element
     {
-        public Category GraphicsStyleCategory { get; set; }
         public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 
