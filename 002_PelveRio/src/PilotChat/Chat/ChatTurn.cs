@@ -42,4 +42,20 @@ namespace PelveRio.PilotChat.Chat
 
         public List<LlmAttachment> Attachments { get; set; }
     }
+
+    internal enum ChatTurnKind
+    {
+        User,
+        Assistant,
+        System,
+        ToolResult,
+    }
+
+    internal enum ChatStatus
+    {
+        Idle,
+        Sending,
+        ToolRunning,
+        AwaitingApproval,
+    }
 }

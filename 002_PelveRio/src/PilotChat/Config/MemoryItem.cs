@@ -49,4 +49,10 @@ namespace PelveRio.PilotChat.Config
             get { return string.Equals(Source, "auto", StringComparison.Ordinal); }
         }
     }
+
+    internal enum MemoryScope
+    {
+        General,
+        Project,
+    }
 }

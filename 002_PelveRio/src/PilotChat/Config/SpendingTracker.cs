@@ -338,4 +338,10 @@ namespace PelveRio.PilotChat.Config
             ProviderId = providerId;
         }
     }
+
+    internal enum SpendAlertKind
+    {
+        Daily,
+        Monthly,
+    }
 }

@@ -34,7 +34,7 @@ namespace PelveRio.PilotChat.Llm
         // prose all draw from it. It must stay ≤ the weakest wired model's output limit.
         const int OutputTokenCeiling = 32768;
         // Versioning: Anthropic's wire format is stable under "2023-06-01".
-        const string BaseUrl = "https://api.anthropic.com";
+        static string BaseUrl => Config.ProviderCatalog.Find("anthropic").BaseUrl;
         const string ApiVersion = "2023-06-01";
 
         // Lazily-built, process-wide HttpClient. See GeminiClient for rationale — this
@@ -1064,7 +1064,7 @@ namespace PelveRio.PilotChat.Llm
             {
                 return "Anthropic account needs credit. Add billing: console.anthropic.com/settings/billing";
             }
-            if (httpStatus == HttpStatusCode.TooManyRequests ||
+            if (httpStatus == (HttpStatusCode)429 ||
                 string.Equals(errorType, "rate_limit_error", StringComparison.OrdinalIgnoreCase))
             {
                 return "Anthropic rate limit reached. Try again in a moment, or pick Haiku in Settings.";

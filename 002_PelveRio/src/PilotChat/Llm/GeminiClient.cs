@@ -25,7 +25,7 @@ namespace PelveRio.PilotChat.Llm
         /// </summary>
         private const int OutputTokenCeiling = 32768;
 
-        private const string BaseUrl = "https://generativelanguage.googleapis.com";
+        private static string BaseUrl => string.IsNullOrEmpty(Config.ProviderCatalog.Find("google")?.BaseUrl) ? "https://generativelanguage.googleapis.com" : Config.ProviderCatalog.Find("google").BaseUrl;
         private const string ApiVersion = "v1beta";
 
         /// <summary>Process-wide HttpClient shared by every Gemini request.</summary>
@@ -889,7 +889,7 @@ namespace PelveRio.PilotChat.Llm
             if (httpStatus == System.Net.HttpStatusCode.Forbidden || string.Equals(apiStatus, "PERMISSION_DENIED", StringComparison.OrdinalIgnoreCase))
                 return "This key isn't authorized for the selected model. Open Settings → Reconfigure.";
 
-            if (httpStatus == System.Net.HttpStatusCode.TooManyRequests || string.Equals(apiStatus, "RESOURCE_EXHAUSTED", StringComparison.OrdinalIgnoreCase))
+            if (httpStatus == (System.Net.HttpStatusCode)429 || string.Equals(apiStatus, "RESOURCE_EXHAUSTED", StringComparison.OrdinalIgnoreCase))
             {
                 // RESOURCE_EXHAUSTED covers THREE distinct conditions, and only the last one self-resolves —
                 //   1. PERMANENT: project out of prepayment credits (message says so).

@@ -824,7 +824,7 @@ namespace PelveRio.PilotChat.Llm
                  (lowered.Contains("tpm") || lowered.Contains("tokens per minute"))))
                 return "Request too large for this model's per-minute cap. Pick a higher-TPM model in Settings.";
 
-            if (httpStatus == HttpStatusCode.TooManyRequests || string.Equals(code, "rate_limit_exceeded", StringComparison.OrdinalIgnoreCase))
+            if (httpStatus == (HttpStatusCode)429 || string.Equals(code, "rate_limit_exceeded", StringComparison.OrdinalIgnoreCase))
             {
                 var retrySec = TryParseOpenAiRetry(rawMessage);
                 var hint = retrySec.HasValue ? $" Try again in {retrySec.Value}s." : " Try again in a moment.";

@@ -613,4 +613,10 @@ namespace PelveRio.PilotChat.Theme
             }
         }
     }
+
+    internal enum ThemeKind
+    {
+        Dark,
+        Light,
+    }
 }

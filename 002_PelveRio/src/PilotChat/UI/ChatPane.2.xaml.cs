@@ -399,7 +399,7 @@ namespace PelveRio.PilotChat.UI
             {
                 if (SpendAlertBanner == null) return;
                 // Any kind other than Daily is worded as monthly.
-                string periodLabel = alert.Kind == AlertKind.Daily ? "today" : "this month";
+                string periodLabel = alert.Kind == SpendAlertKind.Daily ? "today" : "this month";
                 // Invariant culture keeps a dot as the decimal separator whatever the Revit
                 // locale, so 12.5 shows as "$12.50".
                 string currentStr = "$" + alert.CurrentUsd.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
@@ -407,7 +407,7 @@ namespace PelveRio.PilotChat.UI
 
                 if (SpendAlertTitle != null)
                 {
-                    SpendAlertTitle.Text = alert.Kind == AlertKind.Daily
+                    SpendAlertTitle.Text = alert.Kind == SpendAlertKind.Daily
                         ? "Daily spending limit reached"
                         : "Monthly spending limit reached";
                 }
@@ -444,7 +444,7 @@ namespace PelveRio.PilotChat.UI
             {
                 var vm = _vm;
                 if (vm == null || vm.Messages == null) return;
-                string periodLabel = alert.Kind == AlertKind.Daily ? "today" : "this month";
+                string periodLabel = alert.Kind == SpendAlertKind.Daily ? "today" : "this month";
                 string currentStr = "$" + alert.CurrentUsd.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                 string limitStr   = "$" + alert.ThresholdUsd.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                 var msg = ChatMessageViewModel.System(
