@@ -245,12 +245,12 @@ namespace PelveRio.PilotChat.UI
                 // so the refresh is queued onto the dispatcher.
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    try { ChatHistoryPanel?.RefreshList(); } catch { }
+                    try { RefreshHistoryList(); } catch { }
                 }));
             }
             else
             {
-                try { ChatHistoryPanel?.RefreshList(); } catch { }
+                try { RefreshHistoryList(); } catch { }
             }
         }
 
@@ -296,10 +296,10 @@ namespace PelveRio.PilotChat.UI
             if (!Dispatcher.CheckAccess())
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    try { ChatHistoryPanel?.RefreshList(); } catch { }
+                    try { RefreshHistoryList(); } catch { }
                 }));
             else
-                try { ChatHistoryPanel?.RefreshList(); } catch { }
+                try { RefreshHistoryList(); } catch { }
         }
 
         // ------------------------------------------------------------------

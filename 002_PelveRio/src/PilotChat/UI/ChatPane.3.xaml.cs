@@ -779,6 +779,12 @@ namespace PelveRio.PilotChat.UI
             catch { /* host without a doc — fine */ }
         }
 
+        /// <summary>Revit switched documents: re-read the active path and refilter.</summary>
+        private void OnRevitActiveDocumentChanged(string path)
+        {
+            _ = FetchActiveProjectPathAsync();
+        }
+
         /// <summary>Search box: filter the in-memory rows on every
         /// keystroke.</summary>
         private void HistorySearchBox_TextChanged(object sender, TextChangedEventArgs e)

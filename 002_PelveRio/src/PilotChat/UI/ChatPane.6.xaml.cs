@@ -70,6 +70,8 @@ namespace PelveRio.PilotChat.UI
 
         #region Code approval UI
 
+        private string _lastOutputDir;
+
         private Task<bool> ShowCodeApprovalDialogAsync(JObject args)
         {
             var tcs = new TaskCompletionSource<bool>();
@@ -89,8 +91,7 @@ namespace PelveRio.PilotChat.UI
                         ["code"] = args["code"]?.Value<string>() ?? ""
                     };
 
-                    var dialog = new PreviewWindow(
-                        "Run code",
+                    var dialog = new CodePreviewDialog(
                         JsonConvert.SerializeObject(preview, Formatting.Indented));
                     RevitWindowHelper.AttachToRevit(dialog);
 
