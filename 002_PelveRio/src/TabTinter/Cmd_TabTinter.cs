@@ -19,7 +19,7 @@ namespace PelveRio.TabTinter
     {
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
         [System.Security.SecurityCritical]
-        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        public Result Execute(ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
         {
             // License gate — runs inline before anything else.
             if (!LicenseGate.EnsureActivated(commandData?.Application)) return Result.Cancelled;

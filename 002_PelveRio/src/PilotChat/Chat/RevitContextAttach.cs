@@ -7,7 +7,6 @@ using PelveRio.AIConnector.Core;
 using PelveRio.Core.Utils;
 using PelveRio.PilotChat.Llm;
 using Autodesk.Revit.DB;
-using PelveRio.AIConnector.Connector;
 using Autodesk.Revit.UI;
 
 namespace PelveRio.PilotChat.Chat

@@ -10,20 +10,10 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using AdWindows = System.Windows;
-using PelveRio.AIConnector.Anthropic;
-using PelveRio.AIConnector.Cloud;
 using PelveRio.AIConnector.Core;
-using PelveRio.AIConnector.DeepSeek;
-using PelveRio.AIConnector.Gemini;
-using PelveRio.AIConnector.Grok;
-using PelveRio.AIConnector.Ollama;
-using PelveRio.AIConnector.OpenAI;
 using PelveRio.Common;
-using PelveRio.PilotChat.Agent;
 using PelveRio.PilotChat.Chat;
 using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Orchestrator;
-using PelveRio.PilotChat.ProjectAsk;
 using Microsoft.CodeAnalysis;
 using ClosedXML.Excel;
 using Color = System.Windows.Media.Color;
@@ -770,10 +760,10 @@ namespace PelveRio.PilotChat.UI
                     if (Dispatcher.CheckAccess())
                     {
                         ApplyHistoryFilter();
-                        UpdateChatModelBanner();   // doc-mismatch affordance is derived from the cached path
+                        UpdateModelLabel();   // doc-mismatch affordance is derived from the cached path
                     }
                     else
-                        Dispatcher.BeginInvoke(new Action(() => { ApplyHistoryFilter(); UpdateChatModelBanner(); }));
+                        Dispatcher.BeginInvoke(new Action(() => { ApplyHistoryFilter(); UpdateModelLabel(); }));
                 }
             }
             catch { /* host without a doc — fine */ }

@@ -320,12 +320,12 @@ public partial class ChatPane : UserControl
         {
             // VELMETIX — confirm so a misclick doesn't wipe a year of tracking.
             var dlgRes = VelmetixConfirmDialog.Show(
-                owner:       GetRevitOwnerHandle(),
-                title:       "VELMETIX Tools — Pilot Chat",
-                mainText:    "Reset spend history?",
-                bodyText:    "Today / This month / All time totals will reset to $0 for every provider. This does NOT affect your real provider billing (Anthropic / OpenAI / etc.) — it only wipes Pilot Chat's local meter so future turns start from a clean baseline.",
-                primaryText:   "Reset",
-                secondaryText: "Cancel",
+                ownerHandle: GetRevitOwnerHandle(),
+                windowTitle: "VELMETIX Tools — Pilot Chat",
+                mainInstruction: "Reset spend history?",
+                body:        "Today / This month / All time totals will reset to $0 for every provider. This does NOT affect your real provider billing (Anthropic / OpenAI / etc.) — it only wipes Pilot Chat's local meter so future turns start from a clean baseline.",
+                confirmText:   "Reset",
+                cancelText:    "Cancel",
                 intent: VelmetixConfirmIntent.Warning);
             // Cancelling leaves the spend history untouched.
             if (!dlgRes) return;

@@ -10,13 +10,9 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ClosedXML.Excel;
-using PelveRio.AIConnector.Connection;
 using PelveRio.AIConnector.Core;
 using PelveRio.AIConnector.Tools;
-using PelveRio.PilotChat.AI;
 using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Parsing;
-using PelveRio.PilotChat.Runtime;
 using JObject = Newtonsoft.Json.Linq.JObject;
 
 namespace PelveRio.PilotChat.UI

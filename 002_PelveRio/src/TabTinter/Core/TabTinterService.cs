@@ -6,6 +6,7 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PelveRio.TabTinter.Persistence;
+using Color = System.Windows.Media.Color;
 
 namespace PelveRio.TabTinter.Core
 {

@@ -694,7 +694,7 @@ namespace PelveRio.TabTinter.UI
                 // Only the last two folders are kept. For example, C:\a\b\c\x.rvt gives the
                 // directory C:\a\b\c and the hint "…\b\c", while C:\a\x.rvt gives the directory
                 // C:\a, which is shown as it is.
-                string[] segments = directory.TrimEnd('\\').Split('\\', StringSplitOptions.None);
+                string[] segments = directory.TrimEnd('\\').Split(new[] { '\\' }, StringSplitOptions.None);
                 if (segments.Length <= 2)
                 {
                     return directory;
