@@ -66,10 +66,27 @@ namespace Autodesk.Revit.DB
         public DWGExportOptions GetDWGExportOptions() => Options;
     }
 
+    public enum PaperPlacementType { Center, LowerLeft }
+    public enum HiddenLineViewsType { VectorProcessing, RasterProcessing }
+    public enum RasterQualityType { Low, Medium, High, Presentation }
+    public enum ColorDepthType { Color, GrayScale, BlackLine }
+
     public class PDFExportOptions
     {
         public string FileName { get; set; } = "";
         public bool Combine { get; set; }
+        public bool StopOnError { get; set; } = true;
+        public PaperPlacementType PaperPlacement { get; set; }
+        public HiddenLineViewsType HiddenLineViews { get; set; }
+        public RasterQualityType RasterQuality { get; set; } = RasterQualityType.High;
+        public ColorDepthType ColorDepth { get; set; }
+        public bool ViewLinksInBlue { get; set; }
+        public bool HideReferencePlane { get; set; }
+        public bool HideUnreferencedViewTags { get; set; }
+        public bool HideScopeBox { get; set; }
+        public bool HideCropBoundaries { get; set; }
+        public bool ReplaceHalftoneWithThinLines { get; set; }
+        public bool MaskCoincidentLines { get; set; }
     }
 
     public class ImageExportOptions
