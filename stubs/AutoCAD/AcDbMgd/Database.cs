@@ -318,6 +318,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             o.Db = this;
             o.HandleValue = _nextHandle++;
             o.OwnerId = owner;
+            o.IsWriteEnabled = true; // a newly added object is open for write
             _objects[o.HandleValue] = o;
             return o.ObjectId;
         }
@@ -346,7 +347,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 if (!(src.Obj is Entity e)) continue;
                 var copy = (Entity)e.Clone();
-                var newId = owner.AppendEntity(copy);
+                var newId = owner.AppendRaw(copy);
                 TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(copy, true);
                 mapping.Add(new IdPair(src, newId));
             }

@@ -29,6 +29,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (p - this).Length;
+        public bool IsEqualTo(Point3d p) => DistanceTo(p) <= Tolerance.EqualPoint;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point2d Convert2d(Plane plane) => new Point2d(X, Y);
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);

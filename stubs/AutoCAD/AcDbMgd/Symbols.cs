@@ -113,6 +113,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (Database == null) throw new InvalidOperationException("eNoDatabase");
             if (!IsWriteEnabled) throw new InvalidOperationException("eNotOpenForWrite");
+            return AppendRaw(entity);
+        }
+
+        internal ObjectId AppendRaw(Entity entity)
+        {
             var id = Database.Register(entity, ObjectId);
             _entities.Add(id);
             return id;

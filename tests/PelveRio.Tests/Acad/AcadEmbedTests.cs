@@ -5,6 +5,7 @@ using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace PelveRio.Tests.Acad
 {
+    [Collection("acad")]
     public class AcadEmbedTests
     {
         [Fact]

@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using PelveRio.AcadConnector.Core;
-using PelveRio.AcadConnector.Registry;
 
 namespace PelveRio.AcadConnector.Tools;
 
@@ -235,7 +234,7 @@ internal static class BlockTools
         if (string.IsNullOrWhiteSpace(name))
             return new { success = false, error = "name is required." };
 
-        var rawHandles = (entityHandles ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+        var rawHandles = (entityHandles ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         if (rawHandles.Length == 0)
             return new { success = false, error = "entityHandles is empty." };
 

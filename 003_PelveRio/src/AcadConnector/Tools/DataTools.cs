@@ -187,7 +187,7 @@ namespace PelveRio.AcadConnector.Tools
                 var db = doc.Database;
                 using var tr = db.TransactionManager.StartTransaction();
 
-                var ms = AcadToolHelpers.ModelSpace(tr, db, openForWrite: false);
+                var ms = AcadToolHelpers.ModelSpace(tr, db, forWrite: false);
 
                 var rows = new List<object>();
                 int matched = 0;
@@ -283,7 +283,7 @@ namespace PelveRio.AcadConnector.Tools
                     using var tr = db.TransactionManager.StartTransaction();
 
                     // Model space only, consistent with the other creation tools.
-                    var ms = AcadToolHelpers.ModelSpace(tr, db, openForWrite: true);
+                    var ms = AcadToolHelpers.ModelSpace(tr, db, forWrite: true);
 
                     var table = new Autodesk.AutoCAD.DatabaseServices.Table();
                     table.TableStyle = db.Tablestyle;

@@ -16,6 +16,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.TextFormatting;
 using PelveRio.AcadConnector.Core;
 using PelveRio.AcadConnector.Licensing;
+using LicenseManager = PelveRio.Core.Infrastructure.LicenseManager;
 using PelveRio.Common.UI;
 
 namespace PelveRio.AcadConnector.UI;

@@ -14,6 +14,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.TextFormatting;
 using PelveRio.AcadConnector.Core;
 using PelveRio.AcadConnector.Licensing;
+using LicenseManager = PelveRio.Core.Infrastructure.LicenseManager;
+using LicenseChecker = PelveRio.Core.Infrastructure.LicenseChecker;
 
 namespace PelveRio.AcadConnector.UI;
 

@@ -1,0 +1,59 @@
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using PelveRio.AcadConnector.Core;
+using PelveRio.AcadConnector.Session;
+using Xunit;
+
+namespace PelveRio.Tests.Acad
+{
+    [Collection("acad")]
+    public class AcadListenerTests
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        private static JObject Post(int port, string body) =>
+            JObject.Parse(Http.PostAsync($"http://127.0.0.1:{port}/", new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+        [Fact]
+        public void Listener_answers_health_and_refuses_tools_while_unlicensed()
+        {
+            AcadHost.NewDrawing();
+            ConnectorHost.Config = new PilotConfiguration { Port = 7921 };
+            var listener = new AcadMcpListener();
+            Assert.True(listener.Start());
+            try
+            {
+                var health = JObject.Parse(Http.GetStringAsync($"http://127.0.0.1:{listener.Port}/").Result);
+                Assert.Equal("VELMETIX CAD Pilot", (string)health["server"]!);
+
+                var init = Post(listener.Port, "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\"}");
+                Assert.Equal("velmetix-cad", (string)init["result"]!["serverInfo"]!["name"]!);
+
+                var list = Post(listener.Port, "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}");
+                Assert.Empty((JArray)list["result"]!["tools"]!);
+
+                var call = Post(listener.Port, "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"create_circle\",\"arguments\":{\"centerX\":0,\"centerY\":0,\"radius\":1}}}");
+                Assert.True((bool)call["result"]!["isError"]!);
+                Assert.Contains("not activated", (string)call["result"]!["content"]![0]!["text"]!);
+            }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
+        public void Unknown_method_is_echoed_as_unhandled_and_bad_json_is_an_rpc_error()
+        {
+            ConnectorHost.Config = new PilotConfiguration { Port = 7941 };
+            var listener = new AcadMcpListener();
+            Assert.True(listener.Start());
+            try
+            {
+                var r = Post(listener.Port, "{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"resources/list\"}");
+                Assert.Equal("resources/list", (string)r["result"]!["_unhandled"]!);
+                var bad = Post(listener.Port, "{not json");
+                Assert.Equal(-32603, (int)bad["error"]!["code"]!);
+            }
+            finally { listener.Stop(); }
+        }
+    }
+}
