@@ -5,7 +5,9 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+#if !ACAD
 using Autodesk.Revit.UI;
+#endif
 
 namespace PelveRio.PilotChat.Telemetry
 {
@@ -58,6 +60,7 @@ namespace PelveRio.PilotChat.Telemetry
             // "unknown".
             _revitVersion = "unknown";
 
+#if !ACAD
             // Best-effort Revit version probe in the background.
             _ = Task.Run(async () =>
             {
@@ -71,6 +74,7 @@ namespace PelveRio.PilotChat.Telemetry
                 }
                 catch { /* leave "unknown" */ }
             });
+#endif
         }
 
         // Primary entry point. Stamps the event and hands the disk write and

@@ -23,7 +23,7 @@ internal sealed class ToolRegistry
         Type[] types;
         try { types = typeof(ToolRegistry).Assembly.GetTypes(); }
         catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray()!; } // types whose host UI assembly is absent
-        foreach (var type in types)
+        foreach (var type in types.Where(t => t.Namespace != null && t.Namespace.StartsWith(typeof(PilotToolAttribute).Namespace!)))
             foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 var a = m.GetCustomAttribute<PilotToolAttribute>();

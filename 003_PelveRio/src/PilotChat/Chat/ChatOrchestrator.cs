@@ -1160,21 +1160,21 @@ namespace PelveRio.PilotChat.Chat
             {
                 // When not activated, a pending start-up check is finished here so a send during
                 // start-up isn't refused just because the check had not completed.
-                if (!PelveRio.Core.Infrastructure.LicenseGate.IsActivated)
+                if (!PelveRio.AcadConnector.Licensing.LicenseGate.IsActivated)
                 {
                     // If the VELMETIX Tools start-up check hasn't finished yet, settle it here
                     // rather than turning a brief timing window into a dead button.
-                    if (!PelveRio.Core.Infrastructure.LicenseGate.IsChecked)
+                    if (!PelveRio.AcadConnector.Licensing.LicenseGate.IsChecked)
                     {
                         // Off the AutoCAD UI thread, so the check can't freeze the app.
-                        await Task.Run(() => { try { PelveRio.Core.Infrastructure.LicenseGate.RunCheck(); } catch { } })
+                        await Task.Run(() => { try { PelveRio.AcadConnector.Licensing.LicenseGate.RunCheck(); } catch { } })
                                   .ConfigureAwait(true);
                     }
-                    return PelveRio.Core.Infrastructure.LicenseGate.IsActivated;
+                    return PelveRio.AcadConnector.Licensing.LicenseGate.IsActivated;
                 }
                 // Already activated: refresh failures are swallowed so a stale-refresh problem
                 // never blocks a licensed turn.
-                try { PelveRio.Core.Infrastructure.LicenseGate.RefreshIfStale(); } catch { }
+                try { PelveRio.AcadConnector.Licensing.LicenseGate.RefreshIfStale(); } catch { }
                 return true;
             }
             catch (Exception ex)
