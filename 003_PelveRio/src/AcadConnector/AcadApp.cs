@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using PelveRio.AcadConnector.Core;
 using PelveRio.AcadConnector.Licensing;
+using PelveRio.AcadConnector.Session;
 using PelveRio.AcadConnector.UI;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;

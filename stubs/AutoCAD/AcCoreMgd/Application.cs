@@ -25,6 +25,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsLocked => LockCount > 0;
         public DocumentLock LockDocument() => new DocumentLock(this);
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
+
+        /// <summary>Strings queued for the command line, in order; the stand-in runs none of them.</summary>
+        public List<string> SentStrings { get; } = new List<string>();
+        public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => SentStrings.Add(command);
     }
 
     public class DocumentCollectionEventArgs : EventArgs

@@ -53,7 +53,12 @@ namespace Autodesk.Windows
         public ImageSource LargeImage { get; set; }
     }
 
-    public class RibbonButton : RibbonItem { }
+    public class RibbonButton : RibbonItem
+    {
+        public System.Windows.Input.ICommand CommandHandler { get; set; }
+        public object CommandParameter { get; set; }
+        public bool ShowText { get; set; }
+    }
 
     public class RibbonRowPanel : RibbonItem { public RibbonItemCollection Items { get; } = new RibbonItemCollection(); }
 

@@ -25,6 +25,7 @@ namespace PelveRio.Tests.Acad
         /// <summary>Calls a tool the way the listener does and pumps Idle until it answers.</summary>
         public static JObject Call(string tool, object args)
         {
+            AcadApiBridge.Initialize(); // idempotent; a plug-in Terminate unhooks it
             var task = Registry.InvokeAsync(tool, JObject.FromObject(args));
             var sw = Stopwatch.StartNew();
             while (!task.IsCompleted && sw.ElapsedMilliseconds < 10000) { CadApp.RaiseIdle(); Thread.Sleep(1); }

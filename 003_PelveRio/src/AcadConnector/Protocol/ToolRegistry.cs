@@ -33,6 +33,9 @@ internal sealed class ToolRegistry
             }
     }
 
+    /// <summary>Every tool is enabled in this host; there are no per-tool switches.</summary>
+    public IReadOnlyList<RegisteredTool> GetEnabledToolDescriptors() => _tools.Values.ToList();
+
     public bool HasTool(string name) => name != null && _tools.ContainsKey(name);
 
     /// <summary>The MCP tools/list array, sorted by name.</summary>
