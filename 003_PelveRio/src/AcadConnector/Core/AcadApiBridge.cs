@@ -79,6 +79,10 @@ namespace PelveRio.AcadConnector.Core
             return tcs.Task;
         }
 
+        /// <summary>Typed form of <see cref="InvokeAsync(Func{Document, object}, int)"/>.</summary>
+        public static async Task<T> InvokeAsync<T>(Func<Document, object> work, int timeoutMs = 30000) =>
+            (T)await InvokeAsync(work, timeoutMs).ConfigureAwait(false);
+
         private static void OnIdle(object sender, EventArgs e)
         {
             while (_queue.TryDequeue(out var item))
