@@ -36,6 +36,14 @@ namespace PelveRio.Tests.Acad
                 var call = Post(listener.Port, "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"create_circle\",\"arguments\":{\"centerX\":0,\"centerY\":0,\"radius\":1}}}");
                 Assert.True((bool)call["result"]!["isError"]!);
                 Assert.Contains("not activated", (string)call["result"]!["content"]![0]!["text"]!);
+
+                // The bridge with the cad profile finds this window and relays the refusal.
+                var log = new DrareRa.Mcp.BridgeLog(Path.GetTempFileName(), false);
+                var http = new DrareRa.Mcp.HttpTransport(log);
+                var live = new DrareRa.Mcp.InstanceRegistry(DrareRa.Profiles.ConnectorProfile.Cad, http, log).ListLiveAsync().Result;
+                var mine = Assert.Single(live, r => r.Port == listener.Port);
+                var relayed = http.PostAsync(mine.Target, "{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"list_blocks\"}}", 5000).Result;
+                Assert.Contains("not activated", relayed);
             }
             finally { listener.Stop(); }
         }
