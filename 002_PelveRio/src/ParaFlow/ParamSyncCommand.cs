@@ -71,6 +71,8 @@ namespace PelveRio.ParaFlow
         }
     }
 
+    public enum ParamSyncRequestType { None, Export, Import, LiveEditApply }
+
     public class ParamSyncRequest
     {
         public ParamSyncRequestType Type { get; set; }

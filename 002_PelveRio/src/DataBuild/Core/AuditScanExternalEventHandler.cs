@@ -7,6 +7,9 @@ using PelveRio.DataBuild.Models;
 
 namespace PelveRio.DataBuild.Core
 {
+    /// <summary>What the audit handler runs when raised.</summary>
+    public enum AuditRequestType { Scan, LoadElementValues }
+
     /// <summary>
     /// External event handler that runs the parameter audit work on the Revit API thread.
     /// Results and progress are reported back through the callback fields.

@@ -5,6 +5,13 @@ using PelveRio.DataBuild.Models;
 
 namespace PelveRio.DataBuild.Core
 {
+    /// <summary>Tipo de operação do DataBuildExternalEventHandler.</summary>
+    public enum DataBuildRequestType
+    {
+        None, CreateProjectParameter, CreateProjectParametersBatch, UpdateParameterBindings,
+        AssignCategoriesToParameters, DeleteProjectParameter, ApplySharedParameterFile
+    }
+
     /// <summary>Requisição de operação a ser executada pelo ExternalEvent do DataBuild.</summary>
     public class DataBuildRequest
     {

@@ -4,6 +4,12 @@ using PelveRio.SheetBridge.Models;
 
 namespace PelveRio.SheetBridge.Core
 {
+    public enum BridgeRequestType
+    {
+        None, CreateLink, UpdateLink, UpdateMany, DeleteLink, DeleteMany, RefreshStatuses,
+        PersistLink, ActivateView, ListSchedules, ExportSchedule
+    }
+
     /// <summary>
     /// A request carrying a target link or Ids plus callbacks for its outcome; any callback may be
     /// null.

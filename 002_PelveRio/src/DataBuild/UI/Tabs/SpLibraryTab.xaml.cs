@@ -147,7 +147,7 @@ namespace PelveRio.DataBuild.UI.Tabs
         private void BtnManageGroups_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is not PelveRio.DataBuild.UI.ViewModels.SpLibraryTabViewModel vm) return;
-            var dlg = new PelveRio.DataBuild.UI.Dialogs.GroupEditorWindow(vm);
+            var dlg = new PelveRio.DataBuild.UI.GroupEditorWindow(vm);
             dlg.ShowDialog();
         }
 

@@ -664,9 +664,9 @@ namespace PelveRio.DataBuild.UI.ViewModels
                 if (DataBuildConfirmDialog.Show(
                         "Export complete.",
                         "Open the exported file now?",
-                        confirmText: "Open",
-                        title: "VELMETIX Tools — DataBuild",
-                        iconGlyph: "📄"))
+                        "Open",
+                        "VELMETIX Tools — DataBuild",
+                        "📄"))
                 {
                     Process.Start(new ProcessStartInfo(pick.SavePath) { UseShellExecute = true });
                 }

@@ -25,6 +25,12 @@ using PelveRio.SheetBridge.Watcher;
 
 namespace PelveRio.SheetBridge.UI.ViewModels
 {
+    /// <summary>Rail chips: which kinds of source the row list shows.</summary>
+    public enum RailFilter { All, Tables, Documents, Images }
+
+    /// <summary>Status chips of the row list.</summary>
+    public enum StatusFilter { Any, Synced, Outdated, Broken, Pending }
+
     /// <summary>
     /// View model for the SheetBridge panel. It owns the row list and the filtered view, queues
     /// Revit work through one ExternalEvent, and marshals every callback back to the UI dispatcher
