@@ -3,7 +3,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using PelveRio.Core.Utils;
-using PelveRio.Core.Services;
 
 namespace PelveRio.ParaFlow.Core
 {

@@ -13,8 +13,6 @@ using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using PelveRio.Core.Utils;
 using PelveRio.ParaFlow.Core;
-using PelveRio.ParaFlow.Import;
-using PelveRio.Services;
 
 namespace PelveRio.ParaFlow.Lab
 {

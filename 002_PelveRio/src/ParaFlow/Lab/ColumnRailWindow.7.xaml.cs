@@ -12,10 +12,7 @@ using PelveRio.ParaFlow.Core;
 using PelveRio.ParaFlow.Persistence;
 using PelveRio.ParaFlow.Profiles;
 using PelveRio.ParaFlow.UI;
-using PelveRio.UI.Cells;
-using PelveRio.UI.Theme;
 using Microsoft.Win32;
-using UiBC = PelveRio.UI.Controls.BrandedComboBox.BrandedComboBoxControl;
 
 namespace PelveRio.ParaFlow.Lab
 {

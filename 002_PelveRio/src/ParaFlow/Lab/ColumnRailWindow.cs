@@ -13,7 +13,6 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Syncfusion.UI.Xaml.Spreadsheet;
-using Syncfusion.UI.Xaml.Spreadsheet.Helpers;
 using Syncfusion.XlsIO;
 using PelveRio.Core.Utils;
 using PelveRio.ParaFlow.Core;

@@ -91,12 +91,13 @@ public static class SnapshotStore
         // An empty or missing Values map hashes to "", so all empty snapshots compare equal.
         if (snapshot?.Values == null || snapshot.Values.Count == 0) return "";
         var lines = new List<string>();
-        foreach (var (option, paramSettings) in snapshot.Values)
+        foreach (var kv in snapshot.Values)
         {
             // Null inner maps add nothing, so they hash the same as an absent option.
+            var option = kv.Key; var paramSettings = kv.Value;
             if (paramSettings == null) continue;
-            foreach (var (paramName, setting) in paramSettings)
-                lines.Add($"{option}|{paramName}|{setting ?? ""}");
+            foreach (var ps in paramSettings)
+                lines.Add($"{option}|{ps.Key}|{ps.Value ?? ""}");
         }
         // Ordinal sort removes dependence on dictionary order, e.g. {B,A} and {A,B} give the same
         // text and hash.

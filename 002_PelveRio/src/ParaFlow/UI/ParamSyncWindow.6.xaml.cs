@@ -1,9 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using PelveRio.Common;
 using PelveRio.ParaFlow.LiveEdit;
-using PelveRio.Windows;
 using Newtonsoft.Json;
 using Syncfusion.UI.Xaml.CellGrid;
 using Syncfusion.UI.Xaml.CellGrid.Helpers;
@@ -16,8 +14,6 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

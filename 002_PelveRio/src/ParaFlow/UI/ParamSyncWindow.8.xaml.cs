@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using ClosedXML.Excel;
 using PelveRio.ParaFlow.Persistence;
-using PelveRio.ParaFlow.Services;
 
 namespace PelveRio.ParaFlow.UI
 {

@@ -1,4 +1,3 @@
-using PelveRio.Core.Services;
 using PelveRio.Core.Utils;
 using PelveRio.ParaFlow.Core;
 using PelveRio.ParaFlow.Persistence;

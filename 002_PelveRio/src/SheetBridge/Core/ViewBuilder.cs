@@ -161,7 +161,7 @@ namespace PelveRio.SheetBridge.Core
             catch { /* some view types disallow explicit scale; non-fatal */ }
         }
 
-        private static string ResolveUniqueName(Document doc, string desired, ViewType viewType)
+        internal static string ResolveUniqueName(Document doc, string desired, ViewType viewType)
         {
             string candidate = desired;
             int attempt = 1;

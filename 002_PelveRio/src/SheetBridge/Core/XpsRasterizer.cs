@@ -270,7 +270,9 @@ Write-Output ('BYTES=' + $ms.Length)
                 };
                 // ArgumentList passes each value as its own argument, so paths with spaces need no
                 // quoting.
-                BuildArgs(psi.ArgumentList, scriptPath, pdfPath, pageIndex0, outputPng, dpi, countOnly);
+                var argList = new List<string>();
+                BuildArgs(argList, scriptPath, pdfPath, pageIndex0, outputPng, dpi, countOnly);
+                psi.Arguments = string.Join(" ", argList.Select(a => "\"" + a + "\""));
 
                 using (var proc = Process.Start(psi))
                 {

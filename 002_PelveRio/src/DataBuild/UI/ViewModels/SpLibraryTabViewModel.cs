@@ -768,7 +768,7 @@ namespace PelveRio.DataBuild.UI.ViewModels
                 // "Wall_Height" with "Floor" gives "Floor_Height".
                 if (p.Name.IndexOf(FindText, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    p.Name = p.Name.Replace(FindText, ReplaceText ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+                    p.Name = System.Text.RegularExpressions.Regex.Replace(p.Name, System.Text.RegularExpressions.Regex.Escape(FindText), (ReplaceText ?? string.Empty).Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     count++;
                 }
             }

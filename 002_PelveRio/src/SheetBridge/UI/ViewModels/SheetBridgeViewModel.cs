@@ -568,9 +568,9 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             try
             {
                 var w = FindOwnerWindow();
-                return w == null ? nint.Zero : new WindowInteropHelper(w).Handle;
+                return w == null ? IntPtr.Zero : new WindowInteropHelper(w).Handle;
             }
-            catch { return nint.Zero; }
+            catch { return IntPtr.Zero; }
         }
 
         /// <summary>
