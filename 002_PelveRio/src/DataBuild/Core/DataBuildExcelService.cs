@@ -1,3 +1,4 @@
+using System.IO;
 using ClosedXML.Excel;
 using PelveRio.Common.Theme;
 using PelveRio.DataBuild.Models;

@@ -413,7 +413,7 @@ namespace PelveRio.DataBuild.Core
                 {
                     if (ProjectParamService.CreateSharedParameter(
                         doc, sp, _req.SharedParamFilePath, _req.TargetCategoryIds,
-                        forProject: true, groupUnderName: "General", out string err))
+                        isInstance: true, groupUnder: "General", out string err))
                     {
                         applied++;
                     }

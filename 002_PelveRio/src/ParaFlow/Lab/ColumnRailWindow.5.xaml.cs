@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using PelveRio.Core.Utils;
 using PelveRio.ParaFlow.Core;
 
@@ -101,7 +102,7 @@ namespace PelveRio.ParaFlow.Lab
                 // UndoStackLimit is passed as the finished progress value for success; failure
                 // resets progress to 0.
                 UpdateProgress(ok ? UndoStackLimit : 0, string.IsNullOrWhiteSpace(msg) ? (ok ? "Completed." : "Failed.") : msg);
-                SetBusy(isBusy: false);
+                SetBusy(busy: false);
                 HideProgressSoon();
                 // Live-edit applies do not stamp the profile's last sync time.
                 if (ok && _request.Type != ParamSyncRequestType.LiveEditApply)
@@ -470,7 +471,7 @@ namespace PelveRio.ParaFlow.Lab
                 List<ParamDescriptor> found;
                 try
                 {
-                    found = ParameterPoolService.GetParametersFromModelByCategoryIds(doc, ids, includeClassifications: true);
+                    found = ParameterPoolService.GetParametersFromModelByCategoryIds(doc, ids, includeReadOnly: true);
                 }
                 catch
                 {

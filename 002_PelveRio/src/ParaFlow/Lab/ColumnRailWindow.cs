@@ -272,9 +272,9 @@ namespace PelveRio.ParaFlow.Lab
                         if (ConfirmDialog.Ask(this,
                                 "Linked Excel changed",
                                 $"'{fileName}' changed on disk.\n\nProfile '{prof.Name}' is bound to it. Import the new values into Revit now?",
-                                okText: "Import now",
+                                confirmText: "Import now",
                                 kind: ConfirmDialog.Kind.Question,
-                                caption: "ParaFlow — Linked file changed")
+                                windowTitle: "ParaFlow — Linked file changed")
                             && !_isBusy)
                         {
                             TriggerLinkedImport(prof);
@@ -368,9 +368,9 @@ namespace PelveRio.ParaFlow.Lab
                         if (ConfirmDialog.Ask(this,
                                 "Linked Excel changed",
                                 $"'{fileName}' changed on disk.\n\nSchedule '{sched.Name}' is bound to it. Import the new values into Revit now?",
-                                okText: "Import now",
+                                confirmText: "Import now",
                                 kind: ConfirmDialog.Kind.Question,
-                                caption: "ParaFlow — Linked file changed")
+                                windowTitle: "ParaFlow — Linked file changed")
                             && !_isBusy)
                         {
                             TriggerScheduleLinkedImport(sched, path);

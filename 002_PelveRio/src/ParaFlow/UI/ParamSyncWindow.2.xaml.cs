@@ -34,7 +34,7 @@ namespace PelveRio.ParaFlow.UI
             // Only key, name and value type are copied into the profile; any other state on the
             // selected items is not part of what gets saved or linked.
             List<ParamKey> parameters = _selected
-                .Select(p => new ParamKey { Key = p.Key, Name = p.Name, ValueType = p.ValueType })
+                .Select(p => new ParamKey { Name = p.Name, IsInstance = p.IsInstance, SharedGuid = p.SharedGuid })
                 .ToList();
 
             return new ParamSyncProfile

@@ -37,7 +37,7 @@ namespace PelveRio.ParaFlow.UI
 
             // The list is rebuilt from the checked categories and sorted by name. The filters run
             // after it, so they never change the base list.
-            _availableAll = ParameterPoolService.GetParametersFromModelByCategoryIds(doc, catIds, isInstance: true)
+            _availableAll = ParameterPoolService.GetParametersFromModelByCategoryIds(doc, catIds, includeReadOnly: true)
                 .OrderBy(x => x.Name)
                 .ToList();
 

@@ -319,7 +319,7 @@ namespace PelveRio.ParaFlow.UI
                 // Progress callbacks are marshalled through Dispatcher.Invoke, so they may arrive
                 // off the UI thread. Invoke blocks the caller until the overlay is updated, which
                 // keeps the progress steps in order.
-                ExcelTransferService.ExportMultipleSchedules(doc, schedules, path, includeHeaders: false, onProgress: (pct, msg) =>
+                ExcelTransferService.ExportMultipleSchedules(doc, schedules, path, reportProgress: (pct, msg) =>
                 {
                     // Marshal to UI thread
                     Dispatcher.Invoke(() =>
@@ -327,7 +327,7 @@ namespace PelveRio.ParaFlow.UI
                         ShowProgress(OverlayKind.None); // keep main flow inline
                         UpdateProgress(pct, msg);
                     });
-                }, cleanExport: cleanExport);
+                }, cleanMode: cleanExport);
                 
                 UpdateProgress(100, "Done.");
                 SetBusy(false);

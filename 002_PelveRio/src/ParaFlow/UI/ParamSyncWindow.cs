@@ -492,7 +492,7 @@ namespace PelveRio.ParaFlow.UI
 
         EnsureSelectedView();
 
-        ApplySelectedSearch(forceReset: true);
+        ApplySelectedSearch(preserveSelection: false);
         ApplyAvailableFilterAndSearch();
 
         // The overlay must run after _currentProfile is set and before RefreshStatus, because the

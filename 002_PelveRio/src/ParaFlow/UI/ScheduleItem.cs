@@ -12,6 +12,8 @@ namespace PelveRio.ParaFlow.UI
 
         public ViewSchedule Schedule { get; set; }
 
+        public string Name => Schedule?.Name;
+
         public bool IsChecked
         {
             get => _isChecked;

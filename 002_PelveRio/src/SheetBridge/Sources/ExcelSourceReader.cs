@@ -102,12 +102,12 @@ namespace PelveRio.SheetBridge.Sources
                         {
                             // Names are collected in two passes: sheet-scoped names first, then
                             // workbook-scoped names whose ranges land on this sheet.
-                            foreach (IXLNamedRange nr in ws.NamedRanges)
+                            foreach (IXLDefinedName nr in ws.NamedRanges)
                             {
                                 wsm.NamedRanges.Add(nr.Name);
                             }
                             // Workbook-scope names that touch ws also
-                            foreach (IXLNamedRange wbRange in wb.NamedRanges)
+                            foreach (IXLDefinedName wbRange in wb.NamedRanges)
                             {
                                 // Matching on the sheet name is case-insensitive. The Contains
                                 // check stops a name from being added twice when it appears in
@@ -210,7 +210,7 @@ namespace PelveRio.SheetBridge.Sources
                     // Sheet-scoped names are searched before workbook-scoped ones, so a
                     // sheet-local name hides a workbook name with the same spelling.
                     if (string.IsNullOrEmpty(regionName)) return ws.RangeUsed();
-                    IXLNamedRange found = ws.NamedRanges.FirstOrDefault(n =>
+                    IXLDefinedName found = ws.NamedRanges.FirstOrDefault(n =>
                                               string.Equals(n.Name, regionName,
                                                   StringComparison.OrdinalIgnoreCase))
                                           ?? wb.NamedRanges.FirstOrDefault(n =>

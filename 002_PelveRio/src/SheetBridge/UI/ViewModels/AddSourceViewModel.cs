@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using PelveRio.SheetBridge.Models;
 using PelveRio.SheetBridge.Sources;
+using RelayCommand = PelveRio.DataBuild.UI.ViewModels.RelayCommand;
 
 namespace PelveRio.SheetBridge.UI.ViewModels
 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows.Input;
 using PelveRio.SheetBridge.Core;
 using PelveRio.SheetBridge.Models;
+using RelayCommand = PelveRio.DataBuild.UI.ViewModels.RelayCommand;
 
 namespace PelveRio.SheetBridge.UI.ViewModels;
 

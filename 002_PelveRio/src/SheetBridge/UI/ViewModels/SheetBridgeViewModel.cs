@@ -22,6 +22,7 @@ using PelveRio.SheetBridge.UI;
 using PelveRio.SheetBridge.UI.Dialogs;
 using PelveRio.SheetBridge.UI.Toast;
 using PelveRio.SheetBridge.Watcher;
+using RelayCommand = PelveRio.DataBuild.UI.ViewModels.RelayCommand;
 
 namespace PelveRio.SheetBridge.UI.ViewModels
 {
