@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autodesk.Revit.DB;
+using ClosedXML.Excel;
+using PelveRio.SheetBridge.Core;
+using PelveRio.SheetBridge.Models;
+using PelveRio.SheetBridge.Persistence;
+using PelveRio.SheetBridge.Sources;
+using Xunit;
+
+namespace PelveRio.Tests.Data
+{
+    public class SheetBridgeTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "sb-" + Guid.NewGuid().ToString("N"));
+
+        public SheetBridgeTests() { Directory.CreateDirectory(_dir); }
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        private string Book()
+        {
+            string path = Path.Combine(_dir, "book.xlsx");
+            using (var wb = new XLWorkbook())
+            {
+                var ws = wb.AddWorksheet("Rooms");
+                ws.Cell(1, 1).Value = "Room"; ws.Cell(1, 2).Value = "Area";
+                ws.Cell(2, 1).Value = "Kitchen"; ws.Cell(2, 2).Value = 12.5;
+                ws.Cell(3, 1).Value = "Hall"; ws.Cell(3, 2).Value = 7;
+                ws.Cell(5, 4).Value = "Note";
+                wb.DefinedNames.Add("Areas", ws.Range("B1:B3"));
+                ws.PageSetup.PrintAreas.Add("A1:B2");
+                wb.SaveAs(path);
+            }
+            return path;
+        }
+
+        private static List<string> Row(PreviewData d, int r) => d.Cells[r].Select(c => c.Text).ToList();
+
+        [Fact]
+        public void Excel_regions_are_read_into_preview_cells()
+        {
+            string path = Book();
+            var reader = new ExcelSourceReader();
+
+            var used = reader.ReadPreview(path, "Rooms", RegionType.UsedRange, null);
+            Assert.Equal((5, 4), (used.RowCount, used.ColumnCount));
+            Assert.Equal(new[] { "Kitchen", "12.5", "", "" }, Row(used, 1));
+            Assert.True(used.Cells[1][1].IsNumeric);
+
+            var named = reader.ReadPreview(path, "Rooms", RegionType.NamedRange, "Areas");
+            Assert.Equal(new[] { "Area" }, Row(named, 0));
+            Assert.Equal(3, named.RowCount);
+
+            var print = reader.ReadPreview(path, "Rooms", RegionType.PrintArea, null, maxRows: 1);
+            Assert.Equal(new[] { "Room", "Area" }, Row(print, 0));
+            Assert.True(print.WasTruncated);
+
+            var meta = reader.ReadMeta(path);
+            Assert.Equal(new[] { "Rooms" }, meta.Worksheets);
+            Assert.Contains("Areas", meta.WorksheetDetails["Rooms"].NamedRanges);
+        }
+
+        [Fact]
+        public void Csv_file_is_read_with_quoted_fields()
+        {
+            string path = Path.Combine(_dir, "rooms.csv");
+            File.WriteAllText(path, "Room;Note\r\n\"Hall; east\";\"said \"\"hi\"\"\"\r\nKitchen;\"two\nlines\"\r\n");
+
+            var data = new CsvSourceReader().ReadPreview(path, null, RegionType.UsedRange, null);
+
+            Assert.Equal(3, data.RowCount);
+            Assert.Equal(new[] { "Hall; east", "said \"hi\"" }, Row(data, 1));
+            Assert.Equal("two\nlines", data.Cells[2][1].Text);
+        }
+
+        [Theory]
+        [InlineData("a.csv", "x;y;z\n1;2;3\n", ';')]
+        [InlineData("a.csv", "x,\"y;z\"\n1,2\n", ',')]
+        [InlineData("a.tsv", "x,y,z\n", '\t')]
+        [InlineData("a.csv", "single\n", ',')]
+        public void Csv_delimiter_is_detected_outside_quotes(string name, string text, char expected)
+        {
+            string path = Path.Combine(_dir, name);
+            File.WriteAllText(path, text);
+            CsvSourceReader.DetectFormat(path, out char delim, out _);
+            Assert.Equal(expected, delim);
+        }
+
+        [Fact]
+        public void Csv_encoding_is_detected_from_bom_or_utf8_validity()
+        {
+            string path = Path.Combine(_dir, "e.csv");
+            Encoding Detect(byte[] bytes) { File.WriteAllBytes(path, bytes); CsvSourceReader.DetectFormat(path, out _, out var enc); return enc; }
+
+            Assert.Equal(3, Detect(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes("é")).ToArray()).GetPreamble().Length);
+            Assert.Equal(Encoding.Unicode, Detect(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("a,b")).ToArray()));
+            var plain = Detect(Encoding.UTF8.GetBytes("Zürich,1"));
+            Assert.Equal((65001, 0), (plain.CodePage, plain.GetPreamble().Length));
+            Assert.NotEqual(65001, Detect(new byte[] { 0x5A, 0xFC, 0x72, 0x2C, 0x31 }).CodePage);   // Latin-1 "Zür,1"
+        }
+
+        [Fact]
+        public void Changed_source_flips_link_to_outdated_and_diff_shows_what_changed()
+        {
+            string path = Book();
+            var reader = new ExcelSourceReader();
+            var before = ContentSnapshotService.ToGrid(reader.ReadPreview(path, "Rooms", RegionType.PrintArea, null));
+            var link = new BridgeLink { SourcePath = path, LastSyncUtc = DateTime.UtcNow, SourceLastModifiedUtc = File.GetLastWriteTimeUtc(path) };
+            Assert.Equal(LinkStatus.Synced, SyncEngine.RefreshStatus(link));
+
+            using (var wb = new XLWorkbook(path)) { wb.Worksheet("Rooms").Cell(2, 1).Value = "Pantry"; wb.Save(); }
+            File.SetLastWriteTimeUtc(path, link.SourceLastModifiedUtc.AddMinutes(1));
+            Assert.Equal(LinkStatus.Outdated, SyncEngine.RefreshStatus(link));
+
+            var after = ContentSnapshotService.ToGrid(reader.ReadPreview(path, "Rooms", RegionType.UsedRange, null));
+            var diff = TableDiff.Compute(before, after);
+            Assert.Equal("Pantry", diff.Rows[1].Cells[0].NewText);
+            Assert.Equal(DiffKind.Changed, diff.Rows[1].Cells[0].Kind);
+            Assert.True(diff.AddedRows > 0);
+        }
+
+        [Fact]
+        public void Link_status_rules_for_missing_file_view_and_never_synced()
+        {
+            string path = Book();
+            var doc = new Document();
+            Assert.Equal(LinkStatus.Outdated, SyncEngine.RefreshStatus(new BridgeLink { SourcePath = path }));
+            Assert.Equal(LinkStatus.Broken, SyncEngine.RefreshStatus(new BridgeLink { SourcePath = path + ".gone", LastSyncUtc = DateTime.UtcNow }));
+            Assert.Equal(LinkStatus.Broken, SyncEngine.RefreshStatus(new BridgeLink { SourcePath = path, ViewId = 424242, LastSyncUtc = DateTime.UtcNow }, doc));
+        }
+
+        [Fact]
+        public void Edited_cells_are_written_back_to_xlsx_and_csv_with_a_backup()
+        {
+            string xlsx = Book();
+            var link = new BridgeLink { SourcePath = xlsx, WorksheetName = "Rooms", Region = RegionType.PrintArea };
+            var baseline = ContentSnapshotService.ToGrid(new ExcelSourceReader().ReadPreview(xlsx, "Rooms", RegionType.PrintArea, null));
+            var edited = baseline.Cells.Select(r => r.ToList()).ToList();
+            edited[1][1] = "14";
+
+            var r1 = ExcelWriteBackService.WriteBack(link, baseline, edited);
+
+            Assert.True(r1.Success, r1.Error);
+            Assert.Equal(1, r1.CellsWritten);
+            Assert.True(File.Exists(r1.BackupPath));
+            using (var wb = new XLWorkbook(xlsx)) Assert.Equal(14.0, wb.Worksheet("Rooms").Cell(2, 2).GetDouble());
+
+            string csv = Path.Combine(_dir, "t.csv");
+            File.WriteAllText(csv, "a;b\n1;2\n");
+            var r2 = ExcelWriteBackService.WriteBack(new BridgeLink { SourcePath = csv }, null,
+                new List<List<string>> { new List<string> { "a", "b" }, new List<string> { "1", "x;y" } });
+            Assert.True(r2.Success, r2.Error);
+            Assert.Equal("a;b\r\n1;\"x;y\"\r\n", File.ReadAllText(csv));
+            Assert.Equal("a;b\n1;2\n", File.ReadAllText(r2.BackupPath));
+
+            string xls = Path.Combine(_dir, "old.xls");
+            File.WriteAllText(xls, "x");
+            Assert.False(ExcelWriteBackService.WriteBack(new BridgeLink { SourcePath = xls }, null, edited).Success);
+        }
+
+        [Fact]
+        public void Links_are_persisted_in_the_document_and_read_back()
+        {
+            var doc = new Document();
+            var link = new BridgeLink { SourcePath = @"C:\data\rooms.xlsx", WorksheetName = "Rooms", Source = SourceType.Excel, ViewKind = ViewKind.Legend, Mode = BridgeMode.Table };
+            using (var t = new Transaction(doc, "save"))
+            {
+                t.Start();
+                Assert.True(LinkStorage.Upsert(doc, link));
+                t.Commit();
+            }
+
+            var back = Assert.Single(LinkStorage.LoadAll(doc));
+            Assert.Equal((link.Id, link.SourcePath, ViewKind.Legend), (back.Id, back.SourcePath, back.ViewKind));
+        }
+    }
+}
