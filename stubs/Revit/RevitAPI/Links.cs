@@ -4,7 +4,7 @@ using System.Collections;
 namespace Autodesk.Revit.DB
 {
     public enum PathType { Relative, Absolute, Server }
-    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, LocallyUnloaded, InClosedWorkset, NotLoaded, Imported, Internal }
+    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, UnloadedLocally, NeedsUpgrade, InClosedWorkset, NotLoaded, Imported, Internal }
     public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, KeynoteTable, AssemblyCodeTable, RevitLink, PointCloud, Image, ElementsTopology }
     public enum AttachmentType { Attachment, Overlay }
     public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         public ModelPath(string path) { Path = path ?? ""; }
         internal string Path { get; }
         public bool Empty => Path.Length == 0;
-        public bool ServerPath => Path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
         public bool CloudPath => Path.StartsWith("cloud://", StringComparison.OrdinalIgnoreCase);
         public override string ToString() => Path;
     }
@@ -28,6 +27,9 @@ namespace Autodesk.Revit.DB
     {
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new ModelPath(path);
         public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path?.Path ?? "";
+        public const string CloudRegionUS = "US";
+        public const string CloudRegionEMEA = "EMEA";
+        public static ModelPath ConvertCloudGUIDsToCloudPath(string region, Guid project, Guid model) => new ModelPath("cloud://" + region + "/" + project + "/" + model);
         public static bool IsValidUserVisibleFullServerPath(string path) => path != null && path.StartsWith("RSN://", StringComparison.OrdinalIgnoreCase);
     }
 
@@ -40,7 +42,6 @@ namespace Autodesk.Revit.DB
         public LinkedFileStatus LinkedFileStatus { get; set; } = LinkedFileStatus.Loaded;
         public ModelPath GetPath() => Path;
         public ModelPath GetAbsolutePath() => Path;
-        public PathType GetPathType() => PathType;
         public LinkedFileStatus GetLinkedFileStatus() => LinkedFileStatus;
     }
 
@@ -49,7 +50,6 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference Reference { get; set; }
         public AttachmentType AttachmentType { get; set; }
         public PathType PathType { get; set; } = PathType.Absolute;
-        public bool IsNestedLink { get; set; }
         public ExternalFileReference GetExternalFileReference() => Reference;
         public LinkedFileStatus GetLinkedFileStatus() => Reference?.LinkedFileStatus ?? LinkedFileStatus.Invalid;
         public static bool IsLoaded(Document doc, ElementId typeId) => (doc.GetElement(typeId) as RevitLinkType)?.GetLinkedFileStatus() == LinkedFileStatus.Loaded;
@@ -57,6 +57,9 @@ namespace Autodesk.Revit.DB
         public void Unload(ISaveSharedCoordinatesCallback cb) { if (Reference != null) Reference.LinkedFileStatus = LinkedFileStatus.Unloaded; Document.Calls.Add("Link.Unload " + Name); }
         public LinkLoadResult LoadFrom(ModelPath path, WorksetConfiguration config) { Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink); return Load(); }
         public LinkLoadResult Reload() => Load();
+        public IDictionary<ExternalResourceType, ExternalResourceReference> GetExternalResourceReferences() =>
+            new Dictionary<ExternalResourceType, ExternalResourceReference> { { new ExternalResourceType(Guid.Empty), new ExternalResourceReference(Reference?.Path.ToString() ?? "") } };
+        public static LinkLoadResult CreateFromIFC(Document doc, string ifcPath, string revitCachePath, bool recreate, RevitLinkOptions options) => Create(doc, new ModelPath(ifcPath), options);
         public static LinkLoadResult Create(Document doc, ModelPath path, RevitLinkOptions options)
         {
             var t = new RevitLinkType { Name = System.IO.Path.GetFileName(path.Path), Category = Category.Of(BuiltInCategory.OST_RvtLinks), Reference = new ExternalFileReference(path, ExternalFileReferenceType.RevitLink) };
@@ -74,7 +77,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
         public LinkLoadResultType LoadResult { get; set; }
-        public static bool IsCodeSuccess(LinkLoadResultType t) => t == LinkLoadResultType.LinkLoaded;
     }
 
     public class RevitLinkOptions
@@ -85,13 +87,10 @@ namespace Autodesk.Revit.DB
         public WorksetConfiguration WorksetConfiguration { get; set; }
     }
 
-    public class RevitLinkInstance : Element
+    public class RevitLinkInstance : Instance
     {
         public Document LinkDocument { get; set; }
         public Document GetLinkDocument() => LinkDocument;
-        public Transform Transform { get; set; } = Transform.Identity;
-        public Transform GetTotalTransform() => Transform;
-        public Transform GetTransform() => Transform;
         public static RevitLinkInstance Create(Document doc, ElementId typeId) => Create(doc, typeId, ImportPlacement.Origin);
         public static RevitLinkInstance Create(Document doc, ElementId typeId, ImportPlacement placement)
         { var i = new RevitLinkInstance { TypeId = typeId, Category = Category.Of(BuiltInCategory.OST_RvtLinks), Name = doc.GetElement(typeId)?.Name ?? "" }; doc.AddElement(i); return i; }
@@ -105,17 +104,14 @@ namespace Autodesk.Revit.DB
         public WorksetConfigurationOption Option { get; }
         public void Open(IList<WorksetId> ids) => _open.AddRange(ids);
         public void Close(IList<WorksetId> ids) => _open.RemoveAll(ids.Contains);
-        public IList<WorksetId> GetOpenWorksets() => _open.ToList();
     }
 
     public class OpenOptions
     {
         public bool Audit { get; set; }
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
-        public bool AllowOpeningLocalByWrongUser { get; set; }
         public WorksetConfiguration WorksetConfiguration { get; private set; }
         public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { WorksetConfiguration = c; }
-        public WorksetConfiguration GetOpenWorksetsConfiguration() => WorksetConfiguration;
     }
 
     public class TransactWithCentralOptions { public void SetLockCallback(object cb) { } }
@@ -147,11 +143,9 @@ namespace Autodesk.Revit.DB
         public bool IsOpen { get; set; } = true;
         public bool IsEditable { get; set; } = true;
         public bool IsVisibleByDefault { get; set; } = true;
-        public bool IsDefaultWorkset { get; set; }
         public string Owner { get; set; } = "";
         public Guid UniqueId { get; } = Guid.NewGuid();
         public static Workset Create(Document doc, string name) { var t = doc.GetWorksetTable(); var w = new Workset(new WorksetId(t.All.Count + 1), name); t.All.Add(w); return w; }
-        public static bool IsWorksetNameUnique(Document doc, string name) => !doc.GetWorksetTable().All.Any(w => w.Name == name);
     }
 
     public class WorksetTable
@@ -161,7 +155,6 @@ namespace Autodesk.Revit.DB
         public Workset GetWorkset(WorksetId id) => All.FirstOrDefault(w => w.Id == id);
         public WorksetId GetActiveWorksetId() => _active;
         public void SetActiveWorksetId(WorksetId id) { _active = id; }
-        public static bool IsWorksetNameUnique(Document doc, string name) => Workset.IsWorksetNameUnique(doc, name);
     }
 
     public class FilteredWorksetCollector : IEnumerable<Workset>
@@ -170,7 +163,6 @@ namespace Autodesk.Revit.DB
         public FilteredWorksetCollector(Document doc) { _src = doc.GetWorksetTable().All.ToList(); }
         public FilteredWorksetCollector OfKind(WorksetKind kind) { var s = _src; _src = s.Where(w => w.Kind == kind); return this; }
         public IList<Workset> ToWorksets() => _src.ToList();
-        public ICollection<WorksetId> ToWorksetIds() => _src.Select(w => w.Id).ToList();
         public IEnumerator<Workset> GetEnumerator() => _src.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -183,17 +175,16 @@ namespace Autodesk.Revit.DB
         public void Unload() { Document.Calls.Add("CADLink.Unload " + Name); }
     }
 
-    public class ImportInstance : Element
-    {
-        public bool IsLinked { get; set; }
-        public Transform Transform { get; set; } = Transform.Identity;
-        public Transform GetTotalTransform() => Transform;
-    }
+    public class ImportInstance : Instance { public bool IsLinked { get; set; } }
 
     public class PointCloudType : ElementType
     {
+        public static PointCloudType Create(Document doc, string engine, string path) { var t = new PointCloudType { Name = System.IO.Path.GetFileName(path), Reference = new ExternalFileReference(new ModelPath(path), ExternalFileReferenceType.PointCloud) }; doc.AddElement(t); return t; }
         public ExternalFileReference Reference { get; set; }
         public ExternalFileReference GetExternalFileReference() => Reference;
     }
-    public class PointCloudInstance : Element { }
+    public class PointCloudInstance : Instance
+    {
+        public static PointCloudInstance Create(Document doc, ElementId typeId, Transform t) { var i = new PointCloudInstance { TypeId = typeId, Transform = t, Category = Category.Of(BuiltInCategory.OST_PointClouds) }; doc.AddElement(i); return i; }
+    }
 }

@@ -9,18 +9,17 @@ namespace Autodesk.Revit.UI
     {
         public UIControlledApplication(ApplicationServices.Application app) { ControlledApplication = new ApplicationServices.ControlledApplication(app); UIApplication = new UIApplication(app); }
         public ApplicationServices.ControlledApplication ControlledApplication { get; }
-        internal UIApplication UIApplication { get; }
+        // The session behind the start-up object, through which a caller raises the UI events.
+        public UIApplication UIApplication { get; }
         public List<string> Tabs { get; } = new List<string>();
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
         public Dictionary<Guid, DockablePane> DockablePanes => UIApplication.Panes;
         public IntPtr MainWindowHandle => UIApplication.MainWindowHandle;
-        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
 
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogBoxShowing += value; remove => UIApplication.DialogBoxShowing -= value; }
-        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
-        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing { add => UIApplication.ApplicationClosing += value; remove => UIApplication.ApplicationClosing -= value; }
 
         public void CreateRibbonTab(string name)
         {
@@ -47,8 +46,6 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class AddInId { public AddInId(Guid g) { Guid = g; } public Guid Guid { get; } public Guid GetGUID() => Guid; }
-
     public class RibbonPanel
     {
         internal RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
@@ -63,7 +60,6 @@ namespace Autodesk.Revit.UI
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b) => new[] { a, b }.Select(AddItem).ToList();
         public IList<RibbonItem> AddStackedItems(RibbonItemData a, RibbonItemData b, RibbonItemData c) => new[] { a, b, c }.Select(AddItem).ToList();
         public void AddSeparator() { }
-        public void AddSlideOut() { }
     }
 
     public enum ContextualHelpType { None, Url, ContextId, ChmFile }
@@ -76,7 +72,6 @@ namespace Autodesk.Revit.UI
         public string Text { get; set; }
         public string ToolTip { get; set; } = "";
         public string LongDescription { get; set; } = "";
-        public ImageSource ToolTipImage { get; set; }
         internal ContextualHelp Help;
         public void SetContextualHelp(ContextualHelp h) { Help = h; }
         internal abstract RibbonItem Make();
@@ -85,8 +80,10 @@ namespace Autodesk.Revit.UI
     public abstract class ButtonData : RibbonItemData
     {
         protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        // WPF values are held as object, so the ribbon types load where WPF is absent (Mono) until an image is set.
+        internal object _image, _large;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_large; set => _large = value; }
     }
 
     public class PushButtonData : ButtonData
@@ -117,19 +114,19 @@ namespace Autodesk.Revit.UI
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public ImageSource ToolTipImage { get; set; }
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
         public ContextualHelp Help { get; private set; }
         public void SetContextualHelp(ContextualHelp h) { Help = h; }
-        public ContextualHelp GetContextualHelp() => Help;
     }
 
     public class RibbonButton : RibbonItem
     {
-        protected RibbonButton(ButtonData d) : base(d) { Image = d.Image; LargeImage = d.LargeImage; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        protected RibbonButton(ButtonData d) : base(d) { _image = d._image; _large = d._large; }
+        // WPF values are held as object, so the ribbon types load where WPF is absent (Mono) until an image is set.
+        internal object _image, _large;
+        public ImageSource Image { get => (ImageSource)_image; set => _image = value; }
+        public ImageSource LargeImage { get => (ImageSource)_large; set => _large = value; }
     }
 
     public class PushButton : RibbonButton
@@ -153,25 +150,22 @@ namespace Autodesk.Revit.UI
     {
         internal SplitButton(SplitButtonData d) : base(d) { }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton CurrentButton { get; set; }
     }
 
     public class DockablePaneId { public DockablePaneId(Guid g) { Guid = g; } public Guid Guid { get; } }
     public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
-    public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; public Rect FloatingRectangle { get; set; } }
-    public class DockablePanes { public class BuiltInDockablePanes { public static DockablePaneId ProjectBrowser { get; } = new DockablePaneId(new Guid("00000000-0000-0000-0000-000000000001")); public static DockablePaneId PropertiesPalette { get; } = new DockablePaneId(new Guid("00000000-0000-0000-0000-000000000002")); } }
+    public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; }
 
     public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
 
     public class DockablePaneProviderData
     {
-        public FrameworkElement FrameworkElement { get; set; }
+        private object _element;
+        public FrameworkElement FrameworkElement { get => (FrameworkElement)_element; set => _element = value; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
-        public IFrameworkElementCreator FrameworkElementCreator { get; set; }
         public ContextualHelp ContextualHelp { get; set; }
     }
-    public interface IFrameworkElementCreator { FrameworkElement CreateFrameworkElement(); }
 
     public class DockablePane
     {
@@ -182,9 +176,5 @@ namespace Autodesk.Revit.UI
         public bool Shown { get; private set; }
         public void Show() { Shown = true; }
         public void Hide() { Shown = false; }
-        public bool IsShown() => Shown;
-        public string GetTitle() => Title;
-        public static bool PaneExists(DockablePaneId id) => true;
-        public static bool PaneIsRegistered(DockablePaneId id) => true;
     }
 }

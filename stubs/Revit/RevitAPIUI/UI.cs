@@ -65,12 +65,15 @@ namespace Autodesk.Revit.UI
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
         public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
         public void RaiseViewActivated(ViewActivatedEventArgs e) => ViewActivated?.Invoke(this, e);
         public void RaiseDialogBoxShowing(DialogBoxShowingEventArgs e) => DialogBoxShowing?.Invoke(this, e);
         public void PostCommand(RevitCommandId id) => PostedCommands.Add(id);
         public bool CanPostCommand(RevitCommandId id) => true;
         public UIDocument OpenAndActivateDocument(string path) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path));
+        public UIDocument OpenAndActivateDocument(ModelPath path, OpenOptions options, bool detachAndPrompt) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path, options));
         public DockablePane GetDockablePane(DockablePaneId id) => Panes.TryGetValue(id.Guid, out var p) ? p : throw new Exceptions.InvalidOperationException("The dockable pane is not registered.");
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIControlledApplication.Register(Panes, id, title, provider);
     }
@@ -87,22 +90,18 @@ namespace Autodesk.Revit.UI
         public void ShowElements(ElementId id) => ShowElements(new List<ElementId> { id });
         public void ShowElements(Element e) => ShowElements(e.Id);
         public void RefreshActiveView() { }
-        public void RequestViewChange(View view) { Document.ActiveView = view; }
         public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView.Id) };
-        public bool SaveAndClose() { Document.Save(); return Document.Close(false); }
     }
 
     public class UIView
     {
         internal UIView(ElementId viewId) { ViewId = viewId; }
         public ElementId ViewId { get; }
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
         public void ZoomAndCenterRectangle(XYZ a, XYZ b) { }
-        public void ZoomToFit() { }
         public void Close() { }
     }
 
-    public enum PostableCommand { FamilyTypes, ProjectParameters, PurgeUnused }
+    public enum PostableCommand { FamilyTypes, Filters, ProjectParameters, PurgeUnused }
 
     public class RevitCommandId
     {
@@ -114,8 +113,6 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
     [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
 
     public class TaskDialog
     {
@@ -126,16 +123,9 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; } = "";
         public string MainContent { get; set; } = "";
-        public string FooterText { get; set; } = "";
         public string ExpandedContent { get; set; } = "";
-        public string VerificationText { get; set; } = "";
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
-        public TaskDialogIcon MainIcon { get; set; }
-        public bool AllowCancellation { get; set; } = true;
-        public bool WasVerificationChecked() => false;
-        public void AddCommandLink(TaskDialogCommandLinkId id, string text) { }
-        public void AddCommandLink(TaskDialogCommandLinkId id, string text, string extra) { }
         public TaskDialogResult Show() { Shown.Add(Title + ": " + MainInstruction + " " + MainContent); return DefaultResult; }
         public static TaskDialogResult Show(string title, string text) { Shown.Add(title + ": " + text); return TaskDialogResult.Close; }
         public static TaskDialogResult Show(string title, string text, TaskDialogCommonButtons buttons) { Shown.Add(title + ": " + text); return DefaultResult; }

@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using ClosedXML.Excel;
 using PelveRio.ParaFlow.Persistence;
-using PelveRio.ParaFlow.Services;
 
 namespace PelveRio.ParaFlow.UI
 {
@@ -320,7 +319,7 @@ namespace PelveRio.ParaFlow.UI
                 // Progress callbacks are marshalled through Dispatcher.Invoke, so they may arrive
                 // off the UI thread. Invoke blocks the caller until the overlay is updated, which
                 // keeps the progress steps in order.
-                ExcelTransferService.ExportMultipleSchedules(doc, schedules, path, includeHeaders: false, onProgress: (pct, msg) =>
+                ExcelTransferService.ExportMultipleSchedules(doc, schedules, path, reportProgress: (pct, msg) =>
                 {
                     // Marshal to UI thread
                     Dispatcher.Invoke(() =>
@@ -328,7 +327,7 @@ namespace PelveRio.ParaFlow.UI
                         ShowProgress(OverlayKind.None); // keep main flow inline
                         UpdateProgress(pct, msg);
                     });
-                }, cleanExport: cleanExport);
+                }, cleanMode: cleanExport);
                 
                 UpdateProgress(100, "Done.");
                 SetBusy(false);
