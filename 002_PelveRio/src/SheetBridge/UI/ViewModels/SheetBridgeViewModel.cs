@@ -22,9 +22,16 @@ using PelveRio.SheetBridge.UI;
 using PelveRio.SheetBridge.UI.Dialogs;
 using PelveRio.SheetBridge.UI.Toast;
 using PelveRio.SheetBridge.Watcher;
+using RelayCommand = PelveRio.DataBuild.UI.ViewModels.RelayCommand;
 
 namespace PelveRio.SheetBridge.UI.ViewModels
 {
+    /// <summary>Rail chips: which kinds of source the row list shows.</summary>
+    public enum RailFilter { All, Tables, Documents, Images }
+
+    /// <summary>Status chips of the row list.</summary>
+    public enum StatusFilter { Any, Synced, Outdated, Broken, Pending }
+
     /// <summary>
     /// View model for the SheetBridge panel. It owns the row list and the filtered view, queues
     /// Revit work through one ExternalEvent, and marshals every callback back to the UI dispatcher
@@ -562,9 +569,9 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             try
             {
                 var w = FindOwnerWindow();
-                return w == null ? nint.Zero : new WindowInteropHelper(w).Handle;
+                return w == null ? IntPtr.Zero : new WindowInteropHelper(w).Handle;
             }
-            catch { return nint.Zero; }
+            catch { return IntPtr.Zero; }
         }
 
         /// <summary>
