@@ -29,7 +29,7 @@ namespace PelveRio.ModelDoctor.Fixes
 
             /* The same checks as the Model Doctor scan, with the Dropzone checks excluded,
              * followed by the warning matching step on the same progress window. */
-            ScanEngine engine = ScanEngine.CreateDefault(includeDropzone: false);
+            ScanEngine engine = ScanEngine.CreateDefault(quick: false);
             var steps = UI.MdScanProgress.PlanFor(engine);
             // The warning-matching step is appended to the scan plan so both phases share one
             // progress window.
@@ -44,7 +44,7 @@ namespace PelveRio.ModelDoctor.Fixes
                     ScanContext ctx = new ScanContext { Doc = doc, UiDoc = uidoc, ActiveView = doc.ActiveView,
                         Scope = ScanScope.WholeModel };
                     ScanResult scan = null;
-                    try { scan = UI.MdScanProgress.RunOn(engine, ctx, win, token, showStats: false); }
+                    try { scan = UI.MdScanProgress.RunOn(engine, ctx, win, token, recordHistory: false); }
                     catch { }
                     // On cancel the options gathered so far are discarded; only the Cancelled flag
                     // is meaningful.
