@@ -125,7 +125,8 @@ namespace Autodesk.Revit.DB
         public bool IsTagCategory { get; set; }
         public bool IsVisibleInUI { get; set; } = true;
         public Material Material { get; set; }
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
+        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this, GraphicsStyleType = type };
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public bool get_AllowsVisibilityControl(View view) => true;
 
