@@ -10,16 +10,14 @@ namespace Autodesk.Revit.DB
     {
         public WallType WallType { get => Document?.GetElement(TypeId) as WallType; set => TypeId = value.Id; }
         public double Width => WallType?.Width ?? 0;
-        public bool Flipped { get; set; }
         public XYZ Orientation { get; set; } = XYZ.BasisY;
-        public bool IsStackedWall => false;
         public static Wall Create(Document doc, Curve curve, ElementId levelId, bool structural)
         { var w = new Wall { Location = new LocationCurve(curve), LevelId = levelId, Category = Category.Of(BuiltInCategory.OST_Walls) }; doc.AddElement(w); return w; }
         public static Wall Create(Document doc, Curve curve, ElementId typeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         { var w = Create(doc, curve, levelId, structural); w.TypeId = typeId; return w; }
     }
 
-    public class FloorType : HostObjAttributes { public bool IsFoundationSlab { get; set; } }
+    public class FloorType : HostObjAttributes { }
 
     public class Floor : HostObject
     {
@@ -30,7 +28,6 @@ namespace Autodesk.Revit.DB
 
     public class RoofType : HostObjAttributes { }
     public class RoofBase : HostObject { public RoofType RoofType => Document?.GetElement(TypeId) as RoofType; }
-    public class CeilingType : HostObjAttributes { }
     public class Ceiling : HostObject { }
 
     public class CurveElement : Element
@@ -47,7 +44,6 @@ namespace Autodesk.Revit.DB
         public XYZ BubbleEnd { get; set; } = XYZ.Zero;
         public XYZ FreeEnd { get; set; } = XYZ.BasisX;
         public XYZ Normal { get; set; } = XYZ.BasisY;
-        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
         public Reference GetReference() => new Reference(this);
     }
 
@@ -58,7 +54,11 @@ namespace Autodesk.Revit.DB
     }
 
     public class Phase : Element { }
-    public class PhaseArray : List<Phase> { public int Size => Count; public bool IsEmpty => Count == 0; public Phase get_Item(int i) => this[i]; }
+    public class PhaseArray : List<Phase> { public int Size => Count; public bool IsEmpty => Count == 0; public Phase get_Item(int i) => this[i]; internal PhaseArray With(IEnumerable<Phase> items) { AddRange(items); return this; } }
+    public class ProjectLocationSet : List<ProjectLocation> { public int Size => Count; public bool IsEmpty => Count == 0; internal ProjectLocationSet With(IEnumerable<ProjectLocation> items) { AddRange(items); return this; } }
+    public class Opening : Element { public Element Host { get; set; } }
+    public class FootPrintRoof : RoofBase { }
+    public class ModelCurveArray : List<ModelCurve> { public int Size => Count; public bool IsEmpty => Count == 0; }
     public class DesignOption : Element { public bool IsPrimary { get; set; } public static ElementId GetActiveDesignOptionId(Document doc) => ElementId.InvalidElementId; }
 
     public class DirectShape : Element
@@ -81,23 +81,29 @@ namespace Autodesk.Revit.DB
     }
     public class MEPSystem : Element { }
 
-    public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); public ConnectorSet UnusedConnectors { get; } = new ConnectorSet(); }
-    public class ConnectorSet : List<Connector> { public int Size => Count; public bool IsEmpty => Count == 0; }
+    public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); }
+    public class ConnectorSet : System.Collections.IEnumerable
+    {
+        private readonly List<Connector> _items = new List<Connector>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Connector c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
+        public bool Contains(Connector c) => _items.Contains(c);
+        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
     public class Connector
     {
         public XYZ Origin { get; set; } = XYZ.Zero;
-        public bool IsConnected => AllRefs.Count > 0;
+        public bool IsConnected => !AllRefs.IsEmpty;
         public ConnectorSet AllRefs { get; } = new ConnectorSet();
         public Element Owner { get; set; }
+        public Domain Domain { get; set; }
     }
 
-    public class ProjectLocation : Element
+    public class ProjectLocation : Instance
     {
         private ProjectPosition _pos = new ProjectPosition(0, 0, 0, 0);
-        private readonly SiteLocation _site = new SiteLocation();
         public ProjectPosition GetProjectPosition(XYZ point) => _pos;
-        public void SetProjectPosition(XYZ point, ProjectPosition p) { _pos = p; }
-        public SiteLocation GetSiteLocation() => _site;
         public Transform GetTotalTransform() => Transform.CreateRotation(XYZ.BasisZ, _pos.Angle).Multiply(Transform.CreateTranslation(new XYZ(_pos.EastWest, _pos.NorthSouth, _pos.Elevation)));
     }
 
@@ -108,15 +114,6 @@ namespace Autodesk.Revit.DB
         public double NorthSouth { get; set; }
         public double Elevation { get; set; }
         public double Angle { get; set; }
-    }
-
-    public class SiteLocation : Element
-    {
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-        public double TimeZone { get; set; }
-        public string PlaceName { get; set; } = "";
-        public string GeoCoordinateSystemId { get; set; } = "";
     }
 
     public class BasePoint : Element
@@ -139,17 +136,15 @@ namespace Autodesk.Revit.DB
 
     public class BoundarySegment
     {
-        public BoundarySegment(Curve c, ElementId elementId) { Curve = c; ElementId = elementId; }
-        private Curve Curve { get; }
+        public BoundarySegment(Curve c, ElementId elementId) { _curve = c; ElementId = elementId; }
+        private readonly Curve _curve;
         public ElementId ElementId { get; }
-        public Curve GetCurve() => Curve;
+        public Curve GetCurve() => _curve;
     }
 
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
-    public class SpatialElementBoundaryOptions { public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } public bool StoreFreeBoundaryFaces { get; set; } }
+    public class SpatialElementBoundaryOptions { }
 
     public class GenericForm : Element { public bool IsSolid { get; set; } = true; }
-    public class Extrusion : GenericForm { }
 
     public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
 
@@ -200,13 +195,21 @@ namespace Autodesk.Revit.DB
         public static void RotateElements(Document doc, ICollection<ElementId> ids, Line axis, double angle) { foreach (var id in ids) RotateElement(doc, id, axis, angle); }
         public static ICollection<ElementId> CopyElement(Document doc, ElementId id, XYZ v)
         {
-            var src = doc.GetElement(id); var c = (Element)Activator.CreateInstance(src.GetType(), true);
-            c.Name = src.Name; c.Category = src.Category; c.LevelId = src.LevelId; c.TypeId = src.TypeId;
-            c.Location = src.Location is LocationPoint lp ? new LocationPoint(lp.Point) { Rotation = lp.Rotation } : src.Location is LocationCurve lc ? new LocationCurve(lc.Curve) : null;
-            c.BoundingBox = src.BoundingBox;
-            foreach (var p in src._params) c.AddParameter(p.Definition.Name, p.StorageType, p.Raw, p.BuiltIn, p.IsReadOnly);
-            doc.AddElement(c); Move(c, v);
+            var c = doc.AddElement(doc.GetElement(id).Copy());
+            Move(c, v);
             return new List<ElementId> { c.Id };
+        }
+        public static IList<ElementId> MirrorElements(Document doc, ICollection<ElementId> ids, Plane plane, bool mirrorCopies)
+        {
+            XYZ M(XYZ p) => p - plane.Normal * (2 * plane.Normal.DotProduct(p - plane.Origin));
+            var targets = mirrorCopies ? CopyElements(doc, ids, XYZ.Zero).ToList() : ids.ToList();
+            foreach (var e in targets.Select(doc.GetElement))
+            {
+                if (e.Location is LocationPoint lp) lp.Point = M(lp.Point);
+                else if (e.Location is LocationCurve lc) lc.Curve = Line.CreateBound(M(lc.Curve.GetEndPoint(0)), M(lc.Curve.GetEndPoint(1)));
+                if (e is FamilyInstance fi) fi.Mirrored = !fi.Mirrored;
+            }
+            return mirrorCopies ? targets : new List<ElementId>();
         }
         public static ICollection<ElementId> CopyElements(Document doc, ICollection<ElementId> ids, XYZ v) => ids.SelectMany(i => CopyElement(doc, i, v)).ToList();
     }

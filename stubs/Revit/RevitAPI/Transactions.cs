@@ -71,7 +71,6 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document doc) : base(doc) { }
         public TransactionGroup(Document doc, string name) : base(doc) { Name = name; }
         public string Name { get; set; }
-        public bool IsFailureHandlingForcedModal { get; set; }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
         public TransactionStatus Assimilate() => Commit();
     }
@@ -89,7 +88,6 @@ namespace Autodesk.Revit.DB
         public bool ForcedModalHandling { get; private set; } = true;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { FailuresPreprocessor = p; return this; }
         public FailureHandlingOptions SetClearAfterRollback(bool v) { ClearAfterRollback = v; return this; }
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool v) { DelayedMiniWarnings = v; return this; }
         public FailureHandlingOptions SetForcedModalHandling(bool v) { ForcedModalHandling = v; return this; }
     }
 
@@ -111,11 +109,8 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => Severity;
         public string Description { get; set; } = "";
         public string GetDescriptionText() => Description;
-        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _ids.Clear(); _ids.AddRange(ids); return this; }
-        public FailureMessage SetFailingElement(ElementId id) { _ids.Clear(); _ids.Add(id); return this; }
         public ICollection<ElementId> GetFailingElementIds() => _ids.ToList();
-        public ICollection<ElementId> GetAdditionalElementIds() => new List<ElementId>();
-        public bool HasResolutions() => false;
+        public ICollection<ElementId> GetFailingElements() => _ids.ToList();
     }
 
     public class FailureMessageAccessor
@@ -126,8 +121,6 @@ namespace Autodesk.Revit.DB
         public string GetDescriptionText() => _m.Description;
         public FailureDefinitionId GetFailureDefinitionId() => _m.FailureDefinitionId;
         public ICollection<ElementId> GetFailingElementIds() => _m.GetFailingElementIds();
-        public ICollection<ElementId> GetAdditionalElementIds() => new List<ElementId>();
-        public bool HasResolutions() => false;
     }
 
     public class FailuresAccessor
@@ -139,8 +132,9 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.Select(m => new FailureMessageAccessor(m)).ToList();
         public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity s) => _messages.Where(m => m.Severity == s).Select(m => new FailureMessageAccessor(m)).ToList();
         public void DeleteWarning(FailureMessageAccessor m) { _messages.RemoveAll(x => x.Description == m.GetDescriptionText() && x.Severity == FailureSeverity.Warning); }
+        public List<ElementId> DeletedElements { get; } = new List<ElementId>();
+        public void DeleteElements(IList<ElementId> ids) { foreach (var i in ids) Document.Delete(i); DeletedElements.AddRange(ids); }
         public void DeleteAllWarnings() { _messages.RemoveAll(x => x.Severity == FailureSeverity.Warning); }
-        public void ResolveFailure(FailureMessageAccessor m) { _messages.RemoveAll(x => x.Description == m.GetDescriptionText()); }
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
     }
 }
