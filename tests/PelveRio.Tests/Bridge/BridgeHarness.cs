@@ -18,6 +18,7 @@ namespace PelveRio.Tests.Bridge
         public bool Gate;          // answer -32006 until notifications/initialized
         public bool Licensed = true;
         public string Doc = "A.rvt";
+        public bool ReportsDocument = true; // an older connector's health has no document keys
         private bool _initialized;
 
         public Upstream(int port = 0)
@@ -51,8 +52,8 @@ namespace PelveRio.Tests.Bridge
                 {
                     reply = JsonValue.NewObject();
                     reply["ok"] = JsonValue.Bool(true);
-                    reply["hasActiveDocument"] = JsonValue.Bool(Doc != null);
-                    reply["documentTitle"] = JsonValue.Str(Doc ?? "");
+                    if (ReportsDocument) reply["hasActiveDocument"] = JsonValue.Bool(Doc != null);
+                    if (ReportsDocument) reply["documentTitle"] = JsonValue.Str(Doc ?? "");
                 }
                 else
                 {

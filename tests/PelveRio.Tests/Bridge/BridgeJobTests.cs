@@ -127,6 +127,25 @@ namespace PelveRio.Tests.Bridge
         }
 
         [Fact]
+        public void WindowsThatCannotReportTheirDocumentGoToTheOneOpenedFirst()
+        {
+            var env = Env("LOCALAPPDATA", BridgeRun.NewTempDir());
+            using (var late = new Upstream { ReportsDocument = false })
+            using (var early = new Upstream { ReportsDocument = false })
+            {
+                BridgeRun.WriteInstance(env["LOCALAPPDATA"], late.Port, "a", "2026-01-01T10:00:00Z");
+                BridgeRun.WriteInstance(env["LOCALAPPDATA"], early.Port, "b", "2026-01-01T09:00:00Z");
+                using (var bridge = new BridgeRun(env, "pilot"))
+                {
+                    bridge.Send(Call(3, "get_levels"));
+                    string text = bridge.Reply(3)["result"]["content"][0]["text"].AsString;
+                    Assert.StartsWith("called get_levels on " + early.Port, text);
+                    Assert.Contains("opened FIRST — port " + early.Port, text);
+                }
+            }
+        }
+
+        [Fact]
         public void InstancesToolSaysNotActivatedWhenUpstreamListsNoTools()
         {
             using (var up = new Upstream { Licensed = false })
