@@ -45,16 +45,7 @@ namespace Autodesk.Revit.ApplicationServices
         public bool IsValidObject => true;
     }
 
-    public class DocumentSet : IEnumerable
-    {
-        private readonly List<Document> _items = new List<Document>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Document d) { if (_items.Contains(d)) return false; _items.Add(d); return true; }
-        public bool Contains(Document d) => _items.Contains(d);
-        internal void Remove(Document d) => _items.Remove(d);
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class DocumentSet : RevitSet<Document> { internal void Remove(Document d) => Items.Remove(d); }
 
     public class ControlledApplication
     {

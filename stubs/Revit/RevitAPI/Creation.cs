@@ -64,5 +64,5 @@ namespace Autodesk.Revit.DB
         public static SketchPlane Create(Document doc, Plane plane) { var s = new SketchPlane { Plane = plane }; doc.AddElement(s); return s; }
     }
 
-    public class CurveArray : List<Curve> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(Curve c) => Add(c); public Curve get_Item(int i) => this[i]; }
+    public class CurveArray : RevitArray<Curve> { }
 }

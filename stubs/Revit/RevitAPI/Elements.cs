@@ -171,28 +171,9 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
-        public bool Contains(Category c) => _items.Contains(c);
-        public void Clear() => _items.Clear();
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public class CategorySet : RevitSet<Category> { }
 
-    public class ElementSet : IEnumerable
-    {
-        private readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
-        public void Clear() => _items.Clear();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class ElementSet : RevitSet<Element> { }
 
     public class Level : Element
     {

@@ -68,23 +68,9 @@ namespace Autodesk.Revit.DB
         public string AsValueString(FamilyParameter p) => Values.TryGetValue(p, out var v) ? Convert.ToString(v, System.Globalization.CultureInfo.CurrentCulture) : null;
     }
 
-    public class FamilyTypeSet : IEnumerable
-    {
-        private readonly List<FamilyType> _items;
-        internal FamilyTypeSet(List<FamilyType> items) { _items = items; }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class FamilyTypeSet : RevitSet<FamilyType> { internal FamilyTypeSet(IEnumerable<FamilyType> items) : base(items) { } }
 
-    public class FamilyParameterSet : IEnumerable
-    {
-        private readonly List<FamilyParameter> _items;
-        internal FamilyParameterSet(List<FamilyParameter> items) { _items = items; }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class FamilyParameterSet : RevitSet<FamilyParameter> { internal FamilyParameterSet(IEnumerable<FamilyParameter> items) : base(items) { } }
 
     public class FamilyManager
     {

@@ -220,8 +220,8 @@ namespace Autodesk.Revit.DB
         public Face GetFace(int index) => Faces[index];
     }
 
-    public class FaceArray : List<Face> { public int Size => Count; public bool IsEmpty => Count == 0; public Face get_Item(int i) => this[i]; }
-    public class EdgeArray : List<Edge> { public int Size => Count; public bool IsEmpty => Count == 0; public Edge get_Item(int i) => this[i]; }
+    public class FaceArray : RevitArray<Face> { }
+    public class EdgeArray : RevitArray<Edge> { }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 

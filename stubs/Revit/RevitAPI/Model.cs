@@ -54,11 +54,11 @@ namespace Autodesk.Revit.DB
     }
 
     public class Phase : Element { }
-    public class PhaseArray : List<Phase> { public int Size => Count; public bool IsEmpty => Count == 0; public Phase get_Item(int i) => this[i]; internal PhaseArray With(IEnumerable<Phase> items) { AddRange(items); return this; } }
-    public class ProjectLocationSet : List<ProjectLocation> { public int Size => Count; public bool IsEmpty => Count == 0; internal ProjectLocationSet With(IEnumerable<ProjectLocation> items) { AddRange(items); return this; } }
+    public class PhaseArray : RevitArray<Phase> { internal PhaseArray With(IEnumerable<Phase> items) { AddRange(items); return this; } }
+    public class ProjectLocationSet : RevitArray<ProjectLocation> { internal ProjectLocationSet With(IEnumerable<ProjectLocation> items) { AddRange(items); return this; } }
     public class Opening : Element { public Element Host { get; set; } }
     public class FootPrintRoof : RoofBase { }
-    public class ModelCurveArray : List<ModelCurve> { public int Size => Count; public bool IsEmpty => Count == 0; }
+    public class ModelCurveArray : RevitArray<ModelCurve> { }
     public class DesignOption : Element { public bool IsPrimary { get; set; } public static ElementId GetActiveDesignOptionId(Document doc) => ElementId.InvalidElementId; }
 
     public class DirectShape : Element
@@ -82,15 +82,7 @@ namespace Autodesk.Revit.DB
     public class MEPSystem : Element { }
 
     public class ConnectorManager { public ConnectorSet Connectors { get; } = new ConnectorSet(); }
-    public class ConnectorSet : System.Collections.IEnumerable
-    {
-        private readonly List<Connector> _items = new List<Connector>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Connector c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
-        public bool Contains(Connector c) => _items.Contains(c);
-        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class ConnectorSet : RevitSet<Connector> { }
     public class Connector
     {
         public XYZ Origin { get; set; } = XYZ.Zero;

@@ -102,15 +102,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : IEnumerable
-    {
-        private readonly List<Parameter> _items;
-        public ParameterSet() { _items = new List<Parameter>(); }
-        internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class ParameterSet : RevitSet<Parameter> { public ParameterSet() { } internal ParameterSet(IEnumerable<Parameter> items) : base(items) { } }
 
     public class FormatOptions
     {

@@ -115,16 +115,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewSet : IEnumerable
-    {
-        private readonly List<View> _items = new List<View>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(View v) { if (_items.Contains(v)) return false; _items.Add(v); return true; }
-        public bool Contains(View v) => _items.Contains(v);
-        public void Clear() => _items.Clear();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class ViewSet : RevitSet<View> { }
 
     public class ViewSheetSet : Element
     {
@@ -367,7 +358,7 @@ namespace Autodesk.Revit.DB
     }
     public class DimensionType : ElementType { }
 
-    public class ReferenceArray : List<Reference> { public int Size => Count; public bool IsEmpty => Count == 0; public void Append(Reference r) => Add(r); public Reference get_Item(int i) => this[i]; }
+    public class ReferenceArray : RevitArray<Reference> { }
 
     public enum ImageTypeSource { Import, Link }
     public enum BoxPlacement { Center, TopLeft, TopRight, BottomLeft, BottomRight }
