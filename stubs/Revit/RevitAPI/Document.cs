@@ -30,6 +30,8 @@ namespace Autodesk.Revit.DB
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
 
         internal readonly List<FailureMessage> _pendingFailures = new List<FailureMessage>();
+        // Failures posted inside a transaction reach its failures preprocessor at commit.
+        public void PostFailure(FailureMessage message) => _pendingFailures.Add(message);
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         public List<FailureMessage> Warnings { get; } = new List<FailureMessage>();
         internal IEnumerable<Element> All => _elements.Values;
