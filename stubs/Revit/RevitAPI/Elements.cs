@@ -20,8 +20,6 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
-        public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
     }
 
     public class Element : IDisposable
@@ -127,8 +125,6 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this, GraphicsStyleType = type };
-        public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
-        public bool get_AllowsVisibilityControl(View view) => true;
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => Of(bic);
         public static Category GetCategory(Document doc, ElementId id) => Of((BuiltInCategory)(int)id.Value);

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ p) => (this - p).GetLength();
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? this : this / l; }
@@ -39,7 +38,6 @@ namespace Autodesk.Revit.DB
         public double U { get; }
         public double V { get; }
         public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
-        public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
         public static UV operator *(UV a, double d) => new UV(a.U * d, a.V * d);
         public static UV operator /(UV a, double d) => new UV(a.U / d, a.V / d);
     }
@@ -85,8 +83,6 @@ namespace Autodesk.Revit.DB
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
         public bool Enabled { get; set; } = true;
-        public bool get_MinEnabled(int dim) => true;
-        public bool get_MaxEnabled(int dim) => true;
     }
 
     public class Outline

@@ -114,7 +114,7 @@ namespace Autodesk.Revit.DB
         public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { WorksetConfiguration = c; }
     }
 
-    public class TransactWithCentralOptions { public void SetLockCallback(object cb) { } }
+    public class TransactWithCentralOptions { }
     public class RelinquishOptions
     {
         public RelinquishOptions(bool relinquishEverything) { StandardWorksets = ViewWorksets = FamilyWorksets = UserWorksets = CheckedOutElements = relinquishEverything; }

@@ -59,7 +59,6 @@ namespace Autodesk.Revit.DB
     public class Opening : Element { public Element Host { get; set; } }
     public class FootPrintRoof : RoofBase { }
     public class ModelCurveArray : RevitArray<ModelCurve> { }
-    public class DesignOption : Element { public bool IsPrimary { get; set; } public static ElementId GetActiveDesignOptionId(Document doc) => ElementId.InvalidElementId; }
 
     public class DirectShape : Element
     {
@@ -136,7 +135,8 @@ namespace Autodesk.Revit.DB
 
     public class SpatialElementBoundaryOptions { }
 
-    public class GenericForm : Element { public bool IsSolid { get; set; } = true; }
+    public class DesignOption : Element { public bool IsPrimary { get; set; } }
+    public class GenericForm : Element { }
 
     public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
 

@@ -296,7 +296,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class TextNoteType : ElementType { }
-    public class FormattedText { public FormattedText() : this("") { } public FormattedText(string text) { Text = text; } public string Text { get; set; } public string GetPlainText() => Text; public void SetPlainText(string t) { Text = t; } public bool Bold { get; private set; } public void SetBoldStatus(bool b) { Bold = b; } }
+    public class FormattedText { public FormattedText() : this("") { } public FormattedText(string text) { Text = text; } public string Text { get; set; } public bool Bold { get; private set; } public void SetBoldStatus(bool b) { Bold = b; } }
     public class TextNoteOptions
     {
         public TextNoteOptions() { }
