@@ -1,7 +1,10 @@
+extern alias acad;
 using Newtonsoft.Json.Linq;
-using PelveRio.PilotChat.Chat;
-using PelveRio.PilotChat.Llm;
 using Xunit;
+using ChatOrchestrator = acad::PelveRio.PilotChat.Chat.ChatOrchestrator;
+using ChatTurn = acad::PelveRio.PilotChat.Chat.ChatTurn;
+using LlmFunctionCall = acad::PelveRio.PilotChat.Llm.LlmFunctionCall;
+using ToolDispatcher = acad::PelveRio.PilotChat.Llm.ToolDispatcher;
 
 namespace PelveRio.Tests.Acad
 {
