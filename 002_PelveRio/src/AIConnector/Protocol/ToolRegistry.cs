@@ -217,7 +217,8 @@ namespace PelveRio.AIConnector.Protocol
 
                 foreach (var method in methods)
                 {
-                    var attr = method.GetCustomAttribute<PilotToolAttribute>();
+                    PilotToolAttribute attr;
+                    try { attr = method.GetCustomAttribute<PilotToolAttribute>(); } catch { continue; }
                     if (attr == null) continue;
 
                     try
