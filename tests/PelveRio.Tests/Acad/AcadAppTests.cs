@@ -19,6 +19,8 @@ namespace PelveRio.Tests.Acad
             app.Initialize();
             try
             {
+                // Initialize starts the licence check in the background; let it finish inside this test.
+                for (int i = 0; i < 100 && !PelveRio.AcadConnector.Licensing.LicenseGate.IsChecked; i++) Thread.Sleep(50);
                 var listener = ConnectorHost.Listener!;
                 Assert.True(listener.IsRunning);
                 var health = JObject.Parse(new HttpClient().GetStringAsync($"http://127.0.0.1:{listener.Port}/").Result);

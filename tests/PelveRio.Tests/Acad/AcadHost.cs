@@ -7,6 +7,10 @@ using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace PelveRio.Tests.Acad
 {
+    /// <summary>The AutoCAD tests share one host (documents, Idle, the licence files): none runs beside another test.</summary>
+    [Xunit.CollectionDefinition("acad", DisableParallelization = true)]
+    public class AcadCollection { }
+
     /// <summary>Does AutoCAD's part for the tests: a current drawing and an Idle pump.</summary>
     internal static class AcadHost
     {
