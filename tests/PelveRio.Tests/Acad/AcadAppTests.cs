@@ -1,7 +1,8 @@
+extern alias acad;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
-using PelveRio.AcadConnector;
-using PelveRio.AcadConnector.Core;
+using acad::PelveRio.AcadConnector;
+using acad::PelveRio.AcadConnector.Core;
 using Xunit;
 
 namespace PelveRio.Tests.Acad
@@ -20,7 +21,7 @@ namespace PelveRio.Tests.Acad
             try
             {
                 // Initialize starts the licence check in the background; let it finish inside this test.
-                for (int i = 0; i < 100 && !PelveRio.AcadConnector.Licensing.LicenseGate.IsChecked; i++) Thread.Sleep(50);
+                for (int i = 0; i < 100 && !acad::PelveRio.AcadConnector.Licensing.LicenseGate.IsChecked; i++) Thread.Sleep(50);
                 var listener = ConnectorHost.Listener!;
                 Assert.True(listener.IsRunning);
                 var health = JObject.Parse(new HttpClient().GetStringAsync($"http://127.0.0.1:{listener.Port}/").Result);

@@ -1,8 +1,9 @@
+extern alias acad;
 using System.Diagnostics;
 using Autodesk.AutoCAD.ApplicationServices;
 using Newtonsoft.Json.Linq;
-using PelveRio.AcadConnector.Core;
-using PelveRio.AcadConnector.Protocol;
+using acad::PelveRio.AcadConnector.Core;
+using acad::PelveRio.AcadConnector.Protocol;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace PelveRio.Tests.Acad

@@ -1,8 +1,9 @@
+extern alias acad;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using PelveRio.AcadConnector.Core;
-using PelveRio.AcadConnector.Session;
+using acad::PelveRio.AcadConnector.Core;
+using acad::PelveRio.AcadConnector.Session;
 using Xunit;
 
 namespace PelveRio.Tests.Acad
