@@ -1,6 +1,10 @@
+extern alias acad;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using LicenseServerStandIn;
 using Xunit;
+using LicenseGate = acad::PelveRio.AcadConnector.Licensing.LicenseGate;
+using LicenseManager = acad::PelveRio.Core.Infrastructure.LicenseManager;
 using static PelveRio.Tests.Acad.AcadHost;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -40,6 +44,24 @@ namespace PelveRio.Tests.Acad
             foreach (Document d in CadApp.DocumentManager) d.CloseAndDiscard();
             var none = Assert.Throws<InvalidOperationException>(() => Call("list_blocks", new { }));
             Assert.Contains("[NO_ACTIVE_DOCUMENT]", none.Message);
+        }
+
+        [Fact]
+        public void Licence_server_refusal_locks_the_gate_and_clears_the_saved_key()
+        {
+            using (var server = new RefusingLicenseServer())
+            {
+                Environment.SetEnvironmentVariable("VELMETIX_LICENSE_SERVER", server.Url);
+                try
+                {
+                    LicenseManager.SaveCredentials("someone", "NOT-A-REAL-KEY");
+                    LicenseGate.RunCheck();
+                    Assert.Equal(1, server.Checks);
+                    Assert.False(LicenseGate.IsActivated);
+                    Assert.Null(LicenseManager.GetSavedKey());
+                }
+                finally { Environment.SetEnvironmentVariable("VELMETIX_LICENSE_SERVER", null); }
+            }
         }
     }
 }
