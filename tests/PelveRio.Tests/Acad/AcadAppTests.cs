@@ -15,7 +15,7 @@ namespace PelveRio.Tests.Acad
         {
             var doc = AcadHost.NewDrawing();
             Directory.CreateDirectory(Path.GetDirectoryName(PilotConfiguration.FilePath)!);
-            File.WriteAllText(PilotConfiguration.FilePath, "{\"port\":7961,\"autoStart\":true}");
+            File.WriteAllText(PilotConfiguration.FilePath, "{\"port\":" + AcadHost.FreePort() + ",\"autoStart\":true}");
             var app = new AcadApp();
             app.Initialize();
             try

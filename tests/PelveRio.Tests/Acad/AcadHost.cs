@@ -25,6 +25,16 @@ namespace PelveRio.Tests.Acad
             Registry.DiscoverTools();
         }
 
+        /// <summary>A port nothing listens on right now, so parallel runs on one machine don't collide.</summary>
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
         public static Document NewDrawing() => CadApp.DocumentManager.Add("acad.dwt");
 
         /// <summary>Calls a tool the way the listener does and pumps Idle until it answers.</summary>

@@ -20,7 +20,7 @@ namespace PelveRio.Tests.Acad
         public void Listener_answers_health_and_refuses_tools_while_unlicensed()
         {
             AcadHost.NewDrawing();
-            ConnectorHost.Config = new PilotConfiguration { Port = 7921 };
+            ConnectorHost.Config = new PilotConfiguration { Port = AcadHost.FreePort() };
             var listener = new AcadMcpListener();
             Assert.True(listener.Start());
             try
@@ -52,7 +52,7 @@ namespace PelveRio.Tests.Acad
         [Fact]
         public void Unknown_method_is_echoed_as_unhandled_and_bad_json_is_an_rpc_error()
         {
-            ConnectorHost.Config = new PilotConfiguration { Port = 7941 };
+            ConnectorHost.Config = new PilotConfiguration { Port = AcadHost.FreePort() };
             var listener = new AcadMcpListener();
             Assert.True(listener.Start());
             try
