@@ -5,6 +5,9 @@ using ChatOrchestrator = acad::PelveRio.PilotChat.Chat.ChatOrchestrator;
 using ChatTurn = acad::PelveRio.PilotChat.Chat.ChatTurn;
 using LlmFunctionCall = acad::PelveRio.PilotChat.Llm.LlmFunctionCall;
 using ToolDispatcher = acad::PelveRio.PilotChat.Llm.ToolDispatcher;
+using AnthropicClient = acad::PelveRio.PilotChat.Llm.AnthropicClient;
+using ChatTurnKind = acad::PelveRio.PilotChat.Chat.ChatTurnKind;
+using ProviderCatalog = acad::PelveRio.PilotChat.Config.ProviderCatalog;
 
 namespace PelveRio.Tests.Acad
 {
@@ -37,6 +40,59 @@ namespace PelveRio.Tests.Acad
             Assert.False(orch.SendUserMessageAsync("draw a circle", CancellationToken.None).Result);
             Assert.False(asked);
             Assert.Contains(turns, t => (t.Text ?? "").Contains("needs an active VELMETIX Tools licence"));
+        }
+
+        private static string Sse(params string[] events) => string.Concat(events.Select(e => "data: " + e + "\n\n"));
+
+        [Fact]
+        public void Chat_loop_sends_the_tool_call_to_the_dispatcher_and_its_refusal_back_to_the_provider()
+        {
+            _ = AcadHost.Registry;
+            var replies = new Queue<string>(new[]
+            {
+                Sse("{\"type\":\"content_block_start\",\"index\":0,\"content_block\":{\"type\":\"tool_use\",\"id\":\"toolu_1\",\"name\":\"list_layouts\"}}",
+                    "{\"type\":\"content_block_delta\",\"index\":0,\"delta\":{\"type\":\"input_json_delta\",\"partial_json\":\"{}\"}}",
+                    "{\"type\":\"content_block_stop\",\"index\":0}",
+                    "{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"tool_use\"}}"),
+                Sse("{\"type\":\"content_block_delta\",\"index\":0,\"delta\":{\"type\":\"text_delta\",\"text\":\"Please activate first.\"}}",
+                    "{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"end_turn\"}}"),
+            });
+            var requests = new List<string>();
+            int port = AcadHost.FreePort();
+            var http = new System.Net.HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            _ = Task.Run(() =>
+            {
+                while (http.IsListening)
+                {
+                    System.Net.HttpListenerContext ctx;
+                    try { ctx = http.GetContext(); } catch { return; }
+                    using (var r = new StreamReader(ctx.Request.InputStream)) requests.Add(r.ReadToEnd());
+                    var bytes = System.Text.Encoding.UTF8.GetBytes(replies.Count > 0 ? replies.Dequeue() : "{}");
+                    ctx.Response.ContentType = "text/event-stream";
+                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    ctx.Response.Close();
+                }
+            });
+            // AutoCAD's idle loop: the orchestrator reads the drawing for its prompt through the Idle pump.
+            AcadHost.NewDrawing();
+            var stop = new CancellationTokenSource();
+            _ = Task.Run(() => { while (!stop.IsCancellationRequested) { Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle(); Thread.Sleep(5); } });
+            try
+            {
+                ProviderCatalog.Find("anthropic").BaseUrl = $"http://127.0.0.1:{port}";
+                var client = new AnthropicClient("k", "claude-haiku-4-5");
+                var orch = new ChatOrchestrator(() => client);
+                orch.History.Add(new ChatTurn { Kind = ChatTurnKind.User, Text = "Which layouts are there?" });
+                var loop = typeof(ChatOrchestrator).GetMethod("RunFunctionCallingLoopAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+                Assert.True(((Task<bool>)loop.Invoke(orch, new object[] { client, CancellationToken.None })!).Result);
+                var result = orch.History.Turns.Single(t => t.Kind == ChatTurnKind.ToolResult);
+                Assert.True(result.ToolIsError);
+                Assert.Contains("NOT_ACTIVATED", requests[1]);
+                Assert.Equal("Please activate first.", orch.History.Turns.Last().Text);
+            }
+            finally { stop.Cancel(); http.Stop(); }
         }
     }
 }

@@ -19,7 +19,11 @@ namespace PelveRio.Tests.Acad
 
         static AcadHost()
         {
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Path.GetTempPath(), "acad-tests-" + Process.GetCurrentProcess().Id));
+            var root = Path.Combine(Path.GetTempPath(), "acad-tests-" + Process.GetCurrentProcess().Id);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", root);
+            // The shared chat and licence stores use the user's data folders: keep them out of the real profile.
+            if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null) Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "roaming"));
+            if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") == null) Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "local"));
             AcadApiBridge.Initialize();
             Registry = new ToolRegistry();
             Registry.DiscoverTools();
@@ -35,7 +39,11 @@ namespace PelveRio.Tests.Acad
             return port;
         }
 
-        public static Document NewDrawing() => CadApp.DocumentManager.Add("acad.dwt");
+        public static Document NewDrawing()
+        {
+            AcadApiBridge.Initialize(); // idempotent; a plug-in Terminate unhooks it
+            return CadApp.DocumentManager.Add("acad.dwt");
+        }
 
         /// <summary>Calls a tool the way the listener does and pumps Idle until it answers.</summary>
         public static JObject Call(string tool, object args)
