@@ -108,7 +108,7 @@ namespace PelveRio
 
             // If the brand panel already holds items, another copy of the
             // add-in built the ribbon first, so this copy stands down.
-            var brandPanel = GetOrCreatePanel(app, tab, "pelverio.example");
+            var brandPanel = GetOrCreatePanel(app, tab, "pelverio.com");
             try
             {
                 // This check runs after the Pilot, Compass and event wiring above, but before any
