@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
         public bool IsFilterApplied(ElementId id) => Filters.Contains(id);
         public void SetFilterVisibility(ElementId id, bool v) { FilterVisible[id] = v; }
         public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { Overrides[id] = o; }
-        public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)MemberwiseClone(); v.Id = ElementId.InvalidElementId; v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
+        public ElementId Duplicate(ViewDuplicateOption option) { var v = (View)Copy(); v.Name = Name + " Copy 1"; Document.AddElement(v); return v.Id; }
         public bool IsValidViewTemplate(ElementId templateId) => Document.GetElement(templateId) is View t && t.IsTemplate && t.ViewType == ViewType;
         public bool AreGraphicsOverridesAllowed() => !IsTemplate || true;
         public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType != ViewType.Schedule && ViewType != ViewType.DrawingSheet;
@@ -326,6 +326,8 @@ namespace Autodesk.Revit.DB
         public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, ElementId typeId)
         { var t = new TextNote { OwnerViewId = viewId, Coord = p, Text = text, TypeId = typeId, Location = new LocationPoint(p) }; doc.AddElement(t); return t; }
         public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, TextNoteOptions o) => Create(doc, viewId, p, text, o.TypeId);
+        public static TextNote Create(Document doc, ElementId viewId, XYZ p, double width, string text, TextNoteOptions o) { var t = Create(doc, viewId, p, text, o.TypeId); t.Width = width; return t; }
+        public double Width { get; set; }
     }
 
     public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }

@@ -54,7 +54,7 @@ namespace PelveRio.Commands.Join
         /// Passed to the result dialog so it can select the processed or
         /// failed elements in Revit.
         /// </summary>
-        public SelectElementsEventHandler? SelectHandler { get; set; }
+        public PelveRio.Commands.Cut.CutSelectElementsEventHandler? SelectHandler { get; set; }
         public ExternalEvent? SelectEvent { get; set; }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace PelveRio.Commands.Join
                         "This may take a while. You'll get a progress window with a Cancel " +
                         "button, and a single Undo reverses the whole run. Tip: run Preview " +
                         "mode first to see exactly how many pairs are affected.",
-                        "Proceed", "Cancel", owner: MainWindowHandle))
+                        "Proceed", "Cancel", ownerHandle: MainWindowHandle))
                     return;
 
                 string txName = BuildTxName(p);
@@ -296,7 +296,7 @@ namespace PelveRio.Commands.Join
                                         skippedCount++;
                                     }
                                 }
-                                else if (p.Action == CategoryPickerWindow.BulkJoinAction.CreateOnly)
+                                else if (p.Action == CategoryPickerWindow.BulkJoinAction.Join)
                                 {
                                     if (!isAlreadyJoined)
                                     {
@@ -361,7 +361,7 @@ namespace PelveRio.Commands.Join
             catch (System.Exception ex)
             {
                 VelmetixConfirmDialog.ShowInfo("Batch Join — Error", "The operation could not be completed.",
-                    ex.Message, VelmetixConfirmIntent.Danger, owner: MainWindowHandle);
+                    ex.Message, VelmetixConfirmIntent.Danger, ownerHandle: MainWindowHandle);
             }
             finally
             {
