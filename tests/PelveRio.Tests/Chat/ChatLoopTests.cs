@@ -79,6 +79,20 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public async Task A_turn_without_an_active_licence_never_reaches_the_provider()
+        {
+            using var srv = new ProviderStandIn((200, Sse("{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"end_turn\"}}")));
+            ProviderCatalog.Find("anthropic").BaseUrl = srv.BaseUrl;
+            var orch = new ChatOrchestrator(() => new AnthropicClient("k", "claude-haiku-4-5"));
+
+            Assert.False(await orch.SendUserMessageAsync("Which project is open?", CancellationToken.None));
+
+            Assert.False(PelveRio.Core.Infrastructure.LicenseGate.IsActivated);
+            Assert.Contains("licence", orch.History.Turns.Last().Text);
+            Assert.Empty(srv.Requests);
+        }
+
+        [Fact]
         public async Task Loop_stops_at_its_cap_of_25_rounds()
         {
             using var srv = new ProviderStandIn(Enumerable.Range(0, 26).Select(i => (200, ToolUse("toolu_" + i, "get_project_info"))).ToArray());
