@@ -1,3 +1,4 @@
+extern alias revit;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -6,10 +7,10 @@ using System.Threading.Tasks;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelveRio.AIConnector.Core;
-using PelveRio.PilotChat.Chat;
-using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Llm;
+using revit::PelveRio.AIConnector.Core;
+using revit::PelveRio.PilotChat.Chat;
+using revit::PelveRio.PilotChat.Config;
+using revit::PelveRio.PilotChat.Llm;
 using Xunit;
 using static PelveRio.Tests.Chat.ProviderStandIn;
 
@@ -87,7 +88,7 @@ namespace PelveRio.Tests.Chat
 
             Assert.False(await orch.SendUserMessageAsync("Which project is open?", CancellationToken.None));
 
-            Assert.False(PelveRio.Core.Infrastructure.LicenseGate.IsActivated);
+            Assert.False(revit::PelveRio.Core.Infrastructure.LicenseGate.IsActivated);
             Assert.Contains("licence", orch.History.Turns.Last().Text);
             Assert.Empty(srv.Requests);
         }

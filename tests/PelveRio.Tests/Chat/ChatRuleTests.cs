@@ -1,3 +1,4 @@
+extern alias revit;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -5,10 +6,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using PelveRio.AIConnector.Protocol;
-using PelveRio.PilotChat.Chat;
-using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Llm;
+using revit::PelveRio.AIConnector.Protocol;
+using revit::PelveRio.PilotChat.Chat;
+using revit::PelveRio.PilotChat.Config;
+using revit::PelveRio.PilotChat.Llm;
 using Xunit;
 
 namespace PelveRio.Tests.Chat

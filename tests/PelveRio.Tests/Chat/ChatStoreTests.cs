@@ -1,13 +1,14 @@
+extern alias revit;
 using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using PelveRio.PilotChat.Chat;
-using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Llm;
-using PelveRio.PilotChat.Telemetry;
+using revit::PelveRio.PilotChat.Chat;
+using revit::PelveRio.PilotChat.Config;
+using revit::PelveRio.PilotChat.Llm;
+using revit::PelveRio.PilotChat.Telemetry;
 using Xunit;
 
 namespace PelveRio.Tests.Chat
@@ -78,7 +79,7 @@ namespace PelveRio.Tests.Chat
         [Fact]
         public void Telemetry_is_kept_locally_only_after_opting_in()
         {
-            string file = Path.Combine(PelveRio.AIConnector.Core.PilotConfiguration.GetConfigDirectory(), "telemetry",
+            string file = Path.Combine(revit::PelveRio.AIConnector.Core.PilotConfiguration.GetConfigDirectory(), "telemetry",
                 "events-" + DateTime.UtcNow.ToString("yyyy-MM-dd") + ".jsonl");
             TelemetryReporter.Initialize(new TelemetrySettings { OptedIn = false, AnonId = "anon-1" });
             TelemetryReporter.ReportNamed("opted_out_event");

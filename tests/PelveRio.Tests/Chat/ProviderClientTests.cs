@@ -1,10 +1,11 @@
+extern alias revit;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Llm;
+using revit::PelveRio.PilotChat.Config;
+using revit::PelveRio.PilotChat.Llm;
 using Xunit;
 using static PelveRio.Tests.Chat.ProviderStandIn;
 
