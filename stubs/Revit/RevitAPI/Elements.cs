@@ -125,7 +125,8 @@ namespace Autodesk.Revit.DB
         public bool IsTagCategory { get; set; }
         public bool IsVisibleInUI { get; set; } = true;
         public Material Material { get; set; }
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
+        private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this, GraphicsStyleType = type };
         public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
         public bool get_AllowsVisibilityControl(View view) => true;
 
@@ -170,28 +171,9 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
-        public bool Contains(Category c) => _items.Contains(c);
-        public void Clear() => _items.Clear();
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public class CategorySet : RevitSet<Category> { }
 
-    public class ElementSet : IEnumerable
-    {
-        private readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
-        public void Clear() => _items.Clear();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class ElementSet : RevitSet<Element> { }
 
     public class Level : Element
     {
