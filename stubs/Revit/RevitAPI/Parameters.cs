@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
     {
         public InternalDefinition(string name, BuiltInParameter bip = BuiltInParameter.INVALID) : base(name) { BuiltInParameter = bip; }
         public BuiltInParameter BuiltInParameter { get; }
-        public bool VariesAcrossGroups { get; set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public ForgeTypeId GetParameterTypeId() => new ForgeTypeId(BuiltInParameter == BuiltInParameter.INVALID ? "" : "autodesk.revit.parameter:" + BuiltInParameter);
         public void SetGroupTypeId(ForgeTypeId group) { ParameterGroup = group; }
@@ -47,7 +46,6 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; } = "";
         public bool Visible { get; set; } = true;
         public bool UserModifiable { get; set; } = true;
-        public DefinitionGroup OwnerGroup { get; set; }
     }
 
     public class Parameter
@@ -112,16 +110,6 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_items);
-    }
-
-    public class ParameterSetIterator : IEnumerator
-    {
-        private readonly List<Parameter> _items; private int _i = -1;
-        internal ParameterSetIterator(List<Parameter> items) { _items = items; }
-        public object Current => _items[_i];
-        public bool MoveNext() => ++_i < _items.Count;
-        public void Reset() => _i = -1;
     }
 
     public class FormatOptions
@@ -129,8 +117,6 @@ namespace Autodesk.Revit.DB
         public FormatOptions() { }
         public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
         public ForgeTypeId UnitTypeId { get; set; }
-        public double Accuracy { get; set; } = 0.01;
-        public bool UseDefault { get; set; } = true;
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;
         public ForgeTypeId SymbolTypeId { get; set; } = new ForgeTypeId();
         public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;

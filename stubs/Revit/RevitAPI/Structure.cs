@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB.Structure
     }
 
     public class RebarShape : ElementType { }
-    public class RebarHookType : ElementType { }
 
     public class Rebar : Element
     {
@@ -25,16 +24,11 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId ShapeId { get; set; } = ElementId.InvalidElementId;
         public int NumberOfBarPositions { get; set; } = 1;
         public int Quantity => NumberOfBarPositions;
-        public double TotalLength { get; set; }
-        public double ArrayLength { get; set; }
         public ElementId GetHostId() => HostId;
-        public void SetHostId(Document doc, ElementId id) { HostId = id; }
         public ElementId GetShapeId() => ShapeId;
         public IList<ElementId> GetAllRebarShapeIds() => new List<ElementId> { ShapeId };
         public ElementId GetHookTypeId(int end) => ElementId.InvalidElementId;
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) => Centerline.ToList();
-        public bool IsRebarShapeDriven() => ShapeId != ElementId.InvalidElementId;
-        public bool IsRebarFreeForm() => !IsRebarShapeDriven();
     }
 
     public class RebarInSystem : Element

@@ -13,11 +13,8 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
-        public static ForgeTypeId SquareFeet { get; } = new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
         public static ForgeTypeId CubicMeters { get; } = new ForgeTypeId("autodesk.unit.unit:cubicMeters-1.0.1");
-        public static ForgeTypeId CubicFeet { get; } = new ForgeTypeId("autodesk.unit.unit:cubicFeet-1.0.1");
         public static ForgeTypeId Degrees { get; } = new ForgeTypeId("autodesk.unit.unit:degrees-1.0.1");
-        public static ForgeTypeId Radians { get; } = new ForgeTypeId("autodesk.unit.unit:radians-1.0.1");
     }
 
     public static class SpecTypeId
@@ -88,7 +85,6 @@ namespace Autodesk.Revit.DB
         public static string GetLabelForUnit(ForgeTypeId id) => Words(id.TypeId.Split(':').Last().Split('-')[0]);
         public static string GetLabelForSymbol(ForgeTypeId id) => Words(id.TypeId.Split(':').Last().Split('-')[0]);
         public static string GetLabelForGroup(ForgeTypeId id) => Words(id.TypeId.Split(':').Last().Split('-')[0]);
-        public static string GetLabelForBuiltInParameter(ForgeTypeId id) => id.TypeId;
     }
 
     public class Units
@@ -96,7 +92,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ForgeTypeId, FormatOptions> _f = new Dictionary<ForgeTypeId, FormatOptions>();
         public Units(UnitSystem s) { }
         public FormatOptions GetFormatOptions(ForgeTypeId spec) => _f.TryGetValue(spec, out var f) ? f : new FormatOptions(UnitTypeId.Millimeters);
-        public void SetFormatOptions(ForgeTypeId spec, FormatOptions f) { _f[spec] = f; }
     }
     public enum UnitSystem { Imperial, Metric }
 
