@@ -53,7 +53,10 @@ namespace PelveRio.Tests.AIConnector
                     {
                         bridge.StandardInput.WriteLine(line);
                         bridge.StandardInput.Flush();
-                        return JObject.Parse(bridge.StandardOutput.ReadLine());
+                        // Notifications the bridge sends on its own (tools/list_changed) carry no id.
+                        JObject reply;
+                        do reply = JObject.Parse(bridge.StandardOutput.ReadLine()); while (reply["id"] == null);
+                        return reply;
                     }
                     try
                     {
