@@ -77,6 +77,21 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public void A_code_fix_after_a_failure_becomes_a_recipe_for_similar_questions()
+        {
+            var recipes = LearnedRecipeStore.Instance;
+            recipes.BeginUserTurn();
+            recipes.NoteCodeCall("execute_revit_code", "renumber sheets on level two", "bad()", true, "CS0103: bad does not exist");
+            recipes.NoteCodeCall("execute_revit_code", "renumber sheets on level two", "SheetRenumber.Run(doc);", false, null);
+
+            string block = recipes.BuildRecipeBlock("please renumber the sheets");
+
+            Assert.Contains("SheetRenumber.Run(doc);", block);
+            Assert.Contains("CS0103", block);
+            Assert.Equal("", recipes.BuildRecipeBlock("export a schedule to excel"));
+        }
+
+        [Fact]
         public void Telemetry_is_kept_locally_only_after_opting_in()
         {
             string file = Path.Combine(revit::PelveRio.AIConnector.Core.PilotConfiguration.GetConfigDirectory(), "telemetry",
