@@ -1,3 +1,4 @@
+extern alias revit;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -6,10 +7,10 @@ using System.Threading.Tasks;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelveRio.AIConnector.Core;
-using PelveRio.PilotChat.Chat;
-using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Llm;
+using revit::PelveRio.AIConnector.Core;
+using revit::PelveRio.PilotChat.Chat;
+using revit::PelveRio.PilotChat.Config;
+using revit::PelveRio.PilotChat.Llm;
 using Xunit;
 using static PelveRio.Tests.Chat.ProviderStandIn;
 
@@ -76,6 +77,20 @@ namespace PelveRio.Tests.Chat
             Assert.Equal("This is Tower.", turns.Last().Text);
             Assert.Contains("\"tool_use_id\":\"toolu_1\"", srv.Requests[1]);
             Assert.Contains("Tower", srv.Requests[1]);
+        }
+
+        [Fact]
+        public async Task A_turn_without_an_active_licence_never_reaches_the_provider()
+        {
+            using var srv = new ProviderStandIn((200, Sse("{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"end_turn\"}}")));
+            ProviderCatalog.Find("anthropic").BaseUrl = srv.BaseUrl;
+            var orch = new ChatOrchestrator(() => new AnthropicClient("k", "claude-haiku-4-5"));
+
+            Assert.False(await orch.SendUserMessageAsync("Which project is open?", CancellationToken.None));
+
+            Assert.False(revit::PelveRio.Core.Infrastructure.LicenseGate.IsActivated);
+            Assert.Contains("licence", orch.History.Turns.Last().Text);
+            Assert.Empty(srv.Requests);
         }
 
         [Fact]
