@@ -130,11 +130,13 @@ namespace PelveRio.Tests.AIConnector
         }
 
         [Fact]
-        public void Knowledge_UnknownTemplateIsNotFound()
+        public void Knowledge_TemplatesAreFetchedBySlug()
         {
             var (ui, _) = OpenProject();
-            var r = Run(ui, "get_knowledge_template", new { name = "no_such_card" });
-            Assert.Contains("no_such_card", r.ToString());
+            var r = Run(ui, "get_knowledge_template", new { name = "safety_destructive" });
+            Assert.True((bool)r["success"]);
+            Assert.Contains("confirm=true", (string)r["body"]);
+            Assert.False((bool)Run(ui, "get_knowledge_template", new { name = "no_such_card" })["success"]);
         }
 
         [Fact]
