@@ -80,6 +80,28 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public async Task History_title_comes_from_the_first_exchange_cleaned()
+        {
+            using var srv = new ProviderStandIn((200,
+                "{\"content\":[{\"type\":\"text\",\"text\":\"\\\"Title: Walls on level 2\\\"\\nand more\"}],\"stop_reason\":\"end_turn\"}"));
+            ProviderCatalog.Find("anthropic").BaseUrl = srv.BaseUrl;
+            var client = new AnthropicClient("k", "claude-haiku-4-5");
+            var orch = new ChatOrchestrator(() => client);
+            var conv = Conversation.CreateNew();
+            conv.Turns.Add(new ChatTurn { Kind = ChatTurnKind.User, Text = "Which walls are on level 2?" });
+            conv.Turns.Add(new ChatTurn { Kind = ChatTurnKind.Assistant, Text = "Twelve walls." });
+            Conversation titled = null;
+            orch.ConversationTitleUpdated += c => titled = c;
+
+            await (Task)typeof(ChatOrchestrator).GetMethod("GenerateTitleIfNeededAsync", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(orch, new object[] { client, conv });
+
+            Assert.Equal("Walls on level 2", conv.Title);
+            Assert.Same(conv, titled);
+            Assert.DoesNotContain("\"stream\"", srv.Requests[0]);
+        }
+
+        [Fact]
         public async Task A_turn_without_an_active_licence_never_reaches_the_provider()
         {
             using var srv = new ProviderStandIn((200, Sse("{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"end_turn\"}}")));
