@@ -50,7 +50,7 @@ namespace PelveRio.Tests.Acad
         }
 
         [Fact]
-        public void Unknown_method_is_echoed_as_unhandled_and_bad_json_is_an_rpc_error()
+        public void Listener_rules_unknown_method_bad_json_notification_and_foreign_origin()
         {
             ConnectorHost.Config = new PilotConfiguration { Port = AcadHost.FreePort() };
             var listener = new AcadMcpListener();
@@ -61,6 +61,12 @@ namespace PelveRio.Tests.Acad
                 Assert.Equal("resources/list", (string)r["result"]!["_unhandled"]!);
                 var bad = Post(listener.Port, "{not json");
                 Assert.Equal(-32603, (int)bad["error"]!["code"]!);
+
+                var note = Http.PostAsync($"http://127.0.0.1:{listener.Port}/", new StringContent("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}")).Result;
+                Assert.Equal(202, (int)note.StatusCode);
+                var foreign = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{listener.Port}/") { Content = new StringContent("{\"jsonrpc\":\"2.0\",\"id\":8,\"method\":\"ping\"}") };
+                foreign.Headers.Add("Origin", "http://example.com");
+                Assert.Equal(403, (int)Http.SendAsync(foreign).Result.StatusCode);
             }
             finally { listener.Stop(); }
         }
