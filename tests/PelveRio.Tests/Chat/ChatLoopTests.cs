@@ -1,3 +1,4 @@
+extern alias revit;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -6,10 +7,10 @@ using System.Threading.Tasks;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PelveRio.AIConnector.Core;
-using PelveRio.PilotChat.Chat;
-using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Llm;
+using revit::PelveRio.AIConnector.Core;
+using revit::PelveRio.PilotChat.Chat;
+using revit::PelveRio.PilotChat.Config;
+using revit::PelveRio.PilotChat.Llm;
 using Xunit;
 using static PelveRio.Tests.Chat.ProviderStandIn;
 
@@ -76,6 +77,42 @@ namespace PelveRio.Tests.Chat
             Assert.Equal("This is Tower.", turns.Last().Text);
             Assert.Contains("\"tool_use_id\":\"toolu_1\"", srv.Requests[1]);
             Assert.Contains("Tower", srv.Requests[1]);
+        }
+
+        [Fact]
+        public async Task History_title_comes_from_the_first_exchange_cleaned()
+        {
+            using var srv = new ProviderStandIn((200,
+                "{\"content\":[{\"type\":\"text\",\"text\":\"\\\"Title: Walls on level 2\\\"\\nand more\"}],\"stop_reason\":\"end_turn\"}"));
+            ProviderCatalog.Find("anthropic").BaseUrl = srv.BaseUrl;
+            var client = new AnthropicClient("k", "claude-haiku-4-5");
+            var orch = new ChatOrchestrator(() => client);
+            var conv = Conversation.CreateNew();
+            conv.Turns.Add(new ChatTurn { Kind = ChatTurnKind.User, Text = "Which walls are on level 2?" });
+            conv.Turns.Add(new ChatTurn { Kind = ChatTurnKind.Assistant, Text = "Twelve walls." });
+            Conversation titled = null;
+            orch.ConversationTitleUpdated += c => titled = c;
+
+            await (Task)typeof(ChatOrchestrator).GetMethod("GenerateTitleIfNeededAsync", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(orch, new object[] { client, conv });
+
+            Assert.Equal("Walls on level 2", conv.Title);
+            Assert.Same(conv, titled);
+            Assert.DoesNotContain("\"stream\"", srv.Requests[0]);
+        }
+
+        [Fact]
+        public async Task A_turn_without_an_active_licence_never_reaches_the_provider()
+        {
+            using var srv = new ProviderStandIn((200, Sse("{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"end_turn\"}}")));
+            ProviderCatalog.Find("anthropic").BaseUrl = srv.BaseUrl;
+            var orch = new ChatOrchestrator(() => new AnthropicClient("k", "claude-haiku-4-5"));
+
+            Assert.False(await orch.SendUserMessageAsync("Which project is open?", CancellationToken.None));
+
+            Assert.False(revit::PelveRio.Core.Infrastructure.LicenseGate.IsActivated);
+            Assert.Contains("licence", orch.History.Turns.Last().Text);
+            Assert.Empty(srv.Requests);
         }
 
         [Fact]
