@@ -1371,6 +1371,9 @@ namespace PelveRio
                     // opened by the tools are closed.
                     var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
                 }
+                // The VELMETIX theme keys the tool windows look up (VelmetixPrimaryButton, VelmetixBorder, ...).
+                System.Windows.Application.Current?.Resources.MergedDictionaries.Add(new System.Windows.ResourceDictionary
+                { Source = new Uri("pack://application:,,,/PelveRio;component/src/Common/Theme/VelmetixTheme.xaml") });
             }
             catch { }
         }
