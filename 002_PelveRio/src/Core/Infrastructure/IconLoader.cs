@@ -9,14 +9,16 @@ namespace PelveRio.Core.Infrastructure
 {
     /// <summary>
     /// Loads the ribbon and window icons embedded in this assembly as "PelveRio.Icons.&lt;file&gt;".
-    /// A missing resource gives null, and callers keep their button without an image.
+    /// The icon art is not in the repository: a missing icon is the blank placeholder Icons/blank.png.
     /// </summary>
     internal static class IconLoader
     {
+        private const string Placeholder = "PelveRio.Icons.blank.png";
+
         public static ImageSource LoadPngFromResource(string resourceName)
         {
             var asm = Assembly.GetExecutingAssembly();
-            using (var stream = asm.GetManifestResourceStream(resourceName))
+            using (var stream = asm.GetManifestResourceStream(resourceName) ?? asm.GetManifestResourceStream(Placeholder))
             {
                 if (stream == null) return null;
                 var img = new BitmapImage();
@@ -34,7 +36,7 @@ namespace PelveRio.Core.Infrastructure
         {
             var name = Assembly.GetExecutingAssembly().GetManifestResourceNames()
                 .FirstOrDefault(n => n.EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase));
-            return name == null ? null : LoadPngFromResource(name);
+            return LoadPngFromResource(name ?? Placeholder);
         }
     }
 }
