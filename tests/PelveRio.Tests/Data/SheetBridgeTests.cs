@@ -39,28 +39,18 @@ namespace PelveRio.Tests.Data
 
         private static List<string> Row(PreviewData d, int r) => d.Cells[r].Select(c => c.Text).ToList();
 
+        // Excel previews measure cell text with WPF (PreviewDataAutoFit), which Mono lacks, so
+        // only the workbook's region list is read here; the region offsets are covered by the
+        // write-back test.
         [Fact]
-        public void Excel_regions_are_read_into_preview_cells()
+        public void Excel_meta_lists_sheets_named_ranges_and_print_area()
         {
-            string path = Book();
-            var reader = new ExcelSourceReader();
-
-            var used = reader.ReadPreview(path, "Rooms", RegionType.UsedRange, null);
-            Assert.Equal((5, 4), (used.RowCount, used.ColumnCount));
-            Assert.Equal(new[] { "Kitchen", "12.5", "", "" }, Row(used, 1));
-            Assert.True(used.Cells[1][1].IsNumeric);
-
-            var named = reader.ReadPreview(path, "Rooms", RegionType.NamedRange, "Areas");
-            Assert.Equal(new[] { "Area" }, Row(named, 0));
-            Assert.Equal(3, named.RowCount);
-
-            var print = reader.ReadPreview(path, "Rooms", RegionType.PrintArea, null, maxRows: 1);
-            Assert.Equal(new[] { "Room", "Area" }, Row(print, 0));
-            Assert.True(print.WasTruncated);
-
-            var meta = reader.ReadMeta(path);
+            var meta = new ExcelSourceReader().ReadMeta(Book());
             Assert.Equal(new[] { "Rooms" }, meta.Worksheets);
-            Assert.Contains("Areas", meta.WorksheetDetails["Rooms"].NamedRanges);
+            var ws = meta.WorksheetDetails["Rooms"];
+            Assert.Contains("Areas", ws.NamedRanges);
+            Assert.True(ws.HasPrintArea);
+            Assert.Equal((5, 4), (ws.UsedRowCount, ws.UsedColumnCount));
         }
 
         [Fact]
@@ -74,6 +64,53 @@ namespace PelveRio.Tests.Data
             Assert.Equal(3, data.RowCount);
             Assert.Equal(new[] { "Hall; east", "said \"hi\"" }, Row(data, 1));
             Assert.Equal("two\nlines", data.Cells[2][1].Text);
+        }
+
+        [Fact]
+        public void Csv_linked_as_schedule_fills_the_schedule_header_grid()
+        {
+            string path = Path.Combine(_dir, "rooms.csv");
+            File.WriteAllText(path, "Room,Area\nKitchen,12\nHall,7\n");
+            var doc = new Document();
+            var link = new BridgeLink { SourcePath = path, Source = SourceType.CSV, ViewKind = ViewKind.Schedule, Mode = BridgeMode.Table, ViewName = "Rooms table" };
+
+            bool ok;
+            string error;
+            using (var t = new Transaction(doc, "link"))
+            {
+                t.Start();
+                ok = ImportEngine.CreateAndRender(doc, link, out error);
+                t.Commit();
+            }
+
+            Assert.True(ok, error);
+            var schedule = Assert.IsType<ViewSchedule>(doc.GetElement(new ElementId(link.ViewId)));
+            Assert.Equal("Rooms table", schedule.Name);
+            var header = schedule.GetTableData().GetSectionData(SectionType.Header);
+            Assert.Equal((3, 2), (header.NumberOfRows, header.NumberOfColumns));
+            Assert.Equal("Hall", header.GetCellText(2, 0));
+            Assert.Equal(LinkStatus.Synced, link.Status);
+        }
+
+        [Fact]
+        public void Image_linked_into_a_drafting_view_is_placed_once()
+        {
+            string png = Path.Combine(_dir, "logo.png");
+            File.WriteAllBytes(png, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+            var doc = new Document();
+            doc.AddElement(new ViewFamilyType { ViewFamily = ViewFamily.Drafting });
+            var link = new BridgeLink { SourcePath = png, Source = SourceType.Image, ViewKind = ViewKind.Drafting, Mode = BridgeMode.Image };
+
+            using (var t = new Transaction(doc, "link"))
+            {
+                t.Start();
+                Assert.True(ImportEngine.CreateAndRender(doc, link, out string error), error);
+                Assert.True(ImportEngine.UpdateRender(doc, link, out error), error);
+                t.Commit();
+            }
+
+            var view = doc.GetElement(new ElementId(link.ViewId));
+            Assert.Single(new FilteredElementCollector(doc, view.Id).OfClass(typeof(ImageInstance)));
         }
 
         [Theory]
@@ -99,27 +136,26 @@ namespace PelveRio.Tests.Data
             Assert.Equal(Encoding.Unicode, Detect(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("a,b")).ToArray()));
             var plain = Detect(Encoding.UTF8.GetBytes("Zürich,1"));
             Assert.Equal((65001, 0), (plain.CodePage, plain.GetPreamble().Length));
-            Assert.NotEqual(65001, Detect(new byte[] { 0x5A, 0xFC, 0x72, 0x2C, 0x31 }).CodePage);   // Latin-1 "Zür,1"
+            Assert.Same(Encoding.Default, Detect(new byte[] { 0x5A, 0xFC, 0x72, 0x2C, 0x31 }));   // Latin-1 "Zür,1": system code page
         }
 
         [Fact]
         public void Changed_source_flips_link_to_outdated_and_diff_shows_what_changed()
         {
-            string path = Book();
-            var reader = new ExcelSourceReader();
-            var before = ContentSnapshotService.ToGrid(reader.ReadPreview(path, "Rooms", RegionType.PrintArea, null));
+            string path = Path.Combine(_dir, "rooms.csv");
+            File.WriteAllText(path, "Room,Area\nKitchen,12\n");
+            var reader = new CsvSourceReader();
+            var before = ContentSnapshotService.ToGrid(reader.ReadPreview(path, null, RegionType.UsedRange, null));
             var link = new BridgeLink { SourcePath = path, LastSyncUtc = DateTime.UtcNow, SourceLastModifiedUtc = File.GetLastWriteTimeUtc(path) };
             Assert.Equal(LinkStatus.Synced, SyncEngine.RefreshStatus(link));
 
-            using (var wb = new XLWorkbook(path)) { wb.Worksheet("Rooms").Cell(2, 1).Value = "Pantry"; wb.Save(); }
+            File.WriteAllText(path, "Room,Area\nPantry,12\nHall,7\n");
             File.SetLastWriteTimeUtc(path, link.SourceLastModifiedUtc.AddMinutes(1));
             Assert.Equal(LinkStatus.Outdated, SyncEngine.RefreshStatus(link));
 
-            var after = ContentSnapshotService.ToGrid(reader.ReadPreview(path, "Rooms", RegionType.UsedRange, null));
-            var diff = TableDiff.Compute(before, after);
-            Assert.Equal("Pantry", diff.Rows[1].Cells[0].NewText);
-            Assert.Equal(DiffKind.Changed, diff.Rows[1].Cells[0].Kind);
-            Assert.True(diff.AddedRows > 0);
+            var diff = TableDiff.Compute(before, ContentSnapshotService.ToGrid(reader.ReadPreview(path, null, RegionType.UsedRange, null)));
+            Assert.Equal(("Kitchen", "Pantry", DiffKind.Changed), (diff.Rows[1].Cells[0].OldText, diff.Rows[1].Cells[0].NewText, diff.Rows[1].Cells[0].Kind));
+            Assert.Equal((1, 1), (diff.ChangedCells, diff.AddedRows));
         }
 
         [Fact]
@@ -137,9 +173,8 @@ namespace PelveRio.Tests.Data
         {
             string xlsx = Book();
             var link = new BridgeLink { SourcePath = xlsx, WorksheetName = "Rooms", Region = RegionType.PrintArea };
-            var baseline = ContentSnapshotService.ToGrid(new ExcelSourceReader().ReadPreview(xlsx, "Rooms", RegionType.PrintArea, null));
-            var edited = baseline.Cells.Select(r => r.ToList()).ToList();
-            edited[1][1] = "14";
+            var baseline = new ContentSnapshotService.ContentGrid { Cells = new List<List<string>> { new List<string> { "Room", "Area" }, new List<string> { "Kitchen", "12.5" } } };
+            var edited = new List<List<string>> { new List<string> { "Room", "Area" }, new List<string> { "Kitchen", "14" } };
 
             var r1 = ExcelWriteBackService.WriteBack(link, baseline, edited);
 
