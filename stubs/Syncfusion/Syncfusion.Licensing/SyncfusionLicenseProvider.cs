@@ -1,13 +1,10 @@
-// Stand-in for Syncfusion.Licensing (SyncfusionLicenseProvider): records the key handed to it, validates nothing.
+// Stand-in for Syncfusion.Licensing (SyncfusionLicenseProvider): the components here need no key, so registering one has no effect.
 namespace Syncfusion.Licensing
 {
     public static class SyncfusionLicenseProvider
     {
-        public static string RegisteredKey { get; private set; }
-
         public static void RegisterLicense(string licenseKey)
         {
-            RegisteredKey = licenseKey;
         }
     }
 }
