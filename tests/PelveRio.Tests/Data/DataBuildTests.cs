@@ -40,7 +40,7 @@ namespace PelveRio.Tests.Data
         }
 
         [Fact]
-        public void Project_parameter_is_created_bound_to_more_categories_and_deleted()
+        public void Project_parameter_is_created_rebound_to_categories_and_deleted()
         {
             Create("Fire Rating", true, BuiltInCategory.OST_Walls);
             var entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Fire Rating");
@@ -50,7 +50,7 @@ namespace PelveRio.Tests.Data
             using (var t = new Transaction(_doc, "assign"))
             {
                 t.Start();
-                Assert.Equal(1, ProjectParamService.AssignCategories(_doc, new[] { entry }, new[] { Cat(BuiltInCategory.OST_Doors) }, out _));
+                Assert.Equal(1, ProjectParamService.AssignCategories(_doc, new[] { entry }, new[] { Cat(BuiltInCategory.OST_Walls), Cat(BuiltInCategory.OST_Doors) }, out _));
                 t.Commit();
             }
             entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Fire Rating");

@@ -96,6 +96,25 @@ namespace PelveRio.Tests.Data
         }
 
         [Fact]
+        public void Cell_text_converts_by_storage_type_and_bad_or_read_only_values_are_refused()
+        {
+            var el = _elements[0];
+            var count = el.AddParameter("Count", StorageType.Integer, 1);
+            var level = el.AddParameter("Level Ref", StorageType.ElementId, ElementId.InvalidElementId);
+            string error;
+
+            Assert.True(ParamValueUtil.TrySetValueFromString(_doc, count, " 42 ", out error));
+            Assert.Equal(42, count.AsInteger());
+            Assert.False(ParamValueUtil.TrySetValueFromString(_doc, count, "4.5x", out error));
+            Assert.Equal("Invalid integer.", error);
+            Assert.True(ParamValueUtil.TrySetValueFromString(_doc, level, "311", out error));
+            Assert.Equal("311", ParamValueUtil.GetValueAsString(_doc, level));
+            Assert.False(ParamValueUtil.TrySetValueFromString(_doc, el.LookupParameter("Area"), "1", out error));
+            Assert.Equal("Parameter is read-only.", error);
+            Assert.Equal("12.5", ParamValueUtil.GetValueAsString(_doc, el.LookupParameter("Area")));
+        }
+
+        [Fact]
         public void Conflict_detector_reports_cells_changed_differently_on_both_sides()
         {
             string path = Export();

@@ -113,6 +113,28 @@ namespace PelveRio.Tests.Data
             Assert.Single(new FilteredElementCollector(doc, view.Id).OfClass(typeof(ImageInstance)));
         }
 
+        [Fact]
+        public void Schedule_is_exported_as_shown_to_the_links_xlsx()
+        {
+            var doc = new Document();
+            var schedule = ViewSchedule.CreateSchedule(doc, Category.Of(BuiltInCategory.OST_Doors).Id);
+            var body = schedule.GetTableData().GetSectionData(SectionType.Body);
+            body.SetCellText(0, 0, "Mark"); body.SetCellText(0, 1, "Width");
+            body.SetCellText(1, 0, "D1"); body.SetCellText(1, 1, "900");
+            string path = Path.Combine(_dir, "doors.xlsx");
+            var link = new BridgeLink { ViewId = schedule.Id.Value, SourcePath = path, Mode = BridgeMode.Export };
+
+            Assert.True(ScheduleExportService.Export(doc, link, out string error), error);
+
+            Assert.Equal(LinkStatus.Synced, link.Status);
+            using (var wb = new XLWorkbook(path))
+            {
+                var ws = wb.Worksheets.First();
+                Assert.Equal(("Mark", "D1", "900"), (ws.Cell(1, 1).GetString(), ws.Cell(2, 1).GetString(), ws.Cell(2, 2).GetString()));
+            }
+            Assert.False(ScheduleExportService.Export(doc, new BridgeLink { ViewId = 1, SourcePath = path }, out _));
+        }
+
         [Theory]
         [InlineData("a.csv", "x;y;z\n1;2;3\n", ';')]
         [InlineData("a.csv", "x,\"y;z\"\n1,2\n", ',')]
