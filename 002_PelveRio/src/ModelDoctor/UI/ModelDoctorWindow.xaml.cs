@@ -157,6 +157,19 @@ namespace PelveRio.ModelDoctor.UI
             _event.Raise();
         }
 
+        private void FixAll_Click(object sender, RoutedEventArgs e)
+        {
+            _handler.RequestAnalyzeFixAll(Dispatcher, a =>
+            {
+                if (a == null || !a.HasFixable) return;
+                List<string> keys = WarningFixDialog.Show(a, this, "Fix All Safe");
+                if (keys == null || keys.Count == 0) return;
+                _handler.RequestApplyFixAll(keys, Dispatcher, OnFixed);
+                _event.Raise();
+            });
+            _event.Raise();
+        }
+
         private void Duplicates_Click(object sender, RoutedEventArgs e)
         {
             _handler.RequestOpenDuplicateManager();
