@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI): export and print settings; exports only record the call, written from this add-in's calls.
+// Stand-in for Revit's API (RevitAPI): export and print settings; exports record the call and write a placeholder file, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
     public enum IFCVersion { Default, IFC2x2, IFC2x3, IFCBCA, IFCCOBIE, IFC2x3CV2, IFC4, IFC2x3FM, IFC4RV, IFC4DTV, IFC2x3BFM, IFC4x3 }
@@ -40,7 +40,6 @@ namespace Autodesk.Revit.DB
     {
         public ACADVersion FileVersion { get; set; }
         public bool MergedViews { get; set; }
-        public string LayerMapping { get; set; } = "";
         public bool SharedCoords { get; set; }
         public bool HideScopeBox { get; set; }
         public bool HideReferencePlane { get; set; }
@@ -56,14 +55,12 @@ namespace Autodesk.Revit.DB
         public string NonplotSuffix { get; set; } = "NPLT";
         public bool PreserveCoincidentLines { get; set; }
         public ExportUnit TargetUnit { get; set; }
-        public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.GetDWGExportOptions();
-        public static IList<string> GetPredefinedSetupNames(Document doc) => doc.All.OfType<ExportDWGSettings>().Select(s => s.Name).ToList();
+        public static DWGExportOptions GetPredefinedOptions(Document doc, string name) => doc.All.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name)?.Options;
     }
 
     public class ExportDWGSettings : Element
     {
         public DWGExportOptions Options { get; set; } = new DWGExportOptions();
-        public DWGExportOptions GetDWGExportOptions() => Options;
     }
 
     public enum PaperPlacementType { Center, LowerLeft }
@@ -121,26 +118,17 @@ namespace Autodesk.Revit.DB
         public bool CombinedFile { get; set; }
         public string PrinterName { get; private set; } = "";
         public ViewSheetSetting ViewSheetSetting { get; } = new ViewSheetSetting();
-        public PrintSetup PrintSetup { get; } = new PrintSetup();
         public void SelectNewPrintDriver(string name) { PrinterName = name; _doc.Calls.Add("Print.Driver " + name); }
         public void Apply() { _doc.Calls.Add("Print.Apply"); }
-        public bool SubmitPrint() { _doc.Calls.Add("Print.Submit " + PrintToFileName); return true; }
-        public bool SubmitPrint(View view) { _doc.Calls.Add("Print.Submit " + view?.Name); return true; }
     }
 
     public class ViewSheetSetting
     {
         public ViewSheetSet CurrentViewSheetSet { get; set; } = new ViewSheetSet();
-        public ViewSet AvailableViews { get; } = new ViewSet();
         public bool SaveAs(string name) => true;
         public bool Delete() => true;
         public bool Save() => true;
         public bool Rename(string name) { if (CurrentViewSheetSet != null) CurrentViewSheetSet.Name = name; return true; }
     }
 
-    public class PrintSetup
-    {
-        public bool SaveAs(string name) => true;
-        public bool Delete() => true;
-    }
 }

@@ -1,4 +1,3 @@
-using PelveRio.Core.Services;
 using PelveRio.Core.Utils;
 using PelveRio.ParaFlow.Core;
 using PelveRio.ParaFlow.Persistence;
@@ -493,7 +492,7 @@ namespace PelveRio.ParaFlow.UI
 
         EnsureSelectedView();
 
-        ApplySelectedSearch(forceReset: true);
+        ApplySelectedSearch(preserveSelection: false);
         ApplyAvailableFilterAndSearch();
 
         // The overlay must run after _currentProfile is set and before RefreshStatus, because the

@@ -10,13 +10,9 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ClosedXML.Excel;
-using PelveRio.AIConnector.Connection;
 using PelveRio.AIConnector.Core;
 using PelveRio.AIConnector.Tools;
-using PelveRio.PilotChat.AI;
 using PelveRio.PilotChat.Config;
-using PelveRio.PilotChat.Parsing;
-using PelveRio.PilotChat.Runtime;
 using JObject = Newtonsoft.Json.Linq.JObject;
 
 namespace PelveRio.PilotChat.UI
@@ -70,6 +66,8 @@ namespace PelveRio.PilotChat.UI
 
         #region Code approval UI
 
+        private string _lastOutputDir;
+
         private Task<bool> ShowCodeApprovalDialogAsync(JObject args)
         {
             var tcs = new TaskCompletionSource<bool>();
@@ -89,8 +87,7 @@ namespace PelveRio.PilotChat.UI
                         ["code"] = args["code"]?.Value<string>() ?? ""
                     };
 
-                    var dialog = new PreviewWindow(
-                        "Run code",
+                    var dialog = new CodePreviewDialog(
                         JsonConvert.SerializeObject(preview, Formatting.Indented));
                     RevitWindowHelper.AttachToRevit(dialog);
 
