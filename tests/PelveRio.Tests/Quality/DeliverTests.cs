@@ -61,6 +61,29 @@ namespace PelveRio.Tests.Quality
         }
 
         [Fact]
+        public void Dwg_image_binding_hands_the_dwgs_to_dwgpost_and_keeps_them_without_autocad()
+        {
+            var (doc, sheet, _) = Model();
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(doc) };
+            string output = TempDir();
+            // The exporter looks beside its own assembly, as in the add-in folder; the test runner
+            // may have shadow-copied that assembly away from the build output.
+            string addin = Path.GetDirectoryName(typeof(DeliverExporter).Assembly.Location);
+            string built = Path.GetDirectoryName(new System.Uri(typeof(DeliverExporter).Assembly.CodeBase).LocalPath);
+            if (!File.Exists(Path.Combine(addin, "PelveRio.DwgPost.dll")))
+                File.Copy(Path.Combine(built, "PelveRio.DwgPost.dll"), Path.Combine(addin, "PelveRio.DwgPost.dll"));
+
+            DeliverRunResult res = new DeliverExporter().Run(ui, new DeliverRequest
+            {
+                SheetIds = new List<ElementId> { sheet.Id }, OutputFolder = output, ExportPdf = false, DwgBindImagesAsOle = true,
+            });
+
+            Assert.Empty(res.Errors);
+            Assert.Contains(res.Warnings, w => w.StartsWith("Optional 'Bind images as OLE' step did not complete") && w.Contains("No compatible AutoCAD found"));
+            Assert.True(File.Exists(Path.Combine(output, "DWG", "A101.dwg")));
+        }
+
+        [Fact]
         public void Exporter_refuses_an_empty_selection_and_an_all_off_request()
         {
             var (doc, _, _) = Model();

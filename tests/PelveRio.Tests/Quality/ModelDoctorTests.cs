@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using PelveRio.ModelDoctor.Core;
 using PelveRio.ModelDoctor.Fixes;
@@ -19,9 +20,14 @@ namespace PelveRio.Tests.Quality
             return w;
         }
 
+        // The stand-in's message has no public setter for its failing elements.
         private static FailureMessage Warning(string text, params Element[] els)
-            => new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid())) { Description = text }
-                .SetFailingElements(els.Select(e => e.Id).ToList());
+        {
+            var fm = new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid())) { Description = text };
+            var ids = (List<ElementId>)typeof(FailureMessage).GetField("_ids", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fm);
+            ids.AddRange(els.Select(e => e.Id));
+            return fm;
+        }
 
         private static Document Model()
         {
