@@ -30,5 +30,28 @@ namespace PelveRio.Tests.Quality
             Assert.False(GeometryHelper.BoundingBoxOverlaps(a, b, 0));
             Assert.True(GeometryHelper.BoundingBoxOverlaps(a, b, 0.02));
         }
+
+        [Fact]
+        public void Markers_are_placed_at_hits_and_cleared_with_their_overrides()
+        {
+            var doc = new Document();
+            var view = doc.AddElement(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
+            var wall = doc.AddElement(new Element { Category = Category.Of(BuiltInCategory.OST_Walls) });
+            var marker = new PelveRio.InstantClash.Visual.ClashMarker();
+            var red = new Color(255, 0, 0);
+            int Markers() => new FilteredElementCollector(doc).OfClass(typeof(DirectShape)).Count();
+
+            using (var t = new Transaction(doc, "place")) { t.Start(); marker.PlaceForHits(doc, view,
+                new[] { new PelveRio.InstantClash.Visual.ClashHitVisualInput { Centroid = new XYZ(1, 2, 3), PenetrationMm = 50, HostAId = wall.Id } },
+                red, red, red); t.Commit(); }
+            int placed = Markers();
+            Color overridden = view.GetElementOverrides(wall.Id).ProjectionLineColor;
+            using (var t = new Transaction(doc, "clear")) { t.Start(); marker.Clear(doc); t.Commit(); }
+
+            Assert.Equal(1, placed);
+            Assert.Equal(255, overridden.Red);
+            Assert.Equal(0, Markers());
+            Assert.True(marker.IsEmpty);
+        }
     }
 }

@@ -82,5 +82,19 @@ namespace PelveRio.Tests.Quality
             Assert.Equal(SourceKind.Cad, LinkEngine.KindOf(new BatchModelInfo { Path = "a.dgn" }));
             Assert.Equal(SourceKind.Rvt, LinkEngine.KindOf(new BatchModelInfo { Path = "Cloud model.ifc", IsCloud = true }));
         }
+
+        [Fact]
+        public void Presets_are_stored_by_name_ignoring_case()
+        {
+            string name = "Test preset " + System.Guid.NewGuid();
+            LinkHubPresetStore.Upsert(new LinkHubPreset { Name = name, Positioning = "CenterToCenter", Items = { new LinkHubPresetItem { Path = "a.rvt" } } });
+            LinkHubPresetStore.Upsert(new LinkHubPreset { Name = name.ToUpperInvariant(), Positioning = "Site" });
+
+            LinkHubPreset back = LinkHubPresetStore.Get(name);
+            LinkHubPresetStore.Delete(name);
+
+            Assert.Equal("Site", back.Positioning);
+            Assert.Null(LinkHubPresetStore.Get(name));
+        }
     }
 }

@@ -54,6 +54,26 @@ namespace PelveRio.Tests.Quality
         }
 
         [Fact]
+        public void Details_reports_and_history_follow_a_scan()
+        {
+            var doc = Model();
+            ScanResult r = ScanEngine.CreateDefault().Run(new ScanContext { Doc = doc }, recordHistory: false);
+            string project = "test-" + System.Guid.NewGuid();
+
+            var table = PelveRio.ModelDoctor.Details.DetailRegistry.For("empty_sheets").Build(new PelveRio.ModelDoctor.Details.DetailContext { Doc = doc });
+            string html = PelveRio.ModelDoctor.UI.ReportBuilder.ToHtml(r, null);
+            string md = PelveRio.ModelDoctor.UI.ReportBuilder.ToMarkdown(r, null);
+            string csv = PelveRio.ModelDoctor.UI.ReportBuilder.ToCsv(r, null);
+            ModelDoctorHistory.Append(project, 70, 9, 0);
+            ModelDoctorHistory.Append(project, r.Score, r.TotalIssues, r.CriticalCount);
+
+            Assert.Equal("A900", table.Rows.Single().Value("Number"));
+            Assert.All(new[] { html, md, csv }, text => Assert.Contains("Views not on sheets", text));
+            Assert.Equal(new[] { 70, r.Score }, ModelDoctorHistory.Recent(project, 5).Select(h => h.Score).ToArray());
+            Assert.Equal(r.Score, ModelDoctorHistory.LastScore(project));
+        }
+
+        [Fact]
         public void Delete_unplaced_views_fix_previews_then_deletes_the_view()
         {
             var doc = Model();
