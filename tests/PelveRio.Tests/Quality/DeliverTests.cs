@@ -7,6 +7,8 @@ using PelveRio.Deliver.Batch;
 using PelveRio.Deliver.Core.Naming;
 using PelveRio.Deliver.Export;
 using PelveRio.Deliver.Export.Nwc;
+using PelveRio.Deliver.Presets;
+using PelveRio.Deliver.UI;
 using Xunit;
 
 namespace PelveRio.Tests.Quality
@@ -151,6 +153,82 @@ namespace PelveRio.Tests.Quality
             Assert.Equal(BatchModelReadiness.Unreadable, missing.Readiness);
             Assert.False(missing.Include);
             Assert.Equal(new[] { ok }, req.IncludedModels);
+        }
+
+        [Fact]
+        public void Multi_model_engine_opens_exports_and_closes_each_included_model()
+        {
+            string dir = TempDir(), output = TempDir();
+            var app = new Autodesk.Revit.ApplicationServices.Application();
+            var opened = new List<Document>();
+            app.DocumentOpened += (s, e) =>
+            {
+                opened.Add(e.Document);
+                if (!e.Document.Title.StartsWith("No3D")) e.Document.AddElement(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
+            };
+            BatchModelInfo Model_(string name, bool include = true)
+            {
+                string p = Path.Combine(dir, name);
+                File.WriteAllText(p, name);
+                var m = BatchModelScanner.Scan(p);
+                m.Include = include;
+                return m;
+            }
+            var req = new MultiModelExportRequest
+            {
+                Models = { Model_("Tower.rvt"), Model_("No3D.rvt"), Model_("Skip.rvt", false) },
+                OutputFolder = output, ExportIfc = false, ExportNwc = true, NwcProfile = new NwcProfile { Name = "Coordination" },
+                NamingRule = new NamingRule { Parameters = new List<string> { "{ModelName}" } },
+            };
+            var phases = new List<BatchPhase>();
+
+            MultiModelRunResult r = MultiModelExportEngine.Run(new UIApplication(app), req, p => phases.Add(p.Phase), System.Threading.CancellationToken.None);
+
+            Assert.Equal(new[] { "Tower", "No3D" }, r.Models.Select(m => m.ModelName));
+            Assert.True(File.Exists(Path.Combine(output, "Tower", "Tower.nwc")));
+            Assert.Equal(BatchPhase.Warning, r.Models[1].FinalPhase);
+            Assert.Equal(1, r.TotalFiles);
+            Assert.All(opened, d => Assert.Contains("Close", d.Calls));
+            Assert.Equal(BatchPhase.Opening, phases.First());
+        }
+
+        [Fact]
+        public void View_sheet_sets_are_renamed_and_deleted_and_names_never_clash()
+        {
+            var (doc, sheet, _) = Model();
+            doc.AddElement(new ViewSheetSet { Name = "Issue A" });
+            doc.AddElement(new ViewSheetSet { Name = "Issue C" });
+
+            string clash = ViewSheetSetOps.Create(doc, "Issue A", new List<ElementId> { sheet.Id }, false);
+            string empty = ViewSheetSetOps.Create(doc, "Issue D", new List<ElementId>(), false);
+            string renameClash = ViewSheetSetOps.Rename(doc, "Issue A", "Issue C");
+            string renamed = ViewSheetSetOps.Rename(doc, "Issue A", "Issue B");
+            string deleted = ViewSheetSetOps.Delete(doc, "Issue B");
+
+            Assert.Equal("A set named \"Issue A\" already exists. Pick a different name.", clash);
+            Assert.Equal("Nothing selected — tick at least one sheet or view first.", empty);
+            Assert.Equal("A set named \"Issue C\" already exists.", renameClash);
+            Assert.Null(renamed);
+            Assert.Null(deleted);
+            Assert.Null(ViewSheetSetOps.FindByName(doc, "Issue B"));
+            Assert.Null(ViewSheetSetOps.FindByName(doc, "Issue A"));
+        }
+
+        [Fact]
+        public void Presets_save_and_load_by_display_name()
+        {
+            string name = "Weekly / issue " + System.Guid.NewGuid();
+
+            bool saved = DeliverPresetManager.Save(new DeliverPreset { Name = name, ExportIfc = true, DwgSetupName = "AIA" }, out string error);
+            DeliverPreset back = DeliverPresetManager.Load(name);
+            DeliverPresetManager.Delete(name, out _);
+
+            Assert.True(saved, error);
+            Assert.True(back.ExportIfc);
+            Assert.Equal("AIA", back.DwgSetupName);
+            Assert.False(DeliverPresetManager.Exists(name));
+            Assert.False(DeliverPresetManager.Save(new DeliverPreset { Name = " " }, out error));
+            Assert.Equal("Preset name is empty.", error);
         }
     }
 }
