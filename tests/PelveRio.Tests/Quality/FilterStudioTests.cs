@@ -64,5 +64,37 @@ namespace PelveRio.Tests.Quality
             Assert.Equal(new[] { a.Id, c.Id }, Find("Fire Rating", "In List", "60; ei 30"));
             Assert.Equal(new[] { b.Id, c.Id }, Find("Width", "Is Less Than", "900"));
         }
+
+        [Fact]
+        public void View_filters_are_listed_changed_removed_and_deleted_through_the_handler()
+        {
+            var doc = new Document();
+            var view = doc.AddElement(new ViewPlan { Name = "L1" });
+            doc.ActiveView = view;
+            var onView = ParameterFilterElement.Create(doc, "Fire doors", new List<ElementId> { Doors().Id });
+            var library = ParameterFilterElement.Create(doc, "Walls 200", new List<ElementId>());
+            view.AddFilter(onView.Id);
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(doc) };
+            var handler = new StudioHandler();
+            var vm = new PelveRio.FilterStudio.ViewModels.FilterManagerVM(doc, ui.ActiveUIDocument, handler);
+
+            Assert.Equal(new[] { "Fire doors" }, vm.Filters.Select(f => f.Name));
+            vm.IsLibraryMode = true;
+            Assert.Equal(new[] { "Fire doors", "Walls 200" }, vm.Filters.Select(f => f.Name));
+
+            vm.Filters[0].IsVisibleInView = false;
+            vm.Filters[1].IsAppliedInView = true;
+            vm.ApplyChangesCommand.Execute(null);
+            handler.Execute(ui);
+            Assert.False(view.GetFilterVisibility(onView.Id));
+            Assert.True(view.IsFilterApplied(library.Id));
+
+            vm.RemoveFromViewCommand.Execute(new List<FilterWrapper> { vm.Filters[0] });
+            handler.Execute(ui);
+            vm.DeleteSelectedCommand.Execute(new List<FilterWrapper> { vm.Filters.Single(f => f.Name == "Walls 200") });
+            handler.Execute(ui);
+            Assert.False(view.IsFilterApplied(onView.Id));
+            Assert.Null(doc.GetElement(library.Id));
+        }
     }
 }

@@ -74,13 +74,10 @@ namespace PelveRio.FilterStudio.Core
                             InTx(doc, "Isolate Selection", () => view.IsolateElementsTemporary(ids));
                         break;
                     case RequestType.ApplyHeatmap:
-                        var vm = ActiveVisualsVM;
-                        ColorEngine.ApplyHeatmap(doc, view, vm.HeatmapData.ToList(), vm.GetHeatmapElements(), vm.SelectedParameter?.Name, vm.GetHeatmapValueMap());
-                        if (!string.IsNullOrEmpty(ColorEngine.LastApplyNote))
-                            StudioDialog.Show("VELMETIX Filter Studio", "Colors applied", ColorEngine.LastApplyNote, DialogKind.Info);
+                        ApplyHeatmap(doc, view);
                         break;
                     case RequestType.ResetColor:
-                        ColorEngine.ResetColors(doc, view, ActiveVisualsVM.GetCurrentTargetElements());
+                        ResetColors(doc, view);
                         break;
                     case RequestType.CreateFiltersFromHeatmap:
                         InTx(doc, "Create Filters from Colors", () => CreateFiltersFromHeatmap(doc, view));
@@ -95,6 +92,16 @@ namespace PelveRio.FilterStudio.Core
                 StudioDialog.Show("VELMETIX Filter Studio", "The action failed", ex.Message, DialogKind.Error);
             }
         }
+
+        private void ApplyHeatmap(Document doc, View view)
+        {
+            var vm = ActiveVisualsVM;
+            ColorEngine.ApplyHeatmap(doc, view, vm.HeatmapData.ToList(), vm.GetHeatmapElements(), vm.SelectedParameter?.Name, vm.GetHeatmapValueMap());
+            if (!string.IsNullOrEmpty(ColorEngine.LastApplyNote))
+                StudioDialog.Show("VELMETIX Filter Studio", "Colors applied", ColorEngine.LastApplyNote, DialogKind.Info);
+        }
+
+        private void ResetColors(Document doc, View view) => ColorEngine.ResetColors(doc, view, ActiveVisualsVM.GetCurrentTargetElements());
 
         private static void InTx(Document doc, string name, Action body)
         {
