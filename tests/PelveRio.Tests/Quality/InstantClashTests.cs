@@ -53,5 +53,20 @@ namespace PelveRio.Tests.Quality
             Assert.Equal(0, Markers());
             Assert.True(marker.IsEmpty);
         }
+
+        [Fact]
+        public void Settings_round_trip_and_reset()
+        {
+            var s = new InstantClashSettings { MarkerColorHex = "#00FF00", MaxMarkerSizeMm = 87.5 };
+            s.Save();
+            InstantClashSettings back = InstantClashSettings.Load();
+            (string color, double size) = (back.MarkerColorHex, back.MaxMarkerSizeMm);
+            back.ResetDefaults();
+            back.Save();
+
+            Assert.Equal("#00FF00", color);
+            Assert.Equal(87.5, size);
+            Assert.Equal(InstantClashSettings.DefaultMaxMarkerSizeMm, InstantClashSettings.Load().MaxMarkerSizeMm);
+        }
     }
 }

@@ -65,12 +65,18 @@ namespace PelveRio.Tests.Quality
             List<ManagedLink> rows = LinkManageEngine.Inventory(host);
             ManageResult unloaded = LinkManageEngine.Unload(ui, host, rows, null, CancellationToken.None);
             ManageResult reloaded = LinkManageEngine.Reload(ui, host, LinkManageEngine.Inventory(host), null, CancellationToken.None);
+            LinkManageEngine.SetPathType(host, LinkManageEngine.Inventory(host), PathType.Relative);
+            PathType after = type.PathType;
+            ManageResult removed = LinkManageEngine.Remove(host, LinkManageEngine.Inventory(host));
 
             Assert.Equal(ManagedLinkKind.RevitLink, rows.Single().Kind);
             Assert.Equal(1, unloaded.Ok);
             Assert.Equal(1, reloaded.Ok);
             Assert.Equal(LinkedFileStatus.Loaded, type.GetLinkedFileStatus());
             Assert.Contains("Link.Unload Structure.rvt", host.Calls);
+            Assert.Equal(PathType.Relative, after);
+            Assert.Equal(1, removed.Ok);
+            Assert.Empty(LinkManageEngine.Inventory(host));
         }
 
         [Fact]

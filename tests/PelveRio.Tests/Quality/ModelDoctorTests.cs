@@ -116,12 +116,14 @@ namespace PelveRio.Tests.Quality
             doc.Warnings.Add(Warning("Line is slightly off axis and may cause inaccuracies."));
 
             WarningAnalysis a = WarningFixEngine.Analyze(doc);
+            var groups = WarningExplorerEngine.Analyze(doc);
             FixResult applied = WarningFixEngine.Apply(doc, new List<string> { "dup_marks" });
 
             Assert.Equal(3, a.TotalCount);
             Assert.Equal(1, a.ManualCount);
             Assert.Equal(new[] { "dup_marks", "identical_instances" }, a.Options.Select(o => o.Key));
             Assert.True(WarningFixEngine.IsDestructiveKey("identical_instances"));
+            Assert.Equal(new[] { "dup_marks", "identical_instances", null }, groups.OrderByDescending(g => g.IsFixable).ThenBy(g => g.RecipeKey).Select(g => g.RecipeKey).ToArray());
             Assert.Equal(1, applied.AffectedCount);
             var marks = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Walls).Select(w => w.LookupParameter("Mark").AsString()).ToList();
             Assert.Equal(new[] { "W1", "W1-2", "A", "B" }, marks);
@@ -141,6 +143,18 @@ namespace PelveRio.Tests.Quality
             Assert.EndsWith("score 80 (+10)", snap.Header);
             Assert.Equal("-8", snap.Rows.Single().DeltaText);
             Assert.Equal("No scan selected", ScanSnapshotBuilder.From(null).Header);
+        }
+
+        [Fact]
+        public void Fix_log_keeps_each_fix_as_a_readable_line()
+        {
+            string project = "Clinic \"B\" " + System.Guid.NewGuid();
+
+            FixAuditLog.Append(project, "Delete unplaced views", 4);
+
+            FixLogEntry e = FixAuditLog.ReadAll().Last(x => x.Project == project);
+            Assert.Equal("Delete unplaced views", e.Fix);
+            Assert.Equal(4, e.Count);
         }
     }
 }
