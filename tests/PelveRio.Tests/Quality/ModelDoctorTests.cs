@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using PelveRio.ModelDoctor.Core;
 using PelveRio.ModelDoctor.Fixes;
@@ -19,9 +20,14 @@ namespace PelveRio.Tests.Quality
             return w;
         }
 
+        // The stand-in's message has no public setter for its failing elements.
         private static FailureMessage Warning(string text, params Element[] els)
-            => new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid())) { Description = text }
-                .SetFailingElements(els.Select(e => e.Id).ToList());
+        {
+            var fm = new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid())) { Description = text };
+            var ids = (List<ElementId>)typeof(FailureMessage).GetField("_ids", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fm);
+            ids.AddRange(els.Select(e => e.Id));
+            return fm;
+        }
 
         private static Document Model()
         {
@@ -45,6 +51,26 @@ namespace PelveRio.Tests.Quality
             Assert.Equal(1, Get("empty_sheets").Count);
             Assert.Equal(1, Get("views_unplaced").Count);
             Assert.InRange(r.Score, 1, 99);
+        }
+
+        [Fact]
+        public void Details_reports_and_history_follow_a_scan()
+        {
+            var doc = Model();
+            ScanResult r = ScanEngine.CreateDefault().Run(new ScanContext { Doc = doc }, recordHistory: false);
+            string project = "test-" + System.Guid.NewGuid();
+
+            var table = PelveRio.ModelDoctor.Details.DetailRegistry.For("empty_sheets").Build(new PelveRio.ModelDoctor.Details.DetailContext { Doc = doc });
+            string html = PelveRio.ModelDoctor.UI.ReportBuilder.ToHtml(r, null);
+            string md = PelveRio.ModelDoctor.UI.ReportBuilder.ToMarkdown(r, null);
+            string csv = PelveRio.ModelDoctor.UI.ReportBuilder.ToCsv(r, null);
+            ModelDoctorHistory.Append(project, 70, 9, 0);
+            ModelDoctorHistory.Append(project, r.Score, r.TotalIssues, r.CriticalCount);
+
+            Assert.Equal("A900", table.Rows.Single().Value("Number"));
+            Assert.All(new[] { html, md, csv }, text => Assert.Contains("Views not on sheets", text));
+            Assert.Equal(new[] { 70, r.Score }, ModelDoctorHistory.Recent(project, 5).Select(h => h.Score).ToArray());
+            Assert.Equal(r.Score, ModelDoctorHistory.LastScore(project));
         }
 
         [Fact]
@@ -90,12 +116,14 @@ namespace PelveRio.Tests.Quality
             doc.Warnings.Add(Warning("Line is slightly off axis and may cause inaccuracies."));
 
             WarningAnalysis a = WarningFixEngine.Analyze(doc);
+            var groups = WarningExplorerEngine.Analyze(doc);
             FixResult applied = WarningFixEngine.Apply(doc, new List<string> { "dup_marks" });
 
             Assert.Equal(3, a.TotalCount);
             Assert.Equal(1, a.ManualCount);
             Assert.Equal(new[] { "dup_marks", "identical_instances" }, a.Options.Select(o => o.Key));
             Assert.True(WarningFixEngine.IsDestructiveKey("identical_instances"));
+            Assert.Equal(new[] { "dup_marks", "identical_instances", null }, groups.OrderByDescending(g => g.IsFixable).ThenBy(g => g.RecipeKey).Select(g => g.RecipeKey).ToArray());
             Assert.Equal(1, applied.AffectedCount);
             var marks = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Walls).Select(w => w.LookupParameter("Mark").AsString()).ToList();
             Assert.Equal(new[] { "W1", "W1-2", "A", "B" }, marks);
@@ -115,6 +143,18 @@ namespace PelveRio.Tests.Quality
             Assert.EndsWith("score 80 (+10)", snap.Header);
             Assert.Equal("-8", snap.Rows.Single().DeltaText);
             Assert.Equal("No scan selected", ScanSnapshotBuilder.From(null).Header);
+        }
+
+        [Fact]
+        public void Fix_log_keeps_each_fix_as_a_readable_line()
+        {
+            string project = "Clinic \"B\" " + System.Guid.NewGuid();
+
+            FixAuditLog.Append(project, "Delete unplaced views", 4);
+
+            FixLogEntry e = FixAuditLog.ReadAll().Last(x => x.Project == project);
+            Assert.Equal("Delete unplaced views", e.Fix);
+            Assert.Equal(4, e.Count);
         }
     }
 }
