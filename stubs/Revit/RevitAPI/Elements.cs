@@ -66,6 +66,7 @@ namespace Autodesk.Revit.DB
         public double GetMaterialVolume(ElementId materialId) => 0;
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Document == null ? new List<ElementId>() : Document.All.Where(e => e.OwnerId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+        // The element this one hangs on (host of an instance or opening, element of a tag): deleting that deletes this.
         internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) { _entities[entity.Schema.GUID] = entity; }

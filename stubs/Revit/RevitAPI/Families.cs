@@ -27,7 +27,8 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Instance
     {
         public FamilySymbol Symbol { get => Document?.GetElement(TypeId) as FamilySymbol; set => TypeId = value?.Id ?? ElementId.InvalidElementId; }
-        public Element Host { get; set; }
+        public Element Host { get => _host; set { _host = value; OwnerId = value?.Id ?? ElementId.InvalidElementId; } }
+        private Element _host;
         public Element SuperComponent { get; set; }
         public MEPModel MEPModel { get; set; }
         public FamilyInstance() { }

@@ -56,7 +56,7 @@ namespace Autodesk.Revit.DB
     public class Phase : Element { }
     public class PhaseArray : RevitArray<Phase> { internal PhaseArray With(IEnumerable<Phase> items) { AddRange(items); return this; } }
     public class ProjectLocationSet : RevitArray<ProjectLocation> { internal ProjectLocationSet With(IEnumerable<ProjectLocation> items) { AddRange(items); return this; } }
-    public class Opening : Element { public Element Host { get; set; } }
+    public class Opening : Element { public Element Host { get => _host; set { _host = value; OwnerId = value?.Id ?? ElementId.InvalidElementId; } } private Element _host; }
     public class FootPrintRoof : RoofBase { }
     public class ModelCurveArray : RevitArray<ModelCurve> { }
 

@@ -337,7 +337,7 @@ namespace Autodesk.Revit.DB
         public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ p)
         {
             var t = new IndependentTag { TypeId = typeId, OwnerViewId = viewId, HasLeader = leader, TagOrientation = o, TagHeadPosition = p };
-            t.Tagged.Add(r.ElementId); doc.AddElement(t); return t;
+            t.Tagged.Add(r.ElementId); t.OwnerId = r.ElementId; doc.AddElement(t); return t;
         }
         public static IndependentTag Create(Document doc, ElementId viewId, Reference r, bool leader, TagMode m, TagOrientation o, XYZ p) => Create(doc, ElementId.InvalidElementId, viewId, r, leader, o, p);
     }
