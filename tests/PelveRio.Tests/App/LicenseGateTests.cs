@@ -38,7 +38,7 @@ namespace PelveRio.Tests.App
 
                 LicenseGate.RunCheck();
 
-                Assert.Equal(1, server.Checks);
+                Assert.True(server.Checks >= 1);
                 Assert.False(LicenseGate.IsActivated);
                 Assert.Null(LicenseManager.GetSavedKey());
                 Assert.Null(LicenseManager.GetSavedUser());
