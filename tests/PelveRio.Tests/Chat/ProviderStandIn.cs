@@ -64,3 +64,11 @@ namespace PelveRio.Tests.Chat
         }
     }
 }
+
+namespace PelveRio.Tests.Chat
+{
+    /// The chat tests share the provider catalog, the key vault and the Revit-thread bridge with
+    /// each other and with the Pilot tests, so they run on their own.
+    [Xunit.CollectionDefinition("Pilot chat", DisableParallelization = true)]
+    public sealed class PilotChatCollection { }
+}
