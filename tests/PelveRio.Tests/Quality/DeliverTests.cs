@@ -230,5 +230,24 @@ namespace PelveRio.Tests.Quality
             Assert.False(DeliverPresetManager.Save(new DeliverPreset { Name = " " }, out error));
             Assert.Equal("Preset name is empty.", error);
         }
+
+        [Fact]
+        public void Window_state_builds_the_request_and_is_kept_as_settings()
+        {
+            var (doc, sheet, _) = Model();
+            string output = TempDir();
+            var vm = new DeliverViewModel(doc);
+            vm.Items.Single(i => i.Id == sheet.Id).IsSelected = true;
+            vm.OutputFolder = output;
+            vm.SheetNamingRule.Separator = "/";
+
+            DeliverRequest req = vm.BuildRequest();
+            var reopened = new DeliverViewModel(doc);
+
+            Assert.Equal(new[] { sheet.Id }, req.SheetIds);
+            Assert.Equal("_", req.SheetNamingRule.Separator);
+            Assert.Equal(output, reopened.OutputFolder);
+            Assert.Equal("_", reopened.SheetNamingRule.Separator);
+        }
     }
 }
