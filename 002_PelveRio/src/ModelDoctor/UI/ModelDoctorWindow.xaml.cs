@@ -62,7 +62,7 @@ namespace PelveRio.ModelDoctor.UI
             DetailsTab.Init(app);
             DetailsTab.SetOwnerHwnd(hwnd);
             DetailsTab.ModelChanged += Rescan;
-            DetailsTab.NavigationRequested += key => MainTabs.SelectedIndex = 0;
+            DetailsTab.NavigationRequested += Navigate;
             WarningsTab.Init(app);
             WarningsTab.SetOwnerHwnd(hwnd);
             WarningsTab.FixesApplied += Rescan;
@@ -91,6 +91,23 @@ namespace PelveRio.ModelDoctor.UI
             WarningsTab.EnsureLoaded();
             HistoryTab.Load(r.ProjectKey);
             CompareTab.Load(r.ProjectKey);
+        }
+
+        private void Navigate(string key)
+        {
+            switch (key)
+            {
+                case "open_warnings_tab": MainTabs.SelectedIndex = 2; break;
+                case "open_duplicate_manager": Duplicates_Click(null, null); break;
+                case "open_databuild_audit": Audit_Click(null, null); break;
+            }
+        }
+
+        private void Details_Click(object sender, RoutedEventArgs e)
+        {
+            if (Selected?.Raw == null || !Selected.CanShowDetails) return;
+            MainTabs.SelectedIndex = 1;
+            DetailsTab.ShowCheck(Selected.Raw.Id);
         }
 
         private DiagnosticVm Selected => DiagList.SelectedItem as DiagnosticVm;
