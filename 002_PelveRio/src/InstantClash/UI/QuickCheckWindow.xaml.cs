@@ -21,6 +21,7 @@ namespace PelveRio.InstantClash.UI
             handler.SetExternalEvent(ExternalEvent.Create(handler));
             _vm = new QuickCheckViewModel(uiApp, handler);
             DataContext = _vm;
+            ScopeBox.ItemsSource = System.Enum.GetValues(typeof(OneToManyScope));
             Loaded += (s, e) => handler.EnqueueSweepOnOpen();
             Closing += (s, e) => handler.EnqueueClearOnClose();
         }
