@@ -28,6 +28,7 @@ namespace PelveRio.LinkHub.UI
         {
             InitializeComponent();
             _vm = vm; _ui = ui; _handler = handler; _ev = ev;
+            vm.HostIsWorkshared = handler.Doc != null && handler.Doc.IsWorkshared;
             DataContext = vm;
             ManageTab.DataContext = _manage;
             Closing += (s, e) => _vm.SaveSettings();
