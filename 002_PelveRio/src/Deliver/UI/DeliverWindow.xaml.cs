@@ -35,6 +35,23 @@ namespace PelveRio.Deliver.UI
 
         public void RequestSaveSetOverwrite() => OnSaveSheetSetOverwriteRequested?.Invoke();
 
+        private void ApplyPreset_Click(object sender, RoutedEventArgs e)
+        {
+            if (PresetBox.SelectedItem is string name && _vm.ApplyPreset(name))
+            {
+                DataContext = null;
+                DataContext = _vm;
+            }
+        }
+
+        private void SavePreset_Click(object sender, RoutedEventArgs e)
+        {
+            string name = VelmetixInputDialog.Show("VELMETIX Deliver — Save preset", "Preset name:", PresetBox.SelectedItem as string ?? "", owner: this);
+            if (string.IsNullOrWhiteSpace(name)) return;
+            if (!_vm.SavePreset(name.Trim(), out string error))
+                DeliverConfirmDialog.Show("Preset not saved", error, "OK", "VELMETIX Deliver", DeliverDialogIcon.Warning, this);
+        }
+
         private void Export_Click(object sender, RoutedEventArgs e) => OnExportRequested?.Invoke();
         private void SaveSet_Click(object sender, RoutedEventArgs e) => _vm.SaveSetAsNew();
         private void SaveSetOverwrite_Click(object sender, RoutedEventArgs e) => _vm.SaveSetOverwrite();
