@@ -20,8 +20,6 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
-        public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
     }
 
     public class Element : IDisposable
@@ -68,6 +66,7 @@ namespace Autodesk.Revit.DB
         public double GetMaterialVolume(ElementId materialId) => 0;
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Document == null ? new List<ElementId>() : Document.All.Where(e => e.OwnerId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
+        // The element this one hangs on (host of an instance or opening, element of a tag): deleting that deletes this.
         internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) { _entities[entity.Schema.GUID] = entity; }
@@ -127,8 +126,6 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this, GraphicsStyleType = type };
-        public bool get_Visible(View view) => view == null || !view.HiddenCategories.Contains(Id);
-        public bool get_AllowsVisibilityControl(View view) => true;
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => Of(bic);
         public static Category GetCategory(Document doc, ElementId id) => Of((BuiltInCategory)(int)id.Value);

@@ -56,10 +56,9 @@ namespace Autodesk.Revit.DB
     public class Phase : Element { }
     public class PhaseArray : RevitArray<Phase> { internal PhaseArray With(IEnumerable<Phase> items) { AddRange(items); return this; } }
     public class ProjectLocationSet : RevitArray<ProjectLocation> { internal ProjectLocationSet With(IEnumerable<ProjectLocation> items) { AddRange(items); return this; } }
-    public class Opening : Element { public Element Host { get; set; } }
+    public class Opening : Element { public Element Host { get => _host; set { _host = value; OwnerId = value?.Id ?? ElementId.InvalidElementId; } } private Element _host; }
     public class FootPrintRoof : RoofBase { }
     public class ModelCurveArray : RevitArray<ModelCurve> { }
-    public class DesignOption : Element { public bool IsPrimary { get; set; } public static ElementId GetActiveDesignOptionId(Document doc) => ElementId.InvalidElementId; }
 
     public class DirectShape : Element
     {
@@ -136,7 +135,8 @@ namespace Autodesk.Revit.DB
 
     public class SpatialElementBoundaryOptions { }
 
-    public class GenericForm : Element { public bool IsSolid { get; set; } = true; }
+    public class DesignOption : Element { public bool IsPrimary { get; set; } }
+    public class GenericForm : Element { }
 
     public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
 

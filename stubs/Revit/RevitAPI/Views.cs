@@ -296,7 +296,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class TextNoteType : ElementType { }
-    public class FormattedText { public FormattedText() : this("") { } public FormattedText(string text) { Text = text; } public string Text { get; set; } public string GetPlainText() => Text; public void SetPlainText(string t) { Text = t; } public bool Bold { get; private set; } public void SetBoldStatus(bool b) { Bold = b; } }
+    public class FormattedText { public FormattedText() : this("") { } public FormattedText(string text) { Text = text; } public string Text { get; set; } public bool Bold { get; private set; } public void SetBoldStatus(bool b) { Bold = b; } }
     public class TextNoteOptions
     {
         public TextNoteOptions() { }
@@ -337,7 +337,7 @@ namespace Autodesk.Revit.DB
         public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ p)
         {
             var t = new IndependentTag { TypeId = typeId, OwnerViewId = viewId, HasLeader = leader, TagOrientation = o, TagHeadPosition = p };
-            t.Tagged.Add(r.ElementId); doc.AddElement(t); return t;
+            t.Tagged.Add(r.ElementId); t.OwnerId = r.ElementId; doc.AddElement(t); return t;
         }
         public static IndependentTag Create(Document doc, ElementId viewId, Reference r, bool leader, TagMode m, TagOrientation o, XYZ p) => Create(doc, ElementId.InvalidElementId, viewId, r, leader, o, p);
     }
