@@ -108,7 +108,7 @@ namespace PelveRio
 
             // If the brand panel already holds items, another copy of the
             // add-in built the ribbon first, so this copy stands down.
-            var brandPanel = GetOrCreatePanel(app, tab, "pelverio.example");
+            var brandPanel = GetOrCreatePanel(app, tab, "pelverio.com");
             try
             {
                 // This check runs after the Pilot, Compass and event wiring above, but before any
@@ -1371,6 +1371,9 @@ namespace PelveRio
                     // opened by the tools are closed.
                     var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
                 }
+                // The VELMETIX theme keys the tool windows look up (VelmetixPrimaryButton, VelmetixBorder, ...).
+                System.Windows.Application.Current?.Resources.MergedDictionaries.Add(new System.Windows.ResourceDictionary
+                { Source = new Uri("pack://application:,,,/PelveRio;component/src/Common/Theme/VelmetixTheme.xaml") });
             }
             catch { }
         }

@@ -1,8 +1,9 @@
+extern alias acad;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using PelveRio.AcadConnector.Core;
-using PelveRio.AcadConnector.Session;
+using acad::PelveRio.AcadConnector.Core;
+using acad::PelveRio.AcadConnector.Session;
 using Xunit;
 
 namespace PelveRio.Tests.Acad
@@ -19,7 +20,7 @@ namespace PelveRio.Tests.Acad
         public void Listener_answers_health_and_refuses_tools_while_unlicensed()
         {
             AcadHost.NewDrawing();
-            ConnectorHost.Config = new PilotConfiguration { Port = 7921 };
+            ConnectorHost.Config = new PilotConfiguration { Port = AcadHost.FreePort() };
             var listener = new AcadMcpListener();
             Assert.True(listener.Start());
             try
@@ -49,9 +50,9 @@ namespace PelveRio.Tests.Acad
         }
 
         [Fact]
-        public void Unknown_method_is_echoed_as_unhandled_and_bad_json_is_an_rpc_error()
+        public void Listener_rules_unknown_method_bad_json_notification_and_foreign_origin()
         {
-            ConnectorHost.Config = new PilotConfiguration { Port = 7941 };
+            ConnectorHost.Config = new PilotConfiguration { Port = AcadHost.FreePort() };
             var listener = new AcadMcpListener();
             Assert.True(listener.Start());
             try
@@ -60,6 +61,12 @@ namespace PelveRio.Tests.Acad
                 Assert.Equal("resources/list", (string)r["result"]!["_unhandled"]!);
                 var bad = Post(listener.Port, "{not json");
                 Assert.Equal(-32603, (int)bad["error"]!["code"]!);
+
+                var note = Http.PostAsync($"http://127.0.0.1:{listener.Port}/", new StringContent("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}")).Result;
+                Assert.Equal(202, (int)note.StatusCode);
+                var foreign = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{listener.Port}/") { Content = new StringContent("{\"jsonrpc\":\"2.0\",\"id\":8,\"method\":\"ping\"}") };
+                foreign.Headers.Add("Origin", "http://example.com");
+                Assert.Equal(403, (int)Http.SendAsync(foreign).Result.StatusCode);
             }
             finally { listener.Stop(); }
         }
