@@ -109,6 +109,7 @@ namespace Autodesk.Revit.DB
         public FailureSeverity GetSeverity() => Severity;
         public string Description { get; set; } = "";
         public string GetDescriptionText() => Description;
+        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _ids.Clear(); _ids.AddRange(ids); return this; }
         public ICollection<ElementId> GetFailingElementIds() => _ids.ToList();
         public ICollection<ElementId> GetFailingElements() => _ids.ToList();
     }
