@@ -93,8 +93,8 @@ namespace Autodesk.Revit.DB
         private PrintManager _print;
         private Units _units = new Units(UnitSystem.Metric);
         public Units GetUnits() => _units;
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => _defaults.TryGetValue(g, out var id) ? id : ElementId.InvalidElementId;
-        private readonly Dictionary<ElementTypeGroup, ElementId> _defaults = new Dictionary<ElementTypeGroup, ElementId>();
+        // The default type of a group is the first type of that kind in the document.
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => All.OfType<ElementType>().FirstOrDefault(t => t.GetType().Name == g.ToString())?.Id ?? ElementId.InvalidElementId;
         public void SynchronizeWithCentral(TransactWithCentralOptions t, SynchronizeWithCentralOptions s) { Calls.Add("SynchronizeWithCentral " + s?.Comment); IsModified = false; }
         // Exports can't render here: each records the call and writes a small text file where the real one would land.
         private bool WriteExport(string kind, string folder, string name, string ext, IEnumerable<ElementId> views)

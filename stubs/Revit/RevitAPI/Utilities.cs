@@ -155,7 +155,7 @@ namespace Autodesk.Revit.DB
         public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id, out string owner) { owner = ""; return CheckoutStatus.NotOwned; }
     }
 
-    public enum ElementTypeGroup { TextNoteType, DimensionType, WallType, FloorType, RoofType, ViewTypeFloorPlan, FilledRegionType }
+    public enum ElementTypeGroup { TextNoteType }
 
     public class Revision : Element
     {

@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
     public class View : Element
     {
         internal readonly HashSet<ElementId> HiddenIds = new HashSet<ElementId>();
-        internal readonly HashSet<ElementId> HiddenCategories = new HashSet<ElementId>();
         internal readonly Dictionary<ElementId, OverrideGraphicSettings> Overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         internal readonly Dictionary<ElementId, OverrideGraphicSettings> CategoryOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         internal readonly List<ElementId> Filters = new List<ElementId>();
