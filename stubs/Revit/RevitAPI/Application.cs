@@ -40,8 +40,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenIFCDocument(string path) => OpenDocumentFile(path);
         public Document OpenDocumentFile(ModelPath path, OpenOptions options, IOpenFromCloudCallback callback) => OpenDocumentFile(path, options);
         public Document OpenDocumentFile(ModelPath path, OpenOptions options) => OpenDocumentFile(ModelPathUtils.ConvertModelPathToUserVisiblePath(path));
-        public DefinitionFile OpenSharedParameterFile() => string.IsNullOrEmpty(SharedParametersFilename) ? null : _defFile ??= new DefinitionFile(SharedParametersFilename);
-        private DefinitionFile _defFile;
+        public DefinitionFile OpenSharedParameterFile() => System.IO.File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
         public bool IsValidObject => true;
     }
 

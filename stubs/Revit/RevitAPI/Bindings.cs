@@ -13,18 +13,38 @@ namespace Autodesk.Revit.DB
     public class InstanceBinding : ElementBinding { public InstanceBinding() { } public InstanceBinding(CategorySet cats) : base(cats) { } }
     public class TypeBinding : ElementBinding { public TypeBinding() { } public TypeBinding(CategorySet cats) : base(cats) { } }
 
+    // Binding a definition gives the bound categories' elements (instances or types) the parameter; a shared
+    // definition also gets its SharedParameterElement in the document.
     public class BindingMap : IEnumerable
     {
         private readonly List<KeyValuePair<Definition, Binding>> _map = new List<KeyValuePair<Definition, Binding>>();
+        private readonly Document _doc;
+        internal BindingMap(Document doc) { _doc = doc; }
         public int Size => _map.Count;
         public bool IsEmpty => _map.Count == 0;
         public bool Contains(Definition d) => _map.Any(k => k.Key == d || k.Key.Name == d.Name);
         public Binding this[Definition d] => _map.FirstOrDefault(k => k.Key == d || k.Key.Name == d.Name).Value;
-        public bool Insert(Definition d, Binding b) { if (Contains(d)) return false; _map.Add(new KeyValuePair<Definition, Binding>(d, b)); return true; }
+        public bool Insert(Definition d, Binding b) { if (Contains(d)) return false; Add(d, b); return true; }
         public bool Insert(Definition d, Binding b, ForgeTypeId group) => Insert(d, b);
-        public bool ReInsert(Definition d, Binding b) { Remove(d); _map.Add(new KeyValuePair<Definition, Binding>(d, b)); return true; }
+        public bool ReInsert(Definition d, Binding b) { Remove(d); Add(d, b); return true; }
         public bool ReInsert(Definition d, Binding b, ForgeTypeId group) => ReInsert(d, b);
-        public bool Remove(Definition d) => _map.RemoveAll(k => k.Key == d || k.Key.Name == d.Name) > 0;
+        public bool Remove(Definition d)
+        {
+            foreach (var e in _doc.All) e._params.RemoveAll(p => p.Definition.Name == d.Name && p.BuiltIn == BuiltInParameter.INVALID);
+            return _map.RemoveAll(k => k.Key == d || k.Key.Name == d.Name) > 0;
+        }
+        private void Add(Definition d, Binding b)
+        {
+            _map.Add(new KeyValuePair<Definition, Binding>(d, b));
+            if (d is ExternalDefinition x && SharedParameterElement.Lookup(_doc, x.GUID) == null)
+                _doc.AddElement(new SharedParameterElement { Name = d.Name, Definition = d, GuidValue = x.GUID });
+            if (!(b is ElementBinding eb)) return;
+            var type = d.GetDataType().TypeId;
+            var st = type.Contains("string") || type.Contains("text") ? StorageType.String : type.Contains("int") || type.Contains("bool") || type.Contains("yesno") ? StorageType.Integer
+                : type.Contains("reference") ? StorageType.ElementId : StorageType.Double;
+            foreach (var e in _doc.All.Where(e => e.Category != null && eb.Categories.Contains(e.Category) && (e is ElementType) == (b is TypeBinding)).ToList())
+                if (e.get_Parameter(d) == null) e._params.Add(new Parameter(e, d, st));
+        }
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_map);
         public IEnumerator GetEnumerator() => _map.Select(k => k.Value).GetEnumerator();
     }
@@ -51,10 +71,31 @@ namespace Autodesk.Revit.DB
         public static SharedParameterElement Lookup(Document doc, Guid guid) => doc.All.OfType<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == guid);
     }
 
+    // Read from the shared-parameter text file: GROUP lines (id, name) and PARAM lines (guid, name, data type, data
+    // category, group id, visible, description, user modifiable).
     public class DefinitionFile
     {
-        public DefinitionFile(string filename) { Filename = filename; }
-        public string Filename { get; }
+        private static readonly Dictionary<string, ForgeTypeId> Types = new Dictionary<string, ForgeTypeId>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["TEXT"] = SpecTypeId.String.Text, ["MULTILINETEXT"] = SpecTypeId.String.MultilineText, ["URL"] = SpecTypeId.String.Url,
+            ["INTEGER"] = SpecTypeId.Int.Integer, ["YESNO"] = SpecTypeId.Boolean.YesNo, ["NUMBER"] = SpecTypeId.Number, ["LENGTH"] = SpecTypeId.Length,
+            ["AREA"] = SpecTypeId.Area, ["VOLUME"] = SpecTypeId.Volume, ["ANGLE"] = SpecTypeId.Angle, ["CURRENCY"] = SpecTypeId.Currency,
+            ["MATERIAL"] = SpecTypeId.Reference.Material, ["IMAGE"] = SpecTypeId.Reference.Image,
+        };
+        internal DefinitionFile(string filename)
+        {
+            var groups = new Dictionary<string, DefinitionGroup>();
+            foreach (var f in System.IO.File.ReadAllLines(filename).Select(l => l.Split('\t')))
+            {
+                if (f[0] == "GROUP" && f.Length > 2) groups[f[1]] = Groups.Create(f[2]);
+                else if (f[0] == "PARAM" && f.Length > 6 && groups.TryGetValue(f[5], out var g) && Guid.TryParse(f[1], out var guid))
+                    g.Definitions.Add(new ExternalDefinition(f[2], guid)
+                    {
+                        DataType = Types.TryGetValue(f[3], out var t) ? t : new ForgeTypeId(f[3]),
+                        Visible = f[6] != "0", Description = f.Length > 7 ? f[7] : "", UserModifiable = f.Length <= 8 || f[8] != "0",
+                    });
+            }
+        }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
     }
 
@@ -63,7 +104,7 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
         public int Size => _items.Count;
         public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
-        public DefinitionGroup Create(string name) { var g = new DefinitionGroup(name); _items.Add(g); return g; }
+        internal DefinitionGroup Create(string name) { var g = new DefinitionGroup(name); _items.Add(g); return g; }
         public IEnumerator<DefinitionGroup> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -81,23 +122,8 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool Contains(Definition d) => _items.Contains(d);
         public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
-        public Definition Create(ExternalDefinitionCreationOptions o)
-        {
-            var d = new ExternalDefinition(o.Name, o.GUID ?? Guid.NewGuid()) { DataType = o.Type, Description = o.Description, Visible = o.Visible, UserModifiable = o.UserModifiable };
-            _items.Add(d); return d;
-        }
+        internal void Add(ExternalDefinition d) => _items.Add(d);
         public IEnumerator<Definition> GetEnumerator() => _items.Cast<Definition>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class ExternalDefinitionCreationOptions
-    {
-        public ExternalDefinitionCreationOptions(string name, ForgeTypeId type) { Name = name; Type = type; }
-        public string Name { get; }
-        public ForgeTypeId Type { get; }
-        public Guid? GUID { get; set; }
-        public string Description { get; set; } = "";
-        public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
     }
 }

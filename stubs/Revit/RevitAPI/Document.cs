@@ -86,7 +86,8 @@ namespace Autodesk.Revit.DB
         }
         public bool LoadFamily(string path) => LoadFamily(path, out _);
         public Family LoadFamily(Document target) { Calls.Add("LoadFamily into " + target?.Title); return OwnerFamily; }
-        public BindingMap ParameterBindings { get; } = new BindingMap();
+        public BindingMap ParameterBindings => _bindings ??= new BindingMap(this);
+        private BindingMap _bindings;
         public PhaseArray Phases => new PhaseArray().With(All.OfType<Phase>());
         public ProjectLocationSet ProjectLocations => new ProjectLocationSet().With(All.OfType<ProjectLocation>());
         public PrintManager PrintManager => _print ??= new PrintManager(this);
