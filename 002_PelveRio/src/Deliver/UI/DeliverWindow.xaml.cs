@@ -52,6 +52,31 @@ namespace PelveRio.Deliver.UI
                 DeliverConfirmDialog.Show("Preset not saved", error, "OK", "VELMETIX Deliver", DeliverDialogIcon.Warning, this);
         }
 
+        private void DeleteIfcSetup_Click(object sender, RoutedEventArgs e)
+        {
+            if (IfcSetupBox.SelectedItem is string name
+                && DeliverConfirmDialog.Confirm("Delete IFC setup", "Delete \"" + name + "\" from this project?", "Delete", "Cancel", "VELMETIX Deliver", DeliverDialogIcon.Warning, this))
+                _vm.DeleteIfcSetup(name);
+        }
+
+        private void ReprobeIfc_Click(object sender, RoutedEventArgs e) => _vm.ReprobeIfcExporter();
+
+        private void ImportNwc_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Navisworks export settings (*.xml)|*.xml" };
+            if (dlg.ShowDialog(this) != true) return;
+            string error = _vm.ImportNwcProfile(dlg.FileName);
+            if (error != null) DeliverConfirmDialog.Show("Import failed", error, "OK", "VELMETIX Deliver", DeliverDialogIcon.Warning, this);
+        }
+
+        private void ExportNwc_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "Navisworks export settings (*.xml)|*.xml", FileName = "Export Setting.xml" };
+            if (dlg.ShowDialog(this) != true) return;
+            string error = _vm.ExportNwcProfile(dlg.FileName);
+            if (error != null) DeliverConfirmDialog.Show("Export failed", error, "OK", "VELMETIX Deliver", DeliverDialogIcon.Warning, this);
+        }
+
         private void Export_Click(object sender, RoutedEventArgs e) => OnExportRequested?.Invoke();
         private void SaveSet_Click(object sender, RoutedEventArgs e) => _vm.SaveSetAsNew();
         private void SaveSetOverwrite_Click(object sender, RoutedEventArgs e) => _vm.SaveSetOverwrite();
