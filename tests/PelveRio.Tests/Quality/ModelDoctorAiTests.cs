@@ -9,6 +9,11 @@ using Xunit;
 
 namespace PelveRio.Tests.Quality
 {
+    // The chat's provider catalogue and key vault are process-wide; other tests point them elsewhere.
+    [CollectionDefinition("ChatProviderAlone", DisableParallelization = true)]
+    public class ChatProviderAlone { }
+
+    [Collection("ChatProviderAlone")]
     public class ModelDoctorAiTests
     {
         [Fact]
