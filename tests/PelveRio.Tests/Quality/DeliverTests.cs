@@ -249,5 +249,22 @@ namespace PelveRio.Tests.Quality
             Assert.Equal(output, reopened.OutputFolder);
             Assert.Equal("_", reopened.SheetNamingRule.Separator);
         }
+
+        [Fact]
+        public void Batch_queue_counts_upgrades_and_blocked_models_and_validates()
+        {
+            var vm = new DeliverBatchViewModel();
+            vm.ClearModels();
+            Assert.Equal("Add at least one Revit model to export.", vm.Validate());
+
+            vm.Models.Add(new BatchModelInfo { Path = "a.rvt", Readiness = BatchModelReadiness.WillUpgrade });
+            vm.Models.Add(new BatchModelInfo { Path = "b.rvt", Readiness = BatchModelReadiness.NewerBlocked, Include = false });
+            vm.AddCloudModels(new[] { new BatchModelInfo { IsCloud = true, ModelGuid = "m1", Path = "c.rvt" }, new BatchModelInfo { IsCloud = true, ModelGuid = "M1" } });
+            vm.OutputFolder = "";
+
+            Assert.Equal(3, vm.Models.Count);
+            Assert.Equal("2 of 3 selected · 1 will upgrade · 1 can't open", vm.ModelSummary);
+            Assert.Equal("Choose an output folder.", vm.Validate());
+        }
     }
 }
