@@ -80,6 +80,26 @@ namespace PelveRio.Tests.Quality
         }
 
         [Fact]
+        public void Auto_repair_repoints_a_link_whose_file_moved()
+        {
+            string oldDir = DeliverTests.TempDir(), newDir = DeliverTests.TempDir();
+            var host = new Document { Title = "Host" };
+            var type = host.AddElement(new RevitLinkType
+            {
+                Name = "Structure.rvt",
+                Reference = new ExternalFileReference(new ModelPath(Path.Combine(oldDir, "Structure.rvt")), ExternalFileReferenceType.RevitLink) { LinkedFileStatus = LinkedFileStatus.NotFound },
+            });
+            string moved = File_(newDir, "Structure.rvt");
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(host) };
+
+            ManageResult r = LinkManageEngine.AutoRepair(ui, host, LinkManageEngine.Inventory(host), newDir, true, null, CancellationToken.None);
+
+            Assert.Equal(1, r.Ok);
+            Assert.Equal(moved, ModelPathUtils.ConvertModelPathToUserVisiblePath(type.GetExternalFileReference().GetAbsolutePath()));
+            Assert.Equal(LinkedFileStatus.Loaded, type.GetLinkedFileStatus());
+        }
+
+        [Fact]
         public void Source_kind_follows_the_file_extension_and_cloud_flag()
         {
             Assert.Equal(SourceKind.Rvt, LinkEngine.KindOf(new BatchModelInfo { Path = "a.RVT" }));
