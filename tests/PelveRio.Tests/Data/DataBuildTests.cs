@@ -26,44 +26,61 @@ namespace PelveRio.Tests.Data
 
         private static ElementId Cat(BuiltInCategory bic) => Category.Of(bic).Id;
 
-        private void Create(string name, bool isInstance, params BuiltInCategory[] cats)
+        /// <summary>A project parameter as the model holds it: a definition bound to categories.</summary>
+        private void Bind(string name, params BuiltInCategory[] cats)
         {
-            using (var t = new Transaction(_doc, "create"))
-            {
-                t.Start();
-                bool ok = ProjectParamService.CreateProjectParameter(_doc,
-                    new ParameterEntry { Name = name, ParameterType = "Text", GroupUnder = "General", IsInstance = isInstance },
-                    cats.Select(Cat).ToList(), out string error);
-                Assert.True(ok, error);
-                t.Commit();
-            }
+            var set = new CategorySet();
+            foreach (var c in cats) set.Insert(Category.Of(c));
+            _doc.ParameterBindings.Insert(new ExternalDefinition(name, Guid.NewGuid()), _doc.Application.Create.NewInstanceBinding(set));
+        }
+
+        private (bool ok, string msg) Run(DataBuildRequest request)
+        {
+            (bool, string) outcome = (false, "not finished");
+            request.ReportProgress = (_, _) => { };
+            request.OperationFinished = (ok, msg) => outcome = (ok, msg);
+            var uiapp = new Autodesk.Revit.UI.UIApplication(_doc.Application) { ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(_doc) };
+            new DataBuildExternalEventHandler(request).Execute(uiapp);
+            return outcome;
         }
 
         [Fact]
-        public void Project_parameter_is_created_rebound_to_categories_and_deleted()
+        public void Project_parameter_is_rebound_to_categories_and_deleted_through_the_handler()
         {
-            Create("Fire Rating", true, BuiltInCategory.OST_Walls);
+            Bind("Fire Rating", BuiltInCategory.OST_Walls);
             var entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Fire Rating");
             Assert.True(entry.IsInstance);
             Assert.Contains("Walls", entry.CategoriesDisplay);
 
-            using (var t = new Transaction(_doc, "assign"))
+            var assigned = Run(new DataBuildRequest
             {
-                t.Start();
-                Assert.Equal(1, ProjectParamService.AssignCategories(_doc, new[] { entry }, new[] { Cat(BuiltInCategory.OST_Walls), Cat(BuiltInCategory.OST_Doors) }, out _));
-                t.Commit();
-            }
+                Type = DataBuildRequestType.AssignCategoriesToParameters,
+                ParametersToAssign = new List<ParameterEntry> { entry },
+                TargetCategoryIds = new List<ElementId> { Cat(BuiltInCategory.OST_Walls), Cat(BuiltInCategory.OST_Doors) }
+            });
+            Assert.True(assigned.ok, assigned.msg);
             entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Fire Rating");
             Assert.Contains("Doors", entry.CategoriesDisplay);
             Assert.Contains("Walls", entry.CategoriesDisplay);
 
-            using (var t = new Transaction(_doc, "delete"))
+            var deleted = Run(new DataBuildRequest { Type = DataBuildRequestType.DeleteProjectParameter, ParametersToDelete = new List<ParameterEntry> { entry } });
+            Assert.True(deleted.ok, deleted.msg);
+            Assert.DoesNotContain(ProjectParamService.GetAllProjectParameters(_doc), p => p.Name == "Fire Rating");
+        }
+
+        [Fact]
+        public void Rebinding_to_no_category_or_across_disciplines_is_refused()
+        {
+            Bind("Zone", BuiltInCategory.OST_Walls);
+            var entry = ProjectParamService.GetAllProjectParameters(_doc).Single();
+            using (var t = new Transaction(_doc, "assign"))
             {
                 t.Start();
-                Assert.Equal(1, ProjectParamService.DeleteProjectParameters(_doc, new[] { entry }, out var errors, out _, out _));
+                Assert.Equal(0, ProjectParamService.AssignCategories(_doc, new[] { entry }, new[] { Cat(BuiltInCategory.OST_WallTags) }, out var errors));
+                Assert.Contains("discipline", Assert.Single(errors));
                 t.Commit();
             }
-            Assert.DoesNotContain(ProjectParamService.GetAllProjectParameters(_doc), p => p.Name == "Fire Rating");
+            Assert.Equal("Walls", ProjectParamService.GetAllProjectParameters(_doc).Single().CategoriesDisplay);
         }
 
         [Fact]
@@ -134,7 +151,7 @@ namespace PelveRio.Tests.Data
         [Fact]
         public void Audit_counts_fill_rate_and_typo_clusters_and_exports()
         {
-            Create("Zone", true, BuiltInCategory.OST_Walls);
+            Bind("Zone", BuiltInCategory.OST_Walls);
             foreach (var v in new[] { "North", "North", "north", null })
             {
                 var wall = _doc.AddElement(new Element { Category = Category.Of(BuiltInCategory.OST_Walls) });
