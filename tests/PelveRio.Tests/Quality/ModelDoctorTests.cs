@@ -156,5 +156,15 @@ namespace PelveRio.Tests.Quality
             Assert.Equal("Delete unplaced views", e.Fix);
             Assert.Equal(4, e.Count);
         }
+
+        [Fact]
+        public void Duplicate_type_names_lose_only_revit_copy_suffixes()
+        {
+            Assert.Equal("Wall", DuplicateTypeRules.StripSuffix("Wall 2"));
+            Assert.Equal("Wall", DuplicateTypeRules.StripSuffix("Wall (3) "));
+            Assert.Equal("Door v2", DuplicateTypeRules.StripSuffix("Door v2"));
+            Assert.Equal("Wall (2a)", DuplicateTypeRules.StripSuffix("Wall (2a)"));
+            Assert.Equal("(2)", DuplicateTypeRules.StripSuffix("(2)"));
+        }
     }
 }
