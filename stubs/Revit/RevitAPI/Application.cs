@@ -40,7 +40,8 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenIFCDocument(string path) => OpenDocumentFile(path);
         public Document OpenDocumentFile(ModelPath path, OpenOptions options, IOpenFromCloudCallback callback) => OpenDocumentFile(path, options);
         public Document OpenDocumentFile(ModelPath path, OpenOptions options) => OpenDocumentFile(ModelPathUtils.ConvertModelPathToUserVisiblePath(path));
-        public DefinitionFile OpenSharedParameterFile() => string.IsNullOrEmpty(SharedParametersFilename) ? null : _defFile ??= new DefinitionFile(SharedParametersFilename);
+        public DefinitionFile OpenSharedParameterFile() => string.IsNullOrEmpty(SharedParametersFilename) ? null
+            : _defFile != null && _defFile.Filename == SharedParametersFilename ? _defFile : _defFile = new DefinitionFile(SharedParametersFilename);
         private DefinitionFile _defFile;
         public bool IsValidObject => true;
     }

@@ -53,7 +53,20 @@ namespace Autodesk.Revit.DB
 
     public class DefinitionFile
     {
-        public DefinitionFile(string filename) { Filename = filename; }
+        public DefinitionFile(string filename)
+        {
+            Filename = filename;
+            if (!System.IO.File.Exists(filename)) return;
+            var groups = new Dictionary<string, DefinitionGroup>();
+            foreach (var line in System.IO.File.ReadAllLines(filename))
+            {
+                var f = line.Split('\t');
+                if (f[0] == "GROUP" && f.Length >= 3) groups[f[1]] = Groups.get_Item(f[2]) ?? Groups.Create(f[2]);
+                else if (f[0] == "PARAM" && f.Length >= 6 && groups.TryGetValue(f[5], out var g) && Guid.TryParse(f[1], out var guid))
+                    g.Definitions.Create(new ExternalDefinitionCreationOptions(f[2], new ForgeTypeId(f[3]))
+                    { GUID = guid, Visible = f.Length <= 6 || f[6] != "0", Description = f.Length > 7 ? f[7] : "", UserModifiable = f.Length <= 8 || f[8] != "0" });
+            }
+        }
         public string Filename { get; }
         public DefinitionGroups Groups { get; } = new DefinitionGroups();
     }
