@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using PelveRio.AcadConnector.Core;
+using DynamoBridge = PelveRio.AIConnector.Core.DynamoBridge;
 using PelveRio.AcadConnector.Licensing;
 using PelveRio.AcadConnector.Session;
 using PelveRio.AcadConnector.UI;

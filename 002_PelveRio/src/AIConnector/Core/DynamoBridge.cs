@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
+#if !ACAD
 using Autodesk.Revit.UI;
+#endif
 
 namespace PelveRio.AIConnector.Core
 {
@@ -14,6 +16,11 @@ namespace PelveRio.AIConnector.Core
     // silently when a member is missing from the running Dynamo build.
     internal static class DynamoBridge
     {
+#if ACAD
+        private const string Host = "Civil 3D";
+#else
+        private const string Host = "Revit";
+#endif
         // ── Engine ─────────────────────────────────────────────────────────────
 
         public static DynamoStatus GetStatus()
@@ -22,7 +29,7 @@ namespace PelveRio.AIConnector.Core
             status.Installed = DynamoReflect.Ensure();
             if (!status.Installed)
             {
-                status.Reason = "Dynamo is not loaded in this Revit session. Install Dynamo for Revit, or restart Revit if it was installed after Revit started.";
+                status.Reason = "Dynamo is not loaded in this " + Host + " session. Install Dynamo for " + Host + ", or restart " + Host + " if it was installed after " + Host + " started.";
                 return status;
             }
             status.DynamoRevitVersion = DynamoReflect.DynamoRevitVersion;
@@ -44,7 +51,7 @@ namespace PelveRio.AIConnector.Core
             object model = DynamoReflect.GetModel();
             if (model == null)
             {
-                status.Reason = "Dynamo has not been opened yet in this Revit session.";
+                status.Reason = "Dynamo has not been opened yet in this " + Host + " session.";
                 return status;
             }
             bool? shutdownRequested = DynamoReflect.Bool(model, "ShutdownRequested");
@@ -54,7 +61,7 @@ namespace PelveRio.AIConnector.Core
             // still hold both, and it must not be reported as running.
             if (shutdownRequested.HasValue && shutdownRequested.Value)
             {
-                status.Reason = "Dynamo was opened and then closed in this Revit session. It can be started again.";
+                status.Reason = "Dynamo was opened and then closed in this " + Host + " session. It can be started again.";
                 return status;
             }
             if (engine == null || scheduler == null)
@@ -65,11 +72,13 @@ namespace PelveRio.AIConnector.Core
             // Model is set only when Running is true. Every other path returns it as null.
             status.Running = true;
             status.Model = model;
+            status.Headless = DynamoReflect.GetViewModel() == null;
             return status;
         }
 
         // ── Model run / shutdown ───────────────────────────────────────────────
 
+#if !ACAD
         public static bool Start(UIApplication app, bool showUi, out string result, out long elapsedMs)
         {
             result = null;
@@ -133,6 +142,52 @@ namespace PelveRio.AIConnector.Core
                 return false;
             }
         }
+#else
+        private static bool _weStartedIt;
+
+        // Starts Dynamo for Civil 3D in this session through the host's Dynamo application, found
+        // by reflection like the rest of this class.
+        public static bool Start(bool showUi, out string result, out long elapsedMs, out string uiLessNote)
+        {
+            result = null;
+            elapsedMs = 0;
+            uiLessNote = null;
+            if (!DynamoReflect.Ensure()) { result = "Dynamo is not installed in this " + Host + " session."; return false; }
+            // Below Dynamo 3.0 a UI-less session crashes Civil 3D on exit, so the window is shown.
+            if (!showUi && new Version(DynamoReflect.DynamoCoreVersion).Major < 3)
+            {
+                uiLessNote = "Dynamo " + DynamoReflect.DynamoCoreVersion + " cannot run UI-less in " + Host + " (it crashes on exit); the window is shown.";
+                showUi = true;
+            }
+            Type runner = DynamoReflect.DynamoRevitType;
+            MethodInfo execute = runner.GetMethod("ExecuteCommand", new[] { typeof(bool) });
+            if (execute == null) { result = runner.FullName + ".ExecuteCommand(bool) not found in this Dynamo build."; return false; }
+            Stopwatch sw = Stopwatch.StartNew();
+            try
+            {
+                object status = execute.Invoke(Activator.CreateInstance(runner), new object[] { showUi });
+                result = status == null ? "null" : status.ToString();
+                _weStartedIt = GetStatus().Running;
+                return _weStartedIt;
+            }
+            catch (Exception ex)
+            {
+                Exception inner = ex.InnerException ?? ex;
+                result = inner.GetType().Name + ": " + inner.Message;
+                PilotLog.Error("DynamoBridge.Start failed", inner);
+                return false;
+            }
+            finally { elapsedMs = sw.ElapsedMilliseconds; }
+        }
+
+        // Closes Dynamo at quit when this plug-in started it.
+        public static void ShutdownIfWeStartedIt()
+        {
+            if (!_weStartedIt) return;
+            _weStartedIt = false;
+            Shutdown(out _);
+        }
+#endif
 
         // Shuts the live model down so <see cref="Start"/> can open Dynamo again.
         //
@@ -144,7 +199,7 @@ namespace PelveRio.AIConnector.Core
             error = null;
             if (!DynamoReflect.Ensure())
             {
-                error = "Dynamo is not available in this Revit session.";
+                error = "Dynamo is not available in this " + Host + " session.";
                 return false;
             }
             object model = DynamoReflect.GetModel();
@@ -1771,6 +1826,7 @@ namespace PelveRio.AIConnector.Core
             public string DynamoRevitVersion;
             public string DynamoCoreVersion;
             public string Location;
+            public bool Headless;
         }
     }
 }

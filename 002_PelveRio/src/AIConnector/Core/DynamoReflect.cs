@@ -17,10 +17,16 @@ namespace PelveRio.AIConnector.Core
         private const BindingFlags Inst = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.FlattenHierarchy;
         private const BindingFlags Stat = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.FlattenHierarchy;
 
+#if ACAD
+        // Dynamo for Civil 3D: DynamoCore and the host's Dynamo application, loaded by Civil 3D.
+        private const string HostAsm = "DynamoCivil3D", HostApp = "Dynamo.Applications.DynamoCivil3D", HostModel = "Civil3DDynamoModel", HostViewModel = "Civil3DDynamoViewModel";
+#else
+        private const string HostAsm = "DynamoRevitDS", HostApp = "Dynamo.Applications.DynamoRevit", HostModel = "RevitDynamoModel", HostViewModel = "RevitDynamoViewModel";
+#endif
         private static Assembly? _core;
         private static Assembly? _revit;
 
-        public static Type? DynamoRevitType => _revit?.GetType("Dynamo.Applications.DynamoRevit", false);
+        public static Type? DynamoRevitType => _revit?.GetType(HostApp, false);
         public static Type? CommandDataType => _revit?.GetType("Dynamo.Applications.DynamoRevitCommandData", false);
         public static string? DynamoRevitVersion => _revit?.GetName().Version?.ToString();
         public static string? DynamoCoreVersion => _core?.GetName().Version?.ToString();
@@ -37,16 +43,16 @@ namespace PelveRio.AIConnector.Core
             {
                 var name = asm.GetName().Name;
                 if (string.Equals(name, "DynamoCore", StringComparison.OrdinalIgnoreCase)) _core = asm;
-                else if (string.Equals(name, "DynamoRevitDS", StringComparison.OrdinalIgnoreCase)) _revit = asm;
+                else if (string.Equals(name, HostAsm, StringComparison.OrdinalIgnoreCase)) _revit = asm;
             }
             return _core != null && _revit != null && DynamoRevitType != null;
         }
 
         /// <summary>The live RevitDynamoModel, or null when Dynamo was never opened.</summary>
-        public static object? GetModel() => Ensure() ? GetStatic(DynamoRevitType, "RevitDynamoModel") : null;
+        public static object? GetModel() => Ensure() ? GetStatic(DynamoRevitType, HostModel) : null;
 
         /// <summary>The live view model, or null when Dynamo runs without its window.</summary>
-        public static object? GetViewModel() => Ensure() ? GetStatic(DynamoRevitType, "RevitDynamoViewModel") : null;
+        public static object? GetViewModel() => Ensure() ? GetStatic(DynamoRevitType, HostViewModel) : null;
 
         public static object? Get(object? target, string member)
         {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using PelveRio.AcadConnector.Core;
+using PelveRio.AIConnector.Core;
 using Newtonsoft.Json.Linq;
 
 namespace PelveRio.AcadConnector.Tools
@@ -69,8 +70,8 @@ namespace PelveRio.AcadConnector.Tools
                     result["reason"] = status.Reason;
                     return result;
                 }
-                result["dynamoVersion"] = status.DynamoVersion;
-                result["hostVersion"] = status.HostVersion;
+                result["dynamoVersion"] = status.DynamoCoreVersion;
+                result["hostVersion"] = status.DynamoRevitVersion;
 
                 // Start is tried only when Dynamo is installed, not running and autoStart is set.
                 // A running Dynamo is never restarted.
@@ -100,9 +101,9 @@ namespace PelveRio.AcadConnector.Tools
                 }
 
                 result["running"] = status.Running;
-                if (!string.IsNullOrEmpty(status.State))
+                if (!string.IsNullOrEmpty(status.ModelState))
                 {
-                    result["state"] = status.State;
+                    result["state"] = status.ModelState;
                 }
                 if (!status.Running)
                 {
@@ -135,7 +136,7 @@ namespace PelveRio.AcadConnector.Tools
                     graph["hasUnsavedChanges"] = DynamoReflect.Bool(workspace, "HasUnsavedChanges");
                     graph["runType"] = DynamoBridge.GetRunType(workspace);
                     result["graph"] = graph;
-                    result["summary"] = $"Dynamo {status.DynamoVersion}{(status.Headless ? " running UI-less" : " running")} - {graph["nodeCount"]} nodes open";
+                    result["summary"] = $"Dynamo {status.DynamoCoreVersion}{(status.Headless ? " running UI-less" : " running")} - {graph["nodeCount"]} nodes open";
                 }
                 return result;
             }, StartTimeoutMs);

@@ -1,0 +1,22 @@
+using Xunit;
+using static PelveRio.Tests.Acad.AcadHost;
+
+namespace PelveRio.Tests.Acad
+{
+    // The dynamo_* tools through the plug-in's registry: no Dynamo for Civil 3D is loaded here.
+    [Collection("acad")]
+    public class DynamoToolTests
+    {
+        [Fact]
+        public void Dynamo_tools_answer_that_Dynamo_is_not_there()
+        {
+            NewDrawing();
+            var status = Call("dynamo_status", new { autoStart = true });
+            Assert.False((bool)status["installed"]!);
+            Assert.Contains("Civil 3D", (string)status["reason"]!);
+            var graph = Call("dynamo_graph", new { });
+            Assert.False((bool)graph["success"]!);
+            Assert.Contains("autoStart=true", (string)graph["hint"]!);
+        }
+    }
+}
