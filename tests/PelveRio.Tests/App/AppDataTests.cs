@@ -5,6 +5,7 @@ using Xunit;
 
 namespace PelveRio.Tests.App
 {
+    [Collection("Pilot")]
     public class AppDataTests
     {
         [Fact]

@@ -6,6 +6,7 @@ using Xunit;
 namespace PelveRio.Tests.App
 {
     /// <summary>The availability classes the ribbon buttons name: when Revit enables each button.</summary>
+    [Collection("Pilot")]
     public class AvailabilityTests
     {
         [Fact]
