@@ -1,20 +1,11 @@
-using System.Text.RegularExpressions;
-
 namespace PelveRio.AIConnector.Core
 {
     /// <summary>
     /// Deny-list for the Python written into Dynamo nodes: no shells or processes, file deletes,
     /// network, ctypes, dynamic code or exiting the host.
     /// </summary>
-    internal static class PythonSecurityValidator
+    internal sealed class PythonSecurityValidator : SecurityValidator
     {
-        internal sealed class ValidationResult
-        {
-            public bool IsAllowed { get; set; }
-            public string? RejectionReason { get; set; }
-            public string? MatchedPattern { get; set; }
-        }
-
         private static readonly (string Pattern, string Reason)[] Denied =
         {
             (@"\bimport\s+(subprocess|socket|ctypes|urllib\d?|requests|http|ftplib|smtplib|winreg|_winreg)\b|\bfrom\s+(subprocess|socket|ctypes|urllib\d?|requests|http|ftplib|smtplib|winreg|_winreg)\b", "This module is not allowed."),
@@ -26,16 +17,6 @@ namespace PelveRio.AIConnector.Core
             (@"\bSystem\s*\.\s*Net\b|\bWebClient\b", "Network access is not allowed."),
         };
 
-        public static ValidationResult Validate(string code)
-        {
-            if (string.IsNullOrWhiteSpace(code))
-                return new ValidationResult { IsAllowed = false, RejectionReason = "No code given." };
-            foreach (var (pattern, reason) in Denied)
-            {
-                var m = Regex.Match(code, pattern);
-                if (m.Success) return new ValidationResult { IsAllowed = false, RejectionReason = reason, MatchedPattern = m.Value };
-            }
-            return new ValidationResult { IsAllowed = true };
-        }
+        public static new ValidationResult Validate(string code) => Check(code, Denied);
     }
 }

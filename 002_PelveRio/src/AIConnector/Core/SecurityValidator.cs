@@ -6,8 +6,10 @@ namespace PelveRio.AIConnector.Core
     /// Deny-list for the C# that execute_revit_code runs inside Revit: no processes, file-system
     /// deletes, registry, network, native code, dynamic assembly loading or shutting Revit down.
     /// </summary>
-    internal static class SecurityValidator
+    internal class SecurityValidator
     {
+        protected SecurityValidator() { }
+
         internal sealed class ValidationResult
         {
             public bool IsAllowed { get; set; }
@@ -26,11 +28,14 @@ namespace PelveRio.AIConnector.Core
             (@"\bEnvironment\s*\.\s*(Exit|FailFast)\b|\bApplication\s*\.\s*Exit\b", "Shutting down Revit is not allowed."),
         };
 
-        public static ValidationResult Validate(string code)
+        public static ValidationResult Validate(string code) => Check(code, Denied);
+
+        /// <summary>The first deny-list pattern the code matches, if any, rejects it.</summary>
+        protected static ValidationResult Check(string code, (string Pattern, string Reason)[] denied)
         {
             if (string.IsNullOrWhiteSpace(code))
                 return new ValidationResult { IsAllowed = false, RejectionReason = "No code given." };
-            foreach (var (pattern, reason) in Denied)
+            foreach (var (pattern, reason) in denied)
             {
                 var m = Regex.Match(code, pattern);
                 if (m.Success) return new ValidationResult { IsAllowed = false, RejectionReason = reason, MatchedPattern = m.Value };
