@@ -177,19 +177,54 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetInstanceGeometry(Transform t) => SymbolGeometry;
     }
 
+    // A box solid (the only shape this stand-in keeps), placed by a transform: six planar faces and twelve edges.
     public class Solid : GeometryObject
     {
-        private readonly Outline _box;
+        internal readonly Outline Box;
+        internal readonly Transform Place = Transform.Identity;
         public Solid() { }
-        public Solid(Outline box) { _box = box; var d = box.MaximumPoint - box.MinimumPoint; Volume = d.X * d.Y * d.Z; }
+        public Solid(Outline box) : this(box, Transform.Identity) { }
+        internal Solid(Outline box, Transform place)
+        {
+            Box = box; Place = place; XYZ min = box.MinimumPoint, max = box.MaximumPoint, d = max - min;
+            Volume = d.X * d.Y * d.Z;
+            XYZ C(int i) => place.OfPoint(new XYZ((i & 1) == 0 ? min.X : max.X, (i & 2) == 0 ? min.Y : max.Y, (i & 4) == 0 ? min.Z : max.Z));
+            double[] size = { d.X, d.Y, d.Z };
+            XYZ[] axes = { XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ };
+            for (int a = 0; a < 3; a++)
+                for (int side = 0; side < 2; side++)
+                {
+                    int b1 = 1 << ((a + 1) % 3), b2 = 1 << ((a + 2) % 3), c0 = side << a;
+                    var ring = side == 1 ? new[] { c0, c0 | b1, c0 | b1 | b2, c0 | b2 } : new[] { c0, c0 | b2, c0 | b1 | b2, c0 | b1 };
+                    var loop = new CurveLoop();
+                    for (int k = 0; k < 4; k++) loop.Append(Line.CreateBound(C(ring[k]), C(ring[(k + 1) % 4])));
+                    Faces.Add(new PlanarFace(new List<CurveLoop> { loop }) { FaceNormal = place.OfVector(axes[a] * (side == 1 ? 1 : -1)), Origin = C(c0), Area = size[(a + 1) % 3] * size[(a + 2) % 3] });
+                }
+            for (int a = 0; a < 3; a++)
+                for (int i = 0; i < 8; i++)
+                    if ((i & (1 << a)) == 0)
+                    {
+                        int a1 = (a + 1) % 3, a2 = (a + 2) % 3;
+                        Edges.Add(new Edge { Curve = Line.CreateBound(C(i), C(i | (1 << a))), Faces = new[] { Faces[a1 * 2 + ((i >> a1) & 1)], Faces[a2 * 2 + ((i >> a2) & 1)] } });
+                    }
+        }
         public double Volume { get; set; }
         public FaceArray Faces { get; } = new FaceArray();
         public EdgeArray Edges { get; } = new EdgeArray();
-        public BoundingBoxXYZ GetBoundingBox() => _box == null ? new BoundingBoxXYZ() : new BoundingBoxXYZ { Min = _box.MinimumPoint, Max = _box.MaximumPoint };
+        public BoundingBoxXYZ GetBoundingBox()
+        {
+            if (Box == null) return new BoundingBoxXYZ();
+            var pts = Edges.SelectMany(e => new[] { e.Curve.GetEndPoint(0), e.Curve.GetEndPoint(1) }).ToList();
+            var o = new Outline(pts[0], pts[0]); foreach (var p in pts) o.AddPoint(p);
+            return new BoundingBoxXYZ { Min = o.MinimumPoint, Max = o.MaximumPoint };
+        }
     }
 
     public class Face : GeometryObject
     {
+        private readonly IList<CurveLoop> _loops = new List<CurveLoop>();
+        public Face() { }
+        internal Face(IList<CurveLoop> loops) { _loops = loops; }
         public double Area { get; set; }
         public Reference Reference { get; set; }
         public virtual XYZ ComputeNormal(UV uv) => XYZ.BasisZ;
@@ -197,13 +232,16 @@ namespace Autodesk.Revit.DB
         public BoundingBoxUV GetBoundingBox() => BoundingBoxUV;
         public XYZ Evaluate(UV uv) => new XYZ(uv.U, uv.V, 0);
         public IntersectionResult Project(XYZ p) => new IntersectionResult { XYZPoint = new XYZ(p.X, p.Y, 0), UVPoint = new UV(p.X, p.Y), Distance = Math.Abs(p.Z) };
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => new List<CurveLoop>();
+        public IList<CurveLoop> GetEdgesAsCurveLoops() => _loops.ToList();
     }
 
     public class PlanarFace : Face
     {
+        public PlanarFace() { }
+        internal PlanarFace(IList<CurveLoop> loops) : base(loops) { }
         public XYZ FaceNormal { get; set; } = XYZ.BasisZ;
         public XYZ Origin { get; set; } = XYZ.Zero;
+        public override XYZ ComputeNormal(UV uv) => FaceNormal;
     }
 
     public class Edge : GeometryObject

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI): geometry and model utilities; booleans work on bounding boxes, cuts only record the relation, written from this add-in's calls.
+// Stand-in for Revit's API (RevitAPI): geometry and model utilities; booleans work on the solids' boxes (results are box solids with faces and edges), cuts only record the relation, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
     public class Instance : Element
@@ -68,12 +68,7 @@ namespace Autodesk.Revit.DB
 
     public static class SolidUtils
     {
-        public static Solid CreateTransformed(Solid s, Transform t)
-        {
-            var b = s.GetBoundingBox(); var o = new Outline(t.OfPoint(b.Min), t.OfPoint(b.Min));
-            o.AddPoint(t.OfPoint(b.Max)); o.AddPoint(t.OfPoint(new XYZ(b.Min.X, b.Max.Y, b.Min.Z))); o.AddPoint(t.OfPoint(new XYZ(b.Max.X, b.Min.Y, b.Max.Z)));
-            return new Solid(o);
-        }
+        public static Solid CreateTransformed(Solid s, Transform t) => s.Box == null ? new Solid() : new Solid(s.Box, t.Multiply(s.Place));
     }
 
     public enum BooleanOperationsType { Union, Difference, Intersect }
@@ -102,7 +97,15 @@ namespace Autodesk.Revit.DB
     {
         private ExtrusionAnalyzer(Face f) { _face = f; }
         private readonly Face _face;
-        public static ExtrusionAnalyzer Create(Solid s, Plane plane, XYZ direction) => new ExtrusionAnalyzer(s.Faces.FirstOrDefault() ?? new PlanarFace());
+        // The base is the planar face looking most against the direction, laid into the plane.
+        public static ExtrusionAnalyzer Create(Solid s, Plane plane, XYZ direction)
+        {
+            var f = s.Faces.OfType<PlanarFace>().OrderBy(x => x.FaceNormal.DotProduct(direction.Normalize())).FirstOrDefault();
+            if (f == null) return new ExtrusionAnalyzer(new PlanarFace());
+            XYZ P(XYZ p) => p - plane.Normal * (p - plane.Origin).DotProduct(plane.Normal);
+            var loops = f.GetEdgesAsCurveLoops().Select(l => CurveLoop.Create(l.Select(c => (Curve)Line.CreateBound(P(c.GetEndPoint(0)), P(c.GetEndPoint(1)))).ToList())).ToList();
+            return new ExtrusionAnalyzer(new PlanarFace(loops) { FaceNormal = f.FaceNormal, Origin = P(f.Origin), Area = f.Area });
+        }
         public Face GetExtrusionBase() => _face;
     }
 

@@ -18,18 +18,19 @@ namespace Autodesk.Revit.UI.Selection
         public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); }
         public IList<Reference> GetReferences() => _ids.Select(i => new Reference(_doc.GetElement(i))).ToList();
 
-        private IList<Reference> Next(ISelectionFilter filter)
+        // An element pick asks the filter about the element only; other picks ask about the reference too.
+        private IList<Reference> Next(ObjectType t, ISelectionFilter filter)
         {
             if (Picks.Count == 0) throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
-            return Picks.Dequeue().Where(r => filter == null || (filter.AllowElement(_doc.GetElement(r.ElementId)) && filter.AllowReference(r, r.GlobalPoint))).ToList();
+            return Picks.Dequeue().Where(r => filter == null || (filter.AllowElement(_doc.GetElement(r.ElementId)) && (t == ObjectType.Element || filter.AllowReference(r, r.GlobalPoint)))).ToList();
         }
         public Reference PickObject(ObjectType t) => PickObject(t, null, "");
         public Reference PickObject(ObjectType t, string prompt) => PickObject(t, null, prompt);
         public Reference PickObject(ObjectType t, ISelectionFilter filter) => PickObject(t, filter, "");
-        public Reference PickObject(ObjectType t, ISelectionFilter filter, string prompt) => Next(filter).FirstOrDefault() ?? throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
-        public IList<Reference> PickObjects(ObjectType t) => Next(null);
-        public IList<Reference> PickObjects(ObjectType t, string prompt) => Next(null);
-        public IList<Reference> PickObjects(ObjectType t, ISelectionFilter filter) => Next(filter);
-        public IList<Reference> PickObjects(ObjectType t, ISelectionFilter filter, string prompt) => Next(filter);
+        public Reference PickObject(ObjectType t, ISelectionFilter filter, string prompt) => Next(t, filter).FirstOrDefault() ?? throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
+        public IList<Reference> PickObjects(ObjectType t) => Next(t, null);
+        public IList<Reference> PickObjects(ObjectType t, string prompt) => Next(t, null);
+        public IList<Reference> PickObjects(ObjectType t, ISelectionFilter filter) => Next(t, filter);
+        public IList<Reference> PickObjects(ObjectType t, ISelectionFilter filter, string prompt) => Next(t, filter);
     }
 }

@@ -11,11 +11,7 @@ namespace PelveRio.Tests.Commands
     {
         private static Element Host(Document doc, BuiltInCategory cat, Material mat, bool withParam = true)
         {
-            var solid = new Solid(new Outline(XYZ.Zero, new XYZ(1, 1, 3)));
-            foreach (var n in new[] { XYZ.BasisX, -XYZ.BasisX, XYZ.BasisY, -XYZ.BasisY })
-                solid.Faces.Add(new PlanarFace { FaceNormal = n, Area = 3.0 });
-            solid.Faces.Add(new PlanarFace { FaceNormal = XYZ.BasisZ, Area = 1.0 });
-            solid.Faces.Add(new PlanarFace { FaceNormal = -XYZ.BasisZ, Area = 1.0 });
+            var solid = new Solid(new Outline(XYZ.Zero, new XYZ(1, 1, 3)));   // four 3 sq ft sides, 1 sq ft top and soffit
             var e = doc.AddElement(new Element { Category = Category.Of(cat), Geometry = new GeometryElement(new[] { solid }) });
             e.MaterialIds.Add(mat.Id);
             if (withParam) e.AddParameter("FW_FormworkArea", StorageType.Double, 0.0);
@@ -72,7 +68,7 @@ namespace PelveRio.Tests.Commands
             var doc = new Document();
             var concrete = doc.AddElement(new Material { MaterialClass = "Concrete" });
             var wall = doc.AddElement(new Element { Category = Category.Of(BuiltInCategory.OST_Walls),
-                Geometry = new GeometryElement(new[] { new Solid(new Outline(XYZ.Zero, XYZ.BasisX + XYZ.BasisY + XYZ.BasisZ)) { Faces = { new PlanarFace { FaceNormal = XYZ.BasisX, Area = 2.0 } } } }) });
+                Geometry = new GeometryElement(new[] { new Solid(new Outline(XYZ.Zero, XYZ.BasisX + XYZ.BasisY + XYZ.BasisZ)) }) });
             wall.MaterialIds.Add(concrete.Id);
             wall.AddParameter("FW_FormworkArea", StorageType.Double, 0.0, readOnly: true);
 
@@ -81,7 +77,7 @@ namespace PelveRio.Tests.Commands
             Assert.Equal(1, o.HostOk);
             Assert.Equal(1, o.Failed);
             Assert.Equal(0, o.Wrote);
-            Assert.Equal(2.0, o.HostAreas[wall.Id], 6);
+            Assert.Equal(5.0, o.HostAreas[wall.Id], 6);   // four sides and the soffit of a 1 ft cube
         }
     }
 }

@@ -1,5 +1,10 @@
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using PelveRio.InstantClash.Events;
 using PelveRio.InstantClash.Core;
 using PelveRio.InstantClash.Models;
 using Xunit;
@@ -19,6 +24,71 @@ namespace PelveRio.Tests.Quality
 
             Assert.Equal(ClashCheckOutcome.NotRun, r.Outcome);
             Assert.Equal("Element A must belong to the host model, and Element B to a linked model.", r.Message);
+        }
+
+        private static T Box<T>(Document doc, T e, BuiltInCategory cat, XYZ min, XYZ max) where T : Element
+        {
+            e.Category = Category.Of(cat);
+            e.BoundingBox = new BoundingBoxXYZ { Min = min, Max = max };
+            e.Geometry = new GeometryElement(new[] { new Solid(new Outline(min, max)) });
+            return doc.AddElement(e);
+        }
+
+        [Fact]
+        public void Quick_check_finds_link_elements_in_host_walls_through_the_external_event()
+        {
+            var host = new Document();
+            host.ActiveView = host.AddElement(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
+            var wall1 = Box(host, new Wall(), BuiltInCategory.OST_Walls, new XYZ(0, 0, 0), new XYZ(10, 1, 10));
+            var wall2 = Box(host, new Wall(), BuiltInCategory.OST_Walls, new XYZ(3.5, -3, 0), new XYZ(5.5, -2, 10));
+            // The link is moved 1 ft along Y: in host coordinates duct A ends 0.5 ft, duct B 0.02 ft and the pipe 0.75 ft into wall 1; wall 2 crosses duct B only.
+            var linked = new Document();
+            var link = host.AddElement(new RevitLinkInstance { LinkDocument = linked, Name = "MEP.rvt", Transform = Transform.CreateTranslation(new XYZ(0, 1, 0)) });
+            var ductA = Box(linked, new Duct(), BuiltInCategory.OST_DuctCurves, new XYZ(2, -6, 2), new XYZ(3, -0.5, 3));
+            var ductB = Box(linked, new Duct(), BuiltInCategory.OST_DuctCurves, new XYZ(4, -6, 2), new XYZ(5, -0.98, 3));
+            var pipe = Box(linked, new Pipe(), BuiltInCategory.OST_PipeCurves, new XYZ(6, -6, 2), new XYZ(7, -0.25, 3));
+            var far = Box(linked, new Duct(), BuiltInCategory.OST_DuctCurves, new XYZ(50, -6, 2), new XYZ(51, -0.5, 3));
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(host) };
+            var handler = new ClashRequestHandler();
+            handler.SetExternalEvent(ExternalEvent.Create(handler));
+            Reference Linked(Element e) => new Reference(link) { LinkedElementId = e.Id };
+            PickedElement Pick(ClashRequestType type, Reference r)
+            {
+                PickedElement got = null;
+                ui.ActiveUIDocument.Selection.Picks.Enqueue(new List<Reference> { r });
+                handler.Enqueue(new ClashRequest { Type = type, OnPicked = (p, _) => got = p });
+                ExternalEvent.RunPending(ui);
+                return got;
+            }
+            ClashCheckResult Check(ClashRequest req)
+            {
+                ClashCheckResult got = null;
+                req.ToleranceMm = 10;
+                req.OnCheckFinished = (r, _) => got = r;
+                handler.Enqueue(req);
+                ExternalEvent.RunPending(ui);
+                return got;
+            }
+
+            var a = Pick(ClashRequestType.PickHostA, new Reference(wall1));
+            var pair = Check(new ClashRequest { Type = ClashRequestType.CheckPair, A = a, B = Pick(ClashRequestType.PickLinkB, Linked(ductA)) });
+            int markers = new FilteredElementCollector(host).OfClass(typeof(DirectShape)).Count();
+            var whole = Check(new ClashRequest { Type = ClashRequestType.CheckOneToMany, A = a, OneToManyScope = OneToManyScope.WholeModel });
+            List<SelectedLinkElement> picked = null;
+            ui.ActiveUIDocument.Selection.Picks.Enqueue(new List<Reference> { Linked(ductB), Linked(pipe), Linked(far) });
+            handler.Enqueue(new ClashRequest { Type = ClashRequestType.PickLinkElementsForSelection, OnSelectionPicked = (l, _) => picked = l });
+            ExternalEvent.RunPending(ui);
+            var selection = Check(new ClashRequest { Type = ClashRequestType.CheckOneToMany, A = Pick(ClashRequestType.PickHostA, new Reference(wall2)),
+                OneToManyScope = OneToManyScope.Selection, SelectedLinkElements = picked });
+
+            Assert.Equal(wall1.Id.Value, a.ElementIdValue);
+            Assert.Equal("Interference detected — 152.4 mm of penetration.", pair.Message);
+            Assert.Equal(152.4, pair.Hits[0].PenetrationMm, 6);
+            Assert.True(pair.Hits[0].IntersectionCentroid.IsAlmostEqualTo(new XYZ(2.5, 0.25, 2.5), 1e-9));
+            Assert.Equal(2, markers);   // the marker sphere and the ghost of duct A
+            Assert.Equal(new[] { pipe.Id, ductA.Id }, whole.Hits.Select(h => h.ElementBId));
+            Assert.Equal(3, picked.Count);
+            Assert.Equal(new[] { ductB.Id }, selection.Hits.Select(h => h.ElementBId));
         }
 
         [Fact]
