@@ -26,23 +26,26 @@ namespace Autodesk.Revit.DB
         public Binding this[Definition d] => _map.FirstOrDefault(k => k.Key == d || k.Key.Name == d.Name).Value;
         public bool Insert(Definition d, Binding b) { if (Contains(d)) return false; Add(d, b); return true; }
         public bool Insert(Definition d, Binding b, ForgeTypeId group) => Insert(d, b);
-        public bool ReInsert(Definition d, Binding b) { Remove(d); Add(d, b); return true; }
+        // Elements that the new binding still binds keep the parameter and its value; the others lose it.
+        public bool ReInsert(Definition d, Binding b) { Drop(d, e => Binds(b, e)); Add(d, b); return true; }
         public bool ReInsert(Definition d, Binding b, ForgeTypeId group) => ReInsert(d, b);
-        public bool Remove(Definition d)
+        public bool Remove(Definition d) => Drop(d, e => false);
+        private bool Drop(Definition d, Func<Element, bool> keep)
         {
-            foreach (var e in _doc.All) e._params.RemoveAll(p => p.Definition.Name == d.Name && p.BuiltIn == BuiltInParameter.INVALID);
+            foreach (var e in _doc.All.Where(e => !keep(e))) e._params.RemoveAll(p => p.Definition.Name == d.Name && p.BuiltIn == BuiltInParameter.INVALID);
             return _map.RemoveAll(k => k.Key == d || k.Key.Name == d.Name) > 0;
         }
+        private static bool Binds(Binding b, Element e) => b is ElementBinding eb && e.Category != null && eb.Categories.Contains(e.Category) && (e is ElementType) == (b is TypeBinding);
         private void Add(Definition d, Binding b)
         {
             _map.Add(new KeyValuePair<Definition, Binding>(d, b));
             if (d is ExternalDefinition x && SharedParameterElement.Lookup(_doc, x.GUID) == null)
                 _doc.AddElement(new SharedParameterElement { Name = d.Name, Definition = d, GuidValue = x.GUID });
-            if (!(b is ElementBinding eb)) return;
+            if (!(b is ElementBinding)) return;
             var type = d.GetDataType().TypeId;
             var st = type.Contains("string") || type.Contains("text") ? StorageType.String : type.Contains("int") || type.Contains("bool") || type.Contains("yesno") ? StorageType.Integer
                 : type.Contains("reference") ? StorageType.ElementId : StorageType.Double;
-            foreach (var e in _doc.All.Where(e => e.Category != null && eb.Categories.Contains(e.Category) && (e is ElementType) == (b is TypeBinding)).ToList())
+            foreach (var e in _doc.All.Where(e => Binds(b, e)).ToList())
                 if (e.get_Parameter(d) == null) e._params.Add(new Parameter(e, d, st));
         }
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_map);

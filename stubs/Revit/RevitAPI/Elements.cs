@@ -62,8 +62,16 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement get_Geometry(Options options) => Geometry;
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => MaterialIds.ToList();
-        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => 0;
-        public double GetMaterialVolume(ElementId materialId) => 0;
+        // Each solid of the geometry is of one material: the material at its place in MaterialIds, the last one
+        // taking the solids past the list's end. No paint is kept, so painted areas are 0.
+        private IEnumerable<Solid> SolidsOf(ElementId materialId)
+        {
+            var solids = (Geometry ?? new GeometryElement()).SelectMany(g => g is GeometryInstance gi ? gi.GetInstanceGeometry() : new GeometryElement(new[] { g })).OfType<Solid>();
+            int i = MaterialIds.IndexOf(materialId);
+            return i < 0 ? Enumerable.Empty<Solid>() : solids.Where((s, k) => Math.Min(k, MaterialIds.Count - 1) == i);
+        }
+        public double GetMaterialArea(ElementId materialId, bool usePaintMaterial) => usePaintMaterial ? 0 : SolidsOf(materialId).Sum(s => s.Faces.Sum(f => f.Area));
+        public double GetMaterialVolume(ElementId materialId) => SolidsOf(materialId).Sum(s => s.Volume);
         public IList<ElementId> GetDependentElements(ElementFilter filter) =>
             Document == null ? new List<ElementId>() : Document.All.Where(e => e.OwnerId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
         // The element this one hangs on (host of an instance or opening, element of a tag): deleting that deletes this.

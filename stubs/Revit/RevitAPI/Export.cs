@@ -111,24 +111,51 @@ namespace Autodesk.Revit.DB
     public class PrintManager
     {
         private readonly Document _doc;
-        internal PrintManager(Document doc) { _doc = doc; }
+        internal PrintManager(Document doc) { _doc = doc; ViewSheetSetting = new ViewSheetSetting(doc); }
         public PrintRange PrintRange { get; set; }
         public bool PrintToFile { get; set; }
         public string PrintToFileName { get; set; } = "";
         public bool CombinedFile { get; set; }
         public string PrinterName { get; private set; } = "";
-        public ViewSheetSetting ViewSheetSetting { get; } = new ViewSheetSetting();
+        public ViewSheetSetting ViewSheetSetting { get; }
         public void SelectNewPrintDriver(string name) { PrinterName = name; _doc.Calls.Add("Print.Driver " + name); }
         public void Apply() { _doc.Calls.Add("Print.Apply"); }
     }
 
+    // Named sets are ViewSheetSet elements of the document. The current set is an in-session copy of the set made
+    // current (or of none): its views reach a named set through Save or SaveAs.
     public class ViewSheetSetting
     {
-        public ViewSheetSet CurrentViewSheetSet { get; set; } = new ViewSheetSet();
-        public bool SaveAs(string name) => true;
-        public bool Delete() => true;
-        public bool Save() => true;
-        public bool Rename(string name) { if (CurrentViewSheetSet != null) CurrentViewSheetSet.Name = name; return true; }
+        private readonly Document _doc;
+        private ViewSheetSet _current = new ViewSheetSet(), _named;
+        internal ViewSheetSetting(Document doc) { _doc = doc; }
+        public ViewSheetSet CurrentViewSheetSet
+        {
+            get => _current;
+            set { _named = value?.Document == _doc ? value : null; _current = new ViewSheetSet { Name = value?.Name ?? "", Views = Copy(value?.Views) }; }
+        }
+        private static ViewSet Copy(ViewSet views) { var s = new ViewSet(); foreach (var v in views ?? new ViewSet()) s.Insert(v); return s; }
+        private bool Taken(string name) => _doc.All.OfType<ViewSheetSet>().Any(s => s.Name == name);
+        private bool Saved => _named != null && _named.IsValidObject;
+        public bool SaveAs(string name)
+        {
+            if (string.IsNullOrEmpty(name) || Taken(name)) return false;
+            CurrentViewSheetSet = _doc.AddElement(new ViewSheetSet { Name = name, Views = Copy(_current.Views) });
+            return true;
+        }
+        public bool Delete() { if (!Saved) return false; _doc.Delete(_named.Id); CurrentViewSheetSet = null; return true; }
+        public bool Save()
+        {
+            if (!Saved) return false;
+            var (set, old) = (_named, _named.Views); set.Views = Copy(_current.Views); _doc.Log(() => set.Views = old);
+            return true;
+        }
+        public bool Rename(string name)
+        {
+            if (!Saved || string.IsNullOrEmpty(name) || Taken(name)) return false;
+            var (set, old) = (_named, _named.Name); set.Name = _current.Name = name; _doc.Log(() => set.Name = old);
+            return true;
+        }
     }
 
 }

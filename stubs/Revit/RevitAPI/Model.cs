@@ -175,7 +175,10 @@ namespace Autodesk.Revit.DB
             if (e.Location is LocationPoint lp) lp.Point = lp.Point + v;
             else if (e.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(Transform.CreateTranslation(v));
             if (e.BoundingBox != null) e.BoundingBox = new BoundingBoxXYZ { Min = e.BoundingBox.Min + v, Max = e.BoundingBox.Max + v };
+            Bars(e, Transform.CreateTranslation(v));
         }
+        // A rebar's centreline goes with the bar.
+        private static void Bars(Element e, Transform t) { if (e is Structure.Rebar rb) for (int i = 0; i < rb.Centerline.Count; i++) rb.Centerline[i] = rb.Centerline[i].CreateTransformed(t); }
         public static void MoveElement(Document doc, ElementId id, XYZ v) => Move(doc.GetElement(id), v);
         public static void MoveElements(Document doc, ICollection<ElementId> ids, XYZ v) { foreach (var id in ids) MoveElement(doc, id, v); }
         public static void RotateElement(Document doc, ElementId id, Line axis, double angle)
@@ -183,6 +186,7 @@ namespace Autodesk.Revit.DB
             var e = doc.GetElement(id); var t = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
             if (e.Location is LocationPoint lp) { lp.Point = t.OfPoint(lp.Point); lp.Rotation += angle; }
             else if (e.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(t);
+            Bars(e, t);
         }
         public static void RotateElements(Document doc, ICollection<ElementId> ids, Line axis, double angle) { foreach (var id in ids) RotateElement(doc, id, axis, angle); }
         public static ICollection<ElementId> CopyElement(Document doc, ElementId id, XYZ v)

@@ -29,6 +29,10 @@ namespace Autodesk.Revit.DB.Structure
         public IList<ElementId> GetAllRebarShapeIds() => new List<ElementId> { ShapeId };
         public ElementId GetHookTypeId(int end) => ElementId.InvalidElementId;
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) => Centerline.ToList();
+        private readonly List<ElementId> _unobscured = new List<ElementId>(), _solid = new List<ElementId>();
+        public bool IsUnobscuredInView(View view) => _unobscured.Contains(view.Id);
+        public void SetUnobscuredInView(View view, bool unobscured) => ViewFlags.Set(this, _unobscured, view, unobscured);
+        public void SetSolidInView(View3D view, bool solid) => ViewFlags.Set(this, _solid, view, solid);
     }
 
     public class RebarInSystem : Element
@@ -39,6 +43,21 @@ namespace Autodesk.Revit.DB.Structure
         public int Quantity => NumberOfBarPositions;
         public ElementId GetHostId() => HostId;
         public ElementId GetShapeId() => ElementId.InvalidElementId;
+        private readonly List<ElementId> _unobscured = new List<ElementId>(), _solid = new List<ElementId>();
+        public bool IsUnobscuredInView(View view) => _unobscured.Contains(view.Id);
+        public void SetUnobscuredInView(View view, bool unobscured) => ViewFlags.Set(this, _unobscured, view, unobscured);
+        public void SetSolidInView(View3D view, bool solid) => ViewFlags.Set(this, _solid, view, solid);
+    }
+
+    // A bar's per-view flags (unobscured, solid): the views it is set in, undone with the transaction.
+    internal static class ViewFlags
+    {
+        internal static void Set(Element bar, List<ElementId> views, View view, bool on)
+        {
+            if (views.Contains(view.Id) == on) return;
+            if (on) views.Add(view.Id); else views.Remove(view.Id);
+            bar.Document?.Log(() => { if (on) views.Remove(view.Id); else views.Add(view.Id); });
+        }
     }
 
     public class AreaReinforcement : Element

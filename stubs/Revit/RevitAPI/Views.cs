@@ -169,13 +169,21 @@ namespace Autodesk.Revit.DB
         public ScheduleField AddField(SchedulableField f) { var s = new ScheduleField(new ScheduleFieldId(_next++), f); _fields.Add(s); return s; }
         public ScheduleField AddField(ScheduleFieldType t, ElementId parameterId) => AddField(new SchedulableField(t, parameterId));
         public void RemoveField(ScheduleFieldId id) => _fields.RemoveAll(f => f.FieldId.Equals(id));
-        public IList<SchedulableField> SchedulableFields { get; } = new List<SchedulableField>();
-        public IList<SchedulableField> GetSchedulableFields() => SchedulableFields.ToList();
+        internal ViewSchedule Owner { get; set; }
+        // The parameters of the scheduled category's elements and of their types, as the document holds them.
+        public IList<SchedulableField> GetSchedulableFields()
+        {
+            var doc = Owner?.Document;
+            var items = doc == null ? new List<Element>() : doc.All.Where(e => !(e is ElementType) && e.Category?.Id == CategoryId).ToList();
+            var types = items.Select(e => doc.GetElement(e.GetTypeId())).OfType<ElementType>().Distinct();
+            return items.SelectMany(e => e._params).Select(p => (t: ScheduleFieldType.Instance, p)).Concat(types.SelectMany(e => e._params).Select(p => (t: ScheduleFieldType.ElementType, p)))
+                .GroupBy(f => (f.t, f.p.Definition.Name)).Select(g => new SchedulableField(g.Key.t, g.First().p.Id) { Name = g.Key.Name }).ToList();
+        }
     }
 
     public class ViewSchedule : View
     {
-        public ViewSchedule() { ViewType = ViewType.Schedule; }
+        public ViewSchedule() { ViewType = ViewType.Schedule; Definition.Owner = this; }
         public ScheduleDefinition Definition { get; } = new ScheduleDefinition();
         public TableData Table { get; } = new TableData();
         public bool IsTitleblockRevisionSchedule { get; set; }

@@ -152,5 +152,37 @@ namespace PelveRio.Tests.AIConnector
             Assert.Contains(bare.Id.Value.ToString(), r);
             Assert.DoesNotContain(tagged.Id.Value.ToString(), r);
         }
+
+        [Fact]
+        public void Schedules_CreateScheduleAddsTheCategorysParameters()
+        {
+            var (ui, doc) = OpenProject();
+            var wall = doc.AddElement(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls) });
+            wall.AddParameter("Mark", StorageType.String, "W1", BuiltInParameter.ALL_MODEL_MARK);
+            wall.AddParameter("Comments", StorageType.String);
+
+            var r = Run(ui, "create_schedule", new { category = "Walls", fields = new[] { "Mark", "Comments", "NoSuchField" } });
+
+            Assert.Equal(new[] { "Mark", "Comments" }, r["fields"].ToObject<string[]>());
+            Assert.Equal(new[] { "NoSuchField" }, r["unknownFields"].ToObject<string[]>());
+            var schedule = (ViewSchedule)doc.GetElement(new ElementId(r["scheduleId"].Value<long>()));
+            Assert.Equal(2, schedule.Definition.GetFieldCount());
+        }
+
+        [Fact]
+        public void Project_MaterialQuantitiesSumTheElementsSolidsPerMaterial()
+        {
+            var (ui, doc) = OpenProject();
+            var concrete = doc.AddElement(new Material { Name = "Concrete" });
+            var insulation = doc.AddElement(new Material { Name = "Insulation" });
+            Solid Box(double depth) => new Solid(new Outline(XYZ.Zero, new XYZ(10, depth, 3))) { Faces = { new PlanarFace { Area = 30 }, new PlanarFace { Area = 30 } } };
+            var wall = doc.AddElement(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls), Geometry = new GeometryElement(new[] { Box(1), Box(0.5) }) });
+            wall.MaterialIds.AddRange(new[] { concrete.Id, insulation.Id });
+
+            var m = Run(ui, "get_material_quantities", new { category = "Walls" })["materials"];
+
+            Assert.Equal((30.0, 60.0), (m[0]["volumeCubicFt"].Value<double>(), m[0]["areaSquareFt"].Value<double>()));
+            Assert.Equal(("Insulation", 15.0), (m[1]["material"].Value<string>(), m[1]["volumeCubicFt"].Value<double>()));
+        }
     }
 }

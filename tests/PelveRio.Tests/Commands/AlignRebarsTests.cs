@@ -37,6 +37,9 @@ namespace PelveRio.Tests.Commands
 
             Assert.True(r.ok);
             Assert.Equal("1|1", r.msg);
+            // Onto the reference line, its near end on the reference bar's start, then in by the 400 mm lap.
+            var moved = moving.GetCenterlineCurves(true, true, true, MultiplanarOption.IncludeAllMultiplanarCurves, 0)[0];
+            Assert.True(moved.GetEndPoint(0).DistanceTo(new XYZ(400 / 304.8, 0, 0)) < 1e-9);
         }
 
         [Fact]

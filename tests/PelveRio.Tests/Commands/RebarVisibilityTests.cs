@@ -10,34 +10,36 @@ namespace PelveRio.Tests.Commands
     /// <summary>Rebar unobscured / obscured: targets found in the view or selection, state switched per bar.</summary>
     public class RebarVisibilityTests
     {
-        /// <summary>A bar kind that carries per-view visibility, as Revit's rebar does.</summary>
-        public class ViewableBar : RebarInSystem
+        private static int Apply(Document doc, IList<Element> targets, View view, bool unobscured)
         {
-            public readonly HashSet<ElementId> Unobscured = new HashSet<ElementId>();
-            public bool IsUnobscuredInView(View view) => Unobscured.Contains(view.Id);
-            public void SetUnobscuredInView(View view, bool unobscured) { if (unobscured) Unobscured.Add(view.Id); else Unobscured.Remove(view.Id); }
+            using (var tx = new Transaction(doc, "Rebar visibility"))
+            {
+                tx.Start();
+                int changed = RebarVisibilityService.ApplyState(targets, view, unobscured);
+                tx.Commit();
+                return changed;
+            }
         }
 
         [Fact]
-        public void SelectedContainer_ExpandsToItsBars_AndOnlyChangedBarsCount()
+        public void SelectedBarsAndContainer_ExpandToBars_AndOnlyChangedBarsCount()
         {
             var doc = new Document();
-            var view = doc.AddElement(new View());
+            var view = doc.AddElement(new View3D());
             var area = doc.AddElement(new AreaReinforcement());
-            var b1 = doc.AddElement(new ViewableBar { SystemId = area.Id });
-            var b2 = doc.AddElement(new ViewableBar { SystemId = area.Id });
-            b2.Unobscured.Add(view.Id);
+            var inSystem = doc.AddElement(new RebarInSystem { SystemId = area.Id });
+            var bar = doc.AddElement(new Rebar());
             var uidoc = new UIDocument(doc);
-            uidoc.Selection.SetElementIds(new List<ElementId> { area.Id, b1.Id });
+            uidoc.Selection.SetElementIds(new List<ElementId> { area.Id, bar.Id, inSystem.Id });
 
             var targets = RebarVisibilityService.CollectTargets(uidoc, view);
-            int changed = RebarVisibilityService.ApplyState(targets, view, true);
 
             Assert.Equal(2, targets.Count);
-            Assert.Equal(1, changed);
-            Assert.True(b1.IsUnobscuredInView(view));
-            Assert.Equal(2, RebarVisibilityService.ApplyState(targets, view, false));
-            Assert.False(b2.IsUnobscuredInView(view));
+            Assert.Equal(2, Apply(doc, targets, view, true));
+            Assert.True(bar.IsUnobscuredInView(view) && inSystem.IsUnobscuredInView(view));
+            Assert.Equal(0, Apply(doc, targets, view, true));
+            Assert.Equal(2, Apply(doc, targets, view, false));
+            Assert.False(bar.IsUnobscuredInView(view));
         }
     }
 }

@@ -47,7 +47,10 @@ namespace PelveRio.Tests.Data
         [Fact]
         public void Project_parameter_is_rebound_to_categories_and_deleted_through_the_handler()
         {
+            var wall = _doc.AddElement(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls) });
+            var door = _doc.AddElement(new FamilyInstance { Category = Category.Of(BuiltInCategory.OST_Doors) });
             Bind("Fire Rating", BuiltInCategory.OST_Walls);
+            wall.LookupParameter("Fire Rating").Set(2.0);
             var entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Fire Rating");
             Assert.True(entry.IsInstance);
             Assert.Contains("Walls", entry.CategoriesDisplay);
@@ -62,6 +65,8 @@ namespace PelveRio.Tests.Data
             entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Fire Rating");
             Assert.Contains("Doors", entry.CategoriesDisplay);
             Assert.Contains("Walls", entry.CategoriesDisplay);
+            Assert.Equal(2.0, wall.LookupParameter("Fire Rating").AsDouble());   // the wall stays bound and keeps its value
+            Assert.NotNull(door.LookupParameter("Fire Rating"));
 
             var deleted = Run(new DataBuildRequest { Type = DataBuildRequestType.DeleteProjectParameter, ParametersToDelete = new List<ParameterEntry> { entry } });
             Assert.True(deleted.ok, deleted.msg);

@@ -135,6 +135,24 @@ namespace PelveRio.Tests.Data
             Assert.False(ScheduleExportService.Export(doc, new BridgeLink { ViewId = 1, SourcePath = path }, out _));
         }
 
+        [Fact]
+        public void Schedule_built_from_a_csv_exports_its_cells_to_xlsx()
+        {
+            string csv = Path.Combine(_dir, "rooms.csv"), xlsx = Path.Combine(_dir, "rooms.xlsx");
+            File.WriteAllText(csv, "Room,Area\nKitchen,12\nHall,7\n");
+            var doc = new Document();
+            var link = new BridgeLink { SourcePath = csv, Source = SourceType.CSV, ViewKind = ViewKind.Schedule, Mode = BridgeMode.Table };
+            using (var t = new Transaction(doc, "link")) { t.Start(); Assert.True(ImportEngine.CreateAndRender(doc, link, out string e), e); t.Commit(); }
+
+            Assert.True(ScheduleExportService.Export(doc, new BridgeLink { ViewId = link.ViewId, SourcePath = xlsx, Mode = BridgeMode.Export }, out string error), error);
+
+            using (var wb = new XLWorkbook(xlsx))
+            {
+                var ws = wb.Worksheets.First();
+                Assert.Equal(("Room", "Area", "Hall", "7"), (ws.Cell(1, 1).GetString(), ws.Cell(1, 2).GetString(), ws.Cell(3, 1).GetString(), ws.Cell(3, 2).GetString()));
+            }
+        }
+
         [Theory]
         [InlineData("a.csv", "x;y;z\n1;2;3\n", ';')]
         [InlineData("a.csv", "x,\"y;z\"\n1,2\n", ',')]

@@ -204,6 +204,8 @@ namespace PelveRio.Tests.Quality
             string renameClash = ViewSheetSetOps.Rename(doc, "Issue A", "Issue C");
             string renamed = ViewSheetSetOps.Rename(doc, "Issue A", "Issue B");
             string deleted = ViewSheetSetOps.Delete(doc, "Issue B");
+            string saved = ViewSheetSetOps.Create(doc, "Issue D", new List<ElementId> { sheet.Id }, false);
+            string overwritten = ViewSheetSetOps.Create(doc, "Issue C", new List<ElementId> { sheet.Id }, true);
 
             Assert.Equal("A set named \"Issue A\" already exists. Pick a different name.", clash);
             Assert.Equal("Nothing selected — tick at least one sheet or view first.", empty);
@@ -212,6 +214,9 @@ namespace PelveRio.Tests.Quality
             Assert.Null(deleted);
             Assert.Null(ViewSheetSetOps.FindByName(doc, "Issue B"));
             Assert.Null(ViewSheetSetOps.FindByName(doc, "Issue A"));
+            Assert.Null(saved ?? overwritten);
+            Assert.Equal(new View[] { sheet }, ViewSheetSetOps.FindByName(doc, "Issue D").Views);
+            Assert.Equal(new View[] { sheet }, ViewSheetSetOps.FindByName(doc, "Issue C").Views);
         }
 
         [Fact]

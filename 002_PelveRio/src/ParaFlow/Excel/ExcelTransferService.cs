@@ -2765,7 +2765,10 @@ namespace PelveRio.ParaFlow.Excel
     private static void WriteScheduleRendered(IXLWorksheet ws, ViewSchedule schedule, bool cleanMode)
     {
       var td = schedule.GetTableData();
-      var body = td.GetSectionData(SectionType.Body);
+      var section = SectionType.Body;
+      var body = td.GetSectionData(section);
+      // A schedule that shows its cells in the header alone (no fields, as SheetBridge builds it) is written from there.
+      if (body != null && (body.NumberOfRows <= 0 || body.NumberOfColumns <= 0)) body = td.GetSectionData(section = SectionType.Header);
       if (body == null) return;
 
       int numRows = body.NumberOfRows;
@@ -2776,20 +2779,20 @@ namespace PelveRio.ParaFlow.Excel
 
       for (int c = 0; c < numCols; c++)
       {
-        string val = SafeGetCellText(schedule, SectionType.Body, 0, c);
+        string val = SafeGetCellText(schedule, section, 0, c);
         ws.Cell(outRow, c + 1).Value = val ?? "";
       }
 
       ApplyScheduleHeaderStyle(ws, numCols);
 
       outRow = 2;
-      // Body row 0 is taken as the column headings. The remaining rows follow without gaps, and
+      // Row 0 of the section is taken as the column headings. The remaining rows follow without gaps, and
       // empty cells stay blank.
       for (int r = 1; r < numRows; r++)
       {
         for (int c = 0; c < numCols; c++)
         {
-          string val = SafeGetCellText(schedule, SectionType.Body, r, c);
+          string val = SafeGetCellText(schedule, section, r, c);
           if (!string.IsNullOrEmpty(val))
           {
             ws.Cell(outRow, c + 1).Value = val;
