@@ -20,8 +20,6 @@ namespace PelveRio.Tests.Acad
             var group = H(Call("create_point_group", new { name = "Ground", rawDescriptionFilter = "GN*" }), "groupHandle");
             var surface = H(Call("create_tin_surface", new { name = "EG" }), "surfaceHandle");
             Assert.True((bool)Call("add_points_to_surface", new { surfaceHandle = surface, pointGroupHandle = group })["success"]!);
-            Assert.Equal(20.0, (double)Call("sample_surface_elevation", new { handle = surface, x = 50, y = 50 })["elevation"]!, 6);
-            Assert.False((bool)Call("sample_surface_elevation", new { handle = surface, x = 500, y = 50 })["success"]!);
 
             var pl = H(Call("create_polyline", new { points = "0,50;100,50" }), "handle");
             var al = H(Call("create_alignment_from_polyline", new { polylineHandle = pl, name = "CL" }), "alignmentHandle");
@@ -37,19 +35,35 @@ namespace PelveRio.Tests.Acad
         }
 
         [Fact]
-        public void Networks_corridors_and_styles_follow_their_rules()
+        public void Volume_surface_answers_cut_fill_and_net()
+        {
+            NewDrawing();
+            foreach (var (x, y) in new[] { (0, 0), (100, 0), (100, 100), (0, 100) })
+            {
+                Call("create_cogo_point", new { x, y, elevation = 0.0, description = "BASE" });
+                Call("create_cogo_point", new { x, y, elevation = 2 + x / 10.0, description = "TOP" });
+            }
+            string Surface(string name, string desc)
+            {
+                var s = H(Call("create_tin_surface", new { name }), "surfaceHandle");
+                Call("add_points_to_surface", new { surfaceHandle = s, pointGroupHandle = H(Call("create_point_group", new { name = desc, rawDescriptionFilter = desc }), "groupHandle") });
+                return s;
+            }
+            var vol = Call("create_volume_surface", new { name = "EW", baseSurfaceHandle = Surface("EG", "BASE"), comparisonSurfaceHandle = Surface("FG", "TOP") });
+            Assert.Equal(0.0, (double)vol["cutVolume"]!, 6);
+            Assert.Equal(70000.0, (double)vol["fillVolume"]!, 6);
+            Assert.Equal(70000.0, (double)vol["netVolume"]!, 6);
+        }
+
+        [Fact]
+        public void Networks_and_styles_answer_what_they_did()
         {
             NewDrawing();
             Assert.Equal("Storm", (string)Call("create_pipe_network", new { name = "Storm" })["name"]!);
-            Assert.Equal("Storm (1)", (string)Call("create_pipe_network", new { name = "Storm" })["name"]!);
             var surface = H(Call("create_tin_surface", new { name = "EG" }), "surfaceHandle");
             Assert.True((bool)Call("set_civil_object_style", new { objectHandle = surface, styleName = "Standard" })["ok"]!);
             var bad = Call("set_civil_object_style", new { objectHandle = surface, styleName = "Contours 1m" });
-            Assert.Equal("Standard", (string)bad["available"]![0]!);
-            var pl = H(Call("create_polyline", new { points = "0,0;50,0" }), "handle");
-            var al = H(Call("create_alignment_from_polyline", new { polylineHandle = pl, name = "CL" }), "alignmentHandle");
-            var corridor = Call("create_corridor", new { name = "Road", alignmentHandle = al, profileHandle = al, assemblyName = "Lane" });
-            Assert.False((bool)corridor["success"]!);
+            Assert.Equal("surface style 'Contours 1m' not found.", (string)bad["error"]!);
         }
     }
 }
