@@ -5,6 +5,7 @@ namespace PelveRio.AIConnector.Core
     /// <summary>
     /// Deny-list for the C# that execute_revit_code runs inside Revit: no processes, file-system
     /// deletes, registry, network, native code, dynamic assembly loading or shutting Revit down.
+    /// The AutoCAD build (execute_autocad_code) also refuses any file access.
     /// </summary>
     internal class SecurityValidator
     {
@@ -21,6 +22,9 @@ namespace PelveRio.AIConnector.Core
         {
             (@"\bProcess\s*\.\s*Start\b|\bProcessStartInfo\b", "Starting other programs is not allowed."),
             (@"\b(File|Directory)\s*\.\s*(Delete|Move|Replace)\b|\bFileInfo\b[\s\S]*\.Delete\s*\(", "Deleting or moving files is not allowed."),
+#if ACAD
+            (@"\b(File|Directory)\s*\.|\b(FileInfo|DirectoryInfo|FileStream|StreamReader|StreamWriter)\b", "Reading or writing files is not allowed."),
+#endif
             (@"\bMicrosoft\s*\.\s*Win32\b|\bRegistry(Key)?\b", "Registry access is not allowed."),
             (@"\bSystem\s*\.\s*Net\b|\bHttpClient\b|\bWebClient\b|\bWebRequest\b|\bSocket\b|\bTcpClient\b", "Network access is not allowed."),
             (@"\bDllImport\b|\bMarshal\s*\.|\bunsafe\b", "Native code is not allowed."),
