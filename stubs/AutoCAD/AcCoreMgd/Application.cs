@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         internal int LockCount;
-        public bool IsLocked => LockCount > 0;
         public DocumentLock LockDocument() => new DocumentLock(this);
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
 
@@ -39,8 +38,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class DocumentDestroyedEventArgs : EventArgs
     {
-        public DocumentDestroyedEventArgs(string fileName) { FileName = fileName; }
-        public string FileName { get; }
+        public DocumentDestroyedEventArgs(string fileName) { }
     }
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
@@ -56,8 +54,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentCollectionEventHandler DocumentToBeDeactivated;
         public event DocumentDestroyedEventHandler DocumentDestroyed;
-
-        public int Count => _docs.Count;
 
         public Document MdiActiveDocument
         {
@@ -96,7 +92,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public class BeginQuitEventArgs : EventArgs
     {
         public bool IsVetoed { get; private set; }
-        public void Veto() => IsVetoed = true;
     }
 
     public delegate void BeginQuitEventHandler(object sender, BeginQuitEventArgs e);
@@ -125,33 +120,17 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static object GetSystemVariable(string name) =>
             _sysvars.TryGetValue(name, out var v) ? v : throw new ArgumentException("eInvalidInput: unknown system variable " + name);
 
-        public static void SetSystemVariable(string name, object value)
-        {
-            if (!_sysvars.ContainsKey(name)) throw new ArgumentException("eInvalidInput: unknown system variable " + name);
-            _sysvars[name] = value;
-        }
-
         public static bool? ShowModalWindow(System.Windows.Window window) { ShownWindows.Add(window); return null; }
         public static void ShowModelessWindow(System.Windows.Window window) => ShownWindows.Add(window);
 
         /// <summary>The host's message loop is idle: raises Idle once.</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
-
-        /// <summary>Asks the host to quit; returns false when a handler vetoed it.</summary>
-        public static bool Quit()
-        {
-            var e = new BeginQuitEventArgs();
-            BeginQuit?.Invoke(null, e);
-            if (e.IsVetoed) { QuitAborted?.Invoke(null, EventArgs.Empty); return false; }
-            QuitWillStart?.Invoke(null, EventArgs.Empty);
-            return true;
-        }
     }
 }
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { OK = 5100, None = 5000, Cancel = -5002, Error = -5001 }
+    public enum PromptStatus { OK = 5100, Error = -5001 }
 
     public sealed class SelectionSet
     {
@@ -186,8 +165,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void Command(params object[] parameter) =>
             Commands.Add(string.Join(" ", parameter.Select(p => Convert.ToString(p, System.Globalization.CultureInfo.InvariantCulture))));
 
-        public void SetImpliedSelection(ObjectId[] selectedObjects) => _implied = selectedObjects ?? new ObjectId[0];
-
         public PromptSelectionResult SelectImplied()
         {
             var live = _implied.Where(i => !i.IsNull && !i.IsErased).ToArray();
@@ -209,20 +186,6 @@ namespace Autodesk.AutoCAD.Runtime
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
         public string GlobalName { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly)]
-    public sealed class ExtensionApplicationAttribute : Attribute
-    {
-        public ExtensionApplicationAttribute(Type type) { Type = type; }
-        public Type Type { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class CommandClassAttribute : Attribute
-    {
-        public CommandClassAttribute(Type type) { Type = type; }
-        public Type Type { get; }
     }
 }
 

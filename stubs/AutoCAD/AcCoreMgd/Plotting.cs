@@ -4,8 +4,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.PlottingServices
 {
-    public enum ProcessPlotState { NotPlotting = 0, ForegroundPlotting = 1, BackgroundPlotting = 2 }
-    public enum MatchingPolicy { MatchDisabled = 0, MatchEnabled = 1, MatchEnabledCustom = 2, MatchEnabledTmpCustom = 3 }
+    public enum ProcessPlotState { NotPlotting = 0, ForegroundPlotting = 1 }
+    public enum MatchingPolicy { MatchEnabledCustom = 2 }
 
     public sealed class PlotInfo
     {

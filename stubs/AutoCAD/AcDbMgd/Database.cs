@@ -13,10 +13,8 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public sealed class RXClass
     {
-        internal RXClass(string name, string dxf) { Name = name; DxfName = dxf; }
-        public string Name { get; }
+        internal RXClass(string dxf) { DxfName = dxf; }
         public string DxfName { get; }
-        public static RXClass GetClass(Type t) => new RXClass("AcDb" + t.Name, t.Name.ToUpperInvariant());
     }
 }
 
@@ -24,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     using Autodesk.AutoCAD.Runtime;
 
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     public enum DwgVersion { Current = 0, AC1015, AC1018, AC1021, AC1024, AC1027, AC1032, Newest = AC1032 }
 
@@ -41,11 +39,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId(DBObject o) { Obj = o; }
         public static ObjectId Null => default;
         public bool IsNull => Obj == null;
-        public bool IsValid => Obj != null;
         public bool IsErased => Obj != null && Obj.IsErased;
         public Handle Handle => Obj != null ? Obj.Handle : new Handle(0);
-        public Database Database => Obj?.Database;
-        public RXClass ObjectClass => Obj == null ? null : new RXClass("AcDb" + Obj.GetType().Name, Obj.DxfName);
+        public RXClass ObjectClass => Obj == null ? null : new RXClass(Obj.DxfName);
         public DBObject GetObject(OpenMode mode) => Obj.Database.TransactionManager.GetObject(this, mode);
         public bool Equals(ObjectId o) => ReferenceEquals(Obj, o.Obj);
         public override bool Equals(object o) => o is ObjectId id && Equals(id);
@@ -61,11 +57,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) { _ids.AddRange(ids); }
         public int Count => _ids.Count;
-        public ObjectId this[int i] => _ids[i];
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
         public void Remove(ObjectId id) => _ids.Remove(id);
-        public bool Contains(ObjectId id) => _ids.Contains(id);
-        public void Clear() => _ids.Clear();
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -73,7 +66,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBObjectCollection : IEnumerable<DBObject>, IDisposable
     {
         private readonly List<DBObject> _items = new List<DBObject>();
-        public int Count => _items.Count;
         public DBObject this[int i] => _items[i];
         public int Add(DBObject o) { _items.Add(o); return _items.Count - 1; }
         public IEnumerator<DBObject> GetEnumerator() => _items.GetEnumerator();
@@ -112,7 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; private set; }
         public bool IsWriteEnabled { get; internal set; }
-        public bool IsNewObject => Db == null;
         internal virtual string DxfName => GetType().Name.ToUpperInvariant();
 
         /// <summary>The COM wrapper of the object; the stand-in has no COM layer and hands out the object itself.</summary>
@@ -129,7 +120,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal void SetErasedRaw(bool v) => IsErased = v;
         public void UpgradeOpen() => IsWriteEnabled = true;
-        public void DowngradeOpen() => IsWriteEnabled = false;
 
         public ResultBuffer XData
         {
@@ -191,10 +181,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<KeyValuePair<DBObject, bool>> _erased = new List<KeyValuePair<DBObject, bool>>();
         private bool _done;
         internal Transaction(TransactionManager tm) { _tm = tm; }
-        public TransactionManager TransactionManager => _tm;
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             if (id.IsNull) throw new InvalidOperationException("eNullObjectId");
@@ -232,12 +220,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Stack<Transaction> _stack = new Stack<Transaction>();
         internal TransactionManager(Database db) { Database = db; }
         internal Database Database { get; }
-        public int NumberOfActiveTransactions => _stack.Count;
         public Transaction TopTransaction => _stack.Count > 0 ? _stack.Peek() : null;
         public Transaction StartTransaction() { var t = new Transaction(this); _stack.Push(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public DBObject GetObject(ObjectId id, OpenMode mode) => (TopTransaction ?? throw new InvalidOperationException("eNoActiveTransactions")).GetObject(id, mode);
-        public void AddNewlyCreatedDBObject(DBObject o, bool add) => TopTransaction?.AddNewlyCreatedDBObject(o, add);
 
         internal void End(Transaction t, bool commit)
         {
@@ -253,8 +238,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 0x10;
-
-        public Database() : this(true, true) { }
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
@@ -388,17 +371,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DxfCode
     {
-        Text = 1, XRefPath = 1, ShapeName = 2, BlockName = 2, AttributeTag = 2, SymbolTableName = 2,
-        LayerName = 8, Real = 40, Int16 = 70, Int32 = 90,
-        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataControlString = 1002,
-        ExtendedDataLayerName = 1003, ExtendedDataBinaryChunk = 1004, ExtendedDataHandle = 1005,
-        ExtendedDataXCoordinate = 1010, ExtendedDataReal = 1040, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071,
+        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001,
     }
 
     public struct TypedValue
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
         public short TypeCode { get; }
         public object Value { get; }
     }
@@ -406,9 +384,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class ResultBuffer : IEnumerable, IDisposable
     {
         private readonly List<TypedValue> _values = new List<TypedValue>();
-        public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { _values.AddRange(values); }
-        public void Add(TypedValue v) => _values.Add(v);
         public TypedValue[] AsArray() => _values.ToArray();
         public IEnumerator GetEnumerator() => _values.GetEnumerator();
         public void Dispose() { }

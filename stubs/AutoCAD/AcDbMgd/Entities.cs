@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195, None = 200 }
+    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195 }
 
     public sealed class Color
     {
@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public static Color FromColorIndex(ColorMethod method, short index)
         {
             if (method == ColorMethod.ByAci && (index < 0 || index > 256)) throw new ArgumentException("eInvalidInput: colour index " + index);
@@ -26,7 +24,6 @@ namespace Autodesk.AutoCAD.Colors
             if (method == ColorMethod.ByAci && index == 0) return new Color(ColorMethod.ByBlock, 0, 0, 0, 0);
             return new Color(method, method == ColorMethod.ByLayer ? (short)256 : method == ColorMethod.ByBlock ? (short)0 : index, 0, 0, 0);
         }
-        public static Color FromRgb(byte r, byte g, byte b) => new Color(ColorMethod.ByColor, -1, r, g, b);
         public string ColorNameForDisplay => ColorMethod == ColorMethod.ByLayer ? "BYLAYER" : ColorMethod == ColorMethod.ByBlock ? "BYBLOCK"
             : ColorMethod == ColorMethod.ByColor ? $"{Red},{Green},{Blue}" : ColorIndex.ToString();
         public override string ToString() => ColorNameForDisplay;
@@ -39,9 +36,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string Layer { get; set; } = "0";
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        public short ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, value); }
-        public string Linetype { get; set; } = "ByLayer";
-        public bool Visible { get; set; } = true;
 
         public ObjectId LayerId
         {
@@ -54,8 +48,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var db = Db ?? HostApplicationServices.WorkingDatabase;
             if (db != null && db.Clayer.Obj is LayerTableRecord l) Layer = l.Name;
         }
-
-        public void SetDatabaseDefaults(Database db) { if (db?.Clayer.Obj is LayerTableRecord l) Layer = l.Name; }
 
         public virtual void TransformBy(Matrix3d transform) => throw new InvalidOperationException("eNotApplicable");
         public virtual Extents3d GeometricExtents => throw new InvalidOperationException("eInvalidExtents");
@@ -75,13 +67,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Line : Curve
     {
         private Point3d _s, _e;
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { _s = pointer1; _e = pointer2; }
         public override Point3d StartPoint => _s;
         public override Point3d EndPoint => _e;
-        public void SetStartPoint(Point3d p) => _s = p;
-        public void SetEndPoint(Point3d p) => _e = p;
-        public double Length => _s.DistanceTo(_e);
         public override void TransformBy(Matrix3d m) { _s = m.Apply(_s); _e = m.Apply(_e); }
         public override Extents3d GeometricExtents => Extents3d.Of(new[] { _s, _e });
         public override DBObjectCollection GetOffsetCurves(double d)
@@ -98,20 +86,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<(Point2d p, double bulge)> _v = new List<(Point2d, double)>();
         public int NumberOfVertices => _v.Count;
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public override bool Closed { get; set; }
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
             if (index < 0 || index > _v.Count) throw new ArgumentOutOfRangeException(nameof(index));
             _v.Insert(index, (pt, bulge));
         }
-        public void RemoveVertexAt(int index) => _v.RemoveAt(index);
         public Point2d GetPoint2dAt(int i) => _v[i].p;
         public Point3d GetPoint3dAt(int i) => new Point3d(_v[i].p.X, _v[i].p.Y, Elevation);
-        public double GetBulgeAt(int i) => _v[i].bulge;
         public override Point3d StartPoint => GetPoint3dAt(0);
         public override Point3d EndPoint => Closed ? GetPoint3dAt(0) : GetPoint3dAt(_v.Count - 1);
-        public double Length => Segments().Sum(s => s is Line l ? l.Length : ((Arc)s).Length);
         protected override void CopyDeep() => _v = new List<(Point2d, double)>(_v);
 
         private IEnumerable<Curve> Segments()
@@ -173,13 +157,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Circle : Curve
     {
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
-        public double Area => Math.PI * Radius * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public override Point3d StartPoint => Center + new Vector3d(Radius, 0, 0);
         public override Point3d EndPoint => StartPoint;
         public override bool Closed { get => true; set { } }
@@ -194,18 +175,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Arc : Curve
     {
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
-        public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle) : this(center, radius, startAngle, endAngle) { Normal = normal; }
         public Point3d Center { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
         private double _sa, _ea;
         public double StartAngle { get => _sa; set => _sa = Norm(value); }
         public double EndAngle { get => _ea; set => _ea = Norm(value); }
         private static double Norm(double a) { a %= 2 * Math.PI; return a < 0 ? a + 2 * Math.PI : a; }
         public double TotalAngle => Norm(_ea - _sa);
-        public double Length => Radius * TotalAngle;
         private Point3d At(double a) => new Point3d(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a), Center.Z);
         public override Point3d StartPoint => At(_sa);
         public override Point3d EndPoint => At(_ea);
@@ -234,7 +211,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class Ellipse : Curve
     {
-        public Ellipse() { }
         public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
         {
             if (radiusRatio <= 0 || radiusRatio > 1) throw new ArgumentException("eInvalidInput: radius ratio must be in (0,1]");
@@ -261,7 +237,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class DBPoint : Entity
     {
-        public DBPoint() { }
         public DBPoint(Point3d position) { Position = position; }
         public Point3d Position { get; set; }
         internal override string DxfName => "POINT";
@@ -269,26 +244,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Extents3d GeometricExtents => new Extents3d(Position, Position);
     }
 
-    public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+    public enum HatchLoopTypes { Outermost = 16 }
+    public enum HatchPatternType { PreDefined = 1 }
 
     public sealed class Hatch : Entity
     {
         private List<(HatchLoopTypes type, List<ObjectId> ids)> _loops = new List<(HatchLoopTypes, List<ObjectId>)>();
         internal override string DxfName => "HATCH";
-        public string PatternName { get; private set; } = "";
-        public HatchPatternType PatternType { get; private set; }
         public bool Associative { get; set; }
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public int NumberOfLoops => _loops.Count;
-        public bool IsEvaluated { get; private set; }
         protected override void CopyDeep() => _loops = _loops.Select(l => (l.type, new List<ObjectId>(l.ids))).ToList();
 
         public void SetHatchPattern(HatchPatternType patType, string patName)
         {
             if (string.IsNullOrWhiteSpace(patName)) throw new ArgumentException("eInvalidInput");
-            PatternType = patType; PatternName = patName;
         }
 
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
@@ -301,7 +271,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void EvaluateHatch(bool underEstimateNumLines)
         {
             if (_loops.Count == 0) throw new InvalidOperationException("eInvalidInput: no boundary loops");
-            IsEvaluated = true;
         }
 
         public override void TransformBy(Matrix3d m) => Elevation = m.Apply(new Point3d(0, 0, Elevation)).Z;
@@ -316,9 +285,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
-    public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
-
     public class DBText : Entity
     {
         internal override string DxfName => "TEXT";
@@ -329,8 +295,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double WidthFactor { get; set; } = 1.0;
         public string TextString { get; set; } = "";
         public ObjectId TextStyleId { get; set; }
-        public TextHorizontalMode HorizontalMode { get; set; }
-        public TextVerticalMode VerticalMode { get; set; }
         public override void TransformBy(Matrix3d m)
         {
             var dir = m.Apply(new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0));
@@ -382,8 +346,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal override string DxfName => "ATTDEF";
         public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
-        public bool Constant { get; set; }
         public bool Invisible { get; set; }
     }
 
@@ -408,7 +370,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly BlockReference _owner;
         internal List<ObjectId> Ids = new List<ObjectId>();
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
-        public int Count => Ids.Count(i => !i.IsErased);
         public ObjectId AppendAttribute(AttributeReference attr)
         {
             if (_owner.Database == null) throw new InvalidOperationException("eNoDatabase: append the block reference first");
@@ -557,8 +518,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { Rotation = rotation; Points = new[] { line1Point, line2Point, dimensionLinePoint }; DimensionText = dimensionText; DimensionStyle = dimensionStyle; }
         public double Rotation { get; set; }
         internal override Point3d[] Points { get; set; }
-        public Point3d XLine1Point => Points[0];
-        public Point3d XLine2Point => Points[1];
         public override double Measurement => Math.Abs((Points[1] - Points[0]).DotProduct(new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0)));
     }
 

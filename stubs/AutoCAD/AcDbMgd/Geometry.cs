@@ -8,17 +8,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
         public override string ToString() => $"({X},{Y})";
-    }
-
-    public struct Vector2d
-    {
-        public Vector2d(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
-        public double Length => Math.Sqrt(X * X + Y * Y);
     }
 
     public struct Point3d
@@ -30,10 +21,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (p - this).Length;
         public bool IsEqualTo(Point3d p) => DistanceTo(p) <= Tolerance.EqualPoint;
-        public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-        public Point2d Convert2d(Plane plane) => new Point2d(X, Y);
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-        public Vector3d GetVectorTo(Point3d p) => p - this;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -58,15 +46,11 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetPerpendicularVector() => Math.Abs(X) < 1e-12 && Math.Abs(Y) < 1e-12 ? XAxis : new Vector3d(-Y, X, 0).GetNormal();
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-        public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         /// <summary>Angle of the vector in the plane, counter-clockwise from the plane's X axis.</summary>
         public double AngleOnPlane(Plane plane) { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; }
         public double GetAngleTo(Vector3d v) { double d = Length * v.Length; return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(v) / d))); }
         public static Vector3d operator *(Vector3d v, double s) => new Vector3d(v.X * s, v.Y * s, v.Z * s);
-        public static Vector3d operator *(double s, Vector3d v) => v * s;
-        public static Vector3d operator /(Vector3d v, double s) => new Vector3d(v.X / s, v.Y / s, v.Z / s);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
     }
 
@@ -88,10 +72,7 @@ namespace Autodesk.AutoCAD.Geometry
 
     public sealed class Plane
     {
-        public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
-        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal; }
-        public Point3d PointOnPlane { get; }
-        public Vector3d Normal { get; }
+        public Plane(Point3d origin, Vector3d normal) { }
     }
 
     public struct CoordinateSystem3d
@@ -100,7 +81,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
-        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
     /// <summary>Row-major 4x4 affine matrix.</summary>
@@ -156,7 +136,6 @@ namespace Autodesk.AutoCAD.Geometry
         /// <summary>Uniform scale factor of the matrix (length of the transformed X axis).</summary>
         internal double ScaleFactor => Apply(Vector3d.XAxis).Length;
         internal bool IsMirror => Apply(Vector3d.XAxis).CrossProduct(Apply(Vector3d.YAxis)).Z < 0;
-        public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Apply(Point3d.Origin), Apply(Vector3d.XAxis), Apply(Vector3d.YAxis));
     }
 
     public static class Tolerance

@@ -21,7 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _name = value;
             }
         }
-        public bool IsDependent => _name.Contains("|");
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>, IOwner
@@ -30,7 +29,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private IEnumerable<ObjectId> Live => _records.Where(r => !r.IsErased);
         public bool Has(string name) => Live.Any(r => string.Equals(((SymbolTableRecord)r.Obj).Name, name, StringComparison.OrdinalIgnoreCase));
-        public bool Has(ObjectId id) => Live.Contains(id);
         public ObjectId this[string name] =>
             Live.FirstOrDefault(r => string.Equals(((SymbolTableRecord)r.Obj).Name, name, StringComparison.OrdinalIgnoreCase)) is var id && !id.IsNull
                 ? id : throw new KeyNotFoundException("eKeyNotFound: " + name);
@@ -68,30 +66,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LayerTableRecord : SymbolTableRecord
     {
         internal override string DxfName => "LAYER";
-        public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public string Description { get; set; } = "";
     }
 
     public sealed class FontDescriptor
     {
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
-        { TypeFace = typeFace ?? ""; Bold = bold; Italic = italic; }
+        { TypeFace = typeFace ?? ""; }
         public string TypeFace { get; }
-        public bool Bold { get; }
-        public bool Italic { get; }
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
         internal override string DxfName => "STYLE";
         public FontDescriptor Font { get; set; } = new FontDescriptor("", false, false, 0, 0);
-        public string FileName { get; set; } = "txt";
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1.0;
     }
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>, IOwner
@@ -102,11 +89,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string DxfName => "BLOCK_RECORD";
         public Point3d Origin { get; set; }
-        public string Comments { get; set; } = "";
         public ObjectId LayoutId { get; internal set; }
         public bool IsLayout => !LayoutId.IsNull;
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
-        public bool IsFromExternalReference => false;
         public bool HasAttributeDefinitions => _entities.Any(e => !e.IsErased && e.Obj is AttributeDefinition);
 
         public ObjectId AppendEntity(Entity entity)
@@ -121,15 +106,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var id = Database.Register(entity, ObjectId);
             _entities.Add(id);
             return id;
-        }
-
-        /// <summary>The block references that insert this block.</summary>
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
-        {
-            var ids = new ObjectIdCollection();
-            foreach (var o in Database.Objects.OfType<BlockReference>())
-                if (!o.IsErased && o.BlockTableRecord == ObjectId) ids.Add(o.ObjectId);
-            return ids;
         }
 
         void IOwner.Forget(ObjectId id) => _entities.Remove(id);
@@ -180,7 +156,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name { get; set; }
     }
 
-    public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
+    public enum PlotType { Extents = 1, Layout = 5 }
     public enum StdScaleType { ScaleToFit = 0, StdScale1To1 = 16 }
 
     public class PlotSettings : DBObject
@@ -244,7 +220,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static DBDictionary Dict => (DBDictionary)Db.LayoutDictionaryId.Obj;
 
         public bool LayoutExists(string name) => Dict.Contains(name);
-        public string CurrentLayout { get; set; } = "Model";
 
         public ObjectId CreateLayout(string newName)
         {
@@ -255,7 +230,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var btr = bt.AddRaw(new BlockTableRecord { Name = BlockTableRecord.PaperSpace + n });
             return Db.AddLayout(newName, Dict.Count, btr, false);
         }
-
-        public ObjectId GetLayoutId(string name) => Dict.GetAt(name);
     }
 }

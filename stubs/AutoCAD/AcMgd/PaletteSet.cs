@@ -5,16 +5,15 @@ using System.Collections.Generic;
 namespace Autodesk.AutoCAD.Windows
 {
     [Flags]
-    public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, NameEditable = 16, Snappable = 32, ShowTabForSingle = 64, UsePaletteNameAsTitleForSingle = 128 }
+    public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, Snappable = 32 }
 
     [Flags]
-    public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
+    public enum DockSides { Left = 0x1000, Right = 0x2000 }
 
     public class PaletteSet
     {
-        public PaletteSet(string name, Guid toolId) { Name = name; Id = toolId; }
+        public PaletteSet(string name, Guid toolId) { Name = name; }
         public string Name { get; set; }
-        public Guid Id { get; }
         public PaletteSetStyles Style { get; set; }
         public DockSides DockEnabled { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
