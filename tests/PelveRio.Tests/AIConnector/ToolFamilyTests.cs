@@ -175,13 +175,13 @@ namespace PelveRio.Tests.AIConnector
             var (ui, doc) = OpenProject();
             var concrete = doc.AddElement(new Material { Name = "Concrete" });
             var insulation = doc.AddElement(new Material { Name = "Insulation" });
-            Solid Box(double depth) => new Solid(new Outline(XYZ.Zero, new XYZ(10, depth, 3))) { Faces = { new PlanarFace { Area = 30 }, new PlanarFace { Area = 30 } } };
+            Solid Box(double depth) => new Solid(new Outline(XYZ.Zero, new XYZ(10, depth, 3)));
             var wall = doc.AddElement(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls), Geometry = new GeometryElement(new[] { Box(1), Box(0.5) }) });
             wall.MaterialIds.AddRange(new[] { concrete.Id, insulation.Id });
 
             var m = Run(ui, "get_material_quantities", new { category = "Walls" })["materials"];
 
-            Assert.Equal((30.0, 60.0), (m[0]["volumeCubicFt"].Value<double>(), m[0]["areaSquareFt"].Value<double>()));
+            Assert.Equal((30.0, 86.0), (m[0]["volumeCubicFt"].Value<double>(), m[0]["areaSquareFt"].Value<double>()));
             Assert.Equal(("Insulation", 15.0), (m[1]["material"].Value<string>(), m[1]["volumeCubicFt"].Value<double>()));
         }
     }
