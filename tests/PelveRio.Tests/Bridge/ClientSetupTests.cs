@@ -1,3 +1,4 @@
+using System.Reflection;
 using DrareRa.Clients;
 using DrareRa.Json;
 using DrareRa.Profiles;
@@ -97,7 +98,9 @@ namespace PelveRio.Tests.Bridge
             var json = SetupCoordinator.Configure("cursor", ConnectorProfile.Revit, SetupMode.Single, _log.Add, _bridge);
 
             Assert.False(toml.Ok);
+            Assert.StartsWith("Could not write ChatGPT / Codex's config: the existing config.toml does not parse", toml.Message);
             Assert.False(json.Ok);
+            Assert.StartsWith("Could not write Cursor's config: the existing mcp.json does not parse", json.Message);
             Assert.Contains(_log, l => l.StartsWith("  Refused: the existing config.toml does not parse"));
             Assert.Contains(_log, l => l.StartsWith("  Refused: the existing mcp.json does not parse"));
             Assert.Equal("[features\nweb = true\n", File.ReadAllText(codex));
@@ -113,6 +116,21 @@ namespace PelveRio.Tests.Bridge
             Assert.False(outcome.Ok);
             Assert.StartsWith("Could not find drarera-bridge.exe.", outcome.Message);
             Assert.Equal(CursorText, File.ReadAllText(Path.Combine(_home, ".cursor", "mcp.json")));
+        }
+    }
+
+    public class BridgeBesideAddInTests
+    {
+        [Fact]
+        public void AddInOutputsHoldTheBridgeThatSetupResolves()
+        {
+            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(BridgeExecutable).Assembly.CodeBase).LocalPath), "..", "..", "..", ".."));
+            string revit = Path.Combine(root, "002_PelveRio", "bin", "Debug");
+            Assert.True(File.Exists(Path.Combine(root, "003_PelveRio", "bin", "Debug", BridgeExecutable.FileName)));
+
+            // The add-in's own copy of the library, loaded from its folder, looks beside itself first.
+            var resolve = Assembly.LoadFile(Path.Combine(revit, "DrareRa.dll")).GetType("DrareRa.Clients.BridgeExecutable").GetMethod("ResolveForConfig");
+            Assert.Equal(Path.Combine(revit, BridgeExecutable.FileName), resolve.Invoke(null, null));
         }
     }
 

@@ -239,14 +239,19 @@ public static class SetupCoordinator
             string firstError = null;
             bool anyBackup = false;
             bool refused = false;
+            string refusedError = null;
             // The config files this client was actually written to.
             var writtenPaths = new List<string>();
             foreach (var w in results)
             {
                 if (log != null) log("  " + w.Summary() + "  " + w.Path);
-                // A refused write means the writer would not touch the file, which Configure
-                // reports as the client missing.
-                if (w.Outcome == WriteOutcome.Refused) refused = true;
+                // A refused write of a missing file means the client is missing; a file that exists
+                // was left alone for the reason the writer gives.
+                if (w.Outcome == WriteOutcome.Refused)
+                {
+                    if (!System.IO.File.Exists(w.Path)) refused = true;
+                    else if (refusedError == null) refusedError = w.Error;
+                }
                 if (w.Ok)
                 {
                     configured++;
@@ -264,7 +269,7 @@ public static class SetupCoordinator
             }
 
             // Checked before the general failure so a refusal gets its own install-first message.
-            if (configured == 0 && refused)
+            if (configured == 0 && refused && refusedError == null)
             {
                 return Fail(client.DisplayName + " was not found on this machine, so nothing was written. Install it first — "
                             + "the list above only offers assistants that are already here, so reopening this window "
@@ -274,7 +279,7 @@ public static class SetupCoordinator
             if (configured == 0)
             {
                 return Fail("Could not write " + client.DisplayName + "'s config: "
-                            + (firstError ?? "unknown error"));
+                            + (refusedError ?? firstError ?? "unknown error"));
             }
 
             return new SetupOutcome
