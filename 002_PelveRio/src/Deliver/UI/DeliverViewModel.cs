@@ -233,12 +233,6 @@ namespace PelveRio.Deliver.UI
             OnPersistIfcDeleteRequested?.Invoke(name);
         }
 
-        public void SaveIfcSetup(string name, IfcSetupModel model)
-        {
-            if (!IfcExporterBridge.UpdateNamedSetupFromModel(_doc, name, model)) return;
-            OnPersistIfcSaveRequested?.Invoke(name);
-        }
-
         public void ReprobeIfcExporter()
         {
             IfcExporterBridge.Reprobe();

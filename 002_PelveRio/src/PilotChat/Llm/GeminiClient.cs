@@ -25,7 +25,7 @@ namespace PelveRio.PilotChat.Llm
         /// </summary>
         private const int OutputTokenCeiling = 32768;
 
-        private static string BaseUrl => string.IsNullOrEmpty(Config.ProviderCatalog.Find("google")?.BaseUrl) ? "https://generativelanguage.googleapis.com" : Config.ProviderCatalog.Find("google").BaseUrl;
+        private static string BaseUrl { get { var url = Config.ProviderCatalog.Find("google")?.BaseUrl; return string.IsNullOrEmpty(url) ? "https://generativelanguage.googleapis.com" : url; } }
         private const string ApiVersion = "v1beta";
 
         /// <summary>Process-wide HttpClient shared by every Gemini request.</summary>

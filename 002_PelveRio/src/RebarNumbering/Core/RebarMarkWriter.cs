@@ -101,7 +101,7 @@ namespace PelveRio.RebarNumbering.Core
                         if (row == null || row.ElementIds == null) continue;
                         foreach (var id in row.ElementIds) willBeWritten.Add(id);
                     }
-                    // In Preview mode, blank ALL marks (the full ungrouped bucket
+                    // In RenumberAll mode, blank ALL marks (the full ungrouped bucket
                     // too) inside this same tx BEFORE writing, so the preview's
                     // reallocation is what Apply actually commits and no stale
                     // marks stay on bars the next scan classifies as ungrouped.
