@@ -21,15 +21,12 @@ namespace Autodesk.Windows
     {
         public string Id { get; set; } = "";
         public string Title { get; set; } = "";
-        public bool IsActive { get; set; }
-        public bool IsVisible { get; set; } = true;
         public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 
     public class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; }
-        public bool IsVisible { get; set; } = true;
     }
 
     public class RibbonPanelSource
@@ -47,8 +44,6 @@ namespace Autodesk.Windows
         public string Text { get; set; } = "";
         public string Cookie { get; set; } = "";
         public object ToolTip { get; set; }
-        public bool IsEnabled { get; set; } = true;
-        public bool IsVisible { get; set; } = true;
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
     }

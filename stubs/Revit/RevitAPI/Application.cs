@@ -14,7 +14,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = "";
         public DocumentSet Documents { get; } = new DocumentSet();
-        public List<string> Calls { get; } = new List<string>();
         public Creation.Application Create => new Creation.Application();
 
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
@@ -24,24 +23,17 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
 
-        public void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc));
-        public void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
-        public void RaiseDocumentChanged(DocumentChangedEventArgs e) => DocumentChanged?.Invoke(this, e);
-        public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(this, new ApplicationInitializedEventArgs());
-
         public Document Add(Document doc) { doc.Application = this; Documents.Insert(doc); return doc; }
         public Document OpenDocumentFile(string path)
         {
-            Calls.Add("OpenDocumentFile " + path);
             var d = Add(new Document { PathName = path, Title = System.IO.Path.GetFileNameWithoutExtension(path) });
-            RaiseDocumentOpened(d);
+            DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(d));
             return d;
         }
         public Document OpenIFCDocument(string path) => OpenDocumentFile(path);
         public Document OpenDocumentFile(ModelPath path, OpenOptions options, IOpenFromCloudCallback callback) => OpenDocumentFile(path, options);
         public Document OpenDocumentFile(ModelPath path, OpenOptions options) => OpenDocumentFile(ModelPathUtils.ConvertModelPathToUserVisiblePath(path));
         public DefinitionFile OpenSharedParameterFile() => System.IO.File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
-        public bool IsValidObject => true;
     }
 
     public class DocumentSet : RevitSet<Document> { internal void Remove(Document d) => Items.Remove(d); }
@@ -51,20 +43,16 @@ namespace Autodesk.Revit.ApplicationServices
         private readonly Application _app;
         public ControlledApplication(Application app) { _app = app; }
         public string VersionNumber => _app.VersionNumber;
-        public string VersionName => _app.VersionName;
-        public string VersionBuild => _app.VersionBuild;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add => _app.DocumentOpened += value; remove => _app.DocumentOpened -= value; }
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add => _app.DocumentClosing += value; remove => _app.DocumentClosing -= value; }
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed { add => _app.DocumentClosed += value; remove => _app.DocumentClosed -= value; }
-        public event EventHandler<DocumentChangedEventArgs> DocumentChanged { add => _app.DocumentChanged += value; remove => _app.DocumentChanged -= value; }
-        public event EventHandler<DocumentSavedEventArgs> DocumentSaved { add => _app.DocumentSaved += value; remove => _app.DocumentSaved -= value; }
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized { add => _app.ApplicationInitialized += value; remove => _app.ApplicationInitialized -= value; }
     }
 }
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Automatic, Manual, ReadOnly }
+    public enum TransactionMode { Manual, ReadOnly }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute { public TransactionAttribute(TransactionMode mode) { Mode = mode; } public TransactionMode Mode { get; } }

@@ -9,18 +9,15 @@ namespace Autodesk.Revit.UI.Events
 
     public class ViewActivatedEventArgs : RevitAPIPostEventArgs
     {
-        public ViewActivatedEventArgs(Document doc, View previous, View current) { Document = doc; PreviousActiveView = previous; CurrentActiveView = current; }
+        public ViewActivatedEventArgs(Document doc) { Document = doc; }
         public Document Document { get; }
-        public View PreviousActiveView { get; }
-        public View CurrentActiveView { get; }
     }
 
     public class DialogBoxShowingEventArgs : RevitAPIPreEventArgs
     {
         public DialogBoxShowingEventArgs(string dialogId) { DialogId = dialogId; }
         public string DialogId { get; }
-        public int OverriddenResult { get; private set; } = -1;
-        public bool OverrideResult(int result) { OverriddenResult = result; return true; }
+        public bool OverrideResult(int result) => true;
     }
 
     public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
@@ -31,9 +28,8 @@ namespace Autodesk.Revit.UI.Events
 
     public class MessageBoxShowingEventArgs : DialogBoxShowingEventArgs
     {
-        public MessageBoxShowingEventArgs(string message, int style) : base("") { Message = message; DialogType = style; }
+        public MessageBoxShowingEventArgs(string message) : base("") { Message = message; }
         public string Message { get; }
-        public int DialogType { get; }
     }
 
     public class ApplicationClosingEventArgs : RevitAPIPreEventArgs { }

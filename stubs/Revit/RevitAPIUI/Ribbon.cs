@@ -9,40 +9,30 @@ namespace Autodesk.Revit.UI
     {
         public UIControlledApplication(ApplicationServices.Application app) { ControlledApplication = new ApplicationServices.ControlledApplication(app); UIApplication = new UIApplication(app); }
         public ApplicationServices.ControlledApplication ControlledApplication { get; }
-        // The session behind the start-up object, through which a caller raises the UI events.
-        public UIApplication UIApplication { get; }
+        // The session behind the start-up object: its UI events and dockable panes are the session's.
+        private UIApplication UIApplication { get; }
         public List<string> Tabs { get; } = new List<string>();
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
-        public Dictionary<Guid, DockablePane> DockablePanes => UIApplication.Panes;
-        public IntPtr MainWindowHandle => UIApplication.MainWindowHandle;
 
         public event EventHandler<IdlingEventArgs> Idling { add => UIApplication.Idling += value; remove => UIApplication.Idling -= value; }
         public event EventHandler<ViewActivatedEventArgs> ViewActivated { add => UIApplication.ViewActivated += value; remove => UIApplication.ViewActivated -= value; }
-        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing { add => UIApplication.DialogBoxShowing += value; remove => UIApplication.DialogBoxShowing -= value; }
-        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing { add => UIApplication.ApplicationClosing += value; remove => UIApplication.ApplicationClosing -= value; }
 
         public void CreateRibbonTab(string name)
         {
             if (Tabs.Contains(name)) throw new Exceptions.ArgumentException("A tab with this name already exists.");
             Tabs.Add(name);
         }
-        public RibbonPanel CreateRibbonPanel(string name) => CreateRibbonPanel("", name);
         public RibbonPanel CreateRibbonPanel(string tab, string name)
         {
             if (tab.Length > 0 && !Tabs.Contains(tab)) throw new Exceptions.ArgumentException("The tab does not exist.");
             var p = new RibbonPanel(tab, name); Panels.Add(p); return p;
         }
         public List<RibbonPanel> GetRibbonPanels(string tab) => Panels.Where(p => p.Tab == tab).ToList();
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels("");
-        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Register(UIApplication.Panes, id, title, provider);
-        public DockablePane GetDockablePane(DockablePaneId id) => UIApplication.GetDockablePane(id);
-
-        internal static void Register(Dictionary<Guid, DockablePane> panes, DockablePaneId id, string title, IDockablePaneProvider provider)
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
         {
-            if (panes.ContainsKey(id.Guid)) throw new Exceptions.InvalidOperationException("The dockable pane is already registered.");
-            var data = new DockablePaneProviderData();
-            provider.SetupDockablePane(data);
-            panes[id.Guid] = new DockablePane(id, title, data);
+            if (UIApplication.Panes.ContainsKey(id.Guid)) throw new Exceptions.InvalidOperationException("The dockable pane is already registered.");
+            provider.SetupDockablePane(new DockablePaneProviderData());
+            UIApplication.Panes[id.Guid] = new DockablePane();
         }
     }
 
@@ -51,9 +41,6 @@ namespace Autodesk.Revit.UI
         internal RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
         public string Tab { get; }
         public string Name { get; set; }
-        public string Title { get => Name; set => Name = value; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
         public IList<RibbonItem> GetItems() => Items.ToList();
         public RibbonItem AddItem(RibbonItemData data) { var i = data.Make(); Items.Add(i); return i; }
@@ -62,8 +49,8 @@ namespace Autodesk.Revit.UI
         public void AddSeparator() { }
     }
 
-    public enum ContextualHelpType { None, Url, ContextId, ChmFile }
-    public class ContextualHelp { public ContextualHelp(ContextualHelpType t, string path) { HelpType = t; HelpPath = path; } public ContextualHelpType HelpType { get; } public string HelpPath { get; } }
+    public enum ContextualHelpType { Url }
+    public class ContextualHelp { public ContextualHelp(ContextualHelpType t, string path) { } }
 
     public abstract class RibbonItemData
     {
@@ -72,8 +59,7 @@ namespace Autodesk.Revit.UI
         public string Text { get; set; }
         public string ToolTip { get; set; } = "";
         public string LongDescription { get; set; } = "";
-        internal ContextualHelp Help;
-        public void SetContextualHelp(ContextualHelp h) { Help = h; }
+        public void SetContextualHelp(ContextualHelp h) { }
         internal abstract RibbonItem Make();
     }
 
@@ -109,15 +95,10 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(RibbonItemData d) { Name = d.Name; ItemText = d.Text; ToolTip = d.ToolTip; LongDescription = d.LongDescription; Help = d.Help; }
+        protected RibbonItem(RibbonItemData d) { Name = d.Name; ItemText = d.Text; ToolTip = d.ToolTip; }
         public string Name { get; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
-        public ContextualHelp Help { get; private set; }
-        public void SetContextualHelp(ContextualHelp h) { Help = h; }
     }
 
     public class RibbonButton : RibbonItem
@@ -131,17 +112,13 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonButton
     {
-        internal PushButton(PushButtonData d) : base(d) { AssemblyName = d.AssemblyName; ClassName = d.ClassName; AvailabilityClassName = d.AvailabilityClassName; }
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
+        internal PushButton(PushButtonData d) : base(d) { }
     }
 
     public class PulldownButton : RibbonButton
     {
         internal PulldownButton(PulldownButtonData d) : base(d) { }
         public List<PushButton> Items { get; } = new List<PushButton>();
-        public IList<PushButton> GetItems() => Items.ToList();
         public PushButton AddPushButton(PushButtonData d) { var b = new PushButton(d); Items.Add(b); return b; }
         public void AddSeparator() { }
     }
@@ -153,7 +130,7 @@ namespace Autodesk.Revit.UI
     }
 
     public class DockablePaneId { public DockablePaneId(Guid g) { Guid = g; } public Guid Guid { get; } }
-    public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
+    public enum DockPosition { Left, Tabbed }
     public class DockablePaneState { public DockPosition DockPosition { get; set; } = DockPosition.Tabbed; }
 
     public interface IDockablePaneProvider { void SetupDockablePane(DockablePaneProviderData data); }
@@ -164,17 +141,10 @@ namespace Autodesk.Revit.UI
         public FrameworkElement FrameworkElement { get => (FrameworkElement)_element; set => _element = value; }
         public DockablePaneState InitialState { get; set; } = new DockablePaneState();
         public bool VisibleByDefault { get; set; } = true;
-        public ContextualHelp ContextualHelp { get; set; }
     }
 
     public class DockablePane
     {
-        internal DockablePane(DockablePaneId id, string title, DockablePaneProviderData data) { Id = id; Title = title; Data = data; Shown = data.VisibleByDefault; }
-        public DockablePaneId Id { get; }
-        public string Title { get; }
-        public DockablePaneProviderData Data { get; }
-        public bool Shown { get; private set; }
-        public void Show() { Shown = true; }
-        public void Hide() { Shown = false; }
+        public void Show() { }
     }
 }

@@ -15,8 +15,6 @@ namespace Autodesk.Revit.UI
     {
         public ExternalCommandData(UIApplication app) { Application = app; }
         public UIApplication Application { get; }
-        public View View => Application.ActiveUIDocument?.Document.ActiveView;
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
     }
 
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
@@ -28,7 +26,6 @@ namespace Autodesk.Revit.UI
         private bool _disposed;
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
-        public bool IsPending { get { lock (_queue) return _queue.Contains(this); } }
         public ExternalEventRequest Raise()
         {
             lock (_queue)
@@ -61,21 +58,14 @@ namespace Autodesk.Revit.UI
         public ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
-        public List<RevitCommandId> PostedCommands { get; } = new List<RevitCommandId>();
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
         public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
-        public void RaiseApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
-        public void RaiseViewActivated(ViewActivatedEventArgs e) => ViewActivated?.Invoke(this, e);
-        public void RaiseDialogBoxShowing(DialogBoxShowingEventArgs e) => DialogBoxShowing?.Invoke(this, e);
-        public void PostCommand(RevitCommandId id) => PostedCommands.Add(id);
+        public void PostCommand(RevitCommandId id) { }
         public bool CanPostCommand(RevitCommandId id) => true;
-        public UIDocument OpenAndActivateDocument(string path) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path));
         public UIDocument OpenAndActivateDocument(ModelPath path, OpenOptions options, bool detachAndPrompt) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path, options));
         public DockablePane GetDockablePane(DockablePaneId id) => Panes.TryGetValue(id.Guid, out var p) ? p : throw new Exceptions.InvalidOperationException("The dockable pane is not registered.");
-        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => UIControlledApplication.Register(Panes, id, title, provider);
     }
 
     public class UIDocument
@@ -85,10 +75,8 @@ namespace Autodesk.Revit.UI
         public Selection.Selection Selection { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public View ActiveGraphicalView => Document.ActiveView;
-        public List<ElementId> Shown { get; } = new List<ElementId>();
-        public void ShowElements(ICollection<ElementId> ids) { Shown.Clear(); Shown.AddRange(ids); }
-        public void ShowElements(ElementId id) => ShowElements(new List<ElementId> { id });
-        public void ShowElements(Element e) => ShowElements(e.Id);
+        public void ShowElements(ICollection<ElementId> ids) { }
+        public void ShowElements(ElementId id) { }
         public void RefreshActiveView() { }
         public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView.Id) };
     }
@@ -98,27 +86,22 @@ namespace Autodesk.Revit.UI
         internal UIView(ElementId viewId) { ViewId = viewId; }
         public ElementId ViewId { get; }
         public void ZoomAndCenterRectangle(XYZ a, XYZ b) { }
-        public void Close() { }
     }
 
     public enum PostableCommand { FamilyTypes, Filters, ProjectParameters, PurgeUnused }
 
     public class RevitCommandId
     {
-        private RevitCommandId(string name) { Name = name; }
-        public string Name { get; }
-        public static RevitCommandId LookupPostableCommandId(PostableCommand c) => new RevitCommandId(c.ToString());
-        public static RevitCommandId LookupCommandId(string name) => new RevitCommandId(name);
+        private RevitCommandId() { }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand c) => new RevitCommandId();
+        public static RevitCommandId LookupCommandId(string name) => new RevitCommandId();
     }
 
-    public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
-    [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogResult { Ok = 1, Close = 8 }
+    [Flags] public enum TaskDialogCommonButtons { Close = 32 }
 
     public class TaskDialog
     {
-        // What the stand-in answers when a dialog would wait for the user; tests may set it.
-        public static TaskDialogResult DefaultResult { get; set; } = TaskDialogResult.Cancel;
-        public static List<string> Shown { get; } = new List<string>();
         public TaskDialog(string title) { Title = title; }
         public string Title { get; set; }
         public string MainInstruction { get; set; } = "";
@@ -126,9 +109,9 @@ namespace Autodesk.Revit.UI
         public string ExpandedContent { get; set; } = "";
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
-        public TaskDialogResult Show() { Shown.Add(Title + ": " + MainInstruction + " " + MainContent); return DefaultResult; }
-        public static TaskDialogResult Show(string title, string text) { Shown.Add(title + ": " + text); return TaskDialogResult.Close; }
-        public static TaskDialogResult Show(string title, string text, TaskDialogCommonButtons buttons) { Shown.Add(title + ": " + text); return DefaultResult; }
+        // No one answers here: a dialog is closed as it opens.
+        public TaskDialogResult Show() => TaskDialogResult.Close;
+        public static TaskDialogResult Show(string title, string text) => TaskDialogResult.Close;
     }
 
     public enum UITheme { Light, Dark }
