@@ -124,9 +124,10 @@ namespace PelveRio.Tests.Bridge
         [Fact]
         public void AddInOutputsHoldTheBridgeThatSetupResolves()
         {
-            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(BridgeExecutable).Assembly.CodeBase).LocalPath), "..", "..", "..", ".."));
-            string revit = Path.Combine(root, "002_PelveRio", "bin", "Debug");
-            Assert.True(File.Exists(Path.Combine(root, "003_PelveRio", "bin", "Debug", BridgeExecutable.FileName)));
+            var bin = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(BridgeExecutable).Assembly.CodeBase).LocalPath));
+            string root = bin.Parent.Parent.Parent.Parent.FullName;
+            string revit = Path.Combine(root, "002_PelveRio", "bin", bin.Name);
+            Assert.True(File.Exists(Path.Combine(root, "003_PelveRio", "bin", bin.Name, BridgeExecutable.FileName)));
 
             // The add-in's own copy of the library, loaded from its folder, looks beside itself first.
             var resolve = Assembly.LoadFile(Path.Combine(revit, "DrareRa.dll")).GetType("DrareRa.Clients.BridgeExecutable").GetMethod("ResolveForConfig");
