@@ -83,6 +83,8 @@ namespace PelveRio.ParaFlow
         public string? FilePath { get; set; }
         public bool OpenExcelAfterExport { get; set; }
         public bool CleanExport { get; set; } = false;
+        /// <summary>The preset the file belongs to; its snapshot is refreshed after an export or import.</summary>
+        public string? ProfileName { get; set; }
 
         public System.Collections.Generic.List<PelveRio.ParaFlow.LiveEdit.LiveGridSheet>? LiveSheets { get; set; }
         public Action<PelveRio.ParaFlow.LiveEdit.LiveApplyResult>? LiveApplyCompleted { get; set; }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
+using PelveRio.ParaFlow;
 using PelveRio.ParaFlow.Core;
 using PelveRio.ParaFlow.Excel;
 using PelveRio.ParaFlow.LiveEdit;
@@ -115,39 +116,42 @@ namespace PelveRio.Tests.Data
         }
 
         [Fact]
-        public void Conflict_detector_reports_cells_changed_differently_on_both_sides()
+        public void Export_with_a_preset_snapshots_it_and_the_next_import_finds_cells_changed_on_both_sides()
         {
-            string path = Export();
+            string path = Path.Combine(_dir, "out.xlsx");
             string profile = "pf-test-" + Guid.NewGuid().ToString("N");
-            var uidA = _elements[0].UniqueId;
-            var uidB = _elements[1].UniqueId;
-            var uidC = _elements[2].UniqueId;
-            SnapshotStore.Save(new ProfileSnapshot
+            var uiapp = new Autodesk.Revit.UI.UIApplication(null) { ActiveUIDocument = new Autodesk.Revit.UI.UIDocument(_doc) };
+            var request = new ParamSyncRequest
             {
-                ProfileName = profile,
-                Values = new Dictionary<string, Dictionary<string, string>>
-                {
-                    [uidA] = new Dictionary<string, string> { ["Comments"] = "wall A" },
-                    [uidB] = new Dictionary<string, string> { ["Comments"] = "wall B" },
-                    [uidC] = new Dictionary<string, string> { ["Comments"] = "door A" },
-                }
-            });
+                Scope = ScopeMode.WholeModel,
+                CategoryIds = new List<ElementId> { new ElementId(BuiltInCategory.OST_Walls), new ElementId(BuiltInCategory.OST_Doors) },
+                Parameters = new List<ParamDescriptor> { Comments },
+                FilePath = path,
+            };
+            var ev = Autodesk.Revit.UI.ExternalEvent.Create(new ParamSyncExternalEventHandler(request));
+            void Run(ParamSyncRequestType type) { request.Type = type; request.ProfileName = profile; ev.Raise(); Autodesk.Revit.UI.ExternalEvent.RunPending(uiapp); }
+            ConflictResult Detect() => ConflictDetector.Detect(new ParamSyncProfile { Name = profile }, new ExcelUidValueReader(path),
+                _elements, (el, name) => el.LookupParameter(name)?.AsString());
+            var uidA = _elements[0].UniqueId;
             try
             {
+                Run(ParamSyncRequestType.Export);
                 string sheet;
                 using (var wb = new XLWorkbook(path)) sheet = wb.Worksheets.First(w => w.Name.StartsWith("Walls")).Name;
                 EditCell(path, sheet, uidA, "Comments", "excel side");   // both changed, differently: conflict
-                EditCell(path, sheet, uidB, "Comments", "same");          // both changed to the same text: none
+                EditCell(path, sheet, _elements[1].UniqueId, "Comments", "same");          // both changed to the same text: none
                 _elements[0].LookupParameter("Comments").Set("model side");
                 _elements[1].LookupParameter("Comments").Set("same");
                 _elements[2].LookupParameter("Comments").Set("model only"); // one side moved: none
 
-                var result = ConflictDetector.Detect(new ParamSyncProfile { Name = profile }, new ExcelUidValueReader(path),
-                    _elements, (el, name) => el.LookupParameter(name)?.AsString());
-
-                var c = Assert.Single(result.Conflicts);
+                var c = Assert.Single(Detect().Conflicts);
                 Assert.Equal(uidA, c.UniqueId);
                 Assert.Equal(("excel side", "model side", "wall A"), (c.ExcelValue, c.RevitValue, c.SnapshotValue));
+
+                Run(ParamSyncRequestType.Import);   // the import takes the sheet's side and becomes the new baseline
+                Assert.Equal("excel side", _elements[0].LookupParameter("Comments").AsString());
+                Assert.Equal("excel side", SnapshotStore.Load(profile).Values[uidA]["Comments"]);
+                Assert.Empty(Detect().Conflicts);
             }
             finally { SnapshotStore.Delete(profile); }
         }

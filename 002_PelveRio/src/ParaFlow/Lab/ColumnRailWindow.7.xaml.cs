@@ -460,6 +460,7 @@ namespace PelveRio.ParaFlow.Lab
             _request.Categories = cats.Select(c => c.Bic).ToList();
             _request.Parameters = fields.Select(f => f.Source.Descriptor).ToList();
             _request.FilePath = path;
+            _request.ProfileName = _currentProfile?.Name;
             _request.OpenExcelAfterExport = ChkOpenAfterExport.IsChecked == true;
             _request.CleanExport = ChkViewOnly.IsChecked == true;
             _extEvent.Raise();
@@ -511,6 +512,7 @@ namespace PelveRio.ParaFlow.Lab
             _request.Categories = cats.Select(c => c.Bic).ToList();
             _request.Parameters = fields.Select(f => f.Source.Descriptor).ToList();
             _request.FilePath = path;
+            _request.ProfileName = _currentProfile?.Name;
             _extEvent.Raise();
         }
 

@@ -328,6 +328,7 @@ namespace PelveRio.ParaFlow.Lab
             _request.Categories  = cats.Select(x => x.Bic).ToList();
             _request.Parameters  = _selected.ToList();
             _request.FilePath    = linked;
+            _request.ProfileName = _currentProfile?.Name;
             _extEvent.Raise();
         }
 

@@ -6,28 +6,16 @@ using Newtonsoft.Json;
 namespace PelveRio.ParaFlow.Persistence;
 
 /// <summary>
-/// Captured ParaFlow settings value at a point in time.
+/// A preset's values as last exported or imported: "element UniqueId → { parameter-name: value }",
+/// the baseline ConflictDetector compares the sheet and the model against.
 ///
-/// The Values dictionary is intentionally generic — a dictionary of
-/// "option-key → { parameter-name: setting-string }" pairs. Adding
-/// a new parameter option in a future version doesn't require a
-/// snapshot schema change; it just means older snapshots won't have
-/// that key, in which case the Compare diff skips it.
-///
-/// Stored as JSON at %AppData%\Roaming\ParaFlow\Settings\{profile}.json.
+/// Stored as JSON at %AppData%\Roaming\PelveRio\ParaFlow\Snapshots\{profile}.json.
 /// </summary>
 public class ProfileSnapshot
 {
     public string ProfileName { get; set; }
     public DateTime CapturedUtc { get; set; }
 
-    /// <summary>
-    /// Map of option-key → parameter-setting dictionary. The option-key is
-    /// typically the option's DisplayName (stable across FloorHead / HostLevel
-    /// variants — both variants share the same DisplayName). When multiple
-    /// settings share an option-key (e.g. HostLevel has both "FloorHead Elevation"
-    /// and "FloorHead Height"), the per-param keys still disambiguate.
-    /// </summary>
     public Dictionary<string, Dictionary<string, string>> Values { get; set; }
         = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -9,6 +9,7 @@ using PelveRio.ParaFlow.Excel;
 using System.Diagnostics;
 using PelveRio.ParaFlow.Core;
 using PelveRio.ParaFlow.LiveEdit;
+using PelveRio.ParaFlow.Persistence;
 using System.IO;
 
 namespace PelveRio.ParaFlow.UI
@@ -78,6 +79,7 @@ namespace PelveRio.ParaFlow.UI
                 if (_req != null)
                 {
                     _req.Type = ParamSyncRequestType.None;
+                    _req.ProfileName = null;
                 }
             }
         }
@@ -166,6 +168,7 @@ namespace PelveRio.ParaFlow.UI
                 _req.FilePath,
                 _req.CleanExport,
                 _req.ReportProgress);
+            SaveSnapshot();
 
             // The finalizing step is reported at 96 before the optional 95 for opening Excel, so
             // progress can step backwards when that option is set.
@@ -200,6 +203,7 @@ namespace PelveRio.ParaFlow.UI
                 _req.FilePath,
                 _req.Parameters,
                 _req.ReportProgress);
+            SaveSnapshot();
 
             // The "[step:...]" prefix in progress text appears to tag a named stage for the
             // progress display.
@@ -335,6 +339,21 @@ namespace PelveRio.ParaFlow.UI
             // A fully successful apply shows no dialog; only failures pop a message.
             if (result.Failed > 0)
                 _req.ShowMessage?.Invoke("Live Edit", message);
+        }
+
+        /// <summary>
+        /// Records the file's values (UniqueId → parameter → value) as the preset's snapshot, the
+        /// "last synced" side of the next import's conflict check.
+        /// </summary>
+        private void SaveSnapshot()
+        {
+            if (string.IsNullOrWhiteSpace(_req.ProfileName)) return;
+            SnapshotStore.Save(new ProfileSnapshot
+            {
+                ProfileName = _req.ProfileName,
+                CapturedUtc = DateTime.UtcNow,
+                Values = new ExcelUidValueReader(_req.FilePath).ReadValues()
+            });
         }
 
         private void TryOpenExcel(string filePath)

@@ -357,6 +357,7 @@ namespace PelveRio.ParaFlow.UI
             _request.Categories = cats.Select(x => x.Bic).ToList();
             _request.Parameters = _selected.ToList();
             _request.FilePath = path;
+            _request.ProfileName = _currentProfile?.Name;
 
             // Revit API calls must run in a valid API context, so the import is handed to the
             // external event handler rather than executed on this UI thread.
@@ -723,6 +724,7 @@ namespace PelveRio.ParaFlow.UI
             _request.Categories = cats.Select(x => x.Bic).ToList();
             _request.Parameters = _selected.ToList();
             _request.FilePath = path;
+            _request.ProfileName = _currentProfile?.Name;
 
             _extEvent.Raise();
         }

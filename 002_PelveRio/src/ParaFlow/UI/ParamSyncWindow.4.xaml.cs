@@ -65,6 +65,7 @@ namespace PelveRio.ParaFlow.UI
             _request.Categories = checkedCats.Select(x => x.Bic).ToList();
             _request.Parameters = _selected.ToList();
             _request.FilePath = path;
+            _request.ProfileName = _currentProfile?.Name;
             // A null checkbox, for example one not yet created by the layout, counts as unchecked.
             _request.OpenExcelAfterExport = ChkOpenExcelAfterExport != null && ChkOpenExcelAfterExport.IsChecked == true;
             _request.CleanExport = ChkCleanExport != null && ChkCleanExport.IsChecked == true;
@@ -115,6 +116,7 @@ namespace PelveRio.ParaFlow.UI
             _request.Categories = checkedCats.Select(x => x.Bic).ToList();
             _request.Parameters = _selected.ToList();
             _request.FilePath = path;
+            _request.ProfileName = _currentProfile?.Name;
             _extEvent.Raise();
         }
 
