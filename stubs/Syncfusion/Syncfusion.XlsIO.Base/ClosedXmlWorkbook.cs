@@ -21,7 +21,14 @@ namespace Syncfusion.XlsIO
             return new XlWorkbook(wb);
         }
 
-        public IWorkbook Open(Stream stream) => new XlWorkbook(new XLWorkbook(stream));
+        // The stream is read to the end at once (as XlsIO does), so the caller may close it before saving.
+        public IWorkbook Open(Stream stream)
+        {
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            copy.Position = 0;
+            return new XlWorkbook(new XLWorkbook(copy));
+        }
     }
 
     internal sealed class XlWorkbook : IWorkbook, IWorksheets
