@@ -320,8 +320,9 @@ namespace PelveRio.SheetBridge.Sources
             }
 
             // Auto-fit runs on the captured widths and cell text before merges are applied, so
-            // covered cells still hold their text at this point.
-            PreviewDataAutoFit.ApplyAutoFitColumnWidths(pd);
+            // covered cells still hold their text at this point. It is best-effort: where the text
+            // measurer (WPF) cannot load, the captured widths stay and the rows are still returned.
+            try { PreviewDataAutoFit.ApplyAutoFitColumnWidths(pd); } catch { }
 
             // ---- Merged ranges (ClosedXML)
             try
