@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Autodesk.Revit.DB;
 using PelveRio.ModelDoctor.Core;
 using PelveRio.ModelDoctor.Fixes;
@@ -20,14 +19,8 @@ namespace PelveRio.Tests.Quality
             return w;
         }
 
-        // The stand-in's message has no public setter for its failing elements.
-        private static FailureMessage Warning(string text, params Element[] els)
-        {
-            var fm = new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid())) { Description = text };
-            var ids = (List<ElementId>)typeof(FailureMessage).GetField("_ids", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fm);
-            ids.AddRange(els.Select(e => e.Id));
-            return fm;
-        }
+        private static FailureMessage Warning(string text, params Element[] els) =>
+            new FailureMessage(new FailureDefinitionId(System.Guid.NewGuid())) { Description = text }.SetFailingElements(els.Select(e => e.Id).ToList());
 
         private static Document Model()
         {
