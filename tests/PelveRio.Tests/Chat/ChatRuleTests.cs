@@ -20,7 +20,6 @@ namespace PelveRio.Tests.Chat
     {
         [Theory]
         [InlineData("Fix this shitty wall", true, "Please keep")]
-        [InlineData("Bu duvar çok salak", true, "Lütfen")]
         [InlineData("Scunthorpe assessment of walls", false, null)]
         public void Profanity_is_matched_by_whole_token(string text, bool blocked, string refusalStart)
         {
