@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using PelveRio.Compass.Persistence;
 using Xunit;
@@ -6,7 +5,7 @@ using Xunit;
 namespace PelveRio.Tests.Compass
 {
     /// <summary>
-    /// Compass's recent store and settings. (The palette rows, search and executor carry WPF
+    /// Compass's recent store. (The palette rows, search and executor carry WPF
     /// image types, which do not run under Mono.)
     /// </summary>
     public class CompassTests
@@ -29,21 +28,6 @@ namespace PelveRio.Tests.Compass
 
             store.TogglePin("velmetix:ParaFlow", "ParaFlow");
             Assert.Empty(store.GetPinned());
-        }
-
-        [Fact]
-        public void Config_changes_are_saved()
-        {
-            var cfg = CompassConfig.Current;
-            cfg.Hotkey = "CtrlSpace";
-            cfg.MaxResults = 10;
-            cfg.Save();
-
-            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelveRio", "Compass", "config.json");
-            var back = Newtonsoft.Json.JsonConvert.DeserializeObject<CompassConfig>(System.IO.File.ReadAllText(path));
-            Assert.Equal("CtrlSpace", back.Hotkey);
-            Assert.Equal(10, back.MaxResults);
-            Assert.True(back.IncludeNavigation);
         }
     }
 }

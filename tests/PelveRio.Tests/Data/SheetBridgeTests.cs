@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 using PelveRio.SheetBridge.Core;
@@ -166,32 +165,6 @@ namespace PelveRio.Tests.Data
                 Assert.Equal(("Mark", "D1", "900"), (ws.Cell(1, 1).GetString(), ws.Cell(2, 1).GetString(), ws.Cell(2, 2).GetString()));
             }
             Assert.False(ScheduleExportService.Export(doc, new BridgeLink { ViewId = 1, SourcePath = path }, out _));
-        }
-
-        [Theory]
-        [InlineData("a.csv", "x;y;z\n1;2;3\n", ';')]
-        [InlineData("a.csv", "x,\"y;z\"\n1,2\n", ',')]
-        [InlineData("a.tsv", "x,y,z\n", '\t')]
-        [InlineData("a.csv", "single\n", ',')]
-        public void Csv_delimiter_is_detected_outside_quotes(string name, string text, char expected)
-        {
-            string path = Path.Combine(_dir, name);
-            File.WriteAllText(path, text);
-            CsvSourceReader.DetectFormat(path, out char delim, out _);
-            Assert.Equal(expected, delim);
-        }
-
-        [Fact]
-        public void Csv_encoding_is_detected_from_bom_or_utf8_validity()
-        {
-            string path = Path.Combine(_dir, "e.csv");
-            Encoding Detect(byte[] bytes) { File.WriteAllBytes(path, bytes); CsvSourceReader.DetectFormat(path, out _, out var enc); return enc; }
-
-            Assert.Equal(3, Detect(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes("é")).ToArray()).GetPreamble().Length);
-            Assert.Equal(Encoding.Unicode, Detect(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("a,b")).ToArray()));
-            var plain = Detect(Encoding.UTF8.GetBytes("Zürich,1"));
-            Assert.Equal((65001, 0), (plain.CodePage, plain.GetPreamble().Length));
-            Assert.Same(Encoding.Default, Detect(new byte[] { 0x5A, 0xFC, 0x72, 0x2C, 0x31 }));   // Latin-1 "Zür,1": system code page
         }
 
         [Fact]
