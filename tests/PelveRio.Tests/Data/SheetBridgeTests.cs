@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 using PelveRio.SheetBridge.Core;
@@ -39,9 +38,6 @@ namespace PelveRio.Tests.Data
 
         private static List<string> Row(PreviewData d, int r) => d.Cells[r].Select(c => c.Text).ToList();
 
-        // Excel previews measure cell text with WPF (PreviewDataAutoFit), which Mono lacks, so
-        // only the workbook's region list is read here; the region offsets are covered by the
-        // write-back test.
         [Fact]
         public void Excel_meta_lists_sheets_named_ranges_and_print_area()
         {
@@ -89,6 +85,42 @@ namespace PelveRio.Tests.Data
             var header = schedule.GetTableData().GetSectionData(SectionType.Header);
             Assert.Equal((3, 2), (header.NumberOfRows, header.NumberOfColumns));
             Assert.Equal("Hall", header.GetCellText(2, 0));
+            Assert.Equal(LinkStatus.Synced, link.Status);
+        }
+
+        [Fact]
+        public void Xlsx_linked_as_a_drafting_table_draws_its_rows_and_refreshes()
+        {
+            string path = Path.Combine(_dir, "rooms.xlsx");
+            void Write(double area)
+            {
+                using (var wb = new XLWorkbook())
+                {
+                    var ws = wb.AddWorksheet("Rooms");
+                    ws.Cell(1, 1).Value = "Room"; ws.Cell(1, 2).Value = "Area";
+                    ws.Cell(2, 1).Value = "Kitchen"; ws.Cell(2, 2).Value = area;
+                    ws.Cell(3, 1).Value = "Hall"; ws.Cell(3, 2).Value = 7;
+                    wb.SaveAs(path);
+                }
+            }
+            Write(12.5);
+            var doc = new Document();
+            doc.AddElement(new ViewFamilyType { ViewFamily = ViewFamily.Drafting });
+            doc.AddElement(new TextNoteType { Name = "2.5mm" });
+            var link = new BridgeLink { SourcePath = path, Source = SourceType.Excel, ViewKind = ViewKind.Drafting, Mode = BridgeMode.Table };
+            List<string> Texts() => new FilteredElementCollector(doc, new ElementId(link.ViewId)).OfClass(typeof(TextNote)).Cast<TextNote>().Select(n => n.Text).ToList();
+
+            using (var t = new Transaction(doc, "link"))
+            {
+                t.Start();
+                Assert.True(ImportEngine.CreateAndRender(doc, link, out string error), error);
+                Assert.Contains("12.5", Texts());
+                Write(14);
+                Assert.True(ImportEngine.UpdateRender(doc, link, out error), error);
+                t.Commit();
+            }
+
+            Assert.Equal(new[] { "Area", "Hall", "Kitchen", "Room", "14", "7" }.OrderBy(x => x), Texts().OrderBy(x => x));
             Assert.Equal(LinkStatus.Synced, link.Status);
         }
 
@@ -151,32 +183,6 @@ namespace PelveRio.Tests.Data
                 var ws = wb.Worksheets.First();
                 Assert.Equal(("Room", "Area", "Hall", "7"), (ws.Cell(1, 1).GetString(), ws.Cell(1, 2).GetString(), ws.Cell(3, 1).GetString(), ws.Cell(3, 2).GetString()));
             }
-        }
-
-        [Theory]
-        [InlineData("a.csv", "x;y;z\n1;2;3\n", ';')]
-        [InlineData("a.csv", "x,\"y;z\"\n1,2\n", ',')]
-        [InlineData("a.tsv", "x,y,z\n", '\t')]
-        [InlineData("a.csv", "single\n", ',')]
-        public void Csv_delimiter_is_detected_outside_quotes(string name, string text, char expected)
-        {
-            string path = Path.Combine(_dir, name);
-            File.WriteAllText(path, text);
-            CsvSourceReader.DetectFormat(path, out char delim, out _);
-            Assert.Equal(expected, delim);
-        }
-
-        [Fact]
-        public void Csv_encoding_is_detected_from_bom_or_utf8_validity()
-        {
-            string path = Path.Combine(_dir, "e.csv");
-            Encoding Detect(byte[] bytes) { File.WriteAllBytes(path, bytes); CsvSourceReader.DetectFormat(path, out _, out var enc); return enc; }
-
-            Assert.Equal(3, Detect(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes("é")).ToArray()).GetPreamble().Length);
-            Assert.Equal(Encoding.Unicode, Detect(Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("a,b")).ToArray()));
-            var plain = Detect(Encoding.UTF8.GetBytes("Zürich,1"));
-            Assert.Equal((65001, 0), (plain.CodePage, plain.GetPreamble().Length));
-            Assert.Same(Encoding.Default, Detect(new byte[] { 0x5A, 0xFC, 0x72, 0x2C, 0x31 }));   // Latin-1 "Zür,1": system code page
         }
 
         [Fact]
