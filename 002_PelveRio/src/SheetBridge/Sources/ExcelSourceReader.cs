@@ -320,9 +320,8 @@ namespace PelveRio.SheetBridge.Sources
             }
 
             // Auto-fit runs on the captured widths and cell text before merges are applied, so
-            // covered cells still hold their text at this point. It is best-effort: where the text
-            // measurer (WPF) cannot load, the captured widths stay and the rows are still returned.
-            try { PreviewDataAutoFit.ApplyAutoFitColumnWidths(pd); } catch { }
+            // covered cells still hold their text at this point.
+            PreviewDataAutoFit.ApplyAutoFitColumnWidths(pd);
 
             // ---- Merged ranges (ClosedXML)
             try
