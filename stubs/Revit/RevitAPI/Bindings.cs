@@ -6,12 +6,11 @@ namespace Autodesk.Revit.DB
     public abstract class Binding { }
     public abstract class ElementBinding : Binding
     {
-        protected ElementBinding() { }
         protected ElementBinding(CategorySet cats) { Categories = cats; }
         public CategorySet Categories { get; set; } = new CategorySet();
     }
-    public class InstanceBinding : ElementBinding { public InstanceBinding() { } public InstanceBinding(CategorySet cats) : base(cats) { } }
-    public class TypeBinding : ElementBinding { public TypeBinding() { } public TypeBinding(CategorySet cats) : base(cats) { } }
+    public class InstanceBinding : ElementBinding { public InstanceBinding(CategorySet cats) : base(cats) { } }
+    public class TypeBinding : ElementBinding { public TypeBinding(CategorySet cats) : base(cats) { } }
 
     // Binding a definition gives the bound categories' elements (instances or types) the parameter; a shared
     // definition also gets its SharedParameterElement in the document.
@@ -20,8 +19,6 @@ namespace Autodesk.Revit.DB
         private readonly List<KeyValuePair<Definition, Binding>> _map = new List<KeyValuePair<Definition, Binding>>();
         private readonly Document _doc;
         internal BindingMap(Document doc) { _doc = doc; }
-        public int Size => _map.Count;
-        public bool IsEmpty => _map.Count == 0;
         public bool Contains(Definition d) => _map.Any(k => k.Key == d || k.Key.Name == d.Name);
         public Binding this[Definition d] => _map.FirstOrDefault(k => k.Key == d || k.Key.Name == d.Name).Value;
         public bool Insert(Definition d, Binding b) { if (Contains(d)) return false; Add(d, b); return true; }
@@ -95,7 +92,6 @@ namespace Autodesk.Revit.DB
                     g.Definitions.Add(new ExternalDefinition(f[2], guid)
                     {
                         DataType = Types.TryGetValue(f[3], out var t) ? t : new ForgeTypeId(f[3]),
-                        Visible = f[6] != "0", Description = f.Length > 7 ? f[7] : "", UserModifiable = f.Length <= 8 || f[8] != "0",
                     });
             }
         }
@@ -106,7 +102,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
         public int Size => _items.Count;
-        public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
         internal DefinitionGroup Create(string name) { var g = new DefinitionGroup(name); _items.Add(g); return g; }
         public IEnumerator<DefinitionGroup> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -123,8 +118,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ExternalDefinition> _items = new List<ExternalDefinition>();
         public int Size => _items.Count;
-        public bool Contains(Definition d) => _items.Contains(d);
-        public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
         internal void Add(ExternalDefinition d) => _items.Add(d);
         public IEnumerator<Definition> GetEnumerator() => _items.Cast<Definition>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => Items.Count == 0;
         public bool Insert(T item) { if (Items.Contains(item)) return false; Items.Add(item); return true; }
         public bool Contains(T item) => Items.Contains(item);
-        public void Clear() => Items.Clear();
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -20,8 +19,6 @@ namespace Autodesk.Revit.DB
     public class RevitArray<T> : List<T>
     {
         public int Size => Count;
-        public bool IsEmpty => Count == 0;
         public void Append(T item) => Add(item);
-        public T get_Item(int i) => this[i];
     }
 }

@@ -35,10 +35,8 @@ namespace Autodesk.Revit.DB
 
     public abstract class ElementFilter : IDisposable
     {
-        public bool Inverted { get; protected set; }
         protected abstract bool Test(Element e);
-        public bool PassesFilter(Element e) => Test(e) != Inverted;
-        public bool PassesFilter(Document doc, ElementId id) => PassesFilter(doc.GetElement(id));
+        public bool PassesFilter(Element e) => Test(e);
         public void Dispose() { }
     }
 
@@ -48,18 +46,13 @@ namespace Autodesk.Revit.DB
     public class ElementCategoryFilter : ElementQuickFilter
     {
         private readonly ElementId _id;
-        public ElementCategoryFilter(BuiltInCategory bic) : this(new ElementId(bic)) { }
-        public ElementCategoryFilter(BuiltInCategory bic, bool inverted) : this(new ElementId(bic)) { Inverted = inverted; }
         public ElementCategoryFilter(ElementId id) { _id = id; }
-        public ElementCategoryFilter(ElementId id, bool inverted) { _id = id; Inverted = inverted; }
         protected override bool Test(Element e) => e.Category != null && e.Category.Id == _id;
     }
 
     public class ElementMulticategoryFilter : ElementQuickFilter
     {
         private readonly HashSet<ElementId> _ids;
-        public ElementMulticategoryFilter(ICollection<BuiltInCategory> bics) : this(bics, false) { }
-        public ElementMulticategoryFilter(ICollection<BuiltInCategory> bics, bool inverted) { _ids = new HashSet<ElementId>(bics.Select(b => new ElementId(b))); Inverted = inverted; }
         public ElementMulticategoryFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
         protected override bool Test(Element e) => e.Category != null && _ids.Contains(e.Category.Id);
     }
@@ -76,7 +69,6 @@ namespace Autodesk.Revit.DB
         private readonly Outline _o; private readonly double _tol;
         public BoundingBoxIntersectsFilter(Outline o) : this(o, 0) { }
         public BoundingBoxIntersectsFilter(Outline o, double tol) { _o = o; _tol = tol; }
-        public BoundingBoxIntersectsFilter(Outline o, bool inverted) { _o = o; Inverted = inverted; }
         protected override bool Test(Element e) { var b = e.BoundingBox; return b != null && _o.Intersects(new Outline(b.Min, b.Max), _tol); }
     }
 
@@ -84,7 +76,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Element _el;
         public ElementIntersectsElementFilter(Element el) { _el = el; }
-        public ElementIntersectsElementFilter(Element el, bool inverted) { _el = el; Inverted = inverted; }
         protected override bool Test(Element e) { var a = _el.BoundingBox; var b = e.BoundingBox; return a != null && b != null && e.Id != _el.Id && new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0); }
     }
 
@@ -92,20 +83,17 @@ namespace Autodesk.Revit.DB
     {
         private readonly Solid _s;
         public ElementIntersectsSolidFilter(Solid s) { _s = s; }
-        public ElementIntersectsSolidFilter(Solid s, bool inverted) { _s = s; Inverted = inverted; }
         protected override bool Test(Element e) { var a = _s.GetBoundingBox(); var b = e.BoundingBox; return b != null && new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0); }
     }
 
     public class LogicalOrFilter : ElementLogicalFilter
     {
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }
         public LogicalOrFilter(IList<ElementFilter> filters) : base(filters) { }
         protected override bool Test(Element e) => Filters.Any(f => f.PassesFilter(e));
     }
 
     public class LogicalAndFilter : ElementLogicalFilter
     {
-        public LogicalAndFilter(ElementFilter a, ElementFilter b) : base(new[] { a, b }) { }
         public LogicalAndFilter(IList<ElementFilter> filters) : base(filters) { }
         protected override bool Test(Element e) => Filters.All(f => f.PassesFilter(e));
     }

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsModified { get; set; }
         public bool IsLinked { get; set; }
-        public bool IsDetached { get; set; }
         public bool IsValidObject { get; set; } = true;
         public bool IsModifiable => _undo.Count > 0;
         public ApplicationServices.Application Application { get; set; }
@@ -30,8 +29,6 @@ namespace Autodesk.Revit.DB
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
 
         internal readonly List<FailureMessage> _pendingFailures = new List<FailureMessage>();
-        // Failures posted inside a transaction reach its failures preprocessor at commit.
-        public void PostFailure(FailureMessage message) => _pendingFailures.Add(message);
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         public List<FailureMessage> Warnings { get; } = new List<FailureMessage>();
         internal IEnumerable<Element> All => _elements.Values;
@@ -68,7 +65,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.ToList().SelectMany(Delete).ToList();
 
         public void Regenerate() { }
-        public bool Close() => Close(true);
         public bool Close(bool saveModified) { Calls.Add("Close"); IsValidObject = false; Application?.Documents.Remove(this); return true; }
         public void Save() { Calls.Add("Save"); IsModified = false; }
         public void Save(SaveOptions options) => Save();
@@ -84,8 +80,6 @@ namespace Autodesk.Revit.DB
             family = AddElement(new Family { Name = name });
             return true;
         }
-        public bool LoadFamily(string path) => LoadFamily(path, out _);
-        public Family LoadFamily(Document target) { Calls.Add("LoadFamily into " + target?.Title); return OwnerFamily; }
         public BindingMap ParameterBindings => _bindings ??= new BindingMap(this);
         private BindingMap _bindings;
         public PhaseArray Phases => new PhaseArray().With(All.OfType<Phase>());
@@ -120,7 +114,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Title;
     }
 
-    public enum DisplayUnit { IMPERIAL, METRIC }
+    public enum DisplayUnit { METRIC = 1 }
 
     public class Settings
     {

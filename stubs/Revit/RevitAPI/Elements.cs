@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public ElementId(long value) { Value = value; }
-        public ElementId(int value) { Value = value; }
         public ElementId(BuiltInCategory bic) { Value = (long)bic; }
         public ElementId(BuiltInParameter bip) { Value = (long)bip; }
         public long Value { get; }
@@ -28,7 +27,6 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<Guid, ExtensibleStorage.Entity> _entities = new Dictionary<Guid, ExtensibleStorage.Entity>();
         private string _name = "";
         public Element() { }
-        public Element(Document doc) { doc?.AddElement(this); }
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = Guid.NewGuid().ToString();
@@ -39,7 +37,6 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
-        public ElementId DesignOption { get; set; }
         public bool Pinned { get; set; }
         public bool IsValidObject => Document != null && Document.Contains(Id);
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
@@ -54,11 +51,9 @@ namespace Autodesk.Revit.DB
         public virtual ElementId GetTypeId() => TypeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { var old = TypeId; TypeId = typeId; Document?.Log(() => TypeId = old); return typeId; }
         public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => _params.Where(p => p.Definition.Name == name).ToList();
         public Parameter get_Parameter(BuiltInParameter bip) => _params.FirstOrDefault(p => p.BuiltIn == bip && bip != BuiltInParameter.INVALID);
         public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition def) => _params.FirstOrDefault(p => p.Definition == def || (def != null && p.Definition.Name == def.Name));
-        public Parameter get_Parameter(ForgeTypeId id) => _params.FirstOrDefault(p => p.Definition.GetDataType() == id || p.Definition.Name == id?.TypeId);
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
         public GeometryElement get_Geometry(Options options) => Geometry;
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => MaterialIds.ToList();
@@ -78,7 +73,6 @@ namespace Autodesk.Revit.DB
         internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => _entities.TryGetValue(schema.GUID, out var e) ? e : new ExtensibleStorage.Entity();
         public void SetEntity(ExtensibleStorage.Entity entity) { _entities[entity.Schema.GUID] = entity; }
-        public bool IsHidden(View view) => view != null && view.HiddenIds.Contains(Id);
         public void Dispose() { }
 
         // A new element with this one's state: own collections, parameters bound to the copy, no id until added.
@@ -124,16 +118,11 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; set; } = ElementId.InvalidElementId;
         public string Name { get; set; } = "";
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
-        public BuiltInCategory BuiltInCategory => Enum.IsDefined(typeof(BuiltInCategory), (int)Id.Value) ? (BuiltInCategory)(int)Id.Value : BuiltInCategory.INVALID;
-        public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public bool AllowsBoundParameters { get; set; } = true;
-        public bool IsCuttable { get; set; } = true;
-        public bool IsTagCategory { get; set; }
         public bool IsVisibleInUI { get; set; } = true;
-        public Material Material { get; set; }
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> _styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this, GraphicsStyleType = type };
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this };
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => Of(bic);
         public static Category GetCategory(Document doc, ElementId id) => Of((BuiltInCategory)(int)id.Value);
@@ -146,7 +135,7 @@ namespace Autodesk.Revit.DB
                 string n = bic.ToString();
                 if (n.StartsWith("OST_")) n = n.Substring(4);
                 n = System.Text.RegularExpressions.Regex.Replace(n, "(?<=[a-z])(?=[A-Z])", " ");
-                c = new Category { Id = new ElementId(bic), Name = n, CategoryType = n.EndsWith(" Tags") || n.EndsWith("Lines") ? CategoryType.Annotation : CategoryType.Model, IsTagCategory = n.EndsWith(" Tags") };
+                c = new Category { Id = new ElementId(bic), Name = n, CategoryType = n.EndsWith(" Tags") || n.EndsWith("Lines") ? CategoryType.Annotation : CategoryType.Model };
                 _builtIn[bic] = c;
                 return c;
             }
@@ -156,11 +145,6 @@ namespace Autodesk.Revit.DB
     public class CategoryNameMap : IEnumerable<Category>
     {
         private readonly Dictionary<string, Category> _map = new Dictionary<string, Category>();
-        public int Size => _map.Count;
-        public bool IsEmpty => _map.Count == 0;
-        public bool Contains(string name) => _map.ContainsKey(name);
-        public Category get_Item(string name) => _map.TryGetValue(name, out var c) ? c : null;
-        public void Insert(string name, Category c) { _map[name] = c; }
         public IEnumerator<Category> GetEnumerator() => _map.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -168,10 +152,7 @@ namespace Autodesk.Revit.DB
     public class Categories : IEnumerable<Category>
     {
         public IEnumerable<Category> All => Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(b => b != BuiltInCategory.INVALID).Select(Category.Of);
-        public int Size => All.Count();
         public Category get_Item(BuiltInCategory bic) => Category.Of(bic);
-        public Category get_Item(string name) => All.FirstOrDefault(c => c.Name == name);
-        public bool Contains(string name) => get_Item(name) != null;
         public IEnumerator<Category> GetEnumerator() => All.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -188,16 +169,12 @@ namespace Autodesk.Revit.DB
 
     public class Material : Element
     {
-        public Color Color { get; set; } = new Color(128, 128, 128);
-        public int Transparency { get; set; }
         public string MaterialClass { get; set; } = "";
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
-        public static ElementId Create(Document doc, string name) { var m = new Material { Name = name, Category = Category.Of(BuiltInCategory.OST_Materials) }; doc.AddElement(m); return m.Id; }
     }
 
     public class GraphicsStyle : Element
     {
-        public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 
     public enum GraphicsStyleType { Projection, Cut }

@@ -1,9 +1,9 @@
 // Stand-in for Revit's API (RevitAPI): export and print settings; exports record the call and write a placeholder file, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
-    public enum IFCVersion { Default, IFC2x2, IFC2x3, IFCBCA, IFCCOBIE, IFC2x3CV2, IFC4, IFC2x3FM, IFC4RV, IFC4DTV, IFC2x3BFM, IFC4x3 }
+    public enum IFCVersion { Default, IFC2x2, IFC2x3, IFCBCA, IFCCOBIE, IFC2x3CV2, IFC4, IFC2x3FM, IFC4RV, IFC4DTV, IFC4x3 = 11 }
     public enum NavisworksCoordinates { Internal, Shared }
-    public enum NavisworksExportScope { Model, View, SelectedElements }
+    public enum NavisworksExportScope { Model, View }
     public enum ACADVersion { Default, R2000, R2004, R2007, R2010, R2013, R2018 }
 
     public class IFCExportOptions
@@ -98,12 +98,11 @@ namespace Autodesk.Revit.DB
         public FitDirectionType FitDirection { get; set; }
         public void SetViewsAndSheets(IList<ElementId> ids) { ViewIds = ids.ToList(); }
         public IList<ElementId> ViewIds { get; private set; } = new List<ElementId>();
-        public static string GetFileName(Document doc, ElementId viewId) => doc.Title + " - " + doc.GetElement(viewId)?.Name;
     }
-    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
-    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
+    public enum ImageFileType { PNG = 4 }
+    public enum ExportRange { CurrentView, SetOfViews = 2 }
     public enum ZoomFitType { FitToPage, Zoom }
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum ImageResolution { DPI_72, DPI_150 }
     public enum FitDirectionType { Horizontal, Vertical }
 
     public enum PrintRange { Current, Visible, Select }
@@ -116,14 +115,13 @@ namespace Autodesk.Revit.DB
         public bool PrintToFile { get; set; }
         public string PrintToFileName { get; set; } = "";
         public bool CombinedFile { get; set; }
-        public string PrinterName { get; private set; } = "";
         public ViewSheetSetting ViewSheetSetting { get; }
-        public void SelectNewPrintDriver(string name) { PrinterName = name; _doc.Calls.Add("Print.Driver " + name); }
+        public void SelectNewPrintDriver(string name) { _doc.Calls.Add("Print.Driver " + name); }
         public void Apply() { _doc.Calls.Add("Print.Apply"); }
     }
 
     // Named sets are ViewSheetSet elements of the document. The current set is an in-session copy of the set made
-    // current (or of none): its views reach a named set through Save or SaveAs.
+    // current (or of none): its views reach a named set through SaveAs.
     public class ViewSheetSetting
     {
         private readonly Document _doc;
@@ -141,13 +139,6 @@ namespace Autodesk.Revit.DB
         {
             if (string.IsNullOrEmpty(name) || Taken(name)) return false;
             CurrentViewSheetSet = _doc.AddElement(new ViewSheetSet { Name = name, Views = Copy(_current.Views) });
-            return true;
-        }
-        public bool Delete() { if (!Saved) return false; _doc.Delete(_named.Id); CurrentViewSheetSet = null; return true; }
-        public bool Save()
-        {
-            if (!Saved) return false;
-            var (set, old) = (_named, _named.Views); set.Views = Copy(_current.Views); _doc.Log(() => set.Views = old);
             return true;
         }
         public bool Rename(string name)

@@ -7,13 +7,12 @@ namespace Autodesk.Revit.DB
     {
         public Category FamilyCategory { get; set; }
         public ElementId FamilyCategoryId => FamilyCategory?.Id ?? ElementId.InvalidElementId;
-        public bool IsEditable { get; set; } = true;
         public bool IsInPlace { get; set; }
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(Document.All.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
 
-    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased, CurveBasedDetail, CurveDrivenStructural, Adaptive }
+    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased }
 
     public class FamilySymbol : ElementType
     {
@@ -22,7 +21,7 @@ namespace Autodesk.Revit.DB
         public void Activate() { IsActive = true; }
     }
 
-    public enum FamilyInstanceReferenceType { CenterLeftRight, CenterFrontBack, CenterElevation, Left, Right, Front, Back, Bottom, Top, StrongReference, WeakReference, NotAReference }
+    public enum FamilyInstanceReferenceType { Left = 3, Right, Back = 6, Bottom, Top, WeakReference = 10 }
 
     public class FamilyInstance : Instance
     {
@@ -33,7 +32,6 @@ namespace Autodesk.Revit.DB
         public MEPModel MEPModel { get; set; }
         public FamilyInstance() { }
         public bool Mirrored { get; set; }
-        public Structure.StructuralType StructuralType { get; set; }
         public ICollection<ElementId> GetSubComponentIds() => Document.All.OfType<FamilyInstance>().Where(f => f.SuperComponent == this).Select(f => f.Id).ToList();
         public IList<Reference> GetReferences(FamilyInstanceReferenceType t) => new List<Reference>();
     }
@@ -48,12 +46,10 @@ namespace Autodesk.Revit.DB
         public bool IsInstance { get; set; }
         public bool IsShared => Definition is ExternalDefinition;
         public bool IsReadOnly { get; set; }
-        public bool UserModifiable => !IsReadOnly;
         public string Formula { get; set; }
         public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
-        public ForgeTypeId GetUnitTypeId() => new ForgeTypeId();
     }
 
     public class FamilyType
@@ -80,16 +76,11 @@ namespace Autodesk.Revit.DB
         public FamilyType CurrentType { get; set; }
         public FamilyTypeSet Types => new FamilyTypeSet(_types);
         public FamilyParameterSet Parameters => new FamilyParameterSet(_params);
-        public IList<FamilyParameter> GetParameters() => _params.ToList();
-        public FamilyParameter get_Parameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
-        public FamilyParameter get_Parameter(Definition d) => _params.FirstOrDefault(p => p.Definition == d);
-        public FamilyParameter get_Parameter(BuiltInParameter b) => _params.FirstOrDefault(p => (p.Definition as InternalDefinition)?.BuiltInParameter == b);
         public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool isInstance)
         {
             var p = new FamilyParameter(new InternalDefinition(name) { DataType = spec, ParameterGroup = group }, StorageType.String, isInstance);
             _params.Add(p); return p;
         }
-        public FamilyParameter AddParameter(ExternalDefinition d, ForgeTypeId group, bool isInstance) { var p = new FamilyParameter(d, StorageType.String, isInstance); _params.Add(p); return p; }
         public void RemoveParameter(FamilyParameter p) => _params.Remove(p);
         public void RenameParameter(FamilyParameter p, string name) { var d = new InternalDefinition(name); var n = new FamilyParameter(d, p.StorageType, p.IsInstance); _params[_params.IndexOf(p)] = n; }
         public FamilyType NewType(string name) { var t = new FamilyType(name); _types.Add(t); CurrentType = t; return t; }

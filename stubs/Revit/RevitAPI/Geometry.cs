@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB
     public class XYZ
     {
         public static readonly XYZ Zero = new XYZ(0, 0, 0), BasisX = new XYZ(1, 0, 0), BasisY = new XYZ(0, 1, 0), BasisZ = new XYZ(0, 0, 1);
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
@@ -33,7 +32,6 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
-        public UV() { }
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
@@ -46,7 +44,6 @@ namespace Autodesk.Revit.DB
     {
         public static Transform Identity => new Transform();
         public Transform() { }
-        public Transform(Transform t) { Origin = t.Origin; BasisX = t.BasisX; BasisY = t.BasisY; BasisZ = t.BasisZ; }
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
@@ -64,7 +61,6 @@ namespace Autodesk.Revit.DB
             }
         }
         public Transform Multiply(Transform r) => new Transform { Origin = OfPoint(r.Origin), BasisX = OfVector(r.BasisX), BasisY = OfVector(r.BasisY), BasisZ = OfVector(r.BasisZ) };
-        public static Transform operator *(Transform a, Transform b) => a.Multiply(b);
         public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
         public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
@@ -82,7 +78,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class Outline
@@ -90,13 +85,10 @@ namespace Autodesk.Revit.DB
         public Outline(XYZ min, XYZ max) { MinimumPoint = min; MaximumPoint = max; }
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
         public bool Intersects(Outline o, double tol) =>
             MinimumPoint.X <= o.MaximumPoint.X + tol && o.MinimumPoint.X <= MaximumPoint.X + tol &&
             MinimumPoint.Y <= o.MaximumPoint.Y + tol && o.MinimumPoint.Y <= MaximumPoint.Y + tol &&
             MinimumPoint.Z <= o.MaximumPoint.Z + tol && o.MinimumPoint.Z <= MaximumPoint.Z + tol;
-        public bool Contains(XYZ p, double tol) =>
-            p.X >= MinimumPoint.X - tol && p.X <= MaximumPoint.X + tol && p.Y >= MinimumPoint.Y - tol && p.Y <= MaximumPoint.Y + tol && p.Z >= MinimumPoint.Z - tol && p.Z <= MaximumPoint.Z + tol;
         public void AddPoint(XYZ p)
         {
             MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
@@ -114,13 +106,9 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
         public virtual double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
         public double ApproximateLength => Length;
-        public bool IsBound { get; protected set; } = true;
-        public Reference Reference { get; set; }
         public virtual XYZ Evaluate(double parameter, bool normalized) { var a = GetEndPoint(0); var b = GetEndPoint(1); return a + (b - a) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12)); }
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
         public abstract Curve CreateTransformed(Transform t);
-        public Curve Clone() => (Curve)MemberwiseClone();
-        public virtual XYZ Project(XYZ p) => GetEndPoint(0);
     }
 
     public class Line : Curve
@@ -139,12 +127,11 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; private set; } = XYZ.Zero;
         public XYZ Normal { get; private set; } = XYZ.BasisZ;
         public XYZ XVec { get; private set; } = XYZ.BasisX;
-        public XYZ YVec { get; private set; } = XYZ.BasisY;
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
         {
             var n = normal.Normalize();
             var x = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ.CrossProduct(n).Normalize() : n.CrossProduct(XYZ.BasisX).CrossProduct(n).Normalize();
-            return new Plane { Normal = n, Origin = origin, XVec = x, YVec = n.CrossProduct(x) };
+            return new Plane { Normal = n, Origin = origin, XVec = x };
         }
     }
 
@@ -164,7 +151,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _items = new List<GeometryObject>();
         public GeometryElement() { }
         public GeometryElement(IEnumerable<GeometryObject> items) { _items.AddRange(items); }
-        public void Add(GeometryObject o) => _items.Add(o);
         public IEnumerator<GeometryObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -172,9 +158,7 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
-        public Transform Transform { get; set; } = Transform.Identity;
         public GeometryElement GetInstanceGeometry() => SymbolGeometry;
-        public GeometryElement GetInstanceGeometry(Transform t) => SymbolGeometry;
     }
 
     // A box solid (the only shape this stand-in keeps), placed by a transform: six planar faces and twelve edges.
@@ -231,7 +215,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxUV BoundingBoxUV { get; set; } = new BoundingBoxUV();
         public BoundingBoxUV GetBoundingBox() => BoundingBoxUV;
         public XYZ Evaluate(UV uv) => new XYZ(uv.U, uv.V, 0);
-        public IntersectionResult Project(XYZ p) => new IntersectionResult { XYZPoint = new XYZ(p.X, p.Y, 0), UVPoint = new UV(p.X, p.Y), Distance = Math.Abs(p.Z) };
+        public IntersectionResult Project(XYZ p) => new IntersectionResult { UVPoint = new UV(p.X, p.Y) };
         public IList<CurveLoop> GetEdgesAsCurveLoops() => _loops.ToList();
     }
 
@@ -248,8 +232,6 @@ namespace Autodesk.Revit.DB
     {
         public Curve AsCurve() => Curve;
         public Curve Curve { get; set; }
-        public double ApproximateLength => Curve?.Length ?? 0;
-        public Reference Reference { get; set; }
         public Face[] Faces { get; set; } = new Face[2];
         public Face GetFace(int index) => Faces[index];
     }
@@ -274,7 +256,6 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; }
         public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
-        public UV UVPoint { get; set; }
         public string ConvertToStableRepresentation(Document doc) => doc.GetElement(ElementId)?.UniqueId ?? ElementId.ToString();
         public static Reference ParseFromStableRepresentation(Document doc, string s) => new Reference(doc.GetElement(s)?.Id ?? ElementId.InvalidElementId);
     }

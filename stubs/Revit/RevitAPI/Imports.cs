@@ -26,6 +26,5 @@ namespace Autodesk.Revit.DB
         public bool Import(string path, BaseImportOptions o, View view, out ElementId id) { id = Place(path, o, view, false); return true; }
         public bool Link(string path, BaseImportOptions o, View view, out ElementId id) { id = Place(path, o, view, true); return true; }
         public ElementId Link(string path, BaseImportOptions o, View view) => Place(path, o, view, true);
-        public ElementId Import(string path, BaseImportOptions o, View view) => Place(path, o, view, false);
     }
 }

@@ -4,24 +4,21 @@ using System.Collections;
 namespace Autodesk.Revit.DB
 {
     public enum PathType { Relative, Absolute, Server }
-    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, UnloadedLocally, NeedsUpgrade, InClosedWorkset, NotLoaded, Imported, Internal }
-    public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, KeynoteTable, AssemblyCodeTable, RevitLink, PointCloud, Image, ElementsTopology }
+    public enum LinkedFileStatus { Invalid, NotFound, Loaded, Unloaded, UnloadedLocally, NeedsUpgrade, InClosedWorkset, Imported = 8, Internal }
+    public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, KeynoteTable, RevitLink = 5, PointCloud, Image }
     public enum AttachmentType { Attachment, Overlay }
     public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
-    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, DetachAndDiscardWorksets, ClearTransmittedSaveAsNewCentral }
+    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, DetachAndDiscardWorksets }
     public enum ImportPlacement { Origin, Centered, Shared, Site }
-    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
+    public enum WorksetKind { UserWorkset }
 
     public class ModelPath
     {
         public ModelPath(string path) { Path = path ?? ""; }
         internal string Path { get; }
-        public bool Empty => Path.Length == 0;
         public bool CloudPath => Path.StartsWith("cloud://", StringComparison.OrdinalIgnoreCase);
         public override string ToString() => Path;
     }
-
-    public class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
 
     public static class ModelPathUtils
     {
@@ -40,7 +37,6 @@ namespace Autodesk.Revit.DB
         public ExternalFileReferenceType ExternalFileReferenceType { get; }
         public PathType PathType { get; set; } = PathType.Absolute;
         public LinkedFileStatus LinkedFileStatus { get; set; } = LinkedFileStatus.Loaded;
-        public ModelPath GetPath() => Path;
         public ModelPath GetAbsolutePath() => Path;
         public LinkedFileStatus GetLinkedFileStatus() => LinkedFileStatus;
     }
@@ -71,7 +67,7 @@ namespace Autodesk.Revit.DB
 
     public interface ISaveSharedCoordinatesCallback { }
 
-    public enum LinkLoadResultType { LinkLoaded, LinkNotFound, LinkOpenedCentralModel, SameModelAsHost, ModelNotFound, LinkNotLoaded }
+    public enum LinkLoadResultType { LinkLoaded }
 
     public class LinkLoadResult
     {
@@ -81,10 +77,8 @@ namespace Autodesk.Revit.DB
 
     public class RevitLinkOptions
     {
-        public RevitLinkOptions(bool relative) { IsRelative = relative; }
-        public RevitLinkOptions(bool relative, WorksetConfiguration config) { IsRelative = relative; WorksetConfiguration = config; }
-        public bool IsRelative { get; set; }
-        public WorksetConfiguration WorksetConfiguration { get; set; }
+        public RevitLinkOptions(bool relative) { }
+        public RevitLinkOptions(bool relative, WorksetConfiguration config) { }
     }
 
     public class RevitLinkInstance : Instance
@@ -98,31 +92,20 @@ namespace Autodesk.Revit.DB
 
     public class WorksetConfiguration
     {
-        private readonly List<WorksetId> _open = new List<WorksetId>();
-        public WorksetConfiguration() { }
-        public WorksetConfiguration(WorksetConfigurationOption option) { Option = option; }
-        public WorksetConfigurationOption Option { get; }
-        public void Open(IList<WorksetId> ids) => _open.AddRange(ids);
-        public void Close(IList<WorksetId> ids) => _open.RemoveAll(ids.Contains);
+        public WorksetConfiguration(WorksetConfigurationOption option) { }
     }
 
     public class OpenOptions
     {
         public bool Audit { get; set; }
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
-        public WorksetConfiguration WorksetConfiguration { get; private set; }
-        public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { WorksetConfiguration = c; }
+        public void SetOpenWorksetsConfiguration(WorksetConfiguration c) { }
     }
 
     public class TransactWithCentralOptions { }
     public class RelinquishOptions
     {
-        public RelinquishOptions(bool relinquishEverything) { StandardWorksets = ViewWorksets = FamilyWorksets = UserWorksets = CheckedOutElements = relinquishEverything; }
-        public bool StandardWorksets { get; set; }
-        public bool ViewWorksets { get; set; }
-        public bool FamilyWorksets { get; set; }
-        public bool UserWorksets { get; set; }
-        public bool CheckedOutElements { get; set; }
+        public RelinquishOptions(bool relinquishEverything) { }
     }
     public class SynchronizeWithCentralOptions
     {
@@ -130,8 +113,7 @@ namespace Autodesk.Revit.DB
         public bool Compact { get; set; }
         public bool SaveLocalBefore { get; set; }
         public bool SaveLocalAfter { get; set; }
-        public RelinquishOptions RelinquishOptions { get; private set; }
-        public void SetRelinquishOptions(RelinquishOptions o) { RelinquishOptions = o; }
+        public void SetRelinquishOptions(RelinquishOptions o) { }
     }
 
     public class Workset
@@ -144,7 +126,6 @@ namespace Autodesk.Revit.DB
         public bool IsEditable { get; set; } = true;
         public bool IsVisibleByDefault { get; set; } = true;
         public string Owner { get; set; } = "";
-        public Guid UniqueId { get; } = Guid.NewGuid();
         public static Workset Create(Document doc, string name) { var t = doc.GetWorksetTable(); var w = new Workset(new WorksetId(t.All.Count + 1), name); t.All.Add(w); return w; }
     }
 
@@ -171,8 +152,6 @@ namespace Autodesk.Revit.DB
     {
         public ExternalFileReference Reference { get; set; }
         public ExternalFileReference GetExternalFileReference() => Reference;
-        public LinkLoadResult Reload() { Document.Calls.Add("CADLink.Reload " + Name); return new LinkLoadResult { ElementId = Id }; }
-        public void Unload() { Document.Calls.Add("CADLink.Unload " + Name); }
     }
 
     public class ImportInstance : Instance { public bool IsLinked { get; set; } }

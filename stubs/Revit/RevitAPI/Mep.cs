@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class DuctType : MEPCurveType { }
     public class MechanicalSystemType : ElementType { }
-    public class MechanicalSystem : MEPSystem { public DuctSystemType SystemType { get; set; } }
+    public class MechanicalSystem : MEPSystem { }
     public class Duct : MEPCurve
     {
         public static Duct Create(Document doc, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ start, XYZ end)
@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB.Plumbing
 {
     public class PipeType : MEPCurveType { }
     public class PipingSystemType : ElementType { }
-    public class PipingSystem : MEPSystem { public PipeSystemType SystemType { get; set; } }
+    public class PipingSystem : MEPSystem { }
     public class Pipe : MEPCurve
     {
         public static Pipe Create(Document doc, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ start, XYZ end)

@@ -4,12 +4,11 @@ namespace Autodesk.Revit.DB
     public class HostObject : Element { }
     public class WallType : HostObjAttributes { public WallKind Kind { get; set; } public double Width { get; set; } }
     public class HostObjAttributes : ElementType { }
-    public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
+    public enum WallKind { Unknown = -1, Basic, Stacked = 2 }
 
     public class Wall : HostObject
     {
         public WallType WallType { get => Document?.GetElement(TypeId) as WallType; set => TypeId = value.Id; }
-        public double Width => WallType?.Width ?? 0;
         public XYZ Orientation { get; set; } = XYZ.BasisY;
         public static Wall Create(Document doc, Curve curve, ElementId levelId, bool structural)
         { var w = new Wall { Location = new LocationCurve(curve), LevelId = levelId, Category = Category.Of(BuiltInCategory.OST_Walls) }; doc.AddElement(w); return w; }
@@ -21,18 +20,15 @@ namespace Autodesk.Revit.DB
 
     public class Floor : HostObject
     {
-        public FloorType FloorType => Document?.GetElement(TypeId) as FloorType;
         public static Floor Create(Document doc, IList<CurveLoop> loops, ElementId typeId, ElementId levelId)
         { var f = new Floor { TypeId = typeId, LevelId = levelId, Category = Category.Of(BuiltInCategory.OST_Floors) }; doc.AddElement(f); return f; }
     }
 
     public class RoofType : HostObjAttributes { }
-    public class RoofBase : HostObject { public RoofType RoofType => Document?.GetElement(TypeId) as RoofType; }
-    public class Ceiling : HostObject { }
+    public class RoofBase : HostObject { }
 
     public class CurveElement : Element
     {
-        public Curve GeometryCurve { get => (Location as LocationCurve)?.Curve; set => Location = new LocationCurve(value); }
         public GraphicsStyle LineStyle { get; set; }
     }
     public class ModelCurve : CurveElement { }
@@ -43,7 +39,6 @@ namespace Autodesk.Revit.DB
     {
         public XYZ BubbleEnd { get; set; } = XYZ.Zero;
         public XYZ FreeEnd { get; set; } = XYZ.BasisX;
-        public XYZ Normal { get; set; } = XYZ.BasisY;
         public Reference GetReference() => new Reference(this);
     }
 
@@ -66,17 +61,12 @@ namespace Autodesk.Revit.DB
         public string ApplicationId { get; set; } = "";
         public string ApplicationDataId { get; set; } = "";
         public void SetShape(IList<GeometryObject> shape) { Shape.Clear(); Shape.AddRange(shape); }
-        public void SetName(string name) { Name = name; }
         public static DirectShape CreateElement(Document doc, ElementId categoryId) { var d = new DirectShape { Category = Category.GetCategory(doc, categoryId) }; doc.AddElement(d); return d; }
     }
 
     public class MEPCurve : Element
     {
         public ConnectorManager ConnectorManager { get; } = new ConnectorManager();
-        public double Diameter { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-        public MEPSystem MEPSystem { get; set; }
     }
     public class MEPSystem : Element { }
 
@@ -84,10 +74,8 @@ namespace Autodesk.Revit.DB
     public class ConnectorSet : RevitSet<Connector> { }
     public class Connector
     {
-        public XYZ Origin { get; set; } = XYZ.Zero;
         public bool IsConnected => !AllRefs.IsEmpty;
         public ConnectorSet AllRefs { get; } = new ConnectorSet();
-        public Element Owner { get; set; }
         public Domain Domain { get; set; }
     }
 
@@ -127,10 +115,6 @@ namespace Autodesk.Revit.DB
 
     public class BoundarySegment
     {
-        public BoundarySegment(Curve c, ElementId elementId) { _curve = c; ElementId = elementId; }
-        private readonly Curve _curve;
-        public ElementId ElementId { get; }
-        public Curve GetCurve() => _curve;
     }
 
     public class SpatialElementBoundaryOptions { }
@@ -138,7 +122,7 @@ namespace Autodesk.Revit.DB
     public class DesignOption : Element { public bool IsPrimary { get; set; } }
     public class GenericForm : Element { }
 
-    public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
+    public enum MultiplanarOption { IncludeAllMultiplanarCurves = 1 }
 
     public static class JoinGeometryUtils
     {

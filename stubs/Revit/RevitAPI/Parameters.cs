@@ -43,9 +43,6 @@ namespace Autodesk.Revit.DB
     {
         public ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
-        public string Description { get; set; } = "";
-        public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
     }
 
     public class Parameter
@@ -64,7 +61,6 @@ namespace Autodesk.Revit.DB
         public bool HasValue => _value != null;
         internal object Raw => _value;
         internal void SetRaw(object v) { _value = v; }
-        public ForgeTypeId GetUnitTypeId() => new ForgeTypeId();
 
         public string AsString() => StorageType == StorageType.String ? _value as string : null;
         public int AsInteger() => _value is int i ? i : 0;
@@ -77,7 +73,6 @@ namespace Autodesk.Revit.DB
             ElementId id => Element?.Document?.GetElement(id)?.Name ?? id.ToString(),
             _ => Convert.ToString(_value, CultureInfo.CurrentCulture),
         };
-        public string AsValueString(FormatOptions options) => AsValueString();
 
         private bool Put(object v, StorageType st)
         {
@@ -102,11 +97,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : RevitSet<Parameter> { public ParameterSet() { } internal ParameterSet(IEnumerable<Parameter> items) : base(items) { } }
+    public class ParameterSet : RevitSet<Parameter> { internal ParameterSet(IEnumerable<Parameter> items) : base(items) { } }
 
     public class FormatOptions
     {
-        public FormatOptions() { }
         public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
         public ForgeTypeId UnitTypeId { get; set; }
         public ForgeTypeId GetUnitTypeId() => UnitTypeId;

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API (RevitAPI): structure namespace (rebar and reinforcement), written from this add-in's calls.
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural, Beam, Brace, Column }
     public enum RebarDeformationType { Deformed, Plain }
 
     public class RebarBarType : ElementType
@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId HostId { get; set; } = ElementId.InvalidElementId;
         public ElementId ShapeId { get; set; } = ElementId.InvalidElementId;
         public int NumberOfBarPositions { get; set; } = 1;
-        public int Quantity => NumberOfBarPositions;
         public ElementId GetHostId() => HostId;
         public ElementId GetShapeId() => ShapeId;
         public IList<ElementId> GetAllRebarShapeIds() => new List<ElementId> { ShapeId };
@@ -38,11 +37,6 @@ namespace Autodesk.Revit.DB.Structure
     public class RebarInSystem : Element
     {
         public ElementId SystemId { get; set; } = ElementId.InvalidElementId;
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
-        public int NumberOfBarPositions { get; set; } = 1;
-        public int Quantity => NumberOfBarPositions;
-        public ElementId GetHostId() => HostId;
-        public ElementId GetShapeId() => ElementId.InvalidElementId;
         private readonly List<ElementId> _unobscured = new List<ElementId>(), _solid = new List<ElementId>();
         public bool IsUnobscuredInView(View view) => _unobscured.Contains(view.Id);
         public void SetUnobscuredInView(View view, bool unobscured) => ViewFlags.Set(this, _unobscured, view, unobscured);
@@ -62,8 +56,6 @@ namespace Autodesk.Revit.DB.Structure
 
     public class AreaReinforcement : Element
     {
-        public ElementId HostId { get; set; } = ElementId.InvalidElementId;
-        public ElementId GetHostId() => HostId;
         public IList<ElementId> GetRebarInSystemIds() => Document.All.OfType<RebarInSystem>().Where(r => r.SystemId == Id).Select(r => r.Id).ToList();
     }
 

@@ -8,10 +8,8 @@ namespace Autodesk.Revit.DB
         protected readonly Document _doc;
         protected TransactionStatus _status = TransactionStatus.Uninitialized;
         protected TransactionBase(Document doc) { _doc = doc; }
-        public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
         public virtual TransactionStatus Start()
         {
             if (_status == TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has already started.");
@@ -38,15 +36,9 @@ namespace Autodesk.Revit.DB
     public class Transaction : TransactionBase
     {
         private FailureHandlingOptions _options = new FailureHandlingOptions();
-        public Transaction(Document doc) : base(doc) { }
-        public Transaction(Document doc, string name) : base(doc) { Name = name; }
-        public string Name { get; set; }
-        public string GetName() => Name;
-        public void SetName(string name) => Name = name;
-        public TransactionStatus Start(string name) { Name = name; return Start(); }
+        public Transaction(Document doc, string name) : base(doc) { }
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) { _options = options; }
-        public TransactionStatus Commit(FailureHandlingOptions options) { _options = options; return Commit(); }
         public override TransactionStatus Commit()
         {
             if (_status == TransactionStatus.Started && _options.FailuresPreprocessor != null)
@@ -68,14 +60,11 @@ namespace Autodesk.Revit.DB
 
     public class TransactionGroup : TransactionBase
     {
-        public TransactionGroup(Document doc) : base(doc) { }
-        public TransactionGroup(Document doc, string name) : base(doc) { Name = name; }
-        public string Name { get; set; }
-        public TransactionStatus Start(string name) { Name = name; return Start(); }
+        public TransactionGroup(Document doc, string name) : base(doc) { }
         public TransactionStatus Assimilate() => Commit();
     }
 
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
+    public enum FailureProcessingResult { Continue, ProceedWithRollBack = 2 }
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
 
     public interface IFailuresPreprocessor { FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor); }
@@ -83,12 +72,9 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         public IFailuresPreprocessor FailuresPreprocessor { get; private set; }
-        public bool ClearAfterRollback { get; private set; }
-        public bool DelayedMiniWarnings { get; private set; }
-        public bool ForcedModalHandling { get; private set; } = true;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { FailuresPreprocessor = p; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool v) { ClearAfterRollback = v; return this; }
-        public FailureHandlingOptions SetForcedModalHandling(bool v) { ForcedModalHandling = v; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool v) => this;
+        public FailureHandlingOptions SetForcedModalHandling(bool v) => this;
     }
 
     public class FailureDefinitionId
@@ -120,7 +106,6 @@ namespace Autodesk.Revit.DB
         internal FailureMessageAccessor(FailureMessage m) { _m = m; }
         public FailureSeverity GetSeverity() => _m.Severity;
         public string GetDescriptionText() => _m.Description;
-        public FailureDefinitionId GetFailureDefinitionId() => _m.FailureDefinitionId;
         public ICollection<ElementId> GetFailingElementIds() => _m.GetFailingElementIds();
     }
 
@@ -131,11 +116,9 @@ namespace Autodesk.Revit.DB
         public Document GetDocument() => Document;
         public Document Document { get; }
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.Select(m => new FailureMessageAccessor(m)).ToList();
-        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity s) => _messages.Where(m => m.Severity == s).Select(m => new FailureMessageAccessor(m)).ToList();
         public void DeleteWarning(FailureMessageAccessor m) { _messages.RemoveAll(x => x.Description == m.GetDescriptionText() && x.Severity == FailureSeverity.Warning); }
         public List<ElementId> DeletedElements { get; } = new List<ElementId>();
         public void DeleteElements(IList<ElementId> ids) { foreach (var i in ids) Document.Delete(i); DeletedElements.AddRange(ids); }
         public void DeleteAllWarnings() { _messages.RemoveAll(x => x.Severity == FailureSeverity.Warning); }
-        public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
     }
 }

@@ -93,7 +93,7 @@ namespace Autodesk.Revit.DB
         public Units(UnitSystem s) { }
         public FormatOptions GetFormatOptions(ForgeTypeId spec) => _f.TryGetValue(spec, out var f) ? f : new FormatOptions(UnitTypeId.Millimeters);
     }
-    public enum UnitSystem { Imperial, Metric }
+    public enum UnitSystem { Metric = 1 }
 
     public static class UnitFormatUtils
     {

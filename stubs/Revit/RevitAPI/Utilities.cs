@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public Transform Transform { get; set; } = Transform.Identity;
         public Transform GetTotalTransform() => Transform;
-        public Transform GetTransform() => Transform;
     }
 
     public class BoundingBoxUV
@@ -18,10 +17,7 @@ namespace Autodesk.Revit.DB
 
     public class IntersectionResult
     {
-        public XYZ XYZPoint { get; set; }
         public UV UVPoint { get; set; }
-        public double Distance { get; set; }
-        public double Parameter { get; set; }
     }
 
     public class Arc : Curve
@@ -37,7 +33,6 @@ namespace Autodesk.Revit.DB
 
     public class Frame
     {
-        public Frame() : this(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ) { }
         public Frame(XYZ origin, XYZ x, XYZ y, XYZ z) { Origin = origin; BasisX = x; BasisY = y; BasisZ = z; }
         public XYZ Origin { get; }
         public XYZ BasisX { get; }
@@ -71,7 +66,7 @@ namespace Autodesk.Revit.DB
         public static Solid CreateTransformed(Solid s, Transform t) => s.Box == null ? new Solid() : new Solid(s.Box, t.Multiply(s.Place));
     }
 
-    public enum BooleanOperationsType { Union, Difference, Intersect }
+    public enum BooleanOperationsType { Union, Intersect = 2 }
 
     public static class BooleanOperationsUtils
     {
@@ -109,7 +104,7 @@ namespace Autodesk.Revit.DB
         public Face GetExtrusionBase() => _face;
     }
 
-    public enum CutFailureReason { CutAllowed, CutNotAllowed, CutIsNotPossible, CutWouldCreateCycle, CutAlreadyExists, CutIsNotAllowedForElements }
+    public enum CutFailureReason { CutAllowed, CutIsNotPossible = 2, CutAlreadyExists = 4 }
 
     public static class SolidSolidCutUtils
     {
@@ -150,12 +145,11 @@ namespace Autodesk.Revit.DB
         public static ICollection<ElementId> GetCuttingVoidInstances(Element e) => _cuts.Where(c => c.d == e.Document && c.cut == e.Id).Select(c => c.cutting).ToList();
     }
 
-    public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
+    public enum CheckoutStatus { OwnedByOtherUser = 1, NotOwned }
 
     public static class WorksharingUtils
     {
         public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id) => CheckoutStatus.NotOwned;
-        public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id, out string owner) { owner = ""; return CheckoutStatus.NotOwned; }
     }
 
     public enum ElementTypeGroup { TextNoteType }
@@ -195,8 +189,7 @@ namespace Autodesk.Revit.DB
 
     public class ExternalResourceType
     {
-        public ExternalResourceType(Guid g) { Guid = g; }
-        public Guid Guid { get; }
+        public ExternalResourceType(Guid g) { }
     }
 
     public class ExternalResourceReference
@@ -210,7 +203,6 @@ namespace Autodesk.Revit.DB
         public string Format { get; set; } = "";
         public bool IsWorkshared { get; set; }
         public bool IsCentral { get; set; }
-        public string Username { get; set; } = "";
         public bool IsSavedInCurrentVersion { get; set; } = true;
         public bool IsSavedInLaterVersion { get; set; }
         public static BasicFileInfo Extract(string path) { if (!System.IO.File.Exists(path)) throw new Exceptions.ArgumentException("The file does not exist."); return new BasicFileInfo(); }
@@ -229,10 +221,10 @@ namespace Autodesk.Revit.DB
         public static void WriteTransmissionData(ModelPath path, TransmissionData data) { lock (_files) _files[path.ToString()] = data; }
     }
 
-    public enum Domain { Undefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
-    public enum ExportUnit { Default, Inch, Foot, Millimeter, Centimeter, Meter }
+    public enum Domain { Undefined, DomainHvac, DomainPiping = 3 }
+    public enum ExportUnit { Default, Foot = 2, Meter = 5 }
     public enum ExportColorMode { IndexColors, TrueColor, TrueColorPerView }
-    public enum SolidGeometry { Polymesh, ACIS }
+    public enum SolidGeometry { Polymesh }
 
     public interface IOpenFromCloudCallback { }
     public class DefaultOpenFromCloudCallback : IOpenFromCloudCallback { }
@@ -251,19 +243,13 @@ namespace Autodesk.Revit.DB
     {
         private static string S(Parameter p) => p.StorageType == StorageType.String ? p.AsString() ?? "" : p.AsValueString() ?? "";
         public static FilterRule CreateEqualsRule(ElementId id, string v) => new ParameterValueRule(id, p => string.Equals(S(p), v, StringComparison.OrdinalIgnoreCase));
-        public static FilterRule CreateEqualsRule(ElementId id, string v, bool caseSensitive) => new ParameterValueRule(id, p => string.Equals(S(p), v, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
-        public static FilterRule CreateEqualsRule(ElementId id, int v) => new ParameterValueRule(id, p => p.AsInteger() == v);
-        public static FilterRule CreateEqualsRule(ElementId id, double v, double eps) => new ParameterValueRule(id, p => Math.Abs(p.AsDouble() - v) <= eps);
-        public static FilterRule CreateEqualsRule(ElementId id, ElementId v) => new ParameterValueRule(id, p => p.AsElementId() == v);
         public static FilterRule CreateContainsRule(ElementId id, string v) => new ParameterValueRule(id, p => S(p).IndexOf(v, StringComparison.OrdinalIgnoreCase) >= 0);
-        public static FilterRule CreateContainsRule(ElementId id, string v, bool caseSensitive) => new ParameterValueRule(id, p => S(p).IndexOf(v, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
     public class ElementParameterFilter : ElementSlowFilter
     {
         private readonly IList<FilterRule> _rules;
         public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }) { }
-        public ElementParameterFilter(FilterRule rule, bool inverted) : this(new List<FilterRule> { rule }) { Inverted = inverted; }
         public ElementParameterFilter(IList<FilterRule> rules) { _rules = rules; }
         public IList<FilterRule> GetRules() => _rules.ToList();
         protected override bool Test(Element e) => _rules.OfType<ParameterValueRule>().All(r =>

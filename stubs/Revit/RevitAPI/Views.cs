@@ -4,8 +4,8 @@ using System.Collections;
 namespace Autodesk.Revit.DB
 {
     public enum ViewType { Undefined, FloorPlan, EngineeringPlan, AreaPlan, CeilingPlan, Elevation, Section, Detail, ThreeD, Schedule, DraftingView, DrawingSheet, Legend, Report, ProjectBrowser, SystemBrowser, CostReport, LoadsReport, PresureLossReport, PanelSchedule, ColumnSchedule, Walkthrough, Rendering, SystemsAnalysisReport, Internal }
-    public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, CostReport, Drafting, Legend, FloorPlan, CeilingPlan, AreaPlan, StructuralPlan, Section, Elevation, Detail, Schedule, Sheet, GraphicalColumnSchedule, PanelSchedule, ImportedFile }
-    public enum TemporaryViewMode { RevealHiddenElements, TemporaryHideIsolate, WorksharingDisplay, RevealConstraints, TemporaryViewProperties }
+    public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, CostReport = 4, Drafting, Legend, FloorPlan, CeilingPlan, AreaPlan, StructuralPlan, Section, Elevation, Detail, Schedule, Sheet, PanelSchedule = 17 }
+    public enum TemporaryViewMode { TemporaryHideIsolate = 1 }
 
     public class View : Element
     {
@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
         public bool CropBoxVisible { get; set; }
         public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
         public bool CanBePrinted { get; set; } = true;
-        public string Title => Name;
         internal readonly HashSet<ElementId> TemporaryHidden = new HashSet<ElementId>();
         public void IsolateElementsTemporary(ICollection<ElementId> ids) { var keep = new HashSet<ElementId>(ids); foreach (var e in Document.All.Where(e => !keep.Contains(e.Id) && !(e is ElementType))) { HiddenIds.Add(e.Id); TemporaryHidden.Add(e.Id); } }
         public void DisableTemporaryViewMode(TemporaryViewMode mode) { foreach (var i in TemporaryHidden) HiddenIds.Remove(i); TemporaryHidden.Clear(); }
@@ -102,14 +101,13 @@ namespace Autodesk.Revit.DB
     public class Viewport : Element
     {
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
         public XYZ Center { get; set; } = XYZ.Zero;
         public XYZ GetBoxCenter() => Center;
         public void SetBoxCenter(XYZ p) { Center = p; }
         public static bool CanAddViewToSheet(Document doc, ElementId sheetId, ElementId viewId) => !doc.All.OfType<Viewport>().Any(v => v.ViewId == viewId);
         public static Viewport Create(Document doc, ElementId sheetId, ElementId viewId, XYZ p)
         {
-            var vp = new Viewport { ViewId = viewId, SheetId = sheetId, Center = p, OwnerViewId = sheetId, Category = Category.Of(BuiltInCategory.OST_Viewports) };
+            var vp = new Viewport { ViewId = viewId, Center = p, OwnerViewId = sheetId, Category = Category.Of(BuiltInCategory.OST_Viewports) };
             doc.AddElement(vp); (doc.GetElement(sheetId) as ViewSheet)?.Viewports.Add(vp.Id); return vp;
         }
     }
@@ -122,7 +120,7 @@ namespace Autodesk.Revit.DB
     }
 
     public enum SectionType { Header, Body, Summary, Footer }
-    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material, MaterialQuantity, RevitLinkInstance, RevitLinkType, StructuralMaterial, Space, Analytical }
+    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Room = 6, ProjectInfo = 9, Material, RevitLinkInstance = 12, RevitLinkType, Space = 15, Analytical }
     public enum HorizontalTextAlignment { Left, Center, Right }
 
     public class ScheduleFieldId
@@ -167,8 +165,6 @@ namespace Autodesk.Revit.DB
         public ScheduleField GetField(ScheduleFieldId id) => _fields.First(f => f.FieldId.Equals(id));
         public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
         public ScheduleField AddField(SchedulableField f) { var s = new ScheduleField(new ScheduleFieldId(_next++), f); _fields.Add(s); return s; }
-        public ScheduleField AddField(ScheduleFieldType t, ElementId parameterId) => AddField(new SchedulableField(t, parameterId));
-        public void RemoveField(ScheduleFieldId id) => _fields.RemoveAll(f => f.FieldId.Equals(id));
         internal ViewSchedule Owner { get; set; }
         // The parameters of the scheduled category's elements and of their types, as the document holds them.
         public IList<SchedulableField> GetSchedulableFields()
@@ -202,20 +198,16 @@ namespace Autodesk.Revit.DB
     public class ScheduleSheetInstance : Element
     {
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
-        public XYZ Point { get; set; } = XYZ.Zero;
         public bool IsTitleblockRevisionSchedule { get; set; }
-        public static ScheduleSheetInstance Create(Document doc, ElementId sheetId, ElementId scheduleId, XYZ p)
-        { var s = new ScheduleSheetInstance { ScheduleId = scheduleId, OwnerViewId = sheetId, Point = p }; doc.AddElement(s); return s; }
     }
 
     public class TableData
     {
         private readonly Dictionary<SectionType, TableSectionData> _sections = new Dictionary<SectionType, TableSectionData>();
         public TableSectionData GetSectionData(SectionType t) => _sections.TryGetValue(t, out var s) ? s : _sections[t] = new TableSectionData();
-        public TableSectionData GetSectionData(int i) => GetSectionData((SectionType)i);
     }
 
-    public enum CellType { Text, Parameter, Calculated, CombinedParameter, Graphic, Inherited }
+    public enum CellType { Text, Parameter, Calculated, Inherited = 5 }
 
     public class TableSectionData
     {
@@ -238,14 +230,12 @@ namespace Autodesk.Revit.DB
         public byte Red { get; set; }
         public byte Green { get; set; }
         public byte Blue { get; set; }
-        public bool IsValid => true;
         public static Color InvalidColorValue => new Color(0, 0, 0);
     }
 
     public class OverrideGraphicSettings
     {
         public OverrideGraphicSettings() { }
-        public OverrideGraphicSettings(OverrideGraphicSettings o) { _v = new Dictionary<string, object>(o._v); }
         private readonly Dictionary<string, object> _v = new Dictionary<string, object>();
         private OverrideGraphicSettings S(string k, object v) { _v[k] = v; return this; }
         private T G<T>(string k, T d) => _v.TryGetValue(k, out var v) ? (T)v : d;
@@ -260,22 +250,12 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetSurfaceTransparency(int t) => S("tr", t);
         public OverrideGraphicSettings SetProjectionLineWeight(int w) => S("plw", w);
         public Color ProjectionLineColor => G<Color>("plc", Color.InvalidColorValue);
-        public Color CutLineColor => G<Color>("clc", Color.InvalidColorValue);
-        public Color SurfaceForegroundPatternColor => G<Color>("sfc", Color.InvalidColorValue);
-        public ElementId SurfaceForegroundPatternId => G("sfp", ElementId.InvalidElementId);
-        public Color CutForegroundPatternColor => G<Color>("cfc", Color.InvalidColorValue);
-        public ElementId CutForegroundPatternId => G("cfp", ElementId.InvalidElementId);
-        public int Transparency => G("tr", 0);
-        public bool Halftone => G("ht", false);
-        public int ProjectionLineWeight => G("plw", -1);
     }
 
     public enum FillPatternTarget { Drafting, Model }
 
     public class FillPattern
     {
-        public FillPattern() { }
-        public string Name { get; set; } = "";
         public FillPatternTarget Target { get; set; }
         public bool IsSolidFill { get; set; }
     }
@@ -284,7 +264,6 @@ namespace Autodesk.Revit.DB
     {
         public FillPattern Pattern { get; set; } = new FillPattern();
         public FillPattern GetFillPattern() => Pattern;
-        public static FillPatternElement Create(Document doc, FillPattern p) { var f = new FillPatternElement { Pattern = p, Name = p.Name }; doc.AddElement(f); return f; }
     }
 
     public class FilledRegionType : ElementType
@@ -296,21 +275,18 @@ namespace Autodesk.Revit.DB
     public class FilledRegion : Element
     {
         public IList<CurveLoop> Boundaries { get; } = new List<CurveLoop>();
-        public ElementId LineStyleId { get; private set; } = ElementId.InvalidElementId;
-        public void SetLineStyleId(ElementId id) { LineStyleId = id; }
+        public void SetLineStyleId(ElementId id) { }
         public static FilledRegion Create(Document doc, ElementId typeId, ElementId viewId, IList<CurveLoop> loops)
         { var f = new FilledRegion { TypeId = typeId, OwnerViewId = viewId }; foreach (var l in loops) f.Boundaries.Add(l); doc.AddElement(f); return f; }
     }
 
     public class TextNoteType : ElementType { }
-    public class FormattedText { public FormattedText() : this("") { } public FormattedText(string text) { Text = text; } public string Text { get; set; } public bool Bold { get; private set; } public void SetBoldStatus(bool b) { Bold = b; } }
+    public class FormattedText { public FormattedText(string text) { Text = text; } public string Text { get; set; } public void SetBoldStatus(bool b) { } }
     public class TextNoteOptions
     {
-        public TextNoteOptions() { }
         public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
-        public double Rotation { get; set; }
     }
 
     public class TextNote : Element
@@ -319,31 +295,24 @@ namespace Autodesk.Revit.DB
         private FormattedText _text = new FormattedText("");
         public FormattedText GetFormattedText() => _text;
         public void SetFormattedText(FormattedText t) { _text = t; }
-        public XYZ Coord { get; set; } = XYZ.Zero;
-        public TextNoteType TextNoteType => Document.GetElement(TypeId) as TextNoteType;
         public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, ElementId typeId)
-        { var t = new TextNote { OwnerViewId = viewId, Coord = p, Text = text, TypeId = typeId, Location = new LocationPoint(p) }; doc.AddElement(t); return t; }
-        public static TextNote Create(Document doc, ElementId viewId, XYZ p, string text, TextNoteOptions o) => Create(doc, viewId, p, text, o.TypeId);
-        public static TextNote Create(Document doc, ElementId viewId, XYZ p, double width, string text, TextNoteOptions o) { var t = Create(doc, viewId, p, text, o.TypeId); t.Width = width; return t; }
-        public double Width { get; set; }
+        { var t = new TextNote { OwnerViewId = viewId, Text = text, TypeId = typeId, Location = new LocationPoint(p) }; doc.AddElement(t); return t; }
+        public static TextNote Create(Document doc, ElementId viewId, XYZ p, double width, string text, TextNoteOptions o) => Create(doc, viewId, p, text, o.TypeId);
     }
 
-    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
-    public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+    public enum TagOrientation { Horizontal, Vertical }
+    public enum TagMode { TM_ADDBY_CATEGORY }
 
     public class IndependentTag : Element
     {
         internal readonly List<ElementId> Tagged = new List<ElementId>();
-        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
-        public bool HasLeader { get; set; }
-        public TagOrientation TagOrientation { get; set; }
         public ICollection<ElementId> GetTaggedLocalElementIds() => Tagged.ToList();
         public IList<Reference> GetTaggedReferences() => Tagged.Select(t => new Reference(t)).ToList();
         public void AddReferences(IList<Reference> refs) { foreach (var r in refs) if (!Tagged.Contains(r.ElementId)) Tagged.Add(r.ElementId); }
         public void RemoveReferences(IList<Reference> refs) { foreach (var r in refs) Tagged.Remove(r.ElementId); }
         public static IndependentTag Create(Document doc, ElementId typeId, ElementId viewId, Reference r, bool leader, TagOrientation o, XYZ p)
         {
-            var t = new IndependentTag { TypeId = typeId, OwnerViewId = viewId, HasLeader = leader, TagOrientation = o, TagHeadPosition = p };
+            var t = new IndependentTag { TypeId = typeId, OwnerViewId = viewId };
             t.Tagged.Add(r.ElementId); t.OwnerId = r.ElementId; doc.AddElement(t); return t;
         }
         public static IndependentTag Create(Document doc, ElementId viewId, Reference r, bool leader, TagMode m, TagOrientation o, XYZ p) => Create(doc, ElementId.InvalidElementId, viewId, r, leader, o, p);
@@ -368,37 +337,30 @@ namespace Autodesk.Revit.DB
     public class ReferenceArray : RevitArray<Reference> { }
 
     public enum ImageTypeSource { Import, Link }
-    public enum BoxPlacement { Center, TopLeft, TopRight, BottomLeft, BottomRight }
+    public enum BoxPlacement { Center, TopRight = 2 }
 
     public class ImageTypeOptions
     {
-        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource source) { Path = path; SourceType = source; }
+        public ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource source) { Path = path; }
         public string Path { get; set; }
-        public ImageTypeSource SourceType { get; set; }
-        public double Resolution { get; set; } = 72;
     }
 
     public class ImageType : ElementType
     {
         public string Path { get; set; } = "";
         public static ImageType Create(Document doc, ImageTypeOptions o) { var t = new ImageType { Path = o.Path, Name = System.IO.Path.GetFileName(o.Path) }; doc.AddElement(t); return t; }
-        public void ReloadFrom(ImageTypeOptions o) { Path = o.Path; }
         public bool CanReload() => System.IO.File.Exists(Path);
         public void Reload() { Document.Calls.Add("ImageType.Reload " + Path); }
     }
 
     public class ImagePlacementOptions
     {
-        public ImagePlacementOptions() { }
-        public ImagePlacementOptions(XYZ location, BoxPlacement placement) { Location = location; PlacementPoint = placement; }
+        public ImagePlacementOptions(XYZ location, BoxPlacement placement) { Location = location; }
         public XYZ Location { get; set; } = XYZ.Zero;
-        public BoxPlacement PlacementPoint { get; set; }
     }
 
     public class ImageInstance : Element
     {
-        public double Width { get; set; }
-        public double Height { get; set; }
         public static ImageInstance Create(Document doc, View view, ElementId typeId, ImagePlacementOptions o)
         { var i = new ImageInstance { OwnerViewId = view.Id, TypeId = typeId, Location = new LocationPoint(o.Location) }; doc.AddElement(i); return i; }
     }

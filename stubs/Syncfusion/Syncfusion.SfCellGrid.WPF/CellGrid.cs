@@ -19,13 +19,11 @@ namespace Syncfusion.UI.Xaml.CellGrid.Helpers
 {
     public class CurrentCellBeginEditEventArgs : EventArgs
     {
-        public CurrentCellBeginEditEventArgs(RowColumnIndex index) { RowcolumnIndex = index; }
         public RowColumnIndex RowcolumnIndex { get; }
     }
 
     public class CurrentCellValidatingEventArgs : EventArgs
     {
-        public CurrentCellValidatingEventArgs(RowColumnIndex index, object newValue) { RowcolumnIndex = index; NewValue = newValue; }
         public RowColumnIndex RowcolumnIndex { get; }
         public object NewValue { get; set; }
     }
@@ -52,7 +50,6 @@ namespace Syncfusion.UI.Xaml.CellGrid
 
     public class ValueChangedEventArgs : EventArgs
     {
-        public ValueChangedEventArgs(int rowIndex, int colIndex, string value) { RowIndex = rowIndex; ColIndex = colIndex; Value = value; }
         public int RowIndex { get; }
         public int ColIndex { get; }
         public string Value { get; }
@@ -82,7 +79,6 @@ namespace Syncfusion.UI.Xaml.CellGrid
         public event EventHandler<CurrentCellValidatingEventArgs> CurrentCellValidating;
         public event EventHandler<ValueChangedEventArgs> ValueChanged;
 
-        public void InvalidateCells() => InvalidateVisual();
         public void InvalidateCells(bool refreshValues) => InvalidateVisual();
 
         /// <summary>Moves the current cell to the index; this plain control has no scroll viewport.</summary>

@@ -159,7 +159,6 @@ namespace Syncfusion.XlsIO
 
         public IRange this[int row, int column] => new XlRange(_ws, _ws.Sheet.Range(row, column, row, column));
         public IRange this[int row, int column, int lastRow, int lastColumn] => new XlRange(_ws, _ws.Sheet.Range(row, column, lastRow, lastColumn));
-        public IRange this[string address] => new XlRange(_ws, _ws.Sheet.Range(address));
 
         public string Text
         {

@@ -4,9 +4,9 @@ using System.IO;
 
 namespace Syncfusion.XlsIO
 {
-    public enum ExcelVersion { Excel97to2003, Excel2007, Excel2010, Excel2013, Excel2016 }
-    public enum ExcelHAlign { HAlignGeneral, HAlignLeft, HAlignCenter, HAlignRight }
-    public enum ExcelVAlign { VAlignTop, VAlignCenter, VAlignBottom }
+    public enum ExcelVersion { Excel2016 = 4 }
+    public enum ExcelHAlign { HAlignLeft = 1, HAlignCenter }
+    public enum ExcelVAlign { VAlignCenter = 1 }
     public enum ExcelKnownColors { Black, White, Brown }
     public enum ImageType { Bitmap, Metafile }
 
@@ -67,7 +67,6 @@ namespace Syncfusion.XlsIO
     {
         IRange this[int row, int column] { get; }
         IRange this[int row, int column, int lastRow, int lastColumn] { get; }
-        IRange this[string address] { get; }
         string Text { get; set; }
         string Value { get; set; }
         string DisplayText { get; }

@@ -16,21 +16,20 @@ namespace Windows.Storage
 {
     using Windows.Foundation;
 
-    public interface IStorageFile { string Path { get; } }
+    public interface IStorageFile { }
 
     public sealed class StorageFile : IStorageFile
     {
-        private StorageFile(string path) { Path = path; }
-        public string Path { get; }
+        private StorageFile() { }
         public static IAsyncOperation<StorageFile> GetFileFromPathAsync(string path) =>
-            new AsyncOperation<StorageFile>(Task.Run(() => File.Exists(path) ? new StorageFile(System.IO.Path.GetFullPath(path)) : throw new FileNotFoundException("File not found.", path)));
+            new AsyncOperation<StorageFile>(Task.Run(() => File.Exists(path) ? new StorageFile() : throw new FileNotFoundException("File not found.", path)));
     }
 }
 
 namespace Windows.Storage.Streams
 {
     public interface IInputStream : IDisposable { }
-    public interface IRandomAccessStream : IInputStream { void Seek(ulong position); }
+    public interface IRandomAccessStream : IInputStream { }
 
     public sealed class InMemoryRandomAccessStream : IRandomAccessStream
     {
