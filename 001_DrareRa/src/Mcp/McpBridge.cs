@@ -65,7 +65,16 @@ namespace DrareRa.Mcp
             if (method == "initialize") _lastInitialize = line;
 
             // Resolve first, once per frame.
-            UpstreamTarget target = await _resolver.ResolveAsync().ConfigureAwait(false);
+            UpstreamTarget target;
+            try
+            {
+                target = await _resolver.ResolveAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _log.Debug("target resolution failed for " + method + ": " + ex.Message);
+                target = null;
+            }
 
             // The bridge tool is checked after resolving and is never forwarded, so it answers
             // even with no upstream.
