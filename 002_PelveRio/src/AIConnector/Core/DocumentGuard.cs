@@ -144,9 +144,10 @@ namespace PelveRio.AIConnector.Core
 
             lock (_lock)
             {
-                // Idle is measured from the previous call and the timestamp is refreshed at once,
-                // so even a rejected call counts as activity and keeps the wait window alive.
-                double idle = (now - _lastActivityUtc).TotalSeconds;
+                // Idle is measured from the previous accepted call and the timestamp is refreshed at
+                // once; a rejected call restores it, so it does not count as activity.
+                DateTime prevActivity = _lastActivityUtc;
+                double idle = (now - prevActivity).TotalSeconds;
                 _lastActivityUtc = now;
 
                 if (_boundKey == null)
@@ -170,6 +171,7 @@ namespace PelveRio.AIConnector.Core
                 {
                     // The in-flight operation's project is still open in Revit but the
                     // ACTIVE project is another one: ask the caller to wait and retry.
+                    _lastActivityUtc = prevActivity;
                     string op = _boundTitle ?? "";
                     return "An operation on project '" + op + "' looks like it's still running, but the active project just changed to '" +
                            TitleOf(doc) + "'. Wait a few seconds and retry the SAME call — the Connector follows the active project " +
