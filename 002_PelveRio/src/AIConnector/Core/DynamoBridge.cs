@@ -422,12 +422,14 @@ namespace PelveRio.AIConnector.Core
             try
             {
                 // The exact signature is tried first. If either enum type cannot be resolved, the
-                // lookup fails here, and the scan below picks any (Guid, int, enum, enum)
+                // lookup is skipped here, and the scan below picks any (Guid, int, enum, enum)
                 // constructor instead.
-                ctor = t.GetConstructor(new Type[] {
+                Type exactPortType = t.Assembly.GetType("Dynamo.Graph.Nodes.PortType");
+                Type exactMode = t.GetNestedType("Mode", BindingFlags.Public);
+                ctor = (exactPortType == null || exactMode == null) ? null : t.GetConstructor(new Type[] {
                     typeof(Guid), typeof(int),
-                    t.Assembly.GetType("Dynamo.Graph.Nodes.PortType"),
-                    t.GetNestedType("Mode", BindingFlags.Public)
+                    exactPortType,
+                    exactMode
                 });
                 if (ctor == null)
                 {
