@@ -69,6 +69,19 @@ namespace PelveRio.Tests.AIConnector
         }
 
         [Fact]
+        public void Config_MalformedFileIsLeftInPlace()
+        {
+            string path = PilotConfiguration.GetConfigFilePath();
+            File.WriteAllText(path, "{ \"port\": 7823, ");
+            try
+            {
+                PilotConfiguration.LoadOrCreate();
+                Assert.Equal("{ \"port\": 7823, ", File.ReadAllText(path));
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
         public async Task Handshake_InitGateThenLicenceGateRefuses()
         {
             using (var host = StartHost(out _))

@@ -43,6 +43,21 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public void An_unreadable_chat_json_is_left_on_disk_as_it_was()
+        {
+            string path = ChatSettings.GetFilePath();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "{ \"providerId\": \"anthropic\", ");
+            try
+            {
+                ChatSettings.LoadOrCreate();
+
+                Assert.Equal("{ \"providerId\": \"anthropic\", ", File.ReadAllText(path));
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
         public void Remember_stores_a_project_fact_that_a_fresh_store_reads()
         {
             var result = MemoryTool.Handle(new JObject { ["fact"] = "Walls on level 2 use type W-200." }, "proj-a", out bool stored);

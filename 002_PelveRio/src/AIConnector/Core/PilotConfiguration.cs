@@ -99,13 +99,14 @@ namespace PelveRio.AIConnector.Core
             }
             catch (Exception ex)
             {
-                // Unreadable or malformed JSON falls through to defaults, and SaveSilently then
-                // writes those defaults over the existing file.
+                // Unreadable or malformed JSON falls through to defaults; the existing file is
+                // left in place.
                 PilotLog.Warn("Config load failed, falling back to defaults. " + ex.Message);
             }
 
             var fresh = new PilotConfiguration();
-            fresh.SaveSilently();
+            if (!File.Exists(path))
+                fresh.SaveSilently();
             return fresh;
         }
 

@@ -9,7 +9,7 @@ namespace PelveRio.PilotChat.Config
 {
     /// <summary>
     /// Persisted chat options, stored at config/chat.json. Atomic writes;
-    /// missing or corrupt file falls back to defaults (and self-heals).
+    /// missing or corrupt file falls back to defaults; a corrupt file is left on disk.
     /// </summary>
     internal sealed class ChatSettings
     {
@@ -74,10 +74,11 @@ namespace PelveRio.PilotChat.Config
                 PilotLog.Warn("ChatSettings load failed, using defaults. " + ex.Message);
             }
 
-            // Reached when the file is missing, unreadable or null; writing it back means the next
-            // load reads a valid file.
+            // Reached when the file is missing, unreadable or null; defaults are written only when
+            // no file exists, so an unreadable chat.json is left in place.
             var fresh = new ChatSettings();
-            fresh.SaveSilently();
+            if (!File.Exists(path))
+                fresh.SaveSilently();
             return fresh;
         }
 
