@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB.Architecture
         public double Perimeter { get; set; }
     }
 
-    public class RoomTag : IndependentTag
+    public class RoomTag : SpatialElementTag
     {
         public Room Room { get; set; }
     }

@@ -113,6 +113,9 @@ namespace Autodesk.Revit.DB
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions o) => Boundary.ToList();
     }
 
+    public class Area : SpatialElement { }
+    public class AreaScheme : Element { }
+
     public class BoundarySegment
     {
     }

@@ -318,6 +318,9 @@ namespace Autodesk.Revit.DB
         public static IndependentTag Create(Document doc, ElementId viewId, Reference r, bool leader, TagMode m, TagOrientation o, XYZ p) => Create(doc, ElementId.InvalidElementId, viewId, r, leader, o, p);
     }
 
+    public class SpatialElementTag : Element { public bool HasLeader { get; set; } }
+    public class AreaTag : SpatialElementTag { public Area Area { get; set; } }
+
     public class Dimension : Element
     {
         public double? Value { get; set; }

@@ -63,7 +63,7 @@ internal static class AddElementTagTool
             // Head position: user-supplied or element location
             var head = ResolveHeadPoint(el, headX, headY);
 
-            IndependentTag? tag;
+            Element? tag;
             try
             {
                 using var t = new Transaction(doc, "Add tag");
@@ -80,16 +80,40 @@ internal static class AddElementTagTool
                 var orientation = TagOrientation.Horizontal;
                 Reference element_ref;
 
-                element_ref = new Reference(el);
+                // Rooms and areas take spatial element tags, which IndependentTag cannot create.
+                if (el is Autodesk.Revit.DB.Architecture.Room)
+                {
+                    SpatialElementTag roomTag = doc.Create.NewRoomTag(new LinkElementId(el.Id), new UV(head.X, head.Y), view.Id);
+                    if (roomTag is not null)
+                    {
+                        roomTag.ChangeTypeId(tagSymbol.Id);
+                        roomTag.HasLeader = leader;
+                    }
+                    tag = roomTag;
+                }
+                else if (el is Area area)
+                {
+                    SpatialElementTag areaTag = doc.Create.NewAreaTag((ViewPlan)view, area, new UV(head.X, head.Y));
+                    if (areaTag is not null)
+                    {
+                        areaTag.ChangeTypeId(tagSymbol.Id);
+                        areaTag.HasLeader = leader;
+                    }
+                    tag = areaTag;
+                }
+                else
+                {
+                    element_ref = new Reference(el);
 
-                tag = IndependentTag.Create(
-                    doc,
-                    tagSymbol.Id,
-                    view.Id,
-                    element_ref,
-                    leader,
-                    orientation,
-                    head);
+                    tag = IndependentTag.Create(
+                        doc,
+                        tagSymbol.Id,
+                        view.Id,
+                        element_ref,
+                        leader,
+                        orientation,
+                        head);
+                }
                 // If Create throws, the transaction is disposed uncommitted, so the activation
                 // above is rolled back too.
                 t.Commit();
