@@ -64,6 +64,10 @@ namespace Autodesk.Revit.UI
         public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
         public void PostCommand(RevitCommandId id) { }
         public bool CanPostCommand(RevitCommandId id) => true;
+        // A model that is already open is activated, not opened a second time.
+        public UIDocument OpenAndActivateDocument(string fileName) => Application.Documents.FirstOrDefault(d => string.Equals(d.PathName, fileName, StringComparison.OrdinalIgnoreCase)) is Document open
+            ? ActiveUIDocument = new UIDocument(open)
+            : OpenAndActivateDocument(ModelPathUtils.ConvertUserVisiblePathToModelPath(fileName), new OpenOptions(), false);
         public UIDocument OpenAndActivateDocument(ModelPath path, OpenOptions options, bool detachAndPrompt) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path, options));
         public DockablePane GetDockablePane(DockablePaneId id) => Panes.TryGetValue(id.Guid, out var p) ? p : throw new Exceptions.InvalidOperationException("The dockable pane is not registered.");
     }

@@ -247,6 +247,18 @@ namespace PelveRio.AIConnector.Tools.Documents
                 string closedTitle = doc.Title;
                 string closedPath = doc.PathName;
 
+                // The active document cannot be closed from the API, so another open model
+                // that has a path is activated first. With none available the close below fails.
+                if (SameDocument(ui.ActiveUIDocument?.Document, doc))
+                {
+                    Document next = System.Linq.Enumerable.FirstOrDefault(projects,
+                        d => !SameDocument(d, doc) && !string.IsNullOrEmpty(d.PathName));
+                    if (next != null)
+                    {
+                        try { ui.OpenAndActivateDocument(next.PathName); } catch { }
+                    }
+                }
+
                 // save = false. This tool never writes a file; that belongs to save_document,
                 // which is a separate, deliberate step with its own refusals.
                 try { doc.Close(false); }
