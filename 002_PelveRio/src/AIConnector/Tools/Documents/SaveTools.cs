@@ -115,11 +115,13 @@ namespace PelveRio.AIConnector.Tools.Documents
                 // submitted file. Keeping "save" and "save as" as separate tools is the point.
                 string sourcePath = null;
                 try { sourcePath = doc.PathName; } catch { }
-                // The source path is normalised the same way as the target, so a relative or
+                // A file-system source path is normalised the same way as the target, so a relative or
                 // differently cased source still matches. Case-insensitive equality assumes a
                 // case-insensitive file system.
-                if (!string.IsNullOrEmpty(sourcePath) &&
-                    string.Equals(Path.GetFullPath(sourcePath), full, StringComparison.OrdinalIgnoreCase))
+                string sourceFull = sourcePath;
+                try { if (!string.IsNullOrEmpty(sourcePath)) sourceFull = Path.GetFullPath(sourcePath); } catch { }
+                if (!string.IsNullOrEmpty(sourceFull) &&
+                    string.Equals(sourceFull, full, StringComparison.OrdinalIgnoreCase))
                     return ToolError.Fail("That is the file the model was opened from.",
                         "Saving over the source is what save_document does, and it checks for a version upgrade first. Either use save_document, or choose a different path here.");
 
