@@ -65,6 +65,7 @@ namespace Autodesk.Revit.DB
         public string AsString() => StorageType == StorageType.String ? _value as string : null;
         public int AsInteger() => _value is int i ? i : 0;
         public double AsDouble() => _value is double d ? d : 0.0;
+        public ForgeTypeId GetUnitTypeId() => UnitUtils.IsMeasurableSpec(Definition.GetDataType()) ? Element.Document.GetUnits().GetFormatOptions(Definition.GetDataType()).GetUnitTypeId() : throw new InvalidOperationException("The parameter has no unit.");
         public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
         public string AsValueString() => _value switch
         {

@@ -67,6 +67,16 @@ namespace PelveRio.Tests.AIConnector
         }
 
         [Fact]
+        public void Elements_FindByParameterComparesLengthsInDisplayUnits()
+        {
+            var (ui, doc) = OpenProject();
+            var wall = doc.AddElement(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls) });
+            wall.AddParameter("Height", StorageType.Double, 10.0).Definition.DataType = SpecTypeId.Length;
+            var r = Run(ui, "find_elements_by_parameter", new { category = "Walls", parameterName = "Height", value = "3000", op = "greater" });
+            Assert.Contains(wall.Id.Value.ToString(), r.ToString());
+        }
+
+        [Fact]
         public void ViewsSheets_CreateDraftingViewAddsTheView()
         {
             var (ui, doc) = OpenProject();

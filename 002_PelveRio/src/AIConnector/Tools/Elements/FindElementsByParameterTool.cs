@@ -204,8 +204,8 @@ namespace PelveRio.AIConnector.Tools.Elements
 
         // ----------------------------------------------------------------
         // Reads the parameter's value back in whatever shape the caller asked for —
-        // string compare on the value-string Revit displays, numeric on the actual
-        // double/integer. Different StorageTypes diverge between value-string and
+        // string compare on the value-string Revit displays, numeric on the double (in
+        // display units) or the integer. Different StorageTypes diverge between value-string and
         // raw, so we honour the param's storage type.
         // ----------------------------------------------------------------
         private static bool Compare(Parameter p, string strTarget, double numTarget, string op, out string readBack)
@@ -225,7 +225,11 @@ namespace PelveRio.AIConnector.Tools.Elements
                 case "less":
                     double val;
                     if (p.StorageType == StorageType.Double)
+                    {
                         val = p.AsDouble();
+                        // Compare in the units shown to the user, not Revit's internal units.
+                        try { val = UnitUtils.ConvertFromInternalUnits(val, p.GetUnitTypeId()); } catch { }
+                    }
                     else if (p.StorageType == StorageType.Integer)
                         val = p.AsInteger();
                     else if (!double.TryParse(readBack, NumberStyles.Float, CultureInfo.InvariantCulture, out val))
