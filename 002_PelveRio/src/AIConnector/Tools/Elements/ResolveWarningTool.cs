@@ -232,7 +232,7 @@ namespace PelveRio.AIConnector.Tools.Elements
                 }
                 catch (Exception ex)
                 {
-                    return new { success = true, foundWarnings = false,
+                    return new { success = false, foundWarnings = false,
                                  matchedWarnings = matched.Count, plannedDeletions = idsToDelete.Count,
                                  error = "Resolve transaction failed: " + ex.Message };
                 }
