@@ -77,6 +77,17 @@ namespace PelveRio.Tests.AIConnector
         }
 
         [Fact]
+        public void Elements_SelectionSetFromEmptySubsetIgnoresTheUiSelection()
+        {
+            var (ui, doc) = OpenProject();
+            var wall = doc.AddElement(new Wall { Category = Category.Of(BuiltInCategory.OST_Walls) });
+            ui.ActiveUIDocument.Selection.SetElementIds(new[] { wall.Id });
+            var r = Run(ui, "selection_set", new { action = "save", name = "Empty", subsetId = SubsetStore.Store(new long[0], "none") });
+            Assert.False((bool)r["success"]);
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(SelectionFilterElement)).ToElements());
+        }
+
+        [Fact]
         public void ViewsSheets_CreateDraftingViewAddsTheView()
         {
             var (ui, doc) = OpenProject();

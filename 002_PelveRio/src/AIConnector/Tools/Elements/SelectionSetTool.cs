@@ -104,7 +104,7 @@ static class SelectionSetTool
             ICollection<ElementId> ids;
             // Supplied ids are filtered to live elements; if all drop out, the count-zero check
             // below refuses the save.
-            if (saveIds is { Count: > 0 })
+            if (saveIds != null)
                 ids = saveIds.Select(IdUtil.FromLong).Where(id => id != null && id != ElementId.InvalidElementId && doc.GetElement(id) != null).ToList();
             else
                 ids = uidoc!.Selection.GetElementIds();
