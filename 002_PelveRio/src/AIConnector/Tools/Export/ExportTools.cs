@@ -181,7 +181,7 @@ internal static class ExportTools
                 if (ext == ".rvt")
                 {
                     // A Revit link needs a ModelPath rather than a plain string, and it is created
-                    // inside its own transaction. The CAD calls below open no transaction here.
+                    // inside its own transaction. The CAD calls below open their own transaction.
                     var modelPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(filePath);
                     using var tx = new Transaction(doc, "Link Revit model");
                     tx.Start();
@@ -210,6 +210,9 @@ internal static class ExportTools
                     var view = doc.ActiveView;
                     if (view is null) return (object?)ToolError.Fail("No active view to place the CAD file into.");
 
+                    using var tx = new Transaction(doc, importInsteadOfLink ? "Import CAD file" : "Link CAD file");
+                    tx.Start();
+
                     if (ext == ".dwg" || ext == ".dxf")
                     {
                         var opts = new DWGImportOptions { ThisViewOnly = false };
@@ -220,6 +223,7 @@ internal static class ExportTools
                         // element id is reported back.
                         if (!ok || imported == ElementId.InvalidElementId)
                             return (object?)ToolError.Fail($"Revit refused to {(importInsteadOfLink ? "import" : "link")} {ext}.");
+                        tx.Commit();
                         return new
                         {
                             ok = true,
@@ -240,6 +244,7 @@ internal static class ExportTools
                             : doc.Link(filePath, opts, view, out imported);
                         if (!ok || imported == ElementId.InvalidElementId)
                             return (object?)ToolError.Fail($"Revit refused to {(importInsteadOfLink ? "import" : "link")} {ext}.");
+                        tx.Commit();
                         return new
                         {
                             ok = true,
