@@ -70,7 +70,7 @@ namespace PelveRio.AIConnector.Tools.Project
             var hasFilter = !string.IsNullOrWhiteSpace(viewTypeFilter);
             // Without this guard the fallback branch would run with a null filter and touch every
             // view.
-            if (explicitIds == null && !hasFilter)
+            if ((explicitIds == null || explicitIds.Count == 0) && !hasFilter)
             {
                 return new
                 {
