@@ -93,7 +93,7 @@ namespace PelveRio.AIConnector.Tools.Project
                         {
                             id = l.Id.ToLong(),
                             name = l.Name,
-                            elevation = Math.Round(l.Elevation, 4),
+                            elevation = Math.Round(l.Elevation * FeetToMetres, 4),
                         })
                         .ToList();
                 }
