@@ -91,7 +91,13 @@ internal static class GetRevitViewTool
                 target = match;
 
                 // The exporter works on the active view; switch to it so the render is right.
-                try { uidoc!.ActiveView = target; } catch { /* ignore */ }
+                try { uidoc!.ActiveView = target; }
+                catch (System.Exception ex)
+                {
+                    return ToolError.Fail(
+                        $"Revit could not activate view '{target.Name}': {ex.Message}",
+                        "Try a different view, or omit viewName to render the active view.");
+                }
             }
 
             if (target is null)
