@@ -59,6 +59,8 @@ internal static class GetViewsListTool
             // ViewType enum name is accepted, not just the values listed in the description.
             if (System.Enum.TryParse<ViewType>(viewTypeFilter.Trim(), ignoreCase: true, out var vt))
                 typeFilterParsed = vt;
+            else if (string.Equals(viewTypeFilter.Trim(), "StructuralPlan", System.StringComparison.OrdinalIgnoreCase))
+                typeFilterParsed = ViewType.EngineeringPlan;
         }
 
         System.Func<UIApplication, object> work = app =>
