@@ -125,6 +125,7 @@ namespace Autodesk.Revit.DB
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => _styles.TryGetValue(type, out var s) ? s : _styles[type] = new GraphicsStyle { Name = Name, Category = this };
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => Of(bic);
+        public static bool IsBuiltInCategory(ForgeTypeId typeId) => typeId != null && typeId.TypeId.StartsWith("autodesk.revit.category.");
         public static Category GetCategory(Document doc, ElementId id) => Of((BuiltInCategory)(int)id.Value);
 
         public static Category Of(BuiltInCategory bic)

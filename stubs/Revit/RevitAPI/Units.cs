@@ -27,7 +27,11 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Currency { get; } = new ForgeTypeId("autodesk.spec.aec:currency-2.0.0");
         public static ForgeTypeId Mass { get; } = new ForgeTypeId("autodesk.spec.aec.structural:mass-2.0.0");
         public static ForgeTypeId MassPerUnitLength { get; } = new ForgeTypeId("autodesk.spec.aec.structural:massPerUnitLength-2.0.0");
-        public static class Int { public static ForgeTypeId Integer { get; } = new ForgeTypeId("autodesk.spec:int64-2.0.0"); }
+        public static class Int
+        {
+            public static ForgeTypeId Integer { get; } = new ForgeTypeId("autodesk.spec:int64-2.0.0");
+            public static ForgeTypeId NumberOfPoles { get; } = new ForgeTypeId("autodesk.spec.aec.electrical:numberOfPoles-2.0.0");
+        }
         public static class String
         {
             public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:string-2.0.0");
@@ -39,6 +43,7 @@ namespace Autodesk.Revit.DB
         {
             public static ForgeTypeId Material { get; } = new ForgeTypeId("autodesk.spec.reference:material-1.0.0");
             public static ForgeTypeId Image { get; } = new ForgeTypeId("autodesk.spec.reference:image-1.0.0");
+            public static ForgeTypeId LoadClassification { get; } = new ForgeTypeId("autodesk.spec.reference:loadClassification-1.0.0");
         }
     }
 

@@ -66,20 +66,9 @@ namespace PelveRio.AIConnector.Tools.Project
 
                     string dataType = ResolveDataTypeName(def);
                     string storageType = "Unknown";
-                    // GetParameterTypeId exists only on InternalDefinition; for other definitions
-                    // the cast throws and the reflective ParameterType lookup is tried instead.
-                    try { storageType = ((InternalDefinition)def).GetParameterTypeId().TypeId; }
-                    catch
-                    {
-                        try
-                        {
-                            // Read through reflection so the code compiles against API versions
-                            // where ParameterType is absent.
-                            var pt = def.GetType().GetProperty("ParameterType")?.GetValue(def, null);
-                            if (pt != null) storageType = pt.ToString()!;
-                        }
-                        catch { }
-                    }
+                    // Derived from the definition's data type; failures leave "Unknown".
+                    try { storageType = ResolveStorageType(def); }
+                    catch { }
 
                     string? externalGroup = null;
                     try
@@ -147,6 +136,18 @@ namespace PelveRio.AIConnector.Tools.Project
                 return pt != null ? pt.ToString()! : "Unknown";
             }
             catch { }
+            return "Unknown";
+        }
+
+        /// <summary>Map the definition's data type onto the storage type its values use.</summary>
+        private static string ResolveStorageType(Definition def)
+        {
+            var dt = def.GetDataType();
+            if (dt == null || dt.Empty()) return "Unknown";
+            if (UnitUtils.IsMeasurableSpec(dt)) return "Double";
+            if (dt == SpecTypeId.String.Text || dt == SpecTypeId.String.MultilineText || dt == SpecTypeId.String.Url) return "String";
+            if (dt == SpecTypeId.Boolean.YesNo || dt == SpecTypeId.Int.Integer || dt == SpecTypeId.Int.NumberOfPoles) return "Integer";
+            if (Category.IsBuiltInCategory(dt) || dt == SpecTypeId.Reference.Material || dt == SpecTypeId.Reference.Image || dt == SpecTypeId.Reference.LoadClassification) return "ElementId";
             return "Unknown";
         }
 
