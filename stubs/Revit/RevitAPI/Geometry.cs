@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ p) => (this - p).GetLength();
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? this : this / l; }
         public XYZ Add(XYZ p) => this + p;
+        public XYZ Negate() => -this;
         public XYZ Multiply(double d) => this * d;
         public XYZ Divide(double d) => this / d;
         public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;

@@ -21,6 +21,8 @@ namespace Autodesk.Revit.DB
         public Level GenLevel { get; set; }
         public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
         public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }
         public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();

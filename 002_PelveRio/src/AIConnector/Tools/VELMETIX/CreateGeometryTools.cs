@@ -106,9 +106,13 @@ internal static class CreateGeometryTools
             {
                 if (k == "roof")
                 {
-                    // A roof always uses the first RoofType found; typeName is not applied on this
-                    // branch.
-                    RoofType? ty = new FilteredElementCollector(doc).OfClass(typeof(RoofType)).Cast<RoofType>().FirstOrDefault();
+                    // A roof uses the RoofType named by typeName, or the first RoofType found when
+                    // no name is given.
+                    var roofTypes = new FilteredElementCollector(doc).OfClass(typeof(RoofType)).Cast<RoofType>().ToList();
+                    RoofType? ty = string.IsNullOrWhiteSpace(typeName)
+                        ? roofTypes.FirstOrDefault()
+                        : roofTypes.FirstOrDefault(t => string.Equals(t.Name, typeName!.Trim(), StringComparison.OrdinalIgnoreCase));
+                    if (ty == null && !string.IsNullOrWhiteSpace(typeName)) return ToolError.NotFound("Type", typeName, roofTypes.Select(t => t.Name));
                     // Returning here happens before any transaction opens, so nothing is left to
                     // roll back.
                     if (ty == null) return ToolError.Fail("No roof types loaded.", "Load a roof type first.");
@@ -129,10 +133,16 @@ internal static class CreateGeometryTools
                 else
                 {
                     // A FloorType whose category is OST_Floors is preferred over other FloorType
-                    // elements, with any FloorType as the fallback; typeName is not applied.
+                    // elements, with any FloorType as the fallback; a given typeName selects by name.
                     FloorType? ty = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>()
                         .FirstOrDefault(ft => ft.Category != null && ft.Category.Id == new ElementId(BuiltInCategory.OST_Floors));
                     ty ??= new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().FirstOrDefault();
+                    if (!string.IsNullOrWhiteSpace(typeName))
+                    {
+                        var floorTypes = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().ToList();
+                        ty = floorTypes.FirstOrDefault(ft => string.Equals(ft.Name, typeName!.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (ty == null) return ToolError.NotFound("Type", typeName, floorTypes.Select(ft => ft.Name));
+                    }
                     if (ty == null) return ToolError.Fail("No floor types loaded.", "Load a floor type first.");
                     // Floor.Create needs a closed CurveLoop, so the last edge returns to p0.
                     CurveLoop loop = CurveLoop.Create(new List<Curve> { Line.CreateBound(p0, p1), Line.CreateBound(p1, p2), Line.CreateBound(p2, p3), Line.CreateBound(p3, p0) });
@@ -170,8 +180,14 @@ internal static class CreateGeometryTools
             View view = ViewTools.ResolveView(doc, viewName, out object? viewEr)!;
             if (viewEr != null) return viewEr;
 
-            // Detail lines are drawn in the view's plane, so Z is fixed at 0.
+            // Detail lines are drawn in the view's plane: in plan-like views Z is fixed at 0, while
+            // in other views X and Y run along the view's right and up directions from its origin.
             XYZ p0 = new(startX, startY, 0), p1 = new(endX, endY, 0);
+            if (!view.ViewDirection.IsAlmostEqualTo(XYZ.BasisZ) && !view.ViewDirection.IsAlmostEqualTo(XYZ.BasisZ.Negate()))
+            {
+                p0 = view.Origin + view.RightDirection * startX + view.UpDirection * startY;
+                p1 = view.Origin + view.RightDirection * endX + view.UpDirection * endY;
+            }
             if ((p1 - p0).GetLength() < 1e-6)
                 return ToolError.Fail("Start and end points are the same.");
 
