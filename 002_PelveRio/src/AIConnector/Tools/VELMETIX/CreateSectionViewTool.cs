@@ -15,8 +15,8 @@ namespace PelveRio.AIConnector.Tools.VELMETIX
     // CreateSectionViewTool: bounding box orientation gets derived from
     // (start, end). Section line runs along start→end in plan; section
     // box: Min.X = -halfLength (so the line sits at the section's middle),
-    // Min.Y = -2ft (a little below the base for context), Max = (+halfLength,
-    // +heightFeet, +depthFeet). Basis vectors:
+    // Min.Y = -2ft (a little below the base for context), Min.Z = -depthFeet,
+    // Max = (+halfLength, +heightFeet, 0). Basis vectors:
     //   BasisX = direction along the wall
     //   BasisY = project up (Z)
     //   BasisZ = horizontal cross (perp to wall, in plan)
@@ -72,9 +72,9 @@ namespace PelveRio.AIConnector.Tools.VELMETIX
 
                 var axisX = wallDir.Normalize();
                 var axisY = XYZ.BasisZ;          // up
-                // X along the line crossed with world up gives the horizontal view direction; for
-                // a line from (0,0) to (10,0) this is (0,-1,0), so the section looks toward
-                // negative Y.
+                // X along the line crossed with world up gives the horizontal view direction, which
+                // points back at the viewer; for a line from (0,0) to (10,0) this is (0,-1,0), so
+                // the section looks toward positive Y.
                 var axisZ = axisX.CrossProduct(axisY).Normalize();
                 var mid = (start + end) * 0.5;
 
@@ -92,8 +92,8 @@ namespace PelveRio.AIConnector.Tools.VELMETIX
                 var bbox = new BoundingBoxXYZ
                 {
                     Transform = transform,
-                    Min = new XYZ(-halfLen, -2.0, 0.0),
-                    Max = new XYZ(halfLen, heightFeet, depthFeet)
+                    Min = new XYZ(-halfLen, -2.0, -depthFeet),
+                    Max = new XYZ(halfLen, heightFeet, 0.0)
                 };
 
                 ViewSection section;
