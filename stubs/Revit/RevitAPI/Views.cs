@@ -66,6 +66,7 @@ namespace Autodesk.Revit.DB
     public class ViewPlan : View
     {
         public static ViewPlan Create(Document doc, ElementId typeId, ElementId levelId) { var v = new ViewPlan { TypeId = typeId, GenLevel = doc.GetElement(levelId) as Level, LevelId = levelId }; v.Name = v.GenLevel?.Name ?? "Plan"; doc.AddElement(v); return v; }
+        public static ViewPlan CreateAreaPlan(Document doc, ElementId areaSchemeId, ElementId levelId) { var v = Create(doc, ElementId.InvalidElementId, levelId); v.ViewType = ViewType.AreaPlan; return v; }
     }
 
     public class ViewSection : View

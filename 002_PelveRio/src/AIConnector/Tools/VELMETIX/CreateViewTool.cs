@@ -75,7 +75,13 @@ internal static class CreateViewTool
                             var names = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Select(l => l.Name).OrderBy(n => n).Take(20).ToList();
                             return new { success = false, message = "Level '" + levelName + "' not found.", availableLevels = names };
                         }
-                        created = ViewPlan.Create(doc, vft.Id, level.Id);
+                        if (wantFamily == ViewFamily.AreaPlan)
+                        {
+                            AreaScheme scheme = new FilteredElementCollector(doc).OfClass(typeof(AreaScheme)).Cast<AreaScheme>().FirstOrDefault();
+                            created = scheme == null ? null : ViewPlan.CreateAreaPlan(doc, scheme.Id, level.Id);
+                        }
+                        else
+                            created = ViewPlan.Create(doc, vft.Id, level.Id);
                     }
                     if (created != null && !string.IsNullOrWhiteSpace(viewName))
                         TrySet(() => created.Name = viewName!.Trim());
