@@ -319,10 +319,11 @@ namespace PelveRio.AIConnector.Tools.VELMETIX
                             if (string.Equals(TrySafe(() => t.Name), name.Trim(), StringComparison.OrdinalIgnoreCase)) { target = t; break; }
                         if (target == null) return new { success = false, error = $"Type '{name}' not found." };
                         // The named type must become current first, because only DeleteCurrentType
-                        // exists. A failure to switch is swallowed, so the later delete would then
-                        // remove whichever type is current. The switch is its own transaction, so
-                        // undoing the delete leaves the switch in place.
-                        try { using (var t = new Transaction(doc, "Select type")) { t.Start(); fm.CurrentType = target; t.Commit(); } } catch { }
+                        // exists. A failure to switch is reported and nothing is deleted. The
+                        // switch is its own transaction, so undoing the delete leaves the switch
+                        // in place.
+                        try { using (var t = new Transaction(doc, "Select type")) { t.Start(); fm.CurrentType = target; t.Commit(); } }
+                        catch (Exception ex) { return new { success = false, error = "Switch failed: " + ex.Message }; }
                     }
                     // Read after the switch, so the reported name is the type actually deleted.
                     string cur = TrySafe(() => fm.CurrentType?.Name);
