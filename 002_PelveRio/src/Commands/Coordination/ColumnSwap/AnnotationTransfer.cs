@@ -151,16 +151,38 @@ internal static class AnnotationTransfer
             if (!dimensionsAlreadyHandled.Add(dim.Id)) continue;     // already done by an earlier call
             try
             {
-                if (TryRebuildDimension(dim, doc, oldColId, oldCol, newCol)) result.DimensionsTransferred++;
+                if (TryRebuildDimension(dim, doc, oldColId, oldCol, newCol, out var rebuilt))
+                {
+                    result.DimensionsTransferred++;
+                    // Index the rebuilt dim under its other hosts so a later swap of one of them reaches it.
+                    IndexRebuiltDimension(rebuilt, oldColId, dimIndex);
+                }
                 else result.DimensionsLost++;
             }
             catch { result.DimensionsLost++; }
         }
     }
 
-    private static bool TryRebuildDimension(Dimension dim, Document doc,
-        ElementId oldColId, FamilyInstance oldCol, FamilyInstance newCol)
+    private static void IndexRebuiltDimension(Dimension newDim, ElementId oldColId,
+        Dictionary<ElementId, List<Dimension>> dimIndex)
     {
+        ReferenceArray refs;
+        try { refs = newDim?.References; }
+        catch { return; }
+        if (refs == null) return;
+        foreach (Reference r in refs)
+        {
+            var eid = r?.ElementId;
+            if (eid == null || eid == ElementId.InvalidElementId || eid == oldColId) continue;
+            if (!dimIndex.TryGetValue(eid, out var list)) { list = new List<Dimension>(); dimIndex[eid] = list; }
+            if (!list.Contains(newDim)) list.Add(newDim);
+        }
+    }
+
+    private static bool TryRebuildDimension(Dimension dim, Document doc,
+        ElementId oldColId, FamilyInstance oldCol, FamilyInstance newCol, out Dimension rebuilt)
+    {
+        rebuilt = null;
         ReferenceArray oldRefs;
         try { oldRefs = dim.References; }
         catch { return false; }
@@ -221,6 +243,7 @@ internal static class AnnotationTransfer
 
         // Soft-replace: only delete the original once the new one exists.
         try { doc.Delete(dim.Id); } catch { /* leaving orphan dim is better than no dim */ }
+        rebuilt = newDim;
         return true;
     }
 
