@@ -18,6 +18,10 @@ namespace PelveRio.Commands.Coordination.ColumnSwap
     [TransactionAttribute(TransactionMode.Manual)]
     public class Cmd_ColumnSwap : IExternalCommand
     {
+        // Set while the first-chance handler runs on this thread, so exceptions raised by its own
+        // logging do not re-enter it.
+        [ThreadStatic] static bool _inFirstChance;
+
         /// <summary>
         /// HandleProcessCorruptedStateExceptions and SecurityCritical have no effect on modern
         /// .NET, so corrupted-state exceptions still bypass the catch below.
@@ -48,8 +52,14 @@ namespace PelveRio.Commands.Coordination.ColumnSwap
                 // The earliest exception is kept as the root cause because a type-load failure is
                 // often wrapped or re-thrown as a different exception by the time it reaches the
                 // catch.
-                if (firstChance == null) firstChance = e.Exception;
-                Log("FirstChance: " + e.Exception.GetType().FullName + " | " + e.Exception.Message);
+                if (_inFirstChance) return;
+                _inFirstChance = true;
+                try
+                {
+                    if (firstChance == null) firstChance = e.Exception;
+                    Log("FirstChance: " + e.Exception.GetType().FullName + " | " + e.Exception.Message);
+                }
+                finally { _inFirstChance = false; }
             };
             // Subscribed only for the duration of Inner.Run; the finally block unsubscribes so the
             // handler never outlives this call.
