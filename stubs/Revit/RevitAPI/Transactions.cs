@@ -64,7 +64,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Assimilate() => Commit();
     }
 
-    public enum FailureProcessingResult { Continue, ProceedWithRollBack = 2 }
+    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack }
     public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
 
     public interface IFailuresPreprocessor { FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor); }

@@ -62,11 +62,11 @@ namespace PelveRio.Commands.Coordination.ColumnSwap
                 }
             }
 
-            // After a deletion, ProceedWithRollBack is returned so Revit processes the failures
+            // After a deletion, ProceedWithCommit is returned so Revit processes the failures
             // again with the dimensions gone; if nothing was deleted, Continue passes the failures
             // through to Revit's default handling.
             return resolvedAny
-                ? FailureProcessingResult.ProceedWithRollBack
+                ? FailureProcessingResult.ProceedWithCommit
                 : FailureProcessingResult.Continue;
         }
     }
