@@ -342,6 +342,7 @@ internal static class WallProfileCutterRunner
             // No edges means no footprint; the caller counts this as SkippedOther.
             if (total == 0) return false;
             int onEdge = 0;
+            bool cLL = false, cLH = false, cHL = false, cHH = false;
             for (int i = 0; i < total; i++)
             {
                 double u = us[i], v = vs[i];
@@ -351,8 +352,15 @@ internal static class WallProfileCutterRunner
                 // a bound, so interior points lower the fraction; e.g. 19 of 20 endpoints on the
                 // boundary gives 0.95, which just passes the threshold.
                 if (uOn || vOn) onEdge++;
+                bool uLo = Math.Abs(u - minU) < AxisAlignToleranceFt, uHi = Math.Abs(u - maxU) < AxisAlignToleranceFt;
+                bool vLo = Math.Abs(v - minV) < AxisAlignToleranceFt, vHi = Math.Abs(v - maxV) < AxisAlignToleranceFt;
+                if (uLo && vLo) cLL = true;
+                if (uLo && vHi) cLH = true;
+                if (uHi && vLo) cHL = true;
+                if (uHi && vHi) cHH = true;
             }
-            rectFraction = (double)onEdge / total;
+            // All four bounding-box corners must carry a vertex for the outline to be a rectangle.
+            rectFraction = (cLL && cLH && cHL && cHH) ? (double)onEdge / total : 0;
 
             return true;
         }
