@@ -177,6 +177,8 @@ namespace PelveRio.Commands.Cut
             long prevCutter = prevCutterCat != null ? IdUtil.ToLong(prevCutterCat.Id) : 0L;
             var prevTargetCat = (ComboTarget.SelectedItem as CategoryItem);
             long prevTarget = prevTargetCat != null ? IdUtil.ToLong(prevTargetCat.Id) : 0L;
+            long prevCutterType = SelectedTypeIdValue(ComboCutterType);
+            long prevTargetType = SelectedTypeIdValue(ComboTargetType);
 
             ComboCutter.ItemsSource = sorted;
             ComboTarget.ItemsSource = sorted;
@@ -188,6 +190,8 @@ namespace PelveRio.Commands.Cut
             if (prevTarget != 0) ComboTarget.SelectedItem = sorted.FirstOrDefault(x => IdUtil.ToLong(x.Id) == prevTarget);
 
             RefreshTypeLists();
+            ReselectType(ComboCutterType, prevCutterType);
+            ReselectType(ComboTargetType, prevTargetType);
         }
 
         /// <summary>Repopulate both type lists for the current cutter/target categories and scope.</summary>
