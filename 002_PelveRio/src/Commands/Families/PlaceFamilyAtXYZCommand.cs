@@ -56,10 +56,10 @@ public class PlaceFamilyHandler : IExternalEventHandler
 
         // --- Coordinate transformation ---
         // Survey point mode goes through the active project location's total transform.
-        // ProjectBasePoint mode is a plain unit conversion with no location involved.
+        // ProjectBasePoint mode converts units and offsets by the project base point's position.
         XYZ point = Mode == CoordinateReferenceMode.SurveyPoint
             ? SharedToInternal(doc, North, East, Elev)
-            : ProjectBasePointToInternal(North, East, Elev);
+            : ProjectBasePointToInternal(North, East, Elev) + BasePoint.GetProjectBasePoint(doc).Position;
 
         // --- Placement type guards ---
         // View-based and hosted families cannot be placed at a bare point.
@@ -171,8 +171,8 @@ public class PlaceFamilyHandler : IExternalEventHandler
     /// </summary>
     private static XYZ ProjectBasePointToInternal(double north_m, double east_m, double elev_m)
     {
-        // This is a unit change only, for example 10 m becomes about 32.808 ft; it ignores the
-        // project base point's position.
+        // This is a unit change only, for example 10 m becomes about 32.808 ft; the caller adds
+        // the project base point's position.
         return new XYZ(
             UnitUtils.ConvertToInternalUnits(east_m, UnitTypeId.Meters),
             UnitUtils.ConvertToInternalUnits(north_m, UnitTypeId.Meters),
@@ -238,12 +238,12 @@ public class PlaceFamilyHandler : IExternalEventHandler
         Document doc,
         ForgeTypeId displayUnit)
     {
-        // Placed location in Shared metres (east, north, elev).
+        // Placed location in metres (east, north, elev), in the system the values were entered in.
         var loc = instance.Location is LocationPoint lp ? lp.Point : XYZ.Zero;
-        // The placed point is always read back through the survey-point transform, so in
-        // ProjectBasePoint mode the deltas compare internal-coordinate input with shared output
-        // and are nonzero whenever the two systems differ.
-        var sharedPt = doc.ActiveProjectLocation.GetTotalTransform().Inverse.OfPoint(loc);
+        // The placed point is read back in the same reference system the values were entered in.
+        var sharedPt = mode == CoordinateReferenceMode.SurveyPoint
+            ? doc.ActiveProjectLocation.GetTotalTransform().Inverse.OfPoint(loc)
+            : loc - BasePoint.GetProjectBasePoint(doc).Position;
 
         // Results are in metres, matching the entered values. For example, entered 100.000 and
         // read back 100.002 give DeltaE = 0.002.
