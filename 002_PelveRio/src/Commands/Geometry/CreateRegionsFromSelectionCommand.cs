@@ -42,9 +42,9 @@ namespace PelveRio.Commands.Geometry
         private const double MIN_LOOP_AREA = 1e-5;
         /// <summary>
         /// 0.999 accepts a face whose normal is within about 2.6 degrees of the view direction,
-        /// facing either towards or away from the viewer.
+        /// facing towards the viewer.
         /// </summary>
-        private const double FACE_DOT_TOL = 0.999;   // |FaceNormal·viewDir| threshold for "face-on" faces
+        private const double FACE_DOT_TOL = 0.999;   // FaceNormal·viewDir threshold for "face-on" faces
         private const double SIL_DOT_EPS = 1e-6;     // tiny epsilon for sign flip detection on silhouettes
         /// <summary>
         /// Upper bound used by SafeTessellate to thin long tessellations; the result can still run
@@ -561,9 +561,9 @@ namespace PelveRio.Commands.Geometry
                         if (n == null) continue;
 
                         n = n.Normalize();
-                        // Abs accepts faces on either side of the solid, both front-facing and
-                        // back-facing.
-                        if (Math.Abs(n.DotProduct(viewDir)) >= FACE_DOT_TOL)
+                        // Only front-facing faces are accepted, so the opposite side of the
+                        // solid does not add duplicate loops.
+                        if (n.DotProduct(viewDir) >= FACE_DOT_TOL)
                             acc.Add(face);
                     }
                     catch { }
