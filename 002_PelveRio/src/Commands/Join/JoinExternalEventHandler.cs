@@ -129,6 +129,9 @@ namespace PelveRio.Commands.Join
                 // Same category and same type means one element list serves both sides, so each
                 // unordered pair must be visited only once (see AddPairKey).
                 bool sameCategory = (cat1Key == cat2Key) && (type1Key == type2Key);
+                // Same category on both sides means the two lists can share elements even when the
+                // types differ (for example all types against one type), so pairs are deduped.
+                bool overlappingSets = cat1Key == cat2Key;
 
                 var elems1 = CreateScopedCollector()
                     .WhereElementIsNotElementType()
@@ -164,7 +167,7 @@ namespace PelveRio.Commands.Join
                 var targetsArr = bbCache2.Values.ToArray();
 
                 // ----- 4. Count pairs for the confirmation prompt -----
-                int totalAabbPairs = CountOverlappingPairs(bbCache1, targetsArr, elems1, sameSet: sameCategory, pad: 0.01);
+                int totalAabbPairs = CountOverlappingPairs(bbCache1, targetsArr, elems1, sameSet: overlappingSets, pad: 0.01);
 
                 // ----- 5. Counters -----
                 int successCount = 0;
@@ -173,7 +176,7 @@ namespace PelveRio.Commands.Join
 
                 var processedIds = new HashSet<ElementId>(new ElementIdEqualityComparer());
                 var failedIds = new HashSet<ElementId>(new ElementIdEqualityComparer());
-                // Only filled when sameCategory is true; it stops A-B and B-A from both being
+                // Only filled when overlappingSets is true; it stops A-B and B-A from both being
                 // processed.
                 var pairKeys = new HashSet<(long a, long b)>();
 
@@ -268,7 +271,7 @@ namespace PelveRio.Commands.Join
 
                             // The dedupe runs after the overlap tests so that only overlapping
                             // pairs take up room in pairKeys.
-                            if (sameCategory && !AddPairKey(pairKeys, bId1, bId2)) continue;
+                            if (overlappingSets && !AddPairKey(pairKeys, bId1, bId2)) continue;
 
                             Element elem2 = bb2.Element;
 
