@@ -239,7 +239,7 @@ namespace PelveRio.Compass
                 // re-scan.
                 var path = doc?.PathName ?? "";
                 // Re-scan only on document switch.
-                if (string.Equals(path, _lastNavDocPath ?? "", StringComparison.OrdinalIgnoreCase)) return;
+                if (_lastNavDocPath != null && string.Equals(path, _lastNavDocPath, StringComparison.OrdinalIgnoreCase)) return;
                 RefreshNav(doc!);
             }
             catch (Exception ex) { PilotLog.Debug("Compass nav (view) failed: " + ex.Message); }
