@@ -65,6 +65,8 @@ namespace Autodesk.Revit.DB
         public Definition GetDefinition() => Definition;
     }
 
+    public class GlobalParameter : ParameterElement { }
+
     public class SharedParameterElement : ParameterElement
     {
         public Guid GuidValue { get; set; }

@@ -74,6 +74,19 @@ namespace PelveRio.Tests.Data
         }
 
         [Fact]
+        public void Deleting_a_project_parameter_keeps_a_global_parameter_of_the_same_name()
+        {
+            Bind("Zone", BuiltInCategory.OST_Walls);
+            var global = _doc.AddElement(new GlobalParameter { Name = "Zone", Definition = new InternalDefinition("Zone") });
+            var entry = ProjectParamService.GetAllProjectParameters(_doc).Single(p => p.Name == "Zone");
+
+            var deleted = Run(new DataBuildRequest { Type = DataBuildRequestType.DeleteProjectParameter, ParametersToDelete = new List<ParameterEntry> { entry } });
+
+            Assert.True(deleted.ok, deleted.msg);
+            Assert.NotNull(_doc.GetElement(global.Id));
+        }
+
+        [Fact]
         public void Rebinding_to_no_category_or_across_disciplines_is_refused()
         {
             Bind("Zone", BuiltInCategory.OST_Walls);

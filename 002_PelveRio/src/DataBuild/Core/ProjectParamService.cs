@@ -244,6 +244,8 @@ namespace PelveRio.DataBuild.Core
 
                 foreach (ParameterElement pe in collector)
                 {
+                    if (pe is GlobalParameter) continue;
+                    if (entry.Guid.HasValue && pe is SharedParameterElement spe && spe.GuidValue != entry.Guid.Value) continue;
                     string defName = null;
                     try { defName = pe.GetDefinition()?.Name; } catch { }
                     if (string.Equals(defName, entry.Name, StringComparison.OrdinalIgnoreCase))
