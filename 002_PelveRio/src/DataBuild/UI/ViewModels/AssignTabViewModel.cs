@@ -620,10 +620,10 @@ namespace PelveRio.DataBuild.UI.ViewModels
                     var cat = Category.GetCategory(doc, id);
                     if (cat != null) names.Add(cat.Name);
                 }
-                // Every applied parameter gets the same comma-joined list of the categories just
+                // Every applied parameter gets the same " | "-separated list of the categories just
                 // applied, replacing its earlier display; ids whose category is not found are left
                 // out.
-                string display = string.Join(", ", names);
+                string display = string.Join(" | ", names);
 
                 foreach (var p in existingParams ?? Array.Empty<ParameterEntry>())
                     p.CategoriesDisplay = display;

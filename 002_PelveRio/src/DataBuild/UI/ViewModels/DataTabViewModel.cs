@@ -671,7 +671,7 @@ namespace PelveRio.DataBuild.UI.ViewModels
         private static IEnumerable<string> SplitCategories(ParameterEntry p)
         {
             if (string.IsNullOrWhiteSpace(p.CategoriesDisplay)) yield break;
-            var parts = p.CategoriesDisplay.Split(',');
+            var parts = p.CategoriesDisplay.Split('|');
             for (int i = 0; i < parts.Length; i++)
             {
                 var c = parts[i].Trim();
@@ -745,7 +745,7 @@ namespace PelveRio.DataBuild.UI.ViewModels
             if (!_categoryState.IsActive) return true;
             // Rows with no categories are never hidden by the category filter.
             if (string.IsNullOrWhiteSpace(p.CategoriesDisplay)) return true; // no categories -> not subject to the filter
-            var parts = p.CategoriesDisplay.Split(',');
+            var parts = p.CategoriesDisplay.Split('|');
             bool anyKnown = false;
             for (int i = 0; i < parts.Length; i++)
             {
