@@ -480,9 +480,18 @@ namespace PelveRio.DataBuild.UI.ViewModels
 
             // The new file is written to disk straight away, so FilePath always points at a file
             // that exists.
-            _fileData = SharedParamFileService.CreateNew();
-            _fileData.FilePath = dlg.FileName;
-            SharedParamFileService.Save(_fileData, dlg.FileName);
+            var newData = SharedParamFileService.CreateNew();
+            newData.FilePath = dlg.FileName;
+            try
+            {
+                SharedParamFileService.Save(newData, dlg.FileName);
+            }
+            catch (Exception ex)
+            {
+                StatusLabel = $"Failed to create file: {ex.Message}";
+                return;
+            }
+            _fileData = newData;
             FilePath = dlg.FileName;
             RefreshFromData();
             IsDirty = false;
