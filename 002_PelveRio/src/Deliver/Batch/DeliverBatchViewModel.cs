@@ -364,9 +364,9 @@ namespace PelveRio.Deliver.Batch
 			if (fmt == "NWC") { if (!ExportNwc) ExportNwc = true; }
 			else { if (!ExportIfc) ExportIfc = true; }
 			// The backing field is written directly and its notifications are raised by hand. The
-			// remaining tab-dependent properties are refreshed by the SettingsExpanded setter on
-			// the next line whenever the expanded state flips.
-			_activeSettingsTab = fmt; OnPropertyChanged("ActiveSettingsTab"); OnPropertyChanged("SettingsPaneTitle");
+			// remaining tab-dependent properties are raised here as well, since the expanded
+			// state may not flip on the next line.
+			_activeSettingsTab = fmt; OnPropertyChanged("ActiveSettingsTab"); OnPropertyChanged("SettingsPaneTitle"); RaiseTabProps();
 			// With open true the pane collapses; otherwise it expands on the tab chosen above.
 			SettingsExpanded = !open;
 		}
