@@ -783,7 +783,7 @@ namespace PelveRio.Deliver.Export.Ifc
         {
             var opts = new Autodesk.Revit.DB.IFCExportOptions
             {
-                FileVersion = Autodesk.Revit.DB.IFCVersion.IFCCOBIE,
+                FileVersion = Autodesk.Revit.DB.IFCVersion.Default,
                 SpaceBoundaryLevel = 0,
                 ExportBaseQuantities = false,
                 WallAndColumnSplitting = false,
