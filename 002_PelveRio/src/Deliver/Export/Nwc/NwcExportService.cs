@@ -212,14 +212,14 @@ namespace PelveRio.Deliver.Export.Nwc
             // Shared (surveyor grid + elevation) is the default; Internal is returned only
             // for profiles that request an explicit Internal origin.
             if (string.IsNullOrWhiteSpace(s)) return NavisworksCoordinates.Shared;
-            // Only "internal" (any case) yields Internal. "project", "projectinternal" and
-            // "project internal" map to Shared, the same as any unrecognised string.
+            // "internal", "project", "projectinternal" and "project internal" (any case) yield
+            // Internal; any unrecognised string maps to Shared.
             switch (s.ToLowerInvariant())
             {
                 case "internal":                            return NavisworksCoordinates.Internal;
                 case "projectinternal":
                 case "project":
-                case "project internal":                    return NavisworksCoordinates.Shared;
+                case "project internal":                    return NavisworksCoordinates.Internal;
                 default:                                    return NavisworksCoordinates.Shared;
             }
         }
