@@ -56,6 +56,7 @@ namespace Autodesk.Revit.DB
         OST_PointClouds = -2100049,
         OST_ProjectBasePoint = -2100050,
         OST_ProjectInformation = -2100051,
+        OST_ProfileFamilies = -2100151,
         OST_Ramps = -2100052,
         OST_Rebar = -2100053,
         OST_RebarInSystem = -2100054,

@@ -134,6 +134,10 @@ namespace PelveRio.Deliver.Export.Transmit
                     // Compact is best-effort; a failure to set it does not block the save.
                     try { saveOpts.Compact = true; } catch { }
                 }
+                if (detachOption == DetachFromCentralOption.DetachAndPreserveWorksets)
+                {
+                    saveOpts.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
+                }
                 try
                 {
                     cloudDoc.SaveAs(targetPath, saveOpts);
@@ -218,6 +222,10 @@ namespace PelveRio.Deliver.Export.Transmit
             try
             {
                 var saveOpts = new SaveAsOptions { OverwriteExistingFile = true };
+                if (linkedDoc.IsWorkshared)
+                {
+                    saveOpts.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
+                }
                 try
                 {
                     linkedDoc.SaveAs(targetPath, saveOpts);

@@ -75,6 +75,10 @@ namespace PelveRio.Deliver.Export.Transmit
                     // The cleaned copy overwrites the very file it was opened from.
                     HostSaver.ClearReadOnly(hostBundlePath);
                     var saveOpts = new SaveAsOptions { OverwriteExistingFile = true };
+                    if (doc.IsWorkshared)
+                    {
+                        saveOpts.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
+                    }
                     doc.SaveAs(hostBundlePath, saveOpts);
                 }
                 catch (Exception ex)
@@ -297,8 +301,8 @@ namespace PelveRio.Deliver.Export.Transmit
         }
 
         /// <summary>
-        /// Conservative family cleanup. Deletes only families that have no placed
-        /// instance of any of their types.
+        /// Conservative family cleanup. Deletes only families none of whose types is used by a
+        /// placed instance or another element, such as a tag.
         /// </summary>
         private static int ConservativeOrphanSweep(Document doc, CleanResult res)
         {
@@ -308,12 +312,19 @@ namespace PelveRio.Deliver.Export.Transmit
                     .OfClass(typeof(Family))
                     .Cast<Family>()
                     .ToList();
+                // Tags and other non-instance users reference the type directly.
+                var usedTypeIds = new HashSet<ElementId>(new FilteredElementCollector(doc)
+                    .WhereElementIsNotElementType()
+                    .Select(e => e.GetTypeId()));
                 var toDelete = new List<ElementId>();
                 foreach (var fam in families)
                 {
                     try
                     {
                         bool hasInstance = false;
+                        // Profile families are used by sweeps rather than by placed instances.
+                        var famCat = fam.FamilyCategory;
+                        if (famCat != null && famCat.Id == new ElementId(BuiltInCategory.OST_ProfileFamilies)) continue;
                         var symbolIds = fam.GetFamilySymbolIds();
                         foreach (var sid in symbolIds)
                         {
@@ -322,7 +333,7 @@ namespace PelveRio.Deliver.Export.Transmit
                             var insts = new FilteredElementCollector(doc)
                                 .WherePasses(new FamilyInstanceFilter(doc, sid))
                                 .GetElementCount();
-                            if (insts > 0)
+                            if (insts > 0 || usedTypeIds.Contains(sid))
                             {
                                 hasInstance = true;
                                 break;

@@ -192,6 +192,10 @@ namespace PelveRio.Deliver.Export.Transmit
                 {
                     try { saveAsOpts.Compact = true; } catch { /* not always settable */ }
                 }
+                if (detachOpt == DetachFromCentralOption.DetachAndPreserveWorksets)
+                {
+                    saveAsOpts.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
+                }
                 try
                 {
                     detached.SaveAs(targetPath, saveAsOpts);
