@@ -44,6 +44,9 @@ namespace PelveRio.Deliver.Export.Transmit
 
             /// <summary>Path the host was saved to.</summary>
             public string HostBundlePath { get; set; } = "";
+
+            /// <summary>Source path of each locally copied item, mapped to the path it was copied to.</summary>
+            public Dictionary<string, string> SourceToTarget { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -181,6 +184,7 @@ namespace PelveRio.Deliver.Export.Transmit
                         // to be used again later.
                         writtenThisRun.Add(target);
                         result.CopiedFiles.Add(target);
+                        result.SourceToTarget[item.OriginalPath] = target;
                         try { result.TotalBytes += new FileInfo(target).Length; } catch { }
                     }
                     catch (Exception ex)
@@ -283,6 +287,8 @@ namespace PelveRio.Deliver.Export.Transmit
                         var leaf = Path.GetFileName(absPath);
                         if (string.IsNullOrWhiteSpace(leaf)) continue;
                         if (!bundled.Contains(leaf)) continue;   // We didn't copy this one
+                        if (copyResult != null && copyResult.SourceToTarget.TryGetValue(absPath, out string mapped))
+                            leaf = Path.GetFileName(mapped);
 
                         // The relative form is the subfolder and leaf, e.g. "Links\foo.rvt",
                         // resolved against the host's own folder once loaded.
