@@ -38,5 +38,25 @@ namespace PelveRio.Tests.Quality
             using (var wb = new XLWorkbook(Path.Combine(bundle, "Transmittal.xlsx")))
                 Assert.Contains(wb.Worksheet("Transmittal").CellsUsed(), c => c.GetString() == "Structure.rvt");
         }
+
+        [Fact]
+        public void Cloud_model_in_error_mode_is_refused_before_any_file_is_bundled()
+        {
+            string linkPath = Path.Combine(DeliverTests.TempDir(), "Structure.rvt");
+            File.WriteAllText(linkPath, "link");
+            var doc = new Document { Title = "Tower", PathName = "cloud://US/project/model", IsModified = false, Application = new Autodesk.Revit.ApplicationServices.Application() };
+            doc.AddElement(new RevitLinkType
+            {
+                Name = "Structure.rvt",
+                Reference = new ExternalFileReference(new ModelPath(linkPath), ExternalFileReferenceType.RevitLink),
+            });
+            string output = DeliverTests.TempDir();
+            var res = new DeliverRunResult();
+
+            TransmitService.Run(doc, new TransmitService.Request { OutputFolder = output, Options = new TransmitOptions { CloudConvertMode = "Error" } }, res);
+
+            Assert.Contains(res.Errors, e => e.Contains("refusing to bundle"));
+            Assert.False(File.Exists(Path.Combine(output, "RVT_Package", "Links", "Structure.rvt")));
+        }
     }
 }

@@ -86,8 +86,11 @@ namespace PelveRio.Deliver.Export.Transmit
             foreach (string note in modelType.Notes)
                 res.Warnings.Add("RVT Package: " + note);
 
-            // Pre-flight checks against the probe and the destination disk.
+            // Pre-flight checks against the probe and the destination disk. Any pre-flight
+            // error stops the run before anything is saved.
+            int errorsBeforePreflight = res.Errors.Count;
             PreflightCheck(bundleRoot, modelType, req.Options, res);
+            if (res.Errors.Count > errorsBeforePreflight) return;
 
             // STEP C — BUILD INVENTORY
             // Read the links and assets BEFORE the host save.
@@ -337,8 +340,8 @@ namespace PelveRio.Deliver.Export.Transmit
                     && string.Equals(options.CloudConvertMode, "Error",
                         System.StringComparison.OrdinalIgnoreCase))
                 {
-                    // This is only recorded. Run ignores the outcome of the pre-flight checks, so
-                    // the pipeline continues after this message.
+                    // This is recorded as an error, and Run stops before saving when the
+                    // pre-flight checks add an error.
                     res.Errors.Add("RVT Package: cloud model + CloudConvertMode=Error — refusing to "
                         + "bundle. Change the cloud handling option or untick RVT Package.");
                 }
