@@ -115,6 +115,7 @@ namespace DrareRa.Profiles
                 InstancesToolDescription = InstancesToolDescription, OfflineHint = OfflineHint,
                 StartConnectorHint = StartConnectorHint, PoolHint = PoolHint,
                 NotActivatedHint = NotActivatedHint,
+                NoDocumentMarkers = NoDocumentMarkers, Census = Census,
             };
         }
 
