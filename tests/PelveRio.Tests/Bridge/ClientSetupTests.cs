@@ -89,6 +89,17 @@ namespace PelveRio.Tests.Bridge
         }
 
         [Fact]
+        public void AcceptsADateTimeWrittenWithASpace()
+        {
+            string codex = Put(".codex/config.toml", "[history]\nsaved = 1979-05-27 07:32:00Z\n");
+
+            var outcome = SetupCoordinator.Configure("codex", ConnectorProfile.Revit, SetupMode.Single, _log.Add, _bridge);
+
+            Assert.True(outcome.Ok, outcome.Message);
+            Assert.StartsWith("[history]\nsaved = 1979-05-27 07:32:00Z\n", File.ReadAllText(codex));
+        }
+
+        [Fact]
         public void RefusesConfigFilesThatDoNotParse()
         {
             string codex = Put(".codex/config.toml", "[features\nweb = true\n");

@@ -237,17 +237,20 @@ namespace DrareRa.Toml
             while (!p.AtEnd)
             {
                 char c = p.Current;
-                // Spaces are part of the run and then fail the character check, so 1 2 is refused.
+                // Spaces are part of the run and fail the character check unless one separates a
+                // date from a time, so 1 2 is refused.
                 if (c == ',' || c == ']' || c == '}' || c == '#' || c == '\n' || c == '\r') break;
                 p.Advance();
             }
             // trailing whitespace is not part of the value
             string raw = p.Slice(start).TrimEnd(' ', '\t');
             if (raw.Length == 0) throw p.Error("expected a value");
-            foreach (char c in raw)
+            for (int i = 0; i < raw.Length; i++)
             {
+                char c = raw[i];
                 bool ok = (c >= '0' && c <= '9') || (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z')
-                          || c == '+' || c == '-' || c == '.' || c == ':' || c == '_';
+                          || c == '+' || c == '-' || c == '.' || c == ':' || c == '_'
+                          || (c == ' ' && i == 10 && raw[4] == '-' && raw[7] == '-');
                 if (!ok) throw p.Error("invalid value '" + raw + "'");
             }
             // Steps back over trailing spaces so the caller still sees them before a comment: for
