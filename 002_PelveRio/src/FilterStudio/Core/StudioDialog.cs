@@ -127,6 +127,7 @@ public static class StudioDialog
         closeBtn.MouseEnter += (_, __) => { closeBtn.Background = new SolidColorBrush(Color.FromRgb(232, 17, 35)); };
         closeBtn.MouseLeave += (_, __) => { closeBtn.Background = System.Windows.Media.Brushes.Transparent; };
         // The close and OK buttons close on mouse up, not mouse down, like a normal button click.
+        closeBtn.MouseLeftButtonDown += (_, e) => e.Handled = true;
         closeBtn.MouseLeftButtonUp += (_, __) => win.Close();
         titleGrid.Children.Add(closeBtn);
         titleBar.Child = titleGrid;
