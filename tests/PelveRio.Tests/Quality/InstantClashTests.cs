@@ -125,6 +125,27 @@ namespace PelveRio.Tests.Quality
         }
 
         [Fact]
+        public void Clashing_rebar_is_shown_through_its_host_until_cleared()
+        {
+            var doc = new Document();
+            var view = doc.AddElement(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
+            var barA = doc.AddElement(new Autodesk.Revit.DB.Structure.Rebar());
+            var barB = doc.AddElement(new Autodesk.Revit.DB.Structure.Rebar());
+            var marker = new PelveRio.InstantClash.Visual.ClashMarker();
+            var red = new Color(255, 0, 0);
+
+            using (var t = new Transaction(doc, "place")) { t.Start(); marker.PlaceForHits(doc, view,
+                new[] { new PelveRio.InstantClash.Visual.ClashHitVisualInput { Centroid = new XYZ(1, 2, 3), PenetrationMm = 50, HostAId = barA.Id, HostBId = barB.Id } },
+                red, red, red); t.Commit(); }
+            bool shownA = barA.IsUnobscuredInView(view), shownB = barB.IsUnobscuredInView(view);
+            using (var t = new Transaction(doc, "clear")) { t.Start(); marker.Clear(doc); t.Commit(); }
+
+            Assert.True(shownA);
+            Assert.True(shownB);
+            Assert.False(barA.IsUnobscuredInView(view));
+        }
+
+        [Fact]
         public void Settings_round_trip_and_reset()
         {
             var s = new InstantClashSettings { MarkerColorHex = "#00FF00", MaxMarkerSizeMm = 87.5 };

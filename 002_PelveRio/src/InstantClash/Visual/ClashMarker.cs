@@ -124,8 +124,8 @@ internal class ClashMarker
             //    "Unobscured in View" state is set and its original value recorded for Clear.
             if (hit.HostAId != ElementId.InvalidElementId)
             {
-                // With makeUnobscured false, the flag is always set to false here.
-                ToggleUnobscuredIfReinforcement(doc, view, hit.HostAId, makeUnobscured: false);
+                // Reinforcement is made unobscured, so it shows through its host.
+                ToggleUnobscuredIfReinforcement(doc, view, hit.HostAId, makeUnobscured: true);
                 if (ApplyElementOverride(doc, view, hit.HostAId, hostAColor, fade: false))
                     v.HostOverrides.Add((view.Id, hit.HostAId, true));
             }
@@ -133,7 +133,7 @@ internal class ClashMarker
             // 3. Link element B: host-doc identity OR ghost DirectShape, mutually exclusive.
             if (hit.HostBId != ElementId.InvalidElementId)
             {
-                ToggleUnobscuredIfReinforcement(doc, view, hit.HostBId, makeUnobscured: false);
+                ToggleUnobscuredIfReinforcement(doc, view, hit.HostBId, makeUnobscured: true);
                 if (ApplyElementOverride(doc, view, hit.HostBId, linkBColor, fade: false))
                     v.HostOverrides.Add((view.Id, hit.HostBId, false));
             }
