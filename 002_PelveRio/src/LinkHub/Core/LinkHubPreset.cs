@@ -81,6 +81,20 @@ namespace PelveRio.LinkHub.Core
             catch { return new LinkHubPresetFile(); }
         }
 
+        private static bool TryLoadFile(out LinkHubPresetFile file)
+        {
+            file = new LinkHubPresetFile();
+            try
+            {
+                string path = FilePath();
+                if (!File.Exists(path)) return true;
+                file = JsonConvert.DeserializeObject<LinkHubPresetFile>(File.ReadAllText(path), Json)
+                       ?? new LinkHubPresetFile();
+                return true;
+            }
+            catch { return false; }
+        }
+
         public static void SaveFile(LinkHubPresetFile file)
         {
             if (file == null) return;
@@ -124,7 +138,7 @@ namespace PelveRio.LinkHub.Core
         public static void Upsert(LinkHubPreset preset)
         {
             if (preset == null || string.IsNullOrWhiteSpace(preset.Name)) return;
-            var f = LoadFile();
+            if (!TryLoadFile(out var f)) return;
             // Removing every case-insensitive match keeps at most one preset per name. The
             // replacement is appended at the end and keeps the casing of the new name.
             f.Presets.RemoveAll(p => string.Equals(p?.Name, preset.Name, StringComparison.OrdinalIgnoreCase));
@@ -135,7 +149,7 @@ namespace PelveRio.LinkHub.Core
         public static void Delete(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return;
-            var f = LoadFile();
+            if (!TryLoadFile(out var f)) return;
             // The file is rewritten even when no preset matched.
             f.Presets.RemoveAll(p => string.Equals(p?.Name, name, StringComparison.OrdinalIgnoreCase));
             SaveFile(f);
