@@ -372,7 +372,7 @@ namespace PelveRio.LinkHub
                 // does not lose the hits from the others.
                 foreach (string ext in SupportedExtensions)
                 {
-                    try { found.AddRange(Directory.GetFiles(folder, "*" + ext, so)); } catch { }
+                    try { found.AddRange(LinkManageEngine.FilesUnder(folder, "*" + ext, so)); } catch { }
                 }
                 // AddPaths re-checks each extension, skips backups and removes duplicates. A file
                 // found by two patterns is therefore added only once.

@@ -517,7 +517,7 @@ namespace PelveRio.LinkHub.Core
             {
                 try
                 {
-                    foreach (string p in Directory.GetFiles(folder, pattern, opt))
+                    foreach (string p in FilesUnder(folder, pattern, opt))
                     {
                         string n = Path.GetFileName(p);
                         List<string> bucket;
@@ -683,6 +683,22 @@ namespace PelveRio.LinkHub.Core
             }
             finally { Unsuppress(uiapp, h); }
             return res;
+        }
+
+        // Per-folder enumeration: a folder that can't be read is skipped, and the rest are still searched.
+        internal static List<string> FilesUnder(string folder, string pattern, SearchOption opt)
+        {
+            List<string> found = new List<string>();
+            Stack<string> dirs = new Stack<string>();
+            dirs.Push(folder);
+            while (dirs.Count > 0)
+            {
+                string d = dirs.Pop();
+                try { found.AddRange(Directory.GetFiles(d, pattern)); } catch { }
+                if (opt != SearchOption.AllDirectories) continue;
+                try { foreach (string s in Directory.GetDirectories(d)) dirs.Push(s); } catch { }
+            }
+            return found;
         }
 
         private static LinkProgress Beat(int i, int total, string name, LinkPhase phase, string detail)
