@@ -78,7 +78,9 @@ namespace PelveRio.ModelDoctor.Details.Providers
                     r.Set("Name", string.IsNullOrWhiteSpace(name) ? "(blank)" : name);
                     r.Set("Kind", sheet != null ? "Sheet" : (template ? "Template" : "View"));
                     r.Set("Rule", rule);
-                    r.Set("Suggested", SuggestName(name, taken));
+                    string suggested = SuggestName(name, taken);
+                    if (suggested.Length > 0) taken.Add(suggested);
+                    r.Set("Suggested", suggested);
                     r.Set("Id", id.ToString());
                 }
             }
