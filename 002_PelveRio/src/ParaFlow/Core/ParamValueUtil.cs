@@ -44,9 +44,10 @@ namespace PelveRio.ParaFlow.Core
 
             try
             {
-                // Blank formatted text falls through to the raw storage value.
+                // Blank formatted text falls through to the raw storage value, and so does an
+                // element reference, whose formatted text is a name that cannot be written back.
                 var valueString = p.AsValueString();
-                if (!string.IsNullOrWhiteSpace(valueString))
+                if (p.StorageType != Autodesk.Revit.DB.StorageType.ElementId && !string.IsNullOrWhiteSpace(valueString))
                     return valueString;
             }
             catch
