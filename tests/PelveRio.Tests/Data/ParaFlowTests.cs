@@ -97,6 +97,35 @@ namespace PelveRio.Tests.Data
         }
 
         [Fact]
+        public void Export_writes_a_mark_made_of_digits_as_it_is()
+        {
+            foreach (var el in _elements) el.AddParameter("Host Mark", StorageType.String, "123");
+            string path = Path.Combine(_dir, "out.xlsx");
+            ExcelTransferService.ExportToExcel(_doc, _elements, new List<ParamDescriptor> { new ParamDescriptor { Name = "Host Mark", IsInstance = true, IsTextStorage = true } }, path);
+            using (var wb = new XLWorkbook(path))
+                Assert.Equal("123", wb.Worksheets.First(w => w.Name.StartsWith("Walls")).Cell(2, 3).GetString());
+        }
+
+        [Fact]
+        public void A_level_added_after_an_import_is_found_by_name_in_the_next_one()
+        {
+            var baseLevel = new ParamDescriptor { Name = "Base Level", IsInstance = true };
+            var l1 = _doc.AddElement(new Level { Name = "L1" });
+            foreach (var el in _elements) el.AddParameter("Base Level", StorageType.ElementId, l1.Id);
+            string path = Path.Combine(_dir, "out.xlsx");
+            ExcelTransferService.ExportToExcel(_doc, _elements, new List<ParamDescriptor> { baseLevel }, path);
+            ExcelTransferService.ImportFromExcel(_doc, path, new List<ParamDescriptor> { baseLevel });
+            var l2 = _doc.AddElement(new Level { Name = "L2" });
+            string sheet;
+            using (var wb = new XLWorkbook(path)) sheet = wb.Worksheets.First(w => w.Name.StartsWith("Walls")).Name;
+            EditCell(path, sheet, _elements[1].UniqueId, "Base Level", "L2");
+
+            ExcelTransferService.ImportFromExcel(_doc, path, new List<ParamDescriptor> { baseLevel });
+
+            Assert.Equal(l2.Id, _elements[1].LookupParameter("Base Level").AsElementId());
+        }
+
+        [Fact]
         public void Cell_text_converts_by_storage_type_and_bad_or_read_only_values_are_refused()
         {
             var el = _elements[0];

@@ -819,6 +819,16 @@ namespace PelveRio.ParaFlow.Excel
       if (doc == null) throw new ArgumentNullException(nameof(doc));
       if (string.IsNullOrWhiteSpace(filePath)) throw new ArgumentException("File path is empty.");
 
+      // Name lookups are rebuilt for each import, so elements added or removed since an earlier
+      // import in the same document are seen.
+      _levelNameToIdCache = null;
+      _materialNameToIdCache = null;
+      _phaseNameToIdCache = null;
+      _designOptionNameToIdCache = null;
+      _viewNameToIdCache = null;
+      _worksetNameToIdCache = null;
+      _typeNameToIdCache = null;
+
       try
       {
         Report(5, "[step:reading] Reading Excel…");
@@ -1469,7 +1479,8 @@ namespace PelveRio.ParaFlow.Excel
           case StorageType.String:
             var s = param.AsString() ?? "";
             string resolvedName;
-            if (preferName && TryResolveNameFromPossibleIdString(doc, s, out resolvedName))
+            // Text made only of digits, such as a mark, is literal text and is written as is.
+            if (preferName && !s.Trim().All(char.IsDigit) && TryResolveNameFromPossibleIdString(doc, s, out resolvedName))
             {
               cell.Value = resolvedName;
               break;
@@ -2123,12 +2134,12 @@ namespace PelveRio.ParaFlow.Excel
       {
         var name = meta.Cell(r, 1).GetString().Trim();
         if (string.IsNullOrWhiteSpace(name)) continue;
-        var instStr = meta.Cell(r, 2).GetString().Trim();
+        var instStr = meta.Cell(r, 3).GetString().Trim();
         // Rows whose scope cell is not 1, 0, true or false are skipped rather than guessed.
         if (instStr != "1" && instStr != "0" && !string.Equals(instStr, "true", StringComparison.OrdinalIgnoreCase) && !string.Equals(instStr, "false", StringComparison.OrdinalIgnoreCase))
           continue;
         bool isInst = instStr == "1" || string.Equals(instStr, "true", StringComparison.OrdinalIgnoreCase);
-        var guidStr = meta.Cell(r, 3).GetString().Trim();
+        var guidStr = meta.Cell(r, 4).GetString().Trim();
         Guid? guid = null;
         Guid tmp;
         if (Guid.TryParse(guidStr, out tmp)) guid = tmp;
