@@ -649,6 +649,9 @@ namespace PelveRio.ParaFlow.Lab
                 Syncfusion.UI.Xaml.Spreadsheet.SpreadsheetGrid grid = LiveEditGrid?.ActiveGrid;
                 IWorksheet ws = LiveEditGrid?.ActiveSheet;
                 if (grid == null || ws == null) return;
+                LiveGridSheet sheet;
+                _xlsToSheet.TryGetValue(ws, out sheet);
+                if (sheet != null && sheet.IsReadOnlyView) return;
                 // Defaults to A1 when no selection can be read.
                 int topRow = 1, leftCol = 1, bottomRow = 1, rightCol = 1;
                 try
@@ -682,6 +685,21 @@ namespace PelveRio.ParaFlow.Lab
                 int sRows = intraPaste ? (_copySrcBottom - _copySrcTop + 1) : 0;
                 int sCols = intraPaste ? (_copySrcRight - _copySrcLeft + 1) : 0;
                 bool hasFormula = false;
+                // Source formulas are read before any write, so a paste that overlaps the source
+                // block still repeats the original formulas.
+                string[,] srcFormula = intraPaste && sRows > 0 && sCols > 0 ? new string[sRows, sCols] : null;
+                string[,] srcText = srcFormula != null ? new string[sRows, sCols] : null;
+                if (srcFormula != null)
+                    for (int i = 0; i < sRows; i++)
+                        for (int j = 0; j < sCols; j++)
+                        {
+                            try
+                            {
+                                Syncfusion.XlsIO.IRange f = ws.Range[_copySrcTop + i, _copySrcLeft + j];
+                                if (f.HasFormula) { srcFormula[i, j] = f.FormulaR1C1; srcText[i, j] = f.DisplayText ?? ""; }
+                            }
+                            catch { }
+                        }
                 EditBatch paste = BeginBatch(ws, firstRow, firstCol, firstRow + rows - 1, firstCol + cols - 1);
                 _suppressCellEvents = true;
                 try
@@ -695,18 +713,20 @@ namespace PelveRio.ParaFlow.Lab
                         {
                             int row = firstRow + r;
                             int col = firstCol + c;
-                            if (intraPaste && sRows > 0 && sCols > 0)   // formulas come from the copied source cells
+                            // Header row, identity columns and read-only columns are left as they are.
+                            if (sheet != null && (row < 2 || col < 3
+                                || (col - 3 < sheet.Columns.Count && sheet.Columns[col - 3].IsReadOnly))) continue;
+                            if (srcFormula != null)   // formulas come from the copied source cells
                             {
-                                int sr = _copySrcTop + (r % sRows);
-                                int sc = _copySrcLeft + (c % sCols);
+                                int sr = r % sRows;
+                                int sc = c % sCols;
                                 try
                                 {
-                                    Syncfusion.XlsIO.IRange src = ws.Range[sr, sc];
-                                    if (src.HasFormula)
+                                    if (srcFormula[sr, sc] != null)
                                     {
                                         if (valuesOnly)
-                                            ws.Range[row, col].Value = src.DisplayText ?? "";   // displayed value only
-                                        else { ws.Range[row, col].FormulaR1C1 = src.FormulaR1C1; hasFormula = true; }
+                                            ws.Range[row, col].Value = srcText[sr, sc];   // displayed value only
+                                        else { ws.Range[row, col].FormulaR1C1 = srcFormula[sr, sc]; hasFormula = true; }
                                         // Source formula cells are handled here, so the clipboard
                                         // text for that position is skipped.
                                         continue;
