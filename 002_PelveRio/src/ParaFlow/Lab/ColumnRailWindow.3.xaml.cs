@@ -266,7 +266,7 @@ namespace PelveRio.ParaFlow.Lab
             v = 0;
             if (string.IsNullOrWhiteSpace(s)) return false;
             s = s.Trim();
-            if (double.TryParse(s, System.Globalization.NumberStyles.Any,
+            if (double.TryParse(s, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.InvariantCulture, out v)) return true;
             if (double.TryParse(s, System.Globalization.NumberStyles.Any, null, out v)) return true;
             return false;
