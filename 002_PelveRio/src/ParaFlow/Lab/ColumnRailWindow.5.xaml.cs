@@ -473,9 +473,12 @@ namespace PelveRio.ParaFlow.Lab
                 {
                     found = ParameterPoolService.GetParametersFromModelByCategoryIds(doc, ids, includeReadOnly: true);
                 }
-                catch
+                catch (Exception ex)
                 {
-                    found = new List<ParamDescriptor>();
+                    // Sheet columns are kept as they are when the model cannot be read.
+                    Toast("Parameters", "Could not read parameters from the model: " + ex.Message);
+                    ApplyParamFilter();
+                    return;
                 }
                 foreach (ParamDescriptor p in found.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase))
                 {
