@@ -226,6 +226,7 @@ namespace PelveRio.ParaFlow.Lab
                         AutoSync           = kv.Value.AutoSync,
                         LastSyncUtc        = kv.Value.LastSyncUtc,
                         FileLastModifiedUtc = kv.Value.FileLastModifiedUtc,
+                        LastExportSnapshotHash = kv.Value.LastExportSnapshotHash,
                     };
                     if (string.Equals(ParaFlowSyncEngine.ResolveAbsolutePath(p, doc), path, StringComparison.OrdinalIgnoreCase))
                         matches.Add(p);
