@@ -40,6 +40,7 @@ public static class LiveGridApplyService
         public Parameter Param = null!;
         public string Target = "";
         public string Label = "";
+        public string Original = "";
     }
 
     public static LiveApplyResult Apply(Document doc, IList<LiveGridSheet> sheets)
@@ -126,7 +127,7 @@ public static class LiveGridApplyService
             {
                 // A fresh Guid per write makes each parked value unique, so no two elements
                 // briefly hold the same name before the final sets.
-                try { w.Param.Set("VELMETIX_TMP_" + Guid.NewGuid().ToString("N")); }
+                try { w.Original = w.Param.AsString() ?? ""; w.Param.Set("VELMETIX_TMP_" + Guid.NewGuid().ToString("N")); }
                 catch { /* the final set will surface any persistent failure */ }
             }
 
@@ -137,10 +138,11 @@ public static class LiveGridApplyService
                 try
                 {
                     if (SetValueByStorage(w.Param, w.Target)) applied++;
-                    else { preResolveFailures++; result.Errors.Add($"{w.Label}: could not set '{w.Target}'"); }
+                    else { try { w.Param.Set(w.Original); } catch { } preResolveFailures++; result.Errors.Add($"{w.Label}: could not set '{w.Target}'"); }
                 }
                 catch (Exception ex)
                 {
+                    try { w.Param.Set(w.Original); } catch { }
                     preResolveFailures++;
                     result.Errors.Add($"{w.Label}: {ex.Message}");
                 }
