@@ -455,6 +455,7 @@ public static class LiveGridLoader
                 // Blank cell: fall back to the text the schedule's own body
                 // row shows for this element's type.
                 if (string.IsNullOrEmpty(val)
+                    && !col.Descriptor.IsInstance
                     && bodyCacheKeyed is not null
                     && !string.IsNullOrEmpty(elTypeKey)
                     && bodyCacheKeyed.TryGetValue(elTypeKey, out var bodyRow)
