@@ -491,7 +491,8 @@ namespace PelveRio.ParaFlow.UI
                         IsRelativePath = kvp.Value.IsRelativePath,
                         AutoSync       = kvp.Value.AutoSync,
                         LastSyncUtc    = kvp.Value.LastSyncUtc,
-                        FileLastModifiedUtc = kvp.Value.FileLastModifiedUtc
+                        FileLastModifiedUtc = kvp.Value.FileLastModifiedUtc,
+                        LastExportSnapshotHash = kvp.Value.LastExportSnapshotHash
                     };
 
                     // Matching compares the resolved absolute path case-insensitively, because
