@@ -34,6 +34,8 @@ namespace PelveRio.ParaFlow.UI
                 var grid = LiveEditGrid?.ActiveGrid;
                 var ws = LiveEditGrid?.ActiveSheet;
                 if (grid == null || ws == null) return;
+                _xlsToSheet.TryGetValue(ws, out var sheet);
+                if (sheet != null && sheet.IsReadOnlyView) return;
 
                 int top = 1, left = 1, bottom = 1, right = 1;
                 try
@@ -73,6 +75,21 @@ namespace PelveRio.ParaFlow.UI
                 int sH = intra ? (_copySrcBottom - _copySrcTop + 1) : 0;
                 int sW = intra ? (_copySrcRight - _copySrcLeft + 1) : 0;
                 bool anyFormula = false;
+                // Source formulas are read before any write, so a paste that overlaps the source
+                // block still repeats the original formulas.
+                string[,] srcFormula = intra && sH > 0 && sW > 0 ? new string[sH, sW] : null;
+                string[,] srcText = srcFormula != null ? new string[sH, sW] : null;
+                if (srcFormula != null)
+                    for (int i = 0; i < sH; i++)
+                        for (int j = 0; j < sW; j++)
+                        {
+                            try
+                            {
+                                var f = ws.Range[_copySrcTop + i, _copySrcLeft + j];
+                                if (f.HasFormula) { srcFormula[i, j] = f.FormulaR1C1; srcText[i, j] = f.DisplayText ?? ""; }
+                            }
+                            catch { }
+                        }
 
                 // The undo batch covers the whole drawn area, including the tiled extent. This
                 // lets one undo step restore every cell the paste wrote.
@@ -91,17 +108,19 @@ namespace PelveRio.ParaFlow.UI
                         for (int c = 0; c < drawW; c++)
                         {
                             int rr = top + r, cc = left + c;
-                            if (intra && sH > 0 && sW > 0)
+                            // Header row, identity columns and read-only columns are left as they are.
+                            if (sheet != null && (rr < 2 || cc < 3
+                                || (cc - 3 < sheet.Columns.Count && sheet.Columns[cc - 3].IsReadOnly))) continue;
+                            if (srcFormula != null)
                             {
-                                int sr = _copySrcTop + (r % sH);
-                                int sc = _copySrcLeft + (c % sW);
+                                int sr = r % sH;
+                                int sc = c % sW;
                                 try
                                 {
-                                    var from = ws.Range[sr, sc];
-                                    if (from.HasFormula)
+                                    if (srcFormula[sr, sc] != null)
                                     {
-                                        if (valuesOnly) ws.Range[rr, cc].Value = from.DisplayText ?? "";
-                                        else { ws.Range[rr, cc].FormulaR1C1 = from.FormulaR1C1; anyFormula = true; }
+                                        if (valuesOnly) ws.Range[rr, cc].Value = srcText[sr, sc] ?? "";
+                                        else { ws.Range[rr, cc].FormulaR1C1 = srcFormula[sr, sc]; anyFormula = true; }
                                         // The formula branch has already written this cell, so the
                                         // tab-separated text must not overwrite it.
                                         continue;
@@ -368,10 +387,12 @@ namespace PelveRio.ParaFlow.UI
             s = s.Trim();
             // The invariant culture is tried first, so "1.5" parses on any machine. The current
             // culture is the fallback for locale input such as "1,5".
-            if (double.TryParse(s, System.Globalization.NumberStyles.Any,
+            if (double.TryParse(s, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out v)) return true;
             if (double.TryParse(s, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.CurrentCulture, out v)) return true;
+            if (double.TryParse(s, System.Globalization.NumberStyles.Any,
+                System.Globalization.CultureInfo.InvariantCulture, out v)) return true;
             return false;
         }
 
