@@ -251,11 +251,11 @@ namespace PelveRio.ParaFlow.UI
         private void BtnExportSchedule_Click(object sender, RoutedEventArgs e)
         {
             // Get checked schedules + selected schedule(s) (if any)
-            var checked1 = ListSchedules.Items.Cast<ScheduleItem>().Where(x => x.IsChecked);
+            var checked1 = (_allSchedules ?? ListSchedules.Items.Cast<ScheduleItem>()).Where(x => x != null && x.IsChecked);
             var selected1 = ListSchedules.SelectedItems.Cast<ScheduleItem>();
             // Checked rows and highlighted rows are merged with Union, so a row that is both
-            // checked and selected is exported once. The Items here are the filtered list, so
-            // checked schedules hidden by the search or filter are left out.
+            // checked and selected is exported once. Checked rows come from the full list, so
+            // checked schedules hidden by the search or filter are still exported.
             var scheduleItems = checked1.Union(selected1).ToList();
             
             if (scheduleItems.Count == 0)
