@@ -1006,6 +1006,9 @@ namespace PelveRio.ParaFlow.Lab
                 updated.Name = newName;
                 ProfileManager.UpsertProfile(Portable(updated));
                 ProfileManager.DeleteProfile(oldName);
+                // The active project's link moves with the preset to its new name.
+                SaveProjectLink(updated);
+                PelveRio.ParaFlow.Persistence.ProjectLinkStore.Delete(PelveRio.ParaFlow.Persistence.ProjectLinkStore.GetProjectKey(_uiapp?.ActiveUIDocument?.Document), oldName);
                 _currentProfile = updated;
             }
             catch (Exception ex)

@@ -734,8 +734,15 @@ namespace PelveRio.ParaFlow.UI
         ProfileManager.UpsertProfile(profile);
         // Upsert under the new name before deleting the old one, so a failed delete leaves a
         // duplicate rather than losing the preset. The per-project link is stored under the preset
-        // name and is not moved here, so it stays under the old name.
+        // name; for the loaded preset, the active project's link is moved to the new name.
         ProfileManager.DeleteProfile(oldName);
+
+        if (_currentProfile != null && string.Equals(_currentProfile.Name, oldName, StringComparison.OrdinalIgnoreCase))
+        {
+            _currentProfile.Name = newName;
+            SaveProjectLink(_currentProfile);
+            ProjectLinkStore.Delete(ProjectLinkStore.GetProjectKey(_uiapp?.ActiveUIDocument?.Document), oldName);
+        }
 
         LoadProfilesIntoDropdown();
         _suppressProfileEvents = true;
