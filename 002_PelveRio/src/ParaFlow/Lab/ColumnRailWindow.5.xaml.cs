@@ -99,9 +99,8 @@ namespace PelveRio.ParaFlow.Lab
             });
             _request.OperationFinished = (ok, msg) => Dispatcher.Invoke(delegate
             {
-                // UndoStackLimit is passed as the finished progress value for success; failure
-                // resets progress to 0.
-                UpdateProgress(ok ? UndoStackLimit : 0, string.IsNullOrWhiteSpace(msg) ? (ok ? "Completed." : "Failed.") : msg);
+                // Success fills the progress bar; failure resets progress to 0.
+                UpdateProgress(ok ? 100 : 0, string.IsNullOrWhiteSpace(msg) ? (ok ? "Completed." : "Failed.") : msg);
                 SetBusy(busy: false);
                 HideProgressSoon();
                 // Live-edit applies do not stamp the profile's last sync time.

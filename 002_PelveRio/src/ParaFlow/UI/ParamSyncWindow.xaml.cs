@@ -579,7 +579,7 @@ namespace PelveRio.ParaFlow.UI
         private void UpdateProgress(int percent, string messageRaw)
         {
             if (percent < 0) percent = 0;
-            if (percent > UndoStackLimit) percent = UndoStackLimit;
+            if (percent > 100) percent = 100;
 
             // Worker-side step tagging. Messages that originate inside
             // ExcelParameterTransfer / ScheduleExcelTransfer arrive with a
