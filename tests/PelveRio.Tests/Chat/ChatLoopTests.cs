@@ -80,6 +80,20 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public async Task An_empty_reply_cut_off_by_length_leaves_no_empty_assistant_turn()
+        {
+            using var srv = new ProviderStandIn(
+                (200, Sse("{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"max_tokens\"}}")),
+                (200, Sse("{\"type\":\"content_block_delta\",\"index\":0,\"delta\":{\"type\":\"text_delta\",\"text\":\"Three walls.\"}}",
+                          "{\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"end_turn\"}}")));
+            var (ok, orch) = await RunLoop("How many walls?", srv.BaseUrl);
+
+            Assert.True(ok);
+            Assert.Equal("Three walls.", orch.History.Turns.Last().Text);
+            Assert.DoesNotContain(orch.History.Turns, t => t.Kind == ChatTurnKind.Assistant && string.IsNullOrEmpty(t.Text));
+        }
+
+        [Fact]
         public async Task History_title_comes_from_the_first_exchange_cleaned()
         {
             using var srv = new ProviderStandIn((200,

@@ -857,6 +857,9 @@ namespace PelveRio.PilotChat.Chat
                         && (assistantTurn.FunctionCalls == null
                             || assistantTurn.FunctionCalls.Count == 0)))
                 {
+                    // Drop the empty placeholder so it is neither shown again nor sent or saved.
+                    this.History.Turns.Remove(assistantTurn);
+                    this.CurrentConversation?.Turns?.Remove(assistantTurn);
                     // An empty reply cut off by length gets a continuation instead of an error.
                     // The continuation uses up one loop iteration, so it also counts toward
                     // MaxIterations.
