@@ -37,6 +37,9 @@ namespace PelveRio.PilotChat.Chat
         static readonly XNamespace NsRel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         static readonly XNamespace NsPkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
 
+        // Set per workbook in Convert: true when the workbook counts serials from 1904.
+        [ThreadStatic] static bool _date1904;
+
         // Built-in numFmtIds treated as dates without needing a custom
         // format code in styles.xml.
         static readonly HashSet<int> BuiltInDateIds = new HashSet<int>
@@ -63,6 +66,7 @@ namespace PelveRio.PilotChat.Chat
                 // cells index into the same lists.
                 List<string> sharedStrings = ReadSharedStrings(zip);
                 HashSet<int> dateStyleIdx = ReadDateStyleIndexes(zip);
+                _date1904 = ReadDate1904(zip);
                 List<SheetInfo> sheets = ReadSheetList(zip);
 
                 if (sheets.Count == 0)
@@ -114,6 +118,18 @@ namespace PelveRio.PilotChat.Chat
         {
             public string Name;
             public string Target;
+        }
+
+        static bool ReadDate1904(ZipArchive zip)
+        {
+            ZipArchiveEntry wb = zip.GetEntry("xl/workbook.xml");
+            if (wb == null) return false;
+            using (Stream ws = wb.Open())
+            {
+                XElement pr = XDocument.Load(ws).Descendants(NsMain + "workbookPr").FirstOrDefault();
+                string v = (string)pr?.Attribute("date1904");
+                return v == "1" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase);
+            }
         }
 
         // --- workbook.xml + its rels: sheet list in tab order -----------------
@@ -183,7 +199,12 @@ namespace PelveRio.PilotChat.Chat
                     // Rich text is several <t> runs under one <si>; concatenating
                     // the runs keeps their order.
                     StringBuilder sb = new StringBuilder();
-                    foreach (XElement t in si.Descendants(NsMain + "t")) sb.Append(t.Value);
+                    foreach (XElement t in si.Descendants(NsMain + "t"))
+                    {
+                        // Phonetic guide runs (<rPh>) are readings, not cell text.
+                        if (t.Parent != null && t.Parent.Name == NsMain + "rPh") continue;
+                        sb.Append(t.Value);
+                    }
                     result.Add(sb.ToString());
                 }
             }
@@ -416,7 +437,8 @@ namespace PelveRio.PilotChat.Chat
                         {
                             // The serial is an OLE date count. Serial 45000 gives 2023-03-15, and
                             // 45000.5 adds 12:00:00.
-                            DateTime dt = DateTime.FromOADate(d);
+                            // A 1904-based workbook is shifted by 1462 days onto the OLE base.
+                            DateTime dt = DateTime.FromOADate(_date1904 ? d + 1462 : d);
                             // Values below one day are times; whole day counts
                             // are dates.
                             if (d < 1.0) return dt.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
