@@ -21,6 +21,7 @@ namespace PelveRio.Tests.Chat
         [Theory]
         [InlineData("Fix this shitty wall", true, "Please keep")]
         [InlineData("Scunthorpe assessment of walls", false, null)]
+        [InlineData("I am sure we got the pic of the wall", false, null)]
         public void Profanity_is_matched_by_whole_token(string text, bool blocked, string refusalStart)
         {
             Assert.Equal(blocked, ProfanityFilter.Check(text).Blocked);

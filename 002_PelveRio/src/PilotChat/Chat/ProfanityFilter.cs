@@ -14,13 +14,13 @@ namespace PelveRio.PilotChat.Chat
         static readonly HashSet<string> _blocked = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             // Turkish
-            "am","amk","amına","amina","amcık","amcik","amını","amini",
+            "amk","amına","amina","amcık","amcik","amını","amini",
             "sik","siktir","siker","sikerim","sikim","sikicem","siktim","siktiğim","siktigim","siktiğimin","siktigimin",
             "oç","oc",
             "orospu","orospusu","orospunun","orospuçocuğu","oğrospu","oıurospu","oğurospu",
             "ibne","ipne","ibneler",
-            "piç","pic","piçler","picler",
-            "göt","got","götveren","gotveren","göt","götünü",
+            "piç","piçler","picler",
+            "göt","götveren","gotveren","göt","götünü",
             "sıçtım","sictim","sıçayım","sicayim",
             "yarrak","yarak","yarrağı",
             "şerefsiz","serefsiz",
