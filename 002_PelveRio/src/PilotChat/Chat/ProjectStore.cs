@@ -29,7 +29,7 @@ namespace PelveRio.PilotChat.Chat
 
         public List<ChatProject> ListAll()
         {
-            var list = ReadFile();
+            var list = ReadFile() ?? new List<ChatProject>();
             // Sorting ignores case under the current culture, and a null name sorts as empty.
             list.Sort((a, b) => string.Compare(a.Name ?? "", b.Name ?? "", StringComparison.CurrentCultureIgnoreCase));
             return list;
@@ -38,7 +38,7 @@ namespace PelveRio.PilotChat.Chat
         public ChatProject Get(string id)
         {
             if (string.IsNullOrWhiteSpace(id)) return null;
-            var list = ReadFile();
+            var list = ReadFile() ?? new List<ChatProject>();
             // Ids are matched exactly, case-sensitive, unlike names.
             return list.Find(p => string.Equals(p.Id, id, StringComparison.Ordinal));
         }
@@ -66,6 +66,7 @@ namespace PelveRio.PilotChat.Chat
             lock (Gate)
             {
                 var list = ReadFile();
+                if (list == null) return null;
                 // Name comparison follows the sort order in ListAll, current culture and ignoring
                 // case.
                 var existing = list.Find(p => string.Equals(p.Name ?? "", name, StringComparison.CurrentCultureIgnoreCase));
@@ -93,6 +94,7 @@ namespace PelveRio.PilotChat.Chat
             lock (Gate)
             {
                 var list = ReadFile();
+                if (list == null) return false;
                 var p = list.Find(x => string.Equals(x.Id, id, StringComparison.Ordinal));
                 if (p == null) return false;
                 // A rename does not check whether another project already has the same name, so
@@ -108,6 +110,7 @@ namespace PelveRio.PilotChat.Chat
             lock (Gate)
             {
                 var list = ReadFile();
+                if (list == null) return false;
                 if (list.RemoveAll(p => string.Equals(p.Id, id, StringComparison.Ordinal)) == 0) return false;
                 return WriteFile(list);
             }
@@ -141,9 +144,9 @@ namespace PelveRio.PilotChat.Chat
             catch (Exception ex)
             {
                 PilotLog.Warn("ProjectStore.ReadFile failed: " + ex.Message);
-                // A broken or unreadable file reads as an empty list. Any later create, rename or
-                // delete then writes over the file with only what it holds.
-                return new List<ChatProject>();
+                // A broken or unreadable file reads as null. Readers treat it as an empty list,
+                // and create, rename and delete give up without writing over the file.
+                return null;
             }
         }
 

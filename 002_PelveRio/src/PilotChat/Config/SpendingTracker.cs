@@ -29,6 +29,7 @@ namespace PelveRio.PilotChat.Config
 
         private readonly object _lock = new object();
         private SpendingFile _file;
+        private bool _loadFailed;
         private string _lastDailyAlertDay;
         private string _lastMonthlyAlertMonth;
 
@@ -40,7 +41,11 @@ namespace PelveRio.PilotChat.Config
 
         private SpendingTracker()
         {
-            _file = LoadOrCreate();
+            // A load failure gives an empty record that is never saved, so the file on disk is
+            // left as it was.
+            var loaded = LoadOrCreate();
+            _loadFailed = loaded == null;
+            _file = loaded ?? new SpendingFile();
         }
 
         /// <summary>
@@ -249,12 +254,13 @@ namespace PelveRio.PilotChat.Config
             catch (Exception ex)
             {
                 PilotLog.Warn("SpendingTracker: load failed (" + ex.Message + "); starting fresh.");
-                return new SpendingFile();
+                return null;
             }
         }
 
         private void Save()
         {
+            if (_loadFailed) return;
             try
             {
                 _file.Version = CurrentVersion;
