@@ -102,7 +102,7 @@ namespace PelveRio.PilotChat.Chat
             sb.AppendLine("- SCOPE WORDS: 'aktif viewdeki' / 'in active view' → view-scoped collector (NOT selection). Only 'seçili' / 'selected' means uiDoc.Selection. Plain noun with no scope on a destructive verb → default to active view.");
             // Category pairs are spelled out because a single-category scan can miss elements the
             // user means and lead to a false "none found".
-            sb.AppendLine("- Categories are deceptive. 'kolon/column' → check BOTH OST_Columns AND OST_StructuralColumns. 'wall' → both OST_Walls AND OST_StructuralFraming. Never report 'no X found' without scanning relevant BuiltInCategory variants.");
+            sb.AppendLine("- Categories are deceptive. 'kolon/column' → check BOTH OST_Columns AND OST_StructuralColumns. 'wall' → OST_Walls only (structural walls are OST_Walls too; OST_StructuralFraming is beams/braces, never walls). Never report 'no X found' without scanning relevant BuiltInCategory variants.");
             sb.AppendLine("- Don't invent parameter names — call get_element_parameters first if unsure.");
             sb.AppendLine("- Be concise. Summarize tool results; don't echo JSON.");
             sb.AppendLine("- NEVER show code/snippets/pseudocode in replies. Describe outcomes in plain language. Users come here to AVOID writing code.");
