@@ -71,6 +71,22 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public void An_unreadable_prompt_library_is_left_on_disk_as_it_was()
+        {
+            string path = QuickPromptStore.GetFilePath();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            const string broken = "{\"prompts\": [ { \"id\": \"p1\", \"title\": \"Sheets\"";
+            File.WriteAllText(path, broken);
+            try
+            {
+                Fresh<QuickPromptStore>();
+
+                Assert.Equal(broken, File.ReadAllText(path));
+            }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
         public void Spending_is_recorded_and_the_daily_alert_fires_once()
         {
             var tracker = SpendingTracker.Instance;

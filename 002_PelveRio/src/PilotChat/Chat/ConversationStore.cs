@@ -77,9 +77,9 @@ namespace PelveRio.PilotChat.Chat
                 File.WriteAllText(tmpPath, json);
 
                 if (File.Exists(finalPath))
-                    File.Delete(finalPath);
-
-                File.Move(tmpPath, finalPath);
+                    File.Replace(tmpPath, finalPath, null);
+                else
+                    File.Move(tmpPath, finalPath);
                 return true;
             }
             catch (Exception ex)

@@ -160,11 +160,10 @@ namespace PelveRio.PilotChat.Chat
                 // The whole list is written to a separate file first, so a failed write leaves the
                 // current file as it was.
                 File.WriteAllText(tmp, JsonConvert.SerializeObject(list, Formatting.Indented));
-                // The delete and the move are two steps, so projects.json is briefly missing
-                // between them. A read in that gap, or a move that then fails, gives an empty
-                // list.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                // An existing file is swapped in place with File.Replace, so projects.json is
+                // never missing.
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
                 return true;
             }
             catch (Exception ex)

@@ -93,11 +93,12 @@ namespace PelveRio.PilotChat.Config
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 string json = JsonConvert.SerializeObject(this, Formatting.Indented);
                 File.WriteAllText(tmp, json, new UTF8Encoding(false));
-                // The target is deleted before the move because File.Move here fails if it already
-                // exists; a crash between the two leaves only the .tmp file.
+                // File.Move here fails if the target already exists, so an existing chat.json is
+                // swapped in place with File.Replace and is never absent.
                 if (File.Exists(path))
-                    File.Delete(path);
-                File.Move(tmp, path);
+                    File.Replace(tmp, path, null);
+                else
+                    File.Move(tmp, path);
                 return true;
             }
             catch (Exception ex)

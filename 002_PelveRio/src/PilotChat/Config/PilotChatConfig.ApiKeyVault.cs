@@ -118,10 +118,10 @@ namespace PelveRio.PilotChat.Config
                 // half-written state that would fail to decrypt on the next boot.
                 var tmp = path + ".tmp";
                 File.WriteAllBytes(tmp, protectedBytes);
-                // Deleting before the move is needed because File.Move refuses to overwrite; if
-                // the move fails, the previous key is already gone and only the .tmp file remains.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                // File.Move refuses to overwrite, so an existing key file is swapped in place with
+                // File.Replace and the previous key stays until the new one is in.
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
                 // Clear plaintext from memory as soon as possible.
                 Array.Clear(plain, 0, plain.Length);
                 PilotLog.Info($"Pilot Chat API key saved for provider '{providerId}'.");

@@ -18,7 +18,7 @@ namespace PelveRio.PilotChat.Config
     ///     "promote to save" wand).
     ///
     /// Concurrency: guarded by a single lock. Save is atomic (temp-file + rename).
-    /// Failures degrade silently to an empty file rather than throwing into the UI.
+    /// Failures degrade silently to an empty store rather than throwing into the UI.
     /// </summary>
     internal sealed class QuickPromptStore
     {
@@ -50,14 +50,17 @@ namespace PelveRio.PilotChat.Config
 
         private readonly object _lock = new object();
         private StoreFile _file;
+        private bool _loadFailed;
 
         private QuickPromptStore()
         {
-            // Any load failure gives an empty store, so the next check seeds starters and the Save
-            // below overwrites whatever file was on disk.
-            _file = LoadOrCreate();
+            // A load failure gives an empty in-memory store that is never saved, so the file on
+            // disk is left as it was.
+            var loaded = LoadOrCreate();
+            _loadFailed = loaded == null;
+            _file = loaded ?? new StoreFile();
             // Seed starters whenever the loaded library has no prompts.
-            if (_file.Prompts == null || _file.Prompts.Count == 0)
+            if (!_loadFailed && (_file.Prompts == null || _file.Prompts.Count == 0))
             {
                 // SeedStarters may already save on the provider path; the Save below then writes
                 // the same content again.
@@ -293,15 +296,15 @@ namespace PelveRio.PilotChat.Config
             }
             catch (Exception ex)
             {
-                // Includes malformed JSON. The constructor then seeds starters over the unreadable
-                // file.
+                // Includes malformed JSON. The constructor then keeps the file untouched.
                 PilotLog.Warn("QuickPromptStore: load failed (" + ex.Message + "); starting fresh.");
-                return new StoreFile();
+                return null;
             }
         }
 
         private void Save()
         {
+            if (_loadFailed) return;
             try
             {
                 _file.Version = CurrentVersion;
@@ -311,11 +314,10 @@ namespace PelveRio.PilotChat.Config
                 // Writing to a temp file first leaves the old file intact if serialization or the
                 // write fails.
                 File.WriteAllText(tempPath, serialized);
-                // File.Move throws if the target exists, hence the delete. If the process stops
-                // between these two steps, only the .tmp remains, and LoadOrCreate does not read
-                // it.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tempPath, path);
+                // File.Move throws if the target exists, so an existing file is swapped in place
+                // with File.Replace and the main file is never absent.
+                if (File.Exists(path)) File.Replace(tempPath, path, null);
+                else File.Move(tempPath, path);
             }
             catch (Exception ex)
             {

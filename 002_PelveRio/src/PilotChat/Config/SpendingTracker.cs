@@ -268,10 +268,10 @@ namespace PelveRio.PilotChat.Config
                 var json = JsonConvert.SerializeObject(_file, Formatting.Indented);
                 var tempPath = path + ".tmp";
                 File.WriteAllText(tempPath, json);
-                // File.Move throws if the target exists, hence the delete. A crash between delete
-                // and move leaves only spending.json.tmp, which is not read back.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tempPath, path);
+                // File.Move throws if the target exists, so an existing file is swapped in place
+                // with File.Replace and spending.json is never absent.
+                if (File.Exists(path)) File.Replace(tempPath, path, null);
+                else File.Move(tempPath, path);
             }
             catch (Exception ex)
             {

@@ -60,8 +60,8 @@ namespace PelveRio.PilotChat.Config
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 var json = JsonConvert.SerializeObject(this, Formatting.Indented);
                 File.WriteAllText(temp, json);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(temp, path);
+                if (File.Exists(path)) File.Replace(temp, path, null);
+                else File.Move(temp, path);
                 return true;
             }
             catch (Exception ex)
