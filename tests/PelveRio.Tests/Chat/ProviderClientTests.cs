@@ -108,6 +108,20 @@ namespace PelveRio.Tests.Chat
         }
 
         [Fact]
+        public async Task Anthropic_error_event_in_the_stream_is_not_a_normal_stop()
+        {
+            using var srv = new ProviderStandIn((200, Sse(
+                "{\"type\":\"content_block_start\",\"index\":0,\"content_block\":{\"type\":\"text\"}}",
+                "{\"type\":\"content_block_delta\",\"index\":0,\"delta\":{\"type\":\"text_delta\",\"text\":\"Three \"}}",
+                "{\"type\":\"error\",\"error\":{\"type\":\"overloaded_error\",\"message\":\"Overloaded\"}}")));
+            var client = ClientFor("anthropic", "claude-haiku-4-5", srv.BaseUrl);
+
+            var ex = await Assert.ThrowsAsync<LlmApiException>(() => client.GenerateStreamingAsync(Ask("How many walls?"), null, CancellationToken.None));
+
+            Assert.Equal("overloaded_error", ex.ProviderErrorCode);
+        }
+
+        [Fact]
         public async Task Gemini_daily_quota_fails_over_to_the_sibling_model_once()
         {
             using var srv = new ProviderStandIn(

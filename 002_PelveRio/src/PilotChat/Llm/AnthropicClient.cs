@@ -263,12 +263,15 @@ namespace PelveRio.PilotChat.Llm
 
                     using (var stream = await httpResp.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var reader = new StreamReader(stream, Encoding.UTF8))
+                    using (var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                    using (readCts.Token.Register(() => stream.Dispose()))
                     {
                         string line;
-                        while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                        while ((line = await ReadLineOrAbortAsync(reader, ct, readCts).ConfigureAwait(false)) != null)
                         {
-                            // Cancellation is checked once per line, so a stalled stream that
-                            // sends no lines is only cut off by the client timeout.
+                            // Cancellation is also checked once per line; a stalled read is
+                            // broken by closing the stream on cancellation or when no line arrives
+                            // within the client timeout.
                             ct.ThrowIfCancellationRequested();
                             // Only "data:" lines carry payloads. The "event:" lines are skipped
                             // because the event type is read again from the JSON "type" field.
@@ -294,6 +297,9 @@ namespace PelveRio.PilotChat.Llm
 
                             switch (type)
                             {
+                                case "error":
+                                    throw BuildApiException(httpResp.StatusCode, payload);
+
                                 case "message_start":
                                     {
                                         var msg = evt["message"] as JObject;
@@ -1107,6 +1113,29 @@ namespace PelveRio.PilotChat.Llm
             }
             var detail = !string.IsNullOrWhiteSpace(inner) ? inner : hex.Message;
             return $"Could not reach Anthropic. Detail: {detail}";
+        }
+
+        static async Task<string> ReadLineOrAbortAsync(StreamReader reader, CancellationToken ct, CancellationTokenSource readCts)
+        {
+            // Idle limit per line: a stream that goes silent this long is closed.
+            readCts.CancelAfter(_shared.Value.Timeout);
+            string line;
+            try
+            {
+                line = await reader.ReadLineAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex) when (readCts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new LlmApiException("Timeout reading from Anthropic.", ex);
+            }
+            // A closed stream can also end the read quietly; that is not the end of the reply.
+            if (line == null && readCts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new LlmApiException("Timeout reading from Anthropic.");
+            }
+            return line;
         }
 
         // ----- streaming accumulator -----

@@ -200,13 +200,15 @@ namespace PelveRio.PilotChat.Llm
 
                         using (var stream = await httpResp.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (var reader = new StreamReader(stream, Encoding.UTF8))
+                        using (var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                        using (readCts.Token.Register(() => stream.Dispose()))
                         {
                             string line;
-                            while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                            while ((line = await ReadLineOrAbortAsync(reader, ct, readCts).ConfigureAwait(false)) != null)
                             {
-                                // Cancellation is checked once per received line, so a stalled
-                                // server with no new lines is bounded only by the HttpClient
-                                // timeout.
+                                // Cancellation is also checked once per received line; a stalled
+                                // read is broken by closing the stream on cancellation or when no
+                                // line arrives within the HttpClient timeout.
                                 ct.ThrowIfCancellationRequested();
                                 if (line.Length == 0) continue;
                                 // Only SSE "data:" lines carry payload. Comment lines, event names
@@ -935,6 +937,29 @@ namespace PelveRio.PilotChat.Llm
             var detail = !string.IsNullOrWhiteSpace(inner) ? inner : hex.Message;
             return $"Could not reach {_providerDisplayName}. " +
                 $"Detail: {detail}";
+        }
+
+        async Task<string> ReadLineOrAbortAsync(StreamReader reader, CancellationToken ct, CancellationTokenSource readCts)
+        {
+            // Idle limit per line: a stream that goes silent this long is closed.
+            readCts.CancelAfter(_shared.Value.Timeout);
+            string line;
+            try
+            {
+                line = await reader.ReadLineAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex) when (readCts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new LlmApiException("Timeout reading from " + _providerDisplayName + ".", ex);
+            }
+            // A closed stream can also end the read quietly; that is not the end of the reply.
+            if (line == null && readCts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new LlmApiException("Timeout reading from " + _providerDisplayName + ".");
+            }
+            return line;
         }
     }
 }
