@@ -220,10 +220,19 @@ namespace PelveRio.PilotChat.Llm
 
                             using (var stream = await httpResp.Content.ReadAsStreamAsync().ConfigureAwait(false))
                             using (var reader = new System.IO.StreamReader(stream, Encoding.UTF8))
+                            using (var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                            using (readCts.Token.Register(() => stream.Dispose()))
                             {
                                 string line;
-                                while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                                try
                                 {
+                                for (;;)
+                                {
+                                    // Idle limit per line: a stream that goes silent this long is closed.
+                                    readCts.CancelAfter(_shared.Value.Timeout);
+                                    line = await reader.ReadLineAsync().ConfigureAwait(false);
+                                    // A stream closed by the idle limit can also end quietly.
+                                    if (line == null) { readCts.Token.ThrowIfCancellationRequested(); break; }
                                     // The check runs once per SSE line, so a cancel takes effect
                                     // between chunks even while the server keeps the stream open.
                                     ct.ThrowIfCancellationRequested();
@@ -284,6 +293,12 @@ namespace PelveRio.PilotChat.Llm
                                             try { onChunk?.Report(new LlmStreamEvent { Kind = LlmStreamEventKind.FunctionCallReady, FunctionCall = fn }); } catch { }
                                         }
                                     }
+                                }
+                                }
+                                catch (Exception rx) when (readCts.IsCancellationRequested && !(rx is LlmApiException))
+                                {
+                                    ct.ThrowIfCancellationRequested();
+                                    throw new LlmApiException("Timeout waiting for Gemini's response stream. Check your internet connection.", rx);
                                 }
                             }
 
@@ -441,9 +456,9 @@ namespace PelveRio.PilotChat.Llm
         /// </summary>
         private static void NoteThinkingLevelRejection(LlmApiException ex, string path)
         {
-            string message = ex?.Message ?? string.Empty;
-            // The message checked is the translated LlmApiException text, so this only latches
-            // when that text contains one of these field names.
+            string message = ex?.ProviderErrorMessage ?? ex?.Message ?? string.Empty;
+            // The service's own error message is checked, since the translated text never names
+            // the field.
             if (message.IndexOf("thinkingLevel", StringComparison.OrdinalIgnoreCase) >= 0
                 || message.IndexOf("thinking_level", StringComparison.OrdinalIgnoreCase) >= 0
                 || message.IndexOf("includeThoughts", StringComparison.OrdinalIgnoreCase) >= 0
