@@ -680,6 +680,11 @@ namespace PelveRio.PilotChat.UI
                 // Runs without a prompt, because the armed menu item already served as the
                 // confirmation.
                 PilotChatApp.Conversations?.Delete(id);
+                // If this was the conversation on screen, start fresh so the next turn does not
+                // save it back into history.
+                var cur = _orchestrator?.CurrentConversation;
+                if (cur != null && string.Equals(cur.Id, id, StringComparison.Ordinal))
+                    _vm.StartNewConversation();
                 RefreshHistoryList();
             }
             catch (Exception ex) { PilotLog.Warn("DeleteConversationNow failed: " + ex.Message); }
