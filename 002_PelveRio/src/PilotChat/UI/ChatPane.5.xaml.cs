@@ -496,6 +496,7 @@ public partial class ChatPane : UserControl
     {
         try
         {
+            bool wasDirty = SetUnsavedPill != null && SetUnsavedPill.Visibility == Visibility.Visible;
             if (SetDailyLimitBox != null)   SetDailyLimitBox.Text   = "";
             if (SetMonthlyLimitBox != null) SetMonthlyLimitBox.Text = "";
             var cleared = new PelveRio.PilotChat.Config.SpendAlertSettings
@@ -505,7 +506,7 @@ public partial class ChatPane : UserControl
             };
             // Clearing the limits saves them at once, without waiting for Save.
             PelveRio.PilotChat.Config.SpendingTracker.Instance.SetAlertSettings(cleared);
-            MarkSettingsClean();
+            if (!wasDirty) MarkSettingsClean();
             FlashSavedToast();
         }
         catch (Exception ex) { PilotLog.Warn("SetClearLimits_Click threw: " + ex.Message); }
