@@ -498,7 +498,7 @@ namespace PelveRio.PilotChat.UI
             // example after a busy status change that is still queued.
             if (!CanSend) return;
 
-            string text = InputText.Trim();
+            string text = (InputText ?? "").Trim();
             // The draft is cleared before awaiting so the user can type the next message while
             // this one is being sent.
             InputText = "";
