@@ -75,14 +75,14 @@ namespace PelveRio.PilotChat.UI {
             text = text.Replace("\r\n", "\n").Replace("\r", "\n").TrimEnd();
             // A heading marker glued to preceding text is pushed onto its own line with a blank
             // line before it, e.g. "done.## Next" becomes "done.\n\n## Next".
-            text = Regex.Replace(text, @"([^\n\s])(#{1,3}\s)", "$1\n\n$2");
+            text = Regex.Replace(text, @"([^\n\s#\w])(#{1,3}\s)", "$1\n\n$2");
             // Adds the missing space after a list number, e.g. "2.Item" becomes "2. Item", so
             // NumberedListPattern, which needs whitespace, will match.
-            text = Regex.Replace(text, @"(?m)^(\s*\d+)\.(?=\S)", "$1. ");
+            text = Regex.Replace(text, @"(?m)^(\s*\d+)\.(?=[^\s\d])", "$1. ");
             text = Regex.Replace(text, @"(?m)^(\s*)•(?=\S)", "$1• ");
-            // "-Item" becomes "- Item" for the bullet check; this also splits a line starting with
-            // "-" such as "-5", which then renders as a bullet.
-            text = Regex.Replace(text, @"(?m)^(\s*)-(?=\S)", "$1- ");
+            // "-Item" becomes "- Item" for the bullet check; a negative number such as "-5" is
+            // left as it is.
+            text = Regex.Replace(text, @"(?m)^(\s*)-(?=[^\s\d])", "$1- ");
             text = Regex.Replace(text, @"\*\*([^\*\n]+?)\*\*(?=[.,;:!?])", "**$1**");
             return text;
         }
