@@ -158,5 +158,6 @@ namespace Autodesk.Revit.DB
         TEXT_WIDTH_SCALE = -1100051,
         VIEW_DISCIPLINE = -1100052,
         VIEW_PHASE = -1100053,
+        WALL_KEY_REF_PARAM = -1100054,
     }
 }

@@ -109,6 +109,14 @@ namespace Autodesk.Revit.DB
         public double ApproximateLength => Length;
         public virtual XYZ Evaluate(double parameter, bool normalized) { var a = GetEndPoint(0); var b = GetEndPoint(1); return a + (b - a) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12)); }
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
+        public double GetEndParameter(int index) => index == 0 ? 0 : Length;
+        public Transform ComputeDerivatives(double parameter, bool normalized) => new Transform { Origin = Evaluate(parameter, normalized), BasisX = (GetEndPoint(1) - GetEndPoint(0)) / (normalized ? 1 : Math.Max(Length, 1e-12)) };
+        public IntersectionResult Project(XYZ point)
+        {
+            var a = GetEndPoint(0); var dir = (GetEndPoint(1) - a).Normalize();
+            double t = Math.Max(0, Math.Min(Length, (point - a).DotProduct(dir)));
+            return new IntersectionResult { Parameter = t, XYZ = a + dir * t, Distance = point.DistanceTo(a + dir * t) };
+        }
         public abstract Curve CreateTransformed(Transform t);
     }
 

@@ -2,7 +2,25 @@
 namespace Autodesk.Revit.DB
 {
     public class HostObject : Element { }
-    public class WallType : HostObjAttributes { public WallKind Kind { get; set; } public double Width { get; set; } }
+    public class WallType : HostObjAttributes
+    {
+        public WallKind Kind { get; set; }
+        public double Width { get; set; }
+        public CompoundStructure GetCompoundStructure() => Kind == WallKind.Basic ? new CompoundStructure(Width) : null;
+    }
+    public enum WallLocationLine { WallCenterline, CoreCenterline, FinishFaceExterior, FinishFaceInterior, CoreExterior, CoreInterior }
+    /// <summary>A single-layer structure: the core is the whole width, centred on the wall.</summary>
+    public class CompoundStructure
+    {
+        private readonly double _width;
+        internal CompoundStructure(double width) { _width = width; }
+        public double GetOffsetForLocationLine(WallLocationLine line) => line switch
+        {
+            WallLocationLine.FinishFaceExterior or WallLocationLine.CoreExterior => _width / 2,
+            WallLocationLine.FinishFaceInterior or WallLocationLine.CoreInterior => -_width / 2,
+            _ => 0,
+        };
+    }
     public class HostObjAttributes : ElementType { }
     public enum WallKind { Unknown = -1, Basic, Stacked = 2 }
 

@@ -18,6 +18,9 @@ namespace Autodesk.Revit.DB
     public class IntersectionResult
     {
         public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
+        public XYZ XYZ { get; set; }
+        public double Distance { get; set; }
     }
 
     public class Arc : Curve

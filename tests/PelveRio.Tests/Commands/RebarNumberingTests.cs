@@ -120,6 +120,32 @@ namespace PelveRio.Tests.Commands
         }
 
         [Fact]
+        public void Sides_WallDrawnOnItsExteriorFaceSplitsBarsAtTheMidPlane()
+        {
+            var doc = new Document();
+            var type = doc.AddElement(new WallType { Kind = WallKind.Basic, Width = 0.8 });
+            var wall = Wall.Create(doc, Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0)), type.Id, ElementId.InvalidElementId, 10, 0, false, true);
+            wall.Orientation = XYZ.BasisY;
+            wall.AddParameter("Location Line", StorageType.Integer, (int)WallLocationLine.FinishFaceExterior, BuiltInParameter.WALL_KEY_REF_PARAM);
+            var d12 = BarType(doc, 12);
+            Rebar VerticalBar(double y)
+            {
+                var rb = Bar(doc, d12, 3000);
+                rb.HostId = wall.Id;
+                rb.Centerline.Add(Line.CreateBound(new XYZ(5, y, 0), new XYZ(5, y, 9)));
+                return rb;
+            }
+            var outer = VerticalBar(-0.1);
+            var inner = VerticalBar(-0.7);
+            var opt = new RebarSideOptions { Scope = RebarScope.WholeModel };
+
+            var scan = RebarSideEngine.Scan(new UIDocument(doc), opt);
+
+            Assert.Equal(opt.LabelFor(RebarFace.Exterior, 1), scan.AssignByElem[outer.Id.Value]);
+            Assert.Equal(opt.LabelFor(RebarFace.Interior, 1), scan.AssignByElem[inner.Id.Value]);
+        }
+
+        [Fact]
         public void Sides_LabelFollowsFaceLayerAndEnabledFlags()
         {
             var opt = new RebarSideOptions { EnWallInt2 = false };

@@ -181,10 +181,30 @@ namespace PelveRio.RebarNumbering.Core
 
                 var lc = host.Location as LocationCurve;
                 if (lc == null) return null;
-                XYZ a0 = lc.Curve.GetEndPoint(0);
+                Curve wc = lc.Curve;
+                bool flipN;
+                try
+                {
+                    XYZ nMid = WallNormalAt(wc, 0.5 * (wc.GetEndParameter(0) + wc.GetEndParameter(1)));
+                    if (nMid == null) return null;
+                    flipN = nMid.DotProduct(wo) < 0;
+                }
+                catch { return null; }
 
                 double halfWidth = 0;
                 try { halfWidth = wall.WallType.Width / 2.0; } catch { }
+
+                // Offset of the location line from the wall mid-plane, positive toward the exterior.
+                double locOffset = 0;
+                try
+                {
+                    var cs = wall.WallType.GetCompoundStructure();
+                    var kp = wall.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM);
+                    if (cs != null && kp != null)
+                        locOffset = cs.GetOffsetForLocationLine((WallLocationLine)kp.AsInteger())
+                                    * Math.Sign(cs.GetOffsetForLocationLine(WallLocationLine.FinishFaceExterior));
+                }
+                catch { locOffset = 0; }
 
                 foreach (var m in members)
                 {
@@ -192,23 +212,33 @@ namespace PelveRio.RebarNumbering.Core
                     XYZ c, d;
                     if (!RepGeom(m, out c, out d)) { feats.Add(f); continue; }
 
+                    XYZ n = null, onLine = null;
+                    try
+                    {
+                        var pr = wc.Project(c);
+                        if (pr != null) { n = WallNormalAt(wc, pr.Parameter); onLine = pr.XYZ; }
+                    }
+                    catch { n = null; }
+                    if (n == null || onLine == null) { feats.Add(f); continue; }
+                    if (flipN) n = n.Negate();
+
                     // Running through the wall thickness (ties, links): no face.
-                    if (Math.Abs(d.DotProduct(wo)) > opt.PerpDot) { feats.Add(f); continue; }
+                    if (Math.Abs(d.DotProduct(n)) > opt.PerpDot) { feats.Add(f); continue; }
 
                     // Example: a wall 0.8 ft thick has halfWidth 0.4; a centroid 0.3 ft along the
                     // normal gives along = 0.3, Exterior face, cover 0.1.
-                    double along = (c - a0).DotProduct(wo);   // signed offset from the location line along the wall normal
+                    double along = (c - onLine).DotProduct(n) + locOffset;   // signed offset from the wall mid-plane along the local wall normal
 
                     // Lying outside the wall thickness: not this wall's reinforcement.
                     if (halfWidth > 0 && Math.Abs(along) > halfWidth + 0.131) { feats.Add(f); continue; }
 
-                    // A centroid exactly on the location line (along == 0) counts as Interior
+                    // A centroid exactly on the mid-plane (along == 0) counts as Interior
                     // unless the faces are swapped.
                     bool pos = along > 0;
                     if (opt.SwapWallFaces) pos = !pos;
                     f.Face = pos ? RebarFace.Exterior : RebarFace.Interior;
                     // With no usable wall width the cover falls back to the distance from the
-                    // location line, so the walls still compare by relative depth.
+                    // mid-plane, so the walls still compare by relative depth.
                     f.Cover = halfWidth > 0 ? Math.Max(0, halfWidth - Math.Abs(along)) : Math.Abs(along);
                     // 0.7 on |d.Z| splits vertical from horizontal at about 45 degrees off the
                     // horizontal plane.
@@ -247,6 +277,14 @@ namespace PelveRio.RebarNumbering.Core
                 feats.Add(f);
             }
             return feats;
+        }
+
+        /// <summary>Horizontal unit normal of a wall location curve at a parameter, or null.</summary>
+        private static XYZ WallNormalAt(Curve crv, double t)
+        {
+            XYZ tan = crv.ComputeDerivatives(t, false).BasisX;
+            XYZ n = new XYZ(-tan.Y, tan.X, 0);
+            return n.IsZeroLength() ? null : n.Normalize();
         }
 
         private static double MeanCover(IEnumerable<Feat> g)
