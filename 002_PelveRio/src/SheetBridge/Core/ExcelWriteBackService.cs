@@ -224,7 +224,7 @@ namespace PelveRio.SheetBridge.Core
             {
                 var ws = System.Linq.Enumerable.FirstOrDefault(wb.Worksheets, w =>
                     string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
-                if (ws != null) return ws;
+                return ws;
             }
             return System.Linq.Enumerable.FirstOrDefault(wb.Worksheets);
         }
