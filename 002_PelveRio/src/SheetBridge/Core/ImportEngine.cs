@@ -104,10 +104,12 @@ namespace PelveRio.SheetBridge.Core
                 }
                 catch (Exception ex)
                 {
-                    // A read failure leaves data null, and the schedule is still built, either
-                    // empty or over the reused view.
+                    // A read failure marks the link Broken and leaves any existing schedule
+                    // untouched.
                     SheetBridgeLog.Exception("ImportEngine.Schedule.ReadPreview", ex);
-                    // Don't fail — schedule can be empty initially; user can re-sync.
+                    link.Status = LinkStatus.Broken;
+                    error = "Could not read source: " + ex.Message;
+                    return false;
                 }
                 // Apply shaping (sort/filter) before pasting.
                 if (data != null && data.RowCount > 0)
