@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
 using ClosedXML.Excel;
 using PelveRio.SheetBridge.Core;
 using PelveRio.SheetBridge.Models;
@@ -223,6 +224,27 @@ namespace PelveRio.Tests.Data
 
             var back = Assert.Single(LinkStorage.LoadAll(doc));
             Assert.Equal((link.Id, link.SourcePath, ViewKind.Legend), (back.Id, back.SourcePath, back.ViewKind));
+        }
+
+        [Fact]
+        public void A_stored_link_that_cannot_be_read_survives_saving_another()
+        {
+            var doc = new Document();
+            using (var t = new Transaction(doc, "save"))
+            {
+                t.Start();
+                Assert.True(LinkStorage.Upsert(doc, new BridgeLink { SourcePath = @"C:\data\a.xlsx" }));
+                var storage = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>().Single();
+                var schema = Schema.ListSchemas().Single(s => s.SchemaName == "VELMETIX_SheetBridge_Links_v1");
+                var field = schema.GetField("LinksJson");
+                var entity = storage.GetEntity(schema);
+                entity.Set(field, entity.Get<string>(field).TrimEnd(']') + ",{\"Id\":\"kept-link\",\"ViewId\":\"not-a-number\"}]");
+                storage.SetEntity(entity);
+
+                Assert.True(LinkStorage.Upsert(doc, new BridgeLink { SourcePath = @"C:\data\b.xlsx" }));
+                Assert.Contains("kept-link", storage.GetEntity(schema).Get<string>(field));
+                t.Commit();
+            }
         }
     }
 }

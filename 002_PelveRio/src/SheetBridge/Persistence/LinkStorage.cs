@@ -32,6 +32,11 @@ namespace PelveRio.SheetBridge.Persistence
         /// </summary>
         public static IList<BridgeLink> LoadAll(Document doc)
         {
+            return LoadAll(doc, null);
+        }
+
+        private static IList<BridgeLink> LoadAll(Document doc, List<JToken> skipped)
+        {
             var result = new List<BridgeLink>();
             if (doc == null) return result;
 
@@ -78,6 +83,7 @@ namespace PelveRio.SheetBridge.Persistence
                     catch (Exception exInner)
                     {
                         SheetBridgeLog.Write("LinkStorage.LoadAll", "skipped an unparseable link element: " + exInner.Message);
+                        skipped?.Add(token);
                     }
                 }
             }
@@ -93,6 +99,11 @@ namespace PelveRio.SheetBridge.Persistence
         /// isn't modifiable. Returns false on any failure.
         /// </summary>
         public static bool SaveAll(Document doc, IList<BridgeLink> links)
+        {
+            return SaveAll(doc, links, null);
+        }
+
+        private static bool SaveAll(Document doc, IList<BridgeLink> links, IList<JToken> preserved)
         {
             if (doc == null) return false;
             bool ownsTransaction = false;
@@ -116,7 +127,9 @@ namespace PelveRio.SheetBridge.Persistence
                 var list = links ?? new List<BridgeLink>();
                 var outgoing = ToStorageForm(doc, list);
 
-                var json = JsonConvert.SerializeObject(outgoing, Formatting.None);
+                var json = (preserved != null && preserved.Count > 0)
+                    ? JsonConvert.SerializeObject(outgoing.Cast<object>().Concat(preserved).ToList(), Formatting.None)
+                    : JsonConvert.SerializeObject(outgoing, Formatting.None);
 
                 // A fresh entity replaces the whole stored array; links left out of the list are
                 // deleted from the model.
@@ -147,22 +160,24 @@ namespace PelveRio.SheetBridge.Persistence
         {
             if (doc == null || link == null || string.IsNullOrEmpty(link.Id)) return false;
 
-            var all = LoadAll(doc).ToList();
+            var skipped = new List<JToken>();
+            var all = LoadAll(doc, skipped).ToList();
             int idx = all.FindIndex(l => l.Id == link.Id);
             if (idx >= 0) all[idx] = link; else all.Add(link);
-            return SaveAll(doc, all);
+            return SaveAll(doc, all, skipped);
         }
 
         public static bool Remove(Document doc, string linkId)
         {
             if (doc == null || string.IsNullOrEmpty(linkId)) return false;
-            var all = LoadAll(doc).ToList();
+            var skipped = new List<JToken>();
+            var all = LoadAll(doc, skipped).ToList();
             int before = all.Count;
             all.RemoveAll(l => l.Id == linkId);
             // Returns false without writing when no link had that Id, so no transaction is opened
             // for a no-op.
             if (all.Count == before) return false;
-            return SaveAll(doc, all);
+            return SaveAll(doc, all, skipped);
         }
 
         public static bool ClearAll(Document doc)
