@@ -45,7 +45,7 @@ namespace PelveRio.SheetBridge.Renderers
         {
             // With no rows the method returns before purging, so the previous drawing stays in
             // place.
-            if (doc == null || view == null || data == null || data.RowCount == 0) return;
+            if (doc == null || view == null || link == null || data == null || data.RowCount == 0) return;
 
             SheetBridgeLog.Write("Renderer", $"begin — view={view.Name} kind={view.ViewType} rows={data.RowCount} cols={data.ColumnCount}");
 
@@ -380,16 +380,16 @@ namespace PelveRio.SheetBridge.Renderers
                 double cellRightX = xOffsets[endCol];
                 double spanWidthFt = cellRightX - cellLeftX;
 
-                // Revit text is anchored at the bottom of its line; offset by the
-                // text height so the anchor sits at the cell's visual middle.
+                // Revit text is anchored at the top of its line; offset by half the
+                // text height so the text sits at the cell's visual middle.
                 double rowH = rowHeights[row];
                 // Rows grow downward, so row tops sit at negative Y and row 0 starts at y = 0.
                 double rowTopY = -yOffsets[row];
                 double textH = sizePt * MmPerExcelPoint / 304.8;
-                // The note's anchor is offset above the row's vertical middle by the text height.
+                // The note's anchor is offset above the row's vertical middle by half the text height.
                 // For example, at 11 pt the text is 11 × 0.272 = 2.992 mm ≈ 0.00982 ft. In a 0.018
-                // ft row starting at y = 0, that gives 0 − 0.009 + 0.00982 ≈ 0.00082 ft.
-                double baselineY = rowTopY - rowH * 0.5 + textH;
+                // ft row starting at y = 0, that gives 0 − 0.009 + 0.00491 ≈ −0.00409 ft.
+                double baselineY = rowTopY - rowH * 0.5 + textH * 0.5;
 
                 XYZ pos;
                 if (align == HorizontalTextAlignment.Right)
