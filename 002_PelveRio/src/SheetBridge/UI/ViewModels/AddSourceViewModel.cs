@@ -608,6 +608,9 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             // Bump the preview token so any in-flight preview read for the
             // previous file resolves to a no-op when it returns.
             _previewToken++;
+            // Same for any metadata read still running for the previous file.
+            _metaToken++;
+            IsPreviewLoading = false;
 
             // A missing file leaves CanCommit false and skips the metadata read; Source and Mode
             // keep their previous values.
