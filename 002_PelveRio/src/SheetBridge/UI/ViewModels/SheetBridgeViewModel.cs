@@ -1180,7 +1180,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                 if (string.IsNullOrEmpty(path)) return;
                 // One file can back several links, so every row using the path is handled
                 // together.
-                var rows = Rows.Where(r => string.Equals(r.SourcePath, path, StringComparison.OrdinalIgnoreCase)).ToList();
+                var rows = Rows.Where(r => !r.IsPending && string.Equals(r.SourcePath, path, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (rows.Count == 0) return;
 
                 foreach (var row in rows)
@@ -1234,7 +1234,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             // Rows are matched to paths through the set's ignore-case comparer. The set is cleared
             // before raising, so changes during the update begin a new list.
             var ids = Rows
-                .Where(r => _pendingChangedPaths.Contains(r.SourcePath))
+                .Where(r => !r.IsPending && _pendingChangedPaths.Contains(r.SourcePath))
                 .Select(r => r.Link.Id)
                 .ToList();
             _pendingChangedPaths.Clear();
@@ -1266,6 +1266,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                         // ApplyNextPending would retry the same row forever.
                         failedRow.Link.Status = LinkStatus.Broken;
                         failedRow.Status      = LinkStatus.Broken;
+                        RaiseCounts();
                     }
                     StatusText = "Apply: " + (_applyOk + _applyFail) + "/" + _applyTotal + " done…";
                     ApplyNextPending();
@@ -1364,6 +1365,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             OnPropertyChanged(nameof(TablesCount));
             OnPropertyChanged(nameof(DocumentsCount));
             OnPropertyChanged(nameof(ImagesCount));
+            OnPropertyChanged(nameof(PendingCount));
             OnPropertyChanged(nameof(IsEmpty));
         }
     }
