@@ -173,7 +173,7 @@ namespace PelveRio.TabTinter.Persistence
                 using (var fs = new FileStream(SettingsFile,
                     FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
-                    var merged = ReadFrom(fs) ?? new TabTinterSettings();
+                    var merged = ReadFrom(fs) ?? new TabTinterSettings { ColorSlotsMigrated = true };
                     if (merged.ColorSlots == null)
                         merged.ColorSlots = new Dictionary<string, int>();
 
