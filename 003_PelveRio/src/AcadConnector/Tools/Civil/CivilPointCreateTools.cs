@@ -66,7 +66,7 @@ namespace PelveRio.AcadConnector.Tools.Civil
 
                     // The format decides the column order, so a file in another layout can import
                     // wrong coordinates without an error.
-                    uint imported = Autodesk.Civil.DatabaseServices.CogoPointCollection.ImportPoints(filePath, fmt);
+                    uint imported = civ.CogoPoints.ImportPoints(filePath, fmt);
                     tr.Commit();
                     // The count is whatever ImportPoints reports, and it can be 0 for a file with
                     // no usable rows.
