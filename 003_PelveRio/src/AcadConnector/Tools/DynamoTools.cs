@@ -426,6 +426,7 @@ namespace PelveRio.AcadConnector.Tools
                 var applied = new List<string>();
                 var failures = new List<Dictionary<string, object>>();
                 string previousRunType = null;
+                var restoredToAutomatic = false;
                 if (!string.IsNullOrWhiteSpace(nodeValues))
                 {
                     JArray writes;
@@ -501,18 +502,19 @@ namespace PelveRio.AcadConnector.Tools
                     }
 
                     // Restore the mode BEFORE firing, so a graph that was Manual stays Manual.
+                    // Switching back to Automatic evaluates the graph, and that evaluation is the run.
                     if (previousRunType != null)
                     {
                         string restoreReason;
-                        DynamoBridge.TrySetRunType(workspace, previousRunType, out restoreReason);
+                        restoredToAutomatic = DynamoBridge.TrySetRunType(workspace, previousRunType, out restoreReason);
                     }
                 }
 
                 var nodeCount = DynamoReflect.Items(DynamoReflect.Get(workspace, "Nodes"), 100000).Count;
                 var graphName = DynamoReflect.Str(workspace, "Name");
 
-                string runReason;
-                var fired = DynamoBridge.FireRun(model, out runReason);
+                string runReason = null;
+                var fired = restoredToAutomatic || DynamoBridge.FireRun(model, out runReason);
                 payload["success"] = fired;
                 if (applied.Count > 0)
                 {

@@ -64,6 +64,7 @@ namespace PelveRio.AIConnector.Tools.Dynamo
                 var applied = new List<string>();
                 var failures = new List<Dictionary<string, object?>>();
                 string? restoreRunType = null;
+                var restoredToAutomatic = false;
 
                 if (!string.IsNullOrWhiteSpace(nodeValues))
                 {
@@ -119,10 +120,11 @@ namespace PelveRio.AIConnector.Tools.Dynamo
                             failures.Add(Fail(nodeIdStr, reason));
                     }
 
-                    // The run mode is restored before FireRun, so the graph is back in Automatic
-                    // when it runs. A failed restore is ignored and not reported.
+                    // The run mode is restored before the run. Switching back to Automatic evaluates
+                    // the graph, and that evaluation is the run. A failed restore is ignored and not
+                    // reported.
                     if (restoreRunType != null)
-                        DynamoBridge.TrySetRunType(workspace, restoreRunType, out _);
+                        restoredToAutomatic = DynamoBridge.TrySetRunType(workspace, restoreRunType, out _);
                 }
 
                 // The count and name are read before the run starts, so they describe the graph as
@@ -130,7 +132,8 @@ namespace PelveRio.AIConnector.Tools.Dynamo
                 int nodeCount = DynamoReflect.Items(DynamoReflect.Get(workspace, "Nodes")).Count;
                 var graphName = DynamoReflect.Str(workspace, "Name");
 
-                var ok = DynamoBridge.FireRun(model, out var runReason);
+                string? runReason = null;
+                var ok = restoredToAutomatic || DynamoBridge.FireRun(model, out runReason);
 
                 // A write that fails does not make the call fail. success reflects only whether
                 // the run started, and per-node failures go in valueFailures.
