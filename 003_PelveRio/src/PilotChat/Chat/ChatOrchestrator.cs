@@ -981,6 +981,7 @@ namespace PelveRio.PilotChat.Chat
                 // rather than silently returning an empty response.
                 if (result == null || (string.IsNullOrEmpty(assistantTurn.Text) && (assistantTurn.FunctionCalls == null || assistantTurn.FunctionCalls.Count == 0)))
                 {
+                    RemoveOrphanIncompleteAssistantTurn();
                     // Cut off before anything usable arrived: re-ask for the rest.
                     if (truncated && TryContinueAfterTruncation()) continue;
                     AppendSystemError(InterpretFinishReason(result?.FinishReason));
