@@ -52,6 +52,7 @@ namespace PelveRio.AcadEmbed
             ed.WriteMessage($"\nVELMETIX_EMBED_CONVERT Started. Jobs: {jobs.Count}\n");
             int success = 0; int fail = 0;
             List<string> filesToDelete = new List<string>();
+            List<string> filesStillUsed = new List<string>();
 
             foreach (var job in jobs)
             {
@@ -79,10 +80,12 @@ namespace PelveRio.AcadEmbed
                 }
 
                 if (done) { success++; filesToDelete.Add(job.FullImagePath); }
-                else { fail++; ed.WriteMessage($"\n[FAIL] {job.BlockName} ({maxRetries} attempts)"); }
+                else { fail++; filesStillUsed.Add(job.FullImagePath); ed.WriteMessage($"\n[FAIL] {job.BlockName} ({maxRetries} attempts)"); }
 
                 System.Threading.Thread.Sleep(50);
             }
+            // An image file that a reference left unembedded still shows is not deleted.
+            filesToDelete.RemoveAll(filesStillUsed.Contains);
 
             // PDF underlays: optional. Set VELMETIX_EMBED_PDFS=1 to also rasterize and OLE-paste
             // PDF underlays. Default OFF.
@@ -215,7 +218,7 @@ namespace PelveRio.AcadEmbed
 
                         ObjectId oldDefId = ri.ImageDefId;
                         ri.Erase();
-                        try { if (oldDefId != ObjectId.Null && !oldDefId.IsErased) { RasterImageDef rid = tr.GetObject(oldDefId, OpenMode.ForWrite) as RasterImageDef; if(rid!=null) rid.Erase(); } } catch { }
+                        try { if (oldDefId != ObjectId.Null && !oldDefId.IsErased && !IsImageDefInUse(tr, db, oldDefId)) { RasterImageDef rid = tr.GetObject(oldDefId, OpenMode.ForWrite) as RasterImageDef; if(rid!=null) rid.Erase(); } } catch { }
                     }
 
                     ole.Erase();
@@ -454,6 +457,22 @@ namespace PelveRio.AcadEmbed
         {
             try { return Utils.EntLast(); }
             catch { return ObjectId.Null; }
+        }
+
+        private static bool IsImageDefInUse(Transaction tr, Database db, ObjectId defId)
+        {
+            BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+            foreach (ObjectId btrId in bt)
+            {
+                BlockTableRecord btr = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForRead);
+                foreach (ObjectId entId in btr)
+                {
+                    if (entId.ObjectClass.DxfName != "IMAGE") continue;
+                    RasterImage r = tr.GetObject(entId, OpenMode.ForRead) as RasterImage;
+                    if (r != null && !r.IsErased && r.ImageDefId == defId) return true;
+                }
+            }
+            return false;
         }
 
         private class RasterJob { public string BlockName; public ObjectId RasterId; public string FullImagePath; }
