@@ -243,8 +243,9 @@ namespace PelveRio.DwgPost.Export
             sb.AppendLine("EXPERT 5");
             sb.AppendLine("IMAGEFRAME 0");
             sb.AppendLine("SDI 0");
-            // Trust the add-in folder
-            sb.AppendLine($"(setvar \"TRUSTEDPATHS\" \"{EscapeForLisp(addinFolder)}\")");
+            // Trust the add-in folder: added once to the user's own trusted paths.
+            string trusted = EscapeForLisp(addinFolder);
+            sb.AppendLine($"(if (not (vl-string-search (strcase \";{trusted};\") (strcase (strcat \";\" (getvar \"TRUSTEDPATHS\") \";\")))) (setvar \"TRUSTEDPATHS\" (if (= (getvar \"TRUSTEDPATHS\") \"\") \"{trusted}\" (strcat (getvar \"TRUSTEDPATHS\") \";\" \"{trusted}\"))))");
             sb.AppendLine("._NETLOAD");
             sb.AppendLine($"\"{acadEmbedDll}\"");
 
