@@ -39,12 +39,12 @@ namespace PelveRio.ParaFlow.Lab
                     // Clearing the field on close lets the next run build a new window instead of
                     // activating a closed one.
                     _window.Closed += (_, _) => _window = null;
-                    // VELMETIX#64-2 — Revit 종료 시 같이 닫히도록 Owner 연결.
+                    // Revit owns the window, so it closes when Revit exits.
                     var owner = new System.Windows.Interop.WindowInteropHelper(_window)
                     {
                         Owner = PelveRio.Common.UI.RevitWindowOwner.Resolve(uiapp),
                     };
-                    // VELMETIX#65-9 — Revit 문서/뷰 전환 시 본 창 자동 닫기.
+                    // Closes the window when Revit switches document or view.
                     PelveRio.Common.UI.RevitWindowDocGuard.Attach(_window, uiapp);
                     _window.Show();
                 }
