@@ -152,7 +152,7 @@ namespace PelveRio.DataBuild.Models
         // ─── Value distribution ─────────────────────────────
         public List<ValueBucket> ValueDistribution { get; set; } = new();
 
-        // ─── Typo clusters (filled in by Module 2 Phase 2) ──
+        // ─── Typo clusters ──
         public List<TypoCluster> TypoClusters { get; set; } = new();
 
         /// <summary>

@@ -539,7 +539,7 @@ namespace PelveRio.PilotChat.UI
             catch (Exception ex) { PilotLog.Warn("CreateProjectAndAssign: " + ex.Message); }
         }
 
-        // ---- conversation folder options: project assignment (v27) --------------
+        // ---- conversation folder options: project assignment --------------
 
         // Set (or clear, with projectId=null) the conversation's folder. If it is the
         // conversation on screen, mirror the change onto the in-memory Conversation too.
