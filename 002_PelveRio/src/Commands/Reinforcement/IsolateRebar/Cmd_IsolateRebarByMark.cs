@@ -162,9 +162,9 @@ namespace PelveRio.Commands.Reinforcement.IsolateRebar
                 var cats = new List<ElementId> { new ElementId(BuiltInCategory.OST_Rebar) };
                 if (System.Enum.TryParse<BuiltInCategory>("OST_RebarInSystem", out var bic))
                 {
-                    var catist = Category.GetCategory(doc, bic);
-                    if (catist != null)
-                        cats.Add(catist.Id);
+                    var category = Category.GetCategory(doc, bic);
+                    if (category != null)
+                        cats.Add(category.Id);
                 }
 
                 var catFilters = cats.Select(id => (ElementFilter)new ElementCategoryFilter(id)).ToList();
