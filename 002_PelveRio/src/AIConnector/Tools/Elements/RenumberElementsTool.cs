@@ -199,8 +199,8 @@ namespace PelveRio.AIConnector.Tools.Elements
                                 ElementId? lidRaw = e.LevelId;
                                 if (lidRaw != null && lidRaw != ElementId.InvalidElementId)
                                 {
-                                    Element? lvle = doc.GetElement(lidRaw!);
-                                    if (lvle is Level lv) lvl = lv.Elevation;
+                                    Element? levelElem = doc.GetElement(lidRaw!);
+                                    if (levelElem is Level lv) lvl = lv.Elevation;
                                 }
                             }
                             catch { }
