@@ -328,12 +328,12 @@ namespace PelveRio.SheetBridge.Sources
             {
                 // All merges on the sheet are scanned, not only those inside the range. The
                 // intersection below discards the ones outside the window.
-                foreach (IXLRange mranged in ws.MergedRanges)
+                foreach (IXLRange mergedRange in ws.MergedRanges)
                 {
-                    int mFirstRow = mranged.FirstRow().RowNumber();
-                    int mFirstCol = mranged.FirstColumn().ColumnNumber();
-                    int mLastRow  = mranged.LastRow().RowNumber();
-                    int mLastCol  = mranged.LastColumn().ColumnNumber();
+                    int mFirstRow = mergedRange.FirstRow().RowNumber();
+                    int mFirstCol = mergedRange.FirstColumn().ColumnNumber();
+                    int mLastRow  = mergedRange.LastRow().RowNumber();
+                    int mLastCol  = mergedRange.LastColumn().ColumnNumber();
 
                     // Intersect the merge with our captured window.
                     int gFirstRow = Math.Max(mFirstRow, firstRowWs);
