@@ -38,7 +38,7 @@ namespace PelveRio.ModelDoctor.Fixes
             var combined = UI.MdScanProgress.RunSteps(ownerHwnd, "Checking what can be fixed" , steps, "steps" ,
                 (win, token) =>
                 {
-                    WarningAnalysis outa = new WarningAnalysis();
+                    WarningAnalysis analysis = new WarningAnalysis();
 
                     /* 1. The model scan. */
                     ScanContext ctx = new ScanContext { Doc = doc, UiDoc = uidoc, ActiveView = doc.ActiveView,
@@ -48,7 +48,7 @@ namespace PelveRio.ModelDoctor.Fixes
                     catch { }
                     // On cancel the options gathered so far are discarded; only the Cancelled flag
                     // is meaningful.
-                    if (scan != null && scan.Cancelled) { outa.Cancelled = true; return outa; }
+                    if (scan != null && scan.Cancelled) { analysis.Cancelled = true; return analysis; }
 
                     if (scan != null && scan.Diagnostics != null)
                     {
@@ -63,7 +63,7 @@ namespace PelveRio.ModelDoctor.Fixes
                                 destructive = pv != null && pv.IsDestructive;
                             }
                             catch { /* keep the optimistic default */ }
-                            outa.Options.Add(new WarningFixOption
+                            analysis.Options.Add(new WarningFixOption
                             {
                                 Key = "d:" + d.Id,
                                 DisplayName = fix.Title,
@@ -89,12 +89,12 @@ namespace PelveRio.ModelDoctor.Fixes
                         }, token);
                     }
                     catch { }
-                    if (wa != null && wa.Cancelled) { outa.Cancelled = true; return outa; }
+                    if (wa != null && wa.Cancelled) { analysis.Cancelled = true; return analysis; }
                     if (wa != null && wa.Options != null)
                     {
                         foreach (WarningFixOption o in wa.Options)
                         {
-                            outa.Options.Add(new WarningFixOption
+                            analysis.Options.Add(new WarningFixOption
                             {
                                 Key = "w:" + o.Key,
                                 DisplayName = "Warnings: " + o.DisplayName,
@@ -108,7 +108,7 @@ namespace PelveRio.ModelDoctor.Fixes
                     // The step is marked Done even when the warning analysis threw; then it shows
                     // 0.
                     if (win != null) win.EndStep("__warnmatch", UI.MdStepState.Done, (wa != null ? wa.Options.Count : 0) + " fixable type(s)");
-                    return outa;
+                    return analysis;
                 });
 
             // A null result from the progress runner becomes an empty analysis.
