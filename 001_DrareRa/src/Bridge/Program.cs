@@ -64,8 +64,7 @@ namespace DrareRa.Bridge
 
             if (HasFlag(args, "--selftest"))
             {
-                int code = await SelfTest.RunAsync(profile, resolver, http, catalog, log).ConfigureAwait(false);
-                return code;
+                return await SelfTest.RunAsync(profile, resolver, http, catalog, log).ConfigureAwait(false);
             }
 
             using (var stdio = new StdioTransport(log))

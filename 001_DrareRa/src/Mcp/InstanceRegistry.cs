@@ -57,8 +57,7 @@ namespace DrareRa.Mcp
                 // returning an empty list.
                 _log.Debug("discovery folder unreadable: " + ex.Message);
             }
-            List<InstanceRecord> list = new List<InstanceRecord>(byPort.Values);
-            return list;
+            return new List<InstanceRecord>(byPort.Values);
         }
 
         private InstanceRecord ReadRecord(string file)

@@ -88,8 +88,7 @@ namespace PelveRio.AIConnector.Core
                 // Returning the original instance when nothing changed lets the caller's ordinal
                 // comparison see no repair and skip the retry compile.
                 if (rewriter.Changed == false) { return source; }
-                var after = newRoot.ToFullString();
-                return after;
+                return newRoot.ToFullString();
             }
             catch { return source; }
         }
