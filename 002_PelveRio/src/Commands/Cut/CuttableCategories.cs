@@ -79,7 +79,7 @@ namespace PelveRio.Commands.Cut
             {
                 // Casting an int to an enum never throws, so any negative id becomes a
                 // BuiltInCategory value even if undefined.
-                return (BuiltInCategory)(long)intVal;
+                return (BuiltInCategory)intVal;
             }
             catch
             {

@@ -440,7 +440,7 @@ namespace PelveRio.ParaFlow.Excel
           var nm = NormalizeTextKey(ws?.Name ?? "");
           if (string.IsNullOrWhiteSpace(nm)) continue;
           if (!_worksetNameToIdCache.ContainsKey(nm))
-            _worksetNameToIdCache[nm] = (long)ws.Id.IntegerValue;
+            _worksetNameToIdCache[nm] = ws.Id.IntegerValue;
         }
       }
       catch { }

@@ -66,7 +66,7 @@ namespace PelveRio.ParaFlow.Lab
                 LiveGridRow gridRow = sheet.Rows[ri];
                 int row = 2 + ri;
                 ws.Range[row, 1].Text = gridRow.UniqueId ?? "";
-                ws.Range[row, 2].Number = (double)gridRow.ElementIdValue;
+                ws.Range[row, 2].Number = gridRow.ElementIdValue;
                 for (int ci = 0; ci < sheet.Columns.Count; ci++)
                 {
                     LiveGridColumn column = sheet.Columns[ci];
