@@ -11,13 +11,13 @@ using PelveRio.InstantClash.Models;
 namespace PelveRio.InstantClash.Core
 {
     /// <summary>
-    /// Stage 1 CLASH_CHECK_ENGINE — executes interference tests between a pair of picked
+    /// Executes interference tests between a pair of picked
     /// elements under strict transform and filter contracts.
     /// </summary>
     internal static class ClashEngine
     {
         /// <summary>
-        /// Stage 1 CLASH_CHECK_ENGINE.CheckPair v5.0.0
+        /// Checks one picked element against another.
         /// </summary>
         public static ClashCheckResult CheckPair(UIDocument uidoc,
                                                  PickedElement a,
@@ -83,7 +83,7 @@ namespace PelveRio.InstantClash.Core
         }
 
         /// <summary>
-        /// Stage 1 CLASH_CHECK_ENGINE.CheckOneToMany v5.0.0
+        /// Checks one picked element against the elements in the given scope.
         /// </summary>
         public static ClashCheckResult CheckOneToMany(UIDocument uidoc,
                                                       PickedElement a,
