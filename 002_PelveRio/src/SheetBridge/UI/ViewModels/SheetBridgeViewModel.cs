@@ -52,7 +52,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         private readonly SheetBridgeExternalEventHandler _handler;
         private readonly ExternalEvent _externalEvent;
         private readonly Func<AddSourceViewModel, bool?> _showAddSourceDialog;
-        // v2.3.10: optional Export Schedule dialog hook. Null when the caller
+        // Optional Export Schedule dialog hook. Null when the caller
         // didn't wire one — in that case the Export command is disabled.
         private readonly Func<ExportScheduleViewModel, bool?> _showExportDialog;
         private readonly FileWatchService _watcher = new FileWatchService();
@@ -62,7 +62,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         /// it.
         /// </summary>
         private readonly HashSet<string> _pendingChangedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // v2.3.0: result-shown-after-Apply tracking. Reset to zero when the
+        // Result-shown-after-Apply tracking. Reset to zero when the
         // summary is shown.
         private int _applyTotal;
         /// <summary>
@@ -73,11 +73,11 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         private int _applyOk;
         private int _applyFail;
         private List<string> _applyFailNames;
-        // v2.3.2: in-flight guard so a second click of "Apply Pending" (or the
+        // In-flight guard so a second click of "Apply Pending" (or the
         // toolbar button) while the first batch is still draining cannot
         // clear/replace the apply state mid-batch.
         private bool _isApplying;
-        // v2.3.5: post-create-open helper. The dialog signals "open after
+        // Post-create-open helper. The dialog signals "open after
         // create" via AddSourceViewModel.OpenAfterCreate; we remember that
         // intent here so OnLinkCommitted can fire ActivateView once the
         // commit round-trip returns.
@@ -86,7 +86,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         // thread). BeginInvoke back onto this dispatcher whenever a callback
         // arrives from elsewhere.
         private readonly Dispatcher _dispatcher;
-        // v2.3.9: owner window. When set, dialogs open as modal children of
+        // Owner window. When set, dialogs open as modal children of
         // this window.
         private readonly Window _ownerWindow;
         private string _statusText = "Ready.";
@@ -95,12 +95,12 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         private readonly ExcelSourceReader _diffExcelReader = new ExcelSourceReader();
         private readonly CsvSourceReader _diffCsvReader = new CsvSourceReader();
 
-        // v2.3.8: non-modal change popup. Created lazily when the first
+        // Non-modal change popup. Created lazily when the first
         // non-auto-sync link's source file changes; reused across changes.
         private ChangeToastWindow _toast;
 
         // ---------------------------------------------------------------
-        // v2.3.11: selection sync for the redesigned shell.
+        // Selection sync for the redesigned shell.
         // CurrentRow / HasCurrentRow / ActiveFilter / ActiveStatus are the
         // bindable surface.
         // ---------------------------------------------------------------
@@ -117,7 +117,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             }
         }
         public bool HasCurrentRow { get { return _currentRow != null; } }
-        // v2.3.13: rail family filter. Maps a BridgeRowViewModel onto a
+        // Rail family filter. Maps a BridgeRowViewModel onto a
         // coarse bucket so a single rail row can own all the sources of
         // a family (CSV + XLSX both shown under "Tables").
         private RailFilter _activeFilter = RailFilter.All;
@@ -145,7 +145,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         public bool IsFilterImages { get { return _activeFilter == RailFilter.Images; } }
         public ICommand SetFilterCommand { get; }
 
-        // v2.3.13: filter by link health pill (Synced / Outdated / Broken /
+        // Filter by link health pill (Synced / Outdated / Broken /
         // Pending).
         private StatusFilter _activeStatus = StatusFilter.Any;
         public StatusFilter ActiveStatus
@@ -171,9 +171,9 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         public bool IsStatusPending { get { return _activeStatus == StatusFilter.Pending; } }
         public ICommand SetStatusFilterCommand { get; }
 
-        // v2.3.11: row-selection commands wired from the middle action strip.
+        // Row-selection commands wired from the middle action strip.
         public ICommand AddTablesCommand { get; }
-        // v2.3.10: Export Schedule. Lists the doc's schedules, opens the
+        // Export Schedule. Lists the doc's schedules, opens the
         // export dialog and queues the export. Disabled when
         // _showExportDialog is null.
         public ICommand ExportScheduleCommand { get; }
@@ -182,24 +182,24 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         public ICommand OpenFileCommand { get; }
         public ICommand OpenFolderCommand { get; }
         public ICommand OpenViewCommand { get; }
-        // v2.3.7: open the link's snapshot folder so you can browse prior
+        // Open the link's snapshot folder so you can browse prior
         // captures via Explorer.
         public ICommand OpenSnapshotsCommand { get; }
         public ICommand TogglePathCommand { get; }
-        // v2.3.7: bulk selection actions used by the middle action strip.
+        // Bulk selection actions used by the middle action strip.
         public ICommand SelectAllCommand { get; }
         public ICommand ClearSelectionCommand { get; }
         public ICommand RefreshStatusesCommand { get; }
-        // v2.3.11: edit the single selected row through the add-source dialog.
+        // Edit the single selected row through the add-source dialog.
         public ICommand EditSelectedCommand { get; }
-        // v2.3.14: manual apply of staged Add Tables rows: Add Tables (stage)
+        // Manual apply of staged Add Tables rows: Add Tables (stage)
         // and Apply (commit).
         public ICommand ApplyPendingCommand { get; }
-        // v2.6.3: Open a tabbed Review-Changes window. Supports Excel and CSV
+        // Open a tabbed Review-Changes window. Supports Excel and CSV
         // sources.
         public ICommand ReviewChangesCommand { get; }
 
-        // v2.6.3: Open Edit+Push. Supports Excel + CSV sources.
+        // Open Edit+Push. Supports Excel + CSV sources.
         public ICommand EditPushCommand { get; }
 
         // ---------------------------------------------------------------
@@ -366,7 +366,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         public int LegendCount { get { return Rows.Count(r => r.ViewKind == ViewKind.Legend); } }
         public int ScheduleCount { get { return Rows.Count(r => r.ViewKind == ViewKind.Schedule); } }
         public int DraftingCount { get { return Rows.Count(r => r.ViewKind == ViewKind.Drafting); } }
-        // v2.3.13: family-scoped counts (drive the rail badges in the
+        // Family-scoped counts (drive the rail badges in the
         // redesigned shell).
         public int TablesCount { get { return Rows.Count(r => FamilyOf(r) == RailFilter.Tables); } }
         public int DocumentsCount { get { return Rows.Count(r => FamilyOf(r) == RailFilter.Documents); } }
@@ -397,12 +397,12 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             // Anything in the view that is not a row is always shown.
             if (row == null) return true;
 
-            // v2.3.13: family filter first — single-select, additive with
+            // Family filter first — single-select, additive with
             // the search box so users can both filter to "Tables" AND
             // type to narrow further.
             if (_activeFilter != RailFilter.All && FamilyOf(row) != _activeFilter)
                 return false;
-            // v2.3.13: pill-based health-status filter. Additive with
+            // Pill-based health-status filter. Additive with
             // family + search.
             switch (_activeStatus)
             {
@@ -433,7 +433,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             return haystack.IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        // v2.3.11: pending-row count for the toolbar pill.
+        // Pending-row count for the toolbar pill.
         public int PendingCount { get { return Rows.Count(r => r.IsPending); } }
         /// <summary>
         /// Pending means staged by Add Tables and not yet created in Revit.
@@ -457,11 +457,11 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             SheetBridgeLog.Write("VM.AddTables", "dialog returned: result=" + ok + ", hasResult=" + (vm.Result != null));
             // A cancelled dialog or a missing Result stages nothing.
             if (ok != true || vm.Result == null) return;
-            // v2.3.5: remember intent to open the newly-created view once the
+            // Remember intent to open the newly-created view once the
             // commit round-trip returns, keyed on the link's Id.
             if (vm.OpenAfterCreate && !string.IsNullOrEmpty(vm.Result.Id))
                 _pendingOpenIds.Add(vm.Result.Id);
-            // v2.3.10: stage the link locally instead of firing a CreateLink
+            // Stage the link locally instead of firing a CreateLink
             // external event. The commit is deferred to ApplyPending so the
             // user can batch tables in one go. The row still renders as a
             // "Pending" row so there's visual feedback that the tables are
@@ -520,7 +520,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             int   ok      = _applyOk;
             int   fail    = _applyFail;
             var   names   = _applyFailNames ?? new List<string>();
-            // v2.3.2: clear the in-flight flag and counters up-front so the
+            // Clear the in-flight flag and counters up-front so the
             // next ApplyPending click starts a fresh batch.
             _isApplying     = false;
             _applyTotal     = 0;
@@ -553,8 +553,8 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                 intent   = VelmetixConfirmIntent.Warning;
                 StatusText = "Apply: " + ok + "/" + total + " succeeded.";
             }
-            // v2.3.9: VELMETIX-styled modal via the shared host.
-            // v2.3.10: marshal via BeginInvoke so the current call stack
+            // VELMETIX-styled modal via the shared host.
+            // Marshal via BeginInvoke so the current call stack
             // unwinds before the WPF window opens.
             DispatcherBeginInvoke(() =>
                 VelmetixConfirmDialog.ShowInfo("SheetBridge — Apply Result", headline, body, intent, OwnerHandleOrZero()));
@@ -633,7 +633,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                     if (capErr != null) { OnStatus("Could not read source for diff: " + capErr); return; }
                     if (capCurrent == null || capCurrent.RowCount == 0)
                     { OnStatus("Source returned no rows."); return; }
-                    // v2.5.29: aggregate per-link filter / sort / exclude before diffing.
+                    // Aggregate per-link filter / sort / exclude before diffing.
                     var transformed = capCurrent;
                     try { transformed = PreviewDataTransform.Apply(transformed, link); } catch { }
                     var current = ContentSnapshotService.ToGrid(transformed);
@@ -656,14 +656,14 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         }
 
         // ---------------------------------------------------------------
-        // v2.6.0 — Edit + Push
+        // Edit + Push
         // ---------------------------------------------------------------
         private void EditPush()
         {
             var row = CurrentRow ?? Rows.FirstOrDefault(r => r.IsSelected);
             if (row?.Link == null) return;
             var link = row.Link;
-            // v2.6.3: Excel + CSV only; guards the context menu and any
+            // Excel + CSV only; guards the context menu and any
             // programmatic entry.
             if (link.Source != SourceType.Excel && link.Source != SourceType.CSV)
             {
@@ -673,7 +673,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             // The source file must exist before any dialog opens.
             if (string.IsNullOrEmpty(link.SourcePath) || !File.Exists(link.SourcePath))
             { OnStatus("Source file not found."); return; }
-            // v2.6.3: refuse to open an editable round-trip against a link that
+            // Refuse to open an editable round-trip against a link that
             // already has a filter or sort set — the rows shown would not be in
             // the source file's order, so edits would land on the wrong rows.
             bool hasFilter = !string.IsNullOrWhiteSpace(link.FilterExpression);
@@ -752,7 +752,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             bool? ok = _showAddSourceDialog(vm);
             if (ok != true || vm.Result == null) return;
 
-            // v2.3.10: editing a pending row (not yet committed to Revit) just
+            // Editing a pending row (not yet committed to Revit) just
             // replaces its cached link in place instead of firing UpdateLink —
             // no Revit element exists yet to update.
             if (row.IsPending)
@@ -772,7 +772,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         }
 
         // ---------------------------------------------------------------
-        // v2.3.10 — Export Schedule
+        // Export Schedule
         // ---------------------------------------------------------------
         private void ExportSchedule()
         {
@@ -785,7 +785,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
 
         private void OnSchedulesListed(List<ScheduleRef> schedules)
         {
-            // v2.3.10: this fires from inside the External Event handler.
+            // This fires from inside the External Event handler.
             // Open the dialog only after the call stack has unwound; the export
             // then runs as a separate request.
             DispatcherBeginInvoke(() =>
@@ -836,7 +836,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             var rows = Rows.Where(r => r.IsSelected).ToList();
             if (rows.Count == 0) return;
 
-            // v2.3.10 Apply: any pending (un-committed) rows in the selection are
+            // Apply: any pending (un-committed) rows in the selection are
             // dropped locally with no external event and no confirm modal — they
             // exist only on this VM and never reached Revit.
             var pending = rows.Where(r => r.IsPending).ToList();
@@ -890,7 +890,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             }
         }
 
-        // v2.3.15: "Open source file" — runs against the first selected row.
+        // "Open source file" — runs against the first selected row.
         private void OpenSelectedFile()
         {
             var row = Rows.FirstOrDefault(r => r.IsSelected);
@@ -908,7 +908,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             catch (Exception ex) { OnError("Open File", ex.Message); }
         }
 
-        // v2.3.15: "Open folder" — reveals the source dir in Explorer.
+        // "Open folder" — reveals the source dir in Explorer.
         private void OpenSelectedFolder()
         {
             var row = Rows.FirstOrDefault(r => r.IsSelected);
@@ -937,7 +937,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
 
         private void OpenSelectedSnapshots()
         {
-            // v2.3.7: reveal the first selected link's snapshot folder in
+            // Reveal the first selected link's snapshot folder in
             // Explorer.
             var row = Rows.FirstOrDefault(r => r.IsSelected);
             if (row == null) return;
@@ -961,7 +961,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
         /// </summary>
         private void SetAllSelected(bool value)
         {
-            // v2.3.7: Select all / Clear act on the visible (search-filtered)
+            // Select all / Clear act on the visible (search-filtered)
             // rows so the user can narrow the list first, then bulk-act.
             if (FilteredRows == null)
             {
@@ -1009,7 +1009,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             });
         }
 
-        // v2.6.5: the Relative checkbox is a per-link flag. Click toggles the flag on all
+        // The Relative checkbox is a per-link flag. Click toggles the flag on all
         // selected committed rows and fires a PersistLink request per row.
         private void TogglePathStyle()
         {
@@ -1120,7 +1120,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                 // The watcher is rebuilt because a commit can add a path or change one.
                 RebuildWatcher();
 
-                // v2.3.0: tick the apply counter and chain to the next
+                // Tick the apply counter and chain to the next
                 // pending row so Apply drains the queue one row at a
                 // time, in order.
                 if (_applyTotal > 0)
@@ -1130,7 +1130,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                     ApplyNextPending();
                 }
 
-                // v2.3.5: "Open view after create" — fires once per flagged Id.
+                // "Open view after create" — fires once per flagged Id.
                 if (!string.IsNullOrEmpty(link.Id) && _pendingOpenIds.Remove(link.Id))
                 {
                     // Background priority lets the row replacement and the apply chain settle
@@ -1172,7 +1172,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
 
         private void OnSourceFileChanged(string path)
         {
-            // v2.3.10: this handler fires from a FileSystemWatcher background
+            // This handler fires from a FileSystemWatcher background
             // thread. Keep the body in a single BeginInvoke so the watcher
             // thread doesn't have to wait between file events.
             DispatcherBeginInvoke(() =>
@@ -1204,7 +1204,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             });
         }
 
-        // v2.3.8: show a non-modal toast; if one is already showing, just
+        // Show a non-modal toast; if one is already showing, just
         // refresh its text.
         private void ShowOrUpdateToast()
         {
@@ -1274,8 +1274,8 @@ namespace PelveRio.SheetBridge.UI.ViewModels
                 else
                 {
                     StatusText = body;
-                    // v2.3.9: VELMETIX-styled info modal (same integration used by Apply / Delete).
-                    // v2.3.10: marshal via BeginInvoke so the External Event
+                    // VELMETIX-styled info modal (same integration used by Apply / Delete).
+                    // Marshal via BeginInvoke so the External Event
                     // Handler stack unwinds before the WPF window opens.
                     DispatcherBeginInvoke(() =>
                         VelmetixConfirmDialog.ShowInfo(title ?? "SheetBridge",
@@ -1306,7 +1306,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             catch (Exception ex) { SheetBridgeLog.Exception("VM.Dispatch", ex); }
         }
 
-        // v2.3.10: asynchronous marshalling for callbacks that fire from
+        // Asynchronous marshalling for callbacks that fire from
         // inside an External Event handler or a FileSystemWatcher event.
         // BeginInvoke returns immediately; the action runs after the current
         // call stack has unwound.
@@ -1323,7 +1323,7 @@ namespace PelveRio.SheetBridge.UI.ViewModels
             catch (Exception ex) { SheetBridgeLog.Exception("VM.Dispatch", ex); }
         }
 
-        // v2.3.10: Resolves a window the SheetBridge modals can parent from.
+        // Resolves a window the SheetBridge modals can parent from.
         //
         // Preference order:
         //   1. Explicit ownerWindow passed at construction.
