@@ -163,7 +163,6 @@ namespace PelveRio.ParaFlow.UI
                     long schedCat = GetElementIdValueCompat(def.CategoryId);
                     schedCatEl = new FilteredElementCollector(doc, schedule.Id)
                         .WhereElementIsNotElementType()
-                        .Cast<Element>()
                         .FirstOrDefault(el => el?.Category != null && GetElementIdValueCompat(el.Category.Id) == schedCat);
                 }
                 catch { }
