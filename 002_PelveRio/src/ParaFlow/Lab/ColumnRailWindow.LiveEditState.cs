@@ -74,8 +74,8 @@ namespace PelveRio.ParaFlow.Lab
             {
                 // Apply stays disabled on a read-only view even when edits are pending, and also
                 // whenever no cells are dirty.
-                bool isShADR = _activeLiveSheet != null && _activeLiveSheet.IsReadOnlyView;
-                BtnLiveEditApply.IsEnabled = !isShADR && totalDirty > 0;
+                bool readOnly = _activeLiveSheet != null && _activeLiveSheet.IsReadOnlyView;
+                BtnLiveEditApply.IsEnabled = !readOnly && totalDirty > 0;
             }
 
             UpdateSummary();
