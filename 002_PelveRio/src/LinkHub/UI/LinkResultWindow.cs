@@ -77,7 +77,7 @@ namespace PelveRio.LinkHub.UI
             var okBrush = Res("VelmetixSuccess"); var okBg = Res("VelmetixSuccessTint");
             var warnBrush = Res("VelmetixWarning"); var warnBg = Res("VelmetixWarningTint");
             var errBrush = Res("VelmetixDanger"); var errBg = Res("VelmetixDangerTint");
-            var sklBrush = Res("VelmetixSurfaceMuted"); var sklText = Res("VelmetixTextMuted");
+            var skippedBrush = Res("VelmetixSurfaceMuted"); var skippedText = Res("VelmetixTextMuted");
             var mutedBrush = Res("VelmetixTextMuted");
 
             // Row status precedence: Skipped, then Failed (error flag or final phase Failed), then
@@ -101,7 +101,7 @@ namespace PelveRio.LinkHub.UI
 
                 if (i.Skipped)
                 {
-                    row.StatusText = "Skipped"; row.StatusBg = sklBrush; row.StatusFg = sklText; row.StatusDot = mutedBrush;
+                    row.StatusText = "Skipped"; row.StatusBg = skippedBrush; row.StatusFg = skippedText; row.StatusDot = mutedBrush;
                     row.DetailText = i.SkipReason ?? "";
                 }
                 else if (i.HasError || i.FinalPhase == LinkPhase.Failed)
