@@ -87,8 +87,8 @@ internal static class BulkSetParameterTool
                 var beforeValues = new List<string?>(idList.Count);
                 foreach (var bid in idList)
                 {
-                    var bel = IdUtil.FromLong(bid);
-                    var bElem = (bel is null || bel == ElementId.InvalidElementId) ? null : doc.GetElement(bel);
+                    var bElemId = IdUtil.FromLong(bid);
+                    var bElem = (bElemId is null || bElemId == ElementId.InvalidElementId) ? null : doc.GetElement(bElemId);
                     if (bElem is null) continue;
                     var bParam = resolver.Lookup(bElem, doc);
                     if (bParam is null) continue;
