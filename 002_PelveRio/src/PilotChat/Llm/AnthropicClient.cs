@@ -267,7 +267,7 @@ namespace PelveRio.PilotChat.Llm
                     using (readCts.Token.Register(() => stream.Dispose()))
                     {
                         string line;
-                        while ((line = await ReadLineOrAbortAsync(reader, ct, readCts).ConfigureAwait(false)) != null)
+                        while ((line = await LlmStream.ReadLineOrAbortAsync(reader, ct, readCts, _shared.Value.Timeout, "Anthropic").ConfigureAwait(false)) != null)
                         {
                             // Cancellation is also checked once per line; a stalled read is
                             // broken by closing the stream on cancellation or when no line arrives
@@ -1113,29 +1113,6 @@ namespace PelveRio.PilotChat.Llm
             }
             var detail = !string.IsNullOrWhiteSpace(inner) ? inner : hex.Message;
             return $"Could not reach Anthropic. Detail: {detail}";
-        }
-
-        static async Task<string> ReadLineOrAbortAsync(StreamReader reader, CancellationToken ct, CancellationTokenSource readCts)
-        {
-            // Idle limit per line: a stream that goes silent this long is closed.
-            readCts.CancelAfter(_shared.Value.Timeout);
-            string line;
-            try
-            {
-                line = await reader.ReadLineAsync().ConfigureAwait(false);
-            }
-            catch (Exception ex) when (readCts.IsCancellationRequested)
-            {
-                ct.ThrowIfCancellationRequested();
-                throw new LlmApiException("Timeout reading from Anthropic.", ex);
-            }
-            // A closed stream can also end the read quietly; that is not the end of the reply.
-            if (line == null && readCts.IsCancellationRequested)
-            {
-                ct.ThrowIfCancellationRequested();
-                throw new LlmApiException("Timeout reading from Anthropic.");
-            }
-            return line;
         }
 
         // ----- streaming accumulator -----

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -353,6 +354,35 @@ namespace PelveRio.PilotChat.Llm
             HttpStatus = httpStatus;
             ProviderErrorCode = providerErrorCode;
             ProviderErrorMessage = providerErrorMessage;
+        }
+    }
+
+    /// <summary>
+    /// Line reads of a provider's response stream.
+    /// </summary>
+    internal static class LlmStream
+    {
+        public static async Task<string> ReadLineOrAbortAsync(StreamReader reader, CancellationToken ct, CancellationTokenSource readCts, TimeSpan idleLimit, string provider)
+        {
+            // Idle limit per line: a stream that goes silent this long is closed.
+            readCts.CancelAfter(idleLimit);
+            string line;
+            try
+            {
+                line = await reader.ReadLineAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex) when (readCts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new LlmApiException("Timeout reading from " + provider + ".", ex);
+            }
+            // A closed stream can also end the read quietly; that is not the end of the reply.
+            if (line == null && readCts.IsCancellationRequested)
+            {
+                ct.ThrowIfCancellationRequested();
+                throw new LlmApiException("Timeout reading from " + provider + ".");
+            }
+            return line;
         }
     }
 }

@@ -204,7 +204,7 @@ namespace PelveRio.PilotChat.Llm
                         using (readCts.Token.Register(() => stream.Dispose()))
                         {
                             string line;
-                            while ((line = await ReadLineOrAbortAsync(reader, ct, readCts).ConfigureAwait(false)) != null)
+                            while ((line = await LlmStream.ReadLineOrAbortAsync(reader, ct, readCts, _shared.Value.Timeout, _providerDisplayName).ConfigureAwait(false)) != null)
                             {
                                 // Cancellation is also checked once per received line; a stalled
                                 // read is broken by closing the stream on cancellation or when no
@@ -937,29 +937,6 @@ namespace PelveRio.PilotChat.Llm
             var detail = !string.IsNullOrWhiteSpace(inner) ? inner : hex.Message;
             return $"Could not reach {_providerDisplayName}. " +
                 $"Detail: {detail}";
-        }
-
-        async Task<string> ReadLineOrAbortAsync(StreamReader reader, CancellationToken ct, CancellationTokenSource readCts)
-        {
-            // Idle limit per line: a stream that goes silent this long is closed.
-            readCts.CancelAfter(_shared.Value.Timeout);
-            string line;
-            try
-            {
-                line = await reader.ReadLineAsync().ConfigureAwait(false);
-            }
-            catch (Exception ex) when (readCts.IsCancellationRequested)
-            {
-                ct.ThrowIfCancellationRequested();
-                throw new LlmApiException("Timeout reading from " + _providerDisplayName + ".", ex);
-            }
-            // A closed stream can also end the read quietly; that is not the end of the reply.
-            if (line == null && readCts.IsCancellationRequested)
-            {
-                ct.ThrowIfCancellationRequested();
-                throw new LlmApiException("Timeout reading from " + _providerDisplayName + ".");
-            }
-            return line;
         }
     }
 }
