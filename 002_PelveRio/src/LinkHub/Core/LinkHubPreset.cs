@@ -71,14 +71,8 @@ namespace PelveRio.LinkHub.Core
         /// </summary>
         public static LinkHubPresetFile LoadFile()
         {
-            try
-            {
-                string path = FilePath();
-                if (!File.Exists(path)) return new LinkHubPresetFile();
-                return JsonConvert.DeserializeObject<LinkHubPresetFile>(File.ReadAllText(path), Json)
-                       ?? new LinkHubPresetFile();
-            }
-            catch { return new LinkHubPresetFile(); }
+            TryLoadFile(out var file);
+            return file;
         }
 
         private static bool TryLoadFile(out LinkHubPresetFile file)
