@@ -29,7 +29,7 @@ namespace Autodesk.Revit.Creation
         public Dimension NewDimension(View view, Line line, ReferenceArray refs, DimensionType type) { var d = NewDimension(view, line, refs); d.TypeId = type.Id; return d; }
         public DB.Architecture.Room NewRoom(Level level, UV point) { var r = new DB.Architecture.Room { LevelId = level.Id, Category = Category.Of(BuiltInCategory.OST_Rooms) }; _doc.AddElement(r); return r; }
         public DB.Architecture.RoomTag NewRoomTag(LinkElementId room, UV point, ElementId viewId) { var t = new DB.Architecture.RoomTag { OwnerViewId = viewId, Room = _doc.GetElement(room.HostElementId) as DB.Architecture.Room }; _doc.AddElement(t); return t; }
-        public AreaTag NewAreaTag(ViewPlan areaView, Area area, UV point) { var t = new AreaTag { OwnerViewId = areaView.Id, Area = area }; _doc.AddElement(t); return t; }
+        public AreaTag NewAreaTag(ViewPlan areaView, Area area, UV point) { var t = new AreaTag { OwnerViewId = areaView.Id }; _doc.AddElement(t); return t; }
     }
 
     public partial class Document

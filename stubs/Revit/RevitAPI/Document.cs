@@ -126,8 +126,7 @@ namespace Autodesk.Revit.DB
     {
         public bool OverwriteExistingFile { get; set; }
         public bool Compact { get; set; }
-        internal WorksharingSaveAsOptions Worksharing { get; private set; }
-        public void SetWorksharingOptions(WorksharingSaveAsOptions options) { Worksharing = options; }
+        public void SetWorksharingOptions(WorksharingSaveAsOptions options) { }
     }
     public class WorksharingSaveAsOptions { public bool SaveAsCentral { get; set; } }
 }

@@ -115,7 +115,7 @@ namespace Autodesk.Revit.DB
         {
             var a = GetEndPoint(0); var dir = (GetEndPoint(1) - a).Normalize();
             double t = Math.Max(0, Math.Min(Length, (point - a).DotProduct(dir)));
-            return new IntersectionResult { Parameter = t, XYZ = a + dir * t, Distance = point.DistanceTo(a + dir * t) };
+            return new IntersectionResult { Parameter = t, XYZ = a + dir * t };
         }
         public abstract Curve CreateTransformed(Transform t);
     }

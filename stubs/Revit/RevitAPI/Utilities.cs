@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; set; }
         public double Parameter { get; set; }
         public XYZ XYZ { get; set; }
-        public double Distance { get; set; }
     }
 
     public class Arc : Curve

@@ -322,7 +322,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class SpatialElementTag : Element { public bool HasLeader { get; set; } }
-    public class AreaTag : SpatialElementTag { public Area Area { get; set; } }
+    public class AreaTag : SpatialElementTag { }
 
     public class Dimension : Element
     {
