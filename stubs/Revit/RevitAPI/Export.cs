@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI): export and print settings; exports record the call and write a placeholder file, written from this add-in's calls.
+// Stand-in for Revit's API (RevitAPI): export and print settings; exports and prints to file record the call and write a placeholder file, written from this add-in's calls.
 namespace Autodesk.Revit.DB
 {
     public enum IFCVersion { Default, IFC2x2, IFC2x3, IFCBCA, IFCCOBIE, IFC2x3CV2, IFC4, IFC2x3FM, IFC4RV, IFC4DTV, IFC4x3 = 11 }
@@ -118,6 +118,12 @@ namespace Autodesk.Revit.DB
         public ViewSheetSetting ViewSheetSetting { get; }
         public void SelectNewPrintDriver(string name) { _doc.Calls.Add("Print.Driver " + name); }
         public void Apply() { _doc.Calls.Add("Print.Apply"); }
+        public bool SubmitPrint()
+        {
+            _doc.Calls.Add("Print.Submit " + PrintToFileName);
+            if (PrintToFile) System.IO.File.WriteAllText(PrintToFileName, "print of " + _doc.Title + ", views " + string.Join(",", ViewSheetSetting.CurrentViewSheetSet.Views.Select(v => v.Id)));
+            return true;
+        }
     }
 
     // Named sets are ViewSheetSet elements of the document. The current set is an in-session copy of the set made

@@ -124,7 +124,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly XYZ _a, _b;
         protected Line(XYZ a, XYZ b) { _a = a; _b = b; }
-        public static Line CreateBound(XYZ a, XYZ b) => new Line(a, b);
+        public static Line CreateBound(XYZ a, XYZ b) => a.IsAlmostEqualTo(b) ? throw new Exceptions.ArgumentException("Curve length is too small.") : new Line(a, b);
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;

@@ -175,6 +175,22 @@ namespace PelveRio.Tests.AIConnector
         }
 
         [Fact]
+        public void Annotations_AutoDimensionGridsKeepsOneAxisWhenTheOtherIsCollinear()
+        {
+            var (ui, doc) = OpenProject();
+            Grid.Create(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(10, 0, 0)));
+            Grid.Create(doc, Line.CreateBound(new XYZ(20, 0, 0), new XYZ(30, 0, 0)));
+            Grid.Create(doc, Line.CreateBound(new XYZ(0, -5, 0), new XYZ(0, 5, 0)));
+            Grid.Create(doc, Line.CreateBound(new XYZ(15, -5, 0), new XYZ(15, 5, 0)));
+
+            var r = Run(ui, "auto_dimension_grids");
+            Assert.True((bool)r["ok"]);
+            Assert.Equal(2, (int)r["verticalDimensionCount"]);
+            Assert.NotNull(doc.GetElement(new ElementId((long)r["verticalDimensionId"])));
+            Assert.StartsWith("Horizontal dim failed", (string)r["horizontalError"]);
+        }
+
+        [Fact]
         public void Schedules_CreateScheduleAddsTheCategorysParameters()
         {
             var (ui, doc) = OpenProject();

@@ -93,6 +93,31 @@ namespace PelveRio.Tests.Data
         }
 
         [Fact]
+        public void Csv_filter_reads_comma_decimals_in_a_comma_culture()
+        {
+            string path = Path.Combine(_dir, "rooms.csv");
+            File.WriteAllText(path, "Room;Area\nKitchen;1,5\nHall;12\n");
+            var link = new BridgeLink { SourcePath = path, Source = SourceType.CSV, ViewKind = ViewKind.Schedule, Mode = BridgeMode.Table, ViewName = "Small rooms", FilterExpression = "Area<2" };
+            var doc = new Document();
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var t = new Transaction(doc, "link"))
+                {
+                    t.Start();
+                    Assert.True(ImportEngine.CreateAndRender(doc, link, out string error), error);
+                    t.Commit();
+                }
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+
+            var header = ((ViewSchedule)doc.GetElement(new ElementId(link.ViewId))).GetTableData().GetSectionData(SectionType.Header);
+            Assert.Equal(2, header.NumberOfRows);
+            Assert.Equal("Kitchen", header.GetCellText(1, 0));
+        }
+
+        [Fact]
         public void Image_linked_into_a_drafting_view_is_placed_once()
         {
             string png = Path.Combine(_dir, "logo.png");

@@ -63,6 +63,26 @@ namespace PelveRio.Tests.Quality
         }
 
         [Fact]
+        public void Pdf24_engine_submits_each_print_and_moves_the_file_into_place()
+        {
+            var (doc, sheet, _) = Model();
+            var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application()) { ActiveUIDocument = new UIDocument(doc) };
+            string output = TempDir();
+            var req = new DeliverRequest
+            {
+                SheetIds = new List<ElementId> { sheet.Id }, OutputFolder = output, ExportDwg = false,
+                PdfEngine = "PDF24", Pdf24TempFolder = TempDir(),
+            };
+
+            DeliverRunResult res = new DeliverExporter().Run(ui, req);
+
+            Assert.Empty(res.Errors);
+            string pdf = Assert.Single(res.Files);
+            Assert.Equal("PDF", Path.GetFileName(Path.GetDirectoryName(pdf)));
+            Assert.Contains(sheet.Id.ToString(), File.ReadAllText(pdf));
+        }
+
+        [Fact]
         public void Dwg_image_binding_hands_the_dwgs_to_dwgpost_and_keeps_them_without_autocad()
         {
             var (doc, sheet, _) = Model();

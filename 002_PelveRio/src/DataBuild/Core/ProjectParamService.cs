@@ -275,8 +275,15 @@ namespace PelveRio.DataBuild.Core
             if (TryReInsertNative(doc, def, newBinding, groupName))
                 return true;
 
-            try { doc.ParameterBindings.Remove(def); } catch { }
-            return SafeInsertBinding(doc, def, newBinding, groupName);
+            // A failed insert rolls the removal back, so the parameter keeps its binding and values.
+            using (var st = new SubTransaction(doc))
+            {
+                st.Start();
+                try { doc.ParameterBindings.Remove(def); } catch { }
+                if (SafeInsertBinding(doc, def, newBinding, groupName)) { st.Commit(); return true; }
+                st.RollBack();
+                return false;
+            }
         }
 
         private static string DisciplineLabel(CategoryType t)

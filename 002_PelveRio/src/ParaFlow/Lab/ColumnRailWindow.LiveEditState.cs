@@ -418,15 +418,16 @@ namespace PelveRio.ParaFlow.Lab
             _request.Type = ParamSyncRequestType.LiveEditApply;
             _request.LiveSheets = _liveSheets;
             // The callback can arrive off the UI thread, so the row and counter updates are
-            // marshalled through the Dispatcher. Rows are marked clean without checking the result
-            // value.
+            // marshalled through the Dispatcher. Rows are marked clean only when nothing failed,
+            // so unapplied edits stay pending.
             _request.LiveApplyCompleted = (result) =>
             {
                 Dispatcher.Invoke(() =>
                 {
-                    foreach (var sheet in _liveSheets)
-                        foreach (var row in sheet.Rows)
-                            row.CommitClean();
+                    if (result.Failed == 0)
+                        foreach (var sheet in _liveSheets)
+                            foreach (var row in sheet.Rows)
+                                row.CommitClean();
                     UpdateLiveEditDirtyCounter();
                 });
             };

@@ -576,15 +576,16 @@ namespace PelveRio.ParaFlow.UI
             // changed until the handler has run.
             _request.LiveSheets = _liveSheets;
             // The callback runs on the Revit thread, so marking rows clean goes through the
-            // dispatcher. The result is not checked, so rows are committed clean regardless of its
-            // content.
+            // dispatcher. Rows are committed clean only when nothing failed, so unapplied edits
+            // stay pending.
             _request.LiveApplyCompleted = result =>
             {
                 Dispatcher.Invoke(() =>
                 {
-                    foreach (var s in _liveSheets)
-                        foreach (var row in s.Rows)
-                            row.CommitClean();
+                    if (result.Failed == 0)
+                        foreach (var s in _liveSheets)
+                            foreach (var row in s.Rows)
+                                row.CommitClean();
                     UpdateLiveEditDirtyCounter();
                 });
             };

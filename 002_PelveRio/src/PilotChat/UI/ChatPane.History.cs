@@ -754,16 +754,17 @@ namespace PelveRio.PilotChat.UI
                 _cachedActiveProjectPath = path ?? "";
                 if (changed)
                 {
-                    // Both the filter and the banner touch WPF elements, so they must run on the
+                    // The rows are rebuilt so their current-document flags follow the new path.
+                    // Both the rows and the banner touch WPF elements, so they must run on the
                     // dispatcher thread. Off that thread they are posted instead of called
                     // directly.
                     if (Dispatcher.CheckAccess())
                     {
-                        ApplyHistoryFilter();
+                        RefreshHistoryListFromDb();
                         UpdateModelLabel();   // doc-mismatch affordance is derived from the cached path
                     }
                     else
-                        Dispatcher.BeginInvoke(new Action(() => { ApplyHistoryFilter(); UpdateModelLabel(); }));
+                        Dispatcher.BeginInvoke(new Action(() => { RefreshHistoryListFromDb(); UpdateModelLabel(); }));
                 }
             }
             catch { /* host without a doc — fine */ }

@@ -706,11 +706,11 @@ namespace PelveRio.SheetBridge.Core
         }
 
         /// <summary>
-        /// The invariant culture is tried first, so "1,5" under NumberStyles.Any reads as 15, with
-        /// the comma taken as a thousands separator, before the current culture gets a chance.
+        /// The invariant culture is tried first without thousands separators, so "1,5" is left to
+        /// the current culture, where a comma decimal separator reads it as 1.5.
         /// </summary>
         private static bool TryParseDouble(string s, out double v)
-            => double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v)
+            => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v)
             || double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v);
 
         private static object SortKey(List<PreviewCell> row, int col)

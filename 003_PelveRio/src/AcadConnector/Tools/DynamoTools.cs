@@ -2198,9 +2198,9 @@ namespace PelveRio.AcadConnector.Tools
         /// </summary>
         private static string ScreenPythonNodeWrite(object node, string text)
         {
-            // A node counts as Python when its runtime type's full name equals the Python node
-            // creation name; every other node passes unscreened.
-            if (node == null || !string.Equals(node.GetType().FullName, PythonCreationName, StringComparison.Ordinal))
+            // A node counts as Python when its runtime type's full name contains "Python", as the
+            // bridge reads it, so every Python-executing node type is screened.
+            if (node == null || node.GetType().FullName.IndexOf("Python", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 return null;
             }

@@ -183,16 +183,16 @@ internal static class AutoDimensionGridsTool
                         double dimX = bboxMin.X - offsetFeet;
                         double y0 = sorted.First().Y;
                         double y1 = sorted.Last().Y;
-                        // Line.CreateBound throws when y0 and y1 are equal, which happens when
-                        // every horizontal grid shares the same Y. This call is outside the try,
-                        // so the exception escapes.
-                        Line dimLine = Line.CreateBound(new XYZ(dimX, y0, 0), new XYZ(dimX, y1, 0));
-
-                        var refs = new ReferenceArray();
-                        foreach (var s in sorted) refs.Append(new Reference(s.Grid));
-
                         try
                         {
+                            // Line.CreateBound throws when y0 and y1 are equal, which happens when
+                            // every horizontal grid shares the same Y; the catch below reports it
+                            // as this axis's error.
+                            Line dimLine = Line.CreateBound(new XYZ(dimX, y0, 0), new XYZ(dimX, y1, 0));
+
+                            var refs = new ReferenceArray();
+                            foreach (var s in sorted) refs.Append(new Reference(s.Grid));
+
                             Dimension? dim = doc.Create.NewDimension(view, dimLine, refs);
                             if (dim is not null)
                             {
@@ -228,15 +228,15 @@ internal static class AutoDimensionGridsTool
                         double dimX = bboxMax.Y + offsetFeet;
                         double y0 = sorted.First().X;
                         double y1 = sorted.Last().X;
-                        // As on the horizontal axis, this call sits outside the try, so vertical
-                        // grids that all share one X make it throw.
-                        Line dimLine = Line.CreateBound(new XYZ(y0, dimX, 0), new XYZ(y1, dimX, 0));
-
-                        var refs = new ReferenceArray();
-                        foreach (var s in sorted) refs.Append(new Reference(s.Grid));
-
                         try
                         {
+                            // As on the horizontal axis, vertical grids that all share one X make
+                            // this call throw, and the catch reports it.
+                            Line dimLine = Line.CreateBound(new XYZ(y0, dimX, 0), new XYZ(y1, dimX, 0));
+
+                            var refs = new ReferenceArray();
+                            foreach (var s in sorted) refs.Append(new Reference(s.Grid));
+
                             Dimension? dim = doc.Create.NewDimension(view, dimLine, refs);
                             if (dim is not null)
                             {

@@ -859,15 +859,11 @@ namespace PelveRio.DataBuild.UI.ViewModels
             if (!string.IsNullOrWhiteSpace(ParamSearch) &&
                 p.Name.IndexOf(ParamSearch, StringComparison.OrdinalIgnoreCase) < 0)
                 return false;
-            // With the toggle on, new and existing parameters show; with it off, only staged ones
-            // show. Entries that are neither are always hidden.
+            // With the toggle on, new and existing parameters show, and entries that are neither
+            // are hidden; with it off, every entry shows.
             if (ShowOnlyExisting)
             {
                 if (!p.IsExisting && !p.IsNew) return false;
-            }
-            else
-            {
-                if (!p.IsNew) return false;
             }
             return true;
         }

@@ -645,10 +645,9 @@ namespace PelveRio.DataBuild.UI.ViewModels
                 return false;
             if (DisciplineFilter != "All" && !string.Equals(p.Discipline, DisciplineFilter, StringComparison.OrdinalIgnoreCase)) return false;
             if (TypeFilter != "All" && !string.Equals(p.ParameterType, TypeFilter, StringComparison.OrdinalIgnoreCase)) return false;
-            // Rows that are neither existing nor staged never show while ShowOnlyExisting is true.
+            // Rows that are neither existing nor staged never show while ShowOnlyExisting is true;
+            // with it off, every row is listed.
             if (ShowOnlyExisting && !p.IsExisting && !p.IsNew) return false;
-            // When ShowOnlyExisting is off, only staged rows are listed.
-            if (!ShowOnlyExisting && !p.IsNew) return false;
             // Column header filters (multi-select checkbox popups)
             if (!PassesColumnFilter(_scopeState,     p.IsInstance ? "Instance" : "Type")) return false;
             if (!PassesColumnFilter(_kindState,      KindLabelOf(p))) return false;
